@@ -1,0 +1,83 @@
+using System.Threading.Tasks;
+using System.Timers;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Actions;
+using DevExpress.ExpressApp.Xpo;
+using DevExpress.Persistent.Base;
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.Controllers.BaseControllers;
+using Timer = System.Timers.Timer;
+
+namespace Elledex.ContactImport.Module.Controllers;
+
+public class ImportContactsController : BusinessObjectListViewController<Contact>
+{
+    public SimpleAction ImportContactsAction;
+    private Timer timer;
+
+    public ImportContactsController()
+    {
+        ImportContactsAction = new SimpleAction(this, "Kontakte importieren", PredefinedCategory.Edit)
+        {
+            ImageName = "ContactImport"
+        };
+        ImportContactsAction.Execute += ImportContactsAction_Execute;
+        TargetViewNesting = Nesting.Root;
+    }
+
+    private async void ImportContactsAction_Execute(object sender, SimpleActionExecuteEventArgs e)
+    {
+        // The action is disabled while the import runs, which also makes the timer skip its run.
+        ImportContactsAction.Enabled.SetItemValue("Enabled", false);
+        var importer = new ContactImporter();
+        // The import runs on a worker thread with its own sessions, sharing only the data layer of
+        // the view's object space.
+        await Task.Run(() => { importer.StartImport(((XPObjectSpace)ObjectSpace).Session.DataLayer); });
+        ImportContactsAction.Enabled.SetItemValue("Enabled", true);
+    }
+
+    protected override void OnActivated()
+    {
+        base.OnActivated();
+
+        // Every activation creates a new timer with an interval of one hour. Deactivation stops it
+        // but does not dispose it.
+        timer = new Timer
+        {
+            Interval = 3600000 //1h
+        };
+        timer.Start();
+        timer.Elapsed += Timer_Elapsed;
+    }
+
+    protected override void OnDeactivated()
+    {
+        timer.Stop();
+        base.OnDeactivated();
+    }
+
+    protected override void OnViewControlsCreated()
+    {
+        base.OnViewControlsCreated();
+    }
+
+    private void Timer_Elapsed(object sender, ElapsedEventArgs e)
+    {
+        // Exceptions are swallowed because this handler runs on a timer thread, where an unhandled
+        // exception would end the process.
+        try
+        {
+            var controller = Frame.GetController<ImportContactsController>();
+            // The timer triggers the import only while the action is both enabled and active, so
+            // it never starts a second run alongside one already in progress.
+            if (controller?.ImportContactsAction is { Enabled.ResultValue: true, Active.ResultValue: true })
+
+            {
+                controller.ImportContactsAction.DoExecute();
+            }
+        }
+        catch
+        {
+        }
+    }
+}

@@ -1,0 +1,50 @@
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Actions;
+using DevExpress.ExpressApp.SystemModule;
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Windows.Forms;
+
+namespace Elledex.Module.Controllers
+{
+    public class ModelExportDifferencesController : ModelDifferenceViewController
+    {
+        public ModelExportDifferencesController() : base()
+        {
+            this.ExportModelDifferencesAction.Executing += ExportModelDifferencesAction_Executing;
+        }
+
+        protected override void OnActivated()
+        {
+            base.OnActivated();
+
+        }
+        protected override void OnViewControlsCreated()
+        {
+            base.OnViewControlsCreated();
+        }
+        protected override void OnDeactivated()
+        {
+            base.OnDeactivated();
+            // The handler is attached in the constructor but detached on deactivation, so a reused
+            // controller instance no longer asks for a folder.
+            this.ExportModelDifferencesAction.Executing -= ExportModelDifferencesAction_Executing;
+        }
+
+        private void ExportModelDifferencesAction_Executing(object sender, CancelEventArgs e)
+        {
+            // Prefills the file name box only; just the chosen folder is used as the export
+            // target.
+            var FileName = "Hier speichern";
+            var dlg = new SaveFileDialog { FileName = FileName, AddToRecent = true };
+            dlg.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            if (dlg.ShowDialog() == DialogResult.OK)
+            {
+                // If the dialog is cancelled the export path is left unchanged.
+                ExportedModelDifferencesPath = Path.GetDirectoryName(dlg.FileName);
+            }
+
+        }
+    }
+}

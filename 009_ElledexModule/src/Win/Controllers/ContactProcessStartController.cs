@@ -1,0 +1,15 @@
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.Config;
+using Elledex.Module.Controllers.BaseControllers;
+using Elledex.Module.Win.Controllers.BaseControllers;
+
+namespace Elledex.Module.Win.Controllers;
+
+public class ContactProcessStartController : ProcessStartControllerBaseWin<Contact>
+{
+    /// <summary>
+    /// Contacts read their own process start option from the global configuration instead of a
+    /// shared default.
+    /// </summary>
+    protected override string GlobalConfigOption() => GlobalConfig.Instance.ProcessStartConfigContact;
+}

@@ -1,0 +1,6 @@
+using System.Windows.Forms;
+
+namespace Elledex.Module.Win.Controllers
+{
+
+}

@@ -1,0 +1,26 @@
+using System.ComponentModel;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.DC;
+using DevExpress.ExpressApp.SystemModule;
+using DevExpress.Persistent.Base;
+
+#pragma warning disable CA1416 // This call site is reachable on all platforms. 'ListViewAutoFilterRowAttribute' is unsupported on: 'android', 'browser', 'ios', 'maccatalyst', 'tvos'
+namespace Elledex.Module.BusinessObjects
+{
+	/// <summary>
+	/// Non-persistent dialog object for choosing one category from the full list.
+	/// </summary>
+	[DomainComponent]
+	[CreatableItem(false)]
+	[DefaultListViewOptions(MasterDetailMode.ListViewOnly, false, NewItemRowPosition.None)]
+	[DisplayName("Kategorie wählen")]
+	[ListViewFindPanel(true)]
+	[ListViewAutoFilterRow(true)]
+	public class CategoryInputObject 
+	{
+        [XafDisplayName("Kategorie")]
+        [LookupEditorMode(LookupEditorMode.AllItems)]
+        public Category Category { get; set; }    
+    }
+}
+#pragma warning restore CA1416 // 'ListViewAutoFilterRowAttribute' is unsupported on: 'android', 'browser', 'ios', 'maccatalyst', 'tvos'
