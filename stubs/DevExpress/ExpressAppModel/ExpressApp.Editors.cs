@@ -35,24 +35,6 @@ namespace DevExpress.ExpressApp.Editors
         Full = FocusedObject | MultipleSelection | TemporarySelection
     }
 
-    /// <summary>Names of the standard editors (used in EditorAlias attributes and the model).</summary>
-    public static partial class EditorAliases
-    {
-        public const string StringPropertyEditor = "StringPropertyEditor";
-        public const string DefaultPropertyEditor = "DefaultPropertyEditor";
-        public const string BooleanPropertyEditor = "BooleanPropertyEditor";
-        public const string DateTimePropertyEditor = "DateTimePropertyEditor";
-        public const string EnumPropertyEditor = "EnumPropertyEditor";
-        public const string LookupPropertyEditor = "LookupPropertyEditor";
-        public const string ObjectPropertyEditor = "ObjectPropertyEditor";
-        public const string ListPropertyEditor = "ListPropertyEditor";
-        public const string RichTextPropertyEditor = "RichTextPropertyEditor";
-        public const string HtmlPropertyEditor = "HtmlPropertyEditor";
-        public const string ImagePropertyEditor = "ImagePropertyEditor";
-        public const string GridListEditor = "GridListEditor";
-        public const string TreeListEditor = "TreeListEditor";
-    }
-
     /// <summary>A view item that needs the object space and application (set up before its control is created).</summary>
     public partial interface IComplexViewItem
     {

@@ -97,7 +97,8 @@ namespace DevExpress.ExpressApp.Model
         bool IsFooterVisible { get; set; }
         bool AutoExpandAllGroups { get; set; }
         bool ShowAutoFilterRow { get; set; }
-        int DataAccessMode { get; set; }
+        bool FilterEnabled { get; set; }
+        CollectionSourceDataAccessMode DataAccessMode { get; set; }
         MasterDetailModeValue MasterDetailMode { get; set; }
         string MasterDetailView { get; set; }
         IModelSorting Sorting { get; }

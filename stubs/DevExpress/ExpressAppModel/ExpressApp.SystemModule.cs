@@ -15,9 +15,20 @@ namespace DevExpress.ExpressApp.SystemModule
     {
     }
 
+    /// <summary>What a ModificationsController does with unsaved changes when a view closes.</summary>
+    public enum ModificationsHandlingMode
+    {
+        Confirmation,
+        AutoCommit,
+        AutoRollback
+    }
+
     /// <summary>Save, Save and Close, Save and New for object views.</summary>
     public partial class ModificationsController : ViewController
     {
+        /// <summary>What happens with unsaved changes when the view closes.</summary>
+        public ModificationsHandlingMode ModificationsHandlingMode { get; set; } = ModificationsHandlingMode.Confirmation;
+
         public ModificationsController()
         {
             SaveAction = new SimpleAction(this, "Save", "Save");
