@@ -162,7 +162,6 @@ namespace DevExpress.ExpressApp.Editors
                 ImmediatePostData = model.ImmediatePostData;
                 DisplayFormat = model.DisplayFormat;
                 EditMask = model.EditMask;
-                AllowEdit.SetItemValue("ByModel", model.AllowEdit);
             }
         }
 

@@ -164,7 +164,6 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>A property editor node of a detail view.</summary>
     public partial interface IModelPropertyEditor : IModelMemberViewItem
     {
-        IModelView View { get; set; }
     }
 
     /// <summary>The Columns node of a list view.</summary>
