@@ -1,0 +1,259 @@
+// Stand-in for the DevExpress XAF WinForms editors (DevExpress.ExpressApp.Win.Editors): only the members Elledex calls.
+using System;
+using System.ComponentModel;
+using System.Reflection;
+using System.Windows.Forms;
+using DevExpress.ExpressApp.Editors;
+using DevExpress.ExpressApp.Model;
+using DevExpress.XtraEditors;
+using DevExpress.XtraEditors.Repository;
+using DevExpress.XtraGrid;
+using DevExpress.XtraGrid.Views.Base;
+using DevExpress.XtraGrid.Views.Grid;
+
+namespace DevExpress.ExpressApp.Win.Editors
+{
+    /// <summary>
+    /// A property editor whose control is a Windows Forms control; the value is bound to the
+    /// control's <see cref="ControlBindingProperty"/>.
+    /// </summary>
+    public partial class WinPropertyEditor : PropertyEditor
+    {
+        public WinPropertyEditor(Type objectType, IModelMemberViewItem model) : base(objectType, model)
+        {
+        }
+
+        /// <summary>Name of the control property that shows the value ("Text" unless set otherwise).</summary>
+        public string ControlBindingProperty { get; set; } = "Text";
+
+        public new Control Control => base.Control as Control;
+
+        protected override void ReadValueCore()
+        {
+            PropertyInfo property = FindBindingProperty();
+            if (property != null && property.CanWrite)
+            {
+                object value = PropertyValue;
+                if (property.PropertyType == typeof(string) && value != null && !(value is string))
+                {
+                    value = value.ToString();
+                }
+                property.SetValue(base.Control, value, null);
+            }
+        }
+
+        protected override object GetControlValueCore()
+        {
+            PropertyInfo property = FindBindingProperty();
+            return property != null && property.CanRead ? property.GetValue(base.Control, null) : null;
+        }
+
+        private PropertyInfo FindBindingProperty()
+        {
+            if (base.Control == null || string.IsNullOrEmpty(ControlBindingProperty))
+            {
+                return null;
+            }
+            return base.Control.GetType().GetProperty(ControlBindingProperty, BindingFlags.Public | BindingFlags.Instance);
+        }
+    }
+
+    /// <summary>
+    /// A property editor that shows a DevExpress editor; its settings live in a repository item
+    /// that is also used for in-place editing in grids.
+    /// </summary>
+    public partial class DXPropertyEditor : WinPropertyEditor
+    {
+        public DXPropertyEditor(Type objectType, IModelMemberViewItem model) : base(objectType, model)
+        {
+            ControlBindingProperty = "EditValue";
+        }
+
+        public new BaseEdit Control => base.Control as BaseEdit;
+
+        /// <summary>The repository item created for this editor (null until the control is created).</summary>
+        public RepositoryItem RepositoryItem { get; private set; }
+
+        protected virtual RepositoryItem CreateRepositoryItem() => new RepositoryItemTextEdit();
+
+        protected virtual void SetupRepositoryItem(RepositoryItem item)
+        {
+        }
+
+        /// <summary>Creates and sets up a new repository item for in-place editing.</summary>
+        public RepositoryItem CreateRepositoryItemForInplaceEditing()
+        {
+            RepositoryItem item = CreateRepositoryItem();
+            if (item != null)
+            {
+                SetupRepositoryItem(item);
+            }
+            return item;
+        }
+
+        protected override object CreateControlCore() => new TextEdit();
+
+        protected override void OnControlCreated()
+        {
+            RepositoryItem = CreateRepositoryItem();
+            if (RepositoryItem != null)
+            {
+                SetupRepositoryItem(RepositoryItem);
+            }
+            base.OnControlCreated();
+        }
+    }
+
+    /// <summary>Text box for strings.</summary>
+    public partial class StringEdit : TextEdit
+    {
+        public StringEdit()
+        {
+        }
+    }
+
+    public partial class RepositoryItemStringEdit : RepositoryItemTextEdit
+    {
+    }
+
+    public partial class StringPropertyEditor : DXPropertyEditor
+    {
+        public StringPropertyEditor(Type objectType, IModelMemberViewItem model) : base(objectType, model)
+        {
+        }
+
+        public new StringEdit Control => base.Control as StringEdit;
+
+        protected override object CreateControlCore() => new StringEdit();
+
+        protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemStringEdit();
+    }
+
+    /// <summary>Date editor with a time part.</summary>
+    public partial class DateTimeEdit : DateEdit
+    {
+    }
+
+    public partial class RepositoryItemDateTimeEdit : RepositoryItemDateEdit
+    {
+    }
+
+    public partial class DatePropertyEditor : DXPropertyEditor
+    {
+        public DatePropertyEditor(Type objectType, IModelMemberViewItem model) : base(objectType, model)
+        {
+        }
+
+        public new DateTimeEdit Control => base.Control as DateTimeEdit;
+
+        protected override object CreateControlCore() => new DateTimeEdit();
+
+        protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemDateTimeEdit();
+    }
+
+    /// <summary>Spin editor for floating-point values.</summary>
+    public partial class FloatPropertyEditor : DXPropertyEditor
+    {
+        public FloatPropertyEditor(Type objectType, IModelMemberViewItem model) : base(objectType, model)
+        {
+        }
+
+        public new SpinEdit Control => base.Control as SpinEdit;
+
+        protected override object CreateControlCore() => new SpinEdit();
+
+        protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemSpinEdit();
+    }
+
+    /// <summary>Combo box listing the values of an enumeration.</summary>
+    public partial class EnumEdit : ImageComboBoxEdit
+    {
+    }
+
+    public partial class RepositoryItemEnumEdit : RepositoryItemImageComboBox
+    {
+    }
+
+    public partial class EnumPropertyEditor : DXPropertyEditor
+    {
+        public EnumPropertyEditor(Type objectType, IModelMemberViewItem model) : base(objectType, model)
+        {
+        }
+
+        public new EnumEdit Control => base.Control as EnumEdit;
+
+        protected override object CreateControlCore() => new EnumEdit();
+
+        protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemEnumEdit();
+    }
+
+    /// <summary>Editor that picks a referenced object from a drop-down list.</summary>
+    public partial class LookupEdit : PopupContainerEdit
+    {
+    }
+
+    public partial class LookupPropertyEditor : DXPropertyEditor
+    {
+        public LookupPropertyEditor(Type objectType, IModelMemberViewItem model) : base(objectType, model)
+        {
+        }
+
+        public new LookupEdit Control => base.Control as LookupEdit;
+
+        protected override object CreateControlCore() => new LookupEdit();
+    }
+
+    /// <summary>Base of the WinForms list editors that show columns.</summary>
+    public abstract partial class WinColumnsListEditor : ColumnsListEditor
+    {
+        protected WinColumnsListEditor(IModelListView model) : base(model)
+        {
+        }
+
+        /// <summary>Whether a double click (or Enter) opens the focused object.</summary>
+        public bool ProcessSelectedItemByDoubleClick { get; set; } = true;
+    }
+
+    /// <summary>List editor that shows the objects in a grid.</summary>
+    public partial class GridListEditor : WinColumnsListEditor
+    {
+        public GridListEditor(IModelListView model) : base(model)
+        {
+        }
+
+        public GridListEditor() : this(null)
+        {
+        }
+
+        public GridControl Grid { get; private set; }
+
+        public GridView GridView { get; private set; }
+
+        public ColumnView ColumnView => GridView;
+
+        /// <summary>Raised before an editor opens in a read-only cell; handlers may refuse it.</summary>
+        public event EventHandler<ShowingReadOnlyEditorEventArgs> ShowingReadOnlyEditor;
+
+        protected virtual void OnShowingReadOnlyEditor(ShowingReadOnlyEditorEventArgs e) => ShowingReadOnlyEditor?.Invoke(this, e);
+
+        protected override object CreateControlsCore()
+        {
+            // TODO(issue 3): the grid shows the collection source's objects in a DataGridView.
+            Grid = new GridControl();
+            GridView = new GridView();
+            return Grid;
+        }
+    }
+
+    public partial class ShowingReadOnlyEditorEventArgs : EventArgs
+    {
+        public ShowingReadOnlyEditorEventArgs(object currentObject)
+        {
+            CurrentObject = currentObject;
+        }
+
+        public object CurrentObject { get; }
+
+        public bool CanShowReadOnlyEditor { get; set; } = true;
+    }
+}
