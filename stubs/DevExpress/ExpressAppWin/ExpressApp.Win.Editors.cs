@@ -1,5 +1,6 @@
 // Stand-in for the DevExpress XAF WinForms editors (DevExpress.ExpressApp.Win.Editors): only the members Elledex calls.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
 using System.Windows.Forms;
@@ -212,6 +213,28 @@ namespace DevExpress.ExpressApp.Win.Editors
 
         /// <summary>Whether a double click (or Enter) opens the focused object.</summary>
         public bool ProcessSelectedItemByDoubleClick { get; set; } = true;
+
+        /// <summary>The editor's columns, one per shown property.</summary>
+        public IList<WinGridColumnWrapper> Columns { get; } = new List<WinGridColumnWrapper>();
+    }
+
+    /// <summary>Connects a grid column with the property it shows.</summary>
+    public partial class WinGridColumnWrapper
+    {
+        public WinGridColumnWrapper(DevExpress.XtraGrid.Columns.GridColumn column)
+        {
+            Column = column;
+        }
+
+        public DevExpress.XtraGrid.Columns.GridColumn Column { get; }
+
+        /// <summary>The name of the shown property (the column's field name).</summary>
+        public string PropertyName => Column?.FieldName;
+    }
+
+    /// <summary>The grid view used by <see cref="GridListEditor"/>.</summary>
+    public partial class XafGridView : GridView
+    {
     }
 
     /// <summary>List editor that shows the objects in a grid.</summary>
@@ -227,7 +250,7 @@ namespace DevExpress.ExpressApp.Win.Editors
 
         public GridControl Grid { get; private set; }
 
-        public GridView GridView { get; private set; }
+        public XafGridView GridView { get; private set; }
 
         public ColumnView ColumnView => GridView;
 
@@ -240,7 +263,7 @@ namespace DevExpress.ExpressApp.Win.Editors
         {
             // TODO(issue 3): the grid shows the collection source's objects in a DataGridView.
             Grid = new GridControl();
-            GridView = new GridView();
+            GridView = new XafGridView();
             return Grid;
         }
     }
