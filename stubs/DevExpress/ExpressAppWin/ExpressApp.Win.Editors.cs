@@ -75,7 +75,7 @@ namespace DevExpress.ExpressApp.Win.Editors
         /// <summary>The repository item created for this editor (null until the control is created).</summary>
         public RepositoryItem RepositoryItem { get; private set; }
 
-        protected virtual RepositoryItem CreateRepositoryItem() => new RepositoryItemTextEdit();
+        protected virtual RepositoryItem CreateRepositoryItem() => null;
 
         protected virtual void SetupRepositoryItem(RepositoryItem item)
         {
@@ -189,8 +189,42 @@ namespace DevExpress.ExpressApp.Win.Editors
     }
 
     /// <summary>Editor that picks a referenced object from a drop-down list.</summary>
-    public partial class LookupEdit : PopupContainerEdit
+    public partial class LookupEdit : TextEdit
     {
+        /// <summary>The open drop-down form, null while the list is closed.</summary>
+        public Form PopupForm { get; protected set; }
+
+        /// <summary>Raised after the drop-down list has opened.</summary>
+        public event EventHandler Popup;
+
+        /// <summary>Opens <paramref name="popupForm"/> as the drop-down list.</summary>
+        public void ShowPopup(Form popupForm)
+        {
+            ClosePopup();
+            PopupForm = popupForm;
+            if (popupForm == null)
+            {
+                return;
+            }
+            popupForm.FormClosed += (sender, e) =>
+            {
+                if (PopupForm == sender)
+                {
+                    PopupForm = null;
+                }
+            };
+            popupForm.Show(FindForm());
+            OnPopup(EventArgs.Empty);
+        }
+
+        public void ClosePopup()
+        {
+            Form form = PopupForm;
+            PopupForm = null;
+            form?.Close();
+        }
+
+        protected virtual void OnPopup(EventArgs e) => Popup?.Invoke(this, e);
     }
 
     public partial class LookupPropertyEditor : DXPropertyEditor
@@ -264,6 +298,7 @@ namespace DevExpress.ExpressApp.Win.Editors
             // TODO(issue 3): the grid shows the collection source's objects in a DataGridView.
             Grid = new GridControl();
             GridView = new XafGridView();
+            Grid.MainView = GridView;
             return Grid;
         }
     }

@@ -2,7 +2,7 @@
 namespace DevExpress.ExpressApp.Win.Layout
 {
     /// <summary>The layout control of detail views.</summary>
-    public partial class XafLayoutControl : DevExpress.XtraLayout.LayoutControl
+    public partial class XafLayoutControl : System.Windows.Forms.UserControl
     {
     }
 }

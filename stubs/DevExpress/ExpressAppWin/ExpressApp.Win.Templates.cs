@@ -35,7 +35,7 @@ namespace DevExpress.ExpressApp.Win.Templates.Ribbon
 namespace DevExpress.ExpressApp.Win.Templates.Bars
 {
     /// <summary>The template of a nested frame: a tool bar above the view.</summary>
-    public partial class NestedFrameTemplateV2 : DevExpress.XtraEditors.XtraUserControl
+    public partial class NestedFrameTemplateV2 : UserControl
     {
         /// <summary>The bar that shows the frame's actions.</summary>
         public DevExpress.XtraBars.Bar ToolBar { get; set; }
@@ -45,7 +45,7 @@ namespace DevExpress.ExpressApp.Win.Templates.Bars
 namespace DevExpress.ExpressApp.Win.Templates.Navigation
 {
     /// <summary>The accordion that shows the navigation items.</summary>
-    public partial class XafAccordionControl : DevExpress.XtraBars.Navigation.AccordionControl
+    public partial class XafAccordionControl : Control
     {
     }
 }
@@ -53,7 +53,7 @@ namespace DevExpress.ExpressApp.Win.Templates.Navigation
 namespace DevExpress.ExpressApp.Win.Templates.ActionContainers
 {
     /// <summary>A container that shows actions as buttons.</summary>
-    public partial class ButtonsContainer : DevExpress.XtraEditors.XtraUserControl
+    public partial class ButtonsContainer : UserControl
     {
     }
 }

@@ -5,6 +5,16 @@ using System.Windows.Forms;
 
 namespace DevExpress.ExpressApp.Win.Utils
 {
+    /// <summary>A splash screen shown while the application starts.</summary>
+    public partial interface ISplashScreen
+    {
+        void Start();
+
+        void Stop();
+
+        void SetDisplayText(string displayText);
+    }
+
     /// <summary>Options of the wait overlay shown over a busy control.</summary>
     public partial class DefaultOverlayFormOptions
     {

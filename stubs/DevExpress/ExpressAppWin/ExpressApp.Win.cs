@@ -47,7 +47,7 @@ namespace DevExpress.ExpressApp.Win
 
         protected virtual WinShowViewStrategyBase CreateDefaultShowViewStrategy() => new MdiShowViewStrategy(this);
 
-        public ISplashScreen SplashScreen { get; set; }
+        public DevExpress.ExpressApp.Win.Utils.ISplashScreen SplashScreen { get; set; }
 
         /// <summary>Folder that holds the user's model differences (Model.User.xafml) and logon parameters.</summary>
         public string UserModelDifferenceFilePath { get; set; } = System.Windows.Forms.Application.LocalUserAppDataPath;
