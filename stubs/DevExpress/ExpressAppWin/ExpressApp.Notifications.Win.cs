@@ -3,6 +3,7 @@ using System;
 using System.ComponentModel;
 using DevExpress.ExpressApp.ApplicationBuilder;
 using DevExpress.ExpressApp.Notifications;
+using DevExpress.Persistent.Base.General;
 using DevExpress.ExpressApp.Win.ApplicationBuilder;
 using DevExpress.ExpressApp.Win.SystemModule;
 using Microsoft.Extensions.DependencyInjection;
@@ -51,7 +52,7 @@ namespace DevExpress.ExpressApp.Notifications.Win
     }
 
     /// <summary>Opens the source object of a notification from the notifications list.</summary>
-    public partial class WinNotificationsMessageListViewController : ObjectViewController<ListView, Notification>
+    public partial class WinNotificationsMessageListViewController : ObjectViewController<ListView, INotificationItem>
     {
         /// <summary>Creates the detail view that shows the current notification's source.</summary>
         protected virtual View CreateDetailView()

@@ -239,7 +239,7 @@ namespace DevExpress.ExpressApp.Win.Editors
     }
 
     /// <summary>Base of the WinForms list editors that show columns.</summary>
-    public abstract partial class WinColumnsListEditor : ColumnsListEditor
+    public abstract partial class WinColumnsListEditor : ListEditor
     {
         protected WinColumnsListEditor(IModelListView model) : base(model)
         {
