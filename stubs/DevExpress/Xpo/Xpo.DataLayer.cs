@@ -1,0 +1,108 @@
+// Stand-in for DevExpress XPO data layers and defaults (DevExpress.Xpo: IDataLayer, SimpleDataLayer, ThreadSafeDataLayer, XpoDefault).
+using System;
+using DevExpress.Xpo.DB;
+using DevExpress.Xpo.Metadata;
+
+namespace DevExpress.Xpo
+{
+    public enum LockingOption { None, Optimistic }
+
+    public enum OptimisticLockingReadBehavior
+    {
+        Default, Ignore, ReloadObject, Mixed, ThrowException,
+        MergeCollisionIgnore, MergeCollisionThrowException, MergeCollisionReload,
+        LoadLatestCommittedDisregardingConcurrentModifications
+    }
+
+    /// <summary>Connects sessions to a data store and a metadata dictionary.</summary>
+    public partial interface IDataLayer : IDisposable
+    {
+        XPDictionary Dictionary { get; }
+        IDataStore ConnectionProvider { get; }
+    }
+
+    public partial class SimpleDataLayer : IDataLayer
+    {
+        readonly IDisposable[] toDispose;
+
+        public SimpleDataLayer(IDataStore provider) : this(null, provider) { }
+        public SimpleDataLayer(XPDictionary dictionary, IDataStore provider) : this(dictionary, provider, null) { }
+        public SimpleDataLayer(XPDictionary dictionary, IDataStore provider, IDisposable[] disposeOnDisconnect)
+        {
+            Dictionary = dictionary ?? new ReflectionDictionary();
+            ConnectionProvider = provider ?? new InMemoryDataStore();
+            toDispose = disposeOnDisconnect ?? new IDisposable[0];
+        }
+
+        public XPDictionary Dictionary { get; }
+        public IDataStore ConnectionProvider { get; }
+
+        public virtual void Dispose()
+        {
+            foreach (var d in toDispose) d?.Dispose();
+        }
+    }
+
+    /// <summary>A data layer that several threads may use at once (the in-memory store locks itself).</summary>
+    public partial class ThreadSafeDataLayer : SimpleDataLayer
+    {
+        public ThreadSafeDataLayer(IDataStore provider) : base(provider) { }
+        public ThreadSafeDataLayer(XPDictionary dictionary, IDataStore provider) : base(dictionary, provider) { }
+        public ThreadSafeDataLayer(XPDictionary dictionary, IDataStore provider, IDisposable[] disposeOnDisconnect) : base(dictionary, provider, disposeOnDisconnect) { }
+    }
+
+    /// <summary>Process-wide XPO defaults.</summary>
+    public static partial class XpoDefault
+    {
+        static IDataLayer dataLayer;
+        static Session session;
+
+        public static bool TrackPropertiesModifications { get; set; }
+        public static OptimisticLockingReadBehavior OptimisticLockingReadBehavior { get; set; } = OptimisticLockingReadBehavior.Default;
+        public static string ConnectionString { get; set; }
+        public static XPDictionary Dictionary { get; set; }
+
+        public static IDataLayer DataLayer
+        {
+            get => dataLayer;
+            set => dataLayer = value;
+        }
+
+        /// <summary>The session objects use when they are created without one.</summary>
+        public static Session Session
+        {
+            get
+            {
+                if (session == null)
+                    session = new Session(dataLayer ?? GetDataLayer(ConnectionString ?? "", AutoCreateOption.DatabaseAndSchema));
+                return session;
+            }
+            set => session = value;
+        }
+
+        public static IDataStore GetConnectionProvider(string connectionString, AutoCreateOption autoCreateOption)
+            => GetConnectionProvider(connectionString, autoCreateOption, out _);
+
+        /// <summary>A registered provider when the connection string names one (XpoProvider=...), else the process-wide in-memory store of that connection string.</summary>
+        public static IDataStore GetConnectionProvider(string connectionString, AutoCreateOption autoCreateOption, out IDisposable[] objectsToDisposeOnDisconnect)
+        {
+            var store = DataStoreBase.QueryDataStore(connectionString, autoCreateOption, out objectsToDisposeOnDisconnect);
+            if (store != null) return store;
+            objectsToDisposeOnDisconnect = new IDisposable[0];
+            // TODO(issue 3): real database providers (PostgreSQL/MSSQL); objects live in memory for now.
+            return InMemoryDataStore.GetShared(connectionString, autoCreateOption);
+        }
+
+        public static IDataLayer GetDataLayer(string connectionString, AutoCreateOption autoCreateOption)
+            => GetDataLayer(connectionString, Dictionary ?? new ReflectionDictionary(), autoCreateOption);
+
+        public static IDataLayer GetDataLayer(string connectionString, XPDictionary dictionary, AutoCreateOption autoCreateOption)
+        {
+            var provider = GetConnectionProvider(connectionString, autoCreateOption, out var toDispose);
+            return new SimpleDataLayer(dictionary, provider, toDispose);
+        }
+
+        public static IDataLayer GetDataLayer(IDataStore provider) => new SimpleDataLayer(Dictionary ?? new ReflectionDictionary(), provider);
+        public static IDataLayer GetDataLayer(XPDictionary dictionary, IDataStore provider) => new SimpleDataLayer(dictionary, provider);
+    }
+}
