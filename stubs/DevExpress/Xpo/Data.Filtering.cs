@@ -77,7 +77,9 @@ namespace DevExpress.Data.Filtering
 
         static CriteriaOperator Combine(GroupOperatorType type, IEnumerable<CriteriaOperator> operands)
         {
-            var list = (operands ?? Enumerable.Empty<CriteriaOperator>()).Where(o => !ReferenceEquals(o, null)).ToList();
+            // Nested groups of the same kind are flattened: And(And(a, b), c) gives a And b And c.
+            var list = (operands ?? Enumerable.Empty<CriteriaOperator>()).Where(o => !ReferenceEquals(o, null))
+                .SelectMany(o => o is GroupOperator g && g.OperatorType == type ? (IEnumerable<CriteriaOperator>)g.Operands : new[] { o }).ToList();
             if (list.Count == 0) return null;
             if (list.Count == 1) return list[0];
             return new GroupOperator(type, list);

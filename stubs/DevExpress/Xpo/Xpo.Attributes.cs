@@ -169,11 +169,4 @@ namespace DevExpress.Xpo
         public string Name { get; }
         public string Value { get; }
     }
-
-    [AttributeUsage(AttributeTargets.All, Inherited = true)]
-    public partial class DisplayNameAttribute : System.ComponentModel.DisplayNameAttribute
-    {
-        public DisplayNameAttribute() { }
-        public DisplayNameAttribute(string displayName) : base(displayName) { }
-    }
 }
