@@ -57,6 +57,35 @@ namespace DevExpress.Xpo.DB
         }
     }
 
+    /// <summary>Base of the SQL database providers: holds the ADO.NET connection.</summary>
+    public abstract partial class ConnectionProviderSql : DataStoreBase, IDisposable
+    {
+        protected ConnectionProviderSql(System.Data.IDbConnection connection, AutoCreateOption autoCreateOption) : base(autoCreateOption)
+        {
+            Connection = connection;
+        }
+
+        public System.Data.IDbConnection Connection { get; }
+        public virtual string ConnectionString => Connection?.ConnectionString;
+
+        // TODO(issue 3): SQL generation and execution; sessions keep objects in memory meanwhile.
+        public virtual void Dispose() => Connection?.Dispose();
+    }
+
+    /// <summary>PostgreSQL provider (registered under the XpoProvider key "Postgres").</summary>
+    public partial class PostgreSqlConnectionProvider : ConnectionProviderSql
+    {
+        public const string XpoProviderTypeString = "Postgres";
+
+        public PostgreSqlConnectionProvider(System.Data.IDbConnection connection, AutoCreateOption autoCreateOption) : base(connection, autoCreateOption) { }
+
+        public static string GetConnectionString(string server, string userId, string password, string database)
+            => $"{XpoProviderTypeParameterName}={XpoProviderTypeString};Server={server};User ID={userId};Password={password};Database={database};Encoding=UNICODE";
+
+        public static string GetConnectionString(string server, int port, string userId, string password, string database)
+            => $"{XpoProviderTypeParameterName}={XpoProviderTypeString};Server={server};Port={port};User ID={userId};Password={password};Database={database};Encoding=UNICODE";
+    }
+
     /// <summary>
     /// Objects kept in process memory. Every data layer opened on the same connection string shares one store.
     /// TODO(issue 3): keep values per session (today sessions share the object instances) and honour a real database provider.
