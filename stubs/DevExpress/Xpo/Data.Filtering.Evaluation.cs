@@ -14,12 +14,22 @@ namespace DevExpress.Data.Filtering
     {
         public static bool IsTrue(object value) => value is bool b ? b : value != null && !(value is DBNull) && Convert.ToBoolean(value, CultureInfo.InvariantCulture);
 
+        // Objects outside the current collection condition: "^" in a path means the enclosing one.
+        [ThreadStatic] static List<object> parents;
+
         public static object ReadPath(object target, string path)
         {
             if (string.IsNullOrEmpty(path) || path == "This") return target;
             object current = target;
+            int up = 0;
             foreach (var rawPart in path.Split('.'))
             {
+                if (rawPart == "^")
+                {
+                    up++;
+                    current = parents != null && parents.Count >= up ? parents[parents.Count - up] : null;
+                    continue;
+                }
                 if (current == null) return null;
                 var part = rawPart;
                 // "<Type>Member" casts in a path: the runtime type already has the member.
@@ -30,7 +40,7 @@ namespace DevExpress.Data.Filtering
                 if (prop != null && prop.GetIndexParameters().Length == 0) { current = prop.GetValue(current, null); continue; }
                 var field = FindField(type, part);
                 if (field != null) { current = field.GetValue(current); continue; }
-                if (current is DevExpress.Xpo.PersistentBase pb) { current = pb.GetMemberValue(part); continue; }
+                if (current is DevExpress.Xpo.PersistentBase pb) { current = pb.GetStoredValue(part); continue; }
                 return null;
             }
             return current;
@@ -81,9 +91,15 @@ namespace DevExpress.Data.Filtering
         static object EvaluateAggregate(AggregateOperand a, object target)
         {
             var collection = ReadPath(target, a.CollectionProperty?.PropertyName) as IEnumerable;
-            var items = collection == null ? new List<object>() : collection.Cast<object>()
-                .Where(x => ReferenceEquals(a.Condition, null) || IsTrue(Evaluate(a.Condition, x))).ToList();
-            var values = ReferenceEquals(a.AggregatedExpression, null) ? items : items.Select(x => Evaluate(a.AggregatedExpression, x)).ToList();
+            (parents ??= new List<object>()).Add(target);
+            List<object> items, values;
+            try
+            {
+                items = collection == null ? new List<object>() : collection.Cast<object>()
+                    .Where(x => ReferenceEquals(a.Condition, null) || IsTrue(Evaluate(a.Condition, x))).ToList();
+                values = ReferenceEquals(a.AggregatedExpression, null) ? items : items.Select(x => Evaluate(a.AggregatedExpression, x)).ToList();
+            }
+            finally { parents.RemoveAt(parents.Count - 1); }
             switch (a.AggregateType)
             {
                 case Aggregate.Exists: return items.Count > 0;

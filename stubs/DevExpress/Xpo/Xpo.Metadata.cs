@@ -145,6 +145,9 @@ namespace DevExpress.Xpo.Metadata
         public Attribute FindAttributeInfo(Type attributeType) => ClassType.GetCustomAttributes(attributeType, true).Cast<Attribute>().FirstOrDefault();
         public bool HasAttribute(Type attributeType) => FindAttributeInfo(attributeType) != null;
 
+        /// <summary>True when any member of the object was changed since it was loaded or saved.</summary>
+        public bool HasModifications(object theObject) => Members.Any(m => m.GetModified(theObject));
+
         public object CreateNewObject(Session session) => Activator.CreateInstance(ClassType, session);
         public object GetId(object obj) => KeyProperty?.GetValue(obj);
 
