@@ -100,6 +100,13 @@ namespace DevExpress.Xpo
             set { criteria = value; loaded = false; ListChanged?.Invoke(this, new ListChangedEventArgs(ListChangedType.Reset, -1)); }
         }
 
+        /// <summary>Criteria as text (parsed on set).</summary>
+        public string CriteriaString
+        {
+            get => ReferenceEquals(criteria, null) ? string.Empty : criteria.ToString();
+            set => Criteria = CriteriaOperator.Parse(value);
+        }
+
         /// <summary>Client-side filter applied to the loaded objects.</summary>
         public CriteriaOperator Filter
         {

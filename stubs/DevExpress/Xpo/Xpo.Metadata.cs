@@ -284,6 +284,11 @@ namespace DevExpress.Xpo.Metadata
         /// <summary>True when the member was changed since the object was last loaded or saved.</summary>
         public bool GetModified(object theObject) => theObject is PersistentBase pb && pb.IsMemberModified(Name);
         public void ResetModified(object theObject) { if (theObject is PersistentBase pb) pb.ResetMemberModified(Name); }
+        /// <summary>The value the member had before its first change since load/save (null when unchanged).</summary>
+        public object GetOldValue(object theObject) => (theObject as PersistentBase)?.GetOldValue(Name);
+
+        /// <summary>The [DisplayName] of the member, or an empty string.</summary>
+        public string DisplayName => (FindAttributeInfo(typeof(System.ComponentModel.DisplayNameAttribute)) as System.ComponentModel.DisplayNameAttribute)?.DisplayName ?? string.Empty;
 
         public override string ToString() => Name;
     }
