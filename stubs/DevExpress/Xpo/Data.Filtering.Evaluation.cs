@@ -64,8 +64,9 @@ namespace DevExpress.Data.Filtering
                 case OperandValue v: return v.Value;
                 case OperandProperty p: return ReadPath(target, p.PropertyName);
                 case GroupOperator g:
-                    if (g.OperatorType == GroupOperatorType.And) return g.Operands.All(o => IsTrue(Evaluate(o, target)));
-                    return g.Operands.Any(o => IsTrue(Evaluate(o, target)));
+                    // Criteria text that is not parsed yet does not restrict (TODO(issue 3)).
+                    if (g.OperatorType == GroupOperatorType.And) return g.Operands.All(o => o is ParsedCriteriaOperator || IsTrue(Evaluate(o, target)));
+                    return g.Operands.Any(o => o is ParsedCriteriaOperator || IsTrue(Evaluate(o, target)));
                 case BinaryOperator b: return EvaluateBinary(b.OperatorType, Evaluate(b.LeftOperand, target), Evaluate(b.RightOperand, target));
                 case UnaryOperator u:
                     var operand = Evaluate(u.Operand, target);

@@ -107,7 +107,7 @@ namespace DevExpress.Data.Filtering
 
         /// <summary>True when the object satisfies this criteria (null criteria fits everything).</summary>
         public static bool Fit(CriteriaOperator criteria, object target)
-            => ReferenceEquals(criteria, null) || CriteriaEvaluator.IsTrue(criteria.Evaluate(target));
+            => ReferenceEquals(criteria, null) || criteria is ParsedCriteriaOperator || CriteriaEvaluator.IsTrue(criteria.Evaluate(target));
 
         public static CriteriaOperator operator &(CriteriaOperator left, CriteriaOperator right) => And(left, right);
         public static CriteriaOperator operator |(CriteriaOperator left, CriteriaOperator right) => Or(left, right);
@@ -139,7 +139,7 @@ namespace DevExpress.Data.Filtering
     }
 
     /// <summary>Criteria kept as its source text until the parser exists.</summary>
-    public sealed partial class ParsedCriteriaOperator : CriteriaOperator
+    internal sealed class ParsedCriteriaOperator : CriteriaOperator
     {
         public ParsedCriteriaOperator(string text, object[] parameters) { Text = text; Parameters = parameters; }
         public string Text { get; }
@@ -160,8 +160,8 @@ namespace DevExpress.Data.Filtering
             return sb.ToString();
         }
 
-        // TODO(issue 3): evaluate once parsed; until then text criteria do not filter.
-        public override object Evaluate(object target) => true;
+        // TODO(issue 3): evaluate once parsed. Until then the value is unknown (null) and Fit lets every object pass.
+        public override object Evaluate(object target) => null;
     }
 
     public partial class OperandValue : CriteriaOperator
