@@ -205,7 +205,7 @@ namespace DevExpress.Xpo
         {
             if (theObject == null) return;
             if (!objectsToSave.Contains(theObject)) objectsToSave.Add(theObject);
-            if (!InTransaction) CommitTransactionCore();
+            if (!InTransaction && !IsObjectsSaving) CommitTransactionCore();
         }
 
         public void Save(ICollection objects)
@@ -213,7 +213,7 @@ namespace DevExpress.Xpo
             if (objects == null) return;
             foreach (var o in objects.Cast<object>().ToList())
                 if (!objectsToSave.Contains(o)) objectsToSave.Add(o);
-            if (!InTransaction) CommitTransactionCore();
+            if (!InTransaction && !IsObjectsSaving) CommitTransactionCore();
         }
 
         public void Delete(object theObject)
@@ -222,7 +222,7 @@ namespace DevExpress.Xpo
             if (theObject is PersistentBase pb) pb.BeforeDelete();
             objectsToSave.Remove(theObject);
             objectsToDelete.Add(theObject);
-            if (!InTransaction) CommitTransactionCore();
+            if (!InTransaction && !IsObjectsSaving) CommitTransactionCore();
         }
 
         public void Delete(ICollection objects)
@@ -266,16 +266,20 @@ namespace DevExpress.Xpo
             try
             {
                 // OnSaving may create or change more objects: repeat until nothing new is pending.
+                // Objects deleted with deferred deletion are saved too (with IsDeleted set).
                 var processed = new HashSet<object>();
                 while (true)
                 {
-                    var pending = objectsToSave.Where(o => !processed.Contains(o)).ToList();
+                    var pending = objectsToSave
+                        .Concat(objectsToDelete.Where(o => GetClassInfo(o).IsGCRecordObject))
+                        .Where(o => !processed.Contains(o)).ToList();
                     if (pending.Count == 0) break;
                     foreach (var o in pending)
                     {
                         processed.Add(o);
                         (o as PersistentBase)?.DoSaving();
-                        ObjectSaving?.Invoke(this, new ObjectManipulationEventArgs(this, o));
+                        if (!objectsToDelete.Contains(o))
+                            ObjectSaving?.Invoke(this, new ObjectManipulationEventArgs(this, o));
                     }
                 }
                 var deleting = objectsToDelete.ToList();
