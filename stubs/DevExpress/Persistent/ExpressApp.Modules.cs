@@ -1,0 +1,99 @@
+// Stand-in for the small platform-independent XAF modules (CloneObject, ViewVariantsModule, TreeListEditors, Scheduler, Dashboards, FileAttachments, AuditTrail): only the members Elledex uses.
+using System;
+
+namespace DevExpress.ExpressApp.CloneObject
+{
+    /// <summary>Adds the Clone action (copies objects with DevExpress.Persistent.Base.Cloner).</summary>
+    public sealed partial class CloneObjectModule : ModuleBase
+    {
+        public CloneObjectModule() { }
+    }
+}
+
+namespace DevExpress.ExpressApp.ViewVariantsModule
+{
+    /// <summary>Lets users switch between view variants of a view.</summary>
+    public sealed partial class ViewVariantsModule : ModuleBase
+    {
+        public ViewVariantsModule() { }
+        public bool ShowAdditionalNavigation { get; set; }
+        public bool GenerateVariantsNode { get; set; } = true;
+    }
+
+    /// <summary>Options of the view variants module (application builder).</summary>
+    public partial class ViewVariantsOptions
+    {
+        public bool ShowAdditionalNavigation { get; set; }
+        public bool GenerateVariantsNode { get; set; } = true;
+    }
+}
+
+namespace DevExpress.ExpressApp.TreeListEditors
+{
+    /// <summary>Base of the tree list editors modules.</summary>
+    public abstract partial class TreeListEditorsModuleBase : ModuleBase
+    {
+        protected TreeListEditorsModuleBase()
+        {
+            AdditionalExportedTypes.Add(typeof(DevExpress.Persistent.BaseImpl.HCategory));
+        }
+    }
+}
+
+namespace DevExpress.ExpressApp.Scheduler
+{
+    /// <summary>Base of the scheduler modules: exports Event and Resource.</summary>
+    public abstract partial class SchedulerModuleBase : ModuleBase
+    {
+        protected SchedulerModuleBase()
+        {
+            AdditionalExportedTypes.Add(typeof(DevExpress.Persistent.BaseImpl.Event));
+            AdditionalExportedTypes.Add(typeof(DevExpress.Persistent.BaseImpl.Resource));
+        }
+    }
+}
+
+namespace DevExpress.ExpressApp.Dashboards
+{
+    /// <summary>The dashboards module; DashboardDataType is the persistent class dashboards are stored in.</summary>
+    public sealed partial class DashboardsModule : ModuleBase
+    {
+        public DashboardsModule() { }
+        public Type DashboardDataType { get; set; } = typeof(DevExpress.Persistent.BaseImpl.DashboardData);
+        public bool GenerateNavigationItem { get; set; }
+        public bool HideDirectDataSourceConnections { get; set; }
+    }
+
+    /// <summary>Platform-independent options of the dashboards module (application builder).</summary>
+    public partial class DashboardsOptions
+    {
+        public Type DashboardDataType { get; set; } = typeof(DevExpress.Persistent.BaseImpl.DashboardData);
+        public bool GenerateNavigationItem { get; set; }
+        public bool HideDirectDataSourceConnections { get; set; }
+        public bool AsyncMode { get; set; }
+    }
+}
+
+namespace DevExpress.ExpressApp.FileAttachments
+{
+    /// <summary>Base of the file attachments modules.</summary>
+    public abstract partial class FileAttachmentsModuleBase : ModuleBase
+    {
+        protected FileAttachmentsModuleBase() { }
+    }
+}
+
+namespace DevExpress.ExpressApp.AuditTrail
+{
+    /// <summary>Records object changes (see DevExpress.Persistent.BaseImpl.AuditTrail.AuditTrailService).</summary>
+    public sealed partial class AuditTrailModule : ModuleBase
+    {
+        public AuditTrailModule()
+        {
+            AdditionalExportedTypes.Add(typeof(DevExpress.Persistent.BaseImpl.AuditDataItemPersistent));
+            AdditionalExportedTypes.Add(typeof(DevExpress.Persistent.BaseImpl.AuditedObjectWeakReference));
+        }
+
+        public Type AuditDataItemPersistentType { get; set; } = typeof(DevExpress.Persistent.BaseImpl.AuditDataItemPersistent);
+    }
+}
