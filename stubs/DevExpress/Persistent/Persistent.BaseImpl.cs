@@ -434,3 +434,16 @@ namespace DevExpress.Persistent.BaseImpl
         public string DisplayName => string.IsNullOrEmpty(Name) ? "(Default language)" : Name;
     }
 }
+
+namespace DevExpress.Persistent.BaseImpl.Xpo
+{
+    /// <summary>
+    /// The product imports this namespace in a few business-class files but uses no type from it;
+    /// this holder only makes the namespace exist in the stand-in assembly.
+    /// </summary>
+    public static partial class XpoBusinessClassLibrary
+    {
+        /// <summary>The namespace of the XPO business classes (BaseObject, FileData, ...).</summary>
+        public const string BusinessClassesNamespace = "DevExpress.Persistent.BaseImpl";
+    }
+}
