@@ -737,6 +737,13 @@ namespace DevExpress.Persistent.Base
             catch (FormatException) { return text; }
         }
 
+        /// <summary>Logs an exception through the active tracer, tagged with an id (e.g. of the object concerned; Guid.Empty = none).</summary>
+        public static void LogError(Guid id, Exception exception)
+        {
+            if (id == Guid.Empty) Tracer.LogError(exception);
+            else Tracer.LogError("[" + id + "] " + (exception == null ? "null" : exception.ToString()));
+        }
+
         public virtual void LogError(Exception exception)
         {
             LogError(exception == null ? "null" : exception.ToString());
