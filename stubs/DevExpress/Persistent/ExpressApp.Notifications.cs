@@ -182,3 +182,16 @@ namespace DevExpress.ExpressApp.Notifications
         public NotificationsService NotificationsService => notificationsService ??= new NotificationsService();
     }
 }
+
+namespace DevExpress.Persistent.Base.Notifications
+{
+    /// <summary>
+    /// The product imports this namespace (WinNotificationsControllerEx) but uses no type from it;
+    /// this holder only makes the namespace exist in the stand-in assembly.
+    /// </summary>
+    public static partial class NotificationDefaults
+    {
+        /// <summary>Default postpone time offered in the notifications window.</summary>
+        public static readonly TimeSpan DefaultPostponeTime = TimeSpan.FromMinutes(5);
+    }
+}
