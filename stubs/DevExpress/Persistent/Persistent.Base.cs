@@ -520,9 +520,7 @@ namespace DevExpress.Persistent.Base
                 var ctor = targetType.GetConstructor(new[] { xp.Session.GetType() }) ?? targetType.GetConstructor(new[] { typeof(DevExpress.Xpo.Session) });
                 if (ctor != null)
                 {
-                    var created = ctor.Invoke(new object[] { xp.Session });
-                    (created as DevExpress.Xpo.XPBaseObject)?.AfterConstruction();
-                    return created;
+                    return ctor.Invoke(new object[] { xp.Session });
                 }
             }
             return Activator.CreateInstance(targetType);

@@ -241,7 +241,6 @@ namespace DevExpress.Persistent.BaseImpl.PermissionPolicy
             var existing = role.TypePermissions.FirstOrDefault(p => p.TargetType == targetType);
             if (existing != null) return existing;
             var created = new PermissionPolicyTypePermissionObject(role.Session) { TargetType = targetType, Role = role };
-            created.AfterConstruction();
             role.TypePermissions.Add(created);
             return created;
         }
@@ -263,7 +262,6 @@ namespace DevExpress.Persistent.BaseImpl.PermissionPolicy
         {
             var typePermission = role.FindOrCreateTypePermission(targetType);
             var permission = new PermissionPolicyObjectPermissionsObject(role.Session) { Criteria = criteria, TypePermissionObject = typePermission };
-            permission.AfterConstruction();
             foreach (var op in SplitOperations(operations))
             {
                 switch (op)
@@ -285,7 +283,6 @@ namespace DevExpress.Persistent.BaseImpl.PermissionPolicy
         {
             var typePermission = role.FindOrCreateTypePermission(targetType);
             var permission = new PermissionPolicyMemberPermissionsObject(role.Session) { Members = members, Criteria = criteria, TypePermissionObject = typePermission };
-            permission.AfterConstruction();
             foreach (var op in SplitOperations(operations))
             {
                 if (op == SecurityOperations.Read) permission.ReadState = state;
@@ -309,7 +306,6 @@ namespace DevExpress.Persistent.BaseImpl.PermissionPolicy
         public static PermissionPolicyNavigationPermissionObject AddNavigationPermission(this PermissionPolicyRoleBase role, string itemPath, SecurityPermissionState? state)
         {
             var permission = new PermissionPolicyNavigationPermissionObject(role.Session) { ItemPath = itemPath, NavigateState = state, Role = role };
-            permission.AfterConstruction();
             role.NavigationPermissions.Add(permission);
             return permission;
         }
@@ -317,7 +313,6 @@ namespace DevExpress.Persistent.BaseImpl.PermissionPolicy
         public static PermissionPolicyActionPermissionObject AddActionPermission(this PermissionPolicyRoleBase role, string actionId)
         {
             var permission = new PermissionPolicyActionPermissionObject(role.Session) { ActionId = actionId, Role = role };
-            permission.AfterConstruction();
             role.ActionPermissions.Add(permission);
             return permission;
         }

@@ -20,13 +20,13 @@ namespace DevExpress.Persistent.BaseImpl
 
     /// <summary>Base persistent class with a Guid key "Oid".</summary>
     [NonPersistent]
-    public abstract partial class BaseObject : XPCustomObject
+    public partial class BaseObject : XPCustomObject
     {
         public static OidInitializationMode OidInitializationMode { get; set; } = OidInitializationMode.AfterConstruction;
 
         Guid oid = Guid.Empty;
 
-        protected BaseObject(Session session) : base(session) { }
+        public BaseObject(Session session) : base(session) { }
 
         [Persistent("Oid"), Key(true), Browsable(false), MemberDesignTimeVisibility(false)]
         public Guid Oid
