@@ -1,4 +1,4 @@
-// Stand-in for the small platform-independent XAF modules (CloneObject, ViewVariantsModule, TreeListEditors, Scheduler, Dashboards, FileAttachments, AuditTrail): only the members Elledex uses.
+// Stand-in for the small platform-independent XAF modules (CloneObject, ViewVariantsModule, TreeListEditors, Scheduler, Dashboards, AuditTrail): only the members Elledex uses.
 using System;
 
 namespace DevExpress.ExpressApp.CloneObject
@@ -71,15 +71,6 @@ namespace DevExpress.ExpressApp.Dashboards
         public bool GenerateNavigationItem { get; set; }
         public bool HideDirectDataSourceConnections { get; set; }
         public bool AsyncMode { get; set; }
-    }
-}
-
-namespace DevExpress.ExpressApp.FileAttachments
-{
-    /// <summary>Base of the file attachments modules.</summary>
-    public abstract partial class FileAttachmentsModuleBase : ModuleBase
-    {
-        protected FileAttachmentsModuleBase() { }
     }
 }
 
