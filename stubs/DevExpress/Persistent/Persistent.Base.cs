@@ -559,6 +559,23 @@ namespace DevExpress.Persistent.Base
         }
     }
 
+    // ---------------------------------------------------------------- security bypass
+
+    /// <summary>Writes a property even when the current user may not (service fields such as UpdatedBy).</summary>
+    public static partial class SecuredPropertySetter
+    {
+        public static void SetPropertyValueWithSecurityBypass(object targetObject, string propertyName, object value)
+        {
+            if (targetObject == null) throw new ArgumentNullException(nameof(targetObject));
+            var property = targetObject.GetType().GetProperty(propertyName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            if (property == null) throw new ArgumentException("Property '" + propertyName + "' not found on " + targetObject.GetType().FullName + ".", nameof(propertyName));
+            // The stand-in security does not intercept property setters, so a plain (non-public setters included) write is the bypass.
+            var setter = property.GetSetMethod(true);
+            if (setter == null) throw new InvalidOperationException("Property '" + propertyName + "' is read-only.");
+            setter.Invoke(targetObject, new[] { value });
+        }
+    }
+
     // ---------------------------------------------------------------- value manager
 
     /// <summary>A value holder whose storage (static, thread, async context) is chosen by ValueManager.ValueManagerType.</summary>
