@@ -321,7 +321,7 @@ namespace DevExpress.Persistent.BaseImpl
         [ValueConverter(typeof(TypeToStringConverter)), Size(512), Browsable(false)]
         public Type PredefinedReportType { get => predefinedReportType; set => SetPropertyValue(nameof(PredefinedReportType), ref predefinedReportType, value); }
 
-        [NonPersistent]
+        [PersistentAlias("[PredefinedReportType] Is Not Null")]
         public bool IsPredefined => PredefinedReportType != null;
 
         [Browsable(false)]
