@@ -1,0 +1,567 @@
+// Stand-in for DevExpress XAF controllers, frames and bool lists (DevExpress.ExpressApp): only the members Elledex calls.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using DevExpress.ExpressApp.Actions;
+using DevExpress.ExpressApp.DC;
+using DevExpress.ExpressApp.Model;
+using DevExpress.ExpressApp.Templates;
+using DevExpress.ExpressApp.Utils;
+using DevExpress.Data.Filtering;
+
+namespace DevExpress.ExpressApp
+{
+    /// <summary>Named bool entries; the result is true when all entries are true (or the list is empty).</summary>
+    public partial class BoolList
+    {
+        private readonly List<string> keys = new List<string>();
+        private readonly Dictionary<string, bool> items = new Dictionary<string, bool>();
+        private readonly bool trueWhenEmpty;
+        private int updateCount;
+        private bool lastResult;
+
+        public BoolList() : this(true) { }
+        public BoolList(bool trueWhenEmpty)
+        {
+            this.trueWhenEmpty = trueWhenEmpty;
+            lastResult = trueWhenEmpty;
+        }
+
+        public bool this[string key]
+        {
+            get => items.TryGetValue(key, out var v) ? v : ResultValue;
+            set => SetItemValue(key, value);
+        }
+        public int Count => keys.Count;
+        public bool ResultValue => keys.Count == 0 ? trueWhenEmpty : keys.All(k => items[k]);
+        public IEnumerable<string> GetKeys() => keys.ToArray();
+        public bool Contains(string key) => items.ContainsKey(key);
+
+        public void SetItemValue(string key, bool value)
+        {
+            if (items.TryGetValue(key, out var old) && old == value) return;
+            if (!items.ContainsKey(key)) keys.Add(key);
+            items[key] = value;
+            OnChanged();
+        }
+        public bool RemoveItem(string key)
+        {
+            if (!items.Remove(key)) return false;
+            keys.Remove(key);
+            OnChanged();
+            return true;
+        }
+        public void Clear()
+        {
+            if (keys.Count == 0) return;
+            keys.Clear();
+            items.Clear();
+            OnChanged();
+        }
+        public void BeginUpdate() => updateCount++;
+        public void EndUpdate()
+        {
+            if (updateCount > 0 && --updateCount == 0) OnChanged();
+        }
+
+        public event EventHandler<EventArgs> Changed;
+        public event EventHandler<BoolValueChangedEventArgs> ResultValueChanged;
+
+        private void OnChanged()
+        {
+            if (updateCount > 0) return;
+            Changed?.Invoke(this, EventArgs.Empty);
+            var result = ResultValue;
+            if (result != lastResult)
+            {
+                var old = lastResult;
+                lastResult = result;
+                ResultValueChanged?.Invoke(this, new BoolValueChangedEventArgs(old, result));
+            }
+        }
+
+        public static implicit operator bool(BoolList list) => list != null && list.ResultValue;
+        public override string ToString() => ResultValue.ToString();
+    }
+
+    public partial class BoolValueChangedEventArgs : EventArgs
+    {
+        public BoolValueChangedEventArgs(bool oldValue, bool newValue) { OldValue = oldValue; NewValue = newValue; }
+        public bool OldValue { get; }
+        public bool NewValue { get; }
+    }
+
+    /// <summary>Base of all XAF controllers: owns actions, is activated/deactivated with its frame.</summary>
+    public partial class Controller : Component
+    {
+        private Frame frame;
+        private XafApplication application;
+        private bool isActivated;
+        private string name;
+
+        public Controller()
+        {
+            Active = new BoolList(true);
+            Enabled = new BoolList(true);
+            Actions = new ActionList();
+            Active.ResultValueChanged += (s, e) => UpdateActivation();
+        }
+        public Controller(IContainer container) : this() { container?.Add(this); }
+
+        public BoolList Active { get; }
+        public BoolList Enabled { get; }
+        public ActionList Actions { get; }
+        public string Name { get => name ?? GetType().FullName; set => name = value; }
+        public object Tag { get; set; }
+        public Frame Frame => frame;
+        public XafApplication Application
+        {
+            get => application ?? frame?.Application;
+            set => application = value;
+        }
+        public bool IsActivated => isActivated;
+
+        public event EventHandler Activated;
+        public event EventHandler Deactivated;
+        public event EventHandler FrameAssigned;
+        public event EventHandler AfterConstruction;
+        public event EventHandler<ApplicationChangedEventArgs> ApplicationChanged;
+
+        /// <summary>Registers an action created with this controller as owner.</summary>
+        internal void RegisterAction(ActionBase action)
+        {
+            if (!Actions.Contains(action)) Actions.Add(action);
+        }
+
+        public virtual void SetFrame(Frame frame)
+        {
+            if (this.frame == frame) return;
+            if (isActivated) Deactivate();
+            this.frame = frame;
+            if (frame != null)
+            {
+                OnFrameAssigned();
+                FrameAssigned?.Invoke(this, EventArgs.Empty);
+            }
+        }
+        public void SetApplication(XafApplication application)
+        {
+            this.application = application;
+            ApplicationChanged?.Invoke(this, new ApplicationChangedEventArgs(application));
+        }
+
+        protected virtual void OnFrameAssigned() { }
+        protected virtual void OnActivated() { }
+        protected virtual void OnDeactivated() { }
+        protected virtual void OnAfterConstruction() { AfterConstruction?.Invoke(this, EventArgs.Empty); }
+        internal void RaiseAfterConstruction() => OnAfterConstruction();
+
+        /// <summary>Whether the controller's own conditions allow it to run in its current frame.</summary>
+        protected virtual bool CanActivate() => frame != null;
+
+        internal void UpdateActivation()
+        {
+            bool shouldBeActive = Active.ResultValue && CanActivate();
+            if (shouldBeActive && !isActivated) Activate();
+            else if (!shouldBeActive && isActivated) Deactivate();
+        }
+        private void Activate()
+        {
+            isActivated = true;
+            OnActivated();
+            Activated?.Invoke(this, EventArgs.Empty);
+        }
+        private void Deactivate()
+        {
+            isActivated = false;
+            OnDeactivated();
+            Deactivated?.Invoke(this, EventArgs.Empty);
+        }
+        internal void DeactivateIfActive()
+        {
+            if (isActivated) Deactivate();
+        }
+
+        public virtual Controller Clone(IModelApplication modelApplication)
+        {
+            var clone = (Controller)Activator.CreateInstance(GetType());
+            clone.application = application;
+            return clone;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (isActivated) Deactivate();
+                foreach (var action in Actions.ToList()) action.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+    }
+
+    public partial class ApplicationChangedEventArgs : EventArgs
+    {
+        public ApplicationChangedEventArgs(XafApplication application) { Application = application; }
+        public XafApplication Application { get; }
+    }
+
+    /// <summary>Controller that works with the view shown in its frame.</summary>
+    public partial class ViewController : Controller
+    {
+        private View view;
+        public ViewController() { }
+        public ViewController(IContainer container) : base(container) { }
+
+        public View View => view;
+        public IObjectSpace ObjectSpace => view?.ObjectSpace;
+        public Type TargetObjectType { get; set; }
+        public ViewType TargetViewType { get; set; } = ViewType.Any;
+        public Nesting TargetViewNesting { get; set; } = Nesting.Any;
+        public string TargetViewId { get; set; }
+        public string TargetObjectsCriteria { get; set; }
+
+        public event EventHandler<ViewChangingEventArgs> ViewChanging;
+        public event EventHandler ViewChanged;
+        public event EventHandler ViewControlsCreated;
+
+        public virtual void SetView(View view)
+        {
+            if (this.view == view) return;
+            OnViewChanging(view);
+            ViewChanging?.Invoke(this, new ViewChangingEventArgs(view));
+            if (this.view != null)
+            {
+                this.view.ControlsCreated -= View_ControlsCreated;
+                DeactivateIfActive();
+            }
+            this.view = view;
+            if (view != null) view.ControlsCreated += View_ControlsCreated;
+            OnViewChanged();
+            ViewChanged?.Invoke(this, EventArgs.Empty);
+            UpdateActivation();
+            if (view != null && view.IsControlCreated && IsActivated) RaiseViewControlsCreated();
+        }
+
+        private void View_ControlsCreated(object sender, EventArgs e)
+        {
+            if (IsActivated) RaiseViewControlsCreated();
+        }
+        private void RaiseViewControlsCreated()
+        {
+            OnViewControlsCreated();
+            ViewControlsCreated?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected virtual void OnViewChanging(View view) { }
+        protected virtual void OnViewChanged() { }
+        protected virtual void OnViewControlsCreated() { }
+
+        /// <summary>True when the view fits the target type, view type, nesting and id.</summary>
+        protected virtual bool FitsView(View view)
+        {
+            if (view == null) return false;
+            if (TargetViewId != null && TargetViewId.Length > 0)
+            {
+                var ids = TargetViewId.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim());
+                if (!ids.Contains(view.Id)) return false;
+            }
+            switch (TargetViewType)
+            {
+                case ViewType.ListView: if (!(view is ListView)) return false; break;
+                case ViewType.DetailView: if (!(view is DetailView)) return false; break;
+                case ViewType.DashboardView: if (!(view is DashboardView)) return false; break;
+            }
+            if (TargetViewNesting == Nesting.Root && !view.IsRoot) return false;
+            if (TargetViewNesting == Nesting.Nested && view.IsRoot) return false;
+            if (TargetObjectType != null)
+            {
+                var objectType = (view as ObjectView)?.ObjectTypeInfo?.Type;
+                if (objectType == null || !TargetObjectType.IsAssignableFrom(objectType)) return false;
+            }
+            return true;
+        }
+        protected override bool CanActivate() => base.CanActivate() && FitsView(view);
+    }
+
+    public partial class ViewController<TView> : ViewController where TView : View
+    {
+        public ViewController() { }
+        public new TView View => (TView)base.View;
+        protected override bool FitsView(View view) => view is TView && base.FitsView(view);
+    }
+
+    public partial class ObjectViewController<TView, TObject> : ViewController<TView> where TView : ObjectView
+    {
+        public ObjectViewController() { TargetObjectType = typeof(TObject); }
+        public TObject ViewCurrentObject => View?.CurrentObject is TObject o ? o : default;
+    }
+
+    public partial class ViewChangingEventArgs : EventArgs
+    {
+        public ViewChangingEventArgs(View view) { View = view; }
+        public View View { get; }
+    }
+
+    /// <summary>Controller that works with a window (main window or popup).</summary>
+    public partial class WindowController : Controller
+    {
+        public WindowController() { }
+        public WindowController(IContainer container) : base(container) { }
+
+        public Window Window => Frame as Window;
+        public WindowType TargetWindowType { get; set; } = WindowType.Any;
+
+        protected override bool CanActivate()
+        {
+            if (!base.CanActivate()) return false;
+            switch (TargetWindowType)
+            {
+                case WindowType.Main: return Window != null && Window.IsMain;
+                case WindowType.Child: return Window == null || !Window.IsMain;
+                default: return true;
+            }
+        }
+    }
+
+    public enum WindowType { Any, Main, Child }
+    public enum ViewType { Any, ListView, DetailView, DashboardView }
+    public enum Nesting { Any, Root, Nested }
+
+    /// <summary>Dialog buttons (Accept/Cancel) for popup windows.</summary>
+    public partial class DialogController : WindowController
+    {
+        public DialogController()
+        {
+            AcceptAction = new SimpleAction(this, "DialogOK", "PopupActions") { Caption = "OK" };
+            CancelAction = new SimpleAction(this, "DialogCancel", "PopupActions") { Caption = "Cancel" };
+            CloseAction = new SimpleAction(this, "DialogClose", "PopupActions") { Caption = "Close" };
+            AcceptAction.Execute += (s, e) => Accept(e);
+            CancelAction.Execute += (s, e) => Cancel(e);
+            CloseAction.Execute += (s, e) => Close(e);
+        }
+
+        public SimpleAction AcceptAction { get; }
+        public SimpleAction CancelAction { get; }
+        public SimpleAction CloseAction { get; }
+        public bool SaveOnAccept { get; set; } = true;
+        public bool CanCloseWindow { get; set; } = true;
+        public bool CloseOnCurrentObjectProcessing { get; set; }
+
+        public event EventHandler<DialogControllerAcceptingEventArgs> Accepting;
+        public event EventHandler Cancelling;
+        public event EventHandler ViewClosing;
+        public event EventHandler WindowClosing;
+
+        protected virtual void Accept(SimpleActionExecuteEventArgs args)
+        {
+            var e = new DialogControllerAcceptingEventArgs(args);
+            Accepting?.Invoke(this, e);
+            if (e.Cancel) return;
+            if (SaveOnAccept && Window?.View is ObjectView ov && ov.ObjectSpace != null && ov.ObjectSpace.IsModified)
+                ov.ObjectSpace.CommitChanges();
+            CloseWindow();
+        }
+        protected virtual void Cancel(SimpleActionExecuteEventArgs args)
+        {
+            Cancelling?.Invoke(this, EventArgs.Empty);
+            CloseWindow();
+        }
+        protected virtual void Close(SimpleActionExecuteEventArgs args) => CloseWindow();
+        private void CloseWindow()
+        {
+            if (!CanCloseWindow) return;
+            ViewClosing?.Invoke(this, EventArgs.Empty);
+            OnWindowClosing();
+            WindowClosing?.Invoke(this, EventArgs.Empty);
+            Window?.Close();
+        }
+        protected virtual void OnWindowClosing() { }
+    }
+
+    public partial class DialogControllerAcceptingEventArgs : CancelEventArgs
+    {
+        public DialogControllerAcceptingEventArgs(SimpleActionExecuteEventArgs acceptActionArgs) { AcceptActionArgs = acceptActionArgs; }
+        public SimpleActionExecuteEventArgs AcceptActionArgs { get; }
+    }
+
+    /// <summary>Hosts a view together with its controllers.</summary>
+    public partial class Frame : IDisposable
+    {
+        private View view;
+        private IFrameTemplate template;
+
+        public Frame(XafApplication application, TemplateContext context, params Controller[] controllers)
+            : this(application, context, (ICollection<Controller>)controllers) { }
+        public Frame(XafApplication application, TemplateContext context, ICollection<Controller> controllers)
+        {
+            Application = application;
+            Context = context;
+            if (controllers != null) RegisterControllers(controllers);
+        }
+
+        public XafApplication Application { get; }
+        public TemplateContext Context { get; set; }
+        public View View => view;
+        public LightDictionary<Type, Controller> Controllers { get; } = new LightDictionary<Type, Controller>();
+        public IFrameTemplate Template => template;
+        public bool IsViewControllersActivation { get; private set; }
+        public bool IsDisposed { get; private set; }
+
+        public event EventHandler<ViewChangingEventArgs> ViewChanging;
+        public event EventHandler<ViewChangedEventArgs> ViewChanged;
+        public event EventHandler TemplateChanging;
+        public event EventHandler TemplateChanged;
+        public event EventHandler TemplateViewChanged;
+        public event EventHandler Disposing;
+        public event EventHandler Disposed;
+
+        public void RegisterController(Controller controller)
+        {
+            if (controller == null) return;
+            var type = controller.GetType();
+            if (Controllers.ContainsKey(type)) return;
+            Controllers.Add(type, controller);
+            if (controller.Application == null) controller.Application = Application;
+            controller.SetFrame(this);
+            if (controller is ViewController vc) vc.SetView(view);
+            else controller.UpdateActivation();
+        }
+        public void RegisterControllers(IEnumerable<Controller> controllers)
+        {
+            foreach (var c in controllers) RegisterController(c);
+        }
+
+        public T GetController<T>() where T : Controller
+        {
+            foreach (var c in Controllers) if (c is T t) return t;
+            return null;
+        }
+        public Controller GetController(Type controllerType)
+        {
+            foreach (var c in Controllers) if (controllerType.IsInstanceOfType(c)) return c;
+            return null;
+        }
+        public IEnumerable<T> GetControllers<T>() where T : Controller => Controllers.OfType<T>().ToList();
+
+        public virtual bool SetView(View view) => SetView(view, true, null);
+        public virtual bool SetView(View view, Frame sourceFrame) => SetView(view, true, sourceFrame);
+        public virtual bool SetView(View view, bool updateControllers) => SetView(view, updateControllers, null);
+        public virtual bool SetView(View view, bool updateControllers, Frame sourceFrame) => SetView(view, updateControllers, sourceFrame, true);
+        public virtual bool SetView(View view, bool updateControllers, Frame sourceFrame, bool disposeOldView)
+        {
+            if (this.view == view) return true;
+            ViewChanging?.Invoke(this, new ViewChangingEventArgs(view));
+            var oldView = this.view;
+            this.view = view;
+            if (updateControllers)
+            {
+                IsViewControllersActivation = true;
+                foreach (var c in Controllers.ToList())
+                {
+                    if (c is ViewController vc) vc.SetView(view);
+                    else c.UpdateActivation();
+                }
+                IsViewControllersActivation = false;
+                OnViewControllersActivated();
+            }
+            if (oldView != null && disposeOldView && oldView != view) oldView.Dispose();
+            ViewChanged?.Invoke(this, new ViewChangedEventArgs(view, sourceFrame));
+            return true;
+        }
+        protected virtual void OnViewControllersActivated() { }
+
+        public virtual void SetTemplate(IFrameTemplate template)
+        {
+            TemplateChanging?.Invoke(this, EventArgs.Empty);
+            this.template = template;
+            template?.SetView(view);
+            TemplateChanged?.Invoke(this, EventArgs.Empty);
+        }
+        public virtual void CreateTemplate() { /* TODO(issue 3): the real host creates the window template here. */ }
+
+        public void ClearTemplate() => SetTemplate(null);
+
+        public virtual void Dispose()
+        {
+            if (IsDisposed) return;
+            Disposing?.Invoke(this, EventArgs.Empty);
+            foreach (var c in Controllers.ToList())
+            {
+                c.SetFrame(null);
+                c.Dispose();
+            }
+            Controllers.Clear();
+            view?.Dispose();
+            view = null;
+            IsDisposed = true;
+            Disposed?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    public partial class ViewChangedEventArgs : EventArgs
+    {
+        public ViewChangedEventArgs(View view, Frame sourceFrame) { View = view; SourceFrame = sourceFrame; }
+        public View View { get; }
+        public Frame SourceFrame { get; }
+    }
+
+    /// <summary>A top-level frame (main window, popup or child window).</summary>
+    public partial class Window : Frame
+    {
+        public Window(XafApplication application, TemplateContext context, ICollection<Controller> controllers, bool isMain, bool activateControllersImmediately)
+            : base(application, context, controllers)
+        {
+            IsMain = isMain;
+        }
+        public Window(XafApplication application, TemplateContext context, ICollection<Controller> controllers, bool isMain)
+            : this(application, context, controllers, isMain, true) { }
+
+        public bool IsMain { get; }
+        public bool IsClosed { get; private set; }
+
+        public event EventHandler<CancelEventArgs> Closing;
+        public event EventHandler Closed;
+
+        public bool Close() => Close(false);
+        public virtual bool Close(bool isForceRetry)
+        {
+            if (IsClosed) return true;
+            var e = new CancelEventArgs();
+            Closing?.Invoke(this, e);
+            if (e.Cancel) return false;
+            if (View != null && !View.CanClose()) return false;
+            IsClosed = true;
+            // TODO(issue 3): the real host closes the window's form here.
+            Closed?.Invoke(this, EventArgs.Empty);
+            return true;
+        }
+    }
+
+    /// <summary>A frame nested in a view item (e.g. a list property editor).</summary>
+    public partial class NestedFrame : Frame
+    {
+        public NestedFrame(XafApplication application, TemplateContext context, object viewItem, ICollection<Controller> controllers)
+            : base(application, context, controllers)
+        {
+            ViewItem = viewItem as DevExpress.ExpressApp.Editors.ViewItem;
+        }
+        public DevExpress.ExpressApp.Editors.ViewItem ViewItem { get; }
+    }
+
+    public partial class ControllersManager
+    {
+        private readonly List<Type> controllerTypes = new List<Type>();
+        public void RegisterControllerTypes(params Type[] types)
+        {
+            foreach (var t in types) if (!controllerTypes.Contains(t)) controllerTypes.Add(t);
+        }
+        public IEnumerable<Type> ControllerTypes => controllerTypes;
+        public IList<Controller> CreateControllers(Type baseType)
+        {
+            return controllerTypes.Where(t => baseType.IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t.GetConstructor(Type.EmptyTypes) != null)
+                .Select(t => (Controller)Activator.CreateInstance(t)).ToList();
+        }
+    }
+}
