@@ -65,8 +65,23 @@ namespace DevExpress.ExpressApp.Actions
         public string DiagnosticInfo { get; set; }
         public bool IsDisposed { get; private set; }
 
-        /// <summary>The objects the action works on: the selection of the controller's view.</summary>
-        public IList SelectionContextObjects => (Controller as ViewController)?.View?.SelectedObjects ?? (IList)new object[0];
+        private ISelectionContext selectionContext;
+        /// <summary>Where the selected objects come from: set by the UI, else the controller's view.</summary>
+        public ISelectionContext SelectionContext
+        {
+            get => selectionContext ?? (Controller as ViewController)?.View;
+            set => selectionContext = value;
+        }
+        /// <summary>The objects the action works on: the selection of the selection context.</summary>
+        public IList SelectionContextObjects => SelectionContext?.SelectedObjects ?? (IList)new object[0];
+
+        private int updateCount;
+        public bool IsUpdating => updateCount > 0;
+        public void BeginUpdate() => updateCount++;
+        public void EndUpdate()
+        {
+            if (updateCount > 0 && --updateCount == 0) OnChanged(ActionChangedType.Other);
+        }
         public View View => (Controller as ViewController)?.View ?? Controller?.Frame?.View;
 
         public event EventHandler<CancelEventArgs> Executing;
@@ -79,7 +94,7 @@ namespace DevExpress.ExpressApp.Actions
 
         public bool Available => Active.ResultValue && Enabled.ResultValue;
 
-        protected void OnChanged(ActionChangedType type) => Changed?.Invoke(this, new ActionChangedEventArgs(type));
+        protected void OnChanged(ActionChangedType type) { if (updateCount == 0) Changed?.Invoke(this, new ActionChangedEventArgs(type)); }
         /// <summary>Called by the UI when it creates the control that shows this action.</summary>
         public void RaiseCustomizeControl(object control) => CustomizeControl?.Invoke(this, new CustomizeControlEventArgs(control));
 
@@ -199,7 +214,7 @@ namespace DevExpress.ExpressApp.Actions
         private object value;
         public ParametrizedAction() { }
         public ParametrizedAction(IContainer container) { container?.Add(this); }
-        public ParametrizedAction(Controller owner, string id, string category, Type valueType) : base(owner, id, category) { ValueType = valueType; }
+        public ParametrizedAction(Controller container, string id, string actionCategory, Type parameterType) : base(container, id, actionCategory) { ValueType = parameterType; }
         public ParametrizedAction(Controller owner, string id, PredefinedCategory category, Type valueType) : base(owner, id, category) { ValueType = valueType; }
 
         public Type ValueType { get; set; }
@@ -326,6 +341,7 @@ namespace DevExpress.ExpressApp.Actions
             base.SetItem(index, item);
         }
         public void AddRange(IEnumerable<ChoiceActionItem> items) { foreach (var i in items) Add(i); }
+        public void ForEach(Action<ChoiceActionItem> action) { foreach (var i in this.ToList()) action(i); }
         public ChoiceActionItem FindItemByID(string id)
         {
             foreach (var i in this)
@@ -377,14 +393,14 @@ namespace DevExpress.ExpressApp.Actions
         public SimpleActionExecuteEventArgs(ActionBase action, object currentObject) : base(action, currentObject == null ? new object[0] : new[] { currentObject }) { }
     }
 
-    public partial class SingleChoiceActionExecuteEventArgs : ActionBaseEventArgs
+    public partial class SingleChoiceActionExecuteEventArgs : SimpleActionExecuteEventArgs
     {
         public SingleChoiceActionExecuteEventArgs(ActionBase action, IList selectedObjects, ChoiceActionItem selectedChoiceActionItem)
             : base(action, selectedObjects) { SelectedChoiceActionItem = selectedChoiceActionItem; }
         public ChoiceActionItem SelectedChoiceActionItem { get; }
     }
 
-    public partial class ParametrizedActionExecuteEventArgs : ActionBaseEventArgs
+    public partial class ParametrizedActionExecuteEventArgs : SimpleActionExecuteEventArgs
     {
         public ParametrizedActionExecuteEventArgs(ActionBase action, IList selectedObjects, object parameterCurrentValue)
             : base(action, selectedObjects) { ParameterCurrentValue = parameterCurrentValue; }

@@ -74,6 +74,8 @@ namespace DevExpress.ExpressApp
         public event EventHandler<StatusUpdatingEventArgs> StatusUpdating;
         public event EventHandler<CreateCustomObjectSpaceProviderEventArgs> CreateCustomObjectSpaceProvider;
         public event EventHandler ModelChanged;
+        public event EventHandler Closing;
+        public event EventHandler Closed;
 
         // --- setup ---
         /// <summary>Sets up modules (types info, controllers) once; raises SetupComplete.</summary>
@@ -140,7 +142,9 @@ namespace DevExpress.ExpressApp
         }
         public virtual void Exit()
         {
+            Closing?.Invoke(this, EventArgs.Empty);
             MainWindow?.Close();
+            Closed?.Invoke(this, EventArgs.Empty);
             Dispose();
         }
 
@@ -636,7 +640,8 @@ namespace DevExpress.ExpressApp
         public DefaultListViewOptionsAttribute() { }
         public DefaultListViewOptionsAttribute(bool allowEdit) { AllowEdit = allowEdit; }
         public DefaultListViewOptionsAttribute(MasterDetailMode masterDetailMode) { MasterDetailMode = masterDetailMode; }
-        public DefaultListViewOptionsAttribute(bool allowEdit, NewItemRowPosition newItemRowPosition) { AllowEdit = allowEdit; NewItemRowPosition = newItemRowPosition; }
+        public DefaultListViewOptionsAttribute(bool allowLink, NewItemRowPosition newItemRowPosition) { AllowEdit = allowLink; NewItemRowPosition = newItemRowPosition; }
+        public DefaultListViewOptionsAttribute(MasterDetailMode masterDetailMode, bool allowEdit) { MasterDetailMode = masterDetailMode; AllowEdit = allowEdit; }
         public DefaultListViewOptionsAttribute(MasterDetailMode masterDetailMode, bool allowEdit, NewItemRowPosition newItemRowPosition)
         {
             MasterDetailMode = masterDetailMode; AllowEdit = allowEdit; NewItemRowPosition = newItemRowPosition;

@@ -298,6 +298,12 @@ namespace DevExpress.ExpressApp
         public TObject ViewCurrentObject => View?.CurrentObject is TObject o ? o : default;
     }
 
+    /// <summary>Controller for object views (list and detail views) of any type.</summary>
+    public partial class ObjectViewController : ViewController<ObjectView>
+    {
+        public ObjectViewController() { }
+    }
+
     public partial class ViewChangingEventArgs : EventArgs
     {
         public ViewChangingEventArgs(View view) { View = view; }
@@ -312,6 +318,13 @@ namespace DevExpress.ExpressApp
 
         public Window Window => Frame as Window;
         public WindowType TargetWindowType { get; set; } = WindowType.Any;
+
+        public override void SetFrame(Frame frame)
+        {
+            if (frame != Frame) OnWindowChanging(frame as Window);
+            base.SetFrame(frame);
+        }
+        protected virtual void OnWindowChanging(Window window) { }
 
         protected override bool CanActivate()
         {
@@ -384,6 +397,7 @@ namespace DevExpress.ExpressApp
     {
         public DialogControllerAcceptingEventArgs(SimpleActionExecuteEventArgs acceptActionArgs) { AcceptActionArgs = acceptActionArgs; }
         public SimpleActionExecuteEventArgs AcceptActionArgs { get; }
+        public ShowViewParameters ShowViewParameters => AcceptActionArgs?.ShowViewParameters;
     }
 
     /// <summary>Hosts a view together with its controllers.</summary>
@@ -471,6 +485,9 @@ namespace DevExpress.ExpressApp
             return true;
         }
         protected virtual void OnViewControllersActivated() { }
+
+        /// <summary>Saves the view's model settings.</summary>
+        public virtual void SaveModel() => view?.SaveModel();
 
         public virtual void SetTemplate(IFrameTemplate template)
         {

@@ -1,8 +1,8 @@
-// Stand-in for DevExpress XAF templates (DevExpress.ExpressApp.Templates): only the members Elledex calls.
+// Stand-in for DevExpress XAF templates (DevExpress.ExpressApp.Templates, and TemplateContext of DevExpress.ExpressApp): only the members Elledex calls.
 using System;
 using System.Collections.Generic;
 
-namespace DevExpress.ExpressApp.Templates
+namespace DevExpress.ExpressApp
 {
     /// <summary>Names the kind of window/frame a template is made for.</summary>
     public partial struct TemplateContext : IEquatable<TemplateContext>
@@ -30,7 +30,10 @@ namespace DevExpress.ExpressApp.Templates
         public static implicit operator string(TemplateContext context) => context.Name;
         public static implicit operator TemplateContext(string name) => new TemplateContext(name);
     }
+}
 
+namespace DevExpress.ExpressApp.Templates
+{
     public enum ActionItemPaintStyle { Default, Caption, Image, CaptionAndImage }
 
     /// <summary>The UI of a frame (a form or a control) that shows the frame's view and actions.</summary>

@@ -13,7 +13,19 @@ using DevExpress.Xpo;
 namespace DevExpress.ExpressApp
 {
     /// <summary>Base of list, detail and dashboard views.</summary>
-    public abstract partial class View : IDisposable
+    /// <summary>Something that has a current object and selected objects (a view, or a UI list).</summary>
+    public partial interface ISelectionContext
+    {
+        object CurrentObject { get; set; }
+        IList SelectedObjects { get; }
+        SelectionType SelectionType { get; }
+        string Name { get; }
+        bool IsRoot { get; }
+        event EventHandler CurrentObjectChanged;
+        event EventHandler SelectionChanged;
+    }
+
+    public abstract partial class View : ISelectionContext, IDisposable
     {
         private object control;
         private string caption;
@@ -31,6 +43,8 @@ namespace DevExpress.ExpressApp
         public XafApplication Application { get; }
         public IObjectSpace ObjectSpace { get; protected set; }
         public string Id { get; set; }
+        string ISelectionContext.Name => Id;
+        public ITypeInfo ObjectTypeInfo { get; protected set; }
         public virtual string Caption { get => caption ?? Model?.Caption ?? Id; set { caption = value; CaptionChanged?.Invoke(this, EventArgs.Empty); } }
         public IModelView Model { get; private set; }
         protected void SetModel(IModelView model) => Model = model;
@@ -136,7 +150,6 @@ namespace DevExpress.ExpressApp
         {
             ObjectTypeInfo = objectType == null ? null : XafTypesInfo.Instance?.FindTypeInfo(objectType);
         }
-        public ITypeInfo ObjectTypeInfo { get; protected set; }
         public new IModelObjectView Model { get => base.Model as IModelObjectView; }
         public override object CurrentObject
         {
@@ -228,6 +241,17 @@ namespace DevExpress.ExpressApp
             set { editor = value; EditorChanged?.Invoke(this, EventArgs.Empty); }
         }
         public event EventHandler EditorChanged;
+        public event EventHandler<CustomizeDisplayablePropertiesEventArgs> CustomizeDisplayableProperties;
+        /// <summary>The detail view shown next to the list (master-detail mode).</summary>
+        public DetailView EditView { get; set; }
+
+        protected override object CreateControlsCore()
+        {
+            var e = new CustomizeDisplayablePropertiesEventArgs(CollectionSource?.DisplayableProperties);
+            CustomizeDisplayableProperties?.Invoke(this, e);
+            if (CollectionSource != null) CollectionSource.DisplayableProperties = e.DisplayableProperties;
+            return base.CreateControlsCore();
+        }
         public event EventHandler<CustomProcessSelectedItemEventArgs> ProcessSelectedItem;
 
         private IList selectedObjects = new List<object>();
@@ -248,8 +272,15 @@ namespace DevExpress.ExpressApp
         public override void Dispose()
         {
             base.Dispose();
+            EditView?.Dispose();
             CollectionSource?.Dispose();
         }
+    }
+
+    public partial class CustomizeDisplayablePropertiesEventArgs : EventArgs
+    {
+        public CustomizeDisplayablePropertiesEventArgs(string displayableProperties) { DisplayableProperties = displayableProperties; }
+        public string DisplayableProperties { get; set; }
     }
 
     public partial class CustomProcessSelectedItemEventArgs : HandledEventArgs
