@@ -37,11 +37,7 @@ namespace DevExpress.XtraRichEdit.Import.OpenXml { internal static class Namespa
 namespace DevExpress.XtraRichEdit.Menu { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraRichEdit.Model { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraRichEdit.Services { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraScheduler { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraScheduler.Drawing { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraScheduler.Microsoft365Calendar { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraScheduler.Native { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraScheduler.UI { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraScheduler.Xml { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraSplashScreen { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraSpreadsheet { internal static class NamespaceMarker { } }
