@@ -1,18 +1,10 @@
 // Stand-in for DevExpress WinForms-library namespaces that Elledex imports (using directives) but whose types it does not use.
 // An empty namespace is not emitted into the assembly, so each holds an internal marker type.
 
-namespace DevExpress.AIIntegration { internal static class NamespaceMarker { } }
-namespace DevExpress.Compression { internal static class NamespaceMarker { } }
-namespace DevExpress.DashboardCommon { internal static class NamespaceMarker { } }
-namespace DevExpress.DashboardWin { internal static class NamespaceMarker { } }
 namespace DevExpress.Docs { internal static class NamespaceMarker { } }
 namespace DevExpress.Map.Drawing { internal static class NamespaceMarker { } }
-namespace DevExpress.Pdf { internal static class NamespaceMarker { } }
-namespace DevExpress.Pdf.Native { internal static class NamespaceMarker { } }
 namespace DevExpress.Printing { internal static class NamespaceMarker { } }
 namespace DevExpress.RichEdit.Export.OpenXml { internal static class NamespaceMarker { } }
-namespace DevExpress.Security.Resources { internal static class NamespaceMarker { } }
-namespace DevExpress.Spreadsheet { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.CommonDialogs { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Design { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Drawing { internal static class NamespaceMarker { } }
@@ -20,16 +12,11 @@ namespace DevExpress.Utils.Extensions { internal static class NamespaceMarker { 
 namespace DevExpress.Utils.Html { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Html.Internal { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Serializing { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraDialogs { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraDialogs.FileExplorerExtensions { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraEditors.Base.Controls.Preview { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraExport.Implementation { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraGrid.Editors { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraGrid.Views.Layout { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraLayout.Utils { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraPdfViewer { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraReports.Native.Parameters { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraReports.Security { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraReports.Templates { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraReports.UI { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraRichEdit.Export { internal static class NamespaceMarker { } }
@@ -39,9 +26,4 @@ namespace DevExpress.XtraRichEdit.Model { internal static class NamespaceMarker 
 namespace DevExpress.XtraRichEdit.Services { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraScheduler.Native { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraScheduler.Xml { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraSplashScreen { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraSpreadsheet { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraTab { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraTreeList { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraTreeList.Columns { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraTreeList.Nodes { internal static class NamespaceMarker { } }
