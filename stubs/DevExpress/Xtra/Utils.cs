@@ -107,8 +107,10 @@ namespace DevExpress.Utils
     }
 
     /// <summary>Image settings of items: a DevExpress image name (ImageUri), an image and sizes.</summary>
-    public partial class ImageOptions
+    public partial class ImageOptions : IDisposable
     {
+        public void Dispose() => Image = null;
+
         public Image Image { get; set; }
         public ImageUri ImageUri { get; set; } = new ImageUri();
         public Size SvgImageSize { get; set; }
@@ -136,9 +138,28 @@ namespace DevExpress.Utils
     public partial class ToolTipSeparatorItem : ToolTipItem { }
 
     /// <summary>A tooltip made of title and text items.</summary>
-    public partial class SuperToolTip
+    public partial class ToolTipItemCollection : List<ToolTipItem>
     {
-        public List<ToolTipItem> Items { get; } = new List<ToolTipItem>();
+        public ToolTipItem Add(string text)
+        {
+            var item = new ToolTipItem { Text = text };
+            Add(item);
+            return item;
+        }
+
+        public ToolTipTitleItem AddTitle(string text)
+        {
+            var item = new ToolTipTitleItem { Text = text };
+            Add(item);
+            return item;
+        }
+    }
+
+    public partial class SuperToolTip : IDisposable
+    {
+        public ToolTipItemCollection Items { get; } = new ToolTipItemCollection();
+
+        public void Dispose() => Items.Clear();
         public bool IsEmpty => Items.Count == 0;
 
         public void Setup(SuperToolTipSetupArgs args)
@@ -315,6 +336,7 @@ namespace DevExpress.Utils.Menu
         public Image Image { get => ImageOptions.Image; set => ImageOptions.Image = value; }
         public ImageOptions ImageOptions { get; } = new ImageOptions();
         public SuperToolTip SuperTip { get; set; }
+        public Shortcut Shortcut { get; set; } = Shortcut.None;
         public DXMenuItemPriority MenuItemPriority { get; set; } = DXMenuItemPriority.Normal;
 
         public event EventHandler Click;
@@ -372,6 +394,19 @@ namespace DevExpress.Utils.Menu
     {
         public DXPopupMenu() { }
         public DXPopupMenu(string caption) : base(caption) { }
+    }
+}
+
+namespace DevExpress.Utils.Extensions
+{
+    public static partial class ControlExtensions
+    {
+        /// <summary>Creates the window handle of the control if it does not exist yet.</summary>
+        public static void EnsureCreateHandle(this Control control)
+        {
+            if (control == null || control.IsDisposed || control.IsHandleCreated) return;
+            var handle = control.Handle;
+        }
     }
 }
 

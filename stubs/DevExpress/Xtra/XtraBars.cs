@@ -116,9 +116,23 @@ namespace DevExpress.XtraBars
 
     public partial class Bar
     {
+        private bool visible = true;
+
         public string BarName { get; set; }
         public string Text { get; set; }
-        public bool Visible { get; set; } = true;
+
+        public bool Visible
+        {
+            get => visible;
+            set
+            {
+                if (visible == value) return;
+                visible = value;
+                VisibleChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        public event EventHandler VisibleChanged;
         public BarItemLinkCollection ItemLinks { get; } = new BarItemLinkCollection();
     }
 
@@ -477,6 +491,12 @@ namespace DevExpress.XtraBars.Docking2010
         public BaseView View { get; }
     }
 
+    /// <summary>A window that hosts documents through a document manager.</summary>
+    public partial interface IDocumentsHostWindow
+    {
+        DocumentManager DocumentManager { get; }
+    }
+
     /// <summary>Hosts the documents (child windows) of a form in a view (tabbed by default).</summary>
     public partial class DocumentManager : Component
     {
@@ -642,8 +662,17 @@ namespace DevExpress.XtraBars.Docking2010.Views.Tabbed
         public DocumentProperties Properties { get; } = new DocumentProperties();
     }
 
+    /// <summary>Which part of a tabbed view a point lies in.</summary>
+    public partial class TabbedViewInfoHitTest
+    {
+        public bool InHeader { get; set; }
+        public bool InDocument { get; set; }
+    }
+
     public partial class TabbedViewHitInfo : BaseViewHitInfo
     {
+        public TabbedViewInfoHitTest Info { get; } = new TabbedViewInfoHitTest();
+
         public new Document Document
         {
             get => base.Document as Document;
@@ -662,7 +691,10 @@ namespace DevExpress.XtraBars.Docking2010.Views.Tabbed
         public override BaseViewHitInfo CalcHitInfo(Point point)
         {
             var document = Documents.OfType<Document>().FirstOrDefault(d => d.Control != null && d.Control.Visible && d.Control.Bounds.Contains(point));
-            return new TabbedViewHitInfo { HitPoint = point, Document = document };
+            var info = new TabbedViewHitInfo { HitPoint = point, Document = document };
+            info.Info.InDocument = document != null;
+            // TODO(issue 3): the stand-in draws no tab headers, so no point is reported as InHeader.
+            return info;
         }
     }
 }

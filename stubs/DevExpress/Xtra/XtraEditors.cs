@@ -310,6 +310,7 @@ namespace DevExpress.XtraEditors
         public void PerformClick(EditorButton button)
         {
             var args = new ButtonPressedEventArgs(button);
+            button?.RaiseClick(this);
             ButtonClick?.Invoke(this, args);
             Properties.RaiseButtonClick(this, args);
         }
@@ -684,8 +685,17 @@ namespace DevExpress.XtraEditors.Controls
     public partial class EditorButtonImageOptions : ImageOptions { }
 
     /// <summary>A button shown inside a ButtonEdit.</summary>
-    public partial class EditorButton
+    public partial class EditorButton : IDisposable
     {
+        public int Width { get; set; } = -1;
+
+        /// <summary>Raised when the button is clicked (ButtonEdit.PerformClick).</summary>
+        public event EventHandler Click;
+
+        internal void RaiseClick(object sender) => Click?.Invoke(sender ?? this, EventArgs.Empty);
+
+        public void Dispose() => Click = null;
+
         public EditorButton() { }
         public EditorButton(ButtonPredefines kind) { Kind = kind; }
         public EditorButton(EditorButtonImageOptions imageOptions, ButtonPredefines kind, SuperToolTip superTip)
@@ -1093,10 +1103,6 @@ namespace DevExpress.XtraEditors.Popup
 
         public PopupBaseEdit OwnerEdit { get; }
 
-        public void EnsureCreateHandle()
-        {
-            if (!IsHandleCreated) CreateHandle();
-        }
     }
 
     /// <summary>The list shown in a combo box drop-down.</summary>

@@ -114,6 +114,36 @@ namespace DevExpress.XtraGrid
 
         public void ForceInitialize() { }
 
+        /// <summary>Writes the visible columns and all rows of the main view to an .xlsx file (header row first).</summary>
+        public void ExportToXlsx(string filePath)
+        {
+            var workbook = new DevExpress.Spreadsheet.Workbook();
+            var sheet = workbook.Worksheets.Add("Sheet");
+            var view = MainView as ColumnView;
+            var columns = view?.VisibleColumns.ToList() ?? new List<GridColumn>();
+            if (columns.Count == 0)
+                columns = dataGridView.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible)
+                    .Select(c => new GridColumn { FieldName = c.DataPropertyName, Caption = c.HeaderText }).ToList();
+            for (int c = 0; c < columns.Count; c++) sheet.Cells[0, c].Value = columns[c].GetCaption();
+            int rowCount = view?.DataRowCount ?? 0;
+            for (int r = 0; r < rowCount; r++)
+            {
+                for (int c = 0; c < columns.Count; c++)
+                {
+                    object value = view.GetRowCellValue(r, columns[c]);
+                    sheet.Cells[r + 1, c].Value = value switch
+                    {
+                        null => new DevExpress.Spreadsheet.CellValue(null),
+                        bool b => b,
+                        DateTime d => d,
+                        IConvertible n when value is byte || value is short || value is int || value is long || value is float || value is double || value is decimal => n.ToDouble(System.Globalization.CultureInfo.InvariantCulture),
+                        _ => view.GetRowCellDisplayText(r, columns[c]),
+                    };
+                }
+            }
+            workbook.SaveDocument(filePath);
+        }
+
         internal IList GetRows()
         {
             object source = dataSource;
@@ -423,7 +453,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public event CustomColumnDisplayTextEventHandler CustomColumnDisplayText;
         public event CellValueChangedEventHandler CellValueChanged;
         public event EventHandler ColumnFilterChanged;
-        public event EventHandler<FilterEditorCreatedEventArgs> FilterEditorCreated;
+        public event FilterControlEventHandler FilterEditorCreated;
 
         internal void RaiseSelectionChanged() => SelectionChanged?.Invoke(this, EventArgs.Empty);
 
@@ -663,13 +693,15 @@ namespace DevExpress.XtraGrid.Views.Base
             if (dgvColumn != null && dgvColumn.Visible && grid.Rows.Count > 0) grid.FirstDisplayedScrollingColumnIndex = dgvColumn.Index;
         }
 
-        public virtual void RaiseFilterEditorCreated(FilterEditorCreatedEventArgs e) => FilterEditorCreated?.Invoke(this, e);
+        public virtual void RaiseFilterEditorCreated(FilterControlEventArgs e) => FilterEditorCreated?.Invoke(this, e);
     }
 
+    public delegate void FilterControlEventHandler(object sender, FilterControlEventArgs e);
+
     /// <summary>Arguments of FilterEditorCreated: the filter editor control about to be shown.</summary>
-    public partial class FilterEditorCreatedEventArgs : EventArgs
+    public partial class FilterControlEventArgs : EventArgs
     {
-        public FilterEditorCreatedEventArgs(Control filterControl) { FilterControl = filterControl; }
+        public FilterControlEventArgs(Control filterControl) { FilterControl = filterControl; }
 
         public Control FilterControl { get; }
         public bool ShowFilterEditor { get; set; } = true;
@@ -725,8 +757,6 @@ namespace DevExpress.XtraGrid.Views.Grid
     using DevExpress.XtraGrid;
 
     public enum GridMenuType { User, Summary, Column, Group, Row, AutoFilter, Footer }
-
-    public enum NewItemRowPosition { None, Top, Bottom }
 
     public partial class PopupMenuShowingEventArgs : EventArgs
     {
@@ -802,7 +832,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         public bool ShowIndicator { get; set; } = true;
         public bool ShowAutoFilterRow { get; set; }
         public bool ShowFooter { get; set; }
-        public NewItemRowPosition NewItemRowPosition { get; set; }
     }
 
     /// <summary>The table view of the grid; rows are shown by the grid control's DataGridView.</summary>

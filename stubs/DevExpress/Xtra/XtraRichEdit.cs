@@ -471,6 +471,10 @@ namespace DevExpress.XtraRichEdit
 
         public void SelectAll() => box.SelectAll();
 
+        public void Undo() => box.Undo();
+
+        public void Redo() => box.Redo();
+
         public void Copy() => box.Copy();
 
         public void Paste() => box.Paste();
