@@ -213,7 +213,7 @@ public partial class ContactImporter
             businiessAddress.ZipPostal = cv.BusinessAddressPostalCode.TrimToMaxLength(100)?.Trim();
             contact.BusinessAddress = businiessAddress;
             // An imported business address always becomes the selected mailing address.
-            contact.SelectedMailingAddress = MailingAddress.BusinessAddress;
+            contact.SelectedMailingAddress = MailingAddress.Business;
         }
     }
 
@@ -235,10 +235,10 @@ public partial class ContactImporter
             contact.PhoneNumbers.Add(model);
         }
 
-        setNumber(cv.BusinessTelephoneNumber, PhoneType.BusinessPhone);
+        setNumber(cv.BusinessTelephoneNumber, PhoneType.Business);
         setNumber(cv.BusinessFaxNumber, PhoneType.FaxBusiness);
         setNumber(cv.HomeTelephoneNumber, PhoneType.HomePhone);
-        setNumber(cv.MobileTelephoneNumber, PhoneType.MobilePhone);
+        setNumber(cv.MobileTelephoneNumber, PhoneType.Mobile);
     }
 
     /// <summary>

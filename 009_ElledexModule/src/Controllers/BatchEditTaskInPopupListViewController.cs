@@ -105,10 +105,10 @@ namespace Elledex.Module.Controllers {
                 if (popupWindowView.Deadline != DateTime.MinValue) {
                     task.Deadline = popupWindowView.Deadline;
                 }
-                if (popupWindowView.Status != TaskStatus.Undefined) {
+                if (popupWindowView.Status != TaskStatus.NotStarted) {
                     task.Status = popupWindowView.Status;
                 }
-                if (popupWindowView.Importance != Importance.Undefined) {
+                if (popupWindowView.Importance != Importance.Low) {
                     task.Importance = popupWindowView.Importance;
                 }
                 if (popupWindowView.Contact != null) {

@@ -334,7 +334,7 @@ public class TaskExportSelectlineControllerWin : BusinessObjectDetailViewControl
         View.Refresh();
         // Once billed the task is set done and committed with a conflict check against parallel
         // edits.
-        CurrentObject.Status = TaskStatus.Erledigt;
+        CurrentObject.Status = TaskStatus.Completed;
         ObjectSpace.CommitChangesWithConflictCheck(CurrentObject, Frame);
     }
 }

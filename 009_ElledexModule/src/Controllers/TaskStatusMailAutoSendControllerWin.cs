@@ -155,16 +155,16 @@ public class TaskStatusMailAutoSendControllerWin : Elledex.Module.Controllers.Ba
 
     private void TaskAutoSendStatusMailModified_Execute(object sender, DevExpress.ExpressApp.Actions.SimpleActionExecuteEventArgs e)
     {
-        this.CurrentObject.SendStatusMail(this.Application, Mapi.MailType.TaskModified);
+        this.CurrentObject.SendStatusMail(this.Application, Mapi.MailType.StatusMailToMitarbeiter);
     }
 
     private void TaskAutoSendStatusMailUserChanged_Execute(object sender, DevExpress.ExpressApp.Actions.SimpleActionExecuteEventArgs e)
     {
-        this.CurrentObject.SendStatusMail(this.Application, Mapi.MailType.UserChanged);
+        this.CurrentObject.SendStatusMail(this.Application, Mapi.MailType.GetTaskToUser);
     }
 
     private void TaskAutoSendStatusMailCompleted_Execute(object sender, DevExpress.ExpressApp.Actions.SimpleActionExecuteEventArgs e)
     {
-        this.CurrentObject.SendStatusMail(this.Application, Mapi.MailType.TaskCompleted);
+        this.CurrentObject.SendStatusMail(this.Application, Mapi.MailType.StatusMailErledigungToMain);
     }
 }

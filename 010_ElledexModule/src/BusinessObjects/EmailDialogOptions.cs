@@ -15,6 +15,7 @@ using System.IO;
 using DevExpress.ExpressApp.ConditionalAppearance;
 using Elledex.Module.BusinessObjects.BaseObjects;
 using Elledex.Extensions;
+using Elledex.Mapi;
 using Elledex.Module.Extensions;
 using Elledex.Module.Updates;
 using System.IO.Compression;

@@ -71,7 +71,7 @@ public class ContactNewContactPersonController:BusinessObjectDetailViewControlle
             // than pointing at an empty address.
             if(newContactPerson.BusinessAddress is null||newContactPerson.BusinessAddress.ToString().IsEmptyOrWhiteSpace())
             {
-                newContactPerson.SelectedMailingAddress=MailingAddress.None;
+                newContactPerson.SelectedMailingAddress=MailingAddress.NotSelected;
             }
             else
             {

@@ -84,10 +84,10 @@ namespace Elledex.Module.Helpers
                 { "CELL", PhoneType.Mobile },
                 { "MOBILE", PhoneType.Mobile },
                 { "IPHONE", PhoneType.Mobile },
-                { "HOME", PhoneType.Home },
+                { "HOME", PhoneType.HomePhone },
                 { "WORK", PhoneType.Business },
                 { "VOICE", PhoneType.Business },
-                { "MAIN", PhoneType.PrimaryNumber }
+                { "MAIN", PhoneType.Primary }
             };
 
             // The first type that maps wins, so "TYPE=WORK,CELL" becomes Business; with no types,

@@ -353,7 +353,7 @@ namespace Elledex.Mapi
         {
             switch (mwi.MailType)
             {
-                case MailType.Mail2Contact:
+                case MailType.Email:
                     // The contact address fills To only when To is still empty and the mail is not
                     // a forward, so existing reply recipients are preserved.
                     var emailPossition = olMail.To.IsEmpty() && mwi.ReplyOption != MailReplyOption.Forward;
@@ -372,13 +372,13 @@ namespace Elledex.Mapi
                 case MailType.Mail2Technician:
                     SetTo(mwi.Task.User?.EmailAddress);
                     break;
-                case MailType.Fax2Contact:
-                    var phoneNum = activity.Contact?.TryGetPhoneNumber(PhoneType.Telefax)?.Number;
+                case MailType.Fax:
+                    var phoneNum = activity.Contact?.TryGetPhoneNumber(PhoneType.FaxBusiness)?.Number;
                     if (phoneNum.IsNotEmptyOrWhiteSpace())
                         SetTo($"{phoneNum.Replace("Fax:", "").ReplaceAll(["(", " ", ")", "-"], "")}@fax.de");
                     break;
                 case MailType.SMS2Contact:
-                    var phone = contact?.TryGetPhoneNumber(PhoneType.Phone)?.Number;
+                    var phone = contact?.TryGetPhoneNumber(PhoneType.Mobile)?.Number;
                     if (phone.IsNotEmptyOrWhiteSpace())
                         SetTo($"[SMS:{phone}]");
                     break;
@@ -569,7 +569,7 @@ namespace Elledex.Mapi
             var tk = string.Format("<VorgangID:{0}>", activity.OITaskID);
             // Fax, help-request and SMS mails go to gateways or special recipients, so their
             // bodies are never tagged.
-            if (mwi.MailType == MailType.Fax2Contact || mwi.MailType == MailType.HelpRequest || mwi.MailType == MailType.SMS2Contact)
+            if (mwi.MailType == MailType.Fax || mwi.MailType == MailType.HelpRequest || mwi.MailType == MailType.SMS2Contact)
                 return;
             string mbody = olMail.Body;
             // The tag is added at most once. A body already holding "<VorgangID:n>" in any case is

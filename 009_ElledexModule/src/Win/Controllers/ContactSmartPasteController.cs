@@ -124,10 +124,10 @@ namespace Elledex.Module.Win.Controllers
         /// </summary>
         private static PhoneType[] GetTypes(Kind kind) => kind switch
         {
-            Kind.Mobile => new[] { PhoneType.MobileWork, PhoneType.MobileHome },
-            Kind.Fax => new[] { PhoneType.BusinessFax, PhoneType.HomeFax },
+            Kind.Mobile => new[] { PhoneType.Mobile, PhoneType.MobileHome },
+            Kind.Fax => new[] { PhoneType.FaxBusiness, PhoneType.HomeFax },
             Kind.Home => new[] { PhoneType.HomePhone, PhoneType.HomePhone2 },
-            _ => new[] { PhoneType.BusinessPhone, PhoneType.AssistantPhone },
+            _ => new[] { PhoneType.Business, PhoneType.AssistantPhone },
         };
     }
 }

@@ -104,7 +104,7 @@ namespace Elledex.Module.Win.Controllers
                 // A number the user already entered is never overwritten; only an empty or
                 // whitespace value is prefilled.
                 if (CtrlNumber.EditValue != null && CtrlNumber.EditValue.ToString().IsNotEmptyOrWhiteSpace()) return;
-                if (CurrentObject != null && CurrentObject.Contact != null && CurrentObject.PhoneType.EqualsAny(BusinessObjects.PhoneType.Office, BusinessObjects.PhoneType.Work)
+                if (CurrentObject != null && CurrentObject.Contact != null && CurrentObject.PhoneType.EqualsAny(BusinessObjects.PhoneType.Office, BusinessObjects.PhoneType.Business)
                     && CurrentObject.Contact.BusinessPhoneNumber.IsNotEmptyOrWhiteSpace())
                 {
                     // The business number is copied up to and including its last hyphen: "089

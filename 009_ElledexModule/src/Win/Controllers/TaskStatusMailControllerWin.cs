@@ -115,19 +115,19 @@ namespace Elledex.Module.Win.Controllers
         private void CreateStatusMail(ChoiceActionItem selectedChoiceItem, Guid[] entryOids)
         {
             // Any unknown item falls back to the assignee mail, so a mail type is always set.
-            MailType mailType = MailType.StatusMailUser;
+            MailType mailType = MailType.StatusMailToMitarbeiter;
             try
             {
                 if (selectedChoiceItem == CreateStatusMailUser)
-                    mailType = MailType.StatusMailUser;
+                    mailType = MailType.StatusMailToMitarbeiter;
                 else if (selectedChoiceItem == CreateStatusMailCreator)
-                    mailType = MailType.StatusMailCreator;
+                    mailType = MailType.StatusMailToErsteller;
                 else if (selectedChoiceItem == CreateStatusMailVerteilerIntern)
-                    mailType = MailType.StatusMailDistributionInternal;
+                    mailType = MailType.StatusMailToVerteilerIntern;
                 else if (selectedChoiceItem == CreateStatusMailVerteilerExtern)
-                    mailType = MailType.StatusMailDistributionExternal;
+                    mailType = MailType.StatusMailToVerteilerExtern;
                 else
-                    mailType = MailType.StatusMailUser;
+                    mailType = MailType.StatusMailToMitarbeiter;
             }
             catch
             {

@@ -5,6 +5,7 @@ using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.SystemModule;
 using Elledex.Extensions;
+using Elledex.Mapi;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.Controllers.BaseControllers;
 

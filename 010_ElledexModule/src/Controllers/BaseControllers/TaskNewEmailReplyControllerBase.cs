@@ -10,6 +10,7 @@ using DevExpress.ExpressApp.Xpo;
 using DevExpress.Persistent.Base;
 using DevExpress.Xpo;
 using Elledex.Extensions;
+using Elledex.Mapi;
 using Elledex.Module.BusinessObjects;
 
 namespace Elledex.Module.Controllers.BaseControllers

@@ -1124,10 +1124,10 @@ public sealed class EmailImportService : IEmailImportService
     private static readonly IReadOnlyDictionary<string, PhoneType> _phoneAliasMap =
         new Dictionary<string, PhoneType>
         {
-            { nameof(Contact.BusinessPhoneNumber), PhoneType.Phone1 },
-            { nameof(Contact.BusinessPhoneNumber2), PhoneType.Phone3 },
+            { nameof(Contact.BusinessPhoneNumber), PhoneType.Business },
+            { nameof(Contact.BusinessPhoneNumber2), PhoneType.Business2 },
             { nameof(Contact.MobilePhoneNumber), PhoneType.Mobile },
-            { nameof(Contact.HomePhoneNumber), PhoneType.Phone2 },
+            { nameof(Contact.HomePhoneNumber), PhoneType.HomePhone },
             { nameof(Contact.OtherPhoneNumber), PhoneType.Other },
             { nameof(Contact.FaxBusiness), PhoneType.FaxBusiness }
         };

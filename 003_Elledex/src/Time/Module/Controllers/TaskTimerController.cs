@@ -351,7 +351,7 @@ public class TaskTimerController: BusinessObjectDetailViewController<BusinessObj
             if (timer.IsNull())
             {
                 TimerAutoStart = LoadTimerSettings();
-                if (this.TimerAutoStart == true && CurrentObject.Status != TaskStatus.COMPLETED)
+                if (this.TimerAutoStart == true && CurrentObject.Status != TaskStatus.Completed)
                 {
                     this.TimerStart.DoExecute();
                 }
