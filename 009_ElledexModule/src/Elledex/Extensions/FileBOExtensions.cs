@@ -208,7 +208,7 @@ public static class FileBOExtensions
 
     public static IReadOnlyList<TaskEntry> CreateEmailTaskEntry(this FilePathOptions fpo, IObjectSpace os, Task task, MailItem mail, IMailFileSystem? fileSystem)
     {
-        var fs = fileSystem ?? RealMailFileSystem.Default;
+        var fs = fileSystem ?? SystemMailFileSystem.Instance;
         return CreateEmailTaskEntry(fpo, os, task, mail, new MailFileMover(fs));
     }
 

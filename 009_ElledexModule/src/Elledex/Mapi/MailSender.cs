@@ -512,8 +512,8 @@ namespace Elledex.Mapi
                                 proxy?.Dispose();
                             }
                             mwi.SaveFormat = result == DialogResult.Yes
-                                ? SaveFormatEncryptedMessage.UnencryptedMessage
-                                : SaveFormatEncryptedMessage.EncryptedMessage;
+                                ? SaveFormatEncryptedMessage.MsgPlaintext
+                                : SaveFormatEncryptedMessage.MsgEncrypted;
                         }
                     }
                     catch (Exception x)

@@ -168,7 +168,7 @@ public class TaskDropFileController : BusinessObjectListViewController<Task>
                 // Attachments are read only when the Alt modifier is pressed and allowed.
                 var mailsFromOL = await  mailSourceFactory.FromOutlookSelection().GetMailsAsync(
                         new MailReadOptions(
-                            IncludeAttachments: modifiers.AltPressedAndAllowed),
+                            extractAttachments: modifiers.AltPressedAndAllowed),
                         CancellationToken.None).ConfigureAwait(true);
 
                 mails = [.. mailsFromOL];

@@ -279,7 +279,7 @@ public sealed class EmailImportService : IEmailImportService
         ImportProfile? importProfile = null, CancellationToken cancellationToken = default)
     {
         var mails = await _mailSources.FromOutlookSelection()
-            .GetMailsAsync(new MailReadOptions(SkipDeleted: true, CleanupOutlookAfterRead: true));
+            .GetMailsAsync(new MailReadOptions(skipDeleted: true, cleanupOutlookAfterRead: true));
         return await ImportMarkedOLMailsAsync(mails, importProfile, cancellationToken);
     }
 
