@@ -1,3 +1,5 @@
+using DevExpress.Xpo;
+using Elledex.Xpo.Persistent;
 using System.Text.RegularExpressions;
 
 namespace Elledex.Module.BusinessObjects;

@@ -1,3 +1,6 @@
+using DevExpress.Xpo;
+using Elledex.Xpo.Persistent;
+
 namespace Elledex.Module.BusinessObjects;
 
 public class TicketSequence : ElledexBaseObjectGuid

@@ -1,5 +1,7 @@
 using DevExpress.ExpressApp.Utils;
 using DevExpress.Persistent.Base;
+using DevExpress.Xpo;
+using Elledex.Xpo.Persistent;
 
 namespace Elledex.Module.BusinessObjects;
 
