@@ -12,7 +12,7 @@ using Microsoft.VisualBasic.FileIO;
 
 namespace Elledex.Extensions
 {
-    static class BOExtensions
+    public static partial class BOExtensions
     {
         const string PräfixColorConditions = "Anlage:";
 
@@ -83,7 +83,7 @@ namespace Elledex.Extensions
 
             if (!mail.IsOutgoing)
             {
-                te.Direction = EntryDirection.Incomming;
+                te.Direction = EntryDirection.Incoming;
                 var senderContact = os.FirstOrDefault<Contact>(x=>x.Email1Address==mail.SenderEmailAddress);
                 var emailAddress = te.Contact?.Email1Address.IfEmpty(string.Empty);
                 // The sender replaces the chosen contact only when the sender address differs from
@@ -228,7 +228,7 @@ namespace Elledex.Extensions
             {
                 nTe.Contact = os.FirstOrDefault<Contact>(x => x.Oid == contactOid) ?? nTe.Task.Contact;
             }
-            nTe.Direction = EntryDirection.Incomming;
+            nTe.Direction = EntryDirection.Incoming;
             var doc = os.CreateObject<Document>();
             doc.FullName = destFileName;
             doc.FileName= Path.GetFileName(destFileName);

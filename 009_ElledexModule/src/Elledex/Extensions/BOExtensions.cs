@@ -52,7 +52,7 @@ using Contact = Elledex.Module.BusinessObjects.Contact;
 
 namespace Elledex.Extensions;
 
-internal static class BOExtensions
+public static partial class BOExtensions
 {
     /// <summary>
     /// Sends an automatic status mail to the assigned user, but only when someone else changed the

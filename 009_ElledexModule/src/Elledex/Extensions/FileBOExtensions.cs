@@ -115,9 +115,9 @@ public static class FileBOExtensions
 
         // Files from the import folder are incoming, all others outgoing
         if (fpo.TemplatePath.StartsWithInvariantCultureIgnoreCase(FileImportController.GetFileImportFolderPath()))
-            entry.Direction = EntryDirection.In;
+            entry.Direction = EntryDirection.Incoming;
         else
-            entry.Direction = EntryDirection.Out;
+            entry.Direction = EntryDirection.Outgoing;
 
         if (fpo.EntryUser != null)
         {
@@ -203,6 +203,34 @@ public static class FileBOExtensions
 
         var entry = task.CreateNewFileEntry(os, fpo);
         entry.FillFileEntry(os, fpo, filePath);
+        return entry;
+    }
+
+    /// <summary>
+    /// Adds an incoming document entry for a file that already lies at its final path; nothing is
+    /// copied or moved. The entry gets the task's contact, the file name (without extension) as
+    /// subject and the file's last write time as entry date.
+    /// </summary>
+    public static TaskEntry CreateDocumentTaskEntryIncomming(this Task task, IObjectSpace os, string filePath)
+    {
+        ArgumentNullException.ThrowIfNull(task);
+        ArgumentException.ThrowIfNullOrEmpty(filePath);
+
+        var osTask = os.GetObject(task);
+        var entry = os.CreateObject<TaskEntry>();
+        var file = os.CreateObject<Document>();
+        entry.File = file;
+        if (osTask.Contact != null)
+            entry.Contact = osTask.Contact;
+        entry.Direction = EntryDirection.Incoming;
+
+        file.FullName = filePath;
+        file.FileName = filePath.GetFileName();
+        file.Subject = Path.GetFileNameWithoutExtension(filePath).TrimToMaxLength(1000);
+        if (File.Exists(filePath))
+            entry.EntryDate = File.GetLastWriteTime(filePath);
+
+        osTask.Entries.Add(entry);
         return entry;
     }
 

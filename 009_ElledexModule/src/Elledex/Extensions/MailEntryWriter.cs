@@ -50,7 +50,7 @@ public static class MailEntryWriter
         if (taskEntry == null)
             taskEntry = task.CreateNewFileEntry(os, fpo);
 
-        taskEntry.Direction = mail.IsOutgoing ? EntryDirection.Out : EntryDirection.In;
+        taskEntry.Direction = mail.IsOutgoing ? EntryDirection.Outgoing : EntryDirection.Incoming;
 
         var email = os.CreateObject<Email>();
         taskEntry.File = email;

@@ -355,7 +355,7 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
         var obj = objectSpace.GetObject(CurrentObject);
         var tEntry = objectSpace.CreateObject<TaskEntry>();
         tEntry.Contact = objectSpace.GetObject(CurrentObject.Contact);
-        tEntry.Direction = EntryDirection.Both;
+        tEntry.Direction = EntryDirection.Intern;
         tEntry.Type = EntryType.Appointment;
         tEntry.Subject = olAppointmentItem.Subject;
         tEntry.EntryDate = olAppointmentItem.Start;

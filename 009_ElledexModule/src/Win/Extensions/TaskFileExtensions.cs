@@ -155,9 +155,9 @@ namespace Elledex.Module.Win.Extensions
                 // Case-insensitive prefix match: a file from the import folder counts as inbound,
                 // anything else as outbound.
                 if (fpo.TemplatePath.StartsWithInvariantCultureIgnoreCase(FileImportController.GetFileImportFolderPath()))
-                    newEntry.Direction = EntryDirection.Inbound;
+                    newEntry.Direction = EntryDirection.Incoming;
                 else
-                    newEntry.Direction = EntryDirection.Outbound;
+                    newEntry.Direction = EntryDirection.Outgoing;
 
                 os.GetObject<Task>(fpo.Task).Entries.Add(newEntry); // add to Task and save - move to OK/Accepted of dialog
             }

@@ -23,7 +23,7 @@ using XafExtensions;
 
 namespace Elledex.Extensions
 {
-    public static class BOExtensions
+    public static partial class BOExtensions
     {
         public static IEnumerable<Module.BusinessObjects.TaskEntry> AvailableFiles(this IEnumerable<Module.BusinessObjects.TaskEntry> obj)
         {

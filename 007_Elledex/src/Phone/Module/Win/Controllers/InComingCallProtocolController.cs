@@ -283,7 +283,7 @@ public class InComingCallProtocolController : MainWinWindowController
             // is stored and looked up.
             number = this.NormalizePhoneNumberFromGlobalConfig(number);
 
-            var phoneCall = await this.Application.CreatePhoneCallAndCommitAsync(number, EntryDirection.In, null);
+            var phoneCall = await this.Application.CreatePhoneCallAndCommitAsync(number, EntryDirection.Incoming, null);
             // A null result means no call record exists, so no toast is shown.
             if (phoneCall == null) return;                                  // nothing to show (number not created)
             string body;

@@ -50,7 +50,7 @@ public class PhoneCallViewController : CallControllerBaseWin<ObjectView, PhoneCa
                 // When the call has no contact, the parent task's contact is used, since nested
                 // tasks may have none.
                 var contact = this.CurrentObject.Contact ?? task.Contact;  //nested tasks has no contact; if no call-contact exists, we try main task contact
-                task.AddTaskEntryPhoneCall(iOs, contact, EntryDirection.Out);
+                task.AddTaskEntryPhoneCall(iOs, contact, EntryDirection.Outgoing);
                 iOs.CommitChanges();
             }
             // Refreshes the entries list so the newly committed outgoing entry is shown before
