@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Timers;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;

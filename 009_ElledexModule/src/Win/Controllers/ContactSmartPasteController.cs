@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using DevExpress.ExpressApp;
 using DevExpress.Persistent.Base;
 using Elledex.Module.BusinessObjects;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Config;
 
