@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.IO;
 using Elledex.Mail;
 using MsgReader.Outlook;

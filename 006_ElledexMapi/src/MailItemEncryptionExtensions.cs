@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Elledex.Mail;
 using MimeKit;
 using MsgReader.Outlook;

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using Elledex.Extensions;
 

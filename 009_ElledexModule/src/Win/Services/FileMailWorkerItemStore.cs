@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Elledex.Extensions;
 using Elledex.Mapi;
 

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Elledex.Extensions;
 
 namespace Elledex.Module.Win.Services;

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Elledex.Mapi;
 using NetOffice.OutlookApi;
 using NetOffice.OutlookApi.Enums;

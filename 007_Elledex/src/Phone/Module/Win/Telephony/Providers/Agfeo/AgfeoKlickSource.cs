@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+
 namespace Elledex.Phone.Module.Win.Telephony.Providers.Agfeo;
 
 /// <summary>

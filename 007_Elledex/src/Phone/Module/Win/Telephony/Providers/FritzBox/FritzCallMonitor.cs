@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Globalization;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;

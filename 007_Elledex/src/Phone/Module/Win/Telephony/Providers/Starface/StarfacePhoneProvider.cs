@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Net.Http;
 using DevExpress.ExpressApp;

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using CompuMaster.Extensions;
 
 using System.Globalization;

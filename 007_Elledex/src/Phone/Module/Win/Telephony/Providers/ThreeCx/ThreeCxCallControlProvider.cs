@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;

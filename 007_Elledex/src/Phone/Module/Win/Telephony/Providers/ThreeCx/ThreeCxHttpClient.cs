@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;

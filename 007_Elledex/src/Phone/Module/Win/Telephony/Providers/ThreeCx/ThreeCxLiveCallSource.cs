@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Text.Json;
 
 namespace Elledex.Phone.Module.Win.Telephony.Providers.ThreeCx;
