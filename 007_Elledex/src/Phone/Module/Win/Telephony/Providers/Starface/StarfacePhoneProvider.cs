@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Diagnostics;
 using System.Net.Http;
 using DevExpress.ExpressApp;
