@@ -1,9 +1,7 @@
-using EnumerableExtensions;
 using NetOffice.OutlookApi;
 using NetOffice.OutlookApi.Enums;
 using System.Text.RegularExpressions;
 using MsgReader.Outlook;
-using StringExtensions;
 
 namespace Elledex.Mapi
 {

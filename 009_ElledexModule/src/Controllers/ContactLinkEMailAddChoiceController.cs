@@ -2,13 +2,8 @@ using DevExpress.Persistent.Base;
 using DevExpress.Persistent.BaseImpl;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
-using Elledex.Module.BusinessObjects.Base;
 using Elledex.Module.BusinessObjects.Config;
-using Elledex.Module.BusinessObjects.DataSet;
-using Elledex.Module.BusinessObjects.Grid;
 using Elledex.Module.Controllers.BaseControllers;
-using Elledex.Module.Controllers.Import;
-using Elledex.Module.Win.Mapi;
 using MsgReader.Outlook;
 using Task = System.Threading.Tasks.Task;
 

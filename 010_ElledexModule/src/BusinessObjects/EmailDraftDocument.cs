@@ -7,7 +7,6 @@ using DevExpress.Xpo;
 using Elledex.Extensions;
 using Elledex.Module.Attributes;
 using Elledex.Module.BusinessObjects.BaseObjects;
-using Elledex.Module.Extensions;
 using Elledex.Module.Helpers;
 using System.Collections.Generic;
 using System.ComponentModel;

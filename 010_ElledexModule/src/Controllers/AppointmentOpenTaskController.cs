@@ -4,7 +4,6 @@ using DevExpress.ExpressApp.SystemModule;
 using DevExpress.Persistent.Base;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
-using Elledex.Module.BusinessObjects.CRM.Partners;
 using Elledex.Module.Controllers.BaseControllers;
 using System;
 

@@ -6,7 +6,6 @@ using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Parameters;
 using Elledex.Module.Controllers.BaseControllers;
 using Elledex.Module.Services;
-using Elledex.Service.Base;
 
 namespace Elledex.Module.Controllers;
 

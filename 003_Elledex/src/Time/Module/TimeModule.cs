@@ -9,7 +9,6 @@ using DevExpress.ExpressApp.SystemModule;
 using DevExpress.ExpressApp.Updating;
 using DevExpress.ExpressApp.Xpo;
 using Elledex.Module.BusinessObjects.Config;
-using Elledex.Time.Module.Reports;
 
 namespace Elledex.Time.Module;
 

@@ -1,6 +1,5 @@
 using DevExpress.Xpo;
 using Elledex.Module.BusinessObjects;
-using Elledex.Types.BO;
 using System.Linq;
 using System.Text.Json.Serialization;
 

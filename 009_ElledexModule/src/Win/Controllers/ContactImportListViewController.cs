@@ -5,7 +5,6 @@ using Elledex.Extensions;
 using Elledex.Mapi;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.Controllers.BaseControllers;
-using Elledex.Module.Extensions;
 using System;
 using System.Windows.Forms;
 

@@ -5,7 +5,6 @@ using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
-using Elledex.Document.Module.BusinessObjects;
 using Elledex.Module.Services;
 
 namespace Elledex.Module.Win.Controllers

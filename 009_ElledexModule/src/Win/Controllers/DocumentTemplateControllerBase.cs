@@ -10,7 +10,6 @@ using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.MasterData;
 using Elledex.Module.Controllers.BaseControllers;
-using Elledex.Module.DevX.Extenders;
 using Elledex.Module.Helpers;
 using Elledex.Module.Win.Extensions;
 using Elledex.Module.Win.Helpers;

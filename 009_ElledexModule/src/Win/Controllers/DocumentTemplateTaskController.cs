@@ -3,8 +3,6 @@ using DevExpress.ExpressApp;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.MasterData;
 using Elledex.Module.Controllers.BaseControllers;
-using Elledex.Module.DevX.Extenders;
-using Elledex.Module.Win.Dialog;
 
 namespace Elledex.Module.Win.Controllers
 {

@@ -10,7 +10,6 @@ using DevExpress.XtraScheduler;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.Controllers.BaseControllers;
-using Elledex.Module.Extensions;
 
 using Appointment = Elledex.Module.BusinessObjects.Appointment;
 

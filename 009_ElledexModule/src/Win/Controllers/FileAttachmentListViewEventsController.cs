@@ -10,7 +10,6 @@ using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.MasterData;
 using Elledex.Module.Controllers.BaseControllers;
 using Elledex.Module.Drop;
-using Elledex.Module.Extensions;
 using Elledex.Module.Win.Controllers.BaseControllers;
 using Elledex.Module.Win.Extensions;
 

@@ -10,7 +10,6 @@ using DevExpress.ExpressApp.Win.Templates.Navigation;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Drop;
-using Elledex.Module.Win.BusinessObjects;
 using Elledex.Module.Win.Drop;
 using Microsoft.VisualBasic.FileIO;
 using Elledex.Mail;

@@ -6,8 +6,6 @@ using DevExpress.Persistent.Base;
 using DevExpress.Xpo;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
-using Elledex.Module.BusinessObjects.Other;
-using Elledex.Module.Extensions;
 using Elledex.Module.Win.Controllers.BaseControllers;
 using Elledex.Module.Win.Extensions;
 

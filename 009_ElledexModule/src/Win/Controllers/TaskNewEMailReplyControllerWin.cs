@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.DC;
 using DevExpress.Persistent.Base;
-using Elledex.Controllers;
 using Elledex.Extensions;
 using Elledex.Mapi;
 using Elledex.Module.BusinessObjects;

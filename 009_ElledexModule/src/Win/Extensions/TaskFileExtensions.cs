@@ -5,7 +5,6 @@ using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Win.Controllers;
-using Elledex.Win.Views.Dialogs.Document;
 using Task = Elledex.Module.BusinessObjects.Task;
 
 namespace Elledex.Module.Win.Extensions

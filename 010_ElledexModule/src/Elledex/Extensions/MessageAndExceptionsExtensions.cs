@@ -3,7 +3,6 @@ using DevExpress.ExpressApp;
 using Elledex.Extensions;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using Elledex.Module.Core;
 using Npgsql;
 using System.Data.Common;
 using Microsoft.Data.SqlClient;

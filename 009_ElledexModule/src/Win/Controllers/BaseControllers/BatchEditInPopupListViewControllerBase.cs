@@ -29,16 +29,12 @@ using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraSplashScreen;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
-using Elledex.Module.BusinessObjects.Common;
 using DevExpress.Data.Filtering;
 using DevExpress.Xpo;
-using Elledex.BusinessObjects.MasterData;
 using Elledex.Module.BusinessObjects.MasterData;
 using Elledex.Module.Controllers;
 using Elledex.Module.Controllers.BaseControllers;
 using Elledex.Module.Win.Controllers;
-using Elledex.Module.Win.ToolboxControlWindows;
-using Elledex.Module.Win.Utils;
 using Elledex.Xpo.Persistent;
 
 namespace Elledex.Module.Win.Controllers.BaseControllers

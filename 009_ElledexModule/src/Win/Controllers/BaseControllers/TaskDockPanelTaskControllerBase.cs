@@ -2,9 +2,7 @@ using DevExpress.Data.Filtering;
 using DevExpress.ExpressApp;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.Controllers;
-using Elledex.Module.Extensions;
 using Elledex.Module.Model;
-using Elledex.Module.SystemModules;
 using Elledex.Module.Win.Controllers.DockPanels;
 using System.Linq;
 

@@ -9,10 +9,7 @@ using DevExpress.XtraRichEdit;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.Controllers;
-using Elledex.Module.Extensions;
-using Elledex.Module.SystemModules;
 using Elledex.Module.Win.Preview;
-using Elledex.Module.Win.StaticVariables;
 
 namespace Elledex.Module.Win.Controllers.BaseControllers {
     /// <summary>

@@ -1,10 +1,7 @@
 using DevExpress.ExpressApp.Actions;
-using Elledex.Module.Actions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Config;
-using Elledex.Module.BusinessObjects.NonPersistentBusinessObjects;
 using Elledex.Module.Controllers;
-using Elledex.Module.Extensions;
 using Elledex.Module.Win.Controllers.BaseControllers;
 
 namespace Elledex.Module.Win.Controllers.BaseControllers {

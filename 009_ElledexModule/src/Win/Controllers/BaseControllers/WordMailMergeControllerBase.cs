@@ -15,7 +15,6 @@ using Elledex.Module.BusinessObjects;
 using Elledex.Module.Controllers.BaseControllers;
 using Elledex.Module.Helpers;
 using Elledex.Module.Win.Extensions;
-using Elledex.Module.Win.Forms.Controls;
 using Elledex.Module.Win.Helpers;
 
 using NetOffice.WordApi;

@@ -4,7 +4,6 @@ using DevExpress.ExpressApp.Model.Core;
 using DevExpress.ExpressApp.Win.Utils;
 using DevExpress.Xpo;
 using Elledex.Extensions;
-using Elledex.Module.Extensions;
 using Elledex.Module.Win.Controllers.BaseControllers;
 using System.Linq.Expressions;
 

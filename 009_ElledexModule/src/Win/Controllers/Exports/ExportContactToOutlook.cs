@@ -3,8 +3,6 @@ using DevExpress.ExpressApp.DC;
 using DevExpress.Xpo;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
-using Elledex.Module.BusinessObjects.Appointments;
-using Elledex.Module.BusinessObjects.Settings;
 using NetOffice.OutlookApi;
 using NetOffice.OutlookApi.Enums;
 

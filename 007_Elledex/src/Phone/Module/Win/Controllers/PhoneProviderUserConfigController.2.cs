@@ -2,7 +2,6 @@ using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Controllers.BaseControllers;
-using static Elledex.Module.Win.Controllers.PhoneProviderController;
 namespace Elledex.Phone.Module.Win.Controllers;
 
 using Elledex.Extensions;

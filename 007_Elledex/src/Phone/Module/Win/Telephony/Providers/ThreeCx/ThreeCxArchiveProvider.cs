@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Linq;
-using Elledex.Phone.Telephony;
 
 namespace Elledex.Phone.Module.Win.Telephony.Providers.ThreeCx;
 
