@@ -16,14 +16,11 @@ using DevExpress.ExpressApp.ConditionalAppearance;
 using Elledex.Module.BusinessObjects.BaseObjects;
 using Elledex.Extensions;
 using Elledex.Mapi;
-using Elledex.Module.Extensions;
-using Elledex.Module.Updates;
 using System.IO.Compression;
 using Elledex.Module.Helpers;
 using System.Text.Json.Serialization;
 using System.Runtime.CompilerServices;
 using static Elledex.Module.BusinessObjects.EmailAttachment;
-using static Elledex.Module.BusinessObjects.TaskDialogOptions;
 
 namespace Elledex.Module.BusinessObjects
 {
