@@ -19,8 +19,6 @@ using DevExpress.XtraRichEdit;
 using DevExpress.XtraRichEdit.API.Native;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects.MasterData;
-using Elledex.Module.Mail;
-using SplashScreenHelper;
 
 namespace Elledex.Module.Controllers.BaseControllers;
 

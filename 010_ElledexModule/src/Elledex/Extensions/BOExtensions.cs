@@ -5,13 +5,8 @@ using DevExpress.ExpressApp.Security;
 using DevExpress.Persistent.Base;
 using DevExpress.Xpo;
 using Elledex.Module.BusinessObjects;
-using Elledex.Module.BusinessObjects.Communication;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.BusinessObjects.MasterData;
-using Elledex.Module.BusinessObjects.ObjectReports;
-using Elledex.Module.FileHelperCode;
-using Elledex.Module.Output;
-using Elledex.Xpo.Extensions;
 using Elledex.Xpo.Persistent;
 using Markdig;
 using System;
@@ -19,7 +14,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using XafExtensions;
 
 namespace Elledex.Extensions
 {
