@@ -5,7 +5,6 @@ using DevExpress.ExpressApp;
 using DevExpress.Xpo;
 using Elledex.Module.BusinessObjects;
 using Elledex.Mapi;
-using Elledex.Module.Extensions;
 
 namespace Elledex.Module.Win.Services {
     /// <summary>
