@@ -15,14 +15,12 @@ using System.IO;
 using DevExpress.ExpressApp.ConditionalAppearance;
 using Elledex.Module.BusinessObjects.BaseObjects;
 using Elledex.Extensions;
-using Elledex.Module.Extensions;
-using Elledex.Module.Updates;
+using Elledex.Mapi;
 using System.IO.Compression;
 using Elledex.Module.Helpers;
 using System.Text.Json.Serialization;
 using System.Runtime.CompilerServices;
 using static Elledex.Module.BusinessObjects.EmailAttachment;
-using static Elledex.Module.BusinessObjects.TaskDialogOptions;
 
 namespace Elledex.Module.BusinessObjects
 {

@@ -7,33 +7,13 @@ using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Xpo;
 using DevExpress.Persistent.BaseImpl;
 using DevExpress.Xpo;
-using Elledex.Folders;
-using Elledex.Guard;
-using Elledex.Helper.Auto;
-using Elledex.Intern.Helper;
 using Elledex.Mapi;
-using Elledex.Mapi.Word;
-using Elledex.Module.BOExtensions;
-using Elledex.Mail.Model;
 using Elledex.Mail;
 using Elledex.Module.BusinessObjects.Config;
-using Elledex.Module.BusinessObjects.QE;
-using Elledex.Module.BusinessObjects.Statistic;
 using Elledex.Module.BusinessObjects;
-using Elledex.Module.Controllers.QE.Helper;
-using Elledex.Module.Controllers.QE;
-using Elledex.Module.Helper.Result;
-using Elledex.Module.Helper;
-using Elledex.Module.Mail;
-using Elledex.Module.Types;
-using Elledex.Module.Win.Controllers.QE;
 using Elledex.Module.Win.Extensions;
-using Elledex.Module.Win.PropertyEditors;
 using Elledex.Module.Win.Services;
 using Elledex.Module.Win;
-using Elledex.Types.BO;
-using Elledex.Types.Report;
-using Elledex.Types;
 using Elledex.Xpo.Persistent;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -52,7 +32,7 @@ using Contact = Elledex.Module.BusinessObjects.Contact;
 
 namespace Elledex.Extensions;
 
-internal static class BOExtensions
+public static partial class BOExtensions
 {
     /// <summary>
     /// Sends an automatic status mail to the assigned user, but only when someone else changed the

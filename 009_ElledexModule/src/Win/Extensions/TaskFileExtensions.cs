@@ -5,7 +5,6 @@ using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Win.Controllers;
-using Elledex.Win.Views.Dialogs.Document;
 using Task = Elledex.Module.BusinessObjects.Task;
 
 namespace Elledex.Module.Win.Extensions
@@ -155,9 +154,9 @@ namespace Elledex.Module.Win.Extensions
                 // Case-insensitive prefix match: a file from the import folder counts as inbound,
                 // anything else as outbound.
                 if (fpo.TemplatePath.StartsWithInvariantCultureIgnoreCase(FileImportController.GetFileImportFolderPath()))
-                    newEntry.Direction = EntryDirection.Inbound;
+                    newEntry.Direction = EntryDirection.Incoming;
                 else
-                    newEntry.Direction = EntryDirection.Outbound;
+                    newEntry.Direction = EntryDirection.Outgoing;
 
                 os.GetObject<Task>(fpo.Task).Entries.Add(newEntry); // add to Task and save - move to OK/Accepted of dialog
             }

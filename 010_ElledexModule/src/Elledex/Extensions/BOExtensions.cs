@@ -5,13 +5,8 @@ using DevExpress.ExpressApp.Security;
 using DevExpress.Persistent.Base;
 using DevExpress.Xpo;
 using Elledex.Module.BusinessObjects;
-using Elledex.Module.BusinessObjects.Communication;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.BusinessObjects.MasterData;
-using Elledex.Module.BusinessObjects.ObjectReports;
-using Elledex.Module.FileHelperCode;
-using Elledex.Module.Output;
-using Elledex.Xpo.Extensions;
 using Elledex.Xpo.Persistent;
 using Markdig;
 using System;
@@ -19,11 +14,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using XafExtensions;
 
 namespace Elledex.Extensions
 {
-    public static class BOExtensions
+    public static partial class BOExtensions
     {
         public static IEnumerable<Module.BusinessObjects.TaskEntry> AvailableFiles(this IEnumerable<Module.BusinessObjects.TaskEntry> obj)
         {

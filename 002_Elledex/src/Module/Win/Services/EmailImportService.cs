@@ -279,7 +279,7 @@ public sealed class EmailImportService : IEmailImportService
         ImportProfile? importProfile = null, CancellationToken cancellationToken = default)
     {
         var mails = await _mailSources.FromOutlookSelection()
-            .GetMailsAsync(new MailReadOptions(SkipDeleted: true, CleanupOutlookAfterRead: true));
+            .GetMailsAsync(new MailReadOptions(skipDeleted: true, cleanupOutlookAfterRead: true));
         return await ImportMarkedOLMailsAsync(mails, importProfile, cancellationToken);
     }
 
@@ -1124,10 +1124,10 @@ public sealed class EmailImportService : IEmailImportService
     private static readonly IReadOnlyDictionary<string, PhoneType> _phoneAliasMap =
         new Dictionary<string, PhoneType>
         {
-            { nameof(Contact.BusinessPhoneNumber), PhoneType.Phone1 },
-            { nameof(Contact.BusinessPhoneNumber2), PhoneType.Phone3 },
+            { nameof(Contact.BusinessPhoneNumber), PhoneType.Business },
+            { nameof(Contact.BusinessPhoneNumber2), PhoneType.Business2 },
             { nameof(Contact.MobilePhoneNumber), PhoneType.Mobile },
-            { nameof(Contact.HomePhoneNumber), PhoneType.Phone2 },
+            { nameof(Contact.HomePhoneNumber), PhoneType.HomePhone },
             { nameof(Contact.OtherPhoneNumber), PhoneType.Other },
             { nameof(Contact.FaxBusiness), PhoneType.FaxBusiness }
         };

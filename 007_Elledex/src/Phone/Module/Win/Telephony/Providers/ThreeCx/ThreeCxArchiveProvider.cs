@@ -1,10 +1,10 @@
+using System.Threading.Tasks;
 using System.Globalization;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Linq;
-using Elledex.Phone.Telephony;
 
 namespace Elledex.Phone.Module.Win.Telephony.Providers.ThreeCx;
 
