@@ -24,10 +24,10 @@ namespace CompuMaster.PGK.Extensions
         public static bool IsNotEmptyOrWhiteSpace(this string value) => !string.IsNullOrWhiteSpace(value);
 
         /// <summary>The value, or the fallback when the value is null or empty.</summary>
-        public static string IfEmpty(this string value, string fallback) => string.IsNullOrEmpty(value) ? fallback : value;
+        public static string IfEmpty(this string value, string fallback = null) => string.IsNullOrEmpty(value) ? fallback : value;
 
         /// <summary>The value, or the fallback when the value is null, empty or white space.</summary>
-        public static string IfEmptyOrWhiteSpace(this string value, string fallback) => string.IsNullOrWhiteSpace(value) ? fallback : value;
+        public static string IfEmptyOrWhiteSpace(this string value, string fallback = null) => string.IsNullOrWhiteSpace(value) ? fallback : value;
 
         public static string DefaultIfNullOrEmpty(this string value, string defaultValue) => string.IsNullOrEmpty(value) ? defaultValue : value;
 
