@@ -118,6 +118,16 @@ namespace CompuMaster.PGK.Extensions
                 return string.Concat(sha1.ComputeHash(Encoding.UTF8.GetBytes(value ?? string.Empty)).Select(b => b.ToString("X2")));
         }
 
+        /// <summary>The text with its first letter in upper case ("street" gives "Street").</summary>
+        public static string ToUpperFirstLetter(this string value)
+            => string.IsNullOrEmpty(value) ? value : char.ToUpper(value[0], CultureInfo.CurrentCulture) + value.Substring(1);
+
+        /// <summary>True when the text is a number in the current culture (or the invariant one).</summary>
+        public static bool IsNumeric(this string value)
+            => !string.IsNullOrWhiteSpace(value)
+               && (double.TryParse(value, NumberStyles.Any, CultureInfo.CurrentCulture, out _)
+                   || double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out _));
+
         /// <summary>Removes leading reply/forward prefixes (RE:, AW:, FW:, FWD:, WG:, ...), also repeated ones.</summary>
         public static string RemoveEmailPrefix(this string value)
             => value == null ? null : Regex.Replace(value, @"^\s*((RE|AW|FW|FWD|WG|TR|SV|VS|Antw|Antwort|Fwd)\s*(\[\d+\])?\s*:\s*)+", string.Empty, RegexOptions.IgnoreCase);
@@ -134,6 +144,18 @@ namespace CompuMaster.PGK.Extensions
         public static bool EqualsAny<T>(this T value, params T[] values) => values != null && values.Any(v => EqualityComparer<T>.Default.Equals(value, v));
 
         public static bool EqualsNone<T>(this T value, params T[] values) => !EqualsAny(value, values);
+
+        /// <summary>True when the value equals one of the given values.</summary>
+        public static bool HasAnyValue<T>(this T value, params T[] values) => EqualsAny(value, values);
+
+        /// <summary>True when the object is an instance of the type (or derives from it).</summary>
+        public static bool IsOfType(this object obj, Type type) => obj != null && type != null && type.IsInstanceOfType(obj);
+
+        /// <summary>True when min &lt;= value &lt;= max.</summary>
+        public static bool IsBetween<T>(this T value, T min, T max) where T : IComparable<T>
+            => value.CompareTo(min) >= 0 && value.CompareTo(max) <= 0;
+
+        public static bool IsZero(this int value) => value == 0;
 
         /// <summary>The object cast to T, or converted when it is IConvertible.</summary>
         public static T To<T>(this object value)
