@@ -649,11 +649,7 @@ namespace NetOffice.OutlookApi
         public MAPIFolder CurrentFolder
         {
             get => _currentFolder ??= _session.GetDefaultFolder(OlDefaultFolders.olFolderInbox);
-            set
-            {
-                _currentFolder = value;
-                Selection.Clear();
-            }
+            set => _currentFolder = value;
         }
 
         public string Caption => CurrentFolder.Name + " - Outlook";
