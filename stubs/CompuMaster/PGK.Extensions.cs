@@ -122,6 +122,10 @@ namespace CompuMaster.PGK.Extensions
         public static string ToUpperFirstLetter(this string value)
             => string.IsNullOrEmpty(value) ? value : char.ToUpper(value[0], CultureInfo.CurrentCulture) + value.Substring(1);
 
+        /// <summary>A space before each upper-case letter that follows a lower-case letter or digit ("FirstName" gives "First Name").</summary>
+        public static string SpaceOnUpper(this string value)
+            => string.IsNullOrEmpty(value) ? value : Regex.Replace(value, @"(?<=[\p{Ll}\p{N}])(?=\p{Lu})", " ");
+
         /// <summary>True when the text is a number in the current culture (or the invariant one).</summary>
         public static bool IsNumeric(this string value)
             => !string.IsNullOrWhiteSpace(value)
@@ -148,8 +152,15 @@ namespace CompuMaster.PGK.Extensions
         /// <summary>True when the value equals one of the given values.</summary>
         public static bool HasAnyValue<T>(this T value, params T[] values) => EqualsAny(value, values);
 
-        /// <summary>True when the object is an instance of the type (or derives from it).</summary>
-        public static bool IsOfType(this object obj, Type type) => obj != null && type != null && type.IsInstanceOfType(obj);
+        /// <summary>True when the object's type is exactly the given type.</summary>
+        public static bool IsOfType(this object obj, Type type) => obj != null && obj.GetType() == type;
+
+        /// <summary>True when the object is of the given type or of a type deriving from (implementing) it.</summary>
+        public static bool IsOfTypeOrInherits(this object obj, Type type) => obj != null && type != null && type.IsInstanceOfType(obj);
+
+        /// <summary>True when the object exists and, if it has an IsDisposed property (controls, forms), is not disposed.</summary>
+        public static bool IsNotNullOrDisposed(this object obj)
+            => obj != null && !(obj.GetType().GetProperty("IsDisposed", BindingFlags.Public | BindingFlags.Instance)?.GetValue(obj) is bool disposed && disposed);
 
         /// <summary>True when min &lt;= value &lt;= max.</summary>
         public static bool IsBetween<T>(this T value, T min, T max) where T : IComparable<T>
