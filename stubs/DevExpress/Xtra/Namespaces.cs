@@ -18,12 +18,10 @@ namespace DevExpress.XtraGrid.Views.Layout { internal static class NamespaceMark
 namespace DevExpress.XtraLayout.Utils { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraReports.Native.Parameters { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraReports.Templates { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraReports.UI { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraRichEdit.Export { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraRichEdit.Import.OpenXml { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraRichEdit.Menu { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraRichEdit.Model { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraRichEdit.Services { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraScheduler.Native { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraScheduler.Xml { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraTab { internal static class NamespaceMarker { } }

@@ -267,6 +267,36 @@ namespace DevExpress.XtraBars.Ribbon
     }
 }
 
+namespace DevExpress.XtraBars.Navigation
+{
+    /// <summary>An element (group or item) of an accordion control.</summary>
+    public partial class AccordionControlElement
+    {
+        public string Text { get; set; }
+        public string Name { get; set; }
+        public object Tag { get; set; }
+        public bool Visible { get; set; } = true;
+        public bool Expanded { get; set; }
+        public ImageOptions ImageOptions { get; } = new ImageOptions();
+        public List<AccordionControlElement> Elements { get; } = new List<AccordionControlElement>();
+    }
+
+    /// <summary>The side navigation control (groups of items).</summary>
+    public partial class AccordionControl : Control
+    {
+        public List<AccordionControlElement> Elements { get; } = new List<AccordionControlElement>();
+        public AccordionControlElement SelectedElement { get; set; }
+
+        public event EventHandler SelectedElementChanged;
+
+        public void SelectElement(AccordionControlElement element)
+        {
+            SelectedElement = element;
+            SelectedElementChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
+
 namespace DevExpress.XtraBars.Docking
 {
     using DevExpress.XtraBars.Docking.Helpers;

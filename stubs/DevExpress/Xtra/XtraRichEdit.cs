@@ -494,3 +494,70 @@ namespace DevExpress.XtraRichEdit.SpellChecker
         public RichEditSpellCheckController(Control control) : base(control) { }
     }
 }
+
+namespace DevExpress.XtraEditors.Repository
+{
+    public partial class RepositoryItemRichTextEdit : RepositoryItem
+    {
+        public override string EditorTypeName => "RichTextEdit";
+
+        public DevExpress.XtraRichEdit.DocumentFormat DocumentFormat { get; set; } = DevExpress.XtraRichEdit.DocumentFormat.Rtf;
+        public int MaxHeight { get; set; }
+    }
+}
+
+namespace DevExpress.XtraEditors
+{
+    using DevExpress.XtraEditors.Repository;
+    using DevExpress.XtraRichEdit;
+    using DevExpress.XtraRichEdit.API.Native;
+
+    /// <summary>An in-place rich-text editor (used in grid cells): EditValue is the RTF (or text) of an inner RichEditControl.</summary>
+    public partial class RichTextEdit : BaseEdit
+    {
+        private readonly RichEditControl innerControl;
+        private bool syncing;
+
+        public RichTextEdit()
+        {
+            innerControl = new RichEditControl { Dock = DockStyle.Fill };
+            Controls.Add(innerControl);
+            innerControl.Document.ContentChanged += (s, e) =>
+            {
+                if (syncing) return;
+                syncing = true;
+                try { EditValue = Properties.DocumentFormat == DocumentFormat.PlainText ? innerControl.Text : innerControl.RtfText; }
+                finally { syncing = false; }
+            };
+        }
+
+        public new RepositoryItemRichTextEdit Properties => (RepositoryItemRichTextEdit)base.Properties;
+
+        protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemRichTextEdit();
+
+        public override string EditorTypeName => "RichTextEdit";
+
+        /// <summary>Whether the editor wants the focus when it is shown.</summary>
+        public bool IsNeedFocus { get; set; } = true;
+
+        protected override void OnEditValueChanged()
+        {
+            if (!syncing)
+            {
+                syncing = true;
+                try
+                {
+                    string value = EditValue as string ?? string.Empty;
+                    if (value.StartsWith(@"{\rtf", StringComparison.Ordinal)) innerControl.RtfText = value;
+                    else innerControl.Text = value;
+                }
+                finally { syncing = false; }
+            }
+            base.OnEditValueChanged();
+        }
+
+        public void DeselectAll() => innerControl.Document.CaretPosition = innerControl.Document.Range.End;
+
+        public override void SelectAll() => innerControl.SelectAll();
+    }
+}

@@ -74,6 +74,13 @@ namespace DevExpress.XtraSplashScreen
 
     public enum SplashFormStartPosition { Default, Manual }
 
+    /// <summary>The handle of an overlay form shown over a control (returned when an overlay starts, passed back to close it).</summary>
+    public partial interface IOverlaySplashScreenHandle
+    {
+        bool IsActive { get; }
+        void Close();
+    }
+
     public enum FluentLoadingIndicatorType { Dots, Ring, DoubleCircle, Line }
 
     public enum FluentSplashScreenCommand { UpdateOptions, SubscribeToCustomDrawEvent }
