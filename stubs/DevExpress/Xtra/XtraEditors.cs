@@ -735,12 +735,7 @@ namespace DevExpress.XtraEditors.Controls
     {
         private int updateCount;
 
-        public void AddRange(ICollection items)
-        {
-            foreach (var i in items) Add(i);
-        }
-
-        public void AddRange(IEnumerable<object> items)
+        public void AddRange(IEnumerable items)
         {
             foreach (var i in items) Add(i);
         }
