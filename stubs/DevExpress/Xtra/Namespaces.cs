@@ -8,7 +8,6 @@ namespace DevExpress.RichEdit.Export.OpenXml { internal static class NamespaceMa
 namespace DevExpress.Utils.CommonDialogs { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Design { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Drawing { internal static class NamespaceMarker { } }
-namespace DevExpress.Utils.Extensions { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Html { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Html.Internal { internal static class NamespaceMarker { } }
 namespace DevExpress.Utils.Serializing { internal static class NamespaceMarker { } }
