@@ -438,7 +438,7 @@ namespace DevExpress.XtraBars.Docking
             if (!closing.Cancel) Visibility = DockVisibility.Hidden;
         }
 
-        public void Show() => Visibility = DockVisibility.Visible;
+        public new void Show() => Visibility = DockVisibility.Visible;
     }
 
     public partial class DockingOptions

@@ -82,7 +82,7 @@ namespace DevExpress.XtraEditors
 
         private LabelAutoSizeMode autoSizeMode = LabelAutoSizeMode.Default;
 
-        public new LabelAutoSizeMode AutoSizeMode
+        public LabelAutoSizeMode AutoSizeMode
         {
             get => autoSizeMode;
             set
@@ -96,7 +96,7 @@ namespace DevExpress.XtraEditors
     public partial class PanelControl : Panel
     {
         public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public BorderStyles BorderStyle { get; set; }
+        public new BorderStyles BorderStyle { get; set; }
     }
 
     public partial class GroupControl : PanelControl
@@ -495,38 +495,67 @@ namespace DevExpress.XtraEditors
         }
     }
 
-    /// <summary>A list of check boxes.</summary>
+    /// <summary>A list of check boxes; Items is kept in step with the underlying Windows Forms list.</summary>
     public partial class CheckedListBoxControl : CheckedListBox
     {
+        private bool syncing;
+
         public CheckedListBoxControl()
         {
+            Items = new CheckedListBoxItemCollection();
+            Items.Changed += (s, e) => SyncItems();
             base.ItemCheck += (s, e) =>
             {
+                if (syncing) return;
                 if (e.Index >= 0 && e.Index < Items.Count) Items[e.Index].CheckState = e.NewValue;
                 ItemCheck?.Invoke(this, new DevExpress.XtraEditors.Controls.ItemCheckEventArgs(e.Index, e.NewValue));
             };
         }
 
-        public new CheckedListBoxItemCollection Items { get; } = new CheckedListBoxItemCollection();
+        public new CheckedListBoxItemCollection Items { get; }
         public ToolTipController ToolTipController { get; set; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
 
         public new event DevExpress.XtraEditors.Controls.ItemCheckEventHandler ItemCheck;
 
-        /// <summary>Copies Items into the underlying list (call after changing Items).</summary>
-        public void RefreshItems()
+        /// <summary>Copies Items (text and check state) into the underlying list.</summary>
+        protected internal void SyncItems()
         {
-            base.Items.Clear();
-            foreach (var item in Items) base.Items.Add(item, item.CheckState);
+            syncing = true;
+            try
+            {
+                BeginUpdate();
+                base.Items.Clear();
+                foreach (var item in Items) base.Items.Add(item, item.CheckState);
+                EndUpdate();
+            }
+            finally { syncing = false; }
         }
 
-        public int IndexFromPoint(Point p) => base.IndexFromPoint(p);
+        public new void SetItemChecked(int index, bool value) => SetItemCheckState(index, value ? CheckState.Checked : CheckState.Unchecked);
+
+        public new void SetItemCheckState(int index, CheckState state)
+        {
+            if (index < 0 || index >= Items.Count) return;
+            Items[index].CheckState = state;
+            if (index < base.Items.Count) base.SetItemCheckState(index, state);
+        }
+
+        public new bool GetItemChecked(int index) => index >= 0 && index < Items.Count && Items[index].CheckState == CheckState.Checked;
+
+        public new CheckState GetItemCheckState(int index) => index >= 0 && index < Items.Count ? Items[index].CheckState : CheckState.Unchecked;
 
         public object GetItem(int index) => index >= 0 && index < Items.Count ? Items[index] : null;
 
-        public void CheckAll() { foreach (var i in Items) i.CheckState = CheckState.Checked; RefreshItems(); }
+        public void CheckAll()
+        {
+            for (int i = 0; i < Items.Count; i++) SetItemChecked(i, true);
+        }
 
-        public void UnCheckAll() { foreach (var i in Items) i.CheckState = CheckState.Unchecked; RefreshItems(); }
+        public void UnCheckAll()
+        {
+            for (int i = 0; i < Items.Count; i++) SetItemChecked(i, false);
+        }
     }
 
     /// <summary>Arguments of the message box that XtraMessageBox.Show(args) displays.</summary>
@@ -789,6 +818,38 @@ namespace DevExpress.XtraEditors.Controls
     {
         private int updateCount;
 
+        /// <summary>Raised after the items changed (not while updating; once at EndUpdate).</summary>
+        public event EventHandler Changed;
+
+        private void OnChanged()
+        {
+            if (updateCount == 0) Changed?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected override void InsertItem(int index, CheckedListBoxItem item)
+        {
+            base.InsertItem(index, item);
+            OnChanged();
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            base.RemoveItem(index);
+            OnChanged();
+        }
+
+        protected override void SetItem(int index, CheckedListBoxItem item)
+        {
+            base.SetItem(index, item);
+            OnChanged();
+        }
+
+        protected override void ClearItems()
+        {
+            base.ClearItems();
+            OnChanged();
+        }
+
         public CheckedListBoxItem Add(object value)
         {
             var item = value as CheckedListBoxItem ?? new CheckedListBoxItem(value);
@@ -826,7 +887,11 @@ namespace DevExpress.XtraEditors.Controls
 
         public void BeginUpdate() => updateCount++;
 
-        public void EndUpdate() { if (updateCount > 0) updateCount--; }
+        public void EndUpdate()
+        {
+            if (updateCount > 0) updateCount--;
+            OnChanged();
+        }
     }
 
     public delegate void ItemCheckEventHandler(object sender, ItemCheckEventArgs e);

@@ -459,7 +459,7 @@ namespace DevExpress.XtraScheduler.UI
                 foreach (var resource in resources)
                     Items.Add(new CheckedListBoxItem(new ResourceCheckedListBoxItem(resource), resource.Caption, resource.Visible ? System.Windows.Forms.CheckState.Checked : System.Windows.Forms.CheckState.Unchecked));
             }
-            RefreshItems();
+            SyncItems();
         }
     }
 }
