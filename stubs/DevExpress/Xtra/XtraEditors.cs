@@ -306,6 +306,42 @@ namespace DevExpress.XtraEditors
 
         public event ButtonPressedEventHandler ButtonClick;
 
+        /// <summary>Shows one small button at the right edge for each visible editor button.</summary>
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            foreach (var editorButton in Properties.Buttons.Where(b => b.Visible).Reverse())
+            {
+                var button = new Button
+                {
+                    Dock = DockStyle.Right,
+                    Width = editorButton.Width > 0 ? editorButton.Width : Math.Max(18, Height),
+                    Text = editorButton.Caption ?? ButtonText(editorButton.Kind),
+                    Image = editorButton.ImageOptions.Image,
+                    Enabled = editorButton.Enabled,
+                    FlatStyle = FlatStyle.Flat,
+                    TabStop = false,
+                };
+                button.FlatAppearance.BorderSize = 0;
+                button.Click += (s, args) => PerformClick(editorButton);
+                Controls.Add(button);
+            }
+            MaskBox.ReadOnly = Properties.ReadOnly || Properties.TextEditStyle != TextEditStyles.Standard;
+        }
+
+        private static string ButtonText(ButtonPredefines kind) => kind switch
+        {
+            ButtonPredefines.Ellipsis => "…",
+            ButtonPredefines.Combo or ButtonPredefines.DropDown or ButtonPredefines.Down => "▾",
+            ButtonPredefines.Up => "▴",
+            ButtonPredefines.Plus => "+",
+            ButtonPredefines.Minus => "-",
+            ButtonPredefines.Close or ButtonPredefines.Delete or ButtonPredefines.Clear => "×",
+            ButtonPredefines.OK => "OK",
+            ButtonPredefines.Search => "?",
+            _ => string.Empty,
+        };
+
         /// <summary>Raises ButtonClick for the given button, as clicking it does.</summary>
         public void PerformClick(EditorButton button)
         {
@@ -336,6 +372,18 @@ namespace DevExpress.XtraEditors
         public event CloseUpEventHandler CloseUp;
 
         Control IPopupControl.PopupWindow => GetPopupEditForm();
+
+        /// <summary>The drop-down button opens or closes the popup.</summary>
+        public PopupBaseEdit()
+        {
+            ButtonClick += (s, e) =>
+            {
+                if (e.Button == null || e.Button.Kind == ButtonPredefines.Combo || e.Button.Kind == ButtonPredefines.DropDown)
+                {
+                    if (IsPopupOpen) ClosePopup(); else ShowPopup();
+                }
+            };
+        }
 
         /// <summary>The drop-down window; created on first use.</summary>
         public PopupBaseForm GetPopupEditForm() => popupForm ??= CreatePopupForm();
@@ -1180,7 +1228,14 @@ namespace DevExpress.XtraEditors.Popup
         {
             ListBox = new PopupListBox { Dock = DockStyle.Fill };
             Controls.Add(ListBox);
-            ListBox.Items.AddRange(ownerEdit.Properties.Items.ToArray());
+            Size = new Size(Math.Max(ownerEdit.Width, 120), ListBox.ItemHeight * Math.Max(1, Math.Min(ownerEdit.Properties.DropDownRows, Math.Max(1, ownerEdit.Properties.Items.Count))) + 4);
+            VisibleChanged += (s, e) =>
+            {
+                if (!Visible) return;
+                ListBox.Items.Clear();
+                ListBox.Items.AddRange(ownerEdit.Properties.Items.ToArray());
+                ListBox.SelectedIndex = ownerEdit.SelectedIndex;
+            };
             ListBox.Click += (s, e) =>
             {
                 if (ListBox.SelectedIndex >= 0) ownerEdit.SelectedIndex = ListBox.SelectedIndex;
@@ -1199,8 +1254,12 @@ namespace DevExpress.XtraEditors.Popup
             Calendar = new CalendarControl { Dock = DockStyle.Fill };
             if (ownerEdit.EditValue is DateTime d) Calendar.DateTime = d;
             Controls.Add(Calendar);
+            ClientSize = Calendar.Size;
+            Calendar.ShowWeekNumbers = ownerEdit.Properties.ShowWeekNumbers;
             Calendar.DateTimeCommit += (s, e) =>
             {
+                // Dates that DisableCalendarDate handlers block cannot be picked.
+                if (ownerEdit.Properties.IsDateDisabled(ownerEdit, Calendar.DateTime, DateEditCalendarViewType.MonthInfo)) return;
                 ownerEdit.EditValue = Calendar.DateTime;
                 ownerEdit.ClosePopup();
             };
