@@ -75,7 +75,7 @@ namespace DevExpress.XtraSplashScreen
     public enum SplashFormStartPosition { Default, Manual }
 
     /// <summary>The handle of an overlay form shown over a control (returned when an overlay starts, passed back to close it).</summary>
-    public partial interface IOverlaySplashScreenHandle
+    public partial interface IOverlaySplashScreenHandle : IDisposable
     {
         bool IsActive { get; }
         void Close();
