@@ -14,7 +14,6 @@ namespace DevExpress.Utils.Serializing { internal static class NamespaceMarker {
 namespace DevExpress.XtraExport.Implementation { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraGrid.Editors { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraGrid.Views.Layout { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraLayout.Utils { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraReports.Native.Parameters { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraReports.Templates { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraRichEdit.Export { internal static class NamespaceMarker { } }
@@ -23,4 +22,3 @@ namespace DevExpress.XtraRichEdit.Menu { internal static class NamespaceMarker {
 namespace DevExpress.XtraRichEdit.Model { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraRichEdit.Services { internal static class NamespaceMarker { } }
 namespace DevExpress.XtraScheduler.Native { internal static class NamespaceMarker { } }
-namespace DevExpress.XtraTab { internal static class NamespaceMarker { } }
