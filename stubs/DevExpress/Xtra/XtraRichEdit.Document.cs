@@ -631,7 +631,7 @@ namespace DevExpress.XtraRichEdit
             switch (format)
             {
                 case DocumentFormat.Rtf:
-                    document.RtfText = Encoding.Default.GetString(data);
+                    document.RtfText = Encoding.GetEncoding(28591).GetString(data);
                     break;
                 case DocumentFormat.Html:
                 case DocumentFormat.Mht:
@@ -657,7 +657,7 @@ namespace DevExpress.XtraRichEdit
             switch (format)
             {
                 case DocumentFormat.Rtf:
-                    data = Encoding.Default.GetBytes(document.RtfText);
+                    data = Encoding.GetEncoding(28591).GetBytes(document.RtfText);
                     break;
                 case DocumentFormat.Html:
                 case DocumentFormat.Mht:
@@ -697,7 +697,7 @@ namespace DevExpress.XtraRichEdit
                 {
                     if (el.Name == w + "t") sb.Append(el.Value);
                     else if (el.Name == w + "tab") sb.Append('\t');
-                    else if (el.Name == w + "br") sb.Append('\n');
+                    else if (el.Name == w + "br") sb.Append((string)el.Attribute(w + "type") == "page" ? '\f' : '\n');
                     else if (el.Name == w + "instrText") sb.Append('{').Append(el.Value.Trim()).Append('}');
                 }
                 return sb.ToString();
@@ -719,7 +719,18 @@ namespace DevExpress.XtraRichEdit
                 Add("_rels/.rels", "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>");
                 var body = new StringBuilder();
                 foreach (var line in (text ?? string.Empty).Replace("\r\n", "\n").Split('\n'))
-                    body.Append("<w:p><w:r><w:t xml:space=\"preserve\">").Append(System.Security.SecurityElement.Escape(line)).Append("</w:t></w:r></w:p>");
+                {
+                    // A form feed (record separator of mail merges) becomes a page break.
+                    var parts = line.Split('\f');
+                    body.Append("<w:p>");
+                    for (int i = 0; i < parts.Length; i++)
+                    {
+                        if (i > 0) body.Append("<w:r><w:br w:type=\"page\"/></w:r>");
+                        string clean = new string(parts[i].Where(c => c == '\t' || c >= ' ').ToArray());
+                        if (clean.Length > 0) body.Append("<w:r><w:t xml:space=\"preserve\">").Append(System.Security.SecurityElement.Escape(clean)).Append("</w:t></w:r>");
+                    }
+                    body.Append("</w:p>");
+                }
                 Add("word/document.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><w:document xmlns:w=\"" + WordNs + "\"><w:body>" + body + "</w:body></w:document>");
             }
             return ms.ToArray();
@@ -729,6 +740,15 @@ namespace DevExpress.XtraRichEdit
     /// <summary>Conversion between plain text and RTF (text only; formatting is not interpreted).</summary>
     internal static class RtfConverter
     {
+        /// <summary>The code page of \'xx escapes (Windows-1252, as written by Word for Western European text).</summary>
+        internal static readonly Encoding AnsiEncoding = GetAnsiEncoding();
+
+        private static Encoding GetAnsiEncoding()
+        {
+            try { return Encoding.GetEncoding(1252); }
+            catch (Exception) { return Encoding.GetEncoding(28591); }
+        }
+
         public static string FromPlainText(string text, CharacterProperties font)
         {
             var sb = new StringBuilder();
@@ -788,7 +808,7 @@ namespace DevExpress.XtraRichEdit
                         if (i + 3 < rtf.Length && !skip && pendingSkip == 0)
                         {
                             int code = Convert.ToInt32(rtf.Substring(i + 2, 2), 16);
-                            sb.Append(Encoding.Default.GetString(new[] { (byte)code }));
+                            sb.Append(AnsiEncoding.GetString(new[] { (byte)code }));
                         }
                         else if (pendingSkip > 0) pendingSkip--;
                         i += 3;
