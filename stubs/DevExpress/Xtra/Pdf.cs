@@ -47,7 +47,7 @@ namespace DevExpress.Pdf
 
 namespace DevExpress.Pdf.Native
 {
-    internal static class NamespaceMarker { }
+    internal static partial class NamespaceMarker { }
 }
 
 namespace DevExpress.XtraPdfViewer
