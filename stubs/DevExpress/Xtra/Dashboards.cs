@@ -148,7 +148,6 @@ namespace DevExpress.DashboardWin
         public bool AsyncMode { get; set; }
 
         public event DashboardItemMouseActionEventHandler DashboardItemDoubleClick;
-        public event DashboardItemMouseActionEventHandler DashboardItemClick;
         public event DashboardItemControlUpdatedEventHandler DashboardItemControlUpdated;
         public event DashboardConnectionErrorEventHandler ConnectionError;
         public event DataLoadingErrorEventHandler DataLoadingError;
@@ -166,6 +165,5 @@ namespace DevExpress.DashboardWin
                 DashboardItemControlUpdated?.Invoke(this, new DashboardItemControlEventArgs(item.ComponentName, null));
         }
 
-        public void RaiseDashboardItemDoubleClick(DashboardItemMouseActionEventArgs e) => DashboardItemDoubleClick?.Invoke(this, e);
     }
 }

@@ -15,7 +15,6 @@ namespace DevExpress.Dialogs.Core.Items
         public string Path { get; }
         public string Name => System.IO.Path.GetFileName(Path);
         public string Extension => System.IO.Path.GetExtension(Path);
-        public bool IsFolder => Directory.Exists(Path);
     }
 }
 

@@ -70,7 +70,6 @@ namespace DevExpress.XtraPdfViewer
         public PdfNavigationPaneVisibility NavigationPaneInitialVisibility { get; set; }
         public PdfZoomMode ZoomMode { get; set; }
         public float ZoomFactor { get; set; } = 100f;
-        public bool IsDocumentOpened => document.Length > 0;
 
         public void LoadDocument(Stream stream)
         {

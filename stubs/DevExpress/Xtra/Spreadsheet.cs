@@ -21,10 +21,7 @@ namespace DevExpress.Spreadsheet
 
         public object Value { get; }
         public bool IsEmpty => Value == null || (Value is string s && s.Length == 0);
-        public bool IsText => Value is string;
         public bool IsNumeric => Value is double;
-        public string TextValue => Value as string;
-        public double NumericValue => Value is double d ? d : 0d;
 
         public static implicit operator CellValue(string value) => new CellValue(value);
         public static implicit operator CellValue(double value) => new CellValue(value);

@@ -15,10 +15,6 @@ namespace DevExpress.Utils
 
     public enum Trimming { Default, None, Character, Word, EllipsisCharacter, EllipsisWord, EllipsisPath }
 
-    public enum HorzAlignment { Default, Near, Center, Far }
-
-    public enum VertAlignment { Default, Top, Center, Bottom }
-
     public enum FormatType { None, Numeric, DateTime, Custom }
 
     public enum ToolTipType { Default, Standard, SuperTip, Flyout }
@@ -30,8 +26,6 @@ namespace DevExpress.Utils
     {
         public WordWrap WordWrap { get; set; }
         public Trimming Trimming { get; set; }
-        public HorzAlignment HAlignment { get; set; }
-        public VertAlignment VAlignment { get; set; }
     }
 
     /// <summary>Colors, font and text options that a control or an element is drawn with.</summary>
@@ -81,9 +75,6 @@ namespace DevExpress.Utils
 
     public partial class AppearanceOptions
     {
-        public bool UseBackColor { get; set; }
-        public bool UseForeColor { get; set; }
-        public bool UseFont { get; set; }
         public bool UseTextOptions { get; set; }
     }
 
@@ -134,8 +125,6 @@ namespace DevExpress.Utils
     }
 
     public partial class ToolTipTitleItem : ToolTipItem { }
-
-    public partial class ToolTipSeparatorItem : ToolTipItem { }
 
     /// <summary>A tooltip made of title and text items.</summary>
     public partial class ToolTipItemCollection : List<ToolTipItem>
@@ -192,7 +181,6 @@ namespace DevExpress.Utils
         public string Text { get; set; }
         public string Title { get; set; }
         public SuperToolTip SuperTip { get; set; }
-        public ToolTipIconType IconType { get; set; }
         public ToolTipType ToolTipType { get; set; }
     }
 
@@ -254,9 +242,7 @@ namespace DevExpress.Utils
 
         public void SetToolTip(Control control, string text) => toolTip.SetToolTip(control, text);
 
-        public void ShowHint(string text, Control control, Point location) => toolTip.Show(text, control, location);
 
-        public void HideHint() { }
 
         protected override void Dispose(bool disposing)
         {
@@ -271,7 +257,6 @@ namespace DevExpress.Utils
         public DXMouseEventArgs(MouseButtons buttons, int clicks, int x, int y, int delta) : base(buttons, clicks, x, y, delta) { }
 
         public bool Handled { get; set; }
-        public bool IsHMouseWheel { get; set; }
 
         public static DXMouseEventArgs GetMouseArgs(EventArgs e)
         {

@@ -98,7 +98,6 @@ namespace DevExpress.XtraBars
     {
         public RepositoryItem Edit { get; set; }
         public object EditValue { get; set; }
-        public int EditWidth { get; set; }
     }
 
     public partial class BarItems : Collection<BarItem>
@@ -118,7 +117,6 @@ namespace DevExpress.XtraBars
     {
         private bool visible = true;
 
-        public string BarName { get; set; }
         public string Text { get; set; }
 
         public bool Visible
@@ -195,7 +193,6 @@ namespace DevExpress.XtraBars
             strip.Show(screenPoint);
         }
 
-        public void HidePopup() => strip?.Close();
 
         protected override void Dispose(bool disposing)
         {
@@ -333,8 +330,6 @@ namespace DevExpress.XtraBars.Docking
         public DockPanel Panel { get; }
     }
 
-    public delegate void DockPanelEventHandler(object sender, DockPanelEventArgs e);
-
     public partial class DockPanelEventArgs : EventArgs
     {
         public DockPanelEventArgs(DockPanel panel) { Panel = panel; }
@@ -463,7 +458,6 @@ namespace DevExpress.XtraBars.Docking
 
         public ContainerControl Form { get; set; }
         public List<DockPanel> Panels { get; } = new List<DockPanel>();
-        public List<DockPanel> RootPanels => Panels.Where(p => p.ParentPanel == null).ToList();
         public DockingOptions DockingOptions { get; } = new DockingOptions();
         public DockManagerSerializationOptions SerializationOptions { get; } = new DockManagerSerializationOptions();
 
@@ -540,7 +534,6 @@ namespace DevExpress.XtraBars.Docking2010
         public DocumentManager(IContainer container) : this() { container?.Add(this); }
 
         public ContainerControl ContainerControl { get; set; }
-        public Form MdiParent { get; set; }
         public bool IsDisposing { get; private set; }
 
         public BaseView View
@@ -595,7 +588,6 @@ namespace DevExpress.XtraBars.Docking2010.Views
         public Form Form => Control as Form;
         public string Caption { get; set; }
         public bool IsActive { get; internal set; }
-        public bool IsFloating { get; set; }
     }
 
     public partial class BaseDocumentCollection : Collection<BaseDocument> { }
@@ -733,8 +725,6 @@ namespace DevExpress.XtraBars.ToastNotifications
 {
     public enum ToastNotificationTemplate { Text01, Text02, Text03, Text04, ImageAndText01, ImageAndText02, ImageAndText03, ImageAndText04, Generic }
 
-    public enum ToastNotificationSound { Default, NoSound, IM, Mail, Reminder, SMS }
-
     public enum ToastNotificationDuration { Default, Long }
 
     public partial interface IToastNotificationProperties
@@ -768,7 +758,6 @@ namespace DevExpress.XtraBars.ToastNotifications
         public string Body { get; set; }
         public string Body2 { get; set; }
         public ToastNotificationTemplate Template { get; set; }
-        public ToastNotificationSound Sound { get; set; }
         public ToastNotificationDuration Duration { get; set; }
     }
 
@@ -798,7 +787,6 @@ namespace DevExpress.XtraBars.ToastNotifications
 
         public event ToastNotificationEventHandler Activated;
         public event ToastNotificationEventHandler Hidden;
-        public event ToastNotificationEventHandler UserCancelled;
 
         public void ShowNotification(string notificationId) => ShowNotification(Notifications.FirstOrDefault(n => Equals(Convert.ToString(n.ID), notificationId)));
 

@@ -32,7 +32,6 @@ namespace DevExpress.XtraEditors
 
         public static void SetPerMonitorDpiAware() { PerMonitorDpiAware = true; }
 
-        public static void SetDPIAware() { }
 
         public static void LoadApplicationSettings() { ApplicationSettingsLoaded = true; }
     }
@@ -50,10 +49,7 @@ namespace DevExpress.XtraEditors
     {
         public FormIconOptions IconOptions { get; } = new FormIconOptions();
         public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public bool ShowMdiChildCaptionInParentTitle { get; set; }
     }
-
-    public partial class XtraUserControl : UserControl { }
 
     /// <summary>Base of the DevExpress controls: a Windows Forms control with tooltip settings.</summary>
     public partial class BaseControl : Control
@@ -61,12 +57,6 @@ namespace DevExpress.XtraEditors
         public ToolTipController ToolTipController { get; set; }
         public SuperToolTip SuperTip { get; set; }
         public string ToolTip { get; set; }
-    }
-
-    public partial class BaseStyleControl : BaseControl
-    {
-        public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public BorderStyles BorderStyle { get; set; }
     }
 
     /// <summary>A label; AllowHtmlString lets the text carry simple HTML tags.</summary>
@@ -99,11 +89,6 @@ namespace DevExpress.XtraEditors
         public new BorderStyles BorderStyle { get; set; }
     }
 
-    public partial class GroupControl : PanelControl
-    {
-        public override string Text { get; set; }
-    }
-
     public partial class SimpleButton : Button
     {
         public AppearanceObject Appearance { get; } = new AppearanceObject();
@@ -112,8 +97,6 @@ namespace DevExpress.XtraEditors
     }
 
     public partial class SplitterControl : Splitter { }
-
-    public partial class SplitContainerControl : SplitContainer { }
 
     public partial class VScrollBar : System.Windows.Forms.VScrollBar { }
 
@@ -178,8 +161,6 @@ namespace DevExpress.XtraEditors
 
         public bool IsModified { get; set; }
         public bool ReadOnly { get => Properties.ReadOnly; set => Properties.ReadOnly = value; }
-        public virtual bool IsEditorActive => Focused;
-        public string ErrorText { get; set; }
 
         public event EventHandler EditValueChanged;
         public event ChangingEventHandler EditValueChanging;
@@ -422,7 +403,6 @@ namespace DevExpress.XtraEditors
             Properties.RaiseClosed(this, closed);
         }
 
-        public void CancelPopup() => ClosePopup(PopupCloseMode.Cancel);
 
         protected override void Dispose(bool disposing)
         {
@@ -483,7 +463,6 @@ namespace DevExpress.XtraEditors
 
         public override string EditorTypeName => "CheckedComboBoxEdit";
 
-        public void SetEditValue(object value) => EditValue = value;
 
         public void RefreshEditValue()
         {
@@ -591,7 +570,6 @@ namespace DevExpress.XtraEditors
 
         public new bool GetItemChecked(int index) => index >= 0 && index < Items.Count && Items[index].CheckState == CheckState.Checked;
 
-        public new CheckState GetItemCheckState(int index) => index >= 0 && index < Items.Count ? Items[index].CheckState : CheckState.Unchecked;
 
         public object GetItem(int index) => index >= 0 && index < Items.Count ? Items[index] : null;
 
@@ -627,7 +605,6 @@ namespace DevExpress.XtraEditors
         public DialogResult[] Buttons { get; set; } = { DialogResult.OK };
         public Icon Icon { get; set; }
         public int DefaultButtonIndex { get; set; }
-        public bool AllowHtmlText { get; set; }
 
         public event EventHandler<XtraMessageShowingArgs> Showing;
 
@@ -708,8 +685,6 @@ namespace DevExpress.XtraEditors.Controls
     public enum PopupCloseMode { Normal, Cancel, Immediate, ButtonClick, CloseUpKey }
 
     public enum DateEditCalendarViewType { MonthInfo, YearInfo, YearsInfo, YearsGroupInfo, QuarterInfo }
-
-    public enum ExceptionMode { DisplayError, ThrowException, NoAction, Ignore }
 
     public partial class ChangingEventArgs : CancelEventArgs
     {
@@ -821,7 +796,6 @@ namespace DevExpress.XtraEditors.Controls
 
         public void EndUpdate() { if (updateCount > 0) updateCount--; }
 
-        public bool IsUpdating => updateCount > 0;
     }
 
     /// <summary>An entry of an image combo box: a value with a description and image index.</summary>
@@ -931,7 +905,6 @@ namespace DevExpress.XtraEditors.Controls
             foreach (var i in items) base.Add(i);
         }
 
-        public IEnumerable<object> GetCheckedValues() => this.Where(i => i.CheckState == CheckState.Checked).Select(i => i.Value);
 
         public void BeginUpdate() => updateCount++;
 
@@ -992,8 +965,6 @@ namespace DevExpress.XtraEditors.Repository
         public bool AutoHeight { get; set; } = true;
         public string Name { get; set; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceReadOnly { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceFocused { get; } = new AppearanceObject();
         public object Tag { get; set; }
 
         public event EventHandler EditValueChanged;
@@ -1026,15 +997,12 @@ namespace DevExpress.XtraEditors.Repository
         public override string EditorTypeName => "TextEdit";
 
         public MaskProperties Mask { get; } = new MaskProperties();
-        public MaskProperties MaskSettings => Mask;
         public bool UseMaskAsDisplayFormat { get => Mask.UseMaskAsDisplayFormat; set => Mask.UseMaskAsDisplayFormat = value; }
         public bool ValidateOnEnterKey { get; set; }
         public DefaultBoolean AllowNullInput { get; set; } = DefaultBoolean.Default;
         public string NullText { get; set; } = string.Empty;
         public string NullValuePrompt { get; set; }
-        public int MaxLength { get; set; }
         public CharacterCasing CharacterCasing { get; set; }
-        public bool AllowHtmlDraw { get; set; }
 
         public override string GetDisplayText(FormatInfo format, object editValue)
         {
@@ -1049,7 +1017,6 @@ namespace DevExpress.XtraEditors.Repository
 
         public ScrollBars ScrollBars { get; set; } = ScrollBars.Vertical;
         public bool WordWrap { get; set; } = true;
-        public int LinesCount { get; set; }
     }
 
     public partial class RepositoryItemButtonEdit : RepositoryItemTextEdit
@@ -1081,8 +1048,6 @@ namespace DevExpress.XtraEditors.Repository
         public override string EditorTypeName => "PopupBaseEdit";
 
         public bool PopupSizeable { get; set; }
-        public Size PopupFormSize { get; set; }
-        public Size PopupFormMinSize { get; set; }
         public bool ShowDropDown { get; set; } = true;
 
         public event CancelEventHandler QueryPopUp;
@@ -1108,7 +1073,6 @@ namespace DevExpress.XtraEditors.Repository
         public int DropDownRows { get; set; } = 7;
         public bool Sorted { get; set; }
         public bool AutoComplete { get; set; } = true;
-        public bool CaseSensitiveSearch { get; set; }
 
         public event EventHandler SelectedIndexChanged;
 
@@ -1120,8 +1084,6 @@ namespace DevExpress.XtraEditors.Repository
         public override string EditorTypeName => "ImageComboBoxEdit";
 
         public new ImageComboBoxItemCollection Items { get; } = new ImageComboBoxItemCollection();
-        public object SmallImages { get; set; }
-        public object LargeImages { get; set; }
 
         public override string GetDisplayText(FormatInfo format, object editValue)
         {
@@ -1163,7 +1125,6 @@ namespace DevExpress.XtraEditors.Repository
         public event DisableCalendarDateEventHandler DisableCalendarDate;
 
         /// <summary>Raised by the calendar for each day cell it draws.</summary>
-        public void RaiseDrawItem(object sender, CustomDrawDayNumberCellEventArgs e) => DrawItem?.Invoke(sender, e);
 
         /// <summary>Asks the handlers whether the date can be picked; true when it is disabled.</summary>
         public bool IsDateDisabled(object sender, DateTime date, DateEditCalendarViewType view)
@@ -1188,10 +1149,6 @@ namespace DevExpress.XtraEditors.Repository
         public object ValueUnchecked { get; set; } = false;
     }
 
-    public partial class RepositoryItemMemoExEdit : RepositoryItemPopupBase
-    {
-        public override string EditorTypeName => "MemoExEdit";
-    }
 }
 
 namespace DevExpress.XtraEditors.Popup

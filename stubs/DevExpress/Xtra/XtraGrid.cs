@@ -88,9 +88,6 @@ namespace DevExpress.XtraGrid
         public BaseView DefaultView => MainView;
         public BaseView FocusedView { get => MainView; set => MainView = value; }
         public List<BaseView> Views { get; } = new List<BaseView>();
-        public List<BaseView> ViewCollection => Views;
-        public List<RepositoryItem> RepositoryItems { get; } = new List<RepositoryItem>();
-        public bool UseEmbeddedNavigator { get; set; }
 
         /// <summary>The view at the given client point (the main view when the point lies inside the control).</summary>
         public BaseView GetViewAt(Point point) => ClientRectangle.Contains(point) ? MainView : null;
@@ -112,7 +109,6 @@ namespace DevExpress.XtraGrid
             dataGridView.Refresh();
         }
 
-        public void ForceInitialize() { }
 
         /// <summary>Writes the visible columns and all rows of the main view to an .xlsx file (header row first).</summary>
         public void ExportToXlsx(string filePath)
@@ -201,14 +197,10 @@ namespace DevExpress.XtraGrid.Columns
         public FixedStyle Fixed { get; set; }
         public ColumnView View { get; internal set; }
         public RepositoryItem ColumnEdit { get; set; }
-        public RepositoryItem RealColumnEdit => ColumnEdit;
         public OptionsColumn OptionsColumn { get; } = new OptionsColumn();
         public OptionsColumnFilter OptionsFilter { get; } = new OptionsColumnFilter();
-        public AppearanceObject AppearanceCell { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceHeader { get; } = new AppearanceObject();
         public FormatInfo DisplayFormat { get; } = new FormatInfo();
         public ColumnFilterInfo FilterInfo { get; set; } = new ColumnFilterInfo();
-        public ColumnSortOrder SortOrder { get; set; }
         public int SortIndex { get; set; } = -1;
         public int GroupIndex { get; set; } = -1;
         public object Tag { get; set; }
@@ -217,12 +209,9 @@ namespace DevExpress.XtraGrid.Columns
 
         public string GetCaption() => string.IsNullOrEmpty(Caption) ? FieldName : Caption;
 
-        public void BestFit() { }
 
         public override string ToString() => GetCaption();
     }
-
-    public enum ColumnSortOrder { None, Ascending, Descending }
 
     public partial class GridColumnCollection : Collection<GridColumn>
     {
@@ -234,7 +223,6 @@ namespace DevExpress.XtraGrid.Columns
 
         public GridColumn ColumnByFieldName(string fieldName) => this.FirstOrDefault(c => c.FieldName == fieldName);
 
-        public GridColumn ColumnByName(string name) => this.FirstOrDefault(c => c.Name == name);
 
         public GridColumn AddField(string fieldName)
         {
@@ -321,7 +309,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public GridColumn Column { get; }
         public object Value { get; }
         public string DisplayText { get; set; }
-        public bool IsForGroupRow { get; set; }
     }
 
     public delegate void CellValueChangedEventHandler(object sender, CellValueChangedEventArgs e);
@@ -407,7 +394,6 @@ namespace DevExpress.XtraGrid.Views.Base
 
         public bool Focus() => GridControl != null && GridControl.DataGridView.Focus();
 
-        public bool IsFocusedView => GridControl?.FocusedView == this;
 
         protected override void Dispose(bool disposing)
         {
@@ -521,7 +507,6 @@ namespace DevExpress.XtraGrid.Views.Base
             return rowHandle >= 0 && rowHandle < rows.Count ? rows[rowHandle] : null;
         }
 
-        public object GetFocusedRow() => FocusedRowObject;
 
         public int GetDataSourceRowIndex(int rowHandle) => rowHandle >= 0 && rowHandle < DataRowCount ? rowHandle : -1;
 
@@ -529,7 +514,6 @@ namespace DevExpress.XtraGrid.Views.Base
 
         public bool IsValidRowHandle(int rowHandle) => rowHandle >= 0 && rowHandle < DataRowCount;
 
-        public bool IsDataRow(int rowHandle) => IsValidRowHandle(rowHandle);
 
         /// <summary>Reads the value of the column's field from the row object.</summary>
         public object GetRowCellValue(int rowHandle, GridColumn column) => column == null ? null : GetRowCellValue(rowHandle, column.FieldName);
@@ -582,9 +566,7 @@ namespace DevExpress.XtraGrid.Views.Base
         #region selection
         public int SelectedRowsCount => selectedRows.Count;
 
-        public int[] GetSelectedRows() => selectedRows.OrderBy(r => r).ToArray();
 
-        public bool IsRowSelected(int rowHandle) => selectedRows.Contains(rowHandle);
 
         public void SelectRow(int rowHandle)
         {
@@ -676,7 +658,6 @@ namespace DevExpress.XtraGrid.Views.Base
             HideEditor();
         }
 
-        public bool UpdateCurrentRow() => PostEditor();
         #endregion
 
         public void MakeRowVisible(int rowHandle)
@@ -693,7 +674,6 @@ namespace DevExpress.XtraGrid.Views.Base
             if (dgvColumn != null && dgvColumn.Visible && grid.Rows.Count > 0) grid.FirstDisplayedScrollingColumnIndex = dgvColumn.Index;
         }
 
-        public virtual void RaiseFilterEditorCreated(FilterControlEventArgs e) => FilterEditorCreated?.Invoke(this, e);
     }
 
     public delegate void FilterControlEventHandler(object sender, FilterControlEventArgs e);
@@ -717,7 +697,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public EditorShowMode EditorShowMode { get; set; }
         public bool AutoSelectAllInEditor { get; set; } = true;
         public bool ImmediateUpdateRowPosition { get; set; } = true;
-        public bool AllowIncrementalSearch { get; set; }
     }
 
     public partial class ColumnViewOptionsSelection
@@ -732,7 +711,6 @@ namespace DevExpress.XtraGrid.Views.Base
     public partial class ColumnViewOptionsFind
     {
         public string FindFilterColumns { get; set; } = "*";
-        public bool AlwaysVisible { get; set; }
         public FindPanelBehavior Behavior { get; set; }
     }
 
@@ -820,7 +798,6 @@ namespace DevExpress.XtraGrid.Views.Grid
 
         public int RowHandle { get; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public bool HighPriority { get; set; }
     }
 
     public partial class GridOptionsView
@@ -830,8 +807,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         public bool ColumnAutoWidth { get; set; } = true;
         public bool ShowGroupPanel { get; set; } = true;
         public bool ShowIndicator { get; set; } = true;
-        public bool ShowAutoFilterRow { get; set; }
-        public bool ShowFooter { get; set; }
     }
 
     /// <summary>The table view of the grid; rows are shown by the grid control's DataGridView.</summary>
@@ -844,7 +819,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         }
 
         public GridOptionsView OptionsView { get; } = new GridOptionsView();
-        public AppearanceObject AppearanceFocusedRow { get; } = new AppearanceObject();
 
         public event RowClickEventHandler RowClick;
         public event RowHeightEventHandler CalcRowHeight;
@@ -884,7 +858,6 @@ namespace DevExpress.XtraGrid.Views.Grid
 
         public bool IsGroupRow(int rowHandle) => rowHandle < 0 && rowHandle != InvalidRowHandle && rowHandle != GridControlRowHandles.NewItemRowHandle && rowHandle != GridControlRowHandles.AutoFilterRowHandle;
 
-        public bool IsNewItemRow(int rowHandle) => rowHandle == GridControlRowHandles.NewItemRowHandle;
 
         public void SelectCell(int rowHandle, GridColumn column)
         {
@@ -895,9 +868,7 @@ namespace DevExpress.XtraGrid.Views.Grid
 
         public void BestFitColumns() => GridControl?.DataGridView.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.DisplayedCells);
 
-        public void ExpandAllGroups() { }
 
-        public void CollapseAllGroups() { }
 
         /// <summary>Finds the row and column under a point of the grid control.</summary>
         public GridHitInfo CalcHitInfo(Point point)
@@ -962,8 +933,5 @@ namespace DevExpress.XtraGrid.Views.Grid.ViewInfo
         public bool InRow => RowHandle != ColumnView.InvalidRowHandle && (HitTest == GridHitTest.Row || HitTest == GridHitTest.RowCell || HitTest == GridHitTest.RowIndicator || HitTest == GridHitTest.DataCellButton);
         public bool InRowCell => HitTest == GridHitTest.RowCell || HitTest == GridHitTest.DataCellButton;
         public bool InDataRow => InRow && RowHandle >= 0;
-        public bool InColumn => HitTest == GridHitTest.Column;
-        public bool InColumnPanel => HitTest == GridHitTest.Column || HitTest == GridHitTest.ColumnPanel;
-        public bool InGroupPanel => HitTest == GridHitTest.GroupPanel;
     }
 }

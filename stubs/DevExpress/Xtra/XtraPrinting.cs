@@ -22,8 +22,6 @@ namespace DevExpress.XtraPrinting
     {
         public string Application { get; set; }
         public string Author { get; set; }
-        public string Keywords { get; set; }
-        public string Producer { get; set; }
         public string Subject { get; set; }
         public string Title { get; set; }
     }

@@ -26,8 +26,6 @@ namespace DevExpress.XtraReports.UI
         public object DataSource { get; set; }
     }
 
-    public partial class DetailBand : Band { }
-
     public partial class BandCollection : Collection<Band> { }
 
     /// <summary>A report definition. TODO(issue 3): layouts are not loaded or rendered; exports contain the report name only.</summary>
@@ -67,15 +65,12 @@ namespace DevExpress.XtraReports.UI
 
 namespace DevExpress.XtraPrinting
 {
-    public enum HtmlExportMode { SingleFile, SingleFilePageByPage, DifferentFiles }
 
     public partial class HtmlExportOptions : ExportOptionsBase
     {
         public bool UseHRefHyperlinks { get; set; }
         public bool RemoveSecondarySymbols { get; set; }
-        public bool EmbedImagesInHTML { get; set; }
         public bool ExportWatermarks { get; set; } = true;
-        public HtmlExportMode ExportMode { get; set; }
         public string Title { get; set; }
         public string CharacterSet { get; set; } = "utf-8";
     }

@@ -65,7 +65,6 @@ namespace DevExpress.XtraRichEdit.API.Native
 
         internal int Offset { get; }
 
-        public int ToInt() => Offset;
 
         public int CompareTo(DocumentPosition other) => Offset.CompareTo(other?.Offset ?? 0);
 
@@ -133,9 +132,6 @@ namespace DevExpress.XtraRichEdit.API.Native
 
         public DocumentRange Range { get; }
         public DocumentRange CodeRange { get; }
-        public DocumentRange ResultRange => CodeRange;
-        public bool ShowCodes { get; set; }
-        public bool Locked { get; set; }
 
         public void Update() { }
     }
@@ -244,7 +240,6 @@ namespace DevExpress.XtraRichEdit.API.Native
 
         public float Width { get; set; } = 2480f;
         public float Height { get; set; } = 3508f;
-        public bool Landscape { get; set; }
     }
 
     public partial class SectionMargins
@@ -442,7 +437,6 @@ namespace DevExpress.XtraRichEdit.API.Native
             if (caret.Offset > text.Length) caret = new DocumentPosition(text.Length);
         }
 
-        public DocumentPosition CreatePosition(int offset) => new DocumentPosition(Math.Max(0, Math.Min(offset, text.Length)));
 
         public DocumentRange CreateRange(int start, int length) => new DocumentRange(start, length);
 

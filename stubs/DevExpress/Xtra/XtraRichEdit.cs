@@ -16,14 +16,12 @@ using DevExpress.XtraRichEdit.Commands;
 
 namespace DevExpress.XtraRichEdit.API.Native
 {
-    public enum MailMergeDestination { NewSection, NewParagraph }
 
     /// <summary>Settings of one mail merge run.</summary>
     public partial class MailMergeOptions
     {
         public object DataSource { get; set; }
         public string DataMember { get; set; }
-        public MailMergeDestination MergeMode { get; set; }
         public int FirstRecordIndex { get; set; }
         public int LastRecordIndex { get; set; } = -1;
         public bool CopyTemplateStyles { get; set; } = true;
@@ -85,7 +83,6 @@ namespace DevExpress.XtraRichEdit
     {
         public object DataSource { get; set; }
         public string DataMember { get; set; }
-        public bool ViewMergedData { get; set; }
     }
 
     /// <summary>The options of a rich-text control or document server.</summary>
@@ -415,7 +412,6 @@ namespace DevExpress.XtraRichEdit
             shortcuts[key | modifier] = commandId;
         }
 
-        public void RemoveShortcutKey(Keys key, Keys modifier) => shortcuts.Remove(key | modifier);
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
@@ -502,7 +498,6 @@ namespace DevExpress.XtraEditors.Repository
         public override string EditorTypeName => "RichTextEdit";
 
         public DevExpress.XtraRichEdit.DocumentFormat DocumentFormat { get; set; } = DevExpress.XtraRichEdit.DocumentFormat.Rtf;
-        public int MaxHeight { get; set; }
     }
 }
 

@@ -78,10 +78,8 @@ namespace DevExpress.XtraScheduler
         public TimeSpan Duration { get => End - Start; set => End = Start + value; }
         public bool AllDay { get; set; }
         public object StatusKey { get; set; }
-        public object LabelKey { get; set; }
         public object ResourceId { get; set; }
         public string TimeZoneId { get; set; }
-        public bool HasReminder { get; set; }
         public CustomFieldCollection CustomFields { get; } = new CustomFieldCollection();
 
         /// <summary>The bound object this appointment was created from (null for appointments added in code).</summary>
@@ -186,7 +184,6 @@ namespace DevExpress.XtraScheduler
 
         public void Remove(Resource resource) => Items.Remove(resource);
 
-        public Resource GetResourceById(object id) => Items.FirstOrDefault(r => Equals(r.Id, id));
     }
 
     /// <summary>Storage of appointments and resources.</summary>
@@ -206,7 +203,6 @@ namespace DevExpress.XtraScheduler
 
         public AppointmentStorage Appointments { get; } = new AppointmentStorage();
         public ResourceStorage Resources { get; } = new ResourceStorage();
-        public bool IsUpdateLocked => updateCount > 0;
 
         public event EventHandler DataRefreshed;
 
@@ -229,8 +225,6 @@ namespace DevExpress.XtraScheduler
             if (updateCount == 0) RefreshData();
         }
     }
-
-    public partial class SchedulerDataStorage : SchedulerStorage { }
 
     public delegate void AppointmentDisplayTextEventHandler(object sender, AppointmentDisplayTextEventArgs e);
 
@@ -520,7 +514,6 @@ namespace DevExpress.XtraScheduler.Microsoft365Calendar
             if (!calendarIds.Contains(calendarId)) calendarIds.Add(calendarId);
         }
 
-        public void DisableCalendar(string calendarId) => calendarIds.Remove(calendarId);
 
         /// <summary>
         /// Reads the calendar view of each enabled calendar and lets MergeSingleItem decide per event; events the handlers

@@ -29,7 +29,6 @@ namespace DevExpress.XtraSpellChecker
     public partial class CheckAsYouTypeOptions
     {
         public bool ShowSpellCheckForm { get; set; } = true;
-        public bool CheckControlsInParentContainer { get; set; }
     }
 
     /// <summary>A word list used by the spell checker.</summary>
@@ -89,7 +88,6 @@ namespace DevExpress.XtraSpellChecker
             foreach (var w in words) AddWord(w);
         }
 
-        public void RemoveWord(string word) => Words.Remove(word);
 
         public void Clear() => ResetWords();
     }
@@ -141,7 +139,6 @@ namespace DevExpress.XtraSpellChecker
             else menuControls.Remove(control);
         }
 
-        public bool GetShowSpellCheckMenu(Control control) => menuControls.Contains(control);
 
         public bool IsCorrect(string word)
         {
@@ -199,6 +196,5 @@ namespace DevExpress.XtraSpellChecker.Native
 
         public void RegisterClass(Type controlType, Type textControllerType) => registrations[controlType] = textControllerType;
 
-        public Type GetTextControllerType(Type controlType) => registrations.TryGetValue(controlType, out var t) ? t : null;
     }
 }
