@@ -218,18 +218,6 @@ namespace DevExpress.Utils
             set => toolTip.AutoPopDelay = value;
         }
 
-        public int InitialDelay
-        {
-            get => toolTip.InitialDelay;
-            set => toolTip.InitialDelay = value;
-        }
-
-        public bool Active
-        {
-            get => toolTip.Active;
-            set => toolTip.Active = value;
-        }
-
         public event ToolTipControllerGetActiveObjectInfoEventHandler GetActiveObjectInfo;
 
         /// <summary>Raises GetActiveObjectInfo for the control under the mouse and returns the info the handlers filled in.</summary>
@@ -240,9 +228,12 @@ namespace DevExpress.Utils
             return args.Info;
         }
 
-        public void SetToolTip(Control control, string text) => toolTip.SetToolTip(control, text);
-
-
+        /// <summary>Shows, for the point of the control, the text that GetActiveObjectInfo handlers supply (none when they supply nothing).</summary>
+        public void UpdateToolTip(Control control, Point position)
+        {
+            string text = RequestActiveObjectInfo(control, position)?.Text;
+            if (toolTip.GetToolTip(control) != (text ?? string.Empty)) toolTip.SetToolTip(control, text);
+        }
 
         protected override void Dispose(bool disposing)
         {

@@ -540,6 +540,12 @@ namespace DevExpress.XtraEditors
         }
 
         public new CheckedListBoxItemCollection Items { get; }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            ToolTipController?.UpdateToolTip(this, e.Location);
+        }
         public ToolTipController ToolTipController { get; set; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
 

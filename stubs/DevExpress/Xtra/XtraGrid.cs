@@ -51,6 +51,8 @@ namespace DevExpress.XtraGrid
             dataGridView.MouseMove += (s, e) => MainView?.RaiseMouseMove(e);
             dataGridView.KeyDown += (s, e) => MainView?.RaiseKeyDown(e);
             dataGridView.KeyUp += (s, e) => MainView?.RaiseKeyUp(e);
+            dataGridView.CellFormatting += (s, e) => (MainView as GridView)?.FormatCell(e);
+            dataGridView.DataBindingComplete += (s, e) => MainView?.LayoutChanged();
             MainView = new GridView();
         }
 
@@ -437,6 +439,8 @@ namespace DevExpress.XtraGrid.Views.Base
         public event EventHandler ShownEditor;
         public event EventHandler HiddenEditor;
         public event CustomColumnDisplayTextEventHandler CustomColumnDisplayText;
+
+        internal bool HasCustomColumnDisplayText => CustomColumnDisplayText != null;
         public event CellValueChangedEventHandler CellValueChanged;
         public event EventHandler ColumnFilterChanged;
         public event FilterControlEventHandler FilterEditorCreated;
@@ -854,6 +858,39 @@ namespace DevExpress.XtraGrid.Views.Grid
             var e = new RowStyleEventArgs(rowHandle);
             RowStyle?.Invoke(this, e);
             return e.Appearance;
+        }
+
+        /// <summary>Applies CalcRowHeight results to the displayed rows, then raises Layout.</summary>
+        public override void LayoutChanged()
+        {
+            var grid = GridControl?.DataGridView;
+            if (grid != null)
+            {
+                int defaultHeight = grid.RowTemplate.Height;
+                for (int i = 0; i < grid.Rows.Count; i++)
+                {
+                    int height = Math.Max(2, GetRowHeight(i, defaultHeight));
+                    if (grid.Rows[i].Height != height) grid.Rows[i].Height = height;
+                }
+            }
+            base.LayoutChanged();
+        }
+
+        /// <summary>Cell text and colours from CustomColumnDisplayText and RowStyle handlers.</summary>
+        internal void FormatCell(DataGridViewCellFormattingEventArgs e)
+        {
+            if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
+            var grid = GridControl.DataGridView;
+            string field = grid.Columns[e.ColumnIndex].DataPropertyName;
+            var column = Columns.ColumnByFieldName(field);
+            if (column != null && HasCustomColumnDisplayText)
+            {
+                e.Value = GetRowCellDisplayText(e.RowIndex, column);
+                e.FormattingApplied = true;
+            }
+            var appearance = GetRowAppearance(e.RowIndex);
+            if (appearance.BackColor != Color.Empty) e.CellStyle.BackColor = appearance.BackColor;
+            if (appearance.ForeColor != Color.Empty) e.CellStyle.ForeColor = appearance.ForeColor;
         }
 
         public bool IsGroupRow(int rowHandle) => rowHandle < 0 && rowHandle != InvalidRowHandle && rowHandle != GridControlRowHandles.NewItemRowHandle && rowHandle != GridControlRowHandles.AutoFilterRowHandle;
