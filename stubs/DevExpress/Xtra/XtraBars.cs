@@ -98,7 +98,6 @@ namespace DevExpress.XtraBars
     {
         public RepositoryItem Edit { get; set; }
         public object EditValue { get; set; }
-        public int EditWidth { get; set; }
     }
 
     public partial class BarItems : Collection<BarItem>
@@ -118,7 +117,6 @@ namespace DevExpress.XtraBars
     {
         private bool visible = true;
 
-        public string BarName { get; set; }
         public string Text { get; set; }
 
         public bool Visible
@@ -195,7 +193,6 @@ namespace DevExpress.XtraBars
             strip.Show(screenPoint);
         }
 
-        public void HidePopup() => strip?.Close();
 
         protected override void Dispose(bool disposing)
         {
@@ -267,6 +264,36 @@ namespace DevExpress.XtraBars.Ribbon
     }
 }
 
+namespace DevExpress.XtraBars.Navigation
+{
+    /// <summary>An element (group or item) of an accordion control.</summary>
+    public partial class AccordionControlElement
+    {
+        public string Text { get; set; }
+        public string Name { get; set; }
+        public object Tag { get; set; }
+        public bool Visible { get; set; } = true;
+        public bool Expanded { get; set; }
+        public ImageOptions ImageOptions { get; } = new ImageOptions();
+        public List<AccordionControlElement> Elements { get; } = new List<AccordionControlElement>();
+    }
+
+    /// <summary>The side navigation control (groups of items).</summary>
+    public partial class AccordionControl : Control
+    {
+        public List<AccordionControlElement> Elements { get; } = new List<AccordionControlElement>();
+        public AccordionControlElement SelectedElement { get; set; }
+
+        public event EventHandler SelectedElementChanged;
+
+        public void SelectElement(AccordionControlElement element)
+        {
+            SelectedElement = element;
+            SelectedElementChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
+
 namespace DevExpress.XtraBars.Docking
 {
     using DevExpress.XtraBars.Docking.Helpers;
@@ -302,8 +329,6 @@ namespace DevExpress.XtraBars.Docking
 
         public DockPanel Panel { get; }
     }
-
-    public delegate void DockPanelEventHandler(object sender, DockPanelEventArgs e);
 
     public partial class DockPanelEventArgs : EventArgs
     {
@@ -408,7 +433,7 @@ namespace DevExpress.XtraBars.Docking
             if (!closing.Cancel) Visibility = DockVisibility.Hidden;
         }
 
-        public void Show() => Visibility = DockVisibility.Visible;
+        public new void Show() => Visibility = DockVisibility.Visible;
     }
 
     public partial class DockingOptions
@@ -433,7 +458,6 @@ namespace DevExpress.XtraBars.Docking
 
         public ContainerControl Form { get; set; }
         public List<DockPanel> Panels { get; } = new List<DockPanel>();
-        public List<DockPanel> RootPanels => Panels.Where(p => p.ParentPanel == null).ToList();
         public DockingOptions DockingOptions { get; } = new DockingOptions();
         public DockManagerSerializationOptions SerializationOptions { get; } = new DockManagerSerializationOptions();
 
@@ -510,7 +534,6 @@ namespace DevExpress.XtraBars.Docking2010
         public DocumentManager(IContainer container) : this() { container?.Add(this); }
 
         public ContainerControl ContainerControl { get; set; }
-        public Form MdiParent { get; set; }
         public bool IsDisposing { get; private set; }
 
         public BaseView View
@@ -565,7 +588,6 @@ namespace DevExpress.XtraBars.Docking2010.Views
         public Form Form => Control as Form;
         public string Caption { get; set; }
         public bool IsActive { get; internal set; }
-        public bool IsFloating { get; set; }
     }
 
     public partial class BaseDocumentCollection : Collection<BaseDocument> { }
@@ -703,8 +725,6 @@ namespace DevExpress.XtraBars.ToastNotifications
 {
     public enum ToastNotificationTemplate { Text01, Text02, Text03, Text04, ImageAndText01, ImageAndText02, ImageAndText03, ImageAndText04, Generic }
 
-    public enum ToastNotificationSound { Default, NoSound, IM, Mail, Reminder, SMS }
-
     public enum ToastNotificationDuration { Default, Long }
 
     public partial interface IToastNotificationProperties
@@ -738,7 +758,6 @@ namespace DevExpress.XtraBars.ToastNotifications
         public string Body { get; set; }
         public string Body2 { get; set; }
         public ToastNotificationTemplate Template { get; set; }
-        public ToastNotificationSound Sound { get; set; }
         public ToastNotificationDuration Duration { get; set; }
     }
 
@@ -768,7 +787,6 @@ namespace DevExpress.XtraBars.ToastNotifications
 
         public event ToastNotificationEventHandler Activated;
         public event ToastNotificationEventHandler Hidden;
-        public event ToastNotificationEventHandler UserCancelled;
 
         public void ShowNotification(string notificationId) => ShowNotification(Notifications.FirstOrDefault(n => Equals(Convert.ToString(n.ID), notificationId)));
 

@@ -32,7 +32,6 @@ namespace DevExpress.XtraEditors
 
         public static void SetPerMonitorDpiAware() { PerMonitorDpiAware = true; }
 
-        public static void SetDPIAware() { }
 
         public static void LoadApplicationSettings() { ApplicationSettingsLoaded = true; }
     }
@@ -50,10 +49,7 @@ namespace DevExpress.XtraEditors
     {
         public FormIconOptions IconOptions { get; } = new FormIconOptions();
         public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public bool ShowMdiChildCaptionInParentTitle { get; set; }
     }
-
-    public partial class XtraUserControl : UserControl { }
 
     /// <summary>Base of the DevExpress controls: a Windows Forms control with tooltip settings.</summary>
     public partial class BaseControl : Control
@@ -61,12 +57,6 @@ namespace DevExpress.XtraEditors
         public ToolTipController ToolTipController { get; set; }
         public SuperToolTip SuperTip { get; set; }
         public string ToolTip { get; set; }
-    }
-
-    public partial class BaseStyleControl : BaseControl
-    {
-        public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public BorderStyles BorderStyle { get; set; }
     }
 
     /// <summary>A label; AllowHtmlString lets the text carry simple HTML tags.</summary>
@@ -82,7 +72,7 @@ namespace DevExpress.XtraEditors
 
         private LabelAutoSizeMode autoSizeMode = LabelAutoSizeMode.Default;
 
-        public new LabelAutoSizeMode AutoSizeMode
+        public LabelAutoSizeMode AutoSizeMode
         {
             get => autoSizeMode;
             set
@@ -96,12 +86,7 @@ namespace DevExpress.XtraEditors
     public partial class PanelControl : Panel
     {
         public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public BorderStyles BorderStyle { get; set; }
-    }
-
-    public partial class GroupControl : PanelControl
-    {
-        public override string Text { get; set; }
+        public new BorderStyles BorderStyle { get; set; }
     }
 
     public partial class SimpleButton : Button
@@ -112,8 +97,6 @@ namespace DevExpress.XtraEditors
     }
 
     public partial class SplitterControl : Splitter { }
-
-    public partial class SplitContainerControl : SplitContainer { }
 
     public partial class VScrollBar : System.Windows.Forms.VScrollBar { }
 
@@ -178,8 +161,6 @@ namespace DevExpress.XtraEditors
 
         public bool IsModified { get; set; }
         public bool ReadOnly { get => Properties.ReadOnly; set => Properties.ReadOnly = value; }
-        public virtual bool IsEditorActive => Focused;
-        public string ErrorText { get; set; }
 
         public event EventHandler EditValueChanged;
         public event ChangingEventHandler EditValueChanging;
@@ -306,6 +287,42 @@ namespace DevExpress.XtraEditors
 
         public event ButtonPressedEventHandler ButtonClick;
 
+        /// <summary>Shows one small button at the right edge for each visible editor button.</summary>
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            foreach (var editorButton in Properties.Buttons.Where(b => b.Visible).Reverse())
+            {
+                var button = new Button
+                {
+                    Dock = DockStyle.Right,
+                    Width = editorButton.Width > 0 ? editorButton.Width : Math.Max(18, Height),
+                    Text = editorButton.Caption ?? ButtonText(editorButton.Kind),
+                    Image = editorButton.ImageOptions.Image,
+                    Enabled = editorButton.Enabled,
+                    FlatStyle = FlatStyle.Flat,
+                    TabStop = false,
+                };
+                button.FlatAppearance.BorderSize = 0;
+                button.Click += (s, args) => PerformClick(editorButton);
+                Controls.Add(button);
+            }
+            MaskBox.ReadOnly = Properties.ReadOnly || Properties.TextEditStyle != TextEditStyles.Standard;
+        }
+
+        private static string ButtonText(ButtonPredefines kind) => kind switch
+        {
+            ButtonPredefines.Ellipsis => "…",
+            ButtonPredefines.Combo or ButtonPredefines.DropDown or ButtonPredefines.Down => "▾",
+            ButtonPredefines.Up => "▴",
+            ButtonPredefines.Plus => "+",
+            ButtonPredefines.Minus => "-",
+            ButtonPredefines.Close or ButtonPredefines.Delete or ButtonPredefines.Clear => "×",
+            ButtonPredefines.OK => "OK",
+            ButtonPredefines.Search => "?",
+            _ => string.Empty,
+        };
+
         /// <summary>Raises ButtonClick for the given button, as clicking it does.</summary>
         public void PerformClick(EditorButton button)
         {
@@ -336,6 +353,18 @@ namespace DevExpress.XtraEditors
         public event CloseUpEventHandler CloseUp;
 
         Control IPopupControl.PopupWindow => GetPopupEditForm();
+
+        /// <summary>The drop-down button opens or closes the popup.</summary>
+        public PopupBaseEdit()
+        {
+            ButtonClick += (s, e) =>
+            {
+                if (e.Button == null || e.Button.Kind == ButtonPredefines.Combo || e.Button.Kind == ButtonPredefines.DropDown)
+                {
+                    if (IsPopupOpen) ClosePopup(); else ShowPopup();
+                }
+            };
+        }
 
         /// <summary>The drop-down window; created on first use.</summary>
         public PopupBaseForm GetPopupEditForm() => popupForm ??= CreatePopupForm();
@@ -374,7 +403,6 @@ namespace DevExpress.XtraEditors
             Properties.RaiseClosed(this, closed);
         }
 
-        public void CancelPopup() => ClosePopup(PopupCloseMode.Cancel);
 
         protected override void Dispose(bool disposing)
         {
@@ -435,7 +463,6 @@ namespace DevExpress.XtraEditors
 
         public override string EditorTypeName => "CheckedComboBoxEdit";
 
-        public void SetEditValue(object value) => EditValue = value;
 
         public void RefreshEditValue()
         {
@@ -495,38 +522,72 @@ namespace DevExpress.XtraEditors
         }
     }
 
-    /// <summary>A list of check boxes.</summary>
+    /// <summary>A list of check boxes; Items is kept in step with the underlying Windows Forms list.</summary>
     public partial class CheckedListBoxControl : CheckedListBox
     {
+        private bool syncing;
+
         public CheckedListBoxControl()
         {
+            Items = new CheckedListBoxItemCollection();
+            Items.Changed += (s, e) => SyncItems();
             base.ItemCheck += (s, e) =>
             {
+                if (syncing) return;
                 if (e.Index >= 0 && e.Index < Items.Count) Items[e.Index].CheckState = e.NewValue;
                 ItemCheck?.Invoke(this, new DevExpress.XtraEditors.Controls.ItemCheckEventArgs(e.Index, e.NewValue));
             };
         }
 
-        public new CheckedListBoxItemCollection Items { get; } = new CheckedListBoxItemCollection();
+        public new CheckedListBoxItemCollection Items { get; }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            ToolTipController?.UpdateToolTip(this, e.Location);
+        }
         public ToolTipController ToolTipController { get; set; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
 
         public new event DevExpress.XtraEditors.Controls.ItemCheckEventHandler ItemCheck;
 
-        /// <summary>Copies Items into the underlying list (call after changing Items).</summary>
-        public void RefreshItems()
+        /// <summary>Copies Items (text and check state) into the underlying list.</summary>
+        protected internal void SyncItems()
         {
-            base.Items.Clear();
-            foreach (var item in Items) base.Items.Add(item, item.CheckState);
+            syncing = true;
+            try
+            {
+                BeginUpdate();
+                base.Items.Clear();
+                foreach (var item in Items) base.Items.Add(item, item.CheckState);
+                EndUpdate();
+            }
+            finally { syncing = false; }
         }
 
-        public int IndexFromPoint(Point p) => base.IndexFromPoint(p);
+        public new void SetItemChecked(int index, bool value) => SetItemCheckState(index, value ? CheckState.Checked : CheckState.Unchecked);
+
+        public new void SetItemCheckState(int index, CheckState state)
+        {
+            if (index < 0 || index >= Items.Count) return;
+            Items[index].CheckState = state;
+            if (index < base.Items.Count) base.SetItemCheckState(index, state);
+        }
+
+        public new bool GetItemChecked(int index) => index >= 0 && index < Items.Count && Items[index].CheckState == CheckState.Checked;
+
 
         public object GetItem(int index) => index >= 0 && index < Items.Count ? Items[index] : null;
 
-        public void CheckAll() { foreach (var i in Items) i.CheckState = CheckState.Checked; RefreshItems(); }
+        public void CheckAll()
+        {
+            for (int i = 0; i < Items.Count; i++) SetItemChecked(i, true);
+        }
 
-        public void UnCheckAll() { foreach (var i in Items) i.CheckState = CheckState.Unchecked; RefreshItems(); }
+        public void UnCheckAll()
+        {
+            for (int i = 0; i < Items.Count; i++) SetItemChecked(i, false);
+        }
     }
 
     /// <summary>Arguments of the message box that XtraMessageBox.Show(args) displays.</summary>
@@ -550,7 +611,6 @@ namespace DevExpress.XtraEditors
         public DialogResult[] Buttons { get; set; } = { DialogResult.OK };
         public Icon Icon { get; set; }
         public int DefaultButtonIndex { get; set; }
-        public bool AllowHtmlText { get; set; }
 
         public event EventHandler<XtraMessageShowingArgs> Showing;
 
@@ -631,8 +691,6 @@ namespace DevExpress.XtraEditors.Controls
     public enum PopupCloseMode { Normal, Cancel, Immediate, ButtonClick, CloseUpKey }
 
     public enum DateEditCalendarViewType { MonthInfo, YearInfo, YearsInfo, YearsGroupInfo, QuarterInfo }
-
-    public enum ExceptionMode { DisplayError, ThrowException, NoAction, Ignore }
 
     public partial class ChangingEventArgs : CancelEventArgs
     {
@@ -735,12 +793,7 @@ namespace DevExpress.XtraEditors.Controls
     {
         private int updateCount;
 
-        public void AddRange(ICollection items)
-        {
-            foreach (var i in items) Add(i);
-        }
-
-        public void AddRange(IEnumerable<object> items)
+        public void AddRange(IEnumerable items)
         {
             foreach (var i in items) Add(i);
         }
@@ -749,7 +802,6 @@ namespace DevExpress.XtraEditors.Controls
 
         public void EndUpdate() { if (updateCount > 0) updateCount--; }
 
-        public bool IsUpdating => updateCount > 0;
     }
 
     /// <summary>An entry of an image combo box: a value with a description and image index.</summary>
@@ -794,6 +846,38 @@ namespace DevExpress.XtraEditors.Controls
     {
         private int updateCount;
 
+        /// <summary>Raised after the items changed (not while updating; once at EndUpdate).</summary>
+        public event EventHandler Changed;
+
+        private void OnChanged()
+        {
+            if (updateCount == 0) Changed?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected override void InsertItem(int index, CheckedListBoxItem item)
+        {
+            base.InsertItem(index, item);
+            OnChanged();
+        }
+
+        protected override void RemoveItem(int index)
+        {
+            base.RemoveItem(index);
+            OnChanged();
+        }
+
+        protected override void SetItem(int index, CheckedListBoxItem item)
+        {
+            base.SetItem(index, item);
+            OnChanged();
+        }
+
+        protected override void ClearItems()
+        {
+            base.ClearItems();
+            OnChanged();
+        }
+
         public CheckedListBoxItem Add(object value)
         {
             var item = value as CheckedListBoxItem ?? new CheckedListBoxItem(value);
@@ -827,11 +911,14 @@ namespace DevExpress.XtraEditors.Controls
             foreach (var i in items) base.Add(i);
         }
 
-        public IEnumerable<object> GetCheckedValues() => this.Where(i => i.CheckState == CheckState.Checked).Select(i => i.Value);
 
         public void BeginUpdate() => updateCount++;
 
-        public void EndUpdate() { if (updateCount > 0) updateCount--; }
+        public void EndUpdate()
+        {
+            if (updateCount > 0) updateCount--;
+            OnChanged();
+        }
     }
 
     public delegate void ItemCheckEventHandler(object sender, ItemCheckEventArgs e);
@@ -884,8 +971,6 @@ namespace DevExpress.XtraEditors.Repository
         public bool AutoHeight { get; set; } = true;
         public string Name { get; set; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceReadOnly { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceFocused { get; } = new AppearanceObject();
         public object Tag { get; set; }
 
         public event EventHandler EditValueChanged;
@@ -918,15 +1003,12 @@ namespace DevExpress.XtraEditors.Repository
         public override string EditorTypeName => "TextEdit";
 
         public MaskProperties Mask { get; } = new MaskProperties();
-        public MaskProperties MaskSettings => Mask;
         public bool UseMaskAsDisplayFormat { get => Mask.UseMaskAsDisplayFormat; set => Mask.UseMaskAsDisplayFormat = value; }
         public bool ValidateOnEnterKey { get; set; }
         public DefaultBoolean AllowNullInput { get; set; } = DefaultBoolean.Default;
         public string NullText { get; set; } = string.Empty;
         public string NullValuePrompt { get; set; }
-        public int MaxLength { get; set; }
         public CharacterCasing CharacterCasing { get; set; }
-        public bool AllowHtmlDraw { get; set; }
 
         public override string GetDisplayText(FormatInfo format, object editValue)
         {
@@ -941,7 +1023,6 @@ namespace DevExpress.XtraEditors.Repository
 
         public ScrollBars ScrollBars { get; set; } = ScrollBars.Vertical;
         public bool WordWrap { get; set; } = true;
-        public int LinesCount { get; set; }
     }
 
     public partial class RepositoryItemButtonEdit : RepositoryItemTextEdit
@@ -973,8 +1054,6 @@ namespace DevExpress.XtraEditors.Repository
         public override string EditorTypeName => "PopupBaseEdit";
 
         public bool PopupSizeable { get; set; }
-        public Size PopupFormSize { get; set; }
-        public Size PopupFormMinSize { get; set; }
         public bool ShowDropDown { get; set; } = true;
 
         public event CancelEventHandler QueryPopUp;
@@ -1000,7 +1079,6 @@ namespace DevExpress.XtraEditors.Repository
         public int DropDownRows { get; set; } = 7;
         public bool Sorted { get; set; }
         public bool AutoComplete { get; set; } = true;
-        public bool CaseSensitiveSearch { get; set; }
 
         public event EventHandler SelectedIndexChanged;
 
@@ -1012,8 +1090,6 @@ namespace DevExpress.XtraEditors.Repository
         public override string EditorTypeName => "ImageComboBoxEdit";
 
         public new ImageComboBoxItemCollection Items { get; } = new ImageComboBoxItemCollection();
-        public object SmallImages { get; set; }
-        public object LargeImages { get; set; }
 
         public override string GetDisplayText(FormatInfo format, object editValue)
         {
@@ -1055,7 +1131,6 @@ namespace DevExpress.XtraEditors.Repository
         public event DisableCalendarDateEventHandler DisableCalendarDate;
 
         /// <summary>Raised by the calendar for each day cell it draws.</summary>
-        public void RaiseDrawItem(object sender, CustomDrawDayNumberCellEventArgs e) => DrawItem?.Invoke(sender, e);
 
         /// <summary>Asks the handlers whether the date can be picked; true when it is disabled.</summary>
         public bool IsDateDisabled(object sender, DateTime date, DateEditCalendarViewType view)
@@ -1080,10 +1155,6 @@ namespace DevExpress.XtraEditors.Repository
         public object ValueUnchecked { get; set; } = false;
     }
 
-    public partial class RepositoryItemMemoExEdit : RepositoryItemPopupBase
-    {
-        public override string EditorTypeName => "MemoExEdit";
-    }
 }
 
 namespace DevExpress.XtraEditors.Popup
@@ -1120,7 +1191,14 @@ namespace DevExpress.XtraEditors.Popup
         {
             ListBox = new PopupListBox { Dock = DockStyle.Fill };
             Controls.Add(ListBox);
-            ListBox.Items.AddRange(ownerEdit.Properties.Items.ToArray());
+            Size = new Size(Math.Max(ownerEdit.Width, 120), ListBox.ItemHeight * Math.Max(1, Math.Min(ownerEdit.Properties.DropDownRows, Math.Max(1, ownerEdit.Properties.Items.Count))) + 4);
+            VisibleChanged += (s, e) =>
+            {
+                if (!Visible) return;
+                ListBox.Items.Clear();
+                ListBox.Items.AddRange(ownerEdit.Properties.Items.ToArray());
+                ListBox.SelectedIndex = ownerEdit.SelectedIndex;
+            };
             ListBox.Click += (s, e) =>
             {
                 if (ListBox.SelectedIndex >= 0) ownerEdit.SelectedIndex = ListBox.SelectedIndex;
@@ -1139,8 +1217,12 @@ namespace DevExpress.XtraEditors.Popup
             Calendar = new CalendarControl { Dock = DockStyle.Fill };
             if (ownerEdit.EditValue is DateTime d) Calendar.DateTime = d;
             Controls.Add(Calendar);
+            ClientSize = Calendar.Size;
+            Calendar.ShowWeekNumbers = ownerEdit.Properties.ShowWeekNumbers;
             Calendar.DateTimeCommit += (s, e) =>
             {
+                // Dates that DisableCalendarDate handlers block cannot be picked.
+                if (ownerEdit.Properties.IsDateDisabled(ownerEdit, Calendar.DateTime, DateEditCalendarViewType.MonthInfo)) return;
                 ownerEdit.EditValue = Calendar.DateTime;
                 ownerEdit.ClosePopup();
             };

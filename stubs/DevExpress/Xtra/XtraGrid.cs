@@ -51,6 +51,8 @@ namespace DevExpress.XtraGrid
             dataGridView.MouseMove += (s, e) => MainView?.RaiseMouseMove(e);
             dataGridView.KeyDown += (s, e) => MainView?.RaiseKeyDown(e);
             dataGridView.KeyUp += (s, e) => MainView?.RaiseKeyUp(e);
+            dataGridView.CellFormatting += (s, e) => (MainView as GridView)?.FormatCell(e);
+            dataGridView.DataBindingComplete += (s, e) => MainView?.LayoutChanged();
             MainView = new GridView();
         }
 
@@ -88,9 +90,6 @@ namespace DevExpress.XtraGrid
         public BaseView DefaultView => MainView;
         public BaseView FocusedView { get => MainView; set => MainView = value; }
         public List<BaseView> Views { get; } = new List<BaseView>();
-        public List<BaseView> ViewCollection => Views;
-        public List<RepositoryItem> RepositoryItems { get; } = new List<RepositoryItem>();
-        public bool UseEmbeddedNavigator { get; set; }
 
         /// <summary>The view at the given client point (the main view when the point lies inside the control).</summary>
         public BaseView GetViewAt(Point point) => ClientRectangle.Contains(point) ? MainView : null;
@@ -112,7 +111,6 @@ namespace DevExpress.XtraGrid
             dataGridView.Refresh();
         }
 
-        public void ForceInitialize() { }
 
         /// <summary>Writes the visible columns and all rows of the main view to an .xlsx file (header row first).</summary>
         public void ExportToXlsx(string filePath)
@@ -201,14 +199,10 @@ namespace DevExpress.XtraGrid.Columns
         public FixedStyle Fixed { get; set; }
         public ColumnView View { get; internal set; }
         public RepositoryItem ColumnEdit { get; set; }
-        public RepositoryItem RealColumnEdit => ColumnEdit;
         public OptionsColumn OptionsColumn { get; } = new OptionsColumn();
         public OptionsColumnFilter OptionsFilter { get; } = new OptionsColumnFilter();
-        public AppearanceObject AppearanceCell { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceHeader { get; } = new AppearanceObject();
         public FormatInfo DisplayFormat { get; } = new FormatInfo();
         public ColumnFilterInfo FilterInfo { get; set; } = new ColumnFilterInfo();
-        public ColumnSortOrder SortOrder { get; set; }
         public int SortIndex { get; set; } = -1;
         public int GroupIndex { get; set; } = -1;
         public object Tag { get; set; }
@@ -217,12 +211,9 @@ namespace DevExpress.XtraGrid.Columns
 
         public string GetCaption() => string.IsNullOrEmpty(Caption) ? FieldName : Caption;
 
-        public void BestFit() { }
 
         public override string ToString() => GetCaption();
     }
-
-    public enum ColumnSortOrder { None, Ascending, Descending }
 
     public partial class GridColumnCollection : Collection<GridColumn>
     {
@@ -234,7 +225,6 @@ namespace DevExpress.XtraGrid.Columns
 
         public GridColumn ColumnByFieldName(string fieldName) => this.FirstOrDefault(c => c.FieldName == fieldName);
 
-        public GridColumn ColumnByName(string name) => this.FirstOrDefault(c => c.Name == name);
 
         public GridColumn AddField(string fieldName)
         {
@@ -321,7 +311,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public GridColumn Column { get; }
         public object Value { get; }
         public string DisplayText { get; set; }
-        public bool IsForGroupRow { get; set; }
     }
 
     public delegate void CellValueChangedEventHandler(object sender, CellValueChangedEventArgs e);
@@ -407,7 +396,6 @@ namespace DevExpress.XtraGrid.Views.Base
 
         public bool Focus() => GridControl != null && GridControl.DataGridView.Focus();
 
-        public bool IsFocusedView => GridControl?.FocusedView == this;
 
         protected override void Dispose(bool disposing)
         {
@@ -451,6 +439,8 @@ namespace DevExpress.XtraGrid.Views.Base
         public event EventHandler ShownEditor;
         public event EventHandler HiddenEditor;
         public event CustomColumnDisplayTextEventHandler CustomColumnDisplayText;
+
+        internal bool HasCustomColumnDisplayText => CustomColumnDisplayText != null;
         public event CellValueChangedEventHandler CellValueChanged;
         public event EventHandler ColumnFilterChanged;
         public event FilterControlEventHandler FilterEditorCreated;
@@ -521,7 +511,6 @@ namespace DevExpress.XtraGrid.Views.Base
             return rowHandle >= 0 && rowHandle < rows.Count ? rows[rowHandle] : null;
         }
 
-        public object GetFocusedRow() => FocusedRowObject;
 
         public int GetDataSourceRowIndex(int rowHandle) => rowHandle >= 0 && rowHandle < DataRowCount ? rowHandle : -1;
 
@@ -529,7 +518,6 @@ namespace DevExpress.XtraGrid.Views.Base
 
         public bool IsValidRowHandle(int rowHandle) => rowHandle >= 0 && rowHandle < DataRowCount;
 
-        public bool IsDataRow(int rowHandle) => IsValidRowHandle(rowHandle);
 
         /// <summary>Reads the value of the column's field from the row object.</summary>
         public object GetRowCellValue(int rowHandle, GridColumn column) => column == null ? null : GetRowCellValue(rowHandle, column.FieldName);
@@ -582,9 +570,7 @@ namespace DevExpress.XtraGrid.Views.Base
         #region selection
         public int SelectedRowsCount => selectedRows.Count;
 
-        public int[] GetSelectedRows() => selectedRows.OrderBy(r => r).ToArray();
 
-        public bool IsRowSelected(int rowHandle) => selectedRows.Contains(rowHandle);
 
         public void SelectRow(int rowHandle)
         {
@@ -676,7 +662,6 @@ namespace DevExpress.XtraGrid.Views.Base
             HideEditor();
         }
 
-        public bool UpdateCurrentRow() => PostEditor();
         #endregion
 
         public void MakeRowVisible(int rowHandle)
@@ -693,7 +678,6 @@ namespace DevExpress.XtraGrid.Views.Base
             if (dgvColumn != null && dgvColumn.Visible && grid.Rows.Count > 0) grid.FirstDisplayedScrollingColumnIndex = dgvColumn.Index;
         }
 
-        public virtual void RaiseFilterEditorCreated(FilterControlEventArgs e) => FilterEditorCreated?.Invoke(this, e);
     }
 
     public delegate void FilterControlEventHandler(object sender, FilterControlEventArgs e);
@@ -717,7 +701,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public EditorShowMode EditorShowMode { get; set; }
         public bool AutoSelectAllInEditor { get; set; } = true;
         public bool ImmediateUpdateRowPosition { get; set; } = true;
-        public bool AllowIncrementalSearch { get; set; }
     }
 
     public partial class ColumnViewOptionsSelection
@@ -732,7 +715,6 @@ namespace DevExpress.XtraGrid.Views.Base
     public partial class ColumnViewOptionsFind
     {
         public string FindFilterColumns { get; set; } = "*";
-        public bool AlwaysVisible { get; set; }
         public FindPanelBehavior Behavior { get; set; }
     }
 
@@ -820,7 +802,6 @@ namespace DevExpress.XtraGrid.Views.Grid
 
         public int RowHandle { get; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
-        public bool HighPriority { get; set; }
     }
 
     public partial class GridOptionsView
@@ -830,8 +811,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         public bool ColumnAutoWidth { get; set; } = true;
         public bool ShowGroupPanel { get; set; } = true;
         public bool ShowIndicator { get; set; } = true;
-        public bool ShowAutoFilterRow { get; set; }
-        public bool ShowFooter { get; set; }
     }
 
     /// <summary>The table view of the grid; rows are shown by the grid control's DataGridView.</summary>
@@ -844,7 +823,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         }
 
         public GridOptionsView OptionsView { get; } = new GridOptionsView();
-        public AppearanceObject AppearanceFocusedRow { get; } = new AppearanceObject();
 
         public event RowClickEventHandler RowClick;
         public event RowHeightEventHandler CalcRowHeight;
@@ -882,9 +860,41 @@ namespace DevExpress.XtraGrid.Views.Grid
             return e.Appearance;
         }
 
+        /// <summary>Applies CalcRowHeight results to the displayed rows, then raises Layout.</summary>
+        public override void LayoutChanged()
+        {
+            var grid = GridControl?.DataGridView;
+            if (grid != null)
+            {
+                int defaultHeight = grid.RowTemplate.Height;
+                for (int i = 0; i < grid.Rows.Count; i++)
+                {
+                    int height = Math.Max(2, GetRowHeight(i, defaultHeight));
+                    if (grid.Rows[i].Height != height) grid.Rows[i].Height = height;
+                }
+            }
+            base.LayoutChanged();
+        }
+
+        /// <summary>Cell text and colours from CustomColumnDisplayText and RowStyle handlers.</summary>
+        internal void FormatCell(DataGridViewCellFormattingEventArgs e)
+        {
+            if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
+            var grid = GridControl.DataGridView;
+            string field = grid.Columns[e.ColumnIndex].DataPropertyName;
+            var column = Columns.ColumnByFieldName(field);
+            if (column != null && HasCustomColumnDisplayText)
+            {
+                e.Value = GetRowCellDisplayText(e.RowIndex, column);
+                e.FormattingApplied = true;
+            }
+            var appearance = GetRowAppearance(e.RowIndex);
+            if (appearance.BackColor != Color.Empty) e.CellStyle.BackColor = appearance.BackColor;
+            if (appearance.ForeColor != Color.Empty) e.CellStyle.ForeColor = appearance.ForeColor;
+        }
+
         public bool IsGroupRow(int rowHandle) => rowHandle < 0 && rowHandle != InvalidRowHandle && rowHandle != GridControlRowHandles.NewItemRowHandle && rowHandle != GridControlRowHandles.AutoFilterRowHandle;
 
-        public bool IsNewItemRow(int rowHandle) => rowHandle == GridControlRowHandles.NewItemRowHandle;
 
         public void SelectCell(int rowHandle, GridColumn column)
         {
@@ -895,9 +905,7 @@ namespace DevExpress.XtraGrid.Views.Grid
 
         public void BestFitColumns() => GridControl?.DataGridView.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.DisplayedCells);
 
-        public void ExpandAllGroups() { }
 
-        public void CollapseAllGroups() { }
 
         /// <summary>Finds the row and column under a point of the grid control.</summary>
         public GridHitInfo CalcHitInfo(Point point)
@@ -962,8 +970,5 @@ namespace DevExpress.XtraGrid.Views.Grid.ViewInfo
         public bool InRow => RowHandle != ColumnView.InvalidRowHandle && (HitTest == GridHitTest.Row || HitTest == GridHitTest.RowCell || HitTest == GridHitTest.RowIndicator || HitTest == GridHitTest.DataCellButton);
         public bool InRowCell => HitTest == GridHitTest.RowCell || HitTest == GridHitTest.DataCellButton;
         public bool InDataRow => InRow && RowHandle >= 0;
-        public bool InColumn => HitTest == GridHitTest.Column;
-        public bool InColumnPanel => HitTest == GridHitTest.Column || HitTest == GridHitTest.ColumnPanel;
-        public bool InGroupPanel => HitTest == GridHitTest.GroupPanel;
     }
 }
