@@ -44,6 +44,11 @@ namespace DevExpress.ExpressApp.Actions
         public string Id { get; set; }
         public string Category { get; set; }
         public Controller Controller { get; private set; }
+        internal void SetController(Controller controller)
+        {
+            Controller = controller;
+            controller?.RegisterAction(this);
+        }
         public XafApplication Application => Controller?.Application;
         public BoolList Active { get; }
         public BoolList Enabled { get; }
@@ -93,6 +98,24 @@ namespace DevExpress.ExpressApp.Actions
         public event EventHandler<HandleExceptionEventArgs> HandleException;
 
         public bool Available => Active.ResultValue && Enabled.ResultValue;
+
+        /// <summary>True when the view fits TargetViewType, TargetViewNesting, TargetViewId and TargetObjectType.</summary>
+        public bool FitsView(View view)
+        {
+            if (view == null) return true;
+            if (!string.IsNullOrEmpty(TargetViewId) && !TargetViewId.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Contains(view.Id)) return false;
+            if (TargetViewType == ViewType.ListView && !(view is ListView)) return false;
+            if (TargetViewType == ViewType.DetailView && !(view is DetailView)) return false;
+            if (TargetViewType == ViewType.DashboardView && !(view is DashboardView)) return false;
+            if (TargetViewNesting == Nesting.Root && !view.IsRoot) return false;
+            if (TargetViewNesting == Nesting.Nested && view.IsRoot) return false;
+            if (TargetObjectType != null)
+            {
+                var t = view.ObjectTypeInfo?.Type;
+                if (t == null || !TargetObjectType.IsAssignableFrom(t)) return false;
+            }
+            return true;
+        }
 
         protected void OnChanged(ActionChangedType type) { if (updateCount == 0) Changed?.Invoke(this, new ActionChangedEventArgs(type)); }
         /// <summary>Called by the UI when it creates the control that shows this action.</summary>

@@ -71,6 +71,9 @@ namespace DevExpress.ExpressApp.ApplicationBuilder
         {
             var app = (TApplicationBase)Activator.CreateInstance(applicationType);
             Services.AddSingleton<XafApplication>(app);
+            var factory = new ApplicationObjectSpaceFactory(app);
+            Services.AddSingleton<INonSecuredObjectSpaceFactory>(factory);
+            Services.AddSingleton<DevExpress.ExpressApp.Core.IObjectSpaceFactory>(factory);
             var serviceProvider = Services.BuildServiceProvider();
             app.ServiceProvider = serviceProvider;
             foreach (var m in modules.Items) if (app.Modules.FindModule(m.GetType()) == null) app.Modules.Add(m);

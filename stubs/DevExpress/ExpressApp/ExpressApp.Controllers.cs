@@ -128,10 +128,23 @@ namespace DevExpress.ExpressApp
         public event EventHandler AfterConstruction;
         public event EventHandler<ApplicationChangedEventArgs> ApplicationChanged;
 
+        /// <summary>Registers the actions placed in the designer container (InitializeComponent).</summary>
+        protected void RegisterActions(IContainer container)
+        {
+            if (container == null) return;
+            foreach (var action in container.Components.OfType<ActionBase>()) action.SetController(this);
+        }
+        protected void RegisterActions(params ActionBase[] actions)
+        {
+            foreach (var action in actions) action?.SetController(this);
+        }
+
         /// <summary>Registers an action created with this controller as owner.</summary>
         internal void RegisterAction(ActionBase action)
         {
-            if (!Actions.Contains(action)) Actions.Add(action);
+            if (Actions.Contains(action)) return;
+            Actions.Add(action);
+            action.Active.SetItemValue(ControllerActiveKey, isActivated);
         }
 
         public virtual void SetFrame(Frame frame)
@@ -166,9 +179,11 @@ namespace DevExpress.ExpressApp
             if (shouldBeActive && !isActivated) Activate();
             else if (!shouldBeActive && isActivated) Deactivate();
         }
+        private const string ControllerActiveKey = "Controller active";
         private void Activate()
         {
             isActivated = true;
+            foreach (var a in Actions) a.Active.SetItemValue(ControllerActiveKey, true);
             OnActivated();
             Activated?.Invoke(this, EventArgs.Empty);
         }
@@ -176,6 +191,7 @@ namespace DevExpress.ExpressApp
         {
             isActivated = false;
             OnDeactivated();
+            foreach (var a in Actions) a.Active.SetItemValue(ControllerActiveKey, false);
             Deactivated?.Invoke(this, EventArgs.Empty);
         }
         internal void DeactivateIfActive()
@@ -234,14 +250,39 @@ namespace DevExpress.ExpressApp
             if (this.view != null)
             {
                 this.view.ControlsCreated -= View_ControlsCreated;
+                this.view.SelectionChanged -= View_SelectionChanged;
+                this.view.CurrentObjectChanged -= View_SelectionChanged;
                 DeactivateIfActive();
             }
             this.view = view;
-            if (view != null) view.ControlsCreated += View_ControlsCreated;
+            if (view != null)
+            {
+                view.ControlsCreated += View_ControlsCreated;
+                view.SelectionChanged += View_SelectionChanged;
+                view.CurrentObjectChanged += View_SelectionChanged;
+            }
+            UpdateActionsState();
             OnViewChanged();
             ViewChanged?.Invoke(this, EventArgs.Empty);
             UpdateActivation();
             if (view != null && view.IsControlCreated && IsActivated) RaiseViewControlsCreated();
+        }
+
+        private void View_SelectionChanged(object sender, EventArgs e) => UpdateActionsState();
+
+        /// <summary>Enables actions by their SelectionDependencyType and deactivates them when the view does not fit their targets.</summary>
+        protected void UpdateActionsState()
+        {
+            int count = view?.SelectedObjects?.Count ?? 0;
+            foreach (var a in Actions)
+            {
+                switch (a.SelectionDependencyType)
+                {
+                    case SelectionDependencyType.RequireSingleObject: a.Enabled.SetItemValue("ByContext_RequireSingleObject", count == 1); break;
+                    case SelectionDependencyType.RequireMultipleObjects: a.Enabled.SetItemValue("ByContext_RequireMultipleObjects", count >= 1); break;
+                }
+                a.Active.SetItemValue("ByViewTarget", view == null || a.FitsView(view));
+            }
         }
 
         private void View_ControlsCreated(object sender, EventArgs e)

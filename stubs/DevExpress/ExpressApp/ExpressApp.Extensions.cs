@@ -6,6 +6,53 @@ using DevExpress.ExpressApp.Editors;
 
 namespace DevExpress.ExpressApp
 {
+    /// <summary>Argument checks.</summary>
+    public static partial class Guard
+    {
+        public static void ArgumentNotNull(object value, string name) { if (value == null) throw new ArgumentNullException(name); }
+        public static void ArgumentNotNullOrEmpty(string value, string name) { if (string.IsNullOrEmpty(value)) throw new ArgumentException("Value is null or empty.", name); }
+        public static void CheckObjectFromObjectSpace(IObjectSpace objectSpace, object obj) { }
+    }
+
+    /// <summary>An error whose message is meant for the user (shown without technical details).</summary>
+    [Serializable]
+    public partial class UserFriendlyException : Exception
+    {
+        public UserFriendlyException() { }
+        public UserFriendlyException(string message) : base(message) { }
+        public UserFriendlyException(string message, Exception innerException) : base(message, innerException) { }
+        public UserFriendlyException(Exception exception) : base(exception?.Message, exception) { }
+    }
+
+    /// <summary>Identifies a view to show (navigation item data): view id, optional object key and class.</summary>
+    public partial class ViewShortcut
+    {
+        public ViewShortcut() { }
+        public ViewShortcut(string viewId, string objectKey) { ViewId = viewId; ObjectKey = objectKey; }
+        public ViewShortcut(Type objectClass, string objectKey, string viewId) : this(viewId, objectKey) { ObjectClassName = objectClass?.FullName; }
+        public string ViewId { get; set; }
+        public string ObjectKey { get; set; }
+        public string ObjectClassName { get; set; }
+        public override string ToString() => ViewId + (string.IsNullOrEmpty(ObjectKey) ? "" : "/" + ObjectKey);
+    }
+
+    /// <summary>Creates object spaces that bypass the security system.</summary>
+    public partial interface INonSecuredObjectSpaceFactory
+    {
+        IObjectSpace CreateNonSecuredObjectSpace(Type objectType);
+        IObjectSpace CreateNonSecuredObjectSpace<T>();
+    }
+
+    /// <summary>Object space factory over the application's providers (registered in the application's services).</summary>
+    public partial class ApplicationObjectSpaceFactory : INonSecuredObjectSpaceFactory, DevExpress.ExpressApp.Core.IObjectSpaceFactory
+    {
+        private readonly XafApplication application;
+        public ApplicationObjectSpaceFactory(XafApplication application) { this.application = application; }
+        public IObjectSpace CreateNonSecuredObjectSpace(Type objectType) => application.CreateNonsecuredObjectSpace(objectType);
+        public IObjectSpace CreateNonSecuredObjectSpace<T>() => CreateNonSecuredObjectSpace(typeof(T));
+        public IObjectSpace CreateObjectSpace(Type objectType) => application.CreateObjectSpace(objectType);
+        public IObjectSpace CreateObjectSpace<T>() => CreateObjectSpace(typeof(T));
+    }
     /// <summary>Shows the find panel in list views of the class.</summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Interface, Inherited = true)]
     public partial class ListViewFindPanelAttribute : Attribute
@@ -80,6 +127,24 @@ namespace DevExpress.ExpressApp.AmbientContext
         public T Value { get => value.Value; set => this.value.Value = value; }
         public bool CanManageValue => true;
         public void Clear() => value.Value = default;
+    }
+
+    /// <summary>Whether an ambient value-manager context is open on the current async flow.</summary>
+    public static partial class ValueManagerContext
+    {
+        private static readonly System.Threading.AsyncLocal<int> depth = new System.Threading.AsyncLocal<int>();
+        public static bool IsActive => depth.Value > 0;
+        /// <summary>Opens a context; disposing the result closes it.</summary>
+        public static IDisposable Enter()
+        {
+            depth.Value++;
+            return new Scope();
+        }
+        private sealed class Scope : IDisposable
+        {
+            private bool disposed;
+            public void Dispose() { if (!disposed) { disposed = true; depth.Value--; } }
+        }
     }
 }
 

@@ -38,13 +38,6 @@ namespace DevExpress.ExpressApp.Utils
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>Argument checks.</summary>
-    public static partial class Guard
-    {
-        public static void ArgumentNotNull(object value, string name) { if (value == null) throw new ArgumentNullException(name); }
-        public static void ArgumentNotNullOrEmpty(string value, string name) { if (string.IsNullOrEmpty(value)) throw new ArgumentException("Value is null or empty.", name); }
-        public static void CheckObjectFromObjectSpace(IObjectSpace objectSpace, object obj) { }
-    }
 
     /// <summary>Objects that can defer their updates.</summary>
     public partial interface ISupportUpdate

@@ -14,6 +14,27 @@ namespace DevExpress.ExpressApp.Xpo
 {
     public enum XPInstantFeedbackSourceMappingMode { AllProperties, RequiredProperties }
 
+    /// <summary>Marks a property whose value is computed from the persistent alias expression held by another (string) property.</summary>
+    [AttributeUsage(AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+    public partial class CalculatedPersistentAliasAttribute : Attribute
+    {
+        public CalculatedPersistentAliasAttribute(string propertyName, string aliasExpressionPropertyName)
+        {
+            PropertyName = propertyName; AliasExpressionPropertyName = aliasExpressionPropertyName;
+        }
+        public string PropertyName { get; }
+        public string AliasExpressionPropertyName { get; }
+    }
+
+    /// <summary>Applies CalculatedPersistentAlias attributes to the types info.</summary>
+    public static partial class CalculatedPersistentAliasHelper
+    {
+        public static void CustomizeTypesInfo(ITypesInfo typesInfo)
+        {
+            // TODO(issue 3): register the alias expressions as persistent aliases of the members (needs the XPO dictionary).
+        }
+    }
+
     /// <summary>Object space over an XPO UnitOfWork.</summary>
     public partial class XPObjectSpace : CompositeObjectSpace
     {
