@@ -111,7 +111,7 @@ namespace DevExpress.ExpressApp.Actions
             if (TargetViewNesting == Nesting.Nested && view.IsRoot) return false;
             if (TargetObjectType != null)
             {
-                var t = view.ObjectTypeInfo?.Type;
+                var t = view.ObjectTypeCore;
                 if (t == null || !TargetObjectType.IsAssignableFrom(t)) return false;
             }
             return true;

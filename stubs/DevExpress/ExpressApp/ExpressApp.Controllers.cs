@@ -199,13 +199,6 @@ namespace DevExpress.ExpressApp
             if (isActivated) Deactivate();
         }
 
-        public virtual Controller Clone(IModelApplication modelApplication)
-        {
-            var clone = (Controller)Activator.CreateInstance(GetType());
-            clone.application = application;
-            return clone;
-        }
-
         protected override void Dispose(bool disposing)
         {
             if (disposing)
@@ -298,6 +291,9 @@ namespace DevExpress.ExpressApp
         protected virtual void OnViewChanging(View view) { }
         protected virtual void OnViewChanged() { }
         protected virtual void OnViewControlsCreated() { }
+        /// <summary>Called after all controllers of the frame were updated for the new view.</summary>
+        protected virtual void OnViewControllersActivated() { }
+        internal void RaiseViewControllersActivated() { if (IsActivated) OnViewControllersActivated(); }
 
         /// <summary>True when the view fits the target type, view type, nesting and id.</summary>
         protected virtual bool FitsView(View view)
@@ -318,7 +314,7 @@ namespace DevExpress.ExpressApp
             if (TargetViewNesting == Nesting.Nested && view.IsRoot) return false;
             if (TargetObjectType != null)
             {
-                var objectType = (view as ObjectView)?.ObjectTypeInfo?.Type;
+                var objectType = view.ObjectTypeCore;
                 if (objectType == null || !TargetObjectType.IsAssignableFrom(objectType)) return false;
             }
             return true;
@@ -519,6 +515,7 @@ namespace DevExpress.ExpressApp
                     else c.UpdateActivation();
                 }
                 IsViewControllersActivation = false;
+                foreach (var vc in Controllers.OfType<ViewController>().ToList()) vc.RaiseViewControllersActivated();
                 OnViewControllersActivated();
             }
             if (oldView != null && disposeOldView && oldView != view) oldView.Dispose();

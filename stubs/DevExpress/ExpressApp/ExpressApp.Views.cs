@@ -45,6 +45,9 @@ namespace DevExpress.ExpressApp
         public string Id { get; set; }
         string ISelectionContext.Name => Id;
         public ITypeInfo ObjectTypeInfo { get; protected set; }
+        /// <summary>The object type even when no types info is available.</summary>
+        internal Type ObjectTypeCore => ObjectTypeInfo?.Type ?? objectType;
+        internal Type objectType;
         public virtual string Caption { get => caption ?? Model?.Caption ?? Id; set { caption = value; CaptionChanged?.Invoke(this, EventArgs.Empty); } }
         public IModelView Model { get; private set; }
         protected void SetModel(IModelView model) => Model = model;
@@ -148,6 +151,7 @@ namespace DevExpress.ExpressApp
         protected ObjectView(XafApplication application, IObjectSpace objectSpace, Type objectType, bool isRoot)
             : base(application, objectSpace, isRoot)
         {
+            this.objectType = objectType;
             ObjectTypeInfo = objectType == null ? null : XafTypesInfo.Instance?.FindTypeInfo(objectType);
         }
         public new IModelObjectView Model { get => base.Model as IModelObjectView; }
@@ -220,7 +224,7 @@ namespace DevExpress.ExpressApp
     {
         private ListEditor editor;
         public ListView(IModelListView model, CollectionSourceBase collectionSource, XafApplication application, bool isRoot)
-            : base(application, collectionSource?.ObjectSpace, collectionSource?.ObjectTypeInfo?.Type, isRoot)
+            : base(application, collectionSource?.ObjectSpace, collectionSource?.ObjectType, isRoot)
         {
             SetModel(model);
             Id = model?.Id;
@@ -322,7 +326,7 @@ namespace DevExpress.ExpressApp
         public IObjectSpace ObjectSpace { get; }
         public CollectionSourceMode Mode { get; }
         public abstract ITypeInfo ObjectTypeInfo { get; }
-        public Type ObjectType => ObjectTypeInfo?.Type;
+        public virtual Type ObjectType => ObjectTypeInfo?.Type;
         public CriteriaDictionary Criteria { get; } = new CriteriaDictionary();
         public IList<SortProperty> Sorting { get; set; } = new List<SortProperty>();
         public string DisplayableProperties { get; set; }
@@ -386,6 +390,7 @@ namespace DevExpress.ExpressApp
             DataAccessMode = dataAccessMode;
         }
         public override ITypeInfo ObjectTypeInfo => typeInfo;
+        public override Type ObjectType => objectType;
         protected override IList CreateList()
         {
             if (ObjectSpace == null || objectType == null) return new List<object>();
