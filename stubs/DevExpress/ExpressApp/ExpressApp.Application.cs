@@ -23,8 +23,9 @@ namespace DevExpress.ExpressApp
         {
             Modules = new ModuleList(this);
             ControllersManager = new ControllersManager();
-            ModuleUpdater.StatusUpdating += (s, e) => OnStatusUpdating(e);
+            ModuleUpdater.StatusUpdating += ModuleUpdater_StatusUpdating;
         }
+        private void ModuleUpdater_StatusUpdating(object sender, StatusUpdatingEventArgs e) => OnStatusUpdating(e);
 
         public string ApplicationName { get; set; }
         public string Title { get; set; }
@@ -344,6 +345,7 @@ namespace DevExpress.ExpressApp
         {
             if (disposing)
             {
+                ModuleUpdater.StatusUpdating -= ModuleUpdater_StatusUpdating;
                 foreach (var p in objectSpaceProviders) p.Dispose();
                 foreach (var m in Modules.ToList()) m.Dispose();
             }

@@ -215,6 +215,7 @@ namespace DevExpress.ExpressApp
             if (obj is IXafEntityObject entity) entity.OnCreated();
             newObjects.Add(obj);
             SetModified(obj);
+            TrackPropertyChanges(obj);
             return obj;
         }
         public T GetObject<T>(T obj) => (T)GetObject((object)obj);
@@ -395,6 +396,21 @@ namespace DevExpress.ExpressApp
         {
             if (obj is IObjectSpaceLink link) link.ObjectSpace = this;
             if (obj is IXafEntityObject entity) entity.OnLoaded();
+            TrackPropertyChanges(obj);
+        }
+
+        private readonly HashSet<object> trackedObjects = new HashSet<object>(ReferenceEqualityComparer.Default);
+        /// <summary>Raises ObjectChanged (and marks the object modified) when the object reports a property change.</summary>
+        protected void TrackPropertyChanges(object obj)
+        {
+            if (!(obj is INotifyPropertyChanged npc) || !trackedObjects.Add(obj)) return;
+            npc.PropertyChanged += (s, e) => { if (!IsDisposed) OnObjectChanged(s, null, e.PropertyName, null, null); };
+        }
+        private sealed class ReferenceEqualityComparer : IEqualityComparer<object>
+        {
+            public static readonly ReferenceEqualityComparer Default = new ReferenceEqualityComparer();
+            public new bool Equals(object x, object y) => ReferenceEquals(x, y);
+            public int GetHashCode(object obj) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(obj);
         }
 
         public virtual void Dispose()

@@ -35,6 +35,7 @@ namespace DevExpress.ExpressApp
             Application = application;
             ObjectSpace = objectSpace;
             IsRoot = isRoot;
+            if (isRoot && objectSpace != null && objectSpace.Owner == null) objectSpace.Owner = this;
             AllowEdit = new BoolList(true);
             AllowNew = new BoolList(true);
             AllowDelete = new BoolList(true);
