@@ -137,32 +137,36 @@ namespace DevExpress.ExpressApp.Design
     }
 }
 
-namespace DevExpress.ExpressApp.AmbientContext
+namespace DevExpress.ExpressApp
 {
-    /// <summary>A value that flows with the async context (one per async call chain).</summary>
-    public partial class AsyncValueManager<T>
+    /// <summary>Ambient (async-flow) context helpers; used as DevExpress.ExpressApp.AmbientContext.X.</summary>
+    public static partial class AmbientContext
     {
-        private readonly System.Threading.AsyncLocal<T> value = new System.Threading.AsyncLocal<T>();
-        public T Value { get => value.Value; set => this.value.Value = value; }
-        public bool CanManageValue => true;
-        public void Clear() => value.Value = default;
-    }
-
-    /// <summary>Whether an ambient value-manager context is open on the current async flow.</summary>
-    public static partial class ValueManagerContext
-    {
-        private static readonly System.Threading.AsyncLocal<int> depth = new System.Threading.AsyncLocal<int>();
-        public static bool IsActive => depth.Value > 0;
-        /// <summary>Opens a context; disposing the result closes it.</summary>
-        public static IDisposable Enter()
+        /// <summary>A value that flows with the async context (one per async call chain).</summary>
+        public partial class AsyncValueManager<T>
         {
-            depth.Value++;
-            return new Scope();
+            private readonly System.Threading.AsyncLocal<T> value = new System.Threading.AsyncLocal<T>();
+            public T Value { get => value.Value; set => this.value.Value = value; }
+            public bool CanManageValue => true;
+            public void Clear() => value.Value = default;
         }
-        private sealed class Scope : IDisposable
+
+        /// <summary>Whether an ambient value-manager context is open on the current async flow.</summary>
+        public static partial class ValueManagerContext
         {
-            private bool disposed;
-            public void Dispose() { if (!disposed) { disposed = true; depth.Value--; } }
+            private static readonly System.Threading.AsyncLocal<int> depth = new System.Threading.AsyncLocal<int>();
+            public static bool IsActive => depth.Value > 0;
+            /// <summary>Opens a context; disposing the result closes it.</summary>
+            public static IDisposable Enter()
+            {
+                depth.Value++;
+                return new Scope();
+            }
+            private sealed class Scope : IDisposable
+            {
+                private bool disposed;
+                public void Dispose() { if (!disposed) { disposed = true; depth.Value--; } }
+            }
         }
     }
 }
