@@ -93,7 +93,7 @@ namespace DevExpress.ExpressApp
     }
 
     /// <summary>Base of all XAF controllers: owns actions, is activated/deactivated with its frame.</summary>
-    public partial class Controller : Component
+    public partial class Controller : Component, ISupportUpdate
     {
         private Frame frame;
         private XafApplication application;
@@ -121,6 +121,10 @@ namespace DevExpress.ExpressApp
             set => application = value;
         }
         public bool IsActivated => isActivated;
+
+        /// <summary>Defers the Changed notifications of the controller's actions until EndUpdate.</summary>
+        public void BeginUpdate() { foreach (var a in Actions) a.BeginUpdate(); }
+        public void EndUpdate() { foreach (var a in Actions) a.EndUpdate(); }
 
         public event EventHandler Activated;
         public event EventHandler Deactivated;
@@ -168,7 +172,14 @@ namespace DevExpress.ExpressApp
         protected virtual void OnActivated() { }
         protected virtual void OnDeactivated() { }
         protected virtual void OnAfterConstruction() { AfterConstruction?.Invoke(this, EventArgs.Empty); }
-        internal void RaiseAfterConstruction() => OnAfterConstruction();
+        private bool afterConstructionRaised;
+        /// <summary>Raised once, after construction and before the frame is assigned.</summary>
+        internal void RaiseAfterConstruction()
+        {
+            if (afterConstructionRaised) return;
+            afterConstructionRaised = true;
+            OnAfterConstruction();
+        }
 
         /// <summary>Whether the controller's own conditions allow it to run in its current frame.</summary>
         protected virtual bool CanActivate() => frame != null;
@@ -475,6 +486,7 @@ namespace DevExpress.ExpressApp
             if (Controllers.ContainsKey(type)) return;
             Controllers.Add(type, controller);
             if (controller.Application == null) controller.Application = Application;
+            controller.RaiseAfterConstruction();
             controller.SetFrame(this);
             if (controller is ViewController vc) vc.SetView(view);
             else controller.UpdateActivation();
