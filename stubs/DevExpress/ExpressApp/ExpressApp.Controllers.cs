@@ -1,4 +1,4 @@
-// Stand-in for DevExpress XAF controllers, frames and bool lists (DevExpress.ExpressApp): only the members Elledex calls.
+// Stand-in for DevExpress XAF controllers, frames and bool lists (DevExpress.ExpressApp; DialogControllerAcceptingEventArgs of DevExpress.ExpressApp.SystemModule): only the members Elledex calls.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -6,6 +6,7 @@ using System.Linq;
 using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.DC;
 using DevExpress.ExpressApp.Model;
+using DevExpress.ExpressApp.SystemModule;
 using DevExpress.ExpressApp.Templates;
 using DevExpress.ExpressApp.Utils;
 using DevExpress.Data.Filtering;
@@ -441,12 +442,6 @@ namespace DevExpress.ExpressApp
         protected virtual void OnWindowClosing() { }
     }
 
-    public partial class DialogControllerAcceptingEventArgs : CancelEventArgs
-    {
-        public DialogControllerAcceptingEventArgs(SimpleActionExecuteEventArgs acceptActionArgs) { AcceptActionArgs = acceptActionArgs; }
-        public SimpleActionExecuteEventArgs AcceptActionArgs { get; }
-        public ShowViewParameters ShowViewParameters => AcceptActionArgs?.ShowViewParameters;
-    }
 
     /// <summary>Hosts a view together with its controllers.</summary>
     public partial class Frame : IDisposable
@@ -630,5 +625,16 @@ namespace DevExpress.ExpressApp
             return controllerTypes.Where(t => baseType.IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t.GetConstructor(Type.EmptyTypes) != null)
                 .Select(t => (Controller)Activator.CreateInstance(t)).ToList();
         }
+    }
+}
+
+namespace DevExpress.ExpressApp.SystemModule
+{
+    /// <summary>Arguments of DialogController.Accepting (the product names it DevExpress.ExpressApp.SystemModule.DialogControllerAcceptingEventArgs).</summary>
+    public partial class DialogControllerAcceptingEventArgs : CancelEventArgs
+    {
+        public DialogControllerAcceptingEventArgs(SimpleActionExecuteEventArgs acceptActionArgs) { AcceptActionArgs = acceptActionArgs; }
+        public SimpleActionExecuteEventArgs AcceptActionArgs { get; }
+        public ShowViewParameters ShowViewParameters => AcceptActionArgs?.ShowViewParameters;
     }
 }
