@@ -1,4 +1,4 @@
-// Stand-in for DevExpress XAF controllers, frames and bool lists (DevExpress.ExpressApp): only the members Elledex calls.
+// Stand-in for DevExpress XAF controllers, frames and bool lists (DevExpress.ExpressApp; DialogControllerAcceptingEventArgs of DevExpress.ExpressApp.SystemModule): only the members Elledex calls.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -6,6 +6,7 @@ using System.Linq;
 using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.DC;
 using DevExpress.ExpressApp.Model;
+using DevExpress.ExpressApp.SystemModule;
 using DevExpress.ExpressApp.Templates;
 using DevExpress.ExpressApp.Utils;
 using DevExpress.Data.Filtering;
@@ -93,7 +94,7 @@ namespace DevExpress.ExpressApp
     }
 
     /// <summary>Base of all XAF controllers: owns actions, is activated/deactivated with its frame.</summary>
-    public partial class Controller : Component
+    public partial class Controller : Component, ISupportUpdate
     {
         private Frame frame;
         private XafApplication application;
@@ -122,16 +123,33 @@ namespace DevExpress.ExpressApp
         }
         public bool IsActivated => isActivated;
 
+        /// <summary>Defers the Changed notifications of the controller's actions until EndUpdate.</summary>
+        public void BeginUpdate() { foreach (var a in Actions) a.BeginUpdate(); }
+        public void EndUpdate() { foreach (var a in Actions) a.EndUpdate(); }
+
         public event EventHandler Activated;
         public event EventHandler Deactivated;
         public event EventHandler FrameAssigned;
         public event EventHandler AfterConstruction;
         public event EventHandler<ApplicationChangedEventArgs> ApplicationChanged;
 
+        /// <summary>Registers the actions placed in the designer container (InitializeComponent).</summary>
+        protected void RegisterActions(IContainer container)
+        {
+            if (container == null) return;
+            foreach (var action in container.Components.OfType<ActionBase>()) action.SetController(this);
+        }
+        protected void RegisterActions(params ActionBase[] actions)
+        {
+            foreach (var action in actions) action?.SetController(this);
+        }
+
         /// <summary>Registers an action created with this controller as owner.</summary>
         internal void RegisterAction(ActionBase action)
         {
-            if (!Actions.Contains(action)) Actions.Add(action);
+            if (Actions.Contains(action)) return;
+            Actions.Add(action);
+            action.Active.SetItemValue(ControllerActiveKey, isActivated);
         }
 
         public virtual void SetFrame(Frame frame)
@@ -155,7 +173,14 @@ namespace DevExpress.ExpressApp
         protected virtual void OnActivated() { }
         protected virtual void OnDeactivated() { }
         protected virtual void OnAfterConstruction() { AfterConstruction?.Invoke(this, EventArgs.Empty); }
-        internal void RaiseAfterConstruction() => OnAfterConstruction();
+        private bool afterConstructionRaised;
+        /// <summary>Raised once, after construction and before the frame is assigned.</summary>
+        internal void RaiseAfterConstruction()
+        {
+            if (afterConstructionRaised) return;
+            afterConstructionRaised = true;
+            OnAfterConstruction();
+        }
 
         /// <summary>Whether the controller's own conditions allow it to run in its current frame.</summary>
         protected virtual bool CanActivate() => frame != null;
@@ -166,9 +191,11 @@ namespace DevExpress.ExpressApp
             if (shouldBeActive && !isActivated) Activate();
             else if (!shouldBeActive && isActivated) Deactivate();
         }
+        private const string ControllerActiveKey = "Controller active";
         private void Activate()
         {
             isActivated = true;
+            foreach (var a in Actions) a.Active.SetItemValue(ControllerActiveKey, true);
             OnActivated();
             Activated?.Invoke(this, EventArgs.Empty);
         }
@@ -176,18 +203,12 @@ namespace DevExpress.ExpressApp
         {
             isActivated = false;
             OnDeactivated();
+            foreach (var a in Actions) a.Active.SetItemValue(ControllerActiveKey, false);
             Deactivated?.Invoke(this, EventArgs.Empty);
         }
         internal void DeactivateIfActive()
         {
             if (isActivated) Deactivate();
-        }
-
-        public virtual Controller Clone(IModelApplication modelApplication)
-        {
-            var clone = (Controller)Activator.CreateInstance(GetType());
-            clone.application = application;
-            return clone;
         }
 
         protected override void Dispose(bool disposing)
@@ -234,14 +255,39 @@ namespace DevExpress.ExpressApp
             if (this.view != null)
             {
                 this.view.ControlsCreated -= View_ControlsCreated;
+                this.view.SelectionChanged -= View_SelectionChanged;
+                this.view.CurrentObjectChanged -= View_SelectionChanged;
                 DeactivateIfActive();
             }
             this.view = view;
-            if (view != null) view.ControlsCreated += View_ControlsCreated;
+            if (view != null)
+            {
+                view.ControlsCreated += View_ControlsCreated;
+                view.SelectionChanged += View_SelectionChanged;
+                view.CurrentObjectChanged += View_SelectionChanged;
+            }
+            UpdateActionsState();
             OnViewChanged();
             ViewChanged?.Invoke(this, EventArgs.Empty);
             UpdateActivation();
             if (view != null && view.IsControlCreated && IsActivated) RaiseViewControlsCreated();
+        }
+
+        private void View_SelectionChanged(object sender, EventArgs e) => UpdateActionsState();
+
+        /// <summary>Enables actions by their SelectionDependencyType and deactivates them when the view does not fit their targets.</summary>
+        protected void UpdateActionsState()
+        {
+            int count = view?.SelectedObjects?.Count ?? 0;
+            foreach (var a in Actions)
+            {
+                switch (a.SelectionDependencyType)
+                {
+                    case SelectionDependencyType.RequireSingleObject: a.Enabled.SetItemValue("ByContext_RequireSingleObject", count == 1); break;
+                    case SelectionDependencyType.RequireMultipleObjects: a.Enabled.SetItemValue("ByContext_RequireMultipleObjects", count >= 1); break;
+                }
+                a.Active.SetItemValue("ByViewTarget", view == null || a.FitsView(view));
+            }
         }
 
         private void View_ControlsCreated(object sender, EventArgs e)
@@ -257,6 +303,9 @@ namespace DevExpress.ExpressApp
         protected virtual void OnViewChanging(View view) { }
         protected virtual void OnViewChanged() { }
         protected virtual void OnViewControlsCreated() { }
+        /// <summary>Called after all controllers of the frame were updated for the new view.</summary>
+        protected virtual void OnViewControllersActivated() { }
+        internal void RaiseViewControllersActivated() { if (IsActivated) OnViewControllersActivated(); }
 
         /// <summary>True when the view fits the target type, view type, nesting and id.</summary>
         protected virtual bool FitsView(View view)
@@ -277,7 +326,7 @@ namespace DevExpress.ExpressApp
             if (TargetViewNesting == Nesting.Nested && view.IsRoot) return false;
             if (TargetObjectType != null)
             {
-                var objectType = (view as ObjectView)?.ObjectTypeInfo?.Type;
+                var objectType = view.ObjectTypeCore;
                 if (objectType == null || !TargetObjectType.IsAssignableFrom(objectType)) return false;
             }
             return true;
@@ -393,12 +442,6 @@ namespace DevExpress.ExpressApp
         protected virtual void OnWindowClosing() { }
     }
 
-    public partial class DialogControllerAcceptingEventArgs : CancelEventArgs
-    {
-        public DialogControllerAcceptingEventArgs(SimpleActionExecuteEventArgs acceptActionArgs) { AcceptActionArgs = acceptActionArgs; }
-        public SimpleActionExecuteEventArgs AcceptActionArgs { get; }
-        public ShowViewParameters ShowViewParameters => AcceptActionArgs?.ShowViewParameters;
-    }
 
     /// <summary>Hosts a view together with its controllers.</summary>
     public partial class Frame : IDisposable
@@ -438,6 +481,7 @@ namespace DevExpress.ExpressApp
             if (Controllers.ContainsKey(type)) return;
             Controllers.Add(type, controller);
             if (controller.Application == null) controller.Application = Application;
+            controller.RaiseAfterConstruction();
             controller.SetFrame(this);
             if (controller is ViewController vc) vc.SetView(view);
             else controller.UpdateActivation();
@@ -478,6 +522,7 @@ namespace DevExpress.ExpressApp
                     else c.UpdateActivation();
                 }
                 IsViewControllersActivation = false;
+                foreach (var vc in Controllers.OfType<ViewController>().ToList()) vc.RaiseViewControllersActivated();
                 OnViewControllersActivated();
             }
             if (oldView != null && disposeOldView && oldView != view) oldView.Dispose();
@@ -580,5 +625,16 @@ namespace DevExpress.ExpressApp
             return controllerTypes.Where(t => baseType.IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t.GetConstructor(Type.EmptyTypes) != null)
                 .Select(t => (Controller)Activator.CreateInstance(t)).ToList();
         }
+    }
+}
+
+namespace DevExpress.ExpressApp.SystemModule
+{
+    /// <summary>Arguments of DialogController.Accepting (the product names it DevExpress.ExpressApp.SystemModule.DialogControllerAcceptingEventArgs).</summary>
+    public partial class DialogControllerAcceptingEventArgs : CancelEventArgs
+    {
+        public DialogControllerAcceptingEventArgs(SimpleActionExecuteEventArgs acceptActionArgs) { AcceptActionArgs = acceptActionArgs; }
+        public SimpleActionExecuteEventArgs AcceptActionArgs { get; }
+        public ShowViewParameters ShowViewParameters => AcceptActionArgs?.ShowViewParameters;
     }
 }

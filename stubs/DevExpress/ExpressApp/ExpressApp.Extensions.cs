@@ -6,6 +6,72 @@ using DevExpress.ExpressApp.Editors;
 
 namespace DevExpress.ExpressApp
 {
+    /// <summary>Argument checks.</summary>
+    public static partial class Guard
+    {
+        public static void ArgumentNotNull(object value, string name) { if (value == null) throw new ArgumentNullException(name); }
+        public static void ArgumentNotNullOrEmpty(string value, string name) { if (string.IsNullOrEmpty(value)) throw new ArgumentException("Value is null or empty.", name); }
+        public static void CheckObjectFromObjectSpace(IObjectSpace objectSpace, object obj) { }
+    }
+
+    /// <summary>The application-wide types info (DevExpress.ExpressApp.XafTypesInfo.Instance).</summary>
+    public static partial class XafTypesInfo
+    {
+        private static DevExpress.ExpressApp.DC.ITypesInfo instance;
+        /// <summary>The shared types info; created on first use from the stand-in's ITypesInfo implementation.</summary>
+        public static DevExpress.ExpressApp.DC.ITypesInfo Instance
+        {
+            get => instance ?? (instance = CreateDefaultTypesInfo());
+            set => instance = value;
+        }
+        public static void SetInstance(DevExpress.ExpressApp.DC.ITypesInfo typesInfo) => instance = typesInfo;
+        private static DevExpress.ExpressApp.DC.ITypesInfo CreateDefaultTypesInfo()
+        {
+            var type = typeof(XafTypesInfo).Assembly.GetTypes().FirstOrDefault(t => typeof(DevExpress.ExpressApp.DC.ITypesInfo).IsAssignableFrom(t)
+                && t.IsClass && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null);
+            return type == null ? null : (DevExpress.ExpressApp.DC.ITypesInfo)Activator.CreateInstance(type);
+        }
+    }
+
+    /// <summary>An error whose message is meant for the user (shown without technical details).</summary>
+    [Serializable]
+    public partial class UserFriendlyException : Exception
+    {
+        public UserFriendlyException() { }
+        public UserFriendlyException(string message) : base(message) { }
+        public UserFriendlyException(string message, Exception innerException) : base(message, innerException) { }
+        public UserFriendlyException(Exception exception) : base(exception?.Message, exception) { }
+    }
+
+    /// <summary>Identifies a view to show (navigation item data): view id, optional object key and class.</summary>
+    public partial class ViewShortcut
+    {
+        public ViewShortcut() { }
+        public ViewShortcut(string viewId, string objectKey) { ViewId = viewId; ObjectKey = objectKey; }
+        public ViewShortcut(Type objectClass, string objectKey, string viewId) : this(viewId, objectKey) { ObjectClassName = objectClass?.FullName; }
+        public string ViewId { get; set; }
+        public string ObjectKey { get; set; }
+        public string ObjectClassName { get; set; }
+        public override string ToString() => ViewId + (string.IsNullOrEmpty(ObjectKey) ? "" : "/" + ObjectKey);
+    }
+
+    /// <summary>Creates object spaces that bypass the security system.</summary>
+    public partial interface INonSecuredObjectSpaceFactory
+    {
+        IObjectSpace CreateNonSecuredObjectSpace(Type objectType);
+        IObjectSpace CreateNonSecuredObjectSpace<T>();
+    }
+
+    /// <summary>Object space factory over the application's providers (registered in the application's services).</summary>
+    public partial class ApplicationObjectSpaceFactory : INonSecuredObjectSpaceFactory, DevExpress.ExpressApp.Core.IObjectSpaceFactory
+    {
+        private readonly XafApplication application;
+        public ApplicationObjectSpaceFactory(XafApplication application) { this.application = application; }
+        public IObjectSpace CreateNonSecuredObjectSpace(Type objectType) => application.CreateNonsecuredObjectSpace(objectType);
+        public IObjectSpace CreateNonSecuredObjectSpace<T>() => CreateNonSecuredObjectSpace(typeof(T));
+        public IObjectSpace CreateObjectSpace(Type objectType) => application.CreateObjectSpace(objectType);
+        public IObjectSpace CreateObjectSpace<T>() => CreateObjectSpace(typeof(T));
+    }
     /// <summary>Shows the find panel in list views of the class.</summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Interface, Inherited = true)]
     public partial class ListViewFindPanelAttribute : Attribute
@@ -71,15 +137,37 @@ namespace DevExpress.ExpressApp.Design
     }
 }
 
-namespace DevExpress.ExpressApp.AmbientContext
+namespace DevExpress.ExpressApp
 {
-    /// <summary>A value that flows with the async context (one per async call chain).</summary>
-    public partial class AsyncValueManager<T>
+    /// <summary>Ambient (async-flow) context helpers; used as DevExpress.ExpressApp.AmbientContext.X.</summary>
+    public static partial class AmbientContext
     {
-        private readonly System.Threading.AsyncLocal<T> value = new System.Threading.AsyncLocal<T>();
-        public T Value { get => value.Value; set => this.value.Value = value; }
-        public bool CanManageValue => true;
-        public void Clear() => value.Value = default;
+        /// <summary>A value that flows with the async context (one per async call chain).</summary>
+        public partial class AsyncValueManager<T>
+        {
+            private readonly System.Threading.AsyncLocal<T> value = new System.Threading.AsyncLocal<T>();
+            public T Value { get => value.Value; set => this.value.Value = value; }
+            public bool CanManageValue => true;
+            public void Clear() => value.Value = default;
+        }
+
+        /// <summary>Whether an ambient value-manager context is open on the current async flow.</summary>
+        public static partial class ValueManagerContext
+        {
+            private static readonly System.Threading.AsyncLocal<int> depth = new System.Threading.AsyncLocal<int>();
+            public static bool IsActive => depth.Value > 0;
+            /// <summary>Opens a context; disposing the result closes it.</summary>
+            public static IDisposable Enter()
+            {
+                depth.Value++;
+                return new Scope();
+            }
+            private sealed class Scope : IDisposable
+            {
+                private bool disposed;
+                public void Dispose() { if (!disposed) { disposed = true; depth.Value--; } }
+            }
+        }
     }
 }
 
@@ -91,4 +179,24 @@ namespace DevExpress.ExpressApp.Core
         IObjectSpace CreateObjectSpace(Type objectType);
         IObjectSpace CreateObjectSpace<T>();
     }
+}
+
+namespace DevExpress.ExpressApp.Data
+{
+    /// <summary>Marks the key property of a non-persistent class.</summary>
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false, Inherited = true)]
+    public partial class KeyAttribute : Attribute
+    {
+        public KeyAttribute() { }
+    }
+}
+
+// The product imports these namespaces without using a type from them; the markers only make the namespaces exist.
+namespace DevExpress.ExpressApp.Drawing
+{
+    internal static class NamespaceMarker { }
+}
+namespace DevExpress.ExpressApp.ImportExport
+{
+    internal static class NamespaceMarker { }
 }
