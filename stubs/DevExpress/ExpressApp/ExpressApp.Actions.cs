@@ -106,7 +106,6 @@ namespace DevExpress.ExpressApp.Actions
             if (!string.IsNullOrEmpty(TargetViewId) && !TargetViewId.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Contains(view.Id)) return false;
             if (TargetViewType == ViewType.ListView && !(view is ListView)) return false;
             if (TargetViewType == ViewType.DetailView && !(view is DetailView)) return false;
-            if (TargetViewType == ViewType.DashboardView && !(view is DashboardView)) return false;
             if (TargetViewNesting == Nesting.Root && !view.IsRoot) return false;
             if (TargetViewNesting == Nesting.Nested && view.IsRoot) return false;
             if (TargetObjectType != null)

@@ -281,12 +281,6 @@ namespace DevExpress.ExpressApp
             ViewCreated?.Invoke(this, new ViewCreatedEventArgs(view));
             return view;
         }
-        public DashboardView CreateDashboardView(IObjectSpace objectSpace, string dashboardViewId, bool isRoot)
-        {
-            var view = new DashboardView(FindModelView(dashboardViewId) as IModelDashboardView, objectSpace, this, isRoot) { Id = dashboardViewId };
-            ViewCreated?.Invoke(this, new ViewCreatedEventArgs(view));
-            return view;
-        }
         /// <summary>Creates the view for a model view id (list, detail or dashboard).</summary>
         public View CreateView(IModelView viewModel)
         {
@@ -298,8 +292,6 @@ namespace DevExpress.ExpressApp
                     return CreateListView(lv, CreateCollectionSource(os, type, lv.Id), true);
                 case IModelDetailView dv:
                     return CreateDetailView(CreateObjectSpace(dv.ModelClass?.TypeInfo?.Type), dv, true, null);
-                case IModelDashboardView db:
-                    return CreateDashboardView(CreateObjectSpace(), db.Id, true);
             }
             return null;
         }
@@ -417,7 +409,6 @@ namespace DevExpress.ExpressApp
         }
         public virtual void CustomizeTypesInfo(ITypesInfo typesInfo) { }
         public virtual void ExtendModelInterfaces(ModelInterfaceExtenders extenders) { }
-        public virtual void AddGeneratorUpdaters(ModelNodesGeneratorUpdaters updaters) { }
         public virtual IEnumerable<ModuleUpdater> GetModuleUpdaters(IObjectSpace objectSpace, Version versionFromDB) => ModuleUpdater.EmptyModuleUpdaters;
 
         protected virtual IEnumerable<Type> GetRegularTypes() => GetType().Assembly.GetTypes().Where(t => !t.IsAbstract || t.IsSealed);
@@ -466,7 +457,7 @@ namespace DevExpress.ExpressApp
             Modules.AddRange(ordered);
             foreach (var m in Modules)
                 foreach (var t in m.GetExportedTypes())
-                    typesInfo?.RegisterEntity(t);
+                    XafTypesInfo.RegisterEntity(t);
         }
         private void AddWithRequired(ModuleBase module, List<ModuleBase> ordered)
         {
@@ -760,8 +751,6 @@ namespace DevExpress.ExpressApp
     {
         public abstract string Name { get; }
         public virtual bool ReadOnly => false;
-        public virtual void Load(ModelApplicationBase model) { }
-        public virtual void SaveDifference(ModelApplicationBase model) { }
     }
 
     /// <summary>Keeps model differences in the database (ModelDifference objects).</summary>

@@ -33,6 +33,12 @@ namespace DevExpress.ExpressApp.ApplicationBuilder
         IObjectSpaceProviderBuilder<TContext> AddNonPersistent();
     }
 
+    /// <summary>Configures security; Context is the application builder.</summary>
+    public partial interface ISecurityBuilder<TContext>
+    {
+        TContext Context { get; }
+    }
+
     /// <summary>Common builder implementation; the platform builders (e.g. the WinForms one) derive from it.</summary>
     public abstract partial class XafApplicationBuilder<TApplicationBase, TBuilder> : IXafApplicationBuilder<TBuilder>
         where TApplicationBase : XafApplication

@@ -320,7 +320,6 @@ namespace DevExpress.ExpressApp
             {
                 case ViewType.ListView: if (!(view is ListView)) return false; break;
                 case ViewType.DetailView: if (!(view is DetailView)) return false; break;
-                case ViewType.DashboardView: if (!(view is DashboardView)) return false; break;
             }
             if (TargetViewNesting == Nesting.Root && !view.IsRoot) return false;
             if (TargetViewNesting == Nesting.Nested && view.IsRoot) return false;

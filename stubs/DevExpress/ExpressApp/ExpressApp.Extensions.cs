@@ -14,25 +14,6 @@ namespace DevExpress.ExpressApp
         public static void CheckObjectFromObjectSpace(IObjectSpace objectSpace, object obj) { }
     }
 
-    /// <summary>The application-wide types info (DevExpress.ExpressApp.XafTypesInfo.Instance).</summary>
-    public static partial class XafTypesInfo
-    {
-        private static DevExpress.ExpressApp.DC.ITypesInfo instance;
-        /// <summary>The shared types info; created on first use from the stand-in's ITypesInfo implementation.</summary>
-        public static DevExpress.ExpressApp.DC.ITypesInfo Instance
-        {
-            get => instance ?? (instance = CreateDefaultTypesInfo());
-            set => instance = value;
-        }
-        public static void SetInstance(DevExpress.ExpressApp.DC.ITypesInfo typesInfo) => instance = typesInfo;
-        private static DevExpress.ExpressApp.DC.ITypesInfo CreateDefaultTypesInfo()
-        {
-            var type = typeof(XafTypesInfo).Assembly.GetTypes().FirstOrDefault(t => typeof(DevExpress.ExpressApp.DC.ITypesInfo).IsAssignableFrom(t)
-                && t.IsClass && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null);
-            return type == null ? null : (DevExpress.ExpressApp.DC.ITypesInfo)Activator.CreateInstance(type);
-        }
-    }
-
     /// <summary>An error whose message is meant for the user (shown without technical details).</summary>
     [Serializable]
     public partial class UserFriendlyException : Exception

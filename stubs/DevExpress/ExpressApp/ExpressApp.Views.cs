@@ -208,18 +208,6 @@ namespace DevExpress.ExpressApp
         }
     }
 
-    /// <summary>Shows several views side by side.</summary>
-    public partial class DashboardView : CompositeView
-    {
-        public DashboardView(IModelDashboardView model, IObjectSpace objectSpace, XafApplication application, bool isRoot)
-            : base(application, objectSpace, null, isRoot)
-        {
-            SetModel(model);
-            Id = model?.Id;
-        }
-        public new IModelDashboardView Model => base.Model as IModelDashboardView;
-    }
-
     /// <summary>Shows a list of objects from a collection source.</summary>
     public partial class ListView : ObjectView
     {

@@ -18,7 +18,7 @@ namespace DevExpress.ExpressApp.Win.Editors
     /// A property editor whose control is a Windows Forms control; the value is bound to the
     /// control's <see cref="ControlBindingProperty"/>.
     /// </summary>
-    public partial class WinPropertyEditor : PropertyEditor
+    public abstract partial class WinPropertyEditor : PropertyEditor
     {
         public WinPropertyEditor(Type objectType, IModelMemberViewItem model) : base(objectType, model)
         {
@@ -150,20 +150,6 @@ namespace DevExpress.ExpressApp.Win.Editors
         protected override object CreateControlCore() => new DateTimeEdit();
 
         protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemDateTimeEdit();
-    }
-
-    /// <summary>Spin editor for floating-point values.</summary>
-    public partial class FloatPropertyEditor : DXPropertyEditor
-    {
-        public FloatPropertyEditor(Type objectType, IModelMemberViewItem model) : base(objectType, model)
-        {
-        }
-
-        public new SpinEdit Control => base.Control as SpinEdit;
-
-        protected override object CreateControlCore() => new SpinEdit();
-
-        protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemSpinEdit();
     }
 
     /// <summary>Combo box listing the values of an enumeration.</summary>

@@ -140,6 +140,10 @@ namespace DevExpress.ExpressApp.Win
                     owner.Cursor = previousCursor;
                 }
             }
+
+            public bool IsActive => application.overlays.Contains(this);
+
+            public void Close() => Dispose();
         }
     }
 

@@ -66,23 +66,13 @@ namespace DevExpress.ExpressApp.ReportsV2
             XtraReport report = reportData.PredefinedReportType != null
                 ? (XtraReport)Activator.CreateInstance(reportData.PredefinedReportType)
                 : new XtraReport();
-            if (reportData.PredefinedReportType == null && reportData.Content != null && reportData.Content.Length > 0)
-            {
-                using (var ms = new MemoryStream(reportData.Content))
-                    report.LoadLayoutFromXml(ms);
-            }
             report.DisplayName = reportData.DisplayName;
             return report;
         }
 
         public virtual void SaveReport(IReportDataV2 reportData, XtraReport report)
         {
-            if (reportData == null || report == null) return;
-            using (var ms = new MemoryStream())
-            {
-                report.SaveLayoutToXml(ms);
-                reportData.Content = ms.ToArray();
-            }
+            // TODO(issue 11): no report layout is serialized by the reports stand-in.
         }
     }
 

@@ -817,3 +817,20 @@ namespace DevExpress.XtraBars.ToastNotifications
         }
     }
 }
+
+namespace DevExpress.XtraBars.Alerter
+{
+    /// <summary>Shows alert windows; the host raises FormLoad for each alert form it opens.</summary>
+    public partial class AlertControl : System.ComponentModel.Component
+    {
+        public bool AutoHeight { get; set; }
+        public event EventHandler<AlertFormLoadEventArgs> FormLoad;
+        protected internal virtual void OnFormLoad(System.Windows.Forms.Form form) => FormLoad?.Invoke(this, new AlertFormLoadEventArgs(form));
+    }
+
+    public partial class AlertFormLoadEventArgs : EventArgs
+    {
+        public AlertFormLoadEventArgs(System.Windows.Forms.Form alertForm) { AlertForm = alertForm; }
+        public System.Windows.Forms.Form AlertForm { get; }
+    }
+}
