@@ -22,7 +22,15 @@ namespace DevExpress.Data.Filtering
     public enum FunctionOperatorType
     {
         None, Custom, Iif, IsNull, IsNullOrEmpty, Trim, Len, Substring, Upper, Lower, Concat,
-        Contains, StartsWith, EndsWith, ToStr, ToInt, ToLong, ToDouble, ToDecimal, Now, Today, LocalDateTimeToday
+        Contains, StartsWith, EndsWith, ToStr, ToInt, ToLong, ToDouble, ToDecimal, Now, Today, LocalDateTimeToday,
+        Replace, Char, UtcNow,
+        GetDate, GetYear, GetMonth, GetDay, GetHour, GetMinute, GetSecond, GetDayOfWeek, GetTimeOfDay,
+        AddDays, AddHours, AddMinutes, AddSeconds, AddMonths, AddYears, AddTimeSpan,
+        DateDiffDay, DateDiffHour, DateDiffMinute, DateDiffSecond, DateDiffMonth, DateDiffYear,
+        LocalDateTimeNow, LocalDateTimeYesterday, LocalDateTimeTomorrow,
+        LocalDateTimeLastWeek, LocalDateTimeThisWeek, LocalDateTimeNextWeek,
+        LocalDateTimeLastMonth, LocalDateTimeThisMonth, LocalDateTimeNextMonth,
+        LocalDateTimeLastYear, LocalDateTimeThisYear, LocalDateTimeNextYear
     }
 
     /// <summary>A function that criteria can call by name, e.g. CurrentUserId().</summary>
@@ -61,13 +69,14 @@ namespace DevExpress.Data.Filtering
             lock (customFunctions) return customFunctions.TryGetValue(functionName ?? "", out var f) ? f : null;
         }
 
-        /// <summary>Parses criteria text. Returns null for null/empty/whitespace text.</summary>
+        /// <summary>
+        /// Parses criteria text into an operator tree (see CriteriaParser for the syntax); ? placeholders take the
+        /// parameters in order. Returns null for null/empty/whitespace text; throws CriteriaParserException for invalid text.
+        /// </summary>
         public static CriteriaOperator Parse(string criteria, params object[] parameters)
         {
             if (string.IsNullOrWhiteSpace(criteria)) return null;
-            // TODO(issue 3): a real parser for the criteria syntax the product uses
-            // ([Prop] = ?, And/Or/Not, In (...), Is Null, Like, functions, Collection[cond] ...).
-            return new ParsedCriteriaOperator(criteria, parameters ?? Array.Empty<object>());
+            return CriteriaParser.Parse(criteria, parameters ?? Array.Empty<object>());
         }
 
         public static CriteriaOperator And(params CriteriaOperator[] operands) => Combine(GroupOperatorType.And, operands);
@@ -107,7 +116,7 @@ namespace DevExpress.Data.Filtering
 
         /// <summary>True when the object satisfies this criteria (null criteria fits everything).</summary>
         public static bool Fit(CriteriaOperator criteria, object target)
-            => ReferenceEquals(criteria, null) || criteria is ParsedCriteriaOperator || CriteriaEvaluator.IsTrue(criteria.Evaluate(target));
+            => ReferenceEquals(criteria, null) || CriteriaEvaluator.IsTrue(criteria.Evaluate(target));
 
         public static CriteriaOperator operator &(CriteriaOperator left, CriteriaOperator right) => And(left, right);
         public static CriteriaOperator operator |(CriteriaOperator left, CriteriaOperator right) => Or(left, right);
@@ -123,45 +132,56 @@ namespace DevExpress.Data.Filtering
                 case string s: return "'" + s.Replace("'", "''") + "'";
                 case bool b: return b ? "True" : "False";
                 case Guid g: return "{" + g.ToString() + "}";
-                case DateTime d: return "#" + d.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "#";
-                case Enum e: return Convert.ToInt64(e, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
+                case DateTime d:
+                    if (d.TimeOfDay == TimeSpan.Zero) return "#" + d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "#";
+                    return "#" + d.ToString(d.Millisecond == 0 && d.Ticks % TimeSpan.TicksPerMillisecond == 0 ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture) + "#";
+                case TimeSpan ts: return "#" + ts.ToString("c", CultureInfo.InvariantCulture) + "#";
+                case Enum e:
+                    if (Enum.IsDefined(e.GetType(), e)) return "##Enum#" + e.GetType().FullName + "," + e + "#";
+                    return Convert.ToInt64(e, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
+                case decimal m: return m.ToString(CultureInfo.InvariantCulture) + "m";
+                case float f: return f.ToString("R", CultureInfo.InvariantCulture) + "f";
+                case double dbl:
+                    var text = dbl.ToString("R", CultureInfo.InvariantCulture);
+                    return text.IndexOfAny(new[] { '.', 'E', 'e' }) >= 0 ? text : text + ".0";
+                case long l: return l.ToString(CultureInfo.InvariantCulture) + "L";
+                case char ch: return "'" + (ch == '\'' ? "''" : ch.ToString()) + "'";
                 case IFormattable f: return f.ToString(null, CultureInfo.InvariantCulture);
                 default: return "'" + value.ToString().Replace("'", "''") + "'";
             }
         }
 
-        internal static string OperandToString(CriteriaOperator op)
+        internal static string ArgumentToString(CriteriaOperator op) => ReferenceEquals(op, null) ? "null" : op.ToString();
+
+        // Binding strength of a node in criteria text, weakest first (parentheses are added only where needed).
+        internal static int Precedence(CriteriaOperator op)
+        {
+            switch (op)
+            {
+                case GroupOperator g: return g.Operands.Count <= 1 ? 8 : g.OperatorType == GroupOperatorType.Or ? 1 : 2;
+                case UnaryOperator u when u.OperatorType == UnaryOperatorType.Not: return 3;
+                case UnaryOperator u when u.OperatorType == UnaryOperatorType.IsNull: return 4;
+                case UnaryOperator _: return 7;
+                case InOperator _: case BetweenOperator _: return 4;
+                case BinaryOperator b:
+                    switch (b.OperatorType)
+                    {
+                        case BinaryOperatorType.Plus: case BinaryOperatorType.Minus: return 5;
+                        case BinaryOperatorType.Multiply: case BinaryOperatorType.Divide: case BinaryOperatorType.Modulo: return 6;
+                        default: return 4;
+                    }
+                default: return 8;
+            }
+        }
+
+        /// <summary>The operand's text, in parentheses when it binds weaker than minPrecedence.</summary>
+        internal static string OperandToString(CriteriaOperator op, int minPrecedence)
         {
             if (ReferenceEquals(op, null)) return "null";
-            if (op is GroupOperator || op is BinaryOperator) return "(" + op + ")";
-            return op.ToString();
-        }
-    }
-
-    /// <summary>Criteria kept as its source text until the parser exists.</summary>
-    internal sealed class ParsedCriteriaOperator : CriteriaOperator
-    {
-        public ParsedCriteriaOperator(string text, object[] parameters) { Text = text; Parameters = parameters; }
-        public string Text { get; }
-        public object[] Parameters { get; }
-
-        public override string ToString()
-        {
-            // Substitutes the ? placeholders with the parameter values.
-            if (Parameters.Length == 0) return Text;
-            var sb = new StringBuilder();
-            int p = 0; bool inString = false;
-            foreach (char ch in Text)
-            {
-                if (ch == '\'') inString = !inString;
-                if (ch == '?' && !inString && p < Parameters.Length) sb.Append(ValueToString(Parameters[p++]));
-                else sb.Append(ch);
-            }
-            return sb.ToString();
+            return Precedence(op) < minPrecedence ? "(" + op + ")" : op.ToString();
         }
 
-        // TODO(issue 3): evaluate once parsed. Until then the value is unknown (null) and Fit lets every object pass.
-        public override object Evaluate(object target) => null;
+        internal static string OperandToString(CriteriaOperator op) => OperandToString(op, 5);
     }
 
     public partial class OperandValue : CriteriaOperator
@@ -231,7 +251,13 @@ namespace DevExpress.Data.Filtering
             _ => "-",
         };
 
-        public override string ToString() => OperandToString(LeftOperand) + " " + Symbol(OperatorType) + " " + OperandToString(RightOperand);
+        public override string ToString()
+        {
+            int level = Precedence(this);
+            // Comparisons take additive operands; + - * / % are left-associative.
+            int left = level == 4 ? 5 : level, right = level == 4 ? 5 : level + 1;
+            return OperandToString(LeftOperand, left) + " " + Symbol(OperatorType) + " " + OperandToString(RightOperand, right);
+        }
     }
 
     public partial class GroupOperator : CriteriaOperator
@@ -254,7 +280,7 @@ namespace DevExpress.Data.Filtering
             => type == GroupOperatorType.And ? And(left, right) : Or(left, right);
 
         public override string ToString()
-            => string.Join(OperatorType == GroupOperatorType.And ? " And " : " Or ", Operands.Select(OperandToString));
+            => string.Join(OperatorType == GroupOperatorType.And ? " And " : " Or ", Operands.Select(o => OperandToString(o, OperatorType == GroupOperatorType.And ? 3 : 2)));
     }
 
     public partial class InOperator : CriteriaOperator
@@ -274,7 +300,7 @@ namespace DevExpress.Data.Filtering
         public CriteriaOperator LeftOperand { get; set; }
         public CriteriaOperatorCollection Operands { get; } = new CriteriaOperatorCollection();
 
-        public override string ToString() => OperandToString(LeftOperand) + " In (" + string.Join(", ", Operands.Select(OperandToString)) + ")";
+        public override string ToString() => OperandToString(LeftOperand, 5) + " In (" + string.Join(", ", Operands.Select(ArgumentToString)) + ")";
     }
 
     public partial class UnaryOperator : CriteriaOperator
@@ -287,11 +313,12 @@ namespace DevExpress.Data.Filtering
 
         public override string ToString() => OperatorType switch
         {
-            UnaryOperatorType.Not => "Not " + OperandToString(Operand),
-            UnaryOperatorType.IsNull => OperandToString(Operand) + " Is Null",
-            UnaryOperatorType.Minus => "-" + OperandToString(Operand),
-            UnaryOperatorType.BitwiseNot => "~" + OperandToString(Operand),
-            _ => "+" + OperandToString(Operand),
+            UnaryOperatorType.Not when Operand is UnaryOperator n && n.OperatorType == UnaryOperatorType.IsNull => OperandToString(n.Operand, 5) + " Is Not Null",
+            UnaryOperatorType.Not => "Not " + OperandToString(Operand, 3),
+            UnaryOperatorType.IsNull => OperandToString(Operand, 5) + " Is Null",
+            UnaryOperatorType.Minus => "-" + OperandToString(Operand, 7),
+            UnaryOperatorType.BitwiseNot => "~" + OperandToString(Operand, 7),
+            _ => "+" + OperandToString(Operand, 7),
         };
     }
 
@@ -320,7 +347,7 @@ namespace DevExpress.Data.Filtering
         public CriteriaOperator TestExpression { get; set; }
         public CriteriaOperator BeginExpression { get; set; }
         public CriteriaOperator EndExpression { get; set; }
-        public override string ToString() => OperandToString(TestExpression) + " Between(" + OperandToString(BeginExpression) + ", " + OperandToString(EndExpression) + ")";
+        public override string ToString() => OperandToString(TestExpression, 5) + " Between(" + ArgumentToString(BeginExpression) + ", " + ArgumentToString(EndExpression) + ")";
     }
 
     public partial class FunctionOperator : CriteriaOperator
@@ -341,8 +368,8 @@ namespace DevExpress.Data.Filtering
         public override string ToString()
         {
             if (OperatorType == FunctionOperatorType.Custom && Operands.Count > 0 && Operands[0] is OperandValue name)
-                return name.Value + "(" + string.Join(", ", Operands.Skip(1).Select(OperandToString)) + ")";
-            return OperatorType + "(" + string.Join(", ", Operands.Select(OperandToString)) + ")";
+                return name.Value + "(" + string.Join(", ", Operands.Skip(1).Select(ArgumentToString)) + ")";
+            return OperatorType + "(" + string.Join(", ", Operands.Select(ArgumentToString)) + ")";
         }
     }
 
@@ -366,6 +393,28 @@ namespace DevExpress.Data.Filtering
         public override string ToString()
         {
             var s = CollectionProperty + "[" + (ReferenceEquals(Condition, null) ? "" : Condition.ToString()) + "]";
+            if (AggregateType == Aggregate.Exists && ReferenceEquals(AggregatedExpression, null)) return s;
+            return s + "." + AggregateType + "(" + (ReferenceEquals(AggregatedExpression, null) ? "" : AggregatedExpression.ToString()) + ")";
+        }
+    }
+
+    /// <summary>[&lt;Type&gt;][condition].Aggregate(expression): all objects of a persistent type (in the target's session) that fit the condition.</summary>
+    public partial class JoinOperand : CriteriaOperator
+    {
+        public JoinOperand() { }
+        public JoinOperand(string joinTypeName, CriteriaOperator condition) : this(joinTypeName, condition, Aggregate.Exists, null) { }
+        public JoinOperand(string joinTypeName, CriteriaOperator condition, Aggregate type, CriteriaOperator aggregatedExpression)
+        {
+            JoinTypeName = joinTypeName; Condition = condition; AggregateType = type; AggregatedExpression = aggregatedExpression;
+        }
+        public string JoinTypeName { get; set; }
+        public CriteriaOperator Condition { get; set; }
+        public Aggregate AggregateType { get; set; }
+        public CriteriaOperator AggregatedExpression { get; set; }
+
+        public override string ToString()
+        {
+            var s = "[<" + JoinTypeName + ">][" + (ReferenceEquals(Condition, null) ? "" : Condition.ToString()) + "]";
             if (AggregateType == Aggregate.Exists && ReferenceEquals(AggregatedExpression, null)) return s;
             return s + "." + AggregateType + "(" + (ReferenceEquals(AggregatedExpression, null) ? "" : AggregatedExpression.ToString()) + ")";
         }

@@ -209,8 +209,24 @@ namespace DevExpress.Xpo.Metadata
 
         MemberInfo Member => (MemberInfo)property ?? fieldInfo;
 
+        readonly List<Attribute> addedAttributes = new List<Attribute>();
+
+        /// <summary>Adds an attribute at run time; it takes precedence over declared attributes of the same type.</summary>
+        public void AddAttribute(Attribute attribute)
+        {
+            if (attribute == null) throw new ArgumentNullException(nameof(attribute));
+            lock (addedAttributes) addedAttributes.Add(attribute);
+        }
+
         public Attribute FindAttributeInfo(Type attributeType)
-            => Member == null ? null : Member.GetCustomAttributes(attributeType, true).Cast<Attribute>().FirstOrDefault();
+        {
+            lock (addedAttributes)
+            {
+                var added = addedAttributes.LastOrDefault(attributeType.IsInstanceOfType);
+                if (added != null) return added;
+            }
+            return Member == null ? null : Member.GetCustomAttributes(attributeType, true).Cast<Attribute>().FirstOrDefault();
+        }
         public bool HasAttribute(Type attributeType) => FindAttributeInfo(attributeType) != null;
         public T FindAttribute<T>() where T : Attribute => (T)FindAttributeInfo(typeof(T));
 
