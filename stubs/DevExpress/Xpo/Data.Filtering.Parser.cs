@@ -319,7 +319,7 @@ namespace DevExpress.Data.Filtering
             }
             int save = pos;
             SkipWs();
-            if (Peek() == '.' && (hasCondition || isJoin))
+            if (Peek() == '.' && (hasCondition || isJoin || IsAggregateCallAhead()))
             {
                 pos++;
                 SkipWs();
@@ -336,6 +336,23 @@ namespace DevExpress.Data.Filtering
             if (isJoin) return new JoinOperand(path.Substring(1, path.Length - 2), condition, Aggregate.Exists, null);
             if (hasCondition) return new AggregateOperand(new OperandProperty(path), null, Aggregate.Exists, condition);
             return new OperandProperty(path);
+        }
+
+        /// <summary>True when ".Count(" (or another aggregate name and an opening parenthesis) follows.</summary>
+        bool IsAggregateCallAhead()
+        {
+            int save = pos;
+            try
+            {
+                if (Peek() != '.') return false;
+                pos++;
+                SkipWs();
+                if (!IsIdentStart(Peek())) return false;
+                var name = ReadIdentifier();
+                SkipWs();
+                return Peek() == '(' && Aggregates.Any(a => string.Equals(a, name, StringComparison.OrdinalIgnoreCase));
+            }
+            finally { pos = save; }
         }
 
         CriteriaOperator ReadAggregateArgument()
