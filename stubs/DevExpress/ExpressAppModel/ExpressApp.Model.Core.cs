@@ -15,9 +15,9 @@ namespace DevExpress.ExpressApp.Model.Core
         private readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.Ordinal);
         private readonly List<ModelNode> nodes = new List<ModelNode>();
 
-        /// <summary>Creates the node object for a child node of the given model interface.
-        /// TODO(issue 3): set by the model proxy factory (Castle.Core) that implements the IModel* interfaces.</summary>
-        public static Func<Type, ModelNode> NodeFactory { get; set; }
+        /// <summary>Creates the node object for a node of the given model interface; by default the
+        /// Castle.Core proxy factory that implements the IModel* interfaces over the value bag.</summary>
+        public static Func<Type, ModelNode> NodeFactory { get; set; } = ModelNodeProxyFactory.CreateNode;
 
         public ModelNode()
         {
@@ -87,6 +87,33 @@ namespace DevExpress.ExpressApp.Model.Core
             nodes.Add(node);
         }
 
+        /// <summary>Inserts an existing node as a child at the given position.</summary>
+        public void InsertChild(int index, ModelNode node)
+        {
+            if (node == null)
+                return;
+            node.ParentNode?.nodes.Remove(node);
+            node.ParentNode = this;
+            nodes.Insert(Math.Max(0, Math.Min(index, nodes.Count)), node);
+        }
+
+        /// <summary>Creates a node of the given model interface (through NodeFactory) and adds it as a child.</summary>
+        public ModelNode AddNode(Type nodeInterface, string id)
+        {
+            var node = CreateNode(nodeInterface);
+            node.Id = id ?? nodeInterface.Name + nodes.Count.ToString(CultureInfo.InvariantCulture);
+            AddChild(node);
+            return node;
+        }
+
+        /// <summary>Creates a node of the given model interface that has no parent yet.</summary>
+        public static ModelNode CreateDetachedNode(Type nodeInterface, string id)
+        {
+            var node = CreateNode(nodeInterface);
+            node.Id = id;
+            return node;
+        }
+
         /// <summary>Removes this node from its parent.</summary>
         public void Remove()
         {
@@ -142,6 +169,13 @@ namespace DevExpress.ExpressApp.Model.Core
 
         public bool HasValue(string name) => name != null && values.ContainsKey(name);
 
+        /// <summary>The stored value as it was set (not converted).</summary>
+        public bool TryGetRawValue(string name, out object value)
+        {
+            value = null;
+            return name != null && values.TryGetValue(name, out value);
+        }
+
         public void ClearValue(string name)
         {
             if (name != null)
@@ -161,7 +195,11 @@ namespace DevExpress.ExpressApp.Model.Core
             foreach (var pair in values)
                 copy.values[pair.Key] = pair.Value;
             foreach (var child in nodes)
-                copy.AddChild(child.CopyTree());
+            {
+                var childCopy = child.CopyTree();
+                copy.nodes.FirstOrDefault(n => n.Id != null && n.Id == childCopy.Id)?.Remove();
+                copy.AddChild(childCopy);
+            }
             return copy;
         }
 
@@ -183,5 +221,27 @@ namespace DevExpress.ExpressApp.Model.Core
             node.NodeType = nodeInterface;
             return node;
         }
+    }
+
+    /// <summary>The root node class of the application model (the IModelApplication proxy derives from it).</summary>
+    public partial class ModelApplicationBase : ModelNode
+    {
+        public ModelApplicationBase()
+        {
+        }
+    }
+
+    /// <summary>Updaters that modules add to change the generated model nodes.</summary>
+    public partial class ModelNodesGeneratorUpdaters
+    {
+        private readonly List<object> updaters = new List<object>();
+
+        public void Add(object updater)
+        {
+            if (updater != null)
+                updaters.Add(updater);
+        }
+
+        public IEnumerable<object> Items => updaters;
     }
 }

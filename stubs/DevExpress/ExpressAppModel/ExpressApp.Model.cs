@@ -12,6 +12,7 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>A node of the application model.</summary>
     public partial interface IModelNode
     {
+        string Id { get; }
         IModelNode Parent { get; }
         IModelApplication Application { get; }
         int? Index { get; set; }
@@ -70,10 +71,15 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>A view node.</summary>
     public partial interface IModelView : IModelNode
     {
-        string Id { get; set; }
+        new string Id { get; set; }
         string Caption { get; set; }
         string ImageName { get; set; }
         bool AllowEdit { get; set; }
+    }
+
+    /// <summary>A dashboard view node.</summary>
+    public partial interface IModelDashboardView : IModelView
+    {
     }
 
     /// <summary>A list or detail view node (a view of one business class).</summary>
@@ -126,7 +132,7 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>A view item node.</summary>
     public partial interface IModelViewItem : IModelNode
     {
-        string Id { get; set; }
+        new string Id { get; set; }
         string Caption { get; set; }
         string ToolTip { get; set; }
     }
@@ -196,7 +202,7 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>A sort property node.</summary>
     public partial interface IModelSortProperty : IModelNode
     {
-        string Id { get; set; }
+        new string Id { get; set; }
         string PropertyName { get; set; }
         ColumnSortOrder Direction { get; set; }
     }
@@ -279,7 +285,7 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>An action node.</summary>
     public partial interface IModelAction : IModelNode
     {
-        string Id { get; }
+        new string Id { get; }
         string Caption { get; set; }
         string ImageName { get; set; }
         string ToolTip { get; set; }
@@ -294,7 +300,7 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>An element of a detail view layout.</summary>
     public partial interface IModelViewLayoutElement : IModelNode
     {
-        string Id { get; set; }
+        new string Id { get; set; }
     }
 
     /// <summary>A layout group node.</summary>
