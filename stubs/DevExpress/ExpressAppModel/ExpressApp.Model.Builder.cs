@@ -60,7 +60,8 @@ namespace DevExpress.ExpressApp.Model.Core
             candidates.AddRange(typesInfo.PersistentTypes.Select(t => t.Type));
             foreach (var type in candidates)
             {
-                if (type.IsGenericTypeDefinition || type.IsEnum || type.IsPrimitive || type == typeof(string))
+                if (type.IsGenericTypeDefinition || type.IsEnum || type.IsPrimitive || type == typeof(string)
+                    || !(type.IsPublic || type.IsNestedPublic) || (type.IsAbstract && type.IsSealed))
                     continue;
                 // Base classes first, so a class's BaseClass node exists when it is read.
                 var chain = new List<Type>();

@@ -133,11 +133,17 @@ namespace DevExpress.ExpressApp.Model.Core
             }
         }
 
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<Type, PropertyInfo[]> ChildPropertyCache =
+            new System.Collections.Concurrent.ConcurrentDictionary<Type, PropertyInfo[]>();
+
         /// <summary>The read-only properties of the node's interfaces whose value is a child node.</summary>
-        internal static IEnumerable<PropertyInfo> GetChildNodeProperties(ModelNode node)
+        internal static IEnumerable<PropertyInfo> GetChildNodeProperties(ModelNode node) =>
+            ChildPropertyCache.GetOrAdd(node.GetType(), type => GetChildNodeProperties(type).ToArray());
+
+        private static IEnumerable<PropertyInfo> GetChildNodeProperties(Type nodeClass)
         {
             var seen = new HashSet<string>();
-            foreach (var iface in node.GetType().GetInterfaces())
+            foreach (var iface in nodeClass.GetInterfaces())
             {
                 if (!typeof(IModelNode).IsAssignableFrom(iface) && !(iface.IsGenericType && iface.GetGenericTypeDefinition() == typeof(IModelList<>)))
                     continue;
@@ -541,7 +547,14 @@ namespace DevExpress.ExpressApp.Model.Core
 
         // ------------------------------------------------------------------ helpers
 
-        private static PropertyInfo FindProperty(MethodInfo method)
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<MethodInfo, PropertyInfo[]> PropertyCache =
+            new System.Collections.Concurrent.ConcurrentDictionary<MethodInfo, PropertyInfo[]>();
+
+        /// <summary>The interface property a getter or setter belongs to (null for a method); cached.</summary>
+        private static PropertyInfo FindProperty(MethodInfo method) =>
+            PropertyCache.GetOrAdd(method, m => new[] { FindPropertyUncached(m) })[0];
+
+        private static PropertyInfo FindPropertyUncached(MethodInfo method)
         {
             if (!method.IsSpecialName || !(method.Name.StartsWith("get_", StringComparison.Ordinal) || method.Name.StartsWith("set_", StringComparison.Ordinal)))
                 return null;

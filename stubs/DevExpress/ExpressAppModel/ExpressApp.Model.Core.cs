@@ -50,6 +50,10 @@ namespace DevExpress.ExpressApp.Model.Core
 
         public IModelApplication Application => Root as IModelApplication;
 
+        /// <summary>The ids from the root down to this node, joined by '/' (e.g. "Application/NavigationItems/Items/Default"),
+        /// as navigation permissions name model nodes.</summary>
+        public string Path => ParentNode == null ? Id : ParentNode.Path + "/" + Id;
+
         public int? Index
         {
             get => GetValue<int?>(nameof(Index));
