@@ -14,6 +14,7 @@ namespace DevExpress.ExpressApp.DC
         ITypeInfo FindTypeInfo(Type type);
         ITypeInfo FindTypeInfo(string typeName);
         IEnumerable<ITypeInfo> PersistentTypes { get; }
+        ITypeInfo RegisterEntity(Type type);
         void RefreshInfo(Type type);
         void RefreshInfo(ITypeInfo info);
     }
