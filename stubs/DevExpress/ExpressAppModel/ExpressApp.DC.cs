@@ -560,9 +560,15 @@ namespace DevExpress.ExpressApp
     /// <summary>The application-wide types info.</summary>
     public static partial class XafTypesInfo
     {
-        private static TypesInfo instance = new TypesInfo();
+        private static ITypesInfo instance = new TypesInfo();
 
-        public static ITypesInfo Instance => instance;
+        public static ITypesInfo Instance
+        {
+            get => instance;
+            set => instance = value ?? new TypesInfo();
+        }
+
+        public static void SetInstance(ITypesInfo typesInfo) => Instance = typesInfo;
 
         /// <summary>Adds a type to the application-wide types info (modules call this for their exported types).</summary>
         public static ITypeInfo RegisterEntity(Type type) => instance.RegisterEntity(type);

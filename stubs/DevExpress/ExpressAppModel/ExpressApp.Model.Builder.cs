@@ -166,7 +166,7 @@ namespace DevExpress.ExpressApp.Model.Core
                 item.PropertyName = member.Name;
                 if (IsVisibleIn(member, "VisibleInDetailViewAttribute", true))
                 {
-                    var layoutItem = layoutGroup.AddNode<IModelLayoutViewItem>(member.Name);
+                    var layoutItem = LayoutGroupFor(layoutGroup, member).AddNode<IModelLayoutViewItem>(member.Name);
                     layoutItem.ViewItem = item;
                 }
             }
@@ -191,6 +191,25 @@ namespace DevExpress.ExpressApp.Model.Core
 
             var lookupListView = AddListView(views, ModelNodeIdHelper.GetLookupListViewId(type), modelClass, members, "VisibleInLookupListViewAttribute");
             lookupListView.DetailView = detailView;
+        }
+
+        /// <summary>The layout group a member goes to: the group its [DetailViewLayout] names (made on first use), else Main.</summary>
+        private static IModelLayoutGroup LayoutGroupFor(IModelLayoutGroup main, IModelMember member)
+        {
+            var layout = member.MemberInfo.FindAttribute<DetailViewLayoutAttribute>();
+            if (layout == null || string.IsNullOrEmpty(layout.GroupId))
+                return main;
+            var id = layout.ColumnPosition.HasValue ? layout.ColumnPosition.Value + "_" + layout.GroupId : layout.GroupId;
+            if (main[id] is IModelLayoutGroup existing)
+                return existing;
+            var group = main.AddNode<IModelLayoutGroup>(id);
+            group.Caption = layout.Caption ?? layout.GroupId;
+            group.ShowCaption = layout.Caption != null || layout.GroupType == LayoutGroupType.TabbedGroup;
+            group.Index = layout.GroupIndex;
+            ((ModelNode)group).SetValue<object>(nameof(DetailViewLayoutAttribute.GroupType), layout.GroupType);
+            if (layout.ColumnPosition.HasValue)
+                ((ModelNode)group).SetValue<object>(nameof(DetailViewLayoutAttribute.ColumnPosition), layout.ColumnPosition.Value);
+            return group;
         }
 
         private static IModelListView AddListView(IModelViews views, string id, IModelClass modelClass, List<IModelMember> members, string visibilityAttribute)

@@ -408,4 +408,56 @@ namespace DevExpress.ExpressApp.Model
         Left,
         Right
     }
+
+    /// <summary>Kind of a layout group made by [DetailViewLayout].</summary>
+    public enum LayoutGroupType
+    {
+        SimpleEditorsGroup,
+        TabbedGroup
+    }
+
+    /// <summary>Puts a member into a group of the default detail view layout: a named group (groupId), or a
+    /// captioned group in the left or right column.</summary>
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false, Inherited = true)]
+    public partial class DetailViewLayoutAttribute : Attribute
+    {
+        public DetailViewLayoutAttribute(string groupId) : this(groupId, LayoutGroupType.SimpleEditorsGroup, 0)
+        {
+        }
+
+        public DetailViewLayoutAttribute(string groupId, int groupIndex) : this(groupId, LayoutGroupType.SimpleEditorsGroup, groupIndex)
+        {
+        }
+
+        public DetailViewLayoutAttribute(string groupId, LayoutGroupType groupType, int groupIndex)
+        {
+            GroupId = groupId;
+            GroupType = groupType;
+            GroupIndex = groupIndex;
+        }
+
+        public DetailViewLayoutAttribute(LayoutColumnPosition columnPosition, string caption) : this(columnPosition, caption, LayoutGroupType.SimpleEditorsGroup, 0)
+        {
+        }
+
+        public DetailViewLayoutAttribute(LayoutColumnPosition columnPosition, string caption, int groupIndex) : this(columnPosition, caption, LayoutGroupType.SimpleEditorsGroup, groupIndex)
+        {
+        }
+
+        public DetailViewLayoutAttribute(LayoutColumnPosition columnPosition, string caption, LayoutGroupType groupType, int groupIndex)
+        {
+            ColumnPosition = columnPosition;
+            Caption = caption;
+            GroupId = caption;
+            GroupType = groupType;
+            GroupIndex = groupIndex;
+        }
+
+        /// <summary>Id of the layout group (the caption for the column-position constructors).</summary>
+        public string GroupId { get; }
+        public string Caption { get; }
+        public LayoutColumnPosition? ColumnPosition { get; }
+        public LayoutGroupType GroupType { get; }
+        public int GroupIndex { get; }
+    }
 }
