@@ -47,6 +47,7 @@ namespace DevExpress.ExpressApp.Model.Core
             AddNavigationItems(application, classes);
             AddLocalization(application, classes);
             ModelNodeProxyFactory.EnsureChildNodes(root, true);
+            root.MarkBaseline();
             return application;
         }
 

@@ -143,8 +143,12 @@ namespace DevExpress.ExpressApp.Model.Core
         private static IEnumerable<PropertyInfo> GetChildNodeProperties(Type nodeClass)
         {
             var seen = new HashSet<string>();
+            var ownInterfaces = new HashSet<Type>(typeof(ModelNode).GetInterfaces());
             foreach (var iface in nodeClass.GetInterfaces())
             {
+                // IModelNode's members (Parent, Application, ...) are ModelNode's own, not child nodes.
+                if (ownInterfaces.Contains(iface))
+                    continue;
                 if (!typeof(IModelNode).IsAssignableFrom(iface) && !(iface.IsGenericType && iface.GetGenericTypeDefinition() == typeof(IModelList<>)))
                     continue;
                 foreach (var property in iface.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
@@ -381,7 +385,11 @@ namespace DevExpress.ExpressApp.Model.Core
             var name = property.Name;
             var type = property.PropertyType;
             if (node.TryGetRawValue(name, out var raw))
+            {
+                if (raw is string reference && ModelNodeProxyFactory.IsNodeInterface(type))
+                    return ResolveReference(node, reference, type);
                 return ConvertValue(raw, type);
+            }
 
             var key = new KeyValuePair<ModelNode, string>(node, name);
             if (resolving == null)
@@ -421,6 +429,36 @@ namespace DevExpress.ExpressApp.Model.Core
             if (node is IModelObjectView view)
                 return view.ModelClass is ModelNode modelClass && modelClass.TryGetRawValue(name, out value);
             return false;
+        }
+
+        /// <summary>The node a reference read from XML names by id (a view, a class, or any node of the type).</summary>
+        private static object ResolveReference(ModelNode node, string id, Type type)
+        {
+            if (string.IsNullOrEmpty(id))
+                return null;
+            var root = node.Root;
+            if (root is IModelApplication application)
+            {
+                if (typeof(IModelView).IsAssignableFrom(type) && type.IsInstanceOfType(application.Views?[id]))
+                    return application.Views[id];
+                if (typeof(IModelClass).IsAssignableFrom(type) && type.IsInstanceOfType(application.BOModel?[id]))
+                    return application.BOModel[id];
+            }
+            // The nearest match: the node's own subtree first, then its parent's, up to the root.
+            for (var scope = node; scope != null; scope = scope.ParentNode)
+            {
+                var pending = new Stack<ModelNode>();
+                pending.Push(scope);
+                while (pending.Count > 0)
+                {
+                    var current = pending.Pop();
+                    if (current.Id == id && type.IsInstanceOfType(current))
+                        return current;
+                    for (var i = current.Nodes.Count - 1; i >= 0; i--)
+                        pending.Push(current.Nodes[i]);
+                }
+            }
+            return null;
         }
 
         internal static object GetOrCreateChild(ModelNode node, string id, Type nodeInterface)
