@@ -135,7 +135,8 @@ namespace DevExpress.ExpressApp.Model.Core
             var dataSourceCriteria = AttributeValue<string>(attributes, "DataSourceCriteriaAttribute", "DataSourceCriteria");
             if (dataSourceCriteria != null)
                 node.SetValue<object>(nameof(IModelCommonMemberViewItem.DataSourceCriteria), dataSourceCriteria);
-            var editorType = editors.Resolve(memberInfo, AttributeValue<string>(attributes, "EditorAliasAttribute", "Alias"));
+            var editorType = editors.Resolve(memberInfo, AttributeValue<string>(attributes, "EditorAliasAttribute", "Alias"))
+                ?? (memberInfo.IsList ? typeof(ListPropertyEditor) : null);
             if (editorType != null)
                 member.PropertyEditorType = editorType;
             ApplyModelDefaults(node, attributes);
@@ -165,6 +166,8 @@ namespace DevExpress.ExpressApp.Model.Core
             {
                 var item = detailView.Items.AddNode<IModelPropertyEditor>(member.Name);
                 item.PropertyName = member.Name;
+                if (member.MemberInfo.IsList)
+                    item.View = AddNestedListView(views, modelClass, member);
                 if (IsVisibleIn(member, "VisibleInDetailViewAttribute", true))
                 {
                     var layoutItem = LayoutGroupFor(layoutGroup, member).AddNode<IModelLayoutViewItem>(member.Name);
@@ -211,6 +214,21 @@ namespace DevExpress.ExpressApp.Model.Core
             if (layout.ColumnPosition.HasValue)
                 ((ModelNode)group).SetValue<object>(nameof(DetailViewLayoutAttribute.ColumnPosition), layout.ColumnPosition.Value);
             return group;
+        }
+
+        /// <summary>The list view a collection member shows in a detail view ("Contact_Tasks_ListView"), made once.</summary>
+        private static IModelListView AddNestedListView(IModelViews views, IModelClass owner, IModelMember member)
+        {
+            var elementType = member.MemberInfo.ListElementType;
+            var elementClass = elementType == null ? null : owner.Application?.BOModel?.GetClass(elementType);
+            if (elementClass == null)
+                return null;
+            var id = ModelNodeIdHelper.GetNestedListViewId(owner.TypeInfo.Type, member.Name);
+            if (views[id] is IModelListView existing)
+                return existing;
+            var elementMembers = elementClass.AllMembers.Where(m => m.MemberInfo != null && m.MemberInfo.IsVisible).ToList();
+            // DetailView stays unset: it reads the element class's default detail view.
+            return AddListView(views, id, elementClass, elementMembers, "VisibleInListViewAttribute");
         }
 
         private static IModelListView AddListView(IModelViews views, string id, IModelClass modelClass, List<IModelMember> members, string visibilityAttribute)

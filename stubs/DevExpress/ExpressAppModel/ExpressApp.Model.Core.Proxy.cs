@@ -242,7 +242,6 @@ namespace DevExpress.ExpressApp.Model.Core
             Register(typeof(IModelObjectView), nameof(IModelObjectView.AllowDelete), (node, args) => true);
             Register(typeof(IModelListView), nameof(IModelListView.FilterEnabled), (node, args) => true);
             Register(typeof(IModelMemberViewItem), nameof(IModelMemberViewItem.PropertyName), (node, args) => node.Id);
-            Register(typeof(IModelMemberViewItem), nameof(IModelMemberViewItem.View), (node, args) => FindAncestor<IModelView>(node.ParentNode));
             Register(typeof(IModelMemberViewItem), nameof(IModelMemberViewItem.ModelMember), (node, args) =>
             {
                 var propertyName = ((IModelMemberViewItem)node).PropertyName;
