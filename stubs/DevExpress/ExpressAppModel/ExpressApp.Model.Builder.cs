@@ -14,7 +14,9 @@ using DevExpress.ExpressApp.SystemModule;
 namespace DevExpress.ExpressApp.Model.Core
 {
     /// <summary>Builds the application model. XafApplication.Setup calls Build once the modules have registered
-    /// their types and extension interfaces.</summary>
+    /// their types and extension interfaces.
+    /// TODO(issue 3): not generated yet: list view sorting, the layout beyond Main and [DetailViewLayout] groups,
+    /// creatable items, action nodes from the controllers, and the modules' ModelNodesGeneratorUpdaters.</summary>
     public static partial class ApplicationModelBuilder
     {
         /// <summary>Navigation group of classes marked [DefaultClassOptions] or [NavigationItem] without a group name.</summary>
@@ -168,7 +170,9 @@ namespace DevExpress.ExpressApp.Model.Core
                 item.PropertyName = member.Name;
                 if (member.MemberInfo.IsList)
                     item.View = AddNestedListView(views, modelClass, member);
-                if (IsVisibleIn(member, "VisibleInDetailViewAttribute", true))
+                var keyMember = modelClass.TypeInfo.KeyMember;
+                var isKey = member.MemberInfo.IsKey || (keyMember != null && keyMember.Name == member.Name);
+                if (IsVisibleIn(member, "VisibleInDetailViewAttribute", !isKey))
                 {
                     var layoutItem = LayoutGroupFor(layoutGroup, member).AddNode<IModelLayoutViewItem>(member.Name);
                     layoutItem.ViewItem = item;
