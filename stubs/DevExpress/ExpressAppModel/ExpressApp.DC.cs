@@ -14,6 +14,7 @@ namespace DevExpress.ExpressApp.DC
         ITypeInfo FindTypeInfo(Type type);
         ITypeInfo FindTypeInfo(string typeName);
         IEnumerable<ITypeInfo> PersistentTypes { get; }
+        ITypeInfo RegisterEntity(Type type);
         void RefreshInfo(Type type);
         void RefreshInfo(ITypeInfo info);
     }
@@ -559,9 +560,15 @@ namespace DevExpress.ExpressApp
     /// <summary>The application-wide types info.</summary>
     public static partial class XafTypesInfo
     {
-        private static TypesInfo instance = new TypesInfo();
+        private static ITypesInfo instance = new TypesInfo();
 
-        public static ITypesInfo Instance => instance;
+        public static ITypesInfo Instance
+        {
+            get => instance;
+            set => instance = value ?? new TypesInfo();
+        }
+
+        public static void SetInstance(ITypesInfo typesInfo) => Instance = typesInfo;
 
         /// <summary>Adds a type to the application-wide types info (modules call this for their exported types).</summary>
         public static ITypeInfo RegisterEntity(Type type) => instance.RegisterEntity(type);

@@ -12,6 +12,7 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>A node of the application model.</summary>
     public partial interface IModelNode
     {
+        string Id { get; }
         IModelNode Parent { get; }
         IModelApplication Application { get; }
         int? Index { get; set; }
@@ -70,10 +71,15 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>A view node.</summary>
     public partial interface IModelView : IModelNode
     {
-        string Id { get; set; }
+        new string Id { get; set; }
         string Caption { get; set; }
         string ImageName { get; set; }
         bool AllowEdit { get; set; }
+    }
+
+    /// <summary>A dashboard view node.</summary>
+    public partial interface IModelDashboardView : IModelView
+    {
     }
 
     /// <summary>A list or detail view node (a view of one business class).</summary>
@@ -126,7 +132,7 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>A view item node.</summary>
     public partial interface IModelViewItem : IModelNode
     {
-        string Id { get; set; }
+        new string Id { get; set; }
         string Caption { get; set; }
         string ToolTip { get; set; }
     }
@@ -196,7 +202,7 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>A sort property node.</summary>
     public partial interface IModelSortProperty : IModelNode
     {
-        string Id { get; set; }
+        new string Id { get; set; }
         string PropertyName { get; set; }
         ColumnSortOrder Direction { get; set; }
     }
@@ -279,7 +285,7 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>An action node.</summary>
     public partial interface IModelAction : IModelNode
     {
-        string Id { get; }
+        new string Id { get; }
         string Caption { get; set; }
         string ImageName { get; set; }
         string ToolTip { get; set; }
@@ -294,7 +300,7 @@ namespace DevExpress.ExpressApp.Model
     /// <summary>An element of a detail view layout.</summary>
     public partial interface IModelViewLayoutElement : IModelNode
     {
-        string Id { get; set; }
+        new string Id { get; set; }
     }
 
     /// <summary>A layout group node.</summary>
@@ -401,5 +407,57 @@ namespace DevExpress.ExpressApp.Model
     {
         Left,
         Right
+    }
+
+    /// <summary>Kind of a layout group made by [DetailViewLayout].</summary>
+    public enum LayoutGroupType
+    {
+        SimpleEditorsGroup,
+        TabbedGroup
+    }
+
+    /// <summary>Puts a member into a group of the default detail view layout: a named group (groupId), or a
+    /// captioned group in the left or right column.</summary>
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false, Inherited = true)]
+    public partial class DetailViewLayoutAttribute : Attribute
+    {
+        public DetailViewLayoutAttribute(string groupId) : this(groupId, LayoutGroupType.SimpleEditorsGroup, 0)
+        {
+        }
+
+        public DetailViewLayoutAttribute(string groupId, int groupIndex) : this(groupId, LayoutGroupType.SimpleEditorsGroup, groupIndex)
+        {
+        }
+
+        public DetailViewLayoutAttribute(string groupId, LayoutGroupType groupType, int groupIndex)
+        {
+            GroupId = groupId;
+            GroupType = groupType;
+            GroupIndex = groupIndex;
+        }
+
+        public DetailViewLayoutAttribute(LayoutColumnPosition columnPosition, string caption) : this(columnPosition, caption, LayoutGroupType.SimpleEditorsGroup, 0)
+        {
+        }
+
+        public DetailViewLayoutAttribute(LayoutColumnPosition columnPosition, string caption, int groupIndex) : this(columnPosition, caption, LayoutGroupType.SimpleEditorsGroup, groupIndex)
+        {
+        }
+
+        public DetailViewLayoutAttribute(LayoutColumnPosition columnPosition, string caption, LayoutGroupType groupType, int groupIndex)
+        {
+            ColumnPosition = columnPosition;
+            Caption = caption;
+            GroupId = caption;
+            GroupType = groupType;
+            GroupIndex = groupIndex;
+        }
+
+        /// <summary>Id of the layout group (the caption for the column-position constructors).</summary>
+        public string GroupId { get; }
+        public string Caption { get; }
+        public LayoutColumnPosition? ColumnPosition { get; }
+        public LayoutGroupType GroupType { get; }
+        public int GroupIndex { get; }
     }
 }
