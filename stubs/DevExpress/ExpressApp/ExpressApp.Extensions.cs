@@ -61,14 +61,6 @@ namespace DevExpress.ExpressApp
         public bool ShowFindPanel { get; }
     }
 
-    /// <summary>Shows the auto filter row in list views of the class.</summary>
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Interface, Inherited = true)]
-    public partial class ListViewAutoFilterRowAttribute : Attribute
-    {
-        public ListViewAutoFilterRowAttribute(bool showAutoFilterRow) { ShowAutoFilterRow = showAutoFilterRow; }
-        public bool ShowAutoFilterRow { get; }
-    }
-
     public static partial class ObjectSpaceExtensions
     {
         /// <summary>The first object of type T that fits the lambda, or null.</summary>

@@ -142,20 +142,6 @@ namespace DevExpress.Persistent.Base
         public string Alias { get; }
     }
 
-    public enum SearchMemberMode
-    {
-        Unspecified,
-        Include,
-        Exclude,
-    }
-
-    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, Inherited = true)]
-    public partial class SearchMemberOptionsAttribute : Attribute
-    {
-        public SearchMemberOptionsAttribute(SearchMemberMode mode) { Mode = mode; }
-        public SearchMemberMode Mode { get; }
-    }
-
     public enum DataSourcePropertyIsNullMode
     {
         SelectAll,
@@ -419,29 +405,6 @@ namespace DevExpress.Persistent.Base
         }
     }
 
-    /// <summary>Stores a Type as its assembly-qualified name.</summary>
-    public partial class TypeToStringConverter : DevExpress.Xpo.Metadata.ValueConverter
-    {
-        public override Type StorageType => typeof(string);
-
-        public override object ConvertToStorageType(object value)
-        {
-            return value is Type t ? t.FullName : null;
-        }
-
-        public override object ConvertFromStorageType(object value)
-        {
-            if (value is not string name || name.Length == 0) return null;
-            var type = Type.GetType(name, false);
-            if (type != null) return type;
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                type = assembly.GetType(name, false);
-                if (type != null) return type;
-            }
-            return null;
-        }
-    }
 
     // ---------------------------------------------------------------- password hashing
 
