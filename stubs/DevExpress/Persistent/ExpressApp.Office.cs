@@ -41,7 +41,7 @@ namespace DevExpress.Persistent.BaseImpl
         [DevExpress.Xpo.NonPersistent]
         public Type DataType
         {
-            get => string.IsNullOrEmpty(DataTypeName) ? null : (Type)new TypeToStringConverter().ConvertFromStorageType(DataTypeName);
+            get => string.IsNullOrEmpty(DataTypeName) ? null : (Type)new DevExpress.ExpressApp.Utils.TypeToStringConverter().ConvertFromStorageType(DataTypeName);
             set => DataTypeName = value?.FullName;
         }
 

@@ -105,7 +105,7 @@ namespace DevExpress.Persistent.BaseImpl.PermissionPolicy
         [Association("PermissionPolicyRole-TypePermissions")]
         public PermissionPolicyRoleBase Role { get => role; set => SetPropertyValue(nameof(Role), ref role, value); }
 
-        [ValueConverter(typeof(TypeToStringConverter)), Size(SizeAttribute.Unlimited)]
+        [ValueConverter(typeof(DevExpress.ExpressApp.Utils.TypeToStringConverter)), Size(SizeAttribute.Unlimited)]
         public Type TargetType { get => targetType; set => SetPropertyValue(nameof(TargetType), ref targetType, value); }
 
         public SecurityPermissionState? ReadState { get => readState; set => SetPropertyValue(nameof(ReadState), ref readState, value); }
@@ -207,7 +207,7 @@ namespace DevExpress.Persistent.BaseImpl.PermissionPolicy
         [Size(SizeAttribute.Unlimited)]
         public string ItemPath { get => itemPath; set => SetPropertyValue(nameof(ItemPath), ref itemPath, value); }
 
-        [ValueConverter(typeof(TypeToStringConverter)), Size(SizeAttribute.Unlimited)]
+        [ValueConverter(typeof(DevExpress.ExpressApp.Utils.TypeToStringConverter)), Size(SizeAttribute.Unlimited)]
         public Type TargetType { get => targetType; set => SetPropertyValue(nameof(TargetType), ref targetType, value); }
 
         public SecurityPermissionState? NavigateState { get => navigateState; set => SetPropertyValue(nameof(NavigateState), ref navigateState, value); }

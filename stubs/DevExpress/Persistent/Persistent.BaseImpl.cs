@@ -312,13 +312,13 @@ namespace DevExpress.Persistent.BaseImpl
         [NonPersistent]
         public Type DataType
         {
-            get => string.IsNullOrEmpty(DataTypeName) ? null : (Type)new TypeToStringConverter().ConvertFromStorageType(DataTypeName);
+            get => string.IsNullOrEmpty(DataTypeName) ? null : (Type)new DevExpress.ExpressApp.Utils.TypeToStringConverter().ConvertFromStorageType(DataTypeName);
             set => DataTypeName = value?.FullName;
         }
 
         public bool IsInplaceReport { get => isInplaceReport; set => SetPropertyValue(nameof(IsInplaceReport), ref isInplaceReport, value); }
 
-        [ValueConverter(typeof(TypeToStringConverter)), Size(512), Browsable(false)]
+        [ValueConverter(typeof(DevExpress.ExpressApp.Utils.TypeToStringConverter)), Size(512), Browsable(false)]
         public Type PredefinedReportType { get => predefinedReportType; set => SetPropertyValue(nameof(PredefinedReportType), ref predefinedReportType, value); }
 
         [PersistentAlias("[PredefinedReportType] Is Not Null")]
@@ -376,7 +376,7 @@ namespace DevExpress.Persistent.BaseImpl
         [NonPersistent]
         public Type DataType
         {
-            get => string.IsNullOrEmpty(ObjectTypeName) ? null : (Type)new TypeToStringConverter().ConvertFromStorageType(ObjectTypeName);
+            get => string.IsNullOrEmpty(ObjectTypeName) ? null : (Type)new DevExpress.ExpressApp.Utils.TypeToStringConverter().ConvertFromStorageType(ObjectTypeName);
             set => ObjectTypeName = value?.FullName;
         }
 
