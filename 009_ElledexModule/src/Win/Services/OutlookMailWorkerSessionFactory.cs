@@ -45,9 +45,9 @@ internal sealed class OutlookMailWorkerSession(
 			return olItem == null
 				? null
 				: olItem.GetMailItemFromOlItem(
-					saveType: Mapi.MailSaveType.Single,
-					loadAttachments: false,
-					noSessionUser: true);
+					saveAs: Mapi.MailSaveType.Msg,
+					extractAttachments: false,
+					releaseComObj: true);
 		}
 		finally {
 			rootFolder?.Dispose();
@@ -56,7 +56,7 @@ internal sealed class OutlookMailWorkerSession(
 
 	public void MarkSentMail(MailItem mail) {
 		mail.MarkOrDeleteMailInOutlook(
-			markMail: false,
+			deleteMail: false,
 			disableOlFlagComplete: Module.BusinessObjects.Config.GlobalConfig.Instance.DisableOlFlagComplete);
 	}
 
