@@ -34,9 +34,6 @@ public class EmailDialogOptionsViewController : ViewController<ListView>
     {
         var dialogController = Frame.GetController<DialogController>()
             ?? Frame.GetMasterFrame()?.GetController<DialogController>();
-        if (dialogController?.AcceptAction is { Active.ResultValue: true, Enabled.ResultValue: true } accept)
-        {
-            accept.DoExecute();
-        }
+        dialogController?.AcceptAction?.DoExecute();
     }
 }
