@@ -280,6 +280,7 @@ internal sealed class AsteriskAmiSession : PhoneLiveSourceBase, ICallControlProv
                     await client.ConnectAsync(host, port).ConfigureAwait(false);
                 }
                 cancellationToken.ThrowIfCancellationRequested();
+                PhoneProviderHelper.EnableKeepAlive(client);
                 var connection = new Connection(client);
                 // The server greets with one line such as "Asterisk Call Manager/5.0.1".
                 var banner = await connection._reader.ReadLineAsync().ConfigureAwait(false);
