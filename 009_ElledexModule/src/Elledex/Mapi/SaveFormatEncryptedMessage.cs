@@ -5,15 +5,11 @@ namespace Elledex.Mapi
     /// </summary>
     public enum SaveFormatEncryptedMessage
     {
-        /// <summary>Decrypted and saved as EML.</summary>
+        /// <summary>No storage mode configured: the user is asked; decrypted mails keep their file format.</summary>
         Eml = 0,
         /// <summary>The encrypted MSG as received.</summary>
         MsgEncrypted,
         /// <summary>Decrypted and saved as MSG.</summary>
         MsgPlaintext,
-        /// <summary>Encrypted with a PIN (password based).</summary>
-        PinEncrypted,
-        /// <summary>Encrypted for a certificate found in the directory (LDAP).</summary>
-        LdapEncrypted,
     }
 }

@@ -32,12 +32,8 @@ public sealed class MailWorkerProcessor(
 		try {
 			await mail
 				.ResolveEncryptionAsync(
-					needsPin: null,
-					format: item.SaveFormat == SaveFormatEncryptedMessage.PinEncrypted
-						? SaveFormatEncryptedMessage.PinEncrypted
-						: SaveFormatEncryptedMessage.LdapEncrypted,
-					hideErrorNoKey: false,
-					showProgress: true)
+					messaging: null,
+					format: item.SaveFormat)
 				.ConfigureAwait(false);
 
 			var options = item.FilePathOptions
