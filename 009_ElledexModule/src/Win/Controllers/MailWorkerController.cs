@@ -118,7 +118,7 @@ namespace Elledex.Module.Win.Controllers {
 								mailQueueObserver.OnNext(mwi);
 						}
 						else {
-							mailItem = entry.GetMailItemFromOlItem(default(MailSaveType), false, true, mwi.SaveFormat, false);
+							mailItem = entry.GetMailItemFromOlItem(default(MailSaveType), false, true, false);
 							var task = objS.GetObjectByKey<Elledex.Module.BusinessObjects.Task>(mwi.TaskOid);
 							if(task.IsNotNull()) { //Die Task könnte entfernt worden sein.
 								if(mwi.FilePathOptions.IsNotNull()) {
