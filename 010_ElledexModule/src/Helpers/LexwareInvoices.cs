@@ -3,7 +3,6 @@ using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.MasterData;
 using Elledex.Module.JsonConverters;
-using Elledex.Module.JsonResolvers;
 
 namespace Elledex.Module.Helpers {
     // Request, sent to lexware api for creating invoice

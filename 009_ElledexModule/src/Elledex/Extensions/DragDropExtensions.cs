@@ -802,7 +802,7 @@ static class DragDropExtensions
   /// als DTO-Array zurück. Cascade: COM primär → FileContents → UnicodeText.
   /// Mehrere gezogene Outlook-Kontakte (z. B. aus Kontaktliste) werden unterstützt.
   /// </summary>
-  public static async Task<ContactDto[]> GetContactDtosFromDragEventAsync(DragEventArgs e, XafApplication xafApp)
+  public static async Task<Elledex.Mapi.ContactDto[]> GetContactDtosFromDragEventAsync(DragEventArgs e, XafApplication xafApp)
   {
     if (e == null) throw new ArgumentNullException(nameof(e));
 
