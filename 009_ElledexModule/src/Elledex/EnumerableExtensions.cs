@@ -36,6 +36,11 @@ public static class EnumerableExtensions
     public static string ConcatWith<T>(this IEnumerable<T> source, string separator) => source == null ? string.Empty : string.Join(separator, source);
 
     /// <summary>
+    /// The items' texts joined with the separator (string.Join as extension).
+    /// </summary>
+    public static string Join<T>(this IEnumerable<T> source, string separator) => source == null ? string.Empty : string.Join(separator, source);
+
+    /// <summary>
     /// The non-empty texts joined with the separator.
     /// </summary>
     public static string JoinNotNullOrEmpty(this IEnumerable<string> source, string separator)
