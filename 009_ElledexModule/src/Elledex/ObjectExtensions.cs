@@ -39,6 +39,16 @@ public static class ObjectExtensions
 
     public static bool IsOfTypeOrInherits(this object value, Type type) => value != null && type != null && type.IsInstanceOfType(value);
 
+    /// <summary>
+    /// True when at least one of the flags is set in the value, e.g. hidden or system files.
+    /// </summary>
+    public static bool HasFlags<T>(this T value, params T[] flags) where T : struct, Enum
+    {
+        if (flags == null) return false;
+        ulong bits = Convert.ToUInt64(value);
+        return flags.Any(flag => (bits & Convert.ToUInt64(flag)) != 0);
+    }
+
     public static bool Not(this bool value) => !value;
 
     /// <summary>

@@ -123,6 +123,26 @@ public static class StringExtensions
     }
 
     /// <summary>
+    /// Replaces every occurrence of each of the values (in the given order) with the replacement.
+    /// </summary>
+    public static string ReplaceAll(this string value, IEnumerable<string> oldValues, string newValue)
+    {
+        if (value == null || oldValues == null) return value;
+        foreach (var oldValue in oldValues)
+        {
+            if (!string.IsNullOrEmpty(oldValue))
+                value = value.Replace(oldValue, newValue ?? string.Empty);
+        }
+        return value;
+    }
+
+    /// <summary>
+    /// The value with its first character in upper case, e.g. "street" gives "Street".
+    /// </summary>
+    public static string ToUpperFirstLetter(this string value)
+        => string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value.Substring(1);
+
+    /// <summary>
     /// Only the digits of the value, e.g. "+49 (0)30 123-4" gives "490301234".
     /// </summary>
     public static string ExtractDigits(this string value) => value == null ? string.Empty : new string(value.Where(char.IsDigit).ToArray());

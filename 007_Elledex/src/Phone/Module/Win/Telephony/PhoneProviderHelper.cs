@@ -85,7 +85,7 @@ internal static class PhoneProviderHelper {
 		string.IsNullOrWhiteSpace(cfg.ConnectionId) ? fallback : cfg.ConnectionId;
 
 	/// <summary>Kurz­fassung einer Ausnahme für die sichtbare Verbindungsprüfung.</summary>
-	internal static string SafeMessage(Exception ex) {	switch (ex) {	case TelephonyApiException te: return te.Message;	case OperationCanceledException: return "Zeitüberschreitung: Die Anlage antwortet nicht.";	default: return ex.GetType().Name + ": " + ex.Message;	}	}
+	internal static string SafeMessage(this Exception ex) {	switch (ex) {	case TelephonyApiException te: return te.Message;	case OperationCanceledException: return "Zeitüberschreitung: Die Anlage antwortet nicht.";	default: return ex.GetType().Name + ": " + ex.Message;	}	}
 
 	/// <summary>Aktiviert TCP-Keep-Alive: 60 s Leerlauf, 10 s Abstand zwischen den Proben, 3 Wiederholungen.</summary>
 	internal static void EnableKeepAlive(TcpClient client) {
