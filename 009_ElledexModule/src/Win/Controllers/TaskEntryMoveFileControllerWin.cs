@@ -53,7 +53,7 @@ namespace Elledex.Module.Win.Controllers
                 if (!warningShown && firstentry.Type.EqualsAny(EntryType.Excel, EntryType.Word))
                 {
                     warningShown = true;
-                    Application.ShowMsg("Der Betreff innerhalb von Word und Excel-Dateien wird NICHT geändert. Bitte ändern Sie diesen manuell!");
+                    Application.ShowInfoBox("Der Betreff innerhalb von Word und Excel-Dateien wird NICHT geändert. Bitte ändern Sie diesen manuell!");
                 }
                 // File path options are computed off the UI thread; the target subject comes from
                 // the entry's targeted task.

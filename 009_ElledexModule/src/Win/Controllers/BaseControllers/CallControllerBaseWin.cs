@@ -129,7 +129,7 @@ public abstract class CallControllerBaseWin<TView, TObjectType> : BusinessObject
         }
         catch(Exception e)
         {
-            MessageAndExceptionsExtensions.ShowWithException("Fehler im IPV7", e, this.Application);
+            MessageAndExceptionsExtensions.ShowWithoutThrowException(e, this.Application, "Fehler im IPV7");
 
             // On any failure the just-committed call activity is removed again; errors while
             // deleting are swallowed so the original error message stays the one shown.
