@@ -143,6 +143,13 @@ public static class StringExtensions
         => string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value.Substring(1);
 
     /// <summary>
+    /// True when the text is a number in the current culture (e.g. "12", "-3,5", "1.000").
+    /// </summary>
+    public static bool IsNumeric(this string value)
+        => !string.IsNullOrWhiteSpace(value)
+           && decimal.TryParse(value.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out _);
+
+    /// <summary>
     /// Only the digits of the value, e.g. "+49 (0)30 123-4" gives "490301234".
     /// </summary>
     public static string ExtractDigits(this string value) => value == null ? string.Empty : new string(value.Where(char.IsDigit).ToArray());

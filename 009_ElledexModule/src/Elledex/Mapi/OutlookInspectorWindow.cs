@@ -163,5 +163,25 @@ namespace Elledex.Mapi
         {
             return OutlookInspectorWindow.TryCreate(inspector);
         }
+
+        /// <summary>
+        /// Brings the inspector window to the front. False when there is no window (null) or
+        /// Windows refuses the switch.
+        /// </summary>
+        public static bool TrySetFocus(this OutlookInspectorWindow window)
+        {
+            if (window == null || window.Handle == IntPtr.Zero) return false;
+            try
+            {
+                return SetForegroundWindow(window.Handle);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        [DllImport("user32.dll")]
+        private static extern bool SetForegroundWindow(IntPtr hWnd);
     }
 }
