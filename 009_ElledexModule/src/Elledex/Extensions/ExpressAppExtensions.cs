@@ -58,6 +58,14 @@ public static class ExpressAppExtensions
     public static ReadOnlyCollection<WinWindow> GetWindows(this WinApplication app)
         => app?.ShowViewStrategy?.Windows ?? ReadOnlyCollection<WinWindow>.Empty;
 
+    /// <summary>
+    /// The first window showing the task with that key in a detail view; null when none does.
+    /// </summary>
+    public static WinWindow FirstOrDefaultWindowDetailViewFromTaskID(this IEnumerable<WinWindow> windows, Guid taskOid)
+        => windows?.FirstOrDefault(x => x?.View is DetailView detailView
+            && detailView.CurrentObject is Elledex.Module.BusinessObjects.Task task
+            && task.Oid == taskOid);
+
     // Controller
 
     public static WinApplication GetWinApplication(this Controller obj)
