@@ -66,6 +66,15 @@ public static class ExpressAppExtensions
             && detailView.CurrentObject is Elledex.Module.BusinessObjects.Task task
             && task.Oid == taskOid);
 
+    /// <summary>
+    /// The first window showing in a detail view the task whose Oid (as text) or OITaskID equals
+    /// the id; null when none does.
+    /// </summary>
+    public static WinWindow FirstOrDefaultWindowDetailViewFromTaskID(this IEnumerable<WinWindow> windows, string taskId)
+        => string.IsNullOrEmpty(taskId) ? null : windows?.FirstOrDefault(x => x?.View is DetailView detailView
+            && detailView.CurrentObject is Elledex.Module.BusinessObjects.Task task
+            && (task.Oid.ToString() == taskId || task.OITaskID == taskId));
+
     // Controller
 
     public static WinApplication GetWinApplication(this Controller obj)
