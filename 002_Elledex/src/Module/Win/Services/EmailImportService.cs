@@ -650,7 +650,7 @@ public sealed class EmailImportService : IEmailImportService
             if (profile.UniqueContactRequired)
             {
                 var (contact, unique) =
-                    await os.GetContactFromEmailAddress(emailSenderAddress, onlyNotBoundedContacts: false);
+                    await os.GetContactFromEmailAddress(emailSenderAddress, returnOnlyIfUniqueEMail: false);
                 if (contact is not null && !unique)
                     throw new EmailImportException(
                         $"Profil '{profile.Name}': Absenderadresse '{emailSenderAddress}' ist mehreren Kontakten zugeordnet – Import übersprungen.");
