@@ -4,6 +4,7 @@ using System.Runtime.InteropServices.ComTypes;
 using Elledex.Extensions;
 using IDataObject = System.Runtime.InteropServices.ComTypes.IDataObject;
 using FILETIME = System.Runtime.InteropServices.ComTypes.FILETIME;
+using STATSTG = System.Runtime.InteropServices.ComTypes.STATSTG;
 
 namespace Elledex.Module.Win.Drop;
 

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Elledex.Module.BusinessObjects;
 using DevExpress.ExpressApp.Actions;
 using Elledex.Extensions;

@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Collections.Concurrent;
 using DevExpress.ExpressApp;
 using DevExpress.Data.Filtering;

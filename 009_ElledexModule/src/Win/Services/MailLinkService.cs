@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Elledex.Module.BusinessObjects;
 using Elledex.Extensions;
 using DevExpress.ExpressApp;

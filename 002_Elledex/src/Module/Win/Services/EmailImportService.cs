@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+using Task = Elledex.Module.BusinessObjects.Task;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -637,7 +639,7 @@ public sealed class EmailImportService : IEmailImportService
         return null;
     }
 
-    private static async Task ApplyContactValuesAsync(Task task, Contact? existingContact,
+    private static async System.Threading.Tasks.Task ApplyContactValuesAsync(Task task, Contact? existingContact,
         List<ImportValue> listProps, IObjectSpace os, ImportProfile profile, MailItem mail,
         string emailSenderAddress)
     {

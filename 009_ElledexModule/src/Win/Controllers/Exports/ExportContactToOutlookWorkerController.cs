@@ -1,3 +1,5 @@
+using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using DevExpress.Data.Filtering;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;

@@ -1,6 +1,7 @@
 using System.IO;
 using DevExpress.ExpressApp;
 using Elledex.Module.BusinessObjects;
+using Task = System.Threading.Tasks.Task;
 using Elledex.Module.BusinessObjects.Config;
 
 namespace Elledex.Phone.Module.Win.Telephony.Providers.FritzBox;

@@ -1,6 +1,7 @@
 using CompuMaster.Extensions;
 using DevExpress.ExpressApp;
 using Elledex.Module.BusinessObjects;
+using Task = System.Threading.Tasks.Task;
 using Elledex.Module.BusinessObjects.Config;
 using System.Net.Http;
 

@@ -1,5 +1,6 @@
 using DevExpress.ExpressApp;
 using Elledex.Module.BusinessObjects;
+using Task = System.Threading.Tasks.Task;
 using Elledex.Module.BusinessObjects.Config;
 
 namespace Elledex.Phone.Module.Win.Telephony.Providers.ThreeCx;
