@@ -184,7 +184,7 @@ public class SchedulerListEditorRessources : SchedulerListEditor
         return userByResourceId.GetValueOrDefault(resource.Id);
     }
 
-    private void ResourcesCheckedListBox_MouseDown(object sender, MouseEventArgs e)
+    private void ResourcesCheckedListBox_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
     {
         if (e.Button != MouseButtons.Right)
             return;

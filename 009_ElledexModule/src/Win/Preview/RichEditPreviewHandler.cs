@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using DevExpress.Utils.Menu;
 using DevExpress.XtraEditors.Base.Controls.Preview;
 using DevExpress.XtraRichEdit;

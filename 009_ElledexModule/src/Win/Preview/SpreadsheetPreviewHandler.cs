@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using DevExpress.Spreadsheet;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Base.Controls.Preview;

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using DevExpress.ExpressApp.Data;
 using DevExpress.ExpressApp.Model;
 

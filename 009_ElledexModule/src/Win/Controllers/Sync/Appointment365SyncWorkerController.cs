@@ -7,6 +7,7 @@ using DevExpress.XtraScheduler.Microsoft365Calendar;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.BusinessObjects.MasterData;
+using Elledex.Mivovia;
 using Microsoft.Graph.Models;
 using System;
 using System.Collections.Generic;
