@@ -42,7 +42,7 @@ public class RuleCriteriaShowDetailView : RuleCriteria
     /// Validation creates properties of this type, so it decides which properties class instances
     /// receive.
     /// </summary>
-    public override Type PropertiesType { get { return typeof(RuleCriteriaProperties); } }
+    public override Type PropertiesType { get { return typeof(RuleCriteriaShowDetailViewProperties); } }
 }
 
 /// <summary>
