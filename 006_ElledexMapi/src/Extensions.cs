@@ -3,7 +3,7 @@ using NetOffice.OutlookApi.Enums;
 using System.Text.RegularExpressions;
 using MsgReader.Outlook;
 
-namespace Elledex.Mapi
+namespace Elledex.Mapi.Internal
 {
     /// <summary>
     /// Helpers for MSG files and temp paths, plus the mapping of Outlook contacts to transfer

@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using System.IO;
 using Elledex.Mail;
 using MsgReader.Outlook;
+using Elledex.Mapi.Internal;
 
 namespace Elledex.Mapi
 {
@@ -33,7 +34,7 @@ namespace Elledex.Mapi
 
             // The upload is written to a ".tmp" file in a fresh random folder until its format is
             // known.
-            string tempPath = Extensions.GetTempFileName(Path.GetFileNameWithoutExtension(fileName), "tmp");
+            string tempPath = Internal.Extensions.GetTempFileName(Path.GetFileNameWithoutExtension(fileName), "tmp");
             try
             {
                 // CreateNew throws if the file exists. The new random folder means no earlier file

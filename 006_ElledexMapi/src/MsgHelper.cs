@@ -3,6 +3,7 @@ using Elledex.Mail;
 using MimeKit.Cryptography;
 using MsgReader;
 using MsgReader.Outlook;
+using Elledex.Mapi.Internal;
 
 namespace Elledex.Mapi
 {

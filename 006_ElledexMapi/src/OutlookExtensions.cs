@@ -16,6 +16,7 @@ using Find = NetOffice.WordApi.Find;
 using Message = MsgReader.Outlook.Storage.Message;
 using OlMailItem = NetOffice.OutlookApi.MailItem;
 using Recipient = NetOffice.OutlookApi.Recipient;
+using Elledex.Mapi.Internal;
 
 namespace Elledex.Mapi;
 

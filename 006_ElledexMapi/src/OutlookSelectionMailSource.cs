@@ -3,6 +3,7 @@ using Elledex.Mail;
 using NetOffice.OutlookApi;
 using NetOffice.OutlookApi.Enums;
 using OlMailItem = NetOffice.OutlookApi.MailItem;
+using Elledex.Mapi.Internal;
 
 namespace Elledex.Mapi
 {
