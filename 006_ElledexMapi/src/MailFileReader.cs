@@ -39,7 +39,7 @@ namespace Elledex.Mapi
             {
                 // CreateNew throws if the file exists. The new random folder means no earlier file
                 // should be there.
-                await using (var target = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None,
+                using (var target = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write, FileShare.None,
                                  bufferSize: 81920, FileOptions.SequentialScan | FileOptions.Asynchronous))
                 {
                     await stream.CopyToAsync(target, 81920, cancellationToken).ConfigureAwait(false);

@@ -477,11 +477,11 @@ namespace Elledex.Module.Win.Controllers {
         }
 
 
-        private void OnCallStateChanged(object sender, TapiCallEventArgs e) {
+        private void OnCallStateChanged(object sender, Telephony.TapiCallEventArgs e) {
             var decision = Telephony.PhoneCallEventPolicy.Decide(e);
 
             // Ereignis wird nicht angezeigt; klingelnde oder verbundene Anrufe nur protokollieren
-            if (decision.Action == Telephony.PhoneCallEventAction.None) {
+            if (decision.Action == Telephony.PhoneCallEventAction.Ignore) {
                 var state = e.State;
                 if (state == Telephony.CallState.Ringing || state == Telephony.CallState.Connected) {
                     PhoneProviderHelper.Log("Telefonie",

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Elledex.Module.Win.Controllers.BaseControllers;
 using Elledex.Module.BusinessObjects.Config;

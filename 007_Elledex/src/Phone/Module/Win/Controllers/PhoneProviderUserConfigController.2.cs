@@ -51,10 +51,10 @@ public class PhoneProviderUserConfigController : BusinessObjectDetailViewControl
         {
             // The global config is read in its own short-lived object space, so the test never
             // touches unsaved edits in this view's space.
-            globalConfig = FindConfig(os, userConfig.ProviderType)!;
+            globalConfig = PhoneProviderController.FindConfig(os, userConfig.ProviderType)!;
         }
 
-        TestPhoneProviderConnection(globalConfig, userConfig);
+        PhoneProviderController.TestPhoneProviderConnection(globalConfig, userConfig);
 
         // Reached only if the connection test returns without throwing.
         Application.ShowViewStrategy.ShowMessage(

@@ -17,7 +17,7 @@ internal static class PhoneProviderHelper {
 		// Tracing failures are swallowed so that writing a diagnostic can never break a telephony
 		// operation.
 		try {
-			if (ElledexTracing.TraceLevel >= ElledexTraceLevel.File)
+			if (Elledex.Module.ElledexTracing.TraceLevel >= System.Diagnostics.TraceLevel.Warning)
 				DevExpress.Persistent.Base.Tracing.Tracer.LogError(provider + "-Diagnose: " + text);
 		} catch {
 		}
@@ -95,9 +95,9 @@ internal static class PhoneProviderHelper {
 			var sock = client.Client;
 			sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
 			// The time values are in seconds.
-			sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 60);
-			sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 10);
-			sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, 3);
+			sock.SetSocketOption(SocketOptionLevel.Tcp, (SocketOptionName)3 /* TcpKeepAliveTime */, 60);
+			sock.SetSocketOption(SocketOptionLevel.Tcp, (SocketOptionName)17 /* TcpKeepAliveInterval */, 10);
+			sock.SetSocketOption(SocketOptionLevel.Tcp, (SocketOptionName)16 /* TcpKeepAliveRetryCount */, 3);
 		} catch {
 		}
 	}

@@ -10,7 +10,7 @@ namespace Elledex.Phone.Module.Win.Telephony {
 	/// Not the same type as the flag-based CallState in the controllers namespace; the two share
 	/// only the name.
 	/// </summary>
-	public enum CallState { Unknown, Dialing, Ringing, Connected, Ended, Failed, Missed }
+	public enum CallState { Unknown, Dialing, Ringing, Connected, Ended, Failed, Missed, Offering, OnHold }
 
 	public enum TelephonyApiError {
 		Authentication,
@@ -20,7 +20,9 @@ namespace Elledex.Phone.Module.Win.Telephony {
 		Transport,
 		Timeout,
 		InvalidResponse,
-		Other
+		Other,
+		TransientServer,
+		InvalidRequest
 	}
 
 	public enum ContentAvailability {

@@ -7,7 +7,7 @@ namespace Elledex.Phone.Module.Win.Telephony;
 /// stays null when there was no HTTP status.
 /// </summary>
 public sealed class TelephonyApiException(TelephonyApiError kind, string operation, string message,
-    int? statusCode = null, Exception? inner = null) : Exception(message, inner)
+    int? statusCode = null, Exception? innerException = null) : Exception(message, innerException)
 {
     public TelephonyApiError Kind { get; } = kind;
     public string Operation { get; } = operation;

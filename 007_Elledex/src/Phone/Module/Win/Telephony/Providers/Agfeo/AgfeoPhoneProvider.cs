@@ -27,7 +27,7 @@ public sealed class AgfeoPhoneProvider : IPhoneProvider
 
     public ITelephonyIntegration Create(PhoneProviderConfig cfg, PhoneProviderUserConfig userCfg)
     {
-        var connectionId = cfg.ConnectionId(ConnectionIdDefault);
+        var connectionId = PhoneProviderHelper.ConnectionId(cfg, ConnectionIdDefault);
         return new TelephonyIntegration(connectionId, new AgfeoKlickSource(connectionId), null, new AgfeoTkSuiteDialer(connectionId));
     }
 

@@ -25,7 +25,7 @@ internal sealed class AsteriskCallTracker
         {
             var result = new List<TapiCallEventArgs>();
             foreach (var item in _calls)
-                if (item.Value.Last != CallState.Idle && item.Value.Last != CallState.Ended)
+                if (item.Value.Last != CallState.Unknown && item.Value.Last != CallState.Ended)
                     result.Add(Build(item.Key, item.Value, CallState.Ended, "SessionEnd"));
             _calls.Clear();
             _originated.Clear();

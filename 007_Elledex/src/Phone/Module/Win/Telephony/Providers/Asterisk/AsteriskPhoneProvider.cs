@@ -41,7 +41,7 @@ public sealed class AsteriskPhoneProvider : IPhoneProvider
 
     public ITelephonyIntegration Create(PhoneProviderConfig cfg, PhoneProviderUserConfig userCfg)
     {
-        var connectionId = cfg.ConnectionId(ConnectionIdDefault);
+        var connectionId = PhoneProviderHelper.ConnectionId(cfg, ConnectionIdDefault);
         var session = CreateSession(connectionId, cfg, userCfg);
         return new TelephonyIntegration(connectionId, session, null, session);
     }
@@ -53,7 +53,7 @@ public sealed class AsteriskPhoneProvider : IPhoneProvider
             throw new UserFriendlyException(validationError);
         try
         {
-            await using var session = CreateSession(cfg.ConnectionId(ConnectionIdDefault), cfg, userCfg);
+            await using var session = CreateSession(PhoneProviderHelper.ConnectionId(cfg, ConnectionIdDefault), cfg, userCfg);
             // The login test gives up after 15 seconds.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             await session.TestLoginAsync(timeout.Token).ConfigureAwait(false);

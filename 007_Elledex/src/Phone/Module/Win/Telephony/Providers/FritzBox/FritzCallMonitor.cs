@@ -108,7 +108,7 @@ internal sealed class FritzCallMonitorState {
                 // whichever extension rings.
                 if (outbound && f[3] != _extension) return null;
                 // A repeated RING or CALL with the same id replaces the earlier entry.
-                existing = new TapiCallEventArgs { CallId = _session + ":" + f[2], CallerId = outbound ? f[4] : f[3], CalledId = outbound ? f[5] : f[4], LineName = _extension, State = outbound ? CallState.Dialing : CallState.Ringing, Direction = outbound ? CallDirection.Outbound : CallDirection.Inbound, ProviderState = f[1], Timestamp = DateTime.Now };
+                existing = new TapiCallEventArgs { CallId = _session + ":" + f[2], CallerId = outbound ? f[4] : f[3], CalledId = outbound ? f[5] : f[4], LineName = _extension, State = outbound ? CallState.Dialing : CallState.Ringing, Direction = outbound ? CallDirection.Outgoing : CallDirection.Incoming, ProviderState = f[1], Timestamp = DateTime.Now };
                 _calls[f[2]] = existing; break;
             }
             case "CONNECT":

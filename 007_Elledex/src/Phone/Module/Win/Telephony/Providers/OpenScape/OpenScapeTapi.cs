@@ -311,7 +311,7 @@ internal sealed class OpenScapeGadgetClient
             CalledId = outgoing ? called : _extension,
             LineName = _extension,
             State = state,
-            Direction = outgoing ? CallDirection.Outbound : CallDirection.Inbound,
+            Direction = outgoing ? CallDirection.Outgoing : CallDirection.Incoming,
             ProviderState = telephony,
             Timestamp = DateTime.Now
         };

@@ -21,7 +21,7 @@ sealed class ThreeCxArchiveProvider : IArchiveProvider
     /// <summary>
     /// The HTTP client is created on first use, so building the provider opens no connection.
     /// </summary>
-    ThreeCxHttpClient Api => _api ??= new(_options, _handler, archive: true);
+    ThreeCxHttpClient Api => _api ??= new(_options, _handler, useArchiveAuthentication: true);
     public string ConnectionId { get; }
 
     public ThreeCxArchiveProvider(ThreeCxConnectionOptions options) : this(options, null)
@@ -50,7 +50,7 @@ sealed class ThreeCxArchiveProvider : IArchiveProvider
         {
             // Doubling single quotes keeps the line name inside its OData string literal, so
             // O'Neil becomes O''Neil.
-            string safeDnFilter = query.LineName.Trim().Replace("'", "''", StringComparison.Ordinal);
+            string safeDnFilter = query.LineName.Trim().Replace("'", "''");
             filter += $" and (SrcDn eq '{safeDnFilter}' or DstDn eq '{safeDnFilter}')";
         }
         // Ordering by start time with SegmentId as a tie-breaker keeps $skip paging stable when
@@ -255,7 +255,7 @@ sealed class ThreeCxArchiveProvider : IArchiveProvider
         if (string.IsNullOrWhiteSpace(name) || name is "." or ".." || name.Length > 240 || name.Any(char.IsControl) || name.IndexOfAny([':', '*', '?', '<', '>', '|']) >= 0)
             name = "recording-" + id.ToString(CultureInfo.InvariantCulture) + ".bin";
         using var cts = Api.CreateOperationToken(cancellationToken);
-        await using var source = await response.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
+        using var source = await response.Content.ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
         long copied = await ThreeCxHttpClient.CopyLimitedAsync(source, destination, Api.MaxRecordingBytes, cts.Token).ConfigureAwait(false);
         return new(name, contentType, copied);
     }

@@ -38,7 +38,7 @@ internal sealed class ThreeCxCallControlProvider : ICallControlProvider, IAsyncD
         _defaultTimeout = options.CallControlTimeout;
         // Call Control darf nach einem Timeout nicht erneut starten:
         // ein MakeCall vor Ort darf nicht ohne bekannten Status wiederholt werden.
-        _api = new ThreeCxHttpClient(options, handler, useCallControlPolicy: false);
+        _api = new ThreeCxHttpClient(options, handler, useArchiveAuthentication: false);
     }
 
     public async Task StartCallAsync(

@@ -112,7 +112,7 @@ internal sealed class ThreeCxHttpClient : IDisposable
         using var timeout = CreateOperationToken(ct);
         try
         {
-            await using var source = await response.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
+            using var source = await response.Content.ReadAsStreamAsync(timeout.Token).ConfigureAwait(false);
             using var buffer = new MemoryStream();
             await CopyLimitedAsync(source, buffer, 16 * 1024 * 1024, timeout.Token).ConfigureAwait(false);
             return JsonDocument.Parse(buffer.ToArray());
@@ -174,7 +174,7 @@ internal sealed class ThreeCxHttpClient : IDisposable
             if (!response.IsSuccessStatusCode) throw HttpError(response, uri.AbsolutePath);
             try
             {
-                await using var source = await response.Content.ReadAsStreamAsync(operation.Token).ConfigureAwait(false);
+                using var source = await response.Content.ReadAsStreamAsync(operation.Token).ConfigureAwait(false);
                 using var buffer = new MemoryStream();
                 await CopyLimitedAsync(source, buffer, 1024 * 1024, operation.Token).ConfigureAwait(false);
                 return (response.StatusCode, System.Text.Encoding.UTF8.GetString(buffer.ToArray()));
@@ -334,7 +334,7 @@ internal sealed class ThreeCxHttpClient : IDisposable
         // body is read through CopyLimitedAsync.
         try { return await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false); }
         catch (OperationCanceledException ex) when (!ct.IsCancellationRequested) { throw new TelephonyApiException(TelephonyApiError.Timeout, request.RequestUri!.AbsolutePath, "PBX request timed out.", innerException: ex); }
-        catch (HttpRequestException ex) { throw new TelephonyApiException(TelephonyApiError.Network, request.RequestUri!.AbsolutePath, "PBX network/TLS request failed.", innerException: ex); }
+        catch (HttpRequestException ex) { throw new TelephonyApiException(TelephonyApiError.Transport, request.RequestUri!.AbsolutePath, "PBX network/TLS request failed.", innerException: ex); }
     }
 
     /// <summary>
@@ -346,7 +346,7 @@ internal sealed class ThreeCxHttpClient : IDisposable
             HttpStatusCode.Unauthorized => TelephonyApiError.Authentication,
             HttpStatusCode.Forbidden => TelephonyApiError.Forbidden,
             HttpStatusCode.NotFound => TelephonyApiError.EndpointUnavailable,
-            HttpStatusCode.TooManyRequests => TelephonyApiError.RateLimited,
+            (HttpStatusCode)429 => TelephonyApiError.RateLimited,
             _ => TelephonyApiError.Other
         }, operation, $"3CX {operation}: HTTP {(int)response.StatusCode}. Check the active identity's role/department rights, endpoint and credentials. No missing-content result was assumed.", (int)response.StatusCode);
 

@@ -295,7 +295,7 @@ internal sealed class ThreeCxLiveCallSource : ICallEventSource, IAsyncDisposable
         lastSeen <= now && now - lastSeen > OutageGap ? lastSeen : now;
 
     internal static bool IsTransient(TelephonyApiException ex) => ex.Kind is
-        TelephonyApiError.Network or
+        TelephonyApiError.Transport or
         TelephonyApiError.Timeout or
         TelephonyApiError.TransientServer or
         TelephonyApiError.RateLimited;

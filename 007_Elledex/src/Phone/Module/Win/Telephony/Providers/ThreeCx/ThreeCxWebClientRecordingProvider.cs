@@ -115,7 +115,7 @@ internal sealed class ThreeCxWebClientRecordingProvider : IDisposable
             AllowAutoRedirect = false,
             UseCookies = true,
             CookieContainer = _cookies,
-            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate | DecompressionMethods.Brotli
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
         };
 
         _http = new HttpClient(handler, disposeHandler: true)
@@ -172,7 +172,7 @@ internal sealed class ThreeCxWebClientRecordingProvider : IDisposable
             new RecordingReference(_connectionId, "webrecording:" + item.Id.ToString(CultureInfo.InvariantCulture)),
             item.StartedAt,
             item.EndedAt,
-            isComplete: null)
+            IsArchived: null)
         {
             OtherParty = item.OtherParty,
             LineName = item.LineName,
@@ -268,7 +268,7 @@ internal sealed class ThreeCxWebClientRecordingProvider : IDisposable
             string fileName = SafeFileName(rawFileName, webRecordingId, contentType);
 
             using CancellationTokenSource operation = CreateOperationToken(cancellationToken);
-            await using Stream source = await response.Content
+            using Stream source = await response.Content
                 .ReadAsStreamAsync(operation.Token)
                 .ConfigureAwait(false);
 
@@ -435,7 +435,7 @@ internal sealed class ThreeCxWebClientRecordingProvider : IDisposable
             }
 
             using CancellationTokenSource operation = CreateOperationToken(ct);
-            await using Stream source = await response.Content
+            using Stream source = await response.Content
                 .ReadAsStreamAsync(operation.Token)
                 .ConfigureAwait(false);
 
@@ -1098,7 +1098,8 @@ internal sealed class ThreeCxWebClientRecordingProvider : IDisposable
 
         try
         {
-            foreach (Cookie cookie in _cookies.GetAllCookies())
+            // .NET Framework has no GetAllCookies, so the cookies of the origins the Web Client uses are collected.
+            foreach (Cookie cookie in new[] { ResolvePath(LoginPath), ResolvePath(ConnectTokenPath), _baseUri }.SelectMany(scope => _cookies.GetCookies(scope).Cast<Cookie>()).Distinct())
             {
                 if (string.IsNullOrWhiteSpace(cookie.Name) || cookie.Expired)
                 {
@@ -1706,7 +1707,7 @@ internal sealed class ThreeCxWebClientRecordingProvider : IDisposable
         catch (HttpRequestException exception)
         {
             throw new TelephonyApiException(
-                TelephonyApiError.ConnectionFailure,
+                TelephonyApiError.Transport,
                 "3CX Web Client",
                 "PBX network/TLS request failed.",
                 innerException: exception);
@@ -1722,7 +1723,7 @@ internal sealed class ThreeCxWebClientRecordingProvider : IDisposable
             HttpStatusCode.Unauthorized => TelephonyApiError.Authentication,
             HttpStatusCode.Forbidden => TelephonyApiError.Forbidden,
             HttpStatusCode.NotFound => TelephonyApiError.EndpointUnavailable,
-            HttpStatusCode.TooManyRequests => TelephonyApiError.RateLimited,
+            (HttpStatusCode)429 => TelephonyApiError.RateLimited,
             _ => TelephonyApiError.Other
         };
 
