@@ -9,7 +9,7 @@ using System.Reflection;
 using DevExpress.Persistent.Base.General;
 using DevExpress.Persistent.Base;
 using DevExpress.ExpressApp.Utils;
-using DevExpress.Persistent.Base.Tracing;
+using static DevExpress.Persistent.Base.Tracing;
 using DevExpress.ExpressApp.DC;
 using Elledex.UserProperties.Module.Win.Controllers;
 

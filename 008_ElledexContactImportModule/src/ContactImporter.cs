@@ -194,7 +194,7 @@ public partial class ContactImporter
         }
         catch (Exception exc)
         {
-            exc.Save(ignoreEmptyMessage: false, sendMailIfEnabled: false);
+            exc.Save();
             //cleaup process won't harm success - no rollback here required
         }
     }

@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 namespace Elledex.UserProperties.Module.Win.Controllers;
 
-public class UserPropertyInfoController : ObjectViewController<ListView, UserPropertyInfo>
+public class UserPropertyInfoController : ObjectViewController<DevExpress.ExpressApp.ListView, UserPropertyInfo>
 {
     private SimpleAction UpdateDB;
 

@@ -37,7 +37,7 @@ public class AppointmentEditListViewController : BusinessObjectListViewControlle
 			ToolTip = "Den Status der markierten Termine setzen"
 		};
 		this.SetBillingStatusAction.Execute += this.SetBillingStatusAction_Execute;
-		this.FillItemWithEnumValues(this.SetBillingStatusAction, typeof(AppointmentBillingStatus), AppointmentBillingStatus.ToBeBilled);
+		this.FillItemWithEnumValues(this.SetBillingStatusAction, typeof(AppointmentBillingStatus), AppointmentBillingStatus.Approved);
     }
 
 	/// <summary>

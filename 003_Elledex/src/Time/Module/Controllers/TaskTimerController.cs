@@ -17,6 +17,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using Task = System.Threading.Tasks.Task;
 using BusinessObjects = Elledex.Module.BusinessObjects;
+using Activity = Elledex.Module.BusinessObjects.MasterData.Activity;
 
 namespace Elledex.Time.Module.Controllers;
 
@@ -284,7 +285,7 @@ public class TaskTimerController: BusinessObjectDetailViewController<BusinessObj
             }
             catch (ValidationException x)
             {
-                x.Save(throwExceptionForUserOnly: false);
+                x.Save();
 
                 // Validation errors keep the dialog open and leave the timer and its object space
                 // alive so the user can correct the input.
