@@ -100,7 +100,7 @@ namespace Elledex.Win {
         private static void LogContent(string label, IEnumerable<ChatMessage> messages) {
             // Message contents are written only at trace level Info or Verbose, since they can be
             // large and hold user data.
-            if(ElledexTracing.TraceLevel < System.Diagnostics.TraceLevel.Info) {
+            if(Elledex.Module.ElledexTracing.TraceLevel < System.Diagnostics.TraceLevel.Info) {
                 return;
             }
             foreach(ChatMessage message in messages) {

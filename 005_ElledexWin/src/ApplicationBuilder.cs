@@ -28,6 +28,7 @@ using Elledex;
 using Elledex.Extensions;
 using Elledex.Mail;
 using Elledex.Mapi;
+using Elledex.Mivovia;
 using Elledex.Module;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.BusinessObjects.MasterData;
@@ -288,7 +289,7 @@ public class ApplicationBuilder : IDesignTimeApplicationFactory
             app.ConnectionString = connectionString;
             // Set necessary parameters, enable and configure the required modules and providers
             app.SetLanguage("de-DE");
-            app.Cast<ElledexWindowsFormsApplication>().UseOtherModelAssemblyFilePath = UseOtherModelAssemblyFilePath;
+            ((ElledexWindowsFormsApplication)app).UseOtherModelAssemblyFilePath = UseOtherModelAssemblyFilePath;
         });
         return builder.Build();
     }

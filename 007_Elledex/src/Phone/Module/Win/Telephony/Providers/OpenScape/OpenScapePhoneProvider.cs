@@ -38,7 +38,7 @@ public sealed class OpenScapePhoneProvider : IPhoneProvider
             OpenScapeGadgetClient.CreateBaseUrl(cfg.Url),
             userCfg.UserName ?? string.Empty, userCfg.Password ?? string.Empty,
             (userCfg.Extension ?? string.Empty).Trim());
-        return new TelephonyIntegration(connectionId, client, callControl: client);
+        return new TelephonyIntegration(connectionId, client, null, client);
     }
 
     public async Task TestAsync(PhoneProviderConfig cfg, PhoneProviderUserConfig userCfg)
