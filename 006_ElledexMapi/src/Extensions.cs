@@ -118,7 +118,7 @@ namespace Elledex.Mapi.Internal
         /// <summary>
         /// Get contact from NetOffice.OutlookApi.ContactItem
         /// </summary>
-        public static ContactDto GetContactDTO(ContactItem item)
+        public static ContactDto GetContactDTO(this ContactItem item)
         {
             // A null item gives null, not an empty DTO.
             if (item == null) return null;

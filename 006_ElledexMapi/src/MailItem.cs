@@ -30,6 +30,12 @@ namespace Elledex.Mapi
         /// <summary>Null for outgoing mails.</summary>
         public DateTime? ReceiveDate { get; set; }
 
+        /// <summary>
+        /// Date of the mail entry, as the Email business object computes it: the send date if present,
+        /// otherwise the receive date; null only when both are null.
+        /// </summary>
+        public DateTime? EntryDate => SendDate ?? ReceiveDate;
+
         public bool IsOutgoing { get; set; }
 
         public bool IsEncrypted { get; set; }

@@ -2092,13 +2092,13 @@ public static partial class OutlookExtensions
     /// <summary>
     /// Prüft, ob der angegebene Pfad auf eine EML-Datei verweist
     /// </summary>
-    public static bool IsEmlFile(string filePath) =>
+    public static bool IsEmlFile(this string filePath) =>
         string.Equals(Path.GetExtension(filePath), ".eml", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Universal: Betreff aus EML- oder MSG-Datei lesen
     /// </summary>
-    public static string? GetSubjectFromMailFile(string filePath) =>
+    public static string? GetSubjectFromMailFile(this string filePath) =>
         IsEmlFile(filePath)
             ? GetSubjectFromEMLFile(filePath)
             : GetSubjectFromMSGFile(filePath);
@@ -2106,7 +2106,7 @@ public static partial class OutlookExtensions
     /// <summary>
     /// Universal: MailItem aus EML- oder MSG-Datei erstellen ohne Outlook
     /// </summary>
-    public static MailItem GetMailItemFromMailFile(string filePath, bool extractAttachments = false, bool fillBody = false) =>
+    public static MailItem GetMailItemFromMailFile(this string filePath, bool extractAttachments = false, bool fillBody = false) =>
         MailFileReader.Read(filePath, new Elledex.Mail.MailReadOptions(extractAttachments, fillBody));
 
     // -----------------------------------------------------------------------
@@ -2196,7 +2196,7 @@ public static partial class OutlookExtensions
         if (ct == null || (!ct.IsMimeType("application", "pkcs7-mime") &&
                            !ct.IsMimeType("application", "x-pkcs7-mime")))
             return false;
-        var smimeType = ct.Parameters.TryGetValue("smime-type", out var v) ? v : null;
+        var smimeType = ct.Parameters.TryGetValue("smime-type", out string v) ? v : null;
         // fehlender smime-type => als verschlüsselt behandeln
         return string.IsNullOrEmpty(smimeType) ||
                smimeType.Equals("enveloped-data", StringComparison.OrdinalIgnoreCase) ||

@@ -241,7 +241,7 @@ namespace Elledex.Extensions
             {
                 nTe.EntryDate = entrydate;
             }
-            nTe.IsMarked = fpo.IsMarked;
+            nTe.IsMarked = fpo.EntryIsMarked;
             return nTe;
         }
 

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Task = Elledex.Module.BusinessObjects.Task;
+using TaskStatus = Elledex.Module.BusinessObjects.TaskStatus;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -1131,7 +1132,7 @@ public sealed class EmailImportService : IEmailImportService
             { nameof(Contact.MobilePhoneNumber), PhoneType.Mobile },
             { nameof(Contact.HomePhoneNumber), PhoneType.HomePhone },
             { nameof(Contact.OtherPhoneNumber), PhoneType.Other },
-            { nameof(Contact.FaxBusiness), PhoneType.FaxBusiness }
+            { nameof(Contact.BusinessFaxNumber), PhoneType.FaxBusiness }
         };
 
     private static readonly string[] _kontaktakteLicenseNames = new[]
