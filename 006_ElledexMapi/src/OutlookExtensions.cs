@@ -1008,7 +1008,7 @@ public static partial class OutlookExtensions
         OlMailItem? clonedItM = null;
         try
         {
-            olMail?.Application?.ActivateSecurityManager();
+            OutlookSecurityManager.ActivateSecurityManager(olMail?.Application);
             var entryId = olMail!.EntryID;
             var fallbackSubject = olMail.Subject.IfEmpty("Email")?.Trim();
             var tempMsgPath = fallbackSubject?.GetTempMsgFileName();
@@ -1097,7 +1097,7 @@ public static partial class OutlookExtensions
         MeetingItem? clonedItM = null;
         try
         {
-            olMail?.Application?.ActivateSecurityManager();
+            OutlookSecurityManager.ActivateSecurityManager(olMail?.Application);
             var entryId = olMail!.EntryID;
             var fallbackSubject = olMail!.Subject.IfEmpty("Email")?.Trim();
             var tempMsgPath = fallbackSubject?.GetTempMsgFileName();
