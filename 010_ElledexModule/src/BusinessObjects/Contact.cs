@@ -907,6 +907,8 @@ namespace Elledex.Module.BusinessObjects {
         public XPBaseObject GetUnderlyingObject() {
             return this;
         }
+        string IEmailRecipient.EmailAddress => GetEmailAddresssCurrentlyOnlyEmailAddress1();
+        XPBaseObject IEmailRecipient.UnderlyingObject => GetUnderlyingObject();
         #endregion
 
         #region Eigene Methoden

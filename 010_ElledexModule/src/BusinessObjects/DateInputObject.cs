@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.DC;
 using DevExpress.Persistent.Base;
 
 namespace Elledex.Module.BusinessObjects;

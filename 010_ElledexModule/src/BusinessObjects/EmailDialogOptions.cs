@@ -275,7 +275,7 @@ namespace Elledex.Module.BusinessObjects
                 localFolderInfo = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Microsoft\Signatures"));
                 // Incremental mode copies only changed files, while forceFullCopy overwrites every
                 // file.
-                var copyResult = sourceFolderInfo.CopyToElledex(localFolderInfo, forceFullCopy ? FileExtensions.OverwriteOption.Always : FileExtensions.OverwriteOption.Incremental);
+                var copyResult = sourceFolderInfo.CopyToElledex(localFolderInfo, forceFullCopy ? FileExtensions.OverwriteOption.Always : FileExtensions.OverwriteOption.IfDateOrSizeNotEqual);
                 if (copyResult.Succeeded)
                 {
                     // Pruning runs only after a fully successful copy, so files are never deleted

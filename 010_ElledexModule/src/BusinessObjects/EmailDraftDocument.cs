@@ -70,7 +70,7 @@ namespace Elledex.Module.BusinessObjects
 
         private string _text;
         [Size(-1)]
-        [EditorAlias(EditorAliases.RichTextPropertyEditor)]
+        [EditorAlias(DevExpress.ExpressApp.Editors.EditorAliases.RichTextPropertyEditor)]
         [ModelDefault("DocumentStorageFormat", "Rtf")]
         [Attributes.SpellCheck(Attributes.SpellCheckViews.DetailView)]
         public string Text

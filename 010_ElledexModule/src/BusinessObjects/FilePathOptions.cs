@@ -225,7 +225,7 @@ public class FilePathOptions : IXafEntityObject, IObjectSpaceLink, INotifyProper
     }
 
 
-    [Key]
+    [DevExpress.ExpressApp.Data.Key]
     [Browsable(false)]
     public Guid Oid { get; set; }
 

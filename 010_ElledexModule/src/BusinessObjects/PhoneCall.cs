@@ -9,6 +9,7 @@ using DevExpress.Persistent.Validation;
 using Elledex.Module.BusinessObjects.BaseObjects;
 using System;
 using System.ComponentModel;
+using DisplayNameAttribute = System.ComponentModel.DisplayNameAttribute;
 
 
 namespace Elledex.Module.BusinessObjects {

@@ -2,6 +2,7 @@ using DevExpress.Xpo;
 using Elledex.Xpo.Persistent;
 using System;
 using System.ComponentModel;
+using DisplayNameAttribute = System.ComponentModel.DisplayNameAttribute;
 using DevExpress.Persistent.Base;
 using DevExpress.Persistent.Validation;
 using DevExpress.ExpressApp;

@@ -46,7 +46,7 @@ namespace Elledex.Module.BusinessObjects
 
     [DomainComponent]
     [CreatableItem(false)]
-    [DisplayProperty(nameof(Caption))]
+    [DefaultProperty(nameof(Caption))]
     [DefaultListViewOptions(MasterDetailMode.ListViewOnly, false, NewItemRowPosition.None)]
     [ListViewFindPanel(true)]
     [ListViewAutoFilterRow(true)]

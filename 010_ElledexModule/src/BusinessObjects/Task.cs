@@ -100,7 +100,7 @@ namespace Elledex.Module.BusinessObjects {
     [ListViewFilter("Bis Ende der Woche", "GetDate([DueDate]) < LocalDateTimeNextWeek() AND Status <> 2", Index = 2)]
     [ListViewFilter("Bis Ende nächster Woche", "GetDate([DueDate]) <= ADDDAYS(LocalDateTimeNextWeek(),6) AND Status <> 2", Index = 3)]
     [ListViewFilter("Bis in 4 Wochen", "[DueDate] <= ADDDAYS(LocalDateTimeToday(), 28) AND Status <> 2", Index = 4)]
-    [EditorAlias(EditorAliases.GridListEditor)]
+    [EditorAlias(DevExpress.ExpressApp.Editors.EditorAliases.GridListEditor)]
     public class Task : CUBaseObject, DevExpress.Persistent.Base.General.IEvent  // IEvent nötig für den Scheduler
     {
 

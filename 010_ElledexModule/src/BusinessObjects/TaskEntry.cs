@@ -11,7 +11,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using DevExpress.ExpressApp.ConditionalAppearance;
-using Document = Elledex.Module.BusinessObjects.File;
+using Document = Elledex.Module.BusinessObjects.Document;
 
 namespace Elledex.Module.BusinessObjects;
 

@@ -36,7 +36,7 @@ namespace Elledex.Module.Controllers
                 {
                     // Rates already written to existing time records are not recalculated; the
                     // user is pointed to bulk editing instead.
-                    Application.ShowToastMsg("Hinweis:\nÄnderungen an bereits bestehenden Zeitnachweisen werden NICHT vorgenommen!\n\nÄndern Sie diese bitte über die Massenbearbeitung, wenn erwünscht.", heightMs: 5000);
+                    Application.ShowToastMsg("Hinweis:\nÄnderungen an bereits bestehenden Zeitnachweisen werden NICHT vorgenommen!\n\nÄndern Sie diese bitte über die Massenbearbeitung, wenn erwünscht.");
                 }
             }
         }

@@ -339,7 +339,7 @@ namespace Elledex.Module.Controllers
 
             // Nach fehlender CustomerID filtern
             var validAppointments = appointments
-                                   .Where(a => !a.Contact?.CustomerID.IsNullOrWhiteSpace() == true)
+                                   .Where(a => !a.Contact?.CustomerID.IsEmptyOrWhiteSpace() == true)
                                    .ToList();
 
             // Example: 5 unbilled appointments, of which 2 have no CustomerID, gives

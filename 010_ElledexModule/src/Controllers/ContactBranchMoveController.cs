@@ -23,11 +23,11 @@ public abstract class ContactBranchMoveController : BranchMoveControllerBase<Con
     /// the action, the message captions and the notice shown while a run is still going.
     /// </summary>
     protected ContactBranchMoveController() : base(new BranchMoveTexts(
-        title: "Bereich der Kontakte ändern …",
-        description: "Ändert den Bereich der markierten (sonst der gefilterten) Kontakte und auf Wunsch den ihrer Vorgänge, zeigt das Protokoll",
-        tooltip: "Ändert den Bereich der markierten (sonst der gefilterten) Kontakte und auf Wunsch den ihrer Vorgänge samt Dateien",
-        messageCaption: "Bereich der Kontakte ändern",
-        runningText: "Der Bereich der Kontakte wird noch geändert. Die Liste kann erst danach geschlossen werden."), "Contact_ListView")
+        MoveItemCaption: "Bereich der Kontakte ändern …",
+        ActionToolTip: "Ändert den Bereich der markierten (sonst der gefilterten) Kontakte und auf Wunsch den ihrer Vorgänge, zeigt das Protokoll",
+        MoveItemToolTip: "Ändert den Bereich der markierten (sonst der gefilterten) Kontakte und auf Wunsch den ihrer Vorgänge samt Dateien",
+        MessageCaption: "Bereich der Kontakte ändern",
+        CloseMessage: "Der Bereich der Kontakte wird noch geändert. Die Liste kann erst danach geschlossen werden."), "Contact_ListView")
     {
     }
 #pragma warning restore IDE0290 // Es soll eine Abhängigkeit injiziert werden

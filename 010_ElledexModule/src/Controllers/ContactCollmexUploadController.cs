@@ -102,12 +102,12 @@ public class ContactCollmexUploadController : BusinessObjectViewController<Conta
         // The contact Oid is sent as the customer number; every null field is sent as an empty
         // string.
         string payload=service.CreateCustomerData(
-            kundennummer: contact.Oid.ToString(),
-            companyName: contact.CompanyName??string.Empty,
+            customerId: contact.Oid.ToString(),
+            company: contact.CompanyName??string.Empty,
             firstName: contact.FirstName??string.Empty,
             lastName: contact.LastName??string.Empty,
             street: contact.MailingAddress?.Street??string.Empty,
-            postalCode: contact.MailingAddress?.ZipPostal??string.Empty,
+            zipCode: contact.MailingAddress?.ZipPostal??string.Empty,
             city: contact.MailingAddress?.City??string.Empty,
             phone: contact.DialingPhoneNumber??string.Empty,
             email: contact.Email1Address??string.Empty);

@@ -50,7 +50,7 @@ public class ContactFindByPhoneNumberController:BusinessObjectListViewController
             }
             // A fresh object space keeps the result list apart from the current view.
             var os=Application.CreateObjectSpace(typeof(Contact));
-            var dv=Application.CreateListView(os,Contact.ListViewId,false);
+            var dv=Application.CreateListView(Contact.ListViewId,Application.CreateCollectionSource(os,typeof(Contact),Contact.ListViewId),false);
             e.ShowViewParameters.CreatedView=dv;
 
         },() => { },"Nummer:","Bitte geben Sie die Nummer, nach der gesucht werden soll ein.");

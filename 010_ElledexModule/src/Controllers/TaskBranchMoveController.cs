@@ -22,11 +22,11 @@ public abstract class TaskBranchMoveController : BranchMoveControllerBase<Task>
 {
     protected TaskBranchMoveController()
         : base(new BranchMoveTexts(
-            caption: "Bereich der Vorgänge ändern …",
-            hintCaption: "Ändert den Bereich der markierten (sonst der gefilterten) Vorgänge und verschiebt deren Dateien, zeigt das Protokoll",
-            hintDescription: "Ändert den Bereich der markierten (sonst der gefilterten) Vorgänge und verschiebt deren Dateien",
-            messageCaption: "Bereich ändern",
-            noExclusiveAccessMessage: "Der Bereich der Vorgänge wird noch geändert. Die Liste kann erst danach geschlossen werden."))
+            MoveItemCaption: "Bereich der Vorgänge ändern …",
+            ActionToolTip: "Ändert den Bereich der markierten (sonst der gefilterten) Vorgänge und verschiebt deren Dateien, zeigt das Protokoll",
+            MoveItemToolTip: "Ändert den Bereich der markierten (sonst der gefilterten) Vorgänge und verschiebt deren Dateien",
+            MessageCaption: "Bereich ändern",
+            CloseMessage: "Der Bereich der Vorgänge wird noch geändert. Die Liste kann erst danach geschlossen werden."))
     {
     }
 
@@ -76,8 +76,8 @@ public abstract class TaskBranchMoveController : BranchMoveControllerBase<Task>
         // start the move. The move runs only when validation passes.
         AttachConfirmation(dialogController,
             validate: () => ValidateTarget(options, confirmationCaption: true),
-            buildText: () => BuildConfirmationText(options),
-            start: () => RunMoveAsync(() => MoveCoreAsync(options)));
+            buildConfirmationText: () => BuildConfirmationText(options),
+            onAccepted: () => RunMoveAsync(() => MoveCoreAsync(options)));
 
         ShowDialog(detailView, dialogController);
     }

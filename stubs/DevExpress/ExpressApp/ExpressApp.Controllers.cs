@@ -311,6 +311,7 @@ namespace DevExpress.ExpressApp
         protected virtual bool FitsView(View view)
         {
             if (view == null) return false;
+            if (TypeOfView != null && !TypeOfView.IsInstanceOfType(view)) return false;
             if (TargetViewId != null && TargetViewId.Length > 0)
             {
                 var ids = TargetViewId.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim());
@@ -335,7 +336,7 @@ namespace DevExpress.ExpressApp
 
     public partial class ViewController<TView> : ViewController where TView : View
     {
-        public ViewController() { }
+        public ViewController() { TypeOfView = typeof(TView); }
         public new TView View => (TView)base.View;
         protected override bool FitsView(View view) => view is TView && base.FitsView(view);
     }

@@ -38,9 +38,9 @@ namespace DevExpress.ExpressApp
         IList GetObjects(Type type, CriteriaOperator criteria, bool inTransaction);
         IQueryable<T> GetObjectsQuery<T>(bool inTransaction = false);
         int GetObjectsCount(Type objectType, CriteriaOperator criteria);
-        object CreateCollection(Type objectType);
-        object CreateCollection(Type objectType, CriteriaOperator criteria);
-        object CreateCollection(Type objectType, CriteriaOperator criteria, IList<SortProperty> sorting);
+        IList CreateCollection(Type objectType);
+        IList CreateCollection(Type objectType, CriteriaOperator criteria);
+        IList CreateCollection(Type objectType, CriteriaOperator criteria, IList<SortProperty> sorting);
         IList CreateDataView(Type objectType, string expressions, CriteriaOperator criteria, IList<SortProperty> sorting);
         object GetKeyValue(object obj);
         string GetKeyValueAsString(object obj);
@@ -261,9 +261,9 @@ namespace DevExpress.ExpressApp
         public virtual IQueryable<T> GetObjectsQuery<T>(bool inTransaction = false) => GetObjects<T>(null, inTransaction).AsQueryable();
         public virtual int GetObjectsCount(Type objectType, CriteriaOperator criteria) => GetObjects(objectType, criteria).Count;
 
-        public object CreateCollection(Type objectType) => CreateCollection(objectType, null, null);
-        public object CreateCollection(Type objectType, CriteriaOperator criteria) => CreateCollection(objectType, criteria, null);
-        public virtual object CreateCollection(Type objectType, CriteriaOperator criteria, IList<SortProperty> sorting) => GetObjects(objectType, criteria);
+        public IList CreateCollection(Type objectType) => CreateCollection(objectType, null, null);
+        public IList CreateCollection(Type objectType, CriteriaOperator criteria) => CreateCollection(objectType, criteria, null);
+        public virtual IList CreateCollection(Type objectType, CriteriaOperator criteria, IList<SortProperty> sorting) => GetObjects(objectType, criteria);
         public virtual IList CreateDataView(Type objectType, string expressions, CriteriaOperator criteria, IList<SortProperty> sorting)
         {
             // TODO(issue 3): evaluate the expressions per row; for now the rows are records over the objects.

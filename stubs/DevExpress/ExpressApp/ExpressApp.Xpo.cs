@@ -15,7 +15,7 @@ namespace DevExpress.ExpressApp.Xpo
     public enum XPInstantFeedbackSourceMappingMode { AllProperties, RequiredProperties }
 
     /// <summary>Marks a property whose value is computed from the persistent alias expression held by another (string) property.</summary>
-    [AttributeUsage(AttributeTargets.Property, AllowMultiple = false, Inherited = true)]
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public partial class CalculatedPersistentAliasAttribute : Attribute
     {
         public CalculatedPersistentAliasAttribute(string propertyName, string aliasExpressionPropertyName)

@@ -8,7 +8,7 @@ public interface IEmailRecipient
     string GetLetterTitle();
     XPBaseObject GetUnderlyingObject();
 
-    public string EmailAddress => GetEmailAddresssCurrentlyOnlyEmailAddress1();
-    public string LetterTitle => GetLetterTitle();
-    public XPBaseObject UnderlyingObject => GetUnderlyingObject();
+    string EmailAddress { get; }
+    string LetterTitle { get; }
+    XPBaseObject UnderlyingObject { get; }
 }

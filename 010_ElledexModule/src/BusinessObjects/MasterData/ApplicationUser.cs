@@ -393,6 +393,8 @@ public class ApplicationUser : PermissionPolicyUser, IOAuthSecurityUser, ISecuri
     {
         return this;
     }
+    string IEmailRecipient.LetterTitle => GetLetterTitle();
+    XPBaseObject IEmailRecipient.UnderlyingObject => GetUnderlyingObject();
     
     [Browsable(false)]
     public object Id => this.Oid;

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using DevExpress.ExpressApp.Data;
+using DevExpress.ExpressApp.DC;
 using DevExpress.ExpressApp.Model;
 
 namespace Elledex.Module.BusinessObjects.Parameters;

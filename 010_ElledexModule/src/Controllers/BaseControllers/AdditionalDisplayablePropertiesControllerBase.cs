@@ -39,7 +39,7 @@ public abstract class AdditionalDisplayablePropertiesControllerBase<TObjectType>
         // Gathers member and object permission criteria from all roles for TObjectType, parses
         // each one and keeps the distinct property names. With no current user the result is
         // empty.
-        return this.Application.CurrentUser()?.Roles
+        return this.Application.CurrentUser?.Roles
                        .SelectMany(x => x.TypePermissions.Where(p => p.TargetType == typeof(TObjectType)))
                        .SelectMany(x => x.MemberPermissions.Select(m => m.Criteria).Concat(x.ObjectPermissions.Select(m => m.Criteria)))
                        .SelectMany(x => CriteriaOperator.Parse(x).GetCriteriaOperandProperties()).Select(x => x.PropertyName).Distinct(true)

@@ -172,7 +172,7 @@ public abstract class BusinessObjectViewController<TView, TObjectType> : ViewCon
             {
                 // Only Guid keys are returned; null items and other key types are silently
                 // skipped.
-                if (item != null && ObjectSpace.GetKeyValue(View.ObjectTypeInfo, item) is Guid oid)
+                if (item != null && ObjectSpace.GetKeyValue(item) is Guid oid)
                 {
                     yield return oid;
                 }

@@ -1,5 +1,7 @@
+using DevExpress.Data.Filtering;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Xpo;
+using Elledex.Xpo.Persistent;
 
 namespace Elledex.Extensions;
 
@@ -20,4 +22,16 @@ public static class ObjectSpaceExtensions
         ArgumentNullException.ThrowIfNull(objectSpace);
         return obj is null ? null : objectSpace.GetObject(obj);
     }
+
+    /// <summary>
+    /// The objects of type T that match the criteria (all objects when the criteria is null).
+    /// </summary>
+    public static IEnumerable<T> GetObjectsQuery<T>(this IObjectSpace objectSpace, CriteriaOperator criteria)
+        => objectSpace.GetObjects<T>(criteria);
+
+    /// <summary>
+    /// The Guid keys of the objects of type T that match the criteria.
+    /// </summary>
+    public static IEnumerable<Guid> GetOids<T>(this IObjectSpace objectSpace, CriteriaOperator criteria) where T : ElledexBaseObjectGuid
+        => objectSpace.GetObjects<T>(criteria).Select(obj => obj.Oid);
 }

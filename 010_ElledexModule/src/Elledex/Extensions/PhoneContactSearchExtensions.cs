@@ -166,6 +166,33 @@ public static partial class PhoneContactSearchExtensions
                 .Select(x => x.Oid).ToArray();
         return [];
     }
+    /// <summary>
+    /// Finds the contacts whose stored number is the company main line of a direct-dial number:
+    /// the digits with 1 to 5 trailing extension digits cut off (see GetMainLinePrefixes), stored
+    /// either as that prefix or as the prefix followed by the central "0". The longest prefix that
+    /// matches wins.
+    /// </summary>
+    static IEnumerable<Guid> GetContactOidsByMainLine(this IObjectSpace os, string digits)
+    {
+        var prefixes = GetMainLinePrefixes(digits.ExtractDigits()).ToArray();
+        if (prefixes.Length == 0) return [];
+        var numbers = os
+            .GetObjectsQuery<Elledex.Module.BusinessObjects.PhoneNumber>()
+            .Where(x => !string.IsNullOrEmpty(x.PureNumber))
+            .Select(x => new { x.Oid, Digits = x.PureNumber.ExtractDigits() })
+            .ToArray();
+        foreach (var prefix in prefixes)
+        {
+            var numberOids = numbers.Where(x => x.Digits == prefix || x.Digits == prefix + "0").Select(x => x.Oid).ToArray();
+            if (numberOids.Length == 0) continue;
+            return os
+                .GetObjectsQuery<Contact>()
+                .Where(c => c.PhoneNumbers.Any(x => numberOids.Contains(x.Oid)))
+                .Select(x => x.Oid).ToArray();
+        }
+        return [];
+    }
+
     static IEnumerable<string> GenerateFallbackNumbers(string original, int maxVariants)
     {
         // The caller has already rejected an empty national number, so removing the last character

@@ -20,6 +20,12 @@ public class ElledexBaseObjectGuid : XPCustomObject
         set => SetPropertyValue(nameof(Oid), ref _oid, value);
     }
 
+    /// <summary>
+    /// True while the object has not been saved to the database yet (its session reports it as new).
+    /// </summary>
+    [System.ComponentModel.Browsable(false)]
+    public bool IsNewObject => Session.IsNewObject(this);
+
     public override void AfterConstruction()
     {
         base.AfterConstruction();
