@@ -404,7 +404,7 @@ namespace Elledex.Module
         public override void ExtendModelInterfaces(ModelInterfaceExtenders extenders)
         {
             base.ExtendModelInterfaces(extenders);
-            extenders.Add<IModelApplication, IModelUserSettingsExtension>();
+            extenders.Add<IModelApplication, UserSettings.IModelUserSettingsExtension>();
             extenders.Add<IModelCommonMemberViewItem, IModelSpellCheckExtension>();
             extenders.Add<IModelListView, IModelListViewTaskFilter>();
             extenders.Add<IModelLocalizationItem, IModelEnumValueImage>();

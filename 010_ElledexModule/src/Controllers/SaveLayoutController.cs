@@ -61,7 +61,7 @@ public class SaveLayoutController : ViewController
             // reset by finally.
             ex.ShowAndThrowUserFriendlyException(
                 "Das Layout konnte nicht gespeichert werden. Bitte starten Sie Elledex neu und versuchen es erneut.",
-                withCopyExceptionToCockpitCommand: false);
+                useDefaultTxtIfTxtIsEmpty: false);
         }
         finally
         {

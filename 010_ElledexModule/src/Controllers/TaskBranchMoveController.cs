@@ -75,7 +75,7 @@ public abstract class TaskBranchMoveController : BranchMoveControllerBase<Task>
         // Order on OK: validate the target, then show the text from BuildConfirmationText, then
         // start the move. The move runs only when validation passes.
         AttachConfirmation(dialogController,
-            validate: () => ValidateTarget(options, confirmationCaption: true),
+            validate: () => ValidateTarget(options, rootPathRequired: true),
             buildConfirmationText: () => BuildConfirmationText(options),
             onAccepted: () => RunMoveAsync(() => MoveCoreAsync(options)));
 

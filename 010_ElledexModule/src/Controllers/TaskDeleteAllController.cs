@@ -107,7 +107,7 @@ public class TaskDeleteAllController : BusinessObjectDetailViewController<Task>
             {
                 if (deleteController != null && deleteController.DeleteAction.Active)
                 {
-                    deleteController.DeleteTaskEntries(CurrentObject.Entries.Cast<TaskEntry>());
+                    deleteController.DeleteTaskEntries(CurrentObject.Entries.Cast<TaskEntry>().ToList());
                 }
             }, null, "!!! Alle Dateien löschen !!!", "Dateien nicht löschen", this.Frame);	
         }

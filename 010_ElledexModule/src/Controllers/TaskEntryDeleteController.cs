@@ -185,13 +185,13 @@ public abstract class TaskEntryDeleteController : BusinessObjectViewController<T
 					}
 					catch (Exception ex) when (ex.IsForeignKeyException())
 					{
-						ex.Save(showErrorMessage: false);   //hier nicht ShowAndThrowUserFriendlyException sondern noch weiter machen
+						ex.Save();   //hier nicht ShowAndThrowUserFriendlyException sondern noch weiter machen
 					}
 				}
 			};
 			// The drafts are deleted only if the user confirms. The popup does not block, so the
 			// additional check below may run before the deletion.
-			Application.ShowInputPopupOKORCancel(actionDelete, valueRequestMsg: question, caption: "Entwürfe löschen");
+			Application.ShowInputPopupOKORCancel(actionDelete, null, caption: question, title: "Entwürfe löschen");
 		}
 
 		DeleteActionExecuteAdditionalCheck(entries, askAlwaysDelete);

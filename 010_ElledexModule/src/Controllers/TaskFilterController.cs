@@ -287,7 +287,7 @@ public class TaskFilterController : FilterExtendedControllerBase<Task>
             return;
 
         Model.UserSettings.IUserTaskSettingsNode settings = base.Application.GetUserSettings().Task;
-        settings.PreviewShowTasksCompleted = this.SetFilterItemsActiveComplete.ImageName != base.Image_Complete;
+        settings.PreviewShowTasksCompleted = this.SetFilterItemsActiveComplete.ImageName != Image_Complete;
         this.Application.SaveModelChanges();
     }
 

@@ -221,7 +221,7 @@ namespace Elledex.Module.Controllers
             {
                 try
                 {
-                    CurrentObject.ValidateForDocumentCreation(Application, isSketch: false);
+                    CurrentObject.ValidateForDocumentCreation(Application, noPopup: false);
                 }
                 catch
                 {
@@ -245,7 +245,7 @@ namespace Elledex.Module.Controllers
             {
                 // Brings the selected task into this dialog's object space, because the list uses
                 // its own.
-                Task task = ObjectSpace.GetObject<Task>(listView.CurrentObject);
+                Task task = ObjectSpace.GetObject<Task>((Task)listView.CurrentObject);
                 CurrentObject.Task = task;
                 // The contact always follows the selected task and is cleared when no task is
                 // selected.

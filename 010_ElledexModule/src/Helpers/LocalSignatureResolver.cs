@@ -61,7 +61,7 @@ public sealed class LocalSignatureResolver
                 new InvalidOperationException("E-Mail-Vorlagen konnten nach geänderten Benutzerdaten nicht neu kopiert werden, die lokalen Signaturen enthalten ggf. noch Daten eines anderen Benutzers. Der nächste Start versucht es erneut.").Save("", false, true);
             
             var failedFiles = 0;
-            Parallel.ForEach(GetSignatureFiles(), file => {
+            System.Threading.Tasks.Parallel.ForEach(GetSignatureFiles(), file => {
                 if (!ResolveFile(file, props))
                     Interlocked.Increment(ref failedFiles);
             });

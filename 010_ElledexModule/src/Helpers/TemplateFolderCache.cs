@@ -158,7 +158,7 @@ namespace Elledex.Module.Helpers {
                 finalState = TemplateCacheState.Failed;
                 ioFailure = true;
                 // An unexpected error still publishes what was read so far, with state Failed.
-                ex.Save("Vorlagenordner konnten nicht gelesen werden", throwEx:false);
+                ex.Save("Vorlagenordner konnten nicht gelesen werden");
             }
             Publish(loadGeneration, folders, files, finalState, ioFailure);
         }
@@ -176,7 +176,7 @@ namespace Elledex.Module.Helpers {
             EnumerationOptions opts = new() {
                 RecurseSubdirectories = false,
                 IgnoreInaccessible = true,
-                AttributesToSkip = FileAttributes.None, // wichtig: Reparse-Tags werden gemeldet statt weggelassen
+                AttributesToSkip = (FileAttributes)0, // wichtig: Reparse-Tags werden gemeldet statt weggelassen
                 MatchType = MatchType.Win32,
             };
             DirectoryInfo di = new(root);
@@ -225,7 +225,7 @@ namespace Elledex.Module.Helpers {
                     interval = TimeSpan.FromTicks(Math.Min(interval.Ticks * 2, MaxPublishInterval.Ticks));
                 }
             }
-            if (firstFailure != null) firstFailure.Save($"Vorlagenordner: {failures} Ordner nicht lesbar, erster Fehler", throwEx: false);
+            if (firstFailure != null) firstFailure.Save($"Vorlagenordner: {failures} Ordner nicht lesbar, erster Fehler");
             if (truncated) new InvalidOperationException($"Mehr als {MaxFolders} Ordner im Vorlagenordner, weitere werden nicht gelesen.").Save("Vorlagenordner", false, true);
 
         }
@@ -272,7 +272,7 @@ namespace Elledex.Module.Helpers {
             // raise, and one failing handler does not stop the others.
             foreach (EventHandler handler in handlers.Cast<EventHandler>()) {
                 try { handler(this, EventArgs.Empty); }
-                catch (Exception ex) { ex.Save("Vorlagenordner: Fehler in einem Changed-Handler", throwEx: false); }
+                catch (Exception ex) { ex.Save("Vorlagenordner: Fehler in einem Changed-Handler"); }
             }
         }
     }

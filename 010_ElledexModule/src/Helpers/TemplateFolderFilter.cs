@@ -1,3 +1,4 @@
+using Elledex.Extensions;
 using Elledex.Module.BusinessObjects.Config;
 
 
@@ -56,8 +57,8 @@ namespace Elledex.Module.Helpers {
             if (string.IsNullOrWhiteSpace(filter)) return [];
             // Leading and trailing backslashes are removed so "\1\a\" and "1\a" compare equal to
             // relative paths.
-            return filter.Split(Separator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                         .Select(x => x.Trim('\\')).Where(x => x.Length > 0).ToList();
+            return filter.Split(Separator, StringSplitOptions.RemoveEmptyEntries)
+                         .Select(x => x.Trim().Trim('\\')).Where(x => x.Length > 0).ToList();
         }
 
 

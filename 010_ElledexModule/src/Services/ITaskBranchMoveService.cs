@@ -14,4 +14,10 @@ public interface ITaskBranchMoveService
     event EventHandler IsRunningChanged;
 
     System.Threading.Tasks.Task<TaskBranchMoveResult> MoveAsync(IEnumerable<Guid> taskOids, DocumentPathConfig target);
+
+    /// <summary>Moves the tasks to the branch and root path given directly.</summary>
+    System.Threading.Tasks.Task<TaskBranchMoveResult> MoveAsync(IEnumerable<Guid> taskOids, Elledex.Module.BusinessObjects.MasterData.Branch? newBranch, string? newRootPath);
+
+    /// <summary>True when the root path can be reached (checked before anything is moved).</summary>
+    System.Threading.Tasks.Task<bool> IsRootPathAvailableAsync(string? rootPath);
 }

@@ -664,8 +664,8 @@ public class TaskBranchMoveService : ITaskBranchMoveService {
     }
 
     /// <summary>
-    /// Protokolliert den Fehler eines Vorgangs unter <see cref="BranchMoveLogType.TaskError"/> oder, bei unklarem Ausgang,
-    /// <see cref="BranchMoveLogType.TaskStatusUnclear"/>.
+    /// Protokolliert den Fehler eines Vorgangs unter <see cref="BranchMoveLogType.TaskFailed"/> oder, bei unklarem Ausgang,
+    /// <see cref="BranchMoveLogType.SaveUnclear"/>.
     /// </summary>
     private static void WriteFailureLog(BranchMoveLogWriter log, Guid taskOid, string? oiTaskId, string? subject, string? branchName, Exception error) {
 
@@ -680,7 +680,7 @@ public class TaskBranchMoveService : ITaskBranchMoveService {
                 CreatedAt = now,
                 UpdatedAt = now,
                 User = Environment.UserName,
-                Type = unclear ? BranchMoveLogType.TaskStatusUnclear : BranchMoveLogType.TaskError,
+                Type = unclear ? BranchMoveLogType.SaveUnclear : BranchMoveLogType.TaskFailed,
                 Status = BranchMoveLogStatus.Open,
                 TaskOid = taskOid,
                 OITaskID = oiTaskId,

@@ -14,7 +14,7 @@ namespace DevExpress.ExpressApp.Xpo
 {
     public enum XPInstantFeedbackSourceMappingMode { AllProperties, RequiredProperties }
 
-    /// <summary>Marks a property whose value is computed from the persistent alias expression held by another (string) property.</summary>
+    /// <summary>On a class: names a property whose value is computed from the persistent alias expression held by another (static string) property.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
     public partial class CalculatedPersistentAliasAttribute : Attribute
     {

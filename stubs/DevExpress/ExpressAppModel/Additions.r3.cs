@@ -1,4 +1,4 @@
-// Stand-in for DevExpress XAF additions (DevExpress.ExpressApp.DC.ManyToManyAliasAttribute, IMemberInfo.Expression, DevExpress.ExpressApp.Editors.EditorAliases, DevExpress.ExpressApp.Utils.UserDifferencesHelper, SystemModule.CustomizeContainerActionsEventArgs): only the members Elledex calls.
+// Stand-in for DevExpress XAF additions (DevExpress.ExpressApp.DC.ManyToManyAliasAttribute, IMemberInfo.Expression, DevExpress.ExpressApp.Editors.EditorAliases, DevExpress.ExpressApp.Utils.UserDifferencesHelper, SystemModule.CustomizeContainerActionsEventArgs, Model.ModelBrowsableAttribute): only the members Elledex calls.
 using System;
 using System.Collections.Generic;
 using DevExpress.ExpressApp.Model;
@@ -68,5 +68,21 @@ namespace DevExpress.ExpressApp.SystemModule
     /// <summary>Data of the CustomizeContainerActions event (actions being placed into action containers).</summary>
     public partial class CustomizeContainerActionsEventArgs : EventArgs
     {
+    }
+}
+
+namespace DevExpress.ExpressApp.Model
+{
+    /// <summary>
+    /// Whether a model property is shown in the model editor: always, never, or as decided per
+    /// node by an IModelIsVisible calculator.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Interface, Inherited = true)]
+    public partial class ModelBrowsableAttribute : Attribute
+    {
+        public ModelBrowsableAttribute(bool browsable) { Browsable = browsable; }
+        public ModelBrowsableAttribute(Type visibilityCalculatorType) { Browsable = true; VisibilityCalculatorType = visibilityCalculatorType; }
+        public bool Browsable { get; }
+        public Type VisibilityCalculatorType { get; }
     }
 }

@@ -217,3 +217,16 @@ namespace DevExpress.Persistent.BaseImpl.PermissionPolicy
         public bool IsUserInRole(string roleName) => Roles.Any(role => role.Name == roleName);
     }
 }
+
+namespace DevExpress.ExpressApp.Security
+{
+    /// <summary>
+    /// The XPO object space of applications that use the security system (AddSecuredXpo).
+    /// TODO(issue 3): filter objects and members by the user's permissions; today it behaves as XPObjectSpace.
+    /// </summary>
+    public partial class SecuredXPObjectSpace : DevExpress.ExpressApp.Xpo.XPObjectSpace
+    {
+        public SecuredXPObjectSpace(DevExpress.ExpressApp.DC.ITypesInfo typesInfo, Func<DevExpress.Xpo.UnitOfWork> createUnitOfWork)
+            : base(typesInfo, createUnitOfWork) { }
+    }
+}

@@ -41,3 +41,13 @@ namespace DevExpress.Xpo.DB
             => column != null && column.Size > 0 ? $"varchar({column.Size})" : "text";
     }
 }
+
+namespace DevExpress.Data.Helpers
+{
+    /// <summary>The server-mode data core of grids and lists.</summary>
+    public abstract partial class ServerModeCore
+    {
+        /// <summary>When true, filtering and sorting compare strings case-insensitively for every data source.</summary>
+        public static bool DefaultForceCaseInsensitiveForAnySource { get; set; }
+    }
+}

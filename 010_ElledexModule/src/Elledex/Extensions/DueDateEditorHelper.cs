@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using TaskItem = Elledex.Module.BusinessObjects.Task;
+using Feiertag = Elledex.Module.Helpers.Feiertag;
 
 namespace Elledex.Extensions;
 

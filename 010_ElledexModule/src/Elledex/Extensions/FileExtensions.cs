@@ -376,7 +376,7 @@ public static class FileExtensions
     }
   }
 
-  public static void DeleteFileOrLog(string filePath)
+  public static void DeleteFileOrLog(this string filePath)
   {
     try
     {

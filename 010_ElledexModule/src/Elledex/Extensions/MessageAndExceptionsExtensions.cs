@@ -1,6 +1,7 @@
 using System;
 using DevExpress.ExpressApp;
 using Elledex.Extensions;
+using Elledex.Module;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Npgsql;

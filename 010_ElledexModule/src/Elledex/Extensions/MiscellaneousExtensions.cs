@@ -294,7 +294,7 @@ public static class MiscellaneousExtensions
         /// <summary>
         /// Produces "Controller.Action" with both names trimmed; a null name throws.
         /// </summary>
-        public static string GetActionID(string controllerName, string actionName) => controllerName.Trim() + "." + actionName.Trim();
+        public static string GetActionID(this string controllerName, string actionName) => controllerName.Trim() + "." + actionName.Trim();
         #endregion
 
         #region "Anderes"
@@ -350,7 +350,7 @@ public static class MiscellaneousExtensions
     /// <summary>
     /// The confirmation object is never saved; only the callbacks report the choice.
     /// </summary>
-    public static void ShowInputPopupOKORCancel(XafApplication app, Action onAccept, Action onCancel, string? caption = "Bestätigung", string? title = null)
+    public static void ShowInputPopupOKORCancel(this XafApplication app, Action onAccept, Action onCancel, string? caption = "Bestätigung", string? title = null)
     {
         var os = app.CreateObjectSpace(typeof(ConfirmationDummy));
         var sio = os.CreateObject<ConfirmationDummy>();

@@ -41,6 +41,37 @@ namespace Elledex.Module.Services.BranchMoveLog
             objectSpace.ObjectByKeyGetting += ObjectSpace_ObjectByKeyGetting;
         }
 
+        /// <summary>
+        /// Wires the branch-move log into the application: every non-persistent object space serves
+        /// BranchMoveLogEntry objects from the log files, and at logon the log lines left behind in
+        /// the local folder are moved to the central folder. Paths are masked for users who may
+        /// not see them.
+        /// </summary>
+        public static BranchMoveLogIntegration Attach(XafApplication application)
+        {
+            var integration = new BranchMoveLogIntegration(
+                new ApplicationLogFolders(application),
+                message => application.ShowToastMsg(message, InformationType.Warning),
+                () => application.CanSeePaths());
+            application.ObjectSpaceCreated += (s, e) =>
+            {
+                if (e.ObjectSpace is NonPersistentObjectSpace objectSpace)
+                    integration.Attach(objectSpace);
+            };
+            application.LoggedOn += (s, e) =>
+            {
+                try
+                {
+                    integration.MovePending();
+                }
+                catch (Exception ex)
+                {
+                    ex.Save("Protokoll der Bereichsänderungen konnte nicht zentral abgelegt werden");
+                }
+            };
+            return integration;
+        }
+
         public int MovePending() => BranchMoveLogMover.MovePending(folders.LocalFolder, folders.CentralFolder, MinAge);
 
         void ObjectSpace_ObjectsGetting(object sender, ObjectsGettingEventArgs e)
