@@ -15,6 +15,7 @@ using System.DirectoryServices;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Windows.Forms;
+using ListView = DevExpress.ExpressApp.ListView;
 
 namespace Elledex.Module.Win.Controllers;
 

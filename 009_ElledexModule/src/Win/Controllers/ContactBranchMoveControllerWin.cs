@@ -5,6 +5,7 @@ using Elledex.Extensions;
 using Elledex.Module.Controllers;
 using Elledex.Module.Win.Forms;
 using System.Windows.Forms;
+using ListView = DevExpress.ExpressApp.ListView;
 
 namespace Elledex.Module.Win.Controllers
 {

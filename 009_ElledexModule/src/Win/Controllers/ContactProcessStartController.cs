@@ -2,6 +2,8 @@ using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Controllers.BaseControllers;
 using Elledex.Module.Win.Controllers.BaseControllers;
+using Elledex.Extensions;
+using System.Collections.Generic;
 
 namespace Elledex.Module.Win.Controllers;
 
@@ -12,4 +14,9 @@ public class ContactProcessStartController : ProcessStartControllerBaseWin<Conta
     /// shared default.
     /// </summary>
     protected override string GlobalConfigOption() => GlobalConfig.Instance.ProcessStartConfigContact;
+
+    /// <summary>
+    /// The placeholders of the command line: the contact's properties, then the current user's.
+    /// </summary>
+    protected override List<(string Name, string Value)> GetPropertiesList() => CurrentObject.GetPropertiesList();
 }

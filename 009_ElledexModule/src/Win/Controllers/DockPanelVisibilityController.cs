@@ -113,7 +113,7 @@ namespace Elledex.Module.Win.Controllers
 
         private void SetDockPanelsVisibility(string viewId)
         {
-            if ((((Application?.MainWindow as WinWindow)?.Form as IDockManagerHolder)?.DockManager) is { } dockManager)
+            if ((((Application?.MainWindow as WinWindow)?.Form as DevExpress.ExpressApp.Win.Templates.IDockManagerHolder)?.DockManager) is { } dockManager)
                 if (dockManager.Panels?.Where(x => x.Controls.Count < 2).ToArray() is { } panels)
                 {
                     // With no view id a fresh Guid is used, which matches no registration, so

@@ -36,7 +36,7 @@ namespace Elledex.Module.Win.Controllers
 
         private void ResetDockPanelsAction_Execute(object sender, SimpleActionExecuteEventArgs e)
         {
-            (((Application.MainWindow as WinWindow)?.Form as IDockManagerHolder)?.DockManager)?.Clear();
+            (((Application.MainWindow as WinWindow)?.Form as DevExpress.ExpressApp.Win.Templates.IDockManagerHolder)?.DockManager)?.Clear();
         }
     }
 }

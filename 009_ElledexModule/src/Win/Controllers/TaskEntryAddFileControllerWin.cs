@@ -30,7 +30,7 @@ namespace Elledex.Module.Win.Controllers
         public TaskEntryAddFileControllerWin()
         {
             // Independent of selection, so files can be added even when no task entry is selected.
-            NewFileParent = new SingleChoiceAction(this, GetActionID(nameof(NewFileParent)), PredefinedCategory.View)
+            NewFileParent = new SingleChoiceAction(this, this.GetActionID(nameof(NewFileParent)), PredefinedCategory.View)
             {
                 Caption = "Datei / Ordner hinzufügen",
                 ImageName = "Actions_AddCircled",

@@ -36,6 +36,10 @@ using Elledex.Module.Controllers;
 using Elledex.Module.Controllers.BaseControllers;
 using Elledex.Module.Win.Controllers;
 using Elledex.Xpo.Persistent;
+// The property names below are taken from Contact, the one business object this base is used for.
+using TObjectModel = Elledex.Module.BusinessObjects.Contact;
+using XPAddressField = Elledex.Module.BusinessObjects.Contact;
+using IUserInfo = Elledex.Module.BusinessObjects.Contact;
 
 namespace Elledex.Module.Win.Controllers.BaseControllers
 {

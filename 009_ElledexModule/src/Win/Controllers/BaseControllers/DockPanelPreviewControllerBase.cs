@@ -123,7 +123,7 @@ public abstract class DockPanelPreviewControllerBase<TView, TObjectType> : Busin
     protected virtual string DockPanelText => "Vorschau";
     protected DockManager GetDockManager()
     {
-        return (Application?.GetMainWindow()?.Form as IDockManagerHolder)?.DockManager;
+        return (Application?.GetMainWindow()?.Form as DevExpress.ExpressApp.Win.Templates.IDockManagerHolder)?.DockManager;
     }
     protected DockPanel GetDockPanel()
     {
@@ -306,14 +306,14 @@ public abstract class DockPanelPreviewControllerBase<TView, TObjectType> : Busin
             }
             else
             {
-                RequestPreview(new(filepath, filepath));
+                RequestPreview(new(filepath, filepath, null));
             }
         }
         else
         {
             // A hidden panel requests an empty key, which clears the preview and makes the next
             // real request differ from the stored key even if the entry is unchanged.
-            RequestPreview(new(string.Empty, string.Empty));
+            RequestPreview(new(string.Empty, string.Empty, null));
         }
     }
 

@@ -17,6 +17,8 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using ListView = DevExpress.ExpressApp.ListView;
+using IDocumentsHostWindow = DevExpress.ExpressApp.Win.Templates.IDocumentsHostWindow;
 
 namespace Elledex.Module.Win.Controllers.BaseControllers {
     /// <summary>

@@ -26,7 +26,7 @@ public abstract class ProcessStartControllerBaseWin<TObjectType> : BusinessObjec
     {
         TargetViewNesting = Nesting.Root;
 
-        ProcessStartAction = new SimpleAction(this, GetActionID("ProcessStartAction"), PredefinedCategory.View)
+        ProcessStartAction = new SimpleAction(this, this.GetActionID("ProcessStartAction"), PredefinedCategory.View)
         {
             Caption = "Ausführen",
             ImageName = "Icon_Export"

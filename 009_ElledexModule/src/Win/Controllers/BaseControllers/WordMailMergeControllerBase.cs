@@ -177,7 +177,7 @@ public abstract partial class WordMailMergeControllerBase<TView, TObjectType> :
         options.TemplatePath = e.SelectedChoiceActionItem.Data.ToString()!;
         // The order matters: the source path is derived from the document path, which must be set
         // first.
-        options.WdMailMergeMainDocType = options.TemplatePath!.GetMailMergeMainDocType();
+        options.WdMailMergeMainDocType = OfficeExtensions.GetMailMergeMainDocType(options.TemplatePath!);
         CreateDocumentFilePath(options);
         CreateSourcePath(options);
         StartProcessingDocumentCreation(options);
@@ -213,7 +213,7 @@ public abstract partial class WordMailMergeControllerBase<TView, TObjectType> :
 
     protected virtual string CreateDocumentFileName(string templatePath)
     {
-        var documentFileName = templatePath.GetDocumentFileNameFromTemplate();
+        var documentFileName = DocumentExtensions.GetDocumentFileNameFromTemplate(templatePath);
         return documentFileName;
     }
 
@@ -232,7 +232,7 @@ public abstract partial class WordMailMergeControllerBase<TView, TObjectType> :
         // opened directly.
         var tempFileName = options.TemplatePath!.GetTempFileName(Path.GetExtension(options.TemplatePath));
         File.Copy(options.TemplatePath!, tempFileName, true);
-        rds.LoadDocumentTemplate(tempFileName, tempFileName.GetDocumentFormat());
+        rds.LoadDocumentTemplate(tempFileName, DocumentExtensions.GetDocumentFormat(tempFileName));
         Dictionary<string, string?> mergeFields = new()
         {
             { "Briefkopf", "LetterHead"},
@@ -266,7 +266,7 @@ public abstract partial class WordMailMergeControllerBase<TView, TObjectType> :
         }
         rds.Document.SetCustomProperties((XPBaseObject)Application.CurrentUser);
         rds.Document.EndUpdate();
-        rds.SaveDocument(options.DocumentPath, options.DocumentPath.GetDocumentFormat());
+        rds.SaveDocument(options.DocumentPath, DocumentExtensions.GetDocumentFormat(options.DocumentPath));
 
         // Columns come from the saved fields plus the e-mail and id columns, which are always
         // added so e-mail merges and record matching have data.
@@ -278,6 +278,43 @@ public abstract partial class WordMailMergeControllerBase<TView, TObjectType> :
             if (!View.ObjectTypeInfo.Members.Any(x => x.Name == field.GetBefore(".").IfEmpty(field))) dataSourceColumns.Remove(field);
         }
         options.DataSourceColumns = [.. dataSourceColumns.Select(x => new DataViewExpression(x, x))];
+    }
+
+    /// <summary>
+    /// Writes the data source next to the document: sheet "Tabelle1" (the name the Word merge
+    /// opens), one header row with the column names without dots (as the merge field codes have
+    /// them after opening), then one row per selected object with its evaluated column values.
+    /// </summary>
+    private void CreateDataSource(MailMergeOptions options)
+    {
+        var columns = options.DataSourceColumns ?? new List<DataViewExpression>();
+        var objects = View.SelectedObjects.Cast<object>().ToList();
+        if (objects.Count == 0 && View.CurrentObject is not null)
+            objects.Add(View.CurrentObject);
+
+        using var workbook = new DevExpress.Spreadsheet.Workbook();
+        var sheet = workbook.Worksheets.Count > 0 ? workbook.Worksheets[0] : workbook.Worksheets.Add();
+        sheet.Name = "Tabelle1";
+        for (int column = 0; column < columns.Count; column++)
+            sheet.Cells[0, column].Value = columns[column].Name.Replace(".", "");
+
+        for (int row = 0; row < objects.Count; row++)
+        {
+            var obj = View.ObjectSpace.GetObject(objects[row]) as XPBaseObject;
+            for (int column = 0; column < columns.Count; column++)
+            {
+                object? value = obj?.Evaluate(columns[column].Expression);
+                sheet.Cells[row + 1, column].Value = value switch
+                {
+                    null => string.Empty,
+                    DateTime date => date,
+                    bool flag => flag,
+                    byte or short or int or long or float or double or decimal => Convert.ToDouble(value),
+                    _ => value.ToString() ?? string.Empty,
+                };
+            }
+        }
+        workbook.SaveDocument(options.SourcePath!, DevExpress.Spreadsheet.DocumentFormat.Xlsx);
     }
 
     protected virtual void ShowMailMergeDocument(MailMergeOptions options)
