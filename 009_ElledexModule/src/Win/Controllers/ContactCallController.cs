@@ -17,5 +17,18 @@ namespace Elledex.Module.Win.Controllers
             // changes.
             CreateButtonsFromContact(CurrentObject);
         }
+
+        /// <summary>
+        /// The default item dials the contact's dialing number; an item for one of the other
+        /// numbers carries that number as its data.
+        /// </summary>
+        protected override void StartNewCall(DevExpress.ExpressApp.Actions.SingleChoiceActionExecuteEventArgs e)
+        {
+            var number = e.SelectedChoiceActionItem?.Data?.ToString();
+            if (string.IsNullOrWhiteSpace(number))
+                Dial(CurrentObject);
+            else
+                Dial(number, CurrentObject);
+        }
     }
 }

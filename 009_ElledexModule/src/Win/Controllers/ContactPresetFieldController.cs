@@ -170,6 +170,29 @@ public partial class ContactPresetFieldController : BusinessObjectDetailViewCont
         catch { }
     }
 
+    /// <summary>
+    /// A first name typed in lower case only gets capital initials when the field is left, also
+    /// after a hyphen or space (e.g. "hans-peter" becomes "Hans-Peter"); other spellings are kept.
+    /// </summary>
+    private void CtrlFirstName_Leave(object sender, System.EventArgs e)
+    {
+        try
+        {
+            if (CurrentObject is null || sender is not StringEdit ctrl) return;
+            var firstName = ctrl.EditValue?.ToString()?.Trim();
+            if (firstName.IsEmptyOrWhiteSpace() || firstName != firstName.ToLower()) return;
+
+            var chars = firstName.ToCharArray();
+            for (int i = 0; i < chars.Length; i++)
+            {
+                if (i == 0 || chars[i - 1] == '-' || chars[i - 1] == ' ')
+                    chars[i] = char.ToUpper(chars[i]);
+            }
+            CurrentObject.FirstName = new string(chars);
+        }
+        catch { }
+    }
+
     private void Ctrlmail_Enter(object sender, System.EventArgs e)
     {
         try

@@ -9,6 +9,7 @@ using Elledex.Module.BusinessObjects.MasterData;
 using Elledex.Module.Win.Helpers;
 using System.Text.RegularExpressions;
 using DevExpress.ExpressApp.Editors;
+using Elledex.Extensions;
 
 namespace Elledex.Module.Win.Controllers
 {
@@ -105,6 +106,25 @@ namespace Elledex.Module.Win.Controllers
             if (best is not null)
             {
                 contact.TitleAcademic = best.Trim();
+            }
+        }
+
+        /// <summary>
+        /// Adds every phone number found in the pasted text that the contact does not have yet.
+        /// The line a number stands in decides its kind (e.g. "Fax: ..." gives a fax number); it
+        /// takes the first free slot of that kind.
+        /// </summary>
+        private void ApplyPhoneNumbers(Contact contact, string userData)
+        {
+            if (string.IsNullOrWhiteSpace(userData)) return;
+
+            foreach (var line in userData.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries))
+            {
+                var kind = GetKind(line);
+                foreach (Match match in PhoneRegex.Matches(line))
+                {
+                    contact.AddPhoneNumberIfMissing(ObjectSpace, match.Value.Trim(), GetTypes(kind));
+                }
             }
         }
 

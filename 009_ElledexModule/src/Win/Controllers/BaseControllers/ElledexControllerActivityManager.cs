@@ -25,15 +25,17 @@ public static class ElledexControllerActivityManager
     /// </summary>
     public static System.Threading.Tasks.Task<PhoneCall> CreateCallActivity(IObjectSpace objectSpace, string number, Contact contact = null, TaskEntry taskEntry = null)
     {
-        var phoneCall = objectSpace.CreateObject<PhoneCall>();
+        // A task entry prepared for this call (e.g. by AddTaskEntryPhoneCall) brings its own call
+        // record, which is completed instead of creating a second one.
+        var entry = taskEntry is null ? null : objectSpace.GetObject(taskEntry);
+        var phoneCall = entry?.PhoneCall ?? objectSpace.CreateObject<PhoneCall>();
         phoneCall.Number = number;
         phoneCall.Direction = EntryDirection.Outgoing;
         phoneCall.Date = DateTime.Now;
         if (contact != null)
             phoneCall.Contact = objectSpace.GetObject(contact);
-        if (taskEntry != null)
+        if (entry != null)
         {
-            var entry = objectSpace.GetObject(taskEntry);
             phoneCall.TaskEntry = entry;
             entry.PhoneCall = phoneCall;
         }

@@ -21,9 +21,33 @@ public abstract class MainWinWindowController : WinWindowControllerBase
     protected override void OnActivated()
     {
         base.OnActivated();
+        if (Application != null)
+            Application.ViewCreated += Application_ViewCreated;
     }
     protected override void OnDeactivated()
     {
+        if (Application != null)
+            Application.ViewCreated -= Application_ViewCreated;
         base.OnDeactivated();
+    }
+
+    private void Application_ViewCreated(object sender, ViewCreatedEventArgs e)
+    {
+        if (e.View != null)
+            e.View.Closed += View_Closed;
+    }
+
+    private void View_Closed(object sender, EventArgs e)
+    {
+        ((View)sender).Closed -= View_Closed;
+        OnViewClosed(sender, e);
+    }
+
+    /// <summary>
+    /// Called after any view of the application (created while this controller is active) has
+    /// closed; the sender is the closed view.
+    /// </summary>
+    protected virtual void OnViewClosed(object sender, EventArgs e)
+    {
     }
 }
