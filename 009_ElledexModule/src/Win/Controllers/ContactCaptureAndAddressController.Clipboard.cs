@@ -146,7 +146,7 @@ namespace Elledex.Module.Win.Controllers
 
             if (countryName.IsNotEmptyOrWhiteSpace())
             {
-                var country = ObjectSpace.FirstOrDefault<Country>(c => c.Name == countryName);
+                var country = ObjectSpace.GetObjectsQuery<Country>().FirstOrDefault(c => c.Name == countryName);
                 if (country == null)
                 {
                     country = ObjectSpace.CreateObject<Country>();

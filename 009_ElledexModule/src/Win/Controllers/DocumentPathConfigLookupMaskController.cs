@@ -5,6 +5,7 @@ using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
+using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Services;
 
 namespace Elledex.Module.Win.Controllers
@@ -70,7 +71,7 @@ namespace Elledex.Module.Win.Controllers
             // This changes only the displayed text; the stored value is unchanged and still
             // reachable through anything that reads the cell value.
             if (e.Column?.FieldName == nameof(DocumentPathConfig.RootPath) && e.Value is string path)
-                e.DisplayText = PathDisclosure.MaskRootPath(path);
+                e.DisplayText = PathDisclosure.MaskRootPath(path, false);
         }
     }
 }

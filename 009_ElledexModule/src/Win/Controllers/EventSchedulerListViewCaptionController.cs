@@ -37,7 +37,7 @@ namespace Elledex.Module.Win.Controllers
                     SchedulerStorage storage = control.Storage;
                     // The custom field mappings are added on every OnViewControlsCreated call for
                     // this storage.
-                    storage.Appointments.CustomFieldMappings.Add(new AppointmentCustomFieldMapping("ObjectType", nameof(Appointment.ObjectType)));
+                    storage.Appointments.CustomFieldMappings.Add(new AppointmentCustomFieldMapping("ObjectType", "ObjectType"));
                     storage.Appointments.CustomFieldMappings.Add(new AppointmentCustomFieldMapping("UserName", $"{nameof(Appointment.User)}.{nameof(PermissionPolicyUser.UserName)}"));
                     control.InitAppointmentDisplayText += Scheduler_InitAppointmentDisplayText;
                 }

@@ -36,7 +36,7 @@ public class GlobalMouseWheelAndClickInEmptySpaceSuppressController : ViewContro
 
         // The filter is application-wide. While Active it drops every WM_MOUSEWHEEL message, not
         // just the one aimed at the edit under the pointer.
-        Application.AddMessageFilter(wheelFilter);
+        System.Windows.Forms.Application.AddMessageFilter(wheelFilter);
     }
 
     private void AttachHandlersRecursive(Control control)

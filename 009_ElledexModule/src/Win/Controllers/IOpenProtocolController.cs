@@ -148,7 +148,7 @@ public class IOpenProtocolController : MainWinWindowController
         }
         catch (Exception ex)
         {
-            _ = ex.Save();
+            ex.Save();
         }
         finally
         {

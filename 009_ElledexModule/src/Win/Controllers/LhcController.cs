@@ -91,7 +91,7 @@ public class LhcController : MainWinWindowController
         using var session = new DevExpress.Xpo.UnitOfWork(os.Session.DataLayer);
 
         var users = session.Query<ApplicationUser>()
-            .Where(x => x.IsActive && !x.IsFunctionalUser && x.UserName != "Admin" && !(x.EmailAddress is not null && x.EmailAddress.ToLower().EndsWith("@pelviren.de"))).OrderBy(x => x.UserName).ToArray();
+            .Where(x => x.IsActive && !x.IsFunctionalUser && x.UserName != "Admin" && !(x.EmailAddress != null && x.EmailAddress.ToLower().EndsWith("@pelviren.de"))).OrderBy(x => x.UserName).ToArray();
 
         // A positive difference means more active users than licensed seats; zero or negative
         // skips all warnings and returns true.
@@ -171,7 +171,7 @@ public class LhcController : MainWinWindowController
             Application.OpenDetailView<GlobalConfig>(glc);
             (Application.Model.Options as DevExpress.ExpressApp.Win.IModelOptionsTabbedMdiLayout).RestoreTabbedMdiLayout = true;
             // The short delay lets the detail view open before the modal message box appears.
-            await Task.Delay(1000); 
+            await System.Threading.Tasks.Task.Delay(1000); 
             XtraMessageBox.Show($"{msg} Tragen Sie eine neue Lizenz ein oder wenden Sie sich an den Support.", "Lizenz ungültig", MessageBoxButtons.OK, MessageBoxIcon.Stop);
         }
         else

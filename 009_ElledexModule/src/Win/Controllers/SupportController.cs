@@ -19,6 +19,7 @@ using System.Windows.Forms;
 using static DevExpress.ExpressApp.SystemModule.AboutInfo;
 using static DevExpress.Persistent.Base.Tracing;
 using Control = System.Windows.Forms.Control;
+using Email = MsgKit.Email;
 
 namespace Elledex.Module.Win.Controllers
 {

@@ -3,6 +3,7 @@ using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.Editors;
 using DevExpress.ExpressApp.SystemModule;
 using DevExpress.Xpo;
+using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.Controllers.BaseControllers;
 using Elledex.Module.Win.Controllers.BaseControllers;
@@ -30,6 +31,15 @@ namespace Elledex.Module.Win.Controllers
         protected override void OnViewControlsCreated()
         {
             base.OnViewControlsCreated();
+        }
+
+        /// <summary>
+        /// The task the contact list belongs to: the task shown in the owning detail view, or null
+        /// for a contact list of its own.
+        /// </summary>
+        protected override Elledex.Module.BusinessObjects.Task GetCurrentTask()
+        {
+            return View.GetParentTask();
         }
 
         protected override void CreateEmail(SingleChoiceActionExecuteEventArgs e)

@@ -68,7 +68,7 @@ public class TaskEmailDraftDocumentRibbonControllerWin : BusinessObjectDetailVie
         catch (Exception ex)
         {
             // Errors are saved rather than shown, so a failed call leaves the UI unchanged.
-            _ = ex.Save("", false, false);
+            ex.Save("", false, false);
         }
     }
 }
