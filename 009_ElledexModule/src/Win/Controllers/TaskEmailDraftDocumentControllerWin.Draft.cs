@@ -4,6 +4,7 @@ using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.SystemModule;
 using DevExpress.ExpressApp.Templates;
 using Elledex.Extensions;
+using Elledex.Mapi;
 using Elledex.Module.BusinessObjects;
 
 namespace Elledex.Module.Win.Controllers;

@@ -143,6 +143,28 @@ public class ExportContactToOutlookController : BusinessObjectListViewController
 		LcontactToOutlookWorkerController?.StartWorker();
 	}
 
+	/// <summary>
+	/// Opens a list of the contacts the saved export filter selects, i.e. the contacts the export
+	/// writes to Outlook. Without saved settings the export is off and a note is shown instead.
+	/// </summary>
+	private void ShowContacts(SingleChoiceActionExecuteEventArgs e)
+	{
+		IObjectSpace LobjectSpace = Application.CreateObjectSpace(typeof(Contact));
+		ContactExportToOutlookSettings? LcontactExportToOutlookSettings = LobjectSpace.GetCurrentUserContactExportToOutlookSettings();
+		if (LcontactExportToOutlookSettings.IsNull())
+		{
+			LobjectSpace.Dispose();
+			ShowDeactivatedMsg();
+			return;
+		}
+		string LlistViewId = Application.GetListViewId(typeof(Contact));
+		var LcollectionSource = Application.CreateCollectionSource(LobjectSpace, typeof(Contact), LlistViewId);
+		if (!LcontactExportToOutlookSettings.Criterion.IsEmpty())
+			LcollectionSource.Criteria[nameof(ContactExportToOutlookSettings)] = DevExpress.Data.Filtering.CriteriaOperator.Parse(LcontactExportToOutlookSettings.Criterion);
+		e.ShowViewParameters.CreatedView = Application.CreateListView(LlistViewId, LcollectionSource, true);
+		e.ShowViewParameters.TargetWindow = TargetWindow.NewWindow;
+	}
+
 	private void SetFilter()
 	{
 		string LcriteriaAndGridViewFilter = View.GetCriteriaAndGridViewFilter();
@@ -165,7 +187,7 @@ public class ExportContactToOutlookController : BusinessObjectListViewController
 		if (LcontactExportToOutlookSettings.IsNull())
 		{
 			LcontactExportToOutlookSettings = LobjectSpace.CreateObject<ContactExportToOutlookSettings>();
-			LcontactExportToOutlookSettings.User = LobjectSpace.GetObject<ApplicationUser>(SecuritySystem.CurrentUser);
+			LcontactExportToOutlookSettings.User = LobjectSpace.GetObject<ApplicationUser>((ApplicationUser)SecuritySystem.CurrentUser);
 		}
 		LcontactExportToOutlookSettings.Criterion = LcriteriaAndGridViewFilter;
 		LobjectSpace.CommitChanges();

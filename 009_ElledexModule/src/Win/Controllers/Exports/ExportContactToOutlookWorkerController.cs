@@ -217,7 +217,7 @@ namespace Elledex.Module.Win.Controllers.Exports
 
                 var settings = os.GetCurrentUserContactExportToOutlookSettings();
 
-                ol.AddSyncCategoryToMasterList(STR_Category_ElledexSync);
+                ol.AddSyncCategoryToMasterList(STR_Category_ElledexSync, OlCategoryColor.olCategoryColorNone);
                 if (settings.FolderEntryId.IsEmpty()) noMAPIFolder = ol.Session.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
                 else noMAPIFolder = ol.Session.GetFolderFromID(settings.FolderEntryId, settings.FolderStoreId);
 
@@ -307,7 +307,7 @@ namespace Elledex.Module.Win.Controllers.Exports
                     finally
                     {
                         contact?.Dispose();
-                        i.GCCollect();
+                        OutlookExtensions.GCCollect(i);
                     }
                 }
 
@@ -333,7 +333,7 @@ namespace Elledex.Module.Win.Controllers.Exports
             {
                 // Reset here as well as in the caller's finally.
                 _isRunning = false;
-                0.GCCollect();
+                OutlookExtensions.GCCollect(0);
             }
         }
 
@@ -383,7 +383,7 @@ namespace Elledex.Module.Win.Controllers.Exports
                 var task = Task.Run(() => new PerformanceCounter("Process", "% Processor Time", "outlook", true));
 
                 // Wait for completion with timeout (synchronous)
-                if (task.Wait(TimeSpan.FromSeconds(5), CancellationToken))
+                if (task.Wait((int)TimeSpan.FromSeconds(5).TotalMilliseconds, CancellationToken))
                 {
                     return task.Result;
                 }

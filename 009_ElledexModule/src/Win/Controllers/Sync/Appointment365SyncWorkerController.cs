@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 using Appointment = DevExpress.XtraScheduler.Appointment;
 using Appointment365 = Elledex.Module.BusinessObjects.Appointment365;
 using SchedulerStorage = DevExpress.XtraScheduler.SchedulerStorage;
+using BinaryOperator = DevExpress.Data.Filtering.BinaryOperator;
 
 namespace Elledex.Module.Win.Controllers.Sync
 {

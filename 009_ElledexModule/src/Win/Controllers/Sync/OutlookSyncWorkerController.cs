@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.Xpo;
+using Elledex.Extensions;
 using Elledex.Mapi;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.BusinessObjects.MasterData;
@@ -104,7 +105,7 @@ public class OutlookSyncWorkerController : Controller
             return;
         }
 
-        var appointments = await CurrentFolder.GetAllAppointmentsAsync(SyncAppointmentMasterController.SyncStart,
+        var appointments = await OutlookExtensions.GetAllAppointmentsAsync(CurrentFolder, SyncAppointmentMasterController.SyncStart,
                                                                        SyncAppointmentMasterController.SyncEnd);
 
         // Collected before the loop so the cleanup pass below can detect appointments that Outlook
