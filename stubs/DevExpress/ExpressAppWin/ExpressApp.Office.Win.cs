@@ -66,10 +66,11 @@ namespace DevExpress.ExpressApp.Office.Win
         /// <summary>The rich edit control, null until the control is created.</summary>
         public RichEditControl RichEditControl { get; private set; }
 
+        /// <summary>The editor's control is a container that hosts the rich edit control.</summary>
         protected override object CreateControlCore()
         {
-            RichEditControl = new RichEditControl();
-            return RichEditControl;
+            RichEditControl = new RichEditControl { Dock = DockStyle.Fill };
+            return new RichEditorContainer(RichEditControl);
         }
     }
 

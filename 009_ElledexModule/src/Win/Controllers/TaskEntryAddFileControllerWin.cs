@@ -133,7 +133,7 @@ namespace Elledex.Module.Win.Controllers
                 {
                     var filestoimportfirst = filestoimport.First();
                     SaveCurrentTask()
-                        .CreateOrMoveDocumentTaskEntryWithDialogAndViewRefresh(Frame, filestoimportfirst.FullName, e, normativeCaption: "", msgcallingfromfileimport: true);
+                        .CreateOrMoveDocumentTaskEntryWithDialogAndViewRefresh(Frame, filestoimportfirst.FullName, e, subject: "", deleteFileAfterAdding: true);
                 }
                 else if (filestoimport.Count() > 1)
                 {
@@ -146,7 +146,7 @@ namespace Elledex.Module.Win.Controllers
                     if (dialog.FileName.IsNotEmptyOrWhiteSpace())
                     {
                         SaveCurrentTask()
-                        .CreateOrMoveDocumentTaskEntryWithDialogAndViewRefresh(Frame, dialog.FileName, e, normativeCaption: "", msgcallingfromfileimport: true);
+                        .CreateOrMoveDocumentTaskEntryWithDialogAndViewRefresh(Frame, dialog.FileName, e, subject: "", deleteFileAfterAdding: true);
                     }
                 }
             }

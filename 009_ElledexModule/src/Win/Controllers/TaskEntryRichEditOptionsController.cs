@@ -62,7 +62,7 @@ namespace Elledex.Module.Win.Controllers
                 return;
             }
 
-            Document doc = _rtfEdit.Document;
+            DevExpress.XtraRichEdit.API.Native.Document doc = _rtfEdit.Document;
 
             // Raw RTF that was loaded as plain text is reinterpreted as RTF.
             if (doc.Text.StartsWith("{\\rtf"))
