@@ -70,11 +70,19 @@ namespace DevExpress.ExpressApp
 
     public static partial class ViewItemExtensions
     {
-        /// <summary>Runs the action for each view item of type T once the view's controls exist.</summary>
-        public static void CustomizeViewItemControl<T>(this View view, Controller controller, Action<T> customizeAction) where T : ViewItem
+        /// <summary>
+        /// Runs the action for each view item of type T (only those with one of the given ids, when
+        /// ids are given) once the view's controls exist.
+        /// </summary>
+        public static void CustomizeViewItemControl<T>(this View view, Controller controller, Action<T> customizeAction, params string[] viewItemIds) where T : ViewItem
         {
             if (!(view is CompositeView composite) || customizeAction == null) return;
-            void Apply() { foreach (var item in composite.GetItems<T>()) customizeAction(item); }
+            void Apply()
+            {
+                foreach (var item in composite.GetItems<T>())
+                    if (viewItemIds == null || viewItemIds.Length == 0 || Array.IndexOf(viewItemIds, item.Id) >= 0)
+                        customizeAction(item);
+            }
             if (view.IsControlCreated) Apply();
             else
             {

@@ -163,10 +163,15 @@ namespace DevExpress.ExpressApp.Xpo
         }
     }
 
-    /// <summary>A row of an XPO data view.</summary>
-    public partial class XpoDataViewRecord : ObjectRecord
+    /// <summary>A row of an XPO data view (a type of its own, not an ObjectRecord): the object's key and the requested values.</summary>
+    public partial class XpoDataViewRecord
     {
-        public XpoDataViewRecord(object obj, object key, IEnumerable<string> memberNames) : base(obj, key, memberNames) { }
+        private readonly ObjectRecord record;
+        public XpoDataViewRecord(object obj, object key, IEnumerable<string> memberNames) { record = new ObjectRecord(obj, key, memberNames); }
+        public Type ObjectType => record.ObjectType;
+        public object ObjectKeyValue => record.ObjectKeyValue;
+        public object this[string name] => record[name];
+        public bool ContainsMember(string name) => record.ContainsMember(name);
     }
 
     /// <summary>Creates XPObjectSpaces over one data layer (created on first use).</summary>

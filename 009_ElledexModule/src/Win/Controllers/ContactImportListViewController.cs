@@ -53,5 +53,24 @@ public class ContactImportListViewController : BusinessObjectListViewController<
             Application.ShowViewStrategy.ShowMessage($"Es wurden {updated.Count} Kontakte aus Outlook importiert.");
     }
 
+    /// <summary>
+    /// Takes the contacts selected in Outlook into the database (matching ones are updated, the
+    /// others created) and refreshes the list. Null when no Outlook contact is selected.
+    /// </summary>
+    private async System.Threading.Tasks.Task<System.Collections.Generic.List<Contact>?> ImportFromOutlookToDb()
+    {
+        var dtos = await OutlookExtensions.GetOlContactListFromSelectionAsync();
+        if (dtos == null || dtos.Count == 0)
+            return null;
+
+        using var os = Application.CreateObjectSpace(typeof(Contact));
+        var imported = new System.Collections.Generic.List<Contact>();
+        foreach (var dto in dtos)
+            imported.Add(os.ImportContactDto(dto));
+        os.CommitChanges();
+        View.ObjectSpace.Refresh();
+        return imported;
+    }
+
 
 }

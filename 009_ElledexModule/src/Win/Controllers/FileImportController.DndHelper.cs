@@ -114,7 +114,7 @@ public partial class FileImportController
                 Elledex.Module.BusinessObjects.Task? taskWithMailLinkInBody = null;
                 // A task id in the mail body takes priority, so the mail is dropped straight onto
                 // that task's window instead of showing the selection dialog.
-                foreach (var oi in mail.Body.GetOITaskIDsFromMailBody())
+                foreach (var oi in OutlookExtensions.GetOITaskIDsFromMailBody(mail.Body))
                 {
                     var t1 = objectSpaceForEmails.FindObject<Elledex.Module.BusinessObjects.Task>(
                         CriteriaOperator.FromLambda<Elledex.Module.BusinessObjects.Task>(x => x.Oid.ToString() == oi || x.OITaskID == oi));

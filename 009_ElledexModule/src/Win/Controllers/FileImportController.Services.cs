@@ -180,7 +180,7 @@ public partial class FileImportController
     private Guid? FindTaskOidFromMailBody(string body)
     {
         using var os = Application.CreateObjectSpace<Elledex.Module.BusinessObjects.Task>();
-        foreach (var oi in body.GetOITaskIDsFromMailBody())
+        foreach (var oi in OutlookExtensions.GetOITaskIDsFromMailBody(body))
         {
             var task = os.FindObject<Elledex.Module.BusinessObjects.Task>(
                 CriteriaOperator.FromLambda<Elledex.Module.BusinessObjects.Task>(x => x.Oid.ToString() == oi || x.OITaskID == oi));

@@ -197,7 +197,7 @@ public partial class FileImportController
         if (!result.Filed)
         {
             result.Error.Save();
-            Application.ServiceProvider.MessagingService.ShowInfoBox($"Die E-Mail konnte nicht abgelegt werden:{Environment.NewLine}{mail.DescribeFilingFailure(result)}", "Hinweis");
+            Application.ServiceProvider.MessagingService.ShowInfoBox($"Die E-Mail konnte nicht abgelegt werden:{Environment.NewLine}{DragDropExtensions.DescribeFilingFailure(mail, result)}", "Hinweis");
             return followUp;
         }
         if (result.AlreadyFiled)

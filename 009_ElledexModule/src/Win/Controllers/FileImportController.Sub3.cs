@@ -38,7 +38,7 @@ public partial class FileImportController
                     return;
                 }
                 os = ((Controller)sender).Frame?.View?.ObjectSpace;
-                var task = os.GetObject<Elledex.Module.BusinessObjects.Task>(dashboardViewItem.Frame.View.CurrentObject);
+                var task = (Elledex.Module.BusinessObjects.Task)os.GetObject(dashboardViewItem.Frame.View.CurrentObject);
                 var fpo = e.AcceptActionArgs.CurrentObject as Elledex.Module.BusinessObjects.FilePathOptions;
                 parameter.HandedOver = true;
                 AddFileToTaskWorker(e, os, parameter, task, fpo);

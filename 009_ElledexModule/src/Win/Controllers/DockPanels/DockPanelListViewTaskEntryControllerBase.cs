@@ -126,9 +126,9 @@ namespace Elledex.Module.Win.Controllers.DockPanels
                     Guid guid => guid,
                     ElledexBaseObjectGuid baseObject => baseObject.Oid,
                     DevExpress.ExpressApp.ObjectRecord oRec when oRec.ObjectKeyValue is Guid keyValue => keyValue,
-                    DevExpress.ExpressApp.ObjectRecord => base.ObjectSpace.GetObject<ElledexBaseObjectGuid>(focusedRowObject)?.Oid,
+                    DevExpress.ExpressApp.ObjectRecord => (base.ObjectSpace.GetObject(focusedRowObject) as ElledexBaseObjectGuid)?.Oid,
                     DevExpress.ExpressApp.Xpo.XpoDataViewRecord xDRec when xDRec.ContainsMember("Oid") && xDRec["Oid"] is Guid recordOid => recordOid,
-                    DevExpress.ExpressApp.Xpo.XpoDataViewRecord => base.ObjectSpace.GetObject<ElledexBaseObjectGuid>(focusedRowObject)?.Oid,
+                    DevExpress.ExpressApp.Xpo.XpoDataViewRecord => (base.ObjectSpace.GetObject(focusedRowObject) as ElledexBaseObjectGuid)?.Oid,
                     _ => null
                 };
                 // A null Oid passes null, which the base turns into the empty-Guid filter, leaving
@@ -187,7 +187,7 @@ namespace Elledex.Module.Win.Controllers.DockPanels
                     {
                         // Every row shape is resolved into this controller's ObjectSpace, so the
                         // preview gets an object from that space.
-                        var GetObjectFunc = () => base.ObjectSpace.GetObject<TaskEntry>(x.FocusedRowObject);
+                        var GetObjectFunc = () => base.ObjectSpace.GetObject(x.FocusedRowObject);
 
                         var taskEntry = x.FocusedRowObject switch
                         {
