@@ -4,15 +4,7 @@ using WinForms = System.Windows.Forms;
 
 namespace System.Windows.Input
 {
-    public enum Key
-    {
-        LeftShift = 116,
-        RightShift = 117,
-        LeftCtrl = 118,
-        RightCtrl = 119,
-        LeftAlt = 120,
-        RightAlt = 121
-    }
+    // Key itself comes from WindowsBase (referenced by the framework), so only Keyboard stands in here.
 
     public static partial class Keyboard
     {

@@ -141,7 +141,7 @@ namespace Elledex.Module.Controllers {
                     return;
                 }
                 if (detailView.FindItem("BillingText") is RichTextPropertyEditor richTextPropertyEditor && richTextPropertyEditor.RichEditControl != null) {
-                    Document doc = richTextPropertyEditor.RichEditControl.Document;
+                    DevExpress.XtraRichEdit.API.Native.Document doc = richTextPropertyEditor.RichEditControl.Document;
                     // Without a selection the whole document is cleared and replaced by the
                     // result.
                     if (doc.Selection.IsNotNull() && doc.Selection.Length > 0) {

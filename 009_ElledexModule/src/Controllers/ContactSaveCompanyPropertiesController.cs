@@ -114,7 +114,7 @@ public class ContactSaveCompanyPropertiesController : BusinessObjectDetailViewCo
                 var classInfo = CurrentObject.BusinessAddress.ClassInfo;
                 // Key, read-only, GCRecord and OptimisticLockField members are left out so each
                 // other contact keeps its own identity and lock state.
-                var props = classInfo.Members.Where(m => m.IsPersistent && !m.IsKey && !m.IsReadOnly && m.Name.EqualsNone("GCRecord", "OptimisticLockField")).Select(m => new k<string, object?>(m.Name, m.GetValue(CurrentObject.BusinessAddress)));
+                var props = classInfo.Members.Where(m => m.IsPersistent && !m.IsKey && !m.IsReadOnly && m.Name.EqualsNone("GCRecord", "OptimisticLockField")).Select(m => (Name: m.Name, Value: m.GetValue(CurrentObject.BusinessAddress)));
                 if (classInfo.HasModifications(CurrentObject.BusinessAddress) && msg.ShowMsgBox(MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                 {
                     // The lookup uses the current company name, so it runs after any rename done

@@ -58,7 +58,7 @@ public class EmailDialogOptionsShortCutAndDoubleClickController : EmailDialogOpt
                 var point = ((System.Windows.Forms.MouseEventArgs)e).Location;
                 var hitInfo = currentView.CalcHitInfo(point);
                 // Clicks outside a data cell, or on a cell button, are ignored.
-                if (!hitInfo.IsValid || hitInfo.HitPoint.IsEmpty() || !hitInfo.InRowCell || hitInfo.HitTest == GridHitTest.DataCellButton)
+                if (!hitInfo.IsValid || hitInfo.HitPoint.IsEmpty || !hitInfo.InRowCell || hitInfo.HitTest == GridHitTest.DataCellButton)
                 {
                     return;
                 }
@@ -73,17 +73,17 @@ public class EmailDialogOptionsShortCutAndDoubleClickController : EmailDialogOpt
                 {
                     // Cycle order: Deleted to Inline to Attachment to Deleted. Other values stay
                     // as they are.
-                    if (attachment.AttTyp == EmailAttachmentTyp.Deleted)
+                    if (attachment.AttTyp == EmailAttachmentTyp.None)
                     {
-                        attachment.AttTyp = EmailAttachmentTyp.Inline;
+                        attachment.AttTyp = EmailAttachmentTyp.File;
                     }
-                    else if (attachment.AttTyp == EmailAttachmentTyp.Inline)
+                    else if (attachment.AttTyp == EmailAttachmentTyp.File)
                     {
-                        attachment.AttTyp = EmailAttachmentTyp.Attachment;
+                        attachment.AttTyp = EmailAttachmentTyp.PDF;
                     }
-                    else if (attachment.AttTyp == EmailAttachmentTyp.Attachment)
+                    else if (attachment.AttTyp == EmailAttachmentTyp.PDF)
                     {
-                        attachment.AttTyp = EmailAttachmentTyp.Deleted;
+                        attachment.AttTyp = EmailAttachmentTyp.None;
                     }
                 }
             }

@@ -20,7 +20,7 @@ using DevExpress.XtraScheduler.Native;
 
 namespace Elledex.Module.Controllers;
 
-public class EventSchedularListViewAppearanceController : ViewController<ListView>
+public class EventSchedularListViewAppearanceController : ViewController<DevExpress.ExpressApp.ListView>
 {
     public EventSchedularListViewAppearanceController() : base()
     {

@@ -37,7 +37,7 @@ namespace Elledex.Module.Controllers
             // Prefills the file name box only; just the chosen folder is used as the export
             // target.
             var FileName = "Hier speichern";
-            var dlg = new SaveFileDialog { FileName = FileName, AddToRecent = true };
+            var dlg = new SaveFileDialog { FileName = FileName };
             dlg.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
             if (dlg.ShowDialog() == DialogResult.OK)
             {

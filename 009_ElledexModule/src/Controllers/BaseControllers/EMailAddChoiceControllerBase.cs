@@ -77,10 +77,10 @@ public abstract class EMailAddChoiceControllerBase<TObjectType> : BusinessObject
                 Mapi.OutlookExtensions.SetOrAddAddressIntoActiveMail(emailAddresses, Mapi.OutlookExtensions.MailAddressType.To);
                 break;
             case "CC":
-                Mapi.OutlookExtensions.SetOrAddAddressIntoActiveMail(emailAddresses, Mapi.OutlookExtensions.MailAddressType.CC);
+                Mapi.OutlookExtensions.SetOrAddAddressIntoActiveMail(emailAddresses, Mapi.OutlookExtensions.MailAddressType.Cc);
                 break;
             case "BCC":
-                Mapi.OutlookExtensions.SetOrAddAddressIntoActiveMail(emailAddresses, Mapi.OutlookExtensions.MailAddressType.BCC);
+                Mapi.OutlookExtensions.SetOrAddAddressIntoActiveMail(emailAddresses, Mapi.OutlookExtensions.MailAddressType.Bcc);
                 break;
         }
     }

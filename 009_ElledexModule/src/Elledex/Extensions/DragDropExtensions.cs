@@ -111,7 +111,7 @@ static class DragDropExtensions
       {
         // && binds tighter than ||, so Shift alone forces the move, while the configured move
         // applies only when Ctrl is not held.
-        bool moveInputToElledexEMail = GlobalConfig.Instance.MoveInputToElledexEMails && !keyStates.CtrlPressedAndAllowed || keyStates.ShiftPressedAndAllowed;
+        bool moveInputToElledexEMail = GlobalConfig.Instance.MoveToElledexEMail && !keyStates.CtrlPressedAndAllowed || keyStates.ShiftPressedAndAllowed;
 
         // E-Mail-Ablagen aus dem Drop und aus Datei-Inhalten teilen sich den Ablauf (HandleMailsAsync).
         await HandleMailsAsync(os, frame, task.GetThreadSafeCopyObject(os), keyStates, moveInputToElledexEMail, mails, progress).ConfigureAwait(true);
@@ -807,7 +807,7 @@ static class DragDropExtensions
     if (e == null) throw new ArgumentNullException(nameof(e));
 
     // Primärpfad: Outlook-COM (alle gezogenen Kontakte)
-    var comContacts = await OutlookExtensions.GetOlContactListFromSelectionAsync(silent: true);
+    var comContacts = await OutlookExtensions.GetOlContactListFromSelectionAsync(noClearSelection: true);
     if (comContacts is { Count: > 0 })
       return comContacts.ToArray();
 
@@ -895,21 +895,21 @@ static class DragDropExtensions
           }
           stream.CopyTo(wrapper);
           wrapper.Position = 0;
-          using var reader = new StreamReader(wrapper, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
+          using var reader = new StreamReader(wrapper, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true);
           return reader.ReadToEnd();
         }
 
         // The caller's position is restored after each read.
         var pos = stream.Position;
         stream.Position = 0;
-        using var r1 = new StreamReader(stream, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
+        using var r1 = new StreamReader(stream, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true);
         var txt = r1.ReadToEnd();
         stream.Position = pos;
         if (!string.IsNullOrWhiteSpace(txt))
           return txt;
 
         stream.Position = 0;
-        using var r2 = new StreamReader(stream, System.Text.Encoding.Default, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
+        using var r2 = new StreamReader(stream, System.Text.Encoding.Default, detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true);
         var def = r2.ReadToEnd();
         stream.Position = pos;
         return def;

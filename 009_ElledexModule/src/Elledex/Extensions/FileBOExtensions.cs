@@ -124,8 +124,8 @@ public static class FileBOExtensions
             // Overwrites the audit fields so the entry appears created by the given user;
             // CreatedOn is rewritten with its current value so both fields are set through the
             // same bypass path.
-            entry.SetPropertyValueWithSecurityBypass("CreatedBy", os.GetObject(fpo.EntryUser));
-            entry.SetPropertyValueWithSecurityBypass("CreatedOn", entry.CreatedOn);
+            DevExpress.Persistent.Base.SecuredPropertySetter.SetPropertyValueWithSecurityBypass(entry, "CreatedBy", os.GetObject(fpo.EntryUser));
+            DevExpress.Persistent.Base.SecuredPropertySetter.SetPropertyValueWithSecurityBypass(entry, "CreatedOn", entry.CreatedOn);
         }
 
         os.GetObject(task).Entries.Add(entry);
@@ -153,9 +153,9 @@ public static class FileBOExtensions
                    deleteFileAfterAdding;
 
         if (move)
-            sourceFilePath.MoveFile(destinationFilePath);
+            FileExtensions.MoveFile(sourceFilePath, destinationFilePath);
         else
-            sourceFilePath.CopyFile(destinationFilePath);
+            FileExtensions.CopyFile(sourceFilePath, destinationFilePath);
     }
 
     public static void FillFileEntry(this TaskEntry te, IObjectSpace os, FilePathOptions fpo, string destFilePath)
@@ -164,7 +164,7 @@ public static class FileBOExtensions
         // contact as a fallback.
         te.Contact = os.GetObject(fpo.Contact);
         te.File.FullName = destFilePath;
-        te.File.FileName = destFilePath.GetFileName();
+        te.File.FileName = FileExtensions.GetFileName(destFilePath);
         // Subject is cut to 1000 characters.
         te.File.Subject = fpo.DocumentSubject.TrimToMaxLength(1000);
 
@@ -225,7 +225,7 @@ public static class FileBOExtensions
         entry.Direction = EntryDirection.Incoming;
 
         file.FullName = filePath;
-        file.FileName = filePath.GetFileName();
+        file.FileName = FileExtensions.GetFileName(filePath);
         file.Subject = Path.GetFileNameWithoutExtension(filePath).TrimToMaxLength(1000);
         if (File.Exists(filePath))
             entry.EntryDate = File.GetLastWriteTime(filePath);
@@ -266,7 +266,7 @@ public static class FileBOExtensions
         // onto itself.
         if (mail.SourceFilePath != mail.DestinationFilePath)
             mover.Move(mail.SourceFilePath, mail.DestinationFilePath,
-                       mail.DestinationFilePath.GetDirectoryName(), mail.OwnsSourceFile);
+                       FileExtensions.GetDirectoryName(mail.DestinationFilePath), mail.OwnsSourceFile);
 
         if (mail.Attachments?.Count > 0)
         {

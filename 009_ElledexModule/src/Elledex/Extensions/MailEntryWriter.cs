@@ -55,7 +55,7 @@ public static class MailEntryWriter
         var email = os.CreateObject<Email>();
         taskEntry.File = email;
         email.FullName = mail.DestinationFilePath;
-        email.FileName = mail.DestinationFilePath.GetFileName();
+        email.FileName = FileExtensions.GetFileName(mail.DestinationFilePath);
         email.Subject = mail.Subject;
         email.Size = mail.Size;
         email.CC = mail.CC;

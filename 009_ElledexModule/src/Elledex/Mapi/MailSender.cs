@@ -281,7 +281,7 @@ namespace Elledex.Mapi
             }
         }
 
-        private MailItem GetOlMailItemForReplyFromMSG(string filePath)
+        private NetOffice.OutlookApi.MailItem GetOlMailItemForReplyFromMSG(string filePath)
         {
             var loc = new FileInfo(filePath);
             FileInfo fi;
@@ -298,20 +298,20 @@ namespace Elledex.Mapi
             }
             fi.IsReadOnly = false;
             fi.Refresh();
-            MailItem retItem = null;
-            MailItem olNewItem = null;
+            NetOffice.OutlookApi.MailItem retItem = null;
+            NetOffice.OutlookApi.MailItem olNewItem = null;
             try
             {
                 if (fi.Extension.ToLower().Contains("msg"))
                 {
                     object oItem = olApp.Session.OpenSharedItem(fi.FullName);
-                    if (oItem.IsNotNull() && oItem as MailItem == null)
+                    if (oItem.IsNotNull() && oItem as NetOffice.OutlookApi.MailItem == null)
                     {
                         WinFormExtensions.ShowMsgBox("Die ausgewählte Datei ist keine E-Mail (z.B. Besprechungsanfrage) und kann nicht direkt verarbeitet werden.\r\nAlternativ können Sie eine neue E-Mail erzeugen und die gewünschte Datei als Anhang senden.");
                         oItem.ReleaseCom();
                         return null;
                     }
-                    olNewItem = (MailItem)oItem;
+                    olNewItem = (NetOffice.OutlookApi.MailItem)oItem;
                     // A reply or forward is built only for sent mail with a sender address. Drafts
                     // and unsent items return null.
                     if (olNewItem.SenderEmailAddress.IsNotEmpty() && olNewItem.Sent)
@@ -491,7 +491,7 @@ namespace Elledex.Mapi
                             // On mixed-DPI setups a proxy window is the dialog owner, so the
                             // message box appears in front of the Outlook inspector. The proxy is
                             // disposed even if the dialog throws.
-                            var proxy = DialogOwnerProxy.IsMixedDpi() ? new DialogOwnerProxy(parent?.Handle ?? 0) : null;
+                            var proxy = DialogOwnerProxy.IsMixedDpi() ? new DialogOwnerProxy(parent?.Handle ?? IntPtr.Zero) : null;
                             IWin32Window owner = (IWin32Window)proxy ?? parent;
                             DialogResult result;
 
@@ -636,7 +636,7 @@ namespace Elledex.Mapi
             SaveMailItem();
         }
 
-        private void SetStatusMailsOptions(MailItem olMail)
+        private void SetStatusMailsOptions(NetOffice.OutlookApi.MailItem olMail)
         {
         }
 

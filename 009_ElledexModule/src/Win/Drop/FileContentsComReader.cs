@@ -71,7 +71,7 @@ internal static class FileContentsComReader
 			FORMATETC format = new()
 			{
 				cfFormat = formatId,
-				ptd = nint.Zero,
+				ptd = IntPtr.Zero,
 				dwAspect = DVASPECT.DVASPECT_CONTENT,
 				lindex = index,
 				tymed = tymed,
@@ -136,7 +136,7 @@ internal static class FileContentsComReader
 	{
 		// checked throws OverflowException above int.MaxValue bytes instead of truncating.
 		// GlobalSize is the allocation size, which can exceed the payload.
-		var length = checked((int)GlobalSize(handle).ToUInt64());
+		var length = checked((int)(ulong)GlobalSize(handle));
 		var pointer = GlobalLock(handle);
 		try
 		{
@@ -161,7 +161,7 @@ internal static class FileContentsComReader
 			{
 				// Rewinds to the start. Streams that cannot seek are read from their current
 				// position.
-				stream.Seek(0, 0, nint.Zero);
+				stream.Seek(0, 0, IntPtr.Zero);
 			}
 			catch (Exception ex) when (ex is COMException or NotImplementedException or NotSupportedException)
 			{
@@ -202,7 +202,7 @@ internal static class FileContentsComReader
 				StgCreateDocfile(tempPath, CreateReadWriteExclusive, 0, out var destination));
 			try
 			{
-				Marshal.ThrowExceptionForHR(storage.CopyTo(0, null, nint.Zero, destination));
+				Marshal.ThrowExceptionForHR(storage.CopyTo(0, null, IntPtr.Zero, destination));
 				// Commit is needed before the copied contents are complete on disk.
 				Marshal.ThrowExceptionForHR(destination.Commit(0));
 			}

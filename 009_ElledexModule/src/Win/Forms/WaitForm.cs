@@ -21,6 +21,23 @@ internal sealed class WaitForm : IDisposable
 	private readonly SplashScreenManager manager;
 	private bool shown;
 
+	/// <summary>Number of wait forms currently shown by this class.</summary>
+	private static int shownCount;
+
+	/// <summary>True while any wait form of this class is shown.</summary>
+	public static bool WaitFormActive => System.Threading.Volatile.Read(ref shownCount) > 0;
+
+	/// <summary>
+	/// Creates a wait form over the active form and sets its caption and description; the caller
+	/// disposes it.
+	/// </summary>
+	public static WaitForm ShowWaitForm3(string caption, string description = "", bool visible = true)
+	{
+		var waitForm = new WaitForm(ResolveOwner(null));
+		waitForm.SetText(caption, description, visible);
+		return waitForm;
+	}
+
     public WaitForm(Frame frame) : this(ResolveOwner(frame)) { }
 	public WaitForm(Control ownerControl)
 	{
@@ -88,6 +105,10 @@ internal sealed class WaitForm : IDisposable
 			manager.ShowWaitForm();
 			// Set only after ShowWaitForm succeeds, so a failed show is tried again on the next
 			// call.
+			if (!shown)
+			{
+				System.Threading.Interlocked.Increment(ref shownCount);
+			}
 			shown = true;
 		}
 		catch
@@ -147,6 +168,7 @@ internal sealed class WaitForm : IDisposable
 		}
 		// Reset even when closing throws, so the next Show starts fresh.
 		shown = false;
+		System.Threading.Interlocked.Decrement(ref shownCount);
 	}
 
 	/// <summary>
