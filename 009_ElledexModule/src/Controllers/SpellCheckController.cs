@@ -456,7 +456,7 @@ namespace Elledex.Module.Controllers
                     return;
 
 
-                if (gv.ActiveEditor is RichTextEdit memo)
+                if (gv.ActiveEditor is DevExpress.XtraEditors.RichTextEdit memo)
                 {
                     // The grid's RichTextEdit keeps its RichEditControl in a non-public field,
                     // read here by reflection; if the field is missing, the cell is left without a

@@ -204,7 +204,7 @@ public class TaskExportSelectlineControllerWin : BusinessObjectDetailViewControl
             $"{belegtyp}",
             $"{CurrentObject.Contact.OIContactID}"
         };
-        Process.Start(exportProcessStartExe, arguments);
+        Process.Start(exportProcessStartExe, JoinArguments(arguments));
     }
 
     private void ExportSelectline_Execute(object sender, SimpleActionExecuteEventArgs e)
@@ -244,7 +244,7 @@ public class TaskExportSelectlineControllerWin : BusinessObjectDetailViewControl
             nameof(Appointment.Task.Oid),
             CriteriaOperator.FromLambda<Appointment>(x =>
                 x.Task.Oid == CurrentObject.Oid
-                & x.BillingStatus != AppointmentBillingStatus.Exportiert));
+                & x.BillingStatus != AppointmentBillingStatus.Billed));
 
         e.ShowViewParameters.CreatedView = Application.CreateListView(listView, source, true);
         // Cancelling ModelSaving keeps column layout changes in the popup out of the stored model
@@ -321,14 +321,14 @@ public class TaskExportSelectlineControllerWin : BusinessObjectDetailViewControl
             catch { }
             workbook.SaveDocument(GetExportFilePath());
         }
-        Process.Start(exportProcessStartExe, new[] { GetExportFilePath() });
+        Process.Start(exportProcessStartExe, JoinArguments(new[] { GetExportFilePath() }));
 
         // Selecting all rows makes SelectedObjects cover every listed appointment, so every
         // exported one is marked, not just the user's selection.
         editor.ColumnView.SelectAll();
         foreach (Appointment appointment in lv.SelectedObjects)
         {
-            appointment.BillingStatus = AppointmentBillingStatus.Exportiert;
+            appointment.BillingStatus = AppointmentBillingStatus.Billed;
         }
         lv.ObjectSpace.CommitChanges();
         View.Refresh();
@@ -337,4 +337,11 @@ public class TaskExportSelectlineControllerWin : BusinessObjectDetailViewControl
         CurrentObject.Status = TaskStatus.Completed;
         ObjectSpace.CommitChangesWithConflictCheck(CurrentObject, Frame);
     }
+
+    /// <summary>
+    /// The arguments as one command line, each in double quotes (inner quotes escaped), as the
+    /// argument-list overload of Process.Start passes them.
+    /// </summary>
+    private static string JoinArguments(IEnumerable<string> arguments)
+        => string.Join(" ", arguments.Select(a => "\"" + (a ?? string.Empty).Replace("\"", "\\\"") + "\""));
 }

@@ -114,7 +114,7 @@ namespace Elledex.Module.Controllers
                     // 3) nächster freier Tag
                     if (task.DueDate.HasValue && task.DueDate.Value < new DateTime(2000, 1, 1))
                     {
-                        popup.Calendar.DateTime = listCounts.GetNextFreeDayFromData(
+                        popup.Calendar.DateTime = DueDateEditorHelper.GetNextFreeDayFromData(listCounts,
                             blockedDates,
                             task,
                             task.DueDate.Value.AddDays(30));

@@ -131,9 +131,9 @@ public class TaskStatusMailAutoSendControllerWin : Elledex.Module.Controllers.Ba
                 {
                     if (!string.IsNullOrWhiteSpace(action.ConfirmationMessage)
                         && WinFormExtensions.ShowMsgBox(action.ConfirmationMessage,
-                                                MessageBoxButtons.YesNo,
-                                                MessageBoxIcon.Question)
-                                                != DialogResult.Yes)
+                                                System.Windows.Forms.MessageBoxButtons.YesNo,
+                                                System.Windows.Forms.MessageBoxIcon.Question)
+                                                != System.Windows.Forms.DialogResult.Yes)
                     {
                         return;
                     }

@@ -49,7 +49,7 @@ static class DragDropExtensions
      e.Data.GetDataPresent(DataFormats.Text),
      FileGroupDescriptorName.IsPresent(e.Data),
      e.Data.GetDataPresent("RenPrivateMessages")));
-      return Effect;
+      return (DragDropEffects)Effect;
     }
     catch (Exception _E)
     {
@@ -130,7 +130,8 @@ static class DragDropExtensions
       }
 
       // Only the non-mail branch fills newTaskEntryOids. The mail path refreshes the view itself.
-      new WinTaskViewUpdater(frame, frame.Application.CreateObjectSpace(), task.GetThreadSafeCopyObject())
+      var updaterOS = frame.Application.CreateObjectSpace();
+      new WinTaskViewUpdater(frame, updaterOS, task.GetThreadSafeCopyObject(updaterOS))
       .Refresh(newTaskEntryOids);
     }
 

@@ -56,7 +56,7 @@ public static class ExpressAppExtensions
     /// callers can enumerate without null checks.
     /// </summary>
     public static ReadOnlyCollection<WinWindow> GetWindows(this WinApplication app)
-        => app?.ShowViewStrategy?.Windows ?? ReadOnlyCollection<WinWindow>.Empty;
+        => app?.ShowViewStrategy?.Windows ?? new ReadOnlyCollection<WinWindow>(Array.Empty<WinWindow>());
 
     /// <summary>
     /// The first window showing the task with that key in a detail view; null when none does.

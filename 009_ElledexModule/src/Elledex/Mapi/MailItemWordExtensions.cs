@@ -10,7 +10,7 @@ namespace Elledex.Mapi
         /// The mail's body as a Word document (the WordEditor of its inspector); null when the mail
         /// has no Word editor or Outlook refuses access.
         /// </summary>
-        public static NetOffice.WordApi.Document TryGetWordDocumentBody(this MailItem mail)
+        public static NetOffice.WordApi.Document TryGetWordDocumentBody(this NetOffice.OutlookApi.MailItem mail)
         {
             if (mail is null)
                 return null;

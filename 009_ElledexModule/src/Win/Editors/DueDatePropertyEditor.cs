@@ -137,7 +137,7 @@ namespace Elledex.Module.Win.Editors {
                 // Remove then add keeps exactly one subscription, whether Closed ran or not.
                 repositoryItem.DrawItem -= Item_DrawItem;
                 repositoryItem.DrawItem += Item_DrawItem;
-                (ConcurrentBag<DateTime> bds, ConcurrentDictionary<DateTime, int> lcs) = await app.LoadDueDateDataAsync(CurrentTask?.User);
+                (ConcurrentBag<DateTime> bds, ConcurrentDictionary<DateTime, int> lcs) = await DueDateEditorHelper.LoadDueDateDataAsync(app, CurrentTask?.User);
                 // Assigned as new references, never changed in place, so readers either see the
                 // old pair or the new one.
                 blockedDates = bds;
@@ -269,7 +269,7 @@ namespace Elledex.Module.Win.Editors {
 
             // Each case builds on the reset above; states not listed keep the plain look.
             switch (info.State) {
-                case DueDateState.WasteDay:
+                case DueDateState.DisabledOrHoliday:
                     e.Style.BackColor = System.Drawing.Color.DarkGray;
                     e.Style.ForeColor = System.Drawing.Color.Red;
                     if (info.Strikeout) {
@@ -278,7 +278,7 @@ namespace Elledex.Module.Win.Editors {
 
                     break;
 
-                case DueDateState.WasteTimeGone:
+                case DueDateState.Red:
                     e.Style.BackColor = System.Drawing.Color.LightGray;
                     e.Style.ForeColor = System.Drawing.Color.Red;
                     if (info.Strikeout) {
@@ -287,16 +287,16 @@ namespace Elledex.Module.Win.Editors {
 
                     break;
 
-                case DueDateState.WasteDayOld:
+                case DueDateState.Past:
                     // Vergangenes Datum weiterhin grau bleiben
                     e.Style.BackColor = System.Drawing.Color.LightGray;
                     break;
 
-                case DueDateState.VirtualDay:
+                case DueDateState.Orange:
                     e.Style.BackColor = System.Drawing.Color.LightGoldenrodYellow;
                     break;
 
-                case DueDateState.BlockedDay:
+                case DueDateState.Blocked:
                     e.Style.BackColor = System.Drawing.Color.PaleVioletRed;
                     e.Style.ForeColor = System.Drawing.Color.Black;
                     e.Style.FontStyleDelta |= System.Drawing.FontStyle.Bold;
@@ -304,7 +304,7 @@ namespace Elledex.Module.Win.Editors {
                         e.Style.FontStyleDelta |= System.Drawing.FontStyle.Strikeout;
                     }
                     break;
-                case DueDateState.SelectedFreeDay:
+                case DueDateState.Free:
                     // Today keeps its own highlight, so the green is skipped there.
                     if (!info.IsToday) {
                         e.Style.BackColor = System.Drawing.Color.LightGreen;

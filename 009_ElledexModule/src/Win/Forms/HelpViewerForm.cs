@@ -73,7 +73,7 @@ internal sealed class HelpViewerForm : XtraForm
         int margin = LogicalToDeviceUnits(VerticalMarginLogical);
         // A4 width at the current DPI plus a scrollbar; at 96 DPI 210 / 25.4 × 96 ≈ 794 pixels
         // plus the scrollbar.
-        int desiredClientWidth = (int)double.Round(A4WidthMillimeters / 25.4 * DeviceDpi)
+        int desiredClientWidth = (int)Math.Round(A4WidthMillimeters / 25.4 * DeviceDpi)
             + SystemInformation.GetVerticalScrollBarWidthForDpi(DeviceDpi);
         ClientSize = new Size(Math.Min(desiredClientWidth, workArea.Width), ClientSize.Height);
         int minHeight = Math.Min(LogicalToDeviceUnits(MinHeightLogical), workArea.Height);

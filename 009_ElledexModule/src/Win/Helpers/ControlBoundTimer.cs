@@ -194,7 +194,7 @@ namespace Elledex.Module.Win.Helpers
             {
                 // Exceptions are recorded and swallowed so one failing tick does not tear down the
                 // UI loop or stop later ticks.
-                _ = exception.Save();
+                exception.Save();
             }
             finally
             {

@@ -15,7 +15,7 @@ namespace Elledex.Module.Win.Preview
         {
             // A single extension today; the split keeps the same '|' list format as the other
             // preview handlers.
-            return SupportedFileExtensions.Split("|", StringSplitOptions.TrimEntries);
+            return SupportedFileExtensions.Split('|').Select(x => x.Trim()).ToArray();
         }
 
         public override Control CreatePreviewControl()

@@ -120,7 +120,7 @@ internal sealed class PreviewPathProbe
         {
             // Abandoned write that lands late would leak the file; the path is no longer in reach
             _ = write.ContinueWith(
-                t => { if (t.IsCompletedSuccessfully) DeleteWithRetryAsync(t.Result); },
+                t => { if (t.Status == TaskStatus.RanToCompletion) DeleteWithRetryAsync(t.Result); },
                 TaskScheduler.Default);
 
             if (ex is OperationCanceledException) throw; // Caller abandoned the preview; not a missing responsive resource

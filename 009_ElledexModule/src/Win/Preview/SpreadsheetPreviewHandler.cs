@@ -14,7 +14,7 @@ namespace Elledex.Module.Win.Preview
 
         public static string[] GetSupportedFileExtensions()
         {
-            return SupportedFileExtensions.Split("|", StringSplitOptions.TrimEntries);
+            return SupportedFileExtensions.Split('|').Select(x => x.Trim()).ToArray();
         }
 
         public override Control CreatePreviewControl()

@@ -115,7 +115,7 @@ public sealed class MailWorkerProcessor(
 		// Delay doubles from 30 s: failures 1..5 give 30, 60, 120, 240, 480 s; the sixth gives
 		// none.
 		var delay = retrySafe && item.FailureCount <= MaxFailureRetries
-			? FailureRetryBaseDelay * Math.Pow(2, item.FailureCount - 1)
+			? TimeSpan.FromTicks((long)(FailureRetryBaseDelay.Ticks * Math.Pow(2, item.FailureCount - 1)))
 			: (TimeSpan?)null;
 		// The user is told on the first failure and when retrying stops.
 		return new MailWorkerRetry(delay, item.FailureCount == 1 || delay is null);

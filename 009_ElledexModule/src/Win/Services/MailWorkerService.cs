@@ -223,7 +223,7 @@ namespace Elledex.Module.Win.Services
                                 // Duplicates by MailID are removed within the batch. The newest
                                 // mails are processed first, with MailType as the tie-breaker.
                                 using (var cts = CreateBatchCts(runToken))
-                                    await Track(Task.Run(() => DoWork(items.Distinct(x => x.MailID)
+                                    await Track(Task.Run(() => DoWork(items.DistinctBy(x => x.MailID)
                                                                            .OrderByDescending(x => x.CreationTime)
                                                                            .ThenBy(x => x.MailType)
                                                                            .ToArray(),
@@ -242,7 +242,7 @@ namespace Elledex.Module.Win.Services
                                         {
                                             try
                                             {
-                                                var mwis = items.Where(x => x.IsNotNull()).Distinct(x => x.MailID).ToArray();
+                                                var mwis = items.Where(x => x.IsNotNull()).DistinctBy(x => x.MailID).ToArray();
 
                                                 for (var i = 0; i < mwis.Length; i++)
                                                 {
@@ -288,7 +288,7 @@ namespace Elledex.Module.Win.Services
                                                        try
                                                        {
                                                            using (var cts = CreateBatchCts(runToken))
-                                                               await Track(Task.Run(() => DoWork(items.Distinct(x => x.MailID).ToArray(), current, cts.Token)));
+                                                               await Track(Task.Run(() => DoWork(items.DistinctBy(x => x.MailID).ToArray(), current, cts.Token)));
                                                        }
                                                        catch (Exception ex)
                                                        {
@@ -533,7 +533,7 @@ namespace Elledex.Module.Win.Services
                         // The decision is made against local time.
                         switch (MailWorkerProcessor.DecideOnStartup(mwi, DateTime.Now))
                         {
-                            case MailWorkerStartupAction.Enqueue:
+                            case MailWorkerStartupAction.EnqueueMail:
                                 Post(mailObserver, mwi, runToken);
                                 break;
                             case MailWorkerStartupAction.EnqueueFaxConfirmation:

@@ -108,7 +108,8 @@ public static class TaskCommitTracer {
             var described = Describe( objectSpace );
             if( described.Count == 0 )
                 return;
-            Pending.AddOrUpdate( objectSpace, null );
+            Pending.Remove( objectSpace );
+            Pending.Add( objectSpace, null );
             writer?.Write( TaskCommitTraceFormatter.Format(
                 DateTime.Now, "Commit", RuntimeHelpers.GetHashCode( objectSpace ),
                 Environment.CurrentManagedThreadId, Thread.CurrentThread.IsThreadPoolThread, described, CallerFrames() ) );
