@@ -1,4 +1,5 @@
 using System;
+using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.SystemModule;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;

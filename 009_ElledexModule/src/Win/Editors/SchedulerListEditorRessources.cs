@@ -20,6 +20,7 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraScheduler;
 using DevExpress.XtraScheduler.UI;
+using System.Windows.Forms;
 
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.MasterData;
