@@ -278,7 +278,7 @@ public class SchedulerListEditorRessources : SchedulerListEditor
 
     private void ToolTipController_GetActiveObjectInfo(object sender, ToolTipControllerGetActiveObjectInfoEventArgs e)
     {
-        var point = resourcesCheckedListBox.PointToClient(Control.MousePosition);
+        var point = resourcesCheckedListBox.PointToClient(System.Windows.Forms.Control.MousePosition);
         var index = resourcesCheckedListBox.IndexFromPoint(point);
         if (index < 0)
             return;

@@ -1,6 +1,5 @@
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Notifications.Win;
-using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 
 namespace Elledex.Module.Win.Notifications {
