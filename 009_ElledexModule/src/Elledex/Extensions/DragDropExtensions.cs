@@ -694,7 +694,7 @@ static class DragDropExtensions
     var firstPath = preSet.GetFilePath();
 
     setProgress?.Invoke($"Datei {++index} von {total}", Path.GetFileName(documents[0]), true);
-    var fpo = await bt.GetFilePathOptionsWithAutomaticDialog(frame, documents[0], firstPath, preSet.DocumentSubject, false, null, preSet,
+    var fpo = await bt.GetFilePathOptionsWithAutomaticDialog(frame, documents[0], null, preSet.DocumentSubject, false, null, preSet,
         () => setProgress?.Invoke(string.Empty, string.Empty, false), forceDialog: keyStates.DialogRequested).ConfigureAwait(true);
 
     // Cancelling the dialog for the first document stops all documents, because the rest depend on
@@ -702,7 +702,7 @@ static class DragDropExtensions
     if (fpo is null)
       return;
 
-    var fileTask = task.CreateTaskFileAsync(frame, os, fileInfo: new FileInfo(documents[0]), desiredFileName: fpo.GetFilePath(), windowOpenAction: fpo.WindowOpenAction, contentDisposition: fpo.ContentDisposition);
+    var fileTask = task.CreateTaskFileAsync(frame, os, fileInfo: new FileInfo(documents[0]), desiredFileName: fpo.GetFilePath());
 
     if (await fileTask.ConfigureAwait(true))
       progress.Filed++;
@@ -720,7 +720,7 @@ static class DragDropExtensions
 
       fpo.UseFilePathOptionsAutomatic = true;
 
-      if (await bt.CreateTaskFileAsync(frame, os, fileInfo: new FileInfo(documents[n]), desiredFileName: path, windowOpenAction: fpo.WindowOpenAction, contentDisposition: fpo.ContentDisposition).ConfigureAwait(true))
+      if (await bt.CreateTaskFileAsync(frame, os, fileInfo: new FileInfo(documents[n]), desiredFileName: path).ConfigureAwait(true))
         progress.Filed++;
     }
   }
