@@ -49,7 +49,7 @@ static class DragDropExtensions
      e.Data.GetDataPresent(DataFormats.Text),
      FileGroupDescriptorName.IsPresent(e.Data),
      e.Data.GetDataPresent("RenPrivateMessages")));
-      return Effect;
+      return (DragDropEffects)Effect;
     }
     catch (Exception _E)
     {
@@ -111,7 +111,7 @@ static class DragDropExtensions
       {
         // && binds tighter than ||, so Shift alone forces the move, while the configured move
         // applies only when Ctrl is not held.
-        bool moveInputToElledexEMail = GlobalConfig.Instance.MoveInputToElledexEMails && !keyStates.CtrlPressedAndAllowed || keyStates.ShiftPressedAndAllowed;
+        bool moveInputToElledexEMail = GlobalConfig.Instance.MoveToElledexEMail && !keyStates.CtrlPressedAndAllowed || keyStates.ShiftPressedAndAllowed;
 
         // E-Mail-Ablagen aus dem Drop und aus Datei-Inhalten teilen sich den Ablauf (HandleMailsAsync).
         await HandleMailsAsync(os, frame, task.GetThreadSafeCopyObject(os), keyStates, moveInputToElledexEMail, mails, progress).ConfigureAwait(true);
@@ -130,7 +130,8 @@ static class DragDropExtensions
       }
 
       // Only the non-mail branch fills newTaskEntryOids. The mail path refreshes the view itself.
-      new WinTaskViewUpdater(frame, frame.Application.CreateObjectSpace(), task.GetThreadSafeCopyObject())
+      var updaterOS = frame.Application.CreateObjectSpace();
+      new WinTaskViewUpdater(frame, updaterOS, task.GetThreadSafeCopyObject(updaterOS))
       .Refresh(newTaskEntryOids);
     }
 
@@ -693,7 +694,7 @@ static class DragDropExtensions
     var firstPath = preSet.GetFilePath();
 
     setProgress?.Invoke($"Datei {++index} von {total}", Path.GetFileName(documents[0]), true);
-    var fpo = await bt.GetFilePathOptionsWithAutomaticDialog(frame, documents[0], firstPath, preSet.DocumentSubject, false, null, preSet,
+    var fpo = await bt.GetFilePathOptionsWithAutomaticDialog(frame, documents[0], null, preSet.DocumentSubject, false, null, preSet,
         () => setProgress?.Invoke(string.Empty, string.Empty, false), forceDialog: keyStates.DialogRequested).ConfigureAwait(true);
 
     // Cancelling the dialog for the first document stops all documents, because the rest depend on
@@ -701,7 +702,7 @@ static class DragDropExtensions
     if (fpo is null)
       return;
 
-    var fileTask = task.CreateTaskFileAsync(frame, os, fileInfo: new FileInfo(documents[0]), desiredFileName: fpo.GetFilePath(), windowOpenAction: fpo.WindowOpenAction, contentDisposition: fpo.ContentDisposition);
+    var fileTask = task.CreateTaskFileAsync(frame, os, fileInfo: new FileInfo(documents[0]), desiredFileName: fpo.GetFilePath());
 
     if (await fileTask.ConfigureAwait(true))
       progress.Filed++;
@@ -719,7 +720,7 @@ static class DragDropExtensions
 
       fpo.UseFilePathOptionsAutomatic = true;
 
-      if (await bt.CreateTaskFileAsync(frame, os, fileInfo: new FileInfo(documents[n]), desiredFileName: path, windowOpenAction: fpo.WindowOpenAction, contentDisposition: fpo.ContentDisposition).ConfigureAwait(true))
+      if (await bt.CreateTaskFileAsync(frame, os, fileInfo: new FileInfo(documents[n]), desiredFileName: path).ConfigureAwait(true))
         progress.Filed++;
     }
   }
@@ -807,7 +808,7 @@ static class DragDropExtensions
     if (e == null) throw new ArgumentNullException(nameof(e));
 
     // Primärpfad: Outlook-COM (alle gezogenen Kontakte)
-    var comContacts = await OutlookExtensions.GetOlContactListFromSelectionAsync(silent: true);
+    var comContacts = await OutlookExtensions.GetOlContactListFromSelectionAsync(noClearSelection: true);
     if (comContacts is { Count: > 0 })
       return comContacts.ToArray();
 
@@ -895,21 +896,21 @@ static class DragDropExtensions
           }
           stream.CopyTo(wrapper);
           wrapper.Position = 0;
-          using var reader = new StreamReader(wrapper, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
+          using var reader = new StreamReader(wrapper, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true);
           return reader.ReadToEnd();
         }
 
         // The caller's position is restored after each read.
         var pos = stream.Position;
         stream.Position = 0;
-        using var r1 = new StreamReader(stream, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
+        using var r1 = new StreamReader(stream, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true);
         var txt = r1.ReadToEnd();
         stream.Position = pos;
         if (!string.IsNullOrWhiteSpace(txt))
           return txt;
 
         stream.Position = 0;
-        using var r2 = new StreamReader(stream, System.Text.Encoding.Default, detectEncodingFromByteOrderMarks: true, leaveOpen: true);
+        using var r2 = new StreamReader(stream, System.Text.Encoding.Default, detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true);
         var def = r2.ReadToEnd();
         stream.Position = pos;
         return def;

@@ -20,6 +20,7 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
 using DevExpress.XtraScheduler;
 using DevExpress.XtraScheduler.UI;
+using System.Windows.Forms;
 
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.MasterData;
@@ -277,7 +278,7 @@ public class SchedulerListEditorRessources : SchedulerListEditor
 
     private void ToolTipController_GetActiveObjectInfo(object sender, ToolTipControllerGetActiveObjectInfoEventArgs e)
     {
-        var point = resourcesCheckedListBox.PointToClient(Control.MousePosition);
+        var point = resourcesCheckedListBox.PointToClient(System.Windows.Forms.Control.MousePosition);
         var index = resourcesCheckedListBox.IndexFromPoint(point);
         if (index < 0)
             return;
