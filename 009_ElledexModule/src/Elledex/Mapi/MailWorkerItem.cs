@@ -28,6 +28,7 @@ namespace Elledex.Mapi
 
         [JsonIgnore]
         public string ReplyMailPath { get; set; }
+        public string DraftMailPath { get; set; }
         public MailType MailType { get; set; }
         
         [JsonIgnore]
