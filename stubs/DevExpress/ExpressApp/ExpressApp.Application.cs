@@ -95,7 +95,8 @@ namespace DevExpress.ExpressApp
             foreach (var m in Modules.ToList()) m.Setup(manager);
             foreach (var m in Modules.ToList()) m.CustomizeTypesInfo(TypesInfo);
             foreach (var m in Modules.ToList()) ControllersManager.RegisterControllerTypes(m.GetControllerTypes().ToArray());
-            // TODO(issue 3): build the application model from the modules and load user differences.
+            // The model is built from the modules' types and extenders (ExpressApp.Application.Runtime.cs).
+            SetupModel();
             isSetUp = true;
             SetupComplete?.Invoke(this, EventArgs.Empty);
         }
@@ -124,7 +125,7 @@ namespace DevExpress.ExpressApp
         {
             var provider = ObjectSpaceProvider;
             if (provider == null) return;
-            // TODO(issue 3): compare module versions stored in the database with the loaded modules.
+            CheckCompatibilityCore();
         }
         protected void RaiseDatabaseVersionMismatch(DatabaseVersionMismatchEventArgs e)
         {
@@ -139,6 +140,7 @@ namespace DevExpress.ExpressApp
             IsLoggedOn = false;
             MainWindow?.Close();
             MainWindow = null;
+            LogoffSecurity();
             LoggedOff?.Invoke(this, EventArgs.Empty);
         }
         public virtual void Exit()
@@ -412,7 +414,9 @@ namespace DevExpress.ExpressApp
         public virtual IEnumerable<ModuleUpdater> GetModuleUpdaters(IObjectSpace objectSpace, Version versionFromDB) => ModuleUpdater.EmptyModuleUpdaters;
 
         protected virtual IEnumerable<Type> GetRegularTypes() => GetType().Assembly.GetTypes().Where(t => !t.IsAbstract || t.IsSealed);
-        protected virtual IEnumerable<Type> GetDeclaredExportedTypes() => Type.EmptyTypes;
+        /// <summary>The business classes of the module's own assembly (public persistent or domain component classes);
+        /// the DevExpress stand-in modules declare theirs through AdditionalExportedTypes.</summary>
+        protected virtual IEnumerable<Type> GetDeclaredExportedTypes() => ExportedTypesHelper.GetBusinessClasses(GetType().Assembly);
         protected virtual IEnumerable<Type> GetDeclaredControllerTypes()
             => GetRegularTypes().Where(t => typeof(Controller).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t.IsPublic);
 

@@ -621,7 +621,8 @@ namespace DevExpress.ExpressApp
         public IEnumerable<Type> ControllerTypes => controllerTypes;
         public IList<Controller> CreateControllers(Type baseType)
         {
-            return controllerTypes.Where(t => baseType.IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t.GetConstructor(Type.EmptyTypes) != null)
+            // Dialog controllers are added by whoever shows the dialog, not to every frame.
+            return controllerTypes.Where(t => baseType.IsAssignableFrom(t) && !typeof(DialogController).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t.GetConstructor(Type.EmptyTypes) != null)
                 .Select(t => (Controller)Activator.CreateInstance(t)).ToList();
         }
     }

@@ -87,8 +87,8 @@ namespace DevExpress.ExpressApp
             control = CreateControlsCore();
             ControlsCreated?.Invoke(this, EventArgs.Empty);
         }
-        // TODO(issue 3): the real host builds the WinForms layout here.
-        protected virtual object CreateControlsCore() => new object();
+        /// <summary>The UI host's control for the view (see ViewControlFactory), or a placeholder without a host.</summary>
+        protected virtual object CreateControlsCore() => ViewControlFactory?.Invoke(this) ?? new object();
         public virtual void BreakLinksToControls() => control = null;
 
         protected virtual void OnCurrentObjectChanged() => CurrentObjectChanged?.Invoke(this, EventArgs.Empty);

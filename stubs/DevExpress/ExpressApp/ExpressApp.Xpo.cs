@@ -192,7 +192,7 @@ namespace DevExpress.ExpressApp.Xpo
         public IDbConnection Connection { get; }
         public bool ThreadSafe { get; set; }
         public ITypesInfo TypesInfo { get; }
-        public Type ModuleInfoType => null;
+        public Type ModuleInfoType => typeof(DevExpress.ExpressApp.Updating.ModuleInfo);
         public XPInstantFeedbackSourceMappingMode InstantFeedbackMappingMode { get; set; }
         public IDataLayer DataLayer => dataLayer ?? (dataLayer = XpoDefault.GetDataLayer(ConnectionString, AutoCreateOption.DatabaseAndSchema));
 

@@ -89,6 +89,7 @@ namespace DevExpress.ExpressApp.SystemModule
         public NewObjectViewController()
         {
             NewObjectAction = new SingleChoiceAction(this, "New", "ObjectsCreation");
+            NewObjectAction.Execute += (s, e) => New(e);
         }
 
         public SingleChoiceAction NewObjectAction { get; }
@@ -123,7 +124,8 @@ namespace DevExpress.ExpressApp.SystemModule
         {
             var args = new CustomProcessListViewSelectedItemEventArgs(e);
             CustomProcessSelectedItem?.Invoke(this, args);
-            // TODO(issue 3): when not handled, show the detail view of the current object (XAF host behaviour).
+            if (!args.Handled)
+                ShowObject(e);
         }
     }
 
@@ -193,14 +195,15 @@ namespace DevExpress.ExpressApp.SystemModule
         /// <summary>Rebuilds the navigation items from the model.</summary>
         public void RecreateNavigationItems()
         {
-            // TODO(issue 3): fill ShowNavigationItemAction.Items from the model's NavigationItems.
+            FillNavigationItems();
         }
 
         protected virtual void ShowNavigationItem(SingleChoiceActionExecuteEventArgs args)
         {
             var custom = new CustomShowNavigationItemEventArgs(args);
             CustomShowNavigationItem?.Invoke(this, custom);
-            // TODO(issue 3): when not handled, show the view of the selected navigation item.
+            if (!custom.Handled)
+                ShowNavigationItemView(args);
         }
     }
 
