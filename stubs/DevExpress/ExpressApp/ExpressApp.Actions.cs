@@ -288,14 +288,31 @@ namespace DevExpress.ExpressApp.Actions
         }
         public void DoCancel() => Cancel?.Invoke(this, EventArgs.Empty);
 
-        /// <summary>Shows the popup (TODO(issue 3): the real host shows it modally) and executes on accept.</summary>
+        /// <summary>Shows the popup window with OK and Cancel (modal, through the UI host); OK runs Execute and closes the
+        /// window unless a handler set CanCloseWindow to false; Cancel raises Cancel. Without a UI host it is accepted at once.</summary>
         public void ShowPopup()
         {
             var p = GetPopupWindowParams();
             if (p.View == null) return;
-            // TODO(issue 3): the host shows the popup window; until then it is accepted at once.
-            var window = new Window(Application, TemplateContext.PopupWindow, new List<Controller> { p.DialogController }, false, true);
+            var dialog = p.DialogController ?? Application?.CreateController<DialogController>() ?? new DialogController();
+            if (AcceptButtonCaption != null) dialog.AcceptAction.Caption = AcceptButtonCaption;
+            if (CancelButtonCaption != null) dialog.CancelAction.Caption = CancelButtonCaption;
+            var window = Application != null
+                ? Application.CreateWindow(p.Context, new List<Controller> { dialog }, true, false)
+                : new Window(null, p.Context, new List<Controller> { dialog }, false, true);
             window.SetView(p.View);
+            bool canClose = true;
+            PopupWindowShowActionExecuteEventHandler lastHandler = (s, e) => canClose = e.CanCloseWindow;
+            dialog.Accepting += (s, e) =>
+            {
+                canClose = true;
+                Execute += lastHandler;
+                try { DoExecute(window); }
+                finally { Execute -= lastHandler; }
+                if (!canClose) e.Cancel = true;
+            };
+            dialog.Cancelling += (s, e) => DoCancel();
+            if (Application?.ShowViewStrategy?.TryShowWindow(window, IsModal) == true) return;
             DoExecute(window);
         }
     }

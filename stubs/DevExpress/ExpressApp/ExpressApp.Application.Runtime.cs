@@ -145,3 +145,20 @@ namespace DevExpress.ExpressApp
         public XafApplication Application { get; }
     }
 }
+
+namespace DevExpress.ExpressApp
+{
+    public partial class ShowViewStrategyBase
+    {
+        /// <summary>True when a UI host shows windows (the WinForms strategy); without one, popups are accepted at once.</summary>
+        protected virtual bool CanShowWindows => false;
+
+        /// <summary>Shows a window that already holds its view (popup windows of PopupWindowShowAction).</summary>
+        public bool TryShowWindow(Window window, bool isModal)
+        {
+            if (!CanShowWindows) return false;
+            ShowViewInWindow(window, isModal);
+            return true;
+        }
+    }
+}

@@ -96,21 +96,7 @@ namespace DevExpress.ExpressApp.Win
             handle?.Dispose();
         }
 
-        /// <summary>
-        /// Shows the main window and runs the WinForms message loop until it closes.
-        /// </summary>
-        public virtual void Start()
-        {
-            // TODO(issue 3): check the database version (DatabaseVersionMismatch), show the logon form
-            // when security is on, then build the main form with navigation, list and detail views.
-            WinShowViewStrategyBase strategy = ShowViewStrategy;
-            strategy.ShowStartupWindow();
-            StopSplash();
-            if (strategy.MainForm != null && !strategy.MainForm.IsDisposed)
-            {
-                System.Windows.Forms.Application.Run(strategy.MainForm);
-            }
-        }
+        // Start (database check, logon, main form, message loop) is in ExpressApp.Win.Runtime.cs.
 
         private sealed partial class OverlayHandle : DevExpress.XtraSplashScreen.IOverlaySplashScreenHandle
         {
@@ -236,21 +222,19 @@ namespace DevExpress.ExpressApp.Win
             window.Closed += (sender, e) => windows.Remove(window);
         }
 
-        /// <summary>Creates the main window and its form.</summary>
+        /// <summary>Creates the main window (with all controllers) and its form: navigation, the current view and the
+        /// tool strip of the frame's actions (see ExpressApp.Win.Runtime.cs).</summary>
         public virtual void ShowStartupWindow()
         {
-            var window = new WinWindow(Application, TemplateContext.ApplicationWindow, null, true, true);
-            // TODO(issue 3): the main form shows the navigation items, the current view and the
-            // tool strip of the frame's actions.
-            var form = new Form
+            var window = (WinWindow)Application.CreateWindow(TemplateContext.ApplicationWindow, null, true, true);
+            var form = new XafWindowForm(window, true)
             {
-                Text = Application.ApplicationName,
-                IsMdiContainer = true,
+                Text = Application.Model?.Title ?? Application.ApplicationName,
                 WindowState = FormWindowState.Maximized,
             };
             form.Load += (sender, e) => OnStartupWindowLoad();
-            window.SetForm(form);
             AddWindow(window);
+            form.ShowStartupNavigationItem();
         }
     }
 

@@ -1,0 +1,862 @@
+// Stand-in for the runtime of the XAF WinForms host (DevExpress.ExpressApp.Win): start, logon window, plain WinForms
+// windows for views (a DataGridView for list views, a PropertyGrid for detail views, a tool strip of the frame's actions,
+// a navigation tree in the main window). No DevExpress rendering is rebuilt.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using DevExpress.ExpressApp.Actions;
+using DevExpress.ExpressApp.Model;
+using DevExpress.ExpressApp.Security;
+using DevExpress.ExpressApp.SystemModule;
+
+namespace DevExpress.ExpressApp.Win
+{
+    public partial class WinApplication
+    {
+        /// <summary>Raised by HandleException; a handler that sets Handled replaces the default message box.</summary>
+        public event EventHandler<CustomHandleExceptionEventArgs> CustomHandleException;
+
+        /// <summary>Runs the application: set-up, database version check (DatabaseVersionMismatch), logon when security is
+        /// on, then the main form and the WinForms message loop until it closes.</summary>
+        public override void Start()
+        {
+            View.ViewControlFactory = WinViewControls.CreateControl;
+            UpdateSplash(ApplicationName, "Loading modules");
+            Setup();
+            UpdateSplash(ApplicationName, "Checking the database version");
+            CheckCompatibility();
+            StopSplash();
+            if (!LogonWithUI())
+            {
+                Exit();
+                return;
+            }
+            var strategy = ShowViewStrategy;
+            strategy.ShowStartupWindow();
+            MainWindow = strategy.MainWindow;
+            var form = strategy.MainForm;
+            if (form != null && !form.IsDisposed)
+                System.Windows.Forms.Application.Run(form);
+        }
+
+        /// <summary>Logs on: without security at once; with security through the logon window (or, without password
+        /// authentication, with the first other authentication, falling back to the window). False when canceled.</summary>
+        private bool LogonWithUI()
+        {
+            if (!IsLogonRequired)
+            {
+                Logon();
+                return true;
+            }
+            var mixed = (Security as SecurityStrategy)?.Authentication as AuthenticationMixed;
+            if (mixed != null && !mixed.HasPasswordAuthentication && mixed.Providers.Count > 0)
+            {
+                try
+                {
+                    mixed.SetupAuthenticationProvider(mixed.Providers[0].Name);
+                    Logon();
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Trace.WriteLine(ex.Message);
+                }
+            }
+            return ShowLogonWindow();
+        }
+
+        /// <summary>The logon window: the detail view of the logon parameters with the logon controllers' actions.
+        /// A failed logon shows its message and keeps the window open.</summary>
+        protected virtual bool ShowLogonWindow()
+        {
+            var parameters = (Security as SecurityStrategy)?.Authentication?.LogonParameters;
+            var window = (WinWindow)CreateWindow(TemplateContext.LogonWindow, CreateLogonWindowControllers(), false, false);
+            using (var form = new XafWindowForm(window, false) { Text = (Model?.Title ?? ApplicationName) + " - Logon", StartPosition = FormStartPosition.CenterScreen, Size = new Size(460, 300) })
+            {
+                form.ErrorsInline = true;
+                if (parameters != null)
+                {
+                    var type = parameters.GetType();
+                    var view = CreateDetailView(null, FindDetailViewId(type) ?? GetDefaultDetailViewId(type), true, parameters);
+                    window.SetView(view);
+                }
+                form.ShowDialog();
+            }
+            return IsLoggedOn;
+        }
+
+        protected override List<Controller> CreateLogonWindowControllers()
+        {
+            var list = base.CreateLogonWindowControllers();
+            list.Add(CreateController<LogonController>());
+            list.Add(CreateController<AdditionalLogonActionsController>());
+            return list;
+        }
+
+        public override Window CreateWindow(TemplateContext context, ICollection<Controller> controllers, bool createAllControllers, bool isMain)
+            => new WinWindow(this, context, CreateControllers(typeof(Controller), createAllControllers, controllers), isMain, true);
+
+        /// <summary>Shows an exception: CustomHandleException first, else a message box with its message.</summary>
+        public void HandleException(Exception exception)
+        {
+            if (exception == null) return;
+            var e = new CustomHandleExceptionEventArgs(exception);
+            CustomHandleException?.Invoke(this, e);
+            if (e.Handled) return;
+            var shown = exception is System.Reflection.TargetInvocationException && exception.InnerException != null ? exception.InnerException : exception;
+            Messaging.Show(shown.Message, ApplicationName ?? "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        /// <summary>After any object space commits, the list views of other object spaces reload their objects.</summary>
+        protected override void OnObjectSpaceCreated(IObjectSpace objectSpace)
+        {
+            base.OnObjectSpaceCreated(objectSpace);
+            objectSpace.Committed += (s, e) =>
+            {
+                foreach (var window in (ShowViewStrategy?.Windows ?? new System.Collections.ObjectModel.ReadOnlyCollection<WinWindow>(new List<WinWindow>())).ToList())
+                    if (window.View is ListView lv && lv.ObjectSpace != objectSpace && !lv.IsDisposed)
+                        (lv.Control as XafListGrid)?.ReloadLater();
+            };
+        }
+    }
+
+    public partial class CustomHandleExceptionEventArgs : HandledEventArgs
+    {
+        public CustomHandleExceptionEventArgs(Exception exception) { Exception = exception; }
+        public Exception Exception { get; }
+    }
+
+    public abstract partial class WinShowViewStrategyBase
+    {
+        /// <summary>Shows a (non-main) window in its own form, modal or not.</summary>
+        protected override void ShowViewInWindow(Window window, bool isModal)
+        {
+            if (!(window is WinWindow winWindow)) return;
+            var form = new XafWindowForm(winWindow, false)
+            {
+                Text = window.View?.Caption ?? Application.ApplicationName,
+                StartPosition = FormStartPosition.CenterParent,
+                Size = new Size(760, 560),
+            };
+            AddWindow(winWindow);
+            var owner = MainForm != null && !MainForm.IsDisposed && MainForm.Visible ? MainForm : null;
+            if (isModal) form.ShowDialog(owner);
+            else form.Show(owner);
+        }
+
+        protected override bool CanShowWindows => true;
+    }
+
+    /// <summary>The form of a window: navigation tree (main window only), a tool strip of the frame's active actions,
+    /// the view's control, buttons for the popup actions (OK, Cancel, Log In) and a status line.</summary>
+    public partial class XafWindowForm : Form
+    {
+        private readonly WinWindow window;
+        private readonly bool isMain;
+        private readonly ToolStrip toolStrip = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
+        private readonly Panel viewPanel = new Panel { Dock = DockStyle.Fill };
+        private readonly FlowLayoutPanel buttonPanel = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft, AutoSize = true, Padding = new Padding(4) };
+        private readonly Label messageLabel = new Label { Dock = DockStyle.Bottom, AutoSize = false, Height = 36, ForeColor = Color.Firebrick, Visible = false, Padding = new Padding(6, 2, 6, 2) };
+        private readonly StatusStrip statusStrip = new StatusStrip();
+        private readonly ToolStripStatusLabel statusLabel = new ToolStripStatusLabel();
+        private TreeView navigation;
+        private View shownView;
+        private bool rebuildPending;
+        private bool closingFromForm;
+        private readonly List<ActionBase> watchedActions = new List<ActionBase>();
+
+        public XafWindowForm(WinWindow window, bool isMain)
+        {
+            this.window = window;
+            this.isMain = isMain;
+            Font = SystemFonts.MessageBoxFont ?? Font;
+            var content = new Panel { Dock = DockStyle.Fill };
+            content.Controls.Add(viewPanel);
+            content.Controls.Add(messageLabel);
+            content.Controls.Add(buttonPanel);
+            content.Controls.Add(toolStrip);
+            if (isMain)
+            {
+                navigation = new TreeView { Dock = DockStyle.Fill, HideSelection = false, FullRowSelect = true };
+                navigation.NodeMouseClick += (s, e) => { if (e.Button == MouseButtons.Left) ShowNavigationNode(e.Node); };
+                navigation.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) ShowNavigationNode(navigation.SelectedNode); };
+                var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1, SplitterDistance = 220 };
+                split.Panel1.Controls.Add(navigation);
+                split.Panel2.Controls.Add(content);
+                Controls.Add(split);
+                Size = new Size(1100, 720);
+            }
+            else
+                Controls.Add(content);
+            statusStrip.Items.Add(statusLabel);
+            Controls.Add(statusStrip);
+
+            window.SetForm(this);
+            window.ViewChanged += (s, e) => ShowView(window.View);
+            ((Window)window).Closed += (s, e) => { if (!closingFromForm && !IsDisposed) Close(); };
+            foreach (var c in window.Controllers.ToList())
+            {
+                c.Activated += (s, e) => RebuildActionsLater();
+                c.Deactivated += (s, e) => RebuildActionsLater();
+            }
+            if (isMain) BuildNavigation();
+            ShowView(window.View);
+            UpdateStatus();
+        }
+
+        /// <summary>Errors of executed actions are shown in the form (logon window) instead of a message box.</summary>
+        public bool ErrorsInline { get; set; }
+
+        public WinWindow Window => window;
+
+        // ------------------------------------------------------------------ navigation
+
+        private void BuildNavigation()
+        {
+            navigation.Nodes.Clear();
+            var controller = window.GetController<ShowNavigationItemController>();
+            if (controller == null) return;
+            if (controller.ShowNavigationItemAction.Items.Count == 0) controller.RecreateNavigationItems();
+            foreach (var item in controller.ShowNavigationItemAction.Items) AddNode(navigation.Nodes, item, "Application/NavigationItems/Items");
+            navigation.ExpandAll();
+        }
+
+        private void AddNode(TreeNodeCollection nodes, ChoiceActionItem item, string parentPath)
+        {
+            var path = parentPath + "/" + item.Id;
+            var node = new TreeNode(item.Caption) { Tag = item, ToolTipText = item.ToolTip };
+            foreach (var child in item.Items) AddNode(node.Nodes, child, path + "/Items");
+            bool visible = item.Active.ResultValue && (item.Data != null ? CanNavigate(item, path) : node.Nodes.Count > 0);
+            if (visible) nodes.Add(node);
+        }
+
+        /// <summary>Plainest navigation permission: a view's item needs Read on its class; other items the navigation permission.</summary>
+        private bool CanNavigate(ChoiceActionItem item, string path)
+        {
+            var strategy = window.Application?.Security as SecurityStrategy;
+            if (strategy == null || !strategy.IsAuthenticated) return true;
+            var shortcut = item.Data as ViewShortcut;
+            var type = (window.Application.FindModelView(shortcut?.ViewId) as IModelObjectView)?.ModelClass?.TypeInfo?.Type;
+            return type != null ? strategy.CanRead(null, type) : strategy.CanNavigate(path);
+        }
+
+        private void ShowNavigationNode(TreeNode node)
+        {
+            if (!(node?.Tag is ChoiceActionItem item) || item.Data == null) return;
+            var controller = window.GetController<ShowNavigationItemController>();
+            if (controller == null) return;
+            Run(() => controller.ShowNavigationItemAction.DoExecute(item));
+        }
+
+        /// <summary>Shows the model's startup navigation item, or the first item with a view.</summary>
+        public void ShowStartupNavigationItem()
+        {
+            if (navigation == null) return;
+            var startup = (window.Application?.Model as IModelApplicationNavigationItems)?.NavigationItems?.StartupNavigationItem;
+            TreeNode found = null;
+            foreach (var node in AllNodes(navigation.Nodes))
+            {
+                var item = (ChoiceActionItem)node.Tag;
+                if (item.Data == null) continue;
+                if (startup != null && ReferenceEquals(item.Model, startup)) { found = node; break; }
+                if (found == null) found = node;
+            }
+            if (found == null) return;
+            navigation.SelectedNode = found;
+            ShowNavigationNode(found);
+        }
+
+        private static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
+        {
+            foreach (TreeNode n in nodes)
+            {
+                yield return n;
+                foreach (var c in AllNodes(n.Nodes)) yield return c;
+            }
+        }
+
+        // ------------------------------------------------------------------ view
+
+        private void ShowView(View view)
+        {
+            if (shownView != null && shownView != view)
+            {
+                shownView.SelectionChanged -= View_SelectionChanged;
+                shownView.CurrentObjectChanged -= View_SelectionChanged;
+                shownView.Closed -= View_Closed;
+            }
+            foreach (Control c in viewPanel.Controls.Cast<Control>().ToList())
+            {
+                viewPanel.Controls.Remove(c);
+                if (shownView != view) c.Dispose();
+            }
+            shownView = view;
+            if (view != null)
+            {
+                view.CreateControls();
+                if (view.Control is Control control)
+                {
+                    control.Dock = DockStyle.Fill;
+                    viewPanel.Controls.Add(control);
+                    if (control is XafListGrid grid) grid.RowActivated += (s, e) => ProcessCurrentObject();
+                }
+                view.SelectionChanged += View_SelectionChanged;
+                view.CurrentObjectChanged += View_SelectionChanged;
+                view.Closed += View_Closed;
+                if (!isMain && window.Context != TemplateContext.LogonWindow) Text = view.Caption;
+                ApplyStandardActionStates();
+            }
+            RebuildActions();
+            UpdateStatus();
+        }
+
+        private void View_SelectionChanged(object sender, EventArgs e) => RebuildActionsLater();
+
+        /// <summary>A closed root view closes its window (Save and Close, Close).</summary>
+        private void View_Closed(object sender, EventArgs e)
+        {
+            if (!isMain && !window.IsClosed) BeginInvokeSafe(() => window.Close());
+        }
+
+        private void ProcessCurrentObject()
+        {
+            var controller = window.GetController<ListViewProcessCurrentObjectController>();
+            if (controller != null && controller.ProcessCurrentObjectAction.Available)
+                Run(() => controller.ProcessCurrentObjectAction.DoExecute());
+        }
+
+        /// <summary>Standard actions by view kind and by the logged-on user's permissions (plainest form: type-level).</summary>
+        private void ApplyStandardActionStates()
+        {
+            var view = window.View as ObjectView;
+            var type = view?.ObjectTypeInfo?.Type;
+            var strategy = window.Application?.Security as SecurityStrategy;
+            bool secured = strategy != null && strategy.IsAuthenticated && type != null;
+            bool canCreate = !secured || strategy.CanCreate(view.ObjectSpace, type);
+            bool canWrite = !secured || strategy.CanWrite(view.ObjectSpace, type);
+            bool canDelete = !secured || strategy.CanDelete(view.ObjectSpace, type);
+            var modifications = window.GetController<ModificationsController>();
+            if (modifications != null)
+            {
+                foreach (var a in new ActionBase[] { modifications.SaveAction, modifications.SaveAndCloseAction, modifications.SaveAndNewAction, modifications.CancelAction })
+                {
+                    a.Active["Host: detail view"] = view is DetailView;
+                    a.Active["Host: security"] = canWrite || canCreate;
+                }
+            }
+            var newController = window.GetController<NewObjectViewController>();
+            if (newController != null) newController.NewObjectAction.Active["Host: security"] = canCreate;
+            var delete = window.GetController<DeleteObjectsViewController>();
+            if (delete != null)
+            {
+                delete.DeleteAction.Active["Host: security"] = canDelete;
+                if (string.IsNullOrEmpty(delete.DeleteAction.ConfirmationMessage)) delete.DeleteAction.ConfirmationMessage = "Delete the selected object(s)?";
+            }
+            if (view is DetailView dv)
+                dv.AllowEdit["Host: security"] = view.ObjectSpace == null || view.ObjectSpace.IsNewObject(view.CurrentObject) ? canCreate || canWrite : canWrite;
+        }
+
+        // ------------------------------------------------------------------ actions
+
+        private void RebuildActionsLater()
+        {
+            if (rebuildPending || IsDisposed) return;
+            rebuildPending = true;
+            BeginInvokeSafe(() => { rebuildPending = false; RebuildActions(); });
+        }
+
+        private void BeginInvokeSafe(Action action)
+        {
+            if (IsDisposed) return;
+            if (IsHandleCreated) BeginInvoke(action);
+            else action();
+        }
+
+        private IEnumerable<ActionBase> FrameActions()
+            => window.Controllers.ToList().Where(c => c.IsActivated).SelectMany(c => c.Actions)
+                .Where(a => a.Active.ResultValue && a.Category != "ViewsNavigation" && a.Id != "ListViewShowObject");
+
+        private void RebuildActions()
+        {
+            if (IsDisposed) return;
+            foreach (var a in watchedActions) a.Changed -= Action_Changed;
+            watchedActions.Clear();
+            toolStrip.SuspendLayout();
+            foreach (ToolStripItem item in toolStrip.Items.Cast<ToolStripItem>().ToList()) item.Dispose();
+            toolStrip.Items.Clear();
+            foreach (Control c in buttonPanel.Controls.Cast<Control>().ToList()) c.Dispose();
+            buttonPanel.Controls.Clear();
+            // Right to left: the accept action ends up left of the cancel action.
+            foreach (var action in FrameActions().Reverse())
+            {
+                watchedActions.Add(action);
+                action.Changed += Action_Changed;
+                if (action.Category == "PopupActions") AddButton(action);
+            }
+            foreach (var action in FrameActions())
+                if (action.Category != "PopupActions") AddToolItem(action);
+            toolStrip.ResumeLayout();
+            toolStrip.Visible = toolStrip.Items.Count > 0;
+            buttonPanel.Visible = buttonPanel.Controls.Count > 0;
+        }
+
+        private void Action_Changed(object sender, ActionChangedEventArgs e) => RebuildActionsLater();
+
+        private void AddButton(ActionBase action)
+        {
+            var button = new Button { Text = action.Caption, AutoSize = true, Enabled = action.Enabled.ResultValue, Tag = action };
+            button.Click += (s, e) => Execute(action, null);
+            buttonPanel.Controls.Add(button);
+            if (action.Id == "Logon" || action.Id == "DialogOK") AcceptButton = button;
+            if (action.Id == "Cancel" && window.Context == TemplateContext.LogonWindow || action.Id == "DialogCancel") CancelButton = button;
+            action.RaiseCustomizeControl(button);
+        }
+
+        private void AddToolItem(ActionBase action)
+        {
+            ToolStripItem item;
+            switch (action)
+            {
+                case SingleChoiceAction choice when choice.Items.Count > 0:
+                    var dropDown = new ToolStripDropDownButton(action.Caption);
+                    foreach (var choiceItem in choice.Items) AddChoiceItem(dropDown.DropDownItems, choice, choiceItem);
+                    item = dropDown;
+                    break;
+                case ParametrizedAction parametrized:
+                    var box = new ToolStripTextBox { ToolTipText = action.ToolTip ?? action.Caption };
+                    box.Text = parametrized.Value?.ToString() ?? string.Empty;
+                    box.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) Execute(action, box.Text); };
+                    toolStrip.Items.Add(new ToolStripLabel(action.Caption));
+                    item = box;
+                    break;
+                default:
+                    item = new ToolStripButton(action.Caption);
+                    item.Click += (s, e) => Execute(action, null);
+                    break;
+            }
+            item.ToolTipText = action.ToolTip ?? item.ToolTipText;
+            item.Enabled = action.Enabled.ResultValue;
+            item.Tag = action;
+            toolStrip.Items.Add(item);
+            action.RaiseCustomizeControl(item);
+        }
+
+        private void AddChoiceItem(ToolStripItemCollection items, SingleChoiceAction action, ChoiceActionItem choiceItem)
+        {
+            if (!choiceItem.Active.ResultValue) return;
+            var menuItem = new ToolStripMenuItem(choiceItem.Caption) { Enabled = choiceItem.Enabled.ResultValue, Tag = choiceItem };
+            if (choiceItem.Items.Count > 0)
+                foreach (var sub in choiceItem.Items) AddChoiceItem(menuItem.DropDownItems, action, sub);
+            else
+                menuItem.Click += (s, e) => Execute(action, choiceItem);
+            items.Add(menuItem);
+        }
+
+        /// <summary>Runs the action's DoExecute (after its confirmation message), so the controllers do the work.</summary>
+        private void Execute(ActionBase action, object parameter)
+        {
+            var confirmation = action.GetFormattedConfirmationMessage();
+            if (!string.IsNullOrEmpty(confirmation)
+                && MessageBox.Show(this, confirmation, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return;
+            Run(() =>
+            {
+                switch (action)
+                {
+                    case SimpleAction simple: simple.DoExecute(); break;
+                    case SingleChoiceAction choice: choice.DoExecute(parameter as ChoiceActionItem ?? choice.SelectedItem); break;
+                    case ParametrizedAction parametrized: parametrized.DoExecute(ConvertParameter(parametrized, parameter as string)); break;
+                    case PopupWindowShowAction popup: popup.ShowPopup(); break;
+                }
+            });
+        }
+
+        private static object ConvertParameter(ParametrizedAction action, string text)
+        {
+            var type = Nullable.GetUnderlyingType(action.ValueType ?? typeof(string)) ?? action.ValueType ?? typeof(string);
+            if (string.IsNullOrEmpty(text)) return type == typeof(string) ? text : null;
+            try { return TypeDescriptor.GetConverter(type).ConvertFromString(text); }
+            catch (Exception) { return text; }
+        }
+
+        private void Run(Action action)
+        {
+            messageLabel.Visible = false;
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                if (ErrorsInline)
+                {
+                    messageLabel.Text = (ex.InnerException != null && ex is System.Reflection.TargetInvocationException ? ex.InnerException : ex).Message;
+                    messageLabel.Visible = true;
+                }
+                else if (window.Application is WinApplication app)
+                    app.HandleException(ex);
+                else
+                    MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            if (!IsDisposed)
+            {
+                (shownView?.Control as PropertyGrid)?.Refresh();
+                RebuildActionsLater();
+                UpdateStatus();
+            }
+        }
+
+        private void UpdateStatus()
+        {
+            var user = (window.Application?.Security as SecurityStrategy)?.UserName;
+            var view = window.View;
+            var count = (view as ListView)?.CollectionSource?.List?.Count;
+            statusLabel.Text = string.Join("   ", new[] { user == null ? null : "User: " + user, view?.Caption, count == null ? null : count + " object(s)" }.Where(s => !string.IsNullOrEmpty(s)));
+        }
+
+        // ------------------------------------------------------------------ closing
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            base.OnFormClosing(e);
+            if (e.Cancel || window.IsClosed) return;
+            if (window.View is DetailView dv && dv.ObjectSpace != null && dv.ObjectSpace.IsModified && window.Context != TemplateContext.LogonWindow)
+            {
+                var answer = MessageBox.Show(this, "Do you want to save changes?", Text, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+                if (answer == DialogResult.Cancel) { e.Cancel = true; return; }
+                if (answer == DialogResult.Yes)
+                {
+                    try { dv.ObjectSpace.CommitChanges(); }
+                    catch (Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); e.Cancel = true; return; }
+                }
+                else dv.ObjectSpace.Rollback();
+            }
+            closingFromForm = true;
+            try
+            {
+                if (!window.Close()) e.Cancel = true;
+            }
+            finally
+            {
+                closingFromForm = false;
+            }
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            foreach (var a in watchedActions) a.Changed -= Action_Changed;
+            watchedActions.Clear();
+            base.OnFormClosed(e);
+            if (shownView?.Control is Control c) viewPanel.Controls.Remove(c);
+            window.Dispose();
+        }
+    }
+
+    /// <summary>Creates the plain WinForms control of a view.</summary>
+    public static partial class WinViewControls
+    {
+        public static object CreateControl(View view)
+        {
+            switch (view)
+            {
+                case ListView listView: return new XafListGrid(listView);
+                case DetailView detailView: return new XafDetailPropertyGrid(detailView);
+                default: return new Label { Text = view?.Caption, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter };
+            }
+        }
+
+        /// <summary>The value of a property path ("Country.Name") of an object, or null.</summary>
+        public static object GetValue(object obj, string path)
+        {
+            foreach (var part in (path ?? string.Empty).Split('.'))
+            {
+                if (obj == null || part.Length == 0) return obj;
+                var property = TypeDescriptor.GetProperties(obj)[part];
+                if (property != null) { obj = property.GetValue(obj); continue; }
+                var info = obj.GetType().GetProperty(part);
+                obj = info?.GetIndexParameters().Length == 0 ? info.GetValue(obj) : null;
+            }
+            return obj;
+        }
+
+        internal static bool IsSimpleType(Type type)
+        {
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime)
+                || type == typeof(TimeSpan) || type == typeof(Guid);
+        }
+    }
+
+    /// <summary>A list view: one row per object of the collection source, columns from the model (visible columns by
+    /// index) or the simple public properties. Double click or Enter opens the current object.
+    /// TODO(issue 3): sorting/grouping from the model, in-place editing, the product's own list editors.</summary>
+    public partial class XafListGrid : DataGridView
+    {
+        private readonly ListView view;
+        private readonly List<object> rowObjects = new List<object>();
+        private readonly List<(string Path, string Caption)> columns;
+        private bool filling;
+        private bool reloadPending;
+
+        public XafListGrid(ListView view)
+        {
+            this.view = view;
+            ReadOnly = true;
+            AllowUserToAddRows = false;
+            AllowUserToDeleteRows = false;
+            AllowUserToResizeRows = false;
+            RowHeadersVisible = false;
+            SelectionMode = DataGridViewSelectionMode.FullRowSelect;
+            MultiSelect = true;
+            AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
+            BackgroundColor = SystemColors.Window;
+            columns = GetColumns(view);
+            foreach (var (path, caption) in columns)
+                Columns.Add(new DataGridViewTextBoxColumn { Name = path, HeaderText = caption, SortMode = DataGridViewColumnSortMode.Automatic });
+            if (view.CollectionSource != null)
+            {
+                view.CollectionSource.CollectionChanged += Source_Changed;
+                view.CollectionSource.CollectionReloaded += Source_Changed;
+            }
+            if (view.ObjectSpace != null) view.ObjectSpace.Committed += ObjectSpace_Committed;
+            view.Disposed += (s, e) => Detach();
+            Fill();
+        }
+
+        /// <summary>Raised on double click or Enter on a row.</summary>
+        public event EventHandler RowActivated;
+
+        public ListView View => view;
+
+        private static List<(string, string)> GetColumns(ListView view)
+        {
+            var result = new List<(string, string)>();
+            var modelColumns = view.Model?.Columns;
+            if (modelColumns != null)
+                foreach (var c in modelColumns.Where(c => (c.Index ?? 0) >= 0).OrderBy(c => c.Index ?? 0))
+                    if (!string.IsNullOrEmpty(c.PropertyName)) result.Add((c.PropertyName, c.Caption ?? c.PropertyName));
+            if (result.Count == 0 && view.ObjectTypeInfo?.Type is Type type)
+                foreach (PropertyDescriptor p in TypeDescriptor.GetProperties(type))
+                    if (p.IsBrowsable && WinViewControls.IsSimpleType(p.PropertyType)) result.Add((p.Name, p.DisplayName));
+            return result;
+        }
+
+        private void Source_Changed(object sender, EventArgs e) => ReloadLater(false);
+        private void ObjectSpace_Committed(object sender, EventArgs e) => ReloadLater();
+
+        /// <summary>Reloads the collection source and refills the rows (on the UI thread).</summary>
+        public void ReloadLater() => ReloadLater(true);
+
+        private void ReloadLater(bool reloadSource)
+        {
+            if (IsDisposed || filling) return;
+            Action reload = () =>
+            {
+                reloadPending = false;
+                if (IsDisposed || view.IsDisposed) return;
+                if (reloadSource && view.CollectionSource != null)
+                {
+                    filling = true;
+                    try { view.CollectionSource.Reload(); } finally { filling = false; }
+                }
+                Fill();
+            };
+            if (InvokeRequired) { if (!reloadPending) { reloadPending = true; BeginInvoke(reload); } }
+            else reload();
+        }
+
+        /// <summary>One row per object of the collection source.</summary>
+        public void Fill()
+        {
+            if (filling) return;
+            filling = true;
+            try
+            {
+                var current = view.CurrentObject;
+                Rows.Clear();
+                rowObjects.Clear();
+                var list = view.CollectionSource?.List;
+                if (list != null)
+                    foreach (var obj in list.Cast<object>().ToList())
+                    {
+                        rowObjects.Add(obj);
+                        var values = columns.Select(c => Format(WinViewControls.GetValue(obj, c.Path))).ToArray();
+                        int index = Rows.Add(values);
+                        Rows[index].Tag = obj;
+                    }
+                ClearSelection();
+                var row = Rows.Cast<DataGridViewRow>().FirstOrDefault(r => ReferenceEquals(r.Tag, current)) ?? (Rows.Count > 0 ? Rows[0] : null);
+                if (row != null)
+                {
+                    row.Selected = true;
+                    CurrentCell = row.Cells.Count > 0 ? row.Cells[0] : null;
+                }
+            }
+            finally
+            {
+                filling = false;
+            }
+            UpdateSelection();
+        }
+
+        private static object Format(object value)
+        {
+            switch (value)
+            {
+                case null: return string.Empty;
+                case bool b: return b ? "Yes" : "No";
+                case DateTime d: return d == DateTime.MinValue ? string.Empty : d.ToString("g");
+                case ICollection c when !(value is string): return "(" + c.Count + ")";
+                default: return value.ToString();
+            }
+        }
+
+        protected override void OnSelectionChanged(EventArgs e)
+        {
+            base.OnSelectionChanged(e);
+            if (!filling) UpdateSelection();
+        }
+
+        private void UpdateSelection()
+        {
+            var selected = SelectedRows.Cast<DataGridViewRow>().OrderBy(r => r.Index).Select(r => r.Tag).Where(o => o != null).ToList();
+            if (selected.Count == 0 && CurrentRow?.Tag != null) selected.Add(CurrentRow.Tag);
+            view.SetSelection(selected);
+        }
+
+        protected override void OnCellDoubleClick(DataGridViewCellEventArgs e)
+        {
+            base.OnCellDoubleClick(e);
+            if (e.RowIndex >= 0) RowActivated?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            if (keyData == Keys.Enter && CurrentRow != null)
+            {
+                RowActivated?.Invoke(this, EventArgs.Empty);
+                return true;
+            }
+            return base.ProcessDialogKey(keyData);
+        }
+
+        private void Detach()
+        {
+            if (view.CollectionSource != null)
+            {
+                view.CollectionSource.CollectionChanged -= Source_Changed;
+                view.CollectionSource.CollectionReloaded -= Source_Changed;
+            }
+            if (view.ObjectSpace != null) view.ObjectSpace.Committed -= ObjectSpace_Committed;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) Detach();
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>A detail view: a PropertyGrid over the current object showing the model's property editors (captions from
+    /// the model), read-only when the view does not allow editing.
+    /// TODO(issue 3): lookups for reference properties, nested list views for collections, the layout groups.</summary>
+    public partial class XafDetailPropertyGrid : PropertyGrid
+    {
+        private readonly DetailView view;
+
+        public XafDetailPropertyGrid(DetailView view)
+        {
+            this.view = view;
+            ToolbarVisible = false;
+            PropertySort = PropertySort.NoSort;
+            HelpVisible = false;
+            view.CurrentObjectChanged += (s, e) => Bind();
+            view.AllowEdit.ResultValueChanged += (s, e) => Bind();
+            Bind();
+        }
+
+        public DetailView View => view;
+
+        private void Bind()
+        {
+            SelectedObject = view.CurrentObject == null ? null : new ViewObjectDescriptor(view.CurrentObject, view);
+        }
+
+        protected override void OnPropertyValueChanged(PropertyValueChangedEventArgs e)
+        {
+            base.OnPropertyValueChanged(e);
+            // Keeps the object space's modified flag right for objects that do not report their own changes.
+            if (view.ObjectSpace != null && view.CurrentObject != null && !view.ObjectSpace.IsModified)
+                view.ObjectSpace.SetModified(view.CurrentObject);
+        }
+    }
+
+    /// <summary>Shows an object's properties as the detail view's model lists them.</summary>
+    internal sealed class ViewObjectDescriptor : CustomTypeDescriptor
+    {
+        private readonly object target;
+        private readonly DetailView view;
+
+        public ViewObjectDescriptor(object target, DetailView view) : base(TypeDescriptor.GetProvider(target).GetTypeDescriptor(target))
+        {
+            this.target = target;
+            this.view = view;
+        }
+
+        public override PropertyDescriptorCollection GetProperties() => GetProperties(null);
+
+        public override PropertyDescriptorCollection GetProperties(Attribute[] attributes)
+        {
+            var all = TypeDescriptor.GetProperties(target);
+            bool readOnly = !view.AllowEdit.ResultValue;
+            var result = new List<PropertyDescriptor>();
+            var items = view.Model?.Items?.OfType<IModelPropertyEditor>().Where(i => (i.Index ?? 0) >= 0).OrderBy(i => i.Index ?? 0).ToList();
+            if (items != null && items.Count > 0)
+            {
+                foreach (var item in items)
+                {
+                    var p = string.IsNullOrEmpty(item.PropertyName) || item.PropertyName.Contains(".") ? null : all[item.PropertyName];
+                    if (p != null) result.Add(new ModelPropertyDescriptor(p, item.Caption ?? p.DisplayName, readOnly));
+                }
+            }
+            else
+            {
+                foreach (PropertyDescriptor p in all)
+                    if (p.IsBrowsable) result.Add(new ModelPropertyDescriptor(p, p.DisplayName, readOnly));
+            }
+            return new PropertyDescriptorCollection(result.ToArray());
+        }
+
+        public override object GetPropertyOwner(PropertyDescriptor pd) => target;
+
+        private sealed class ModelPropertyDescriptor : PropertyDescriptor
+        {
+            private readonly PropertyDescriptor inner;
+            private readonly string caption;
+            private readonly bool readOnly;
+
+            public ModelPropertyDescriptor(PropertyDescriptor inner, string caption, bool readOnly) : base(inner)
+            {
+                this.inner = inner;
+                this.caption = caption;
+                this.readOnly = readOnly;
+            }
+
+            public override string DisplayName => caption;
+            public override string Category => inner.Category;
+            public override Type ComponentType => inner.ComponentType;
+            public override bool IsReadOnly => readOnly || inner.IsReadOnly;
+            public override Type PropertyType => inner.PropertyType;
+            public override bool CanResetValue(object component) => false;
+            public override object GetValue(object component) => inner.GetValue(Unwrap(component));
+            public override void ResetValue(object component) { }
+            public override void SetValue(object component, object value) => inner.SetValue(Unwrap(component), value);
+            public override bool ShouldSerializeValue(object component) => false;
+            private static object Unwrap(object component) => component is ViewObjectDescriptor d ? d.target : component;
+        }
+    }
+}
