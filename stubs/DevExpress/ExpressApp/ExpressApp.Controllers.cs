@@ -621,8 +621,11 @@ namespace DevExpress.ExpressApp
         public IEnumerable<Type> ControllerTypes => controllerTypes;
         public IList<Controller> CreateControllers(Type baseType)
         {
-            // Dialog controllers are added by whoever shows the dialog, not to every frame.
-            return controllerTypes.Where(t => baseType.IsAssignableFrom(t) && !typeof(DialogController).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t.GetConstructor(Type.EmptyTypes) != null)
+            // Dialog controllers are added by whoever shows the dialog, not to every frame; a controller type that has
+            // registered descendants is replaced by them (e.g. the Win descendant of a system controller).
+            var candidates = controllerTypes.Where(t => !t.IsAbstract && !t.ContainsGenericParameters).ToList();
+            return controllerTypes.Where(t => baseType.IsAssignableFrom(t) && !typeof(DialogController).IsAssignableFrom(t)
+                    && !candidates.Any(u => u != t && t.IsAssignableFrom(u)) && !t.IsAbstract && !t.ContainsGenericParameters && t.GetConstructor(Type.EmptyTypes) != null)
                 .Select(t => (Controller)Activator.CreateInstance(t)).ToList();
         }
     }

@@ -136,7 +136,7 @@ namespace DevExpress.ExpressApp.DC
             get
             {
                 lock (sync)
-                    return types.Values.Where(t => t.IsPersistent || t.IsDomainComponent).Cast<ITypeInfo>().ToList();
+                    return types.Values.ToList().Where(t => t.IsPersistent || t.IsDomainComponent).Cast<ITypeInfo>().ToList();
             }
         }
 

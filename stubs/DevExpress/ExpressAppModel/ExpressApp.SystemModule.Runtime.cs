@@ -129,5 +129,9 @@ namespace DevExpress.ExpressApp.SystemModule
         }
 
         public SimpleAction CloseAction { get; }
+
+        /// <summary>Not in popups (they have OK/Cancel) nor in the logon window.</summary>
+        protected override bool CanActivate()
+            => base.CanActivate() && Frame.Context != TemplateContext.PopupWindow && Frame.Context != TemplateContext.LogonWindow;
     }
 }

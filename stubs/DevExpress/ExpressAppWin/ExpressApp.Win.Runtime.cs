@@ -97,6 +97,8 @@ namespace DevExpress.ExpressApp.Win
             return list;
         }
 
+        protected override ShowViewStrategyBase CreateShowViewStrategy() => CreateDefaultShowViewStrategy();
+
         public override Window CreateWindow(TemplateContext context, ICollection<Controller> controllers, bool createAllControllers, bool isMain)
             => new WinWindow(this, context, CreateControllers(typeof(Controller), createAllControllers, controllers), isMain, true);
 
@@ -157,10 +159,10 @@ namespace DevExpress.ExpressApp.Win
     {
         private readonly WinWindow window;
         private readonly bool isMain;
-        private readonly ToolStrip toolStrip = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden };
+        private readonly ToolStrip toolStrip = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, LayoutStyle = ToolStripLayoutStyle.Flow };
         private readonly Panel viewPanel = new Panel { Dock = DockStyle.Fill };
         private readonly FlowLayoutPanel buttonPanel = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft, AutoSize = true, Padding = new Padding(4) };
-        private readonly Label messageLabel = new Label { Dock = DockStyle.Bottom, AutoSize = false, Height = 36, ForeColor = Color.Firebrick, Visible = false, Padding = new Padding(6, 2, 6, 2) };
+        private readonly Label messageLabel = new Label { Dock = DockStyle.Bottom, AutoSize = false, Height = 44, ForeColor = Color.Firebrick, Visible = false, Padding = new Padding(6, 2, 6, 2) };
         private readonly StatusStrip statusStrip = new StatusStrip();
         private readonly ToolStripStatusLabel statusLabel = new ToolStripStatusLabel();
         private TreeView navigation;
@@ -339,19 +341,15 @@ namespace DevExpress.ExpressApp.Win
             bool canCreate = !secured || strategy.CanCreate(view.ObjectSpace, type);
             bool canWrite = !secured || strategy.CanWrite(view.ObjectSpace, type);
             bool canDelete = !secured || strategy.CanDelete(view.ObjectSpace, type);
-            var modifications = window.GetController<ModificationsController>();
-            if (modifications != null)
-            {
+            foreach (var modifications in window.GetControllers<ModificationsController>())
                 foreach (var a in new ActionBase[] { modifications.SaveAction, modifications.SaveAndCloseAction, modifications.SaveAndNewAction, modifications.CancelAction })
                 {
                     a.Active["Host: detail view"] = view is DetailView;
                     a.Active["Host: security"] = canWrite || canCreate;
                 }
-            }
-            var newController = window.GetController<NewObjectViewController>();
-            if (newController != null) newController.NewObjectAction.Active["Host: security"] = canCreate;
-            var delete = window.GetController<DeleteObjectsViewController>();
-            if (delete != null)
+            foreach (var newController in window.GetControllers<NewObjectViewController>())
+                newController.NewObjectAction.Active["Host: security"] = canCreate;
+            foreach (var delete in window.GetControllers<DeleteObjectsViewController>())
             {
                 delete.DeleteAction.Active["Host: security"] = canDelete;
                 if (string.IsNullOrEmpty(delete.DeleteAction.ConfirmationMessage)) delete.DeleteAction.ConfirmationMessage = "Delete the selected object(s)?";
@@ -395,6 +393,8 @@ namespace DevExpress.ExpressApp.Win
             {
                 watchedActions.Add(action);
                 action.Changed += Action_Changed;
+                // The dialog's Close is only offered when there is no OK.
+                if (action.Id == "DialogClose" && FrameActions().Any(x => x.Id == "DialogOK")) continue;
                 if (action.Category == "PopupActions") AddButton(action);
             }
             foreach (var action in FrameActions())
@@ -814,7 +814,10 @@ namespace DevExpress.ExpressApp.Win
             var all = TypeDescriptor.GetProperties(target);
             bool readOnly = !view.AllowEdit.ResultValue;
             var result = new List<PropertyDescriptor>();
-            var items = view.Model?.Items?.OfType<IModelPropertyEditor>().Where(i => (i.Index ?? 0) >= 0).OrderBy(i => i.Index ?? 0).ToList();
+            var declared = target.GetType().GetProperties().OrderBy(p => p.MetadataToken).Select(p => p.Name).ToList();
+            int Position(string name) { var i = declared.IndexOf(name); return i < 0 ? int.MaxValue : i; }
+            var items = view.Model?.Items?.OfType<IModelPropertyEditor>().Where(i => (i.Index ?? 0) >= 0)
+                .OrderBy(i => i.Index ?? int.MaxValue).ThenBy(i => Position(i.PropertyName)).ToList();
             if (items != null && items.Count > 0)
             {
                 foreach (var item in items)
@@ -825,7 +828,7 @@ namespace DevExpress.ExpressApp.Win
             }
             else
             {
-                foreach (PropertyDescriptor p in all)
+                foreach (PropertyDescriptor p in all.Cast<PropertyDescriptor>().OrderBy(p => Position(p.Name)))
                     if (p.IsBrowsable) result.Add(new ModelPropertyDescriptor(p, p.DisplayName, readOnly));
             }
             return new PropertyDescriptorCollection(result.ToArray());

@@ -141,14 +141,32 @@ namespace DevExpress.ExpressApp.Win.Utils
                     return ErrorExitCode;
                 }
                 application.Setup();
-                // TODO(issue 3): compare the database version with the modules' versions and run the
-                // module updaters (forced when forceUpdate is set); until then nothing is updated.
-                output.WriteLine("The database update is not available in this build.");
-                return ErrorExitCode;
+                var updater = application.CreateDatabaseUpdater();
+                var error = updater.CheckCompatibility();
+                if (error is CompatibilityDatabaseIsNewerError)
+                {
+                    output.WriteLine(error.Message);
+                    return ErrorExitCode;
+                }
+                if (error == null && !forceUpdate)
+                {
+                    output.WriteLine("The database is up to date.");
+                    return UpToDateExitCode;
+                }
+                if (!silent && MessageBox.Show((error?.Message ?? "The database update is forced.") + Environment.NewLine + "Update the database now?",
+                        "Database update", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                {
+                    output.WriteLine("The database update was canceled.");
+                    return ErrorExitCode;
+                }
+                updater.Update();
+                output.WriteLine("The database has been updated.");
+                return UpdatedExitCode;
             }
             catch (Exception ex)
             {
                 output.WriteLine(ex.Message);
+                System.Diagnostics.Trace.WriteLine(ex.ToString());
                 if (!silent)
                 {
                     MessageBox.Show(ex.Message, "Database update", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -299,6 +299,9 @@ namespace DevExpress.ExpressApp.Security
         /// <summary>True after Cancel: the application is not started.</summary>
         public bool IsCanceled { get; private set; }
 
+        /// <summary>Only in the logon window.</summary>
+        protected override bool CanActivate() => base.CanActivate() && Frame.Context == TemplateContext.LogonWindow;
+
         protected override void OnActivated()
         {
             base.OnActivated();
@@ -326,6 +329,9 @@ namespace DevExpress.ExpressApp.Security
     /// <summary>The logon window's actions of the authentications without user name and password ("Windows", "EntraID").</summary>
     public partial class AdditionalLogonActionsController : WindowController
     {
+        /// <summary>Only in the logon window.</summary>
+        protected override bool CanActivate() => base.CanActivate() && Frame.Context == TemplateContext.LogonWindow;
+
         protected override void OnFrameAssigned()
         {
             base.OnFrameAssigned();
