@@ -114,12 +114,9 @@ namespace DevExpress.ExpressApp
         {
             Setup();
             CheckCompatibility();
-            var e = new LogonEventArgs(null);
-            LoggingOn?.Invoke(this, e);
-            IsLoggedOn = true;
-            LoggedOn?.Invoke(this, e);
+            // Without a UI the current logon parameters are used; the Win host overrides Start with its logon window.
+            Logon();
             MainWindow = CreateWindow(TemplateContext.ApplicationWindow, null, true);
-            // TODO(issue 3): the real host shows the main form and the startup navigation item here.
         }
         protected virtual void CheckCompatibility()
         {

@@ -408,7 +408,7 @@ namespace DevExpress.ExpressApp.Win
 
         private void AddButton(ActionBase action)
         {
-            var button = new Button { Text = action.Caption, AutoSize = true, Enabled = action.Enabled.ResultValue, Tag = action };
+            var button = new Button { Text = DisplayCaption(action), AutoSize = true, Enabled = action.Enabled.ResultValue, Tag = action };
             button.Click += (s, e) => Execute(action, null);
             buttonPanel.Controls.Add(button);
             if (action.Id == "Logon" || action.Id == "DialogOK") AcceptButton = button;
@@ -422,7 +422,7 @@ namespace DevExpress.ExpressApp.Win
             switch (action)
             {
                 case SingleChoiceAction choice when choice.Items.Count > 0:
-                    var dropDown = new ToolStripDropDownButton(action.Caption);
+                    var dropDown = new ToolStripDropDownButton(DisplayCaption(action));
                     foreach (var choiceItem in choice.Items) AddChoiceItem(dropDown.DropDownItems, choice, choiceItem);
                     item = dropDown;
                     break;
@@ -430,11 +430,11 @@ namespace DevExpress.ExpressApp.Win
                     var box = new ToolStripTextBox { ToolTipText = action.ToolTip ?? action.Caption };
                     box.Text = parametrized.Value?.ToString() ?? string.Empty;
                     box.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) Execute(action, box.Text); };
-                    toolStrip.Items.Add(new ToolStripLabel(action.Caption));
+                    toolStrip.Items.Add(new ToolStripLabel(DisplayCaption(action)));
                     item = box;
                     break;
                 default:
-                    item = new ToolStripButton(action.Caption);
+                    item = new ToolStripButton(DisplayCaption(action));
                     item.Click += (s, e) => Execute(action, null);
                     break;
             }
@@ -443,6 +443,14 @@ namespace DevExpress.ExpressApp.Win
             item.Tag = action;
             toolStrip.Items.Add(item);
             action.RaiseCustomizeControl(item);
+        }
+
+        /// <summary>The caption; an action without one shows its id split into words ("SaveAndClose" -> "Save And Close").</summary>
+        private static string DisplayCaption(ActionBase action)
+        {
+            var caption = action.Caption ?? string.Empty;
+            if (caption != action.Id) return caption;
+            return System.Text.RegularExpressions.Regex.Replace(caption, "(?<=[a-z])(?=[A-Z])", " ");
         }
 
         private void AddChoiceItem(ToolStripItemCollection items, SingleChoiceAction action, ChoiceActionItem choiceItem)
