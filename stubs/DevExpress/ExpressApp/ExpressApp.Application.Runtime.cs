@@ -133,21 +133,6 @@ namespace DevExpress.ExpressApp
 
 namespace DevExpress.ExpressApp
 {
-    /// <summary>Gives services the application they belong to (registered by the application builder).</summary>
-    public partial interface IApplicationProvider
-    {
-        XafApplication Application { get; }
-    }
-
-    internal sealed class ApplicationProvider : IApplicationProvider
-    {
-        public ApplicationProvider(XafApplication application) { Application = application; }
-        public XafApplication Application { get; }
-    }
-}
-
-namespace DevExpress.ExpressApp
-{
     public partial class ShowViewStrategyBase
     {
         /// <summary>True when a UI host shows windows (the WinForms strategy); without one, popups are accepted at once.</summary>

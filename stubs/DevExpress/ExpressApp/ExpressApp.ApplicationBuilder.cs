@@ -77,7 +77,6 @@ namespace DevExpress.ExpressApp.ApplicationBuilder
         {
             var app = (TApplicationBase)Activator.CreateInstance(applicationType);
             Services.AddSingleton<XafApplication>(app);
-            Services.AddSingleton<IApplicationProvider>(new ApplicationProvider(app));
             var factory = new ApplicationObjectSpaceFactory(app);
             Services.AddSingleton<INonSecuredObjectSpaceFactory>(factory);
             Services.AddSingleton<DevExpress.ExpressApp.Core.IObjectSpaceFactory>(factory);

@@ -181,8 +181,7 @@ namespace DevExpress.ExpressApp.Win
     }
 
     /// <summary>Base of the WinForms show-view strategies: keeps the open windows.</summary>
-    // TODO(issue 3): show views in forms (a DataGridView for list views, a PropertyGrid for detail
-    // views, a tool strip of the frame's actions) and add their windows through AddWindow.
+    // The forms of the windows (XafWindowForm, XafListGrid, XafDetailPropertyGrid) are in ExpressApp.Win.Runtime.cs.
     public abstract partial class WinShowViewStrategyBase : ShowViewStrategyBase
     {
         private readonly List<WinWindow> windows = new List<WinWindow>();
