@@ -427,7 +427,7 @@ namespace DevExpress.ExpressApp.Win
                     item = dropDown;
                     break;
                 case ParametrizedAction parametrized:
-                    var box = new ToolStripTextBox { ToolTipText = action.ToolTip ?? action.Caption };
+                    var box = new ToolStripTextBox { ToolTipText = action.ToolTip ?? action.Caption, AutoSize = false, Width = 160 };
                     box.Text = parametrized.Value?.ToString() ?? string.Empty;
                     box.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) Execute(action, box.Text); };
                     toolStrip.Items.Add(new ToolStripLabel(DisplayCaption(action)));
