@@ -243,7 +243,7 @@ namespace DevExpress.ExpressApp.Win
             if (strategy == null || !strategy.IsAuthenticated) return true;
             var shortcut = item.Data as ViewShortcut;
             var type = (window.Application.FindModelView(shortcut?.ViewId) as IModelObjectView)?.ModelClass?.TypeInfo?.Type;
-            return type != null ? strategy.CanRead(null, type) : strategy.CanNavigate(path);
+            return type != null ? strategy.CanReadSomeObjects(type) : strategy.CanNavigate(path);
         }
 
         private void ShowNavigationNode(TreeNode node)
@@ -522,7 +522,7 @@ namespace DevExpress.ExpressApp.Win
         {
             var user = (window.Application?.Security as SecurityStrategy)?.UserName;
             var view = window.View;
-            var count = (view as ListView)?.CollectionSource?.List?.Count;
+            var count = view is ListView ? (view.Control as DataGridView)?.Rows.Count : null;
             statusLabel.Text = string.Join("   ", new[] { user == null ? null : "User: " + user, view?.Caption, count == null ? null : count + " object(s)" }.Where(s => !string.IsNullOrEmpty(s)));
         }
 
@@ -688,9 +688,13 @@ namespace DevExpress.ExpressApp.Win
                 Rows.Clear();
                 rowObjects.Clear();
                 var list = view.CollectionSource?.List;
+                var strategy = view.Application?.Security as SecurityStrategy;
+                bool secured = strategy != null && strategy.IsAuthenticated;
                 if (list != null)
                     foreach (var obj in list.Cast<object>().ToList())
                     {
+                        // Plainest secured list: objects the user may not read are not shown.
+                        if (secured && obj != null && !strategy.IsGranted(new PermissionRequest(view.ObjectSpace, obj.GetType(), SecurityOperations.Read, obj))) continue;
                         rowObjects.Add(obj);
                         var values = columns.Select(c => Format(WinViewControls.GetValue(obj, c.Path))).ToArray();
                         int index = Rows.Add(values);
@@ -831,18 +835,25 @@ namespace DevExpress.ExpressApp.Win
                 foreach (var item in items)
                 {
                     var p = string.IsNullOrEmpty(item.PropertyName) || item.PropertyName.Contains(".") ? null : all[item.PropertyName];
-                    if (p != null) result.Add(new ModelPropertyDescriptor(p, item.Caption ?? p.DisplayName, readOnly));
+                    if (p != null) result.Add(new ModelPropertyDescriptor(p, item.Caption ?? p.DisplayName, readOnly || !CanWrite(p.Name), view));
                 }
             }
             else
             {
                 foreach (PropertyDescriptor p in all.Cast<PropertyDescriptor>().OrderBy(p => Position(p.Name)))
-                    if (p.IsBrowsable) result.Add(new ModelPropertyDescriptor(p, p.DisplayName, readOnly));
+                    if (p.IsBrowsable) result.Add(new ModelPropertyDescriptor(p, p.DisplayName, readOnly || !CanWrite(p.Name), view));
             }
             return new PropertyDescriptorCollection(result.ToArray());
         }
 
         public override object GetPropertyOwner(PropertyDescriptor pd) => target;
+
+        /// <summary>Member-level write permission of the logged-on user (true without security).</summary>
+        private bool CanWrite(string memberName)
+        {
+            var strategy = view.Application?.Security as SecurityStrategy;
+            return strategy == null || !strategy.IsAuthenticated || strategy.CanWrite(view.ObjectSpace, target, memberName);
+        }
 
         private sealed class ModelPropertyDescriptor : PropertyDescriptor
         {
@@ -850,12 +861,21 @@ namespace DevExpress.ExpressApp.Win
             private readonly string caption;
             private readonly bool readOnly;
 
-            public ModelPropertyDescriptor(PropertyDescriptor inner, string caption, bool readOnly) : base(inner)
+            private readonly DetailView view;
+
+            public ModelPropertyDescriptor(PropertyDescriptor inner, string caption, bool readOnly, DetailView view) : base(inner)
             {
                 this.inner = inner;
                 this.caption = caption;
                 this.readOnly = readOnly;
+                this.view = view;
             }
+
+            /// <summary>Reference properties to business objects get a drop-down of the objects in the view's object space.</summary>
+            public override TypeConverter Converter
+                => view?.ObjectSpace != null && typeof(DevExpress.Xpo.PersistentBase).IsAssignableFrom(inner.PropertyType)
+                    ? new LookupConverter(view.ObjectSpace, inner.PropertyType)
+                    : inner.Converter;
 
             public override string DisplayName => caption;
             public override string Category => inner.Category;
@@ -868,6 +888,39 @@ namespace DevExpress.ExpressApp.Win
             public override void SetValue(object component, object value) => inner.SetValue(Unwrap(component), value);
             public override bool ShouldSerializeValue(object component) => false;
             private static object Unwrap(object component) => component is ViewObjectDescriptor d ? d.target : component;
+        }
+
+        /// <summary>Lists the objects of a type for a reference property (shown by their ToString).
+        /// TODO(issue 3): the lookup list view of the model (criteria, DataSourceProperty).</summary>
+        private sealed class LookupConverter : TypeConverter
+        {
+            private readonly IObjectSpace objectSpace;
+            private readonly Type type;
+
+            public LookupConverter(IObjectSpace objectSpace, Type type)
+            {
+                this.objectSpace = objectSpace;
+                this.type = type;
+            }
+
+            private List<object> Objects() => objectSpace.GetObjects(type).Cast<object>().ToList();
+
+            public override bool GetStandardValuesSupported(ITypeDescriptorContext context) => true;
+            public override bool GetStandardValuesExclusive(ITypeDescriptorContext context) => true;
+            public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
+                => new StandardValuesCollection(new object[] { null }.Concat(Objects()).ToArray());
+            public override bool CanConvertFrom(ITypeDescriptorContext context, Type sourceType) => sourceType == typeof(string) || base.CanConvertFrom(context, sourceType);
+            public override object ConvertFrom(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value)
+            {
+                if (value is string text)
+                    return string.IsNullOrEmpty(text) ? null : Objects().FirstOrDefault(o => o.ToString() == text);
+                return base.ConvertFrom(context, culture, value);
+            }
+            public override object ConvertTo(ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType)
+            {
+                if (destinationType == typeof(string)) return value?.ToString() ?? string.Empty;
+                return base.ConvertTo(context, culture, value, destinationType);
+            }
         }
     }
 }

@@ -17,6 +17,13 @@ namespace DevExpress.ExpressApp.Security
     /// <summary>The security strategy is the application's ISecurityStrategyBase.</summary>
     public partial class SecurityStrategy : ISecurityStrategyBase
     {
+        /// <summary>True when the user may read all objects of the type or some of them (an object permission allows Read).</summary>
+        internal bool CanReadSomeObjects(Type type)
+        {
+            if (CanRead(null, type)) return true;
+            return Roles.Any(r => r.TypePermissions.Any(p => p.TargetType != null && p.TargetType.IsAssignableFrom(type)
+                && p.ObjectPermissions.Any(o => o.ReadState == DevExpress.Persistent.Base.SecurityPermissionState.Allow)));
+        }
     }
 
     /// <summary>Events of the integrated security mode.</summary>

@@ -170,6 +170,8 @@ namespace DevExpress.ExpressApp.Security
             if (user == null) throw new AuthenticationException(string.Empty, "Logon failed.");
             if (user is ISecurityUser su && !su.IsActive) throw new AuthenticationException(su.UserName, "The user is not active.");
             User = user;
+            if (DevExpress.Data.Filtering.CriteriaOperator.GetCustomFunction(CurrentUserIdOperator.OperatorName) == null)
+                DevExpress.Data.Filtering.CriteriaOperator.RegisterCustomFunction(new CurrentUserIdOperator());
             var processors = new Dictionary<Type, object>();
             CustomizeRequestProcessors?.Invoke(this, new CustomizeRequestProcessorsEventArgs(processors));
             LoggedOn?.Invoke(this, EventArgs.Empty);
@@ -186,7 +188,7 @@ namespace DevExpress.ExpressApp.Security
         bool IsAdministrator => Roles.Any(r => r.IsAdministrative);
 
         /// <summary>Type-level decision of one role (null = the role says nothing).</summary>
-        static SecurityPermissionState? RoleState(PermissionPolicyRoleBase role, Type type, string operation, string memberName)
+        static SecurityPermissionState? RoleState(PermissionPolicyRoleBase role, Type type, string operation, string memberName, object targetObject)
         {
             // The most derived type permission wins.
             var typePermission = role.TypePermissions
@@ -200,13 +202,34 @@ namespace DevExpress.ExpressApp.Security
                 {
                     var members = (mp.Members ?? string.Empty).Split(';').Select(m => m.Trim());
                     if (!members.Contains(memberName)) continue;
-                    // TODO(issue 3): evaluate mp.Criteria against the target object.
                     var s = operation == SecurityOperations.Read ? mp.ReadState : operation == SecurityOperations.Write ? mp.WriteState : null;
-                    if (s.HasValue && string.IsNullOrEmpty(mp.Criteria)) return s;
+                    if (s.HasValue && (string.IsNullOrEmpty(mp.Criteria) || Fits(mp.Criteria, targetObject))) return s;
                 }
             }
-            // TODO(issue 3): evaluate the object permissions' criteria against the target object.
+            // An object permission whose criteria the target object fits decides before the type permission.
+            if (targetObject != null)
+                foreach (var op in typePermission.ObjectPermissions)
+                {
+                    var s = operation == SecurityOperations.Read ? op.ReadState : operation == SecurityOperations.Write ? op.WriteState
+                        : operation == SecurityOperations.Delete ? op.DeleteState : operation == SecurityOperations.Navigate ? op.NavigateState : null;
+                    if (s.HasValue && Fits(op.Criteria, targetObject)) return s;
+                }
             return typePermission.GetState(operation);
+        }
+
+        /// <summary>True when the object fits the criteria (empty criteria fit every object); unparsable criteria fit none.</summary>
+        static bool Fits(string criteria, object targetObject)
+        {
+            if (string.IsNullOrWhiteSpace(criteria)) return true;
+            if (targetObject == null) return false;
+            try
+            {
+                return DevExpress.Data.Filtering.CriteriaEvaluator.IsTrue(DevExpress.Data.Filtering.CriteriaEvaluator.Evaluate(DevExpress.Data.Filtering.CriteriaOperator.Parse(criteria), targetObject));
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         static int Depth(Type t)
@@ -224,7 +247,7 @@ namespace DevExpress.ExpressApp.Security
             bool anyAllow = false;
             foreach (var role in Roles)
             {
-                var state = RoleState(role, request.ObjectType ?? request.TargetObject?.GetType() ?? typeof(object), request.Operation, request.MemberName);
+                var state = RoleState(role, request.ObjectType ?? request.TargetObject?.GetType() ?? typeof(object), request.Operation, request.MemberName, request.TargetObject);
                 if (state == SecurityPermissionState.Deny) return false;
                 if (state == SecurityPermissionState.Allow) anyAllow = true;
                 else if (state == null && role.PermissionPolicy == SecurityPermissionPolicy.AllowAllByDefault) anyAllow = true;
@@ -297,7 +320,7 @@ namespace DevExpress.ExpressApp.Security
     }
 
     /// <summary>Function operator CurrentUserId() of criteria: the Oid of the logged-on user.</summary>
-    public partial class CurrentUserIdOperator
+    public partial class CurrentUserIdOperator : DevExpress.Data.Filtering.ICustomFunctionOperator
     {
         public const string OperatorName = "CurrentUserId";
 
