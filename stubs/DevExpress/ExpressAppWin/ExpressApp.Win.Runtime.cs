@@ -30,17 +30,33 @@ namespace DevExpress.ExpressApp.Win
             UpdateSplash(ApplicationName, "Checking the database version");
             CheckCompatibility();
             StopSplash();
-            if (!LogonWithUI())
+            // Log Off closes the main form and shows the logon window again.
+            do
             {
-                Exit();
-                return;
+                logoffRequested = false;
+                if (!LogonWithUI())
+                {
+                    Exit();
+                    return;
+                }
+                var strategy = ShowViewStrategy;
+                strategy.ShowStartupWindow();
+                MainWindow = strategy.MainWindow;
+                var form = strategy.MainForm;
+                if (form != null && !form.IsDisposed)
+                    System.Windows.Forms.Application.Run(form);
             }
-            var strategy = ShowViewStrategy;
-            strategy.ShowStartupWindow();
-            MainWindow = strategy.MainWindow;
-            var form = strategy.MainForm;
-            if (form != null && !form.IsDisposed)
-                System.Windows.Forms.Application.Run(form);
+            while (logoffRequested && IsLogonRequired);
+        }
+
+        private bool logoffRequested;
+
+        /// <summary>Logs off and, when security is on, shows the logon window again (see Start).</summary>
+        public override void Logoff()
+        {
+            logoffRequested = true;
+            base.Logoff();
+            if (IsLoggedOn) logoffRequested = false;
         }
 
         /// <summary>Logs on: without security at once; with security through the logon window (or, without password

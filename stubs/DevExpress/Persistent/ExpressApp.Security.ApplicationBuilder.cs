@@ -333,6 +333,21 @@ namespace DevExpress.ExpressApp.Security
         }
     }
 
+    /// <summary>The Log Off action of the main window (when security is on).</summary>
+    public partial class LogoffController : WindowController
+    {
+        public LogoffController()
+        {
+            TargetWindowType = WindowType.Main;
+            LogoffAction = new SimpleAction(this, "Logoff", "Security") { Caption = "Log Off", ConfirmationMessage = "Do you want to log off?" };
+            LogoffAction.Execute += (s, e) => Application.Logoff();
+        }
+
+        public SimpleAction LogoffAction { get; }
+
+        protected override bool CanActivate() => base.CanActivate() && Application?.Security is SecurityStrategy strategy && strategy.Authentication != null;
+    }
+
     /// <summary>The logon window's actions of the authentications without user name and password ("Windows", "EntraID").</summary>
     public partial class AdditionalLogonActionsController : WindowController
     {
