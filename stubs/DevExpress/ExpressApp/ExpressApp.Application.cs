@@ -250,7 +250,7 @@ namespace DevExpress.ExpressApp
             ListViewCreating?.Invoke(this, creating);
             var view = creating.View ?? new ListView(model, collectionSource, this, isRoot);
             if (view.Id == null) view.Id = id;
-            // TODO(issue 3): create the list editor from the model (the Win host does this).
+            // TODO(issue 3): create the list editor from the model; the Win host shows list views in its own grid meanwhile.
             ListViewCreated?.Invoke(this, new ListViewCreatedEventArgs(view));
             ViewCreated?.Invoke(this, new ViewCreatedEventArgs(view));
             return view;
@@ -574,7 +574,7 @@ namespace DevExpress.ExpressApp
             }
             ViewShown?.Invoke(this, new ShowViewEventArgs(parameters, showViewSource));
         }
-        // TODO(issue 3): the Win host shows the window's form (modal or not).
+        // The Win host overrides this and shows the window's form (modal or not).
         protected virtual void ShowViewInWindow(Window window, bool isModal) { }
 
         public void ShowViewFromCommonView(View view) => ShowViewFromCommonView(view, null);
@@ -606,7 +606,7 @@ namespace DevExpress.ExpressApp
             if (e.Handled) return;
             ShowMessageCore(options);
         }
-        // TODO(issue 3): the Win host shows an alert/toast/flyout here.
+        // The Win host overrides this (status line of the main form, a message box for errors).
         protected virtual void ShowMessageCore(MessageOptions options) => System.Diagnostics.Trace.WriteLine($"[{options.Type}] {options.Win.Caption}: {options.Message}");
 
         public IList<Window> Windows => windows;

@@ -594,7 +594,7 @@ namespace DevExpress.ExpressApp
             if (e.Cancel) return false;
             if (View != null && !View.CanClose()) return false;
             IsClosed = true;
-            // TODO(issue 3): the real host closes the window's form here.
+            // The Win host closes the window's form on Closed.
             Closed?.Invoke(this, EventArgs.Empty);
             return true;
         }

@@ -167,6 +167,21 @@ namespace DevExpress.ExpressApp.Win
         }
 
         protected override bool CanShowWindows => true;
+
+        /// <summary>Errors and warnings in a message box; other messages in the main form's status line for their duration.
+        /// TODO(issue 3): alert/toast/flyout windows.</summary>
+        protected override void ShowMessageCore(MessageOptions options)
+        {
+            if (options.Type == InformationType.Error || options.Type == InformationType.Warning || !(MainForm is XafWindowForm form) || form.IsDisposed)
+            {
+                MessageBox.Show(options.Message, options.Win.Caption ?? Application.ApplicationName, MessageBoxButtons.OK,
+                    options.Type == InformationType.Error ? MessageBoxIcon.Error : options.Type == InformationType.Warning ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
+                options.OkDelegate?.Invoke();
+                return;
+            }
+            form.ShowNotification(options.Message, options.Duration);
+            options.OkDelegate?.Invoke();
+        }
     }
 
     /// <summary>The form of a window: navigation tree (main window only), a tool strip of the frame's active actions,
@@ -532,6 +547,20 @@ namespace DevExpress.ExpressApp.Win
                 RebuildActionsLater();
                 UpdateStatus();
             }
+        }
+
+        /// <summary>Shows a message in the status line for the given time (milliseconds).</summary>
+        public void ShowNotification(string message, int duration)
+        {
+            var label = new ToolStripStatusLabel(message) { ForeColor = Color.DarkGreen, Spring = false };
+            statusStrip.Items.Add(label);
+            var timer = new Timer { Interval = Math.Max(1000, duration) };
+            timer.Tick += (s, e) =>
+            {
+                timer.Dispose();
+                if (!IsDisposed) { statusStrip.Items.Remove(label); label.Dispose(); }
+            };
+            timer.Start();
         }
 
         private void UpdateStatus()
