@@ -95,7 +95,8 @@ namespace DevExpress.ExpressApp
             foreach (var m in Modules.ToList()) m.Setup(manager);
             foreach (var m in Modules.ToList()) m.CustomizeTypesInfo(TypesInfo);
             foreach (var m in Modules.ToList()) ControllersManager.RegisterControllerTypes(m.GetControllerTypes().ToArray());
-            // TODO(issue 3): build the application model from the modules and load user differences.
+            // The model is built from the modules' types and extenders (ExpressApp.Application.Runtime.cs).
+            SetupModel();
             isSetUp = true;
             SetupComplete?.Invoke(this, EventArgs.Empty);
         }
@@ -113,18 +114,15 @@ namespace DevExpress.ExpressApp
         {
             Setup();
             CheckCompatibility();
-            var e = new LogonEventArgs(null);
-            LoggingOn?.Invoke(this, e);
-            IsLoggedOn = true;
-            LoggedOn?.Invoke(this, e);
+            // Without a UI the current logon parameters are used; the Win host overrides Start with its logon window.
+            Logon();
             MainWindow = CreateWindow(TemplateContext.ApplicationWindow, null, true);
-            // TODO(issue 3): the real host shows the main form and the startup navigation item here.
         }
         protected virtual void CheckCompatibility()
         {
             var provider = ObjectSpaceProvider;
             if (provider == null) return;
-            // TODO(issue 3): compare module versions stored in the database with the loaded modules.
+            CheckCompatibilityCore();
         }
         protected void RaiseDatabaseVersionMismatch(DatabaseVersionMismatchEventArgs e)
         {
@@ -139,6 +137,7 @@ namespace DevExpress.ExpressApp
             IsLoggedOn = false;
             MainWindow?.Close();
             MainWindow = null;
+            LogoffSecurity();
             LoggedOff?.Invoke(this, EventArgs.Empty);
         }
         public virtual void Exit()
@@ -251,7 +250,7 @@ namespace DevExpress.ExpressApp
             ListViewCreating?.Invoke(this, creating);
             var view = creating.View ?? new ListView(model, collectionSource, this, isRoot);
             if (view.Id == null) view.Id = id;
-            // TODO(issue 3): create the list editor from the model (the Win host does this).
+            // TODO(issue 3): create the list editor from the model; the Win host shows list views in its own grid meanwhile.
             ListViewCreated?.Invoke(this, new ListViewCreatedEventArgs(view));
             ViewCreated?.Invoke(this, new ViewCreatedEventArgs(view));
             return view;
@@ -412,7 +411,9 @@ namespace DevExpress.ExpressApp
         public virtual IEnumerable<ModuleUpdater> GetModuleUpdaters(IObjectSpace objectSpace, Version versionFromDB) => ModuleUpdater.EmptyModuleUpdaters;
 
         protected virtual IEnumerable<Type> GetRegularTypes() => GetType().Assembly.GetTypes().Where(t => !t.IsAbstract || t.IsSealed);
-        protected virtual IEnumerable<Type> GetDeclaredExportedTypes() => Type.EmptyTypes;
+        /// <summary>The business classes of the module's own assembly (public persistent or domain component classes);
+        /// the DevExpress stand-in modules declare theirs through AdditionalExportedTypes.</summary>
+        protected virtual IEnumerable<Type> GetDeclaredExportedTypes() => ExportedTypesHelper.GetBusinessClasses(GetType().Assembly);
         protected virtual IEnumerable<Type> GetDeclaredControllerTypes()
             => GetRegularTypes().Where(t => typeof(Controller).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t.IsPublic);
 
@@ -573,7 +574,7 @@ namespace DevExpress.ExpressApp
             }
             ViewShown?.Invoke(this, new ShowViewEventArgs(parameters, showViewSource));
         }
-        // TODO(issue 3): the Win host shows the window's form (modal or not).
+        // The Win host overrides this and shows the window's form (modal or not).
         protected virtual void ShowViewInWindow(Window window, bool isModal) { }
 
         public void ShowViewFromCommonView(View view) => ShowViewFromCommonView(view, null);
@@ -605,7 +606,7 @@ namespace DevExpress.ExpressApp
             if (e.Handled) return;
             ShowMessageCore(options);
         }
-        // TODO(issue 3): the Win host shows an alert/toast/flyout here.
+        // The Win host overrides this (status line of the main form, a message box for errors).
         protected virtual void ShowMessageCore(MessageOptions options) => System.Diagnostics.Trace.WriteLine($"[{options.Type}] {options.Win.Caption}: {options.Message}");
 
         public IList<Window> Windows => windows;

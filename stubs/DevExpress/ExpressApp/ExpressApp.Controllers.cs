@@ -595,7 +595,7 @@ namespace DevExpress.ExpressApp
             if (e.Cancel) return false;
             if (View != null && !View.CanClose()) return false;
             IsClosed = true;
-            // TODO(issue 3): the real host closes the window's form here.
+            // The Win host closes the window's form on Closed.
             Closed?.Invoke(this, EventArgs.Empty);
             return true;
         }
@@ -622,7 +622,11 @@ namespace DevExpress.ExpressApp
         public IEnumerable<Type> ControllerTypes => controllerTypes;
         public IList<Controller> CreateControllers(Type baseType)
         {
-            return controllerTypes.Where(t => baseType.IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t.GetConstructor(Type.EmptyTypes) != null)
+            // Dialog controllers are added by whoever shows the dialog, not to every frame; a controller type that has
+            // registered descendants is replaced by them (e.g. the Win descendant of a system controller).
+            var candidates = controllerTypes.Where(t => !t.IsAbstract && !t.ContainsGenericParameters).ToList();
+            return controllerTypes.Where(t => baseType.IsAssignableFrom(t) && !typeof(DialogController).IsAssignableFrom(t)
+                    && !candidates.Any(u => u != t && t.IsAssignableFrom(u)) && !t.IsAbstract && !t.ContainsGenericParameters && t.GetConstructor(Type.EmptyTypes) != null)
                 .Select(t => (Controller)Activator.CreateInstance(t)).ToList();
         }
     }
