@@ -9,7 +9,7 @@ public class ProgramTests
 {
     static string RunProgram(string args, out int exitCode)
     {
-        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Elledex.Win.exe");
+        var exe = Path.Combine(Path.GetDirectoryName(typeof(ProgramTests).Assembly.Location), "Elledex.Win.exe");
         var psi = new ProcessStartInfo("mono", $"\"{exe}\" {args}") { RedirectStandardOutput = true, UseShellExecute = false };
         using var p = Process.Start(psi);
         var output = p.StandardOutput.ReadToEnd();
