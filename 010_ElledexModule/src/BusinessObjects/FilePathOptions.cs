@@ -109,6 +109,50 @@ public class FilePathOptions : IXafEntityObject, IObjectSpaceLink, INotifyProper
     }
 
     /// <summary>
+    /// A copy of <paramref name="source"/> with a new Oid. The backing fields are copied directly,
+    /// so no setter cascade runs (as in FromSnapshot); references and the object space link are
+    /// shared with the source.
+    /// </summary>
+    public FilePathOptions(FilePathOptions source) : this()
+    {
+        ArgumentNullException.ThrowIfNull(source);
+        TaskOid = source.TaskOid;
+        ContactOid = source.ContactOid;
+        _ObjectSpace = source._ObjectSpace;
+        _task = source._task;
+        _taskEntry = source._taskEntry;
+        _contact = source._contact;
+        _branch = source._branch;
+        _index1 = source._index1;
+        _index2 = source._index2;
+        _index3 = source._index3;
+        _index4 = source._index4;
+        _index5 = source._index5;
+        _index6 = source._index6;
+        _entryUser = source._entryUser;
+        Index1Name = source.Index1Name;
+        Index2Name = source.Index2Name;
+        Index3Name = source.Index3Name;
+        Index4Name = source.Index4Name;
+        Index5Name = source.Index5Name;
+        Index6Name = source.Index6Name;
+        _contactDocumentPathName = source._contactDocumentPathName;
+        _extension = source._extension;
+        _rootPath = source._rootPath;
+        _fileName = source._fileName;
+        _templatePath = source._templatePath;
+        _template = source._template;
+        _taskSubject = source._taskSubject;
+        _documentSubject = source._documentSubject;
+        _lastName = source._lastName;
+        _companyName = source._companyName;
+        _entryDate = source._entryDate;
+        _entryDirection = source._entryDirection;
+        _entryIsMarked = source._entryIsMarked;
+        _useFilePathOptionsAutomatic = source._useFilePathOptionsAutomatic;
+    }
+
+    /// <summary>
     /// Fields that are empty in the config keep their current value, but the e-mail subject format
     /// is copied as it stands. Any exception is swallowed, so the previous formats stay in effect.
     /// </summary>

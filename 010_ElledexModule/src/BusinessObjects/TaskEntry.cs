@@ -302,6 +302,33 @@ public class TaskEntry : CUBaseObject
         }
     }
 
+    /// <summary>
+    /// Takes the entry's current file path as its old path, and the other entries of
+    /// <paramref name="entries"/> that point to the same file (linked entries), before the file is
+    /// moved. SetFilePath afterwards gives them the entry's new path.
+    /// </summary>
+    public void ResetOldFilePath(IQueryable<TaskEntry> entries)
+    {
+        var oldFilePath = FilePath;
+        _entriesOnOldFilePath = oldFilePath.IsEmptyOrWhiteSpace()
+            ? []
+            : entries.Where(x => x.File != null && x.File.FullName == oldFilePath).ToList().Where(x => x != this).ToList();
+    }
+
+    /// <summary>
+    /// Gives the entries found by ResetOldFilePath the entry's current (new) file path.
+    /// </summary>
+    public void SetFilePath()
+    {
+        foreach (var linked in _entriesOnOldFilePath)
+        {
+            linked.File.FullName = File.FullName;
+            linked.File.FileName = File.FileName;
+        }
+        _entriesOnOldFilePath = [];
+    }
+
+    private System.Collections.Generic.List<TaskEntry> _entriesOnOldFilePath = [];
     private string _text;
     [Persistent("EntryDate")]
     private DateTime? _entryDate;

@@ -58,7 +58,7 @@ namespace Elledex.Module.Win.Controllers
                 // File path options are computed off the UI thread; the target subject comes from
                 // the entry's targeted task.
                 var fpo = await Task<FilePathOptions>.Factory.StartNew(() => firstentry.GetFilePathOptionsForSingleOrMultiValue(ObjectSpace.GetSubjectForTargetedEntry(firstentry)));
-                var selected = fpo.item;
+                var selected = fpo;
                 selected = selected.GetMoveOptionsFromCollections(Application, ObjectSpace, true, true);
                 // A cancelled or disposed options dialog skips this entry and goes on with the
                 // next one.
