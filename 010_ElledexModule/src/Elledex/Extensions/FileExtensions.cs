@@ -67,7 +67,9 @@ public static class FileExtensions
       string text = FileExtensions.ReplaceInvalidFileNameChars(Path.GetFileName(filePath));
       string text2 = FileExtensions.ReplaceInvalidDirectoryNameChars(Path.GetDirectoryName(filePath));
       filePath = text.IsEmpty() ? text2 : (text2.IsEmpty() ? text : Path.Combine(text2, text.Replace(":", "-")));
-      filePath = filePath.ReplaceAll(new string[10] { "/", "#", "//", ";", "\"", "|", "*", "<", ">", "?" }, "-");
+      // No "/" is replaced: after the split above it can only be the separator Path joined the
+      // parts with (on Mono with MONO_IOMAP); on Windows none is left.
+      filePath = filePath.ReplaceAll(new string[8] { "#", ";", "\"", "|", "*", "<", ">", "?" }, "-");
       filePath = filePath.Replace("  ", " ");
       // A leading double backslash marks a UNC path; it is rebuilt after collapsing so the share
       // prefix stays "\\".
