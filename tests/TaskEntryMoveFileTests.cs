@@ -14,28 +14,43 @@ using Task = Elledex.Module.BusinessObjects.Task;
 
 namespace Elledex.Tests;
 
-public class TaskEntryMoveFileTests : IDisposable
+/// <summary>One application with an in-memory store and a document root folder for the tests.</summary>
+public sealed class MoveFileFixture : IDisposable
 {
-    private readonly string root = Path.Combine(Path.GetTempPath(), "elledex-move-" + Guid.NewGuid().ToString("N"));
-    private readonly XafApplication app = new XafApplication();
-    private readonly IObjectSpace os;
+    public readonly string Root = Path.Combine(Path.GetTempPath(), "elledex-move-" + Guid.NewGuid().ToString("N"));
+    public readonly XafApplication App = new XafApplication();
 
-    public TaskEntryMoveFileTests()
+    public MoveFileFixture()
     {
-        Directory.CreateDirectory(root);
-        app.Setup("Elledex", new XPObjectSpaceProvider($"XpoProvider=InMemoryDataStore;Database={Guid.NewGuid():N}", null), new ModuleList(), null);
-        os = app.CreateObjectSpace(typeof(TaskEntry));
-        os.CreateObject<DocumentPathConfig>().RootPath = root;
+        Directory.CreateDirectory(Root);
+        App.Setup("Elledex", new XPObjectSpaceProvider($"XpoProvider=InMemoryDataStore;Database={Guid.NewGuid():N}", null), new ModuleList(), null);
+        using var os = App.CreateObjectSpace(typeof(DocumentPathConfig));
+        os.CreateObject<DocumentPathConfig>().RootPath = Root;
         os.CommitChanges();
-        FilePathOptions.LoadRootPathSettings(app);
     }
 
     public void Dispose()
     {
-        os.Dispose();
-        app.Dispose();
-        Directory.Delete(root, true);
+        App.Dispose();
+        Directory.Delete(Root, true);
     }
+}
+
+public class TaskEntryMoveFileTests : IClassFixture<MoveFileFixture>, IDisposable
+{
+    private readonly string root;
+    private readonly XafApplication app;
+    private readonly IObjectSpace os;
+
+    public TaskEntryMoveFileTests(MoveFileFixture fixture)
+    {
+        app = fixture.App;
+        root = fixture.Root;
+        os = app.CreateObjectSpace(typeof(TaskEntry));
+        FilePathOptions.LoadRootPathSettings(app);
+    }
+
+    public void Dispose() => os.Dispose();
 
     private TaskEntry CreateDocumentEntry(Task task, string path)
     {
@@ -83,25 +98,24 @@ public class TaskEntryMoveFileTests : IDisposable
     }
 
     [Fact]
-    public void RenameKeepsAnotherFileOnTheTargetAndRefusesAMissingFile()
+    public async System.Threading.Tasks.Task RenameKeepsAnotherFileOnTheTargetAndRefusesAMissingFile()
     {
         var task = os.CreateObject<Task>();
         var entry = CreateDocumentEntry(task, Path.Combine(root, "fehlt.pdf"));
         var fpo = entry.GetFilePathOptionsForSingleOrMultiValue("Angebot");
         ((IObjectSpaceLink)fpo).ObjectSpace = os;
-        fpo.FileName = "Angebot";
+        fpo.FileName = "Brief";
 
-        var missing = Assert.ThrowsAsync<UserFriendlyException>(() => StaticFilePathOptionsExtensions.RenameForFPOAsync(entry, fpo));
-        Assert.NotNull(missing.Result);
+        await Assert.ThrowsAsync<UserFriendlyException>(() => StaticFilePathOptionsExtensions.RenameForFPOAsync(entry, fpo));
         Assert.Equal(Path.Combine(root, "fehlt.pdf"), entry.FilePath);
 
         // The file exists now; a different file already lies on the target path and stays.
         File.WriteAllText(entry.FilePath, "neu");
-        var target = Path.Combine(root, "Angebot.pdf");
+        var target = Path.Combine(root, "Brief.pdf");
         File.WriteAllText(target, "alt");
-        StaticFilePathOptionsExtensions.RenameForFPOAsync(entry, fpo).Wait();
+        await StaticFilePathOptionsExtensions.RenameForFPOAsync(entry, fpo);
         Assert.Equal("alt", File.ReadAllText(target));
-        Assert.Equal(Path.Combine(root, "Angebot(1).pdf"), entry.FilePath);
+        Assert.Equal(Path.Combine(root, "Brief(1).pdf"), entry.FilePath);
         Assert.Equal("neu", File.ReadAllText(entry.FilePath));
     }
 }
