@@ -312,7 +312,7 @@ public class TaskEntry : CUBaseObject
         var oldFilePath = FilePath;
         _entriesOnOldFilePath = oldFilePath.IsEmptyOrWhiteSpace()
             ? []
-            : entries.Where(x => x.File != null && x.File.FullName == oldFilePath).ToList().Where(x => x != this).ToList();
+            : entries.Where(x => x != this && x.File != null && x.File.FullName == oldFilePath).ToList();
     }
 
     /// <summary>
