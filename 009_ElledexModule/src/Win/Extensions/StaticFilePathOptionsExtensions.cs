@@ -15,12 +15,15 @@ public static class StaticFilePathOptionsExtensions
 {
     /// <summary>
     /// The subject of <paramref name="entry"/> as loaded in <paramref name="os"/>; an entry without
-    /// a subject gives its file name without the extension.
+    /// a subject gives the subject of the task it targets (its linked task, else its own task), and
+    /// without that its file name without the extension.
     /// </summary>
     public static string GetSubjectForTargetedEntry(this IObjectSpace os, TaskEntry entry)
     {
         var target = os.GetObject(entry);
-        return target.Subject.IfEmptyOrWhiteSpace(Path.GetFileNameWithoutExtension(target.FilePath ?? ""));
+        return target.Subject
+            .IfEmptyOrWhiteSpace((target.TaskLink ?? target.Task)?.Subject)
+            .IfEmptyOrWhiteSpace(Path.GetFileNameWithoutExtension(target.FilePath ?? ""));
     }
 
     /// <summary>
