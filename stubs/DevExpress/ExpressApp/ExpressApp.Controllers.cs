@@ -337,7 +337,7 @@ namespace DevExpress.ExpressApp
     public partial class ViewController<TView> : ViewController where TView : View
     {
         public ViewController() { TypeOfView = typeof(TView); }
-        public new TView View => (TView)base.View;
+        public new TView View => base.View as TView;
         protected override bool FitsView(View view) => view is TView && base.FitsView(view);
     }
 
@@ -594,6 +594,8 @@ namespace DevExpress.ExpressApp
             Closing?.Invoke(this, e);
             if (e.Cancel) return false;
             if (View != null && !View.CanClose()) return false;
+            // The view's model settings are saved when its window closes (ModelSaving can cancel that).
+            SaveModel();
             IsClosed = true;
             // The Win host closes the window's form on Closed.
             Closed?.Invoke(this, EventArgs.Empty);

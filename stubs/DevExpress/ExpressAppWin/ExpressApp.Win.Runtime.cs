@@ -116,7 +116,12 @@ namespace DevExpress.ExpressApp.Win
         protected override ShowViewStrategyBase CreateShowViewStrategy() => CreateDefaultShowViewStrategy();
 
         public override Window CreateWindow(TemplateContext context, ICollection<Controller> controllers, bool createAllControllers, bool isMain)
-            => new WinWindow(this, context, CreateControllers(typeof(Controller), createAllControllers, controllers), isMain, true);
+        {
+            var window = new WinWindow(this, context, CreateControllers(typeof(Controller), createAllControllers, controllers), isMain, true);
+            // The main window is the application's main window from its creation on.
+            if (isMain) MainWindow = window;
+            return window;
+        }
 
         /// <summary>Shows an exception: CustomHandleException first, else a message box with its message.</summary>
         public void HandleException(Exception exception)

@@ -156,6 +156,7 @@ namespace DevExpress.ExpressApp.Win
                 Form.FormClosed -= Form_FormClosed;
             }
             Form = form;
+            SetTemplate(form as DevExpress.ExpressApp.Templates.IFrameTemplate);
             if (form != null)
             {
                 form.FormClosing += Form_FormClosing;

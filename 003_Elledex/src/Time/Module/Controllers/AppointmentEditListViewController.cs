@@ -73,7 +73,7 @@ public class AppointmentEditListViewController : BusinessObjectListViewControlle
 	{
 		try
 		{
-			IObjectSpace objectSpace = this.View != null ? this.Application.CreateObjectSpace(typeof(Appointment)) : this.View.ObjectSpace;
+			IObjectSpace objectSpace = this.View != null ? this.View.ObjectSpace : this.Application.CreateObjectSpace(typeof(Appointment));
 			// The selection is copied into a list first, so the loop does not walk the live
 			// selection while objects are changed.
 			System.Collections.ArrayList markedAppointments = new System.Collections.ArrayList((System.Collections.ICollection)e.SelectedObjects);
