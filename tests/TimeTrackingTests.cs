@@ -39,7 +39,7 @@ public sealed class TimeTrackingApp : IDisposable
         App = Elledex.Win.ApplicationBuilder.BuildApplication(cs);
         App.Modules.Add<TimeWinModule>();
         App.Setup();
-        // ElledexWindowsFormsModule.Setup sets the product's strategy; the tests use it with unshown windows.
+        // ElledexWindowsFormsModule.Setup sets the product's strategy; the tests use it without modal dialogs.
         App.ShowViewStrategy = Strategy = new TimeTrackingStrategy(App);
         App.CreateDatabaseUpdater().Update();
         ((AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters).UserName = "Admin";
@@ -55,8 +55,8 @@ public sealed class TimeTrackingApp : IDisposable
     }
 }
 
-/// <summary>The host's strategy; its windows get their forms as the host makes them but are not shown (a modal
-/// dialog would wait for a user).</summary>
+/// <summary>The product's strategy; its windows get their forms as the host makes them; modal ones are not shown (a
+/// modal dialog would wait for a user).</summary>
 public sealed class TimeTrackingStrategy : Elledex.Module.Win.MdiShowViewStrategyElledex
 {
     public TimeTrackingStrategy(XafApplication application) : base(application) { }
@@ -64,7 +64,9 @@ public sealed class TimeTrackingStrategy : Elledex.Module.Win.MdiShowViewStrateg
     public List<Window> Shown { get; } = new List<Window>();
     protected override void ShowViewInWindow(Window window, bool isModal)
     {
-        Forms.Add(new XafWindowForm((WinWindow)window, false));
+        var form = new XafWindowForm((WinWindow)window, false);
+        Forms.Add(form);
+        if (!isModal) form.Show();
         Shown.Add(window);
     }
 }
@@ -100,9 +102,14 @@ public class TimeTrackingTests : IClassFixture<TimeTrackingApp>
         a.BillingStatus = status;
         return a;
     }
+    // Waits with the message loop running, as in the program (the timer's ticks are posted to the UI thread).
     static bool WaitFor(Func<bool> condition)
     {
-        for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
+        for (int i = 0; i < 100 && !condition(); i++)
+        {
+            System.Windows.Forms.Application.DoEvents();
+            Thread.Sleep(100);
+        }
         return condition();
     }
 

@@ -370,7 +370,8 @@ namespace DevExpress.ExpressApp
 
         public override void SetFrame(Frame frame)
         {
-            if (frame != Frame) OnWindowChanging(frame as Window);
+            // Raised when the controller is given a window (not for nested frames or when it is taken from its window).
+            if (frame != Frame && frame is Window window) OnWindowChanging(window);
             base.SetFrame(frame);
         }
         protected virtual void OnWindowChanging(Window window) { }

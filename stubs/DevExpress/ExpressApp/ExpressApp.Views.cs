@@ -219,6 +219,10 @@ namespace DevExpress.ExpressApp
             Id = model?.Id;
             CollectionSource = collectionSource;
             if (ObjectTypeInfo == null) ObjectTypeInfo = collectionSource?.ObjectTypeInfo;
+            // The collection shows the members of the model's visible columns (none without a model).
+            if (collectionSource != null && collectionSource.DisplayableProperties == null)
+                collectionSource.DisplayableProperties = model?.Columns == null ? string.Empty
+                    : string.Join(";", model.Columns.Where(c => !(c.Index < 0)).Select(c => c.PropertyName));
         }
         public ListView(CollectionSourceBase collectionSource, ListEditor editor, bool isRoot, XafApplication application)
             : this(null, collectionSource, application, isRoot)
