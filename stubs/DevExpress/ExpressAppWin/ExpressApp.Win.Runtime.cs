@@ -97,7 +97,8 @@ namespace DevExpress.ExpressApp.Win
                 if (parameters != null)
                 {
                     var type = parameters.GetType();
-                    var view = CreateDetailView(null, FindDetailViewId(type) ?? GetDefaultDetailViewId(type), true, parameters);
+                    // The logon parameters are shown in an object space of their own (the non-persistent provider's).
+                    var view = CreateDetailView(CreateObjectSpace(type), FindDetailViewId(type) ?? GetDefaultDetailViewId(type), true, parameters);
                     window.SetView(view);
                 }
                 form.ShowDialog();
