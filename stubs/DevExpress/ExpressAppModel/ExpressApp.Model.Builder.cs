@@ -390,32 +390,60 @@ namespace DevExpress.ExpressApp.Model.Core
         {
             private readonly List<KeyValuePair<PropertyEditorAttribute, Type>> registrations = new List<KeyValuePair<PropertyEditorAttribute, Type>>();
 
+            /// <summary>The [PropertyEditor] registrations found in each assembly, scanned once per process:
+            /// reading every type of a big assembly again for each application is slow under Mono.</summary>
+            private static readonly System.Collections.Concurrent.ConcurrentDictionary<Assembly, KeyValuePair<PropertyEditorAttribute, Type>[]> ScannedAssemblies =
+                new System.Collections.Concurrent.ConcurrentDictionary<Assembly, KeyValuePair<PropertyEditorAttribute, Type>[]>();
+
             public PropertyEditorRegistry()
             {
                 foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     if (assembly.IsDynamic)
                         continue;
-                    Type[] types;
-                    try
-                    {
-                        types = assembly.GetTypes();
-                    }
-                    catch (ReflectionTypeLoadException e)
-                    {
-                        types = e.Types.Where(t => t != null).ToArray();
-                    }
-                    catch (Exception)
-                    {
+                    registrations.AddRange(ScannedAssemblies.GetOrAdd(assembly, Scan));
+                }
+            }
+
+            private static KeyValuePair<PropertyEditorAttribute, Type>[] Scan(Assembly assembly)
+            {
+                var result = new List<KeyValuePair<PropertyEditorAttribute, Type>>();
+                // Only an assembly that is (or references) the one declaring PropertyEditor can hold property editors.
+                var editorAssembly = typeof(PropertyEditor).Assembly;
+                if (assembly != editorAssembly && !ReferencesAssembly(assembly, editorAssembly.GetName().Name))
+                    return result.ToArray();
+                Type[] types;
+                try
+                {
+                    types = assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    types = e.Types.Where(t => t != null).ToArray();
+                }
+                catch (Exception)
+                {
+                    return result.ToArray();
+                }
+                foreach (var type in types)
+                {
+                    if (!type.IsClass || type.IsAbstract || !typeof(PropertyEditor).IsAssignableFrom(type))
                         continue;
-                    }
-                    foreach (var type in types)
-                    {
-                        if (!type.IsClass || type.IsAbstract || !typeof(PropertyEditor).IsAssignableFrom(type))
-                            continue;
-                        foreach (var attribute in type.GetCustomAttributes(typeof(PropertyEditorAttribute), false).OfType<PropertyEditorAttribute>())
-                            registrations.Add(new KeyValuePair<PropertyEditorAttribute, Type>(attribute, type));
-                    }
+                    foreach (var attribute in type.GetCustomAttributes(typeof(PropertyEditorAttribute), false).OfType<PropertyEditorAttribute>())
+                        result.Add(new KeyValuePair<PropertyEditorAttribute, Type>(attribute, type));
+                }
+                return result.ToArray();
+            }
+
+            private static bool ReferencesAssembly(Assembly assembly, string name)
+            {
+                try
+                {
+                    return assembly.GetReferencedAssemblies().Any(r => string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
+                }
+                catch (Exception)
+                {
+                    return true;
                 }
             }
 
