@@ -271,8 +271,19 @@ namespace DevExpress.ExpressApp.DC
             }
         }
 
+        private Attribute[] inheritedAttributes;
+        private Attribute[] ownAttributes;
+
+        /// <summary>The type's declared (and, with <paramref name="inherit"/>, inherited) attributes, read by reflection once.</summary>
+        private Attribute[] TypeAttributes(bool inherit)
+        {
+            if (inherit)
+                return inheritedAttributes ?? (inheritedAttributes = Type.GetCustomAttributes(true).OfType<Attribute>().ToArray());
+            return ownAttributes ?? (ownAttributes = Type.GetCustomAttributes(false).OfType<Attribute>().ToArray());
+        }
+
         public IEnumerable<Attribute> Attributes =>
-            Type.GetCustomAttributes(true).OfType<Attribute>().Concat(addedAttributes).ToList();
+            TypeAttributes(true).Concat(addedAttributes).ToList();
 
         public IMemberInfo FindMember(string name)
         {
@@ -296,7 +307,7 @@ namespace DevExpress.ExpressApp.DC
         public IEnumerable<T> FindAttributes<T>(bool recursive)
             where T : Attribute
         {
-            var own = Type.GetCustomAttributes(recursive).OfType<T>().Concat(addedAttributes.OfType<T>()).ToList();
+            var own = TypeAttributes(recursive).OfType<T>().Concat(addedAttributes.OfType<T>()).ToList();
             if (recursive && Base is TypeInfo baseInfo)
                 own.AddRange(baseInfo.addedAttributes.OfType<T>());
             return own;
@@ -330,7 +341,7 @@ namespace DevExpress.ExpressApp.DC
         internal TypesInfo TypesInfo => owner;
 
         internal bool HasAttributeNamed(string attributeTypeName, bool inherit) =>
-            Type.GetCustomAttributes(inherit).Any(a => a.GetType().Name == attributeTypeName)
+            TypeAttributes(inherit).Any(a => a.GetType().Name == attributeTypeName)
             || addedAttributes.Any(a => a.GetType().Name == attributeTypeName);
 
         private void EnsureMembers()
@@ -474,13 +485,16 @@ namespace DevExpress.ExpressApp.DC
             }
         }
 
+        private Attribute[] declaredAttributes;
+
         public IEnumerable<Attribute> Attributes
         {
             get
             {
-                IEnumerable<Attribute> declared = Property != null
-                    ? Property.GetCustomAttributes(true).OfType<Attribute>()
-                    : Enumerable.Empty<Attribute>();
+                // The declared attributes are read by reflection once per member (reading them is slow under Mono).
+                if (declaredAttributes == null)
+                    declaredAttributes = Property != null ? Property.GetCustomAttributes(true).OfType<Attribute>().ToArray() : new Attribute[0];
+                IEnumerable<Attribute> declared = declaredAttributes;
                 return declared.Where(a => !removedAttributes.Contains(a)).Concat(addedAttributes).ToList();
             }
         }
