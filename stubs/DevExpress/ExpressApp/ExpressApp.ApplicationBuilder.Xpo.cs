@@ -20,16 +20,17 @@ namespace DevExpress.ExpressApp.ApplicationBuilder
         /// <summary>Adds an XPO object space provider whose object spaces the security system guards.
         /// TODO(issue 3): object spaces do not filter objects by permission; the UI hides what the roles deny.</summary>
         public static IObjectSpaceProviderBuilder<TContext> AddSecuredXpo<TContext>(this IObjectSpaceProviderBuilder<TContext> builder, Action<XafApplication, XPObjectSpaceProviderOptions> configureOptions)
-            => builder.Add((application, serviceProvider) => CreateProvider(application, configureOptions));
+            => builder.Add((application, serviceProvider) => CreateProvider(application, configureOptions, true));
 
         /// <summary>Adds an XPO object space provider.</summary>
         public static IObjectSpaceProviderBuilder<TContext> AddXpo<TContext>(this IObjectSpaceProviderBuilder<TContext> builder, Action<XafApplication, XPObjectSpaceProviderOptions> configureOptions)
             => builder.Add((application, serviceProvider) => CreateProvider(application, configureOptions));
 
-        private static IObjectSpaceProvider CreateProvider(XafApplication application, Action<XafApplication, XPObjectSpaceProviderOptions> configureOptions)
+        private static IObjectSpaceProvider CreateProvider(XafApplication application, Action<XafApplication, XPObjectSpaceProviderOptions> configureOptions, bool secured = false)
         {
             var options = new XPObjectSpaceProviderOptions { ConnectionString = application?.ConnectionString };
             configureOptions?.Invoke(application, options);
+            if (secured) return new DevExpress.ExpressApp.Security.SecuredObjectSpaceProvider(options.ConnectionString, null, options.ThreadSafe);
             return new XPObjectSpaceProvider(options.ConnectionString, null, options.ThreadSafe);
         }
     }

@@ -337,7 +337,8 @@ namespace DevExpress.ExpressApp
     public partial class ViewController<TView> : ViewController where TView : View
     {
         public ViewController() { TypeOfView = typeof(TView); }
-        public new TView View => (TView)base.View;
+        /// <summary>The view when it is a TView (null in a frame showing another kind of view).</summary>
+        public new TView View => base.View as TView;
         protected override bool FitsView(View view) => view is TView && base.FitsView(view);
     }
 

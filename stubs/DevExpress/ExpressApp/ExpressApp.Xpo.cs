@@ -201,13 +201,13 @@ namespace DevExpress.ExpressApp.Xpo
         public XPInstantFeedbackSourceMappingMode InstantFeedbackMappingMode { get; set; }
         public IDataLayer DataLayer => dataLayer ?? (dataLayer = XpoDefault.GetDataLayer(ConnectionString, AutoCreateOption.DatabaseAndSchema));
 
-        public IObjectSpace CreateObjectSpace()
+        public virtual IObjectSpace CreateObjectSpace() => CreateNonsecuredObjectSpace();
+        public IObjectSpace CreateNonsecuredObjectSpace()
         {
             var os = new XPObjectSpace(TypesInfo, () => new UnitOfWork(DataLayer)) { InstantFeedbackMappingMode = InstantFeedbackMappingMode };
             return os;
         }
-        public IObjectSpace CreateNonsecuredObjectSpace() => CreateObjectSpace();
-        public IObjectSpace CreateUpdatingObjectSpace(bool allowUpdateSchema) => CreateObjectSpace();
+        public IObjectSpace CreateUpdatingObjectSpace(bool allowUpdateSchema) => CreateNonsecuredObjectSpace();
         public void UpdateSchema()
         {
             using (var uow = new UnitOfWork(DataLayer)) uow.UpdateSchema();

@@ -635,11 +635,11 @@ namespace DevExpress.XtraEditors
 
         public static DialogResult Show(string text, string caption) => MessageBox.Show(text, caption);
 
-        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons) => MessageBox.Show(text, caption, buttons);
+        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons) => Answer?.Invoke(text, caption) ?? MessageBox.Show(text, caption, buttons);
 
-        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => MessageBox.Show(text, caption, buttons, icon);
+        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => Answer?.Invoke(text, caption) ?? MessageBox.Show(text, caption, buttons, icon);
 
-        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton) => MessageBox.Show(text, caption, buttons, icon, defaultButton);
+        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton) => Answer?.Invoke(text, caption) ?? MessageBox.Show(text, caption, buttons, icon, defaultButton);
 
         public static DialogResult Show(IWin32Window owner, string text) => MessageBox.Show(owner, text);
 
