@@ -400,7 +400,7 @@ namespace DevExpress.ExpressApp.DC
 
         public bool IsPublic => Property == null || (Property.GetGetMethod() != null);
 
-        public bool IsReadOnly => Property != null ? !Property.CanWrite || Property.GetSetMethod() == null : false;
+        public bool IsReadOnly => Property != null ? !Property.CanWrite || Property.GetSetMethod() == null : Expression != null;
 
         public bool IsVisible
         {
@@ -513,6 +513,9 @@ namespace DevExpress.ExpressApp.DC
                 return null;
             if (Property != null)
                 return Property.GetValue(obj, null);
+            // On a persistent object a created member is the object's own member value; a calculated one is its expression's value.
+            if (obj is DevExpress.Xpo.XPBaseObject xpObject)
+                return Expression != null ? xpObject.Evaluate(Expression) : xpObject.GetMemberValue(Name);
             var values = createdValues.GetOrCreateValue(obj);
             lock (values)
                 return values.TryGetValue(Name, out var v) ? v : null;
@@ -525,6 +528,12 @@ namespace DevExpress.ExpressApp.DC
             if (Property != null)
             {
                 Property.SetValue(obj, value, null);
+                return;
+            }
+            if (obj is DevExpress.Xpo.XPBaseObject xpObject)
+            {
+                if (Expression == null)
+                    xpObject.SetMemberValue(Name, value);
                 return;
             }
             var values = createdValues.GetOrCreateValue(obj);
