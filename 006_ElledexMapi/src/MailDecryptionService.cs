@@ -58,7 +58,15 @@ namespace Elledex.Mapi
                 throw new CryptographicException("Die E-Mail ist nicht S/MIME-verschlüsselt.");
 
             using var context = _contextFactory();
-            message.Body = pkcs7.Decrypt(context, cancellationToken);
+            try
+            {
+                message.Body = pkcs7.Decrypt(context, cancellationToken);
+            }
+            catch (Org.BouncyCastle.Cms.CmsException ex)
+            {
+                // MimeKit's BouncyCastle contexts report a missing key as CmsException.
+                throw new CryptographicException(ex.Message, ex);
+            }
             return message;
         }
 
