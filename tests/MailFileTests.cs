@@ -15,11 +15,24 @@ using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Xunit;
+using Task = System.Threading.Tasks.Task;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Security;
+using DevExpress.ExpressApp.Win;
+using Elledex.Module;
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.Config;
+using Elledex.Module.Win.Services;
+using Microsoft.Extensions.DependencyInjection;
+using TaskObject = Elledex.Module.BusinessObjects.Task;
 
 namespace Elledex.Tests;
 
-public class MailFileTests
+public class MailFileTests : IClassFixture<MailAppFixture>
 {
+    readonly MailAppFixture f;
+    public MailFileTests(MailAppFixture fixture) => f = fixture;
+
     static readonly DateTime Sent = new(2026, 3, 4, 10, 20, 30);
 
     static string NewFolder()
@@ -33,7 +46,7 @@ public class MailFileTests
     internal static string MakeMsg(string folder, string name, string subject)
     {
         var attachment = Path.Combine(folder, "Anlage.txt");
-        File.WriteAllText(attachment, "Anlagetext");
+        System.IO.File.WriteAllText(attachment, "Anlagetext");
         using var email = new MsgKit.Email(new MsgKit.Sender("anna@example.org", "Anna Absender"), subject);
         email.Recipients.AddTo("bert@example.org", "Bert");
         email.Recipients.AddCc("carl@example.org", "Carl");
@@ -70,7 +83,7 @@ public class MailFileTests
         Assert.Contains("Hallo Bert", mail.Body);
         Assert.False(mail.IsEncrypted);
         var attachment = Assert.Single(mail.Attachments);
-        Assert.Equal("Anlagetext", File.ReadAllText(attachment));
+        Assert.Equal("Anlagetext", System.IO.File.ReadAllText(attachment));
         mail.DiscardOwnedTempFiles();
     }
 
@@ -88,8 +101,8 @@ public class MailFileTests
         AssertMail(MailFileReader.Read(eml, options), "Angebot EML");
 
         var preview = await MsgHelper.ExtractMsgFileToFolderAsync(msg);
-        Assert.Contains("Hallo Bert", File.ReadAllText(preview));
-        Assert.Equal("Anlagetext", File.ReadAllText(Path.Combine(Path.GetDirectoryName(preview), "Anlage.txt")));
+        Assert.Contains("Hallo Bert", System.IO.File.ReadAllText(preview));
+        Assert.Equal("Anlagetext", System.IO.File.ReadAllText(Path.Combine(Path.GetDirectoryName(preview), "Anlage.txt")));
     }
 
     [Fact]
@@ -147,5 +160,182 @@ public class MailFileTests
         using var stream = new MemoryStream();
         store.Save(stream, "pw".ToCharArray(), random);
         return stream.ToArray();
+    }
+
+
+    string NewInbox()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "mailin-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    FilePathOptionsSnapshot Snapshot(Guid taskOid)
+    {
+        using var os = f.App.CreateObjectSpace(typeof(TaskObject));
+        return new FilePathOptions { Task = os.GetObjectByKey<TaskObject>(taskOid) }.ToSnapshot();
+    }
+
+    MailItem ReadOwned(string path)
+    {
+        var mail = MailFileReader.Read(path, new MailReadOptions(extractAttachments: true, fillBody: true));
+        mail.OwnsSourceFile = true;
+        return mail;
+    }
+
+    Task<MailFilingResult> FileMail(Guid taskOid, MailItem mail, IMailFileSystem fileSystem = null)
+    {
+        IMailFilingService service = fileSystem is null
+            ? f.App.ServiceProvider.GetRequiredService<IMailFilingService>()
+            : new MailFilingService(() => f.App.CreateObjectSpace(typeof(TaskObject)), fileSystem);
+        return service.FileAsync(new MailFilingRequest(taskOid, mail, Snapshot(taskOid)));
+    }
+
+    /// <summary>The task's entries in the store (the in-memory stand-in shares object instances between
+    /// object spaces, so Task.Entries also shows uncommitted entries).</summary>
+    int EntryCount(Guid taskOid)
+    {
+        using var os = f.App.CreateObjectSpace(typeof(TaskObject));
+        return os.GetObjects<TaskEntry>().Count(x => x.Task?.Oid == taskOid);
+    }
+
+    [Fact]
+    public async Task FilesMailIntoTaskUnderItsPath()
+    {
+        var taskOid = f.NewTask("Ablage");
+        var msg = MakeMsg(NewInbox(), "Mail.msg", "Rechnung 1");
+        var mail = ReadOwned(msg);
+
+        var result = await FileMail(taskOid, mail);
+
+        Assert.True(result.Filed, result.Error?.ToString());
+        Assert.Equal(2, result.EntryOids.Count);
+        Assert.Equal(2, EntryCount(taskOid));
+        Assert.False(System.IO.File.Exists(msg));
+        Assert.StartsWith(f.Root + "/", mail.DestinationFilePath);
+        Assert.True(System.IO.File.Exists(mail.DestinationFilePath));
+        Assert.Equal("Anlagetext", System.IO.File.ReadAllText(Path.Combine(Path.GetDirectoryName(mail.DestinationFilePath), "Anlage.txt")));
+    }
+
+    /// <summary>The local disk, except that the second move fails (the attachment's).</summary>
+    sealed class FailingSecondMove : IMailFileSystem
+    {
+        int moves;
+        public bool FileExists(string path) => System.IO.File.Exists(path);
+        public bool DirectoryExists(string path) => Directory.Exists(path);
+        public void CreateDirectory(string path) => Directory.CreateDirectory(path);
+        public void MoveFile(string source, string destination)
+        {
+            if (++moves == 2) throw new IOException("Datei gesperrt");
+            System.IO.File.Move(source, destination);
+        }
+        public void CopyFile(string source, string destination) => System.IO.File.Copy(source, destination);
+        public void DeleteFile(string path) => System.IO.File.Delete(path);
+    }
+
+    [Fact]
+    public async Task FailedFilingPutsTheMailBackAndLeavesNoEntry()
+    {
+        var taskOid = f.NewTask("Rollback");
+        var msg = MakeMsg(NewInbox(), "Mail.msg", "Rechnung 2");
+        var mail = ReadOwned(msg);
+
+        var result = await FileMail(taskOid, mail, new FailingSecondMove());
+
+        Assert.False(result.Filed);
+        Assert.IsType<IOException>(result.Error);
+        Assert.Single(result.Rollback.Restored);
+        Assert.Empty(result.Rollback.NotRestored);
+        Assert.True(System.IO.File.Exists(msg));
+        Assert.False(System.IO.File.Exists(mail.DestinationFilePath));
+        Assert.Equal(0, EntryCount(taskOid));
+    }
+
+    [Fact]
+    public async Task MailFiledBeforeIsFoundNotFiledAgainAndCanBeLinked()
+    {
+        var first = f.NewTask("Erster Vorgang");
+        var second = f.NewTask("Zweiter Vorgang");
+        var inbox = NewInbox();
+        var eml = Path.Combine(inbox, "Mail.eml");
+        MakeMime("Rechnung 3", "filed-3@example.org").WriteTo(eml);
+        var filed = await FileMail(first, ReadOwned(eml));
+        Assert.True(filed.Filed, filed.Error?.ToString());
+
+        // The same mail again (same Message-ID), dropped on the same task: the entries there are returned.
+        var again = Path.Combine(inbox, "Again.eml");
+        MakeMime("Rechnung 3", "filed-3@example.org").WriteTo(again);
+        var mail = ReadOwned(again);
+        var repeat = await FileMail(first, mail);
+        Assert.True(repeat.AlreadyFiled);
+        Assert.Equal(filed.EntryOids[0], Assert.Single(repeat.EntryOids));
+        Assert.True(System.IO.File.Exists(again));
+        Assert.Equal(2, EntryCount(first));
+
+        // Dropped on another task: found as filed elsewhere, the choice "Hier verlinken" links the oldest entry.
+        var found = await f.App.ServiceProvider.GetRequiredService<IFiledMailFinder>().FindAsync(new[] { mail });
+        var filedIn = found[mail];
+        Assert.Equal(first, Assert.Single(filedIn).TaskOid);
+        Assert.Equal(FiledMailDecision.InOtherTasks, FiledMailRules.Decide(filedIn, second));
+        Assert.Equal(FiledMailLinkChoice.Link, FiledMailRules.ParseLinkChoice(FiledMailRules.LinkOptions[0]));
+        var entry = FiledMailRules.PickEntryToLink(filedIn);
+        var link = await f.App.ServiceProvider.GetRequiredService<IMailLinkService>().LinkAsync(second, new[] { entry.EntryOid });
+        Assert.Null(link.Error);
+        Assert.Contains(entry.EntryOid, link.Linked.Keys);
+        Assert.Equal(1, EntryCount(second));
+    }
+
+    [Fact]
+    public async Task UnreadableMailFileIsNotFiled()
+    {
+        var taskOid = f.NewTask("Kaputt");
+        var broken = Path.Combine(NewInbox(), "Kaputt.msg");
+        System.IO.File.WriteAllText(broken, "keine Mail");
+
+        Assert.Equal(MailFileFormat.Unknown, MailFormatDetector.DetectFile(broken));
+        var mail = ReadOwned(broken);
+        Assert.Null(mail.SourceFilePath);
+
+        var result = await FileMail(taskOid, mail);
+        Assert.False(result.Filed);
+        Assert.True(System.IO.File.Exists(broken));
+        Assert.Equal(0, EntryCount(taskOid));
+    }
+}
+
+/// <summary>The program's application on an in-memory store, updated and logged on as Admin, with a document root.</summary>
+public sealed class MailAppFixture
+{
+    public WinApplication App { get; }
+    public string Root { get; }
+
+    public MailAppFixture()
+    {
+        const string cs = "XpoProvider=InMemoryDataStore;Database=MailFilingTests";
+        ElledexModule.CS = Elledex.StringConverter.ToSecureString(cs, true);
+        App = Elledex.Win.ApplicationBuilder.BuildApplication(cs);
+        App.Setup();
+        App.CreateDatabaseUpdater().Update();
+        // The logon form's answer: Admin with the empty password the updater gives him.
+        var parameters = (AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters;
+        parameters.UserName = "Admin";
+        App.Logon();
+        Root = Path.Combine(Path.GetTempPath(), "mailfiling-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Root);
+        using (var os = App.CreateObjectSpace(typeof(DocumentPathConfig)))
+        {
+            os.CreateObject<DocumentPathConfig>().RootPath = Root;
+            os.CommitChanges();
+        }
+        FilePathOptions.LoadRootPathSettings(App);
+    }
+
+    public Guid NewTask(string subject)
+    {
+        using var os = App.CreateObjectSpace(typeof(TaskObject));
+        var task = os.CreateObject<TaskObject>();
+        task.Subject = subject;
+        os.CommitChanges();
+        return task.Oid;
     }
 }

@@ -280,8 +280,7 @@ namespace DevExpress.ExpressApp
             if (keyType == null) return objectKeyString;
             return Convert.ChangeType(objectKeyString, keyType, System.Globalization.CultureInfo.InvariantCulture);
         }
-        // TODO(issue 3): evaluate criteria against the object (needs the criteria evaluator).
-        public virtual bool? IsObjectFitForCriteria(object obj, CriteriaOperator criteria) => ReferenceEquals(criteria, null) ? true : (bool?)null;
+        public virtual bool? IsObjectFitForCriteria(object obj, CriteriaOperator criteria) => CriteriaOperator.Fit(criteria, obj);
 
         public virtual bool IsNewObject(object obj) => newObjects.Contains(obj);
         public virtual bool IsDeletedObject(object obj) => deletedObjects.Contains(obj);
