@@ -217,6 +217,35 @@ public class MailFileTests : IClassFixture<MailAppFixture>
         Assert.Equal("Anlagetext", System.IO.File.ReadAllText(Path.Combine(Path.GetDirectoryName(mail.DestinationFilePath), "Anlage.txt")));
     }
 
+    [Fact]
+    public async Task DroppedMailFileIsFiledIntoTheTask()
+    {
+        var taskOid = f.NewTask("Drop");
+        var eml = Path.Combine(NewInbox(), "Drop.eml");
+        MakeMime("Rechnung 4", "drop-4@example.org").WriteTo(eml);
+        // The data object as Windows Forms builds it for files dragged from the Explorer.
+        var data = new System.Windows.Forms.DataObject(System.Windows.Forms.DataFormats.FileDrop, new[] { eml });
+        var e = new System.Windows.Forms.DragEventArgs(data, 0, 0, 0,
+            System.Windows.Forms.DragDropEffects.Copy | System.Windows.Forms.DragDropEffects.Move, System.Windows.Forms.DragDropEffects.Copy);
+        var frame = new Frame(f.App, TemplateContext.View);
+        using var os = f.App.CreateObjectSpace(typeof(TaskObject));
+        var doDragDrop = typeof(TaskObject).Assembly.GetType("Elledex.Extensions.DragDropExtensions").GetMethod("DoDragDrop");
+
+        // Without a message loop here the drop's continuations run on the thread pool.
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+        try
+        {
+            await Task.Run(() => (Task<int>)doDragDrop.Invoke(null, new object[] { e, frame, null, null, os.GetObjectByKey<TaskObject>(taskOid) }));
+        }
+        finally
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
+        }
+
+        Assert.Equal(1, EntryCount(taskOid));
+        Assert.True(System.IO.File.Exists(eml));
+    }
+
     /// <summary>The local disk, except that the second move fails (the attachment's).</summary>
     sealed class FailingSecondMove : IMailFileSystem
     {

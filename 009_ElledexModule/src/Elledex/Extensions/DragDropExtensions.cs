@@ -103,7 +103,8 @@ static class DragDropExtensions
     if (waitForm is not null)
       waitForm.Dispose();
 
-    if (os.IsModified)
+    // Mails are filed in object spaces of their own, so a drop of mails alone leaves os unmodified.
+    if (os.IsModified || mails?.Count > 0)
     {
       var newTaskEntryOids = new List<Guid>();
 
