@@ -67,8 +67,9 @@ public static class FileExtensions
       string text = FileExtensions.ReplaceInvalidFileNameChars(Path.GetFileName(filePath));
       string text2 = FileExtensions.ReplaceInvalidDirectoryNameChars(Path.GetDirectoryName(filePath));
       filePath = text.IsEmpty() ? text2 : (text2.IsEmpty() ? text : Path.Combine(text2, text.Replace(":", "-")));
-      // The directory separator itself stays (on Windows "/" never reaches here; on Unix it is the separator).
-      filePath = filePath.ReplaceAll(new string[10] { "/", "#", "//", ";", "\"", "|", "*", "<", ">", "?" }.Where(x => !x.Contains(Path.DirectorySeparatorChar)).ToArray(), "-");
+      // No "/" is replaced: after the split above it can only be the separator Path joined the
+      // parts with (on Mono with MONO_IOMAP); on Windows none is left.
+      filePath = filePath.ReplaceAll(new string[8] { "#", ";", "\"", "|", "*", "<", ">", "?" }, "-");
       filePath = filePath.Replace("  ", " ");
       // A leading double backslash marks a UNC path; it is rebuilt after collapsing so the share
       // prefix stays "\\".
