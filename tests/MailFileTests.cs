@@ -35,9 +35,9 @@ public class MailFileTests : IClassFixture<MailAppFixture>
 
     static readonly DateTime Sent = new(2026, 3, 4, 10, 20, 30);
 
-    static string NewFolder()
+    string NewFolder()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "mailtests-" + Guid.NewGuid().ToString("N"));
+        var dir = Path.Combine(f.Root, "in-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
     }
@@ -163,13 +163,6 @@ public class MailFileTests : IClassFixture<MailAppFixture>
     }
 
 
-    string NewInbox()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "mailin-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     FilePathOptionsSnapshot Snapshot(Guid taskOid)
     {
         using var os = f.App.CreateObjectSpace(typeof(TaskObject));
@@ -203,7 +196,7 @@ public class MailFileTests : IClassFixture<MailAppFixture>
     public async Task FilesMailIntoTaskUnderItsPath()
     {
         var taskOid = f.NewTask("Ablage");
-        var msg = MakeMsg(NewInbox(), "Mail.msg", "Rechnung 1");
+        var msg = MakeMsg(NewFolder(), "Mail.msg", "Rechnung 1");
         var mail = ReadOwned(msg);
 
         var result = await FileMail(taskOid, mail);
@@ -221,7 +214,7 @@ public class MailFileTests : IClassFixture<MailAppFixture>
     public async Task DroppedMailFileIsFiledIntoTheTask()
     {
         var taskOid = f.NewTask("Drop");
-        var eml = Path.Combine(NewInbox(), "Drop.eml");
+        var eml = Path.Combine(NewFolder(), "Drop.eml");
         MakeMime("Rechnung 4", "drop-4@example.org").WriteTo(eml);
         // The data object as Windows Forms builds it for files dragged from the Explorer.
         var data = new System.Windows.Forms.DataObject(System.Windows.Forms.DataFormats.FileDrop, new[] { eml });
@@ -266,7 +259,7 @@ public class MailFileTests : IClassFixture<MailAppFixture>
     public async Task FailedFilingPutsTheMailBackAndLeavesNoEntry()
     {
         var taskOid = f.NewTask("Rollback");
-        var msg = MakeMsg(NewInbox(), "Mail.msg", "Rechnung 2");
+        var msg = MakeMsg(NewFolder(), "Mail.msg", "Rechnung 2");
         var mail = ReadOwned(msg);
 
         var result = await FileMail(taskOid, mail, new FailingSecondMove());
@@ -285,7 +278,7 @@ public class MailFileTests : IClassFixture<MailAppFixture>
     {
         var first = f.NewTask("Erster Vorgang");
         var second = f.NewTask("Zweiter Vorgang");
-        var inbox = NewInbox();
+        var inbox = NewFolder();
         var eml = Path.Combine(inbox, "Mail.eml");
         MakeMime("Rechnung 3", "filed-3@example.org").WriteTo(eml);
         var filed = await FileMail(first, ReadOwned(eml));
@@ -318,7 +311,7 @@ public class MailFileTests : IClassFixture<MailAppFixture>
     public async Task UnreadableMailFileIsNotFiled()
     {
         var taskOid = f.NewTask("Kaputt");
-        var broken = Path.Combine(NewInbox(), "Kaputt.msg");
+        var broken = Path.Combine(NewFolder(), "Kaputt.msg");
         System.IO.File.WriteAllText(broken, "keine Mail");
 
         Assert.Equal(MailFileFormat.Unknown, MailFormatDetector.DetectFile(broken));
@@ -333,7 +326,7 @@ public class MailFileTests : IClassFixture<MailAppFixture>
 }
 
 /// <summary>The program's application on an in-memory store, updated and logged on as Admin, with a document root.</summary>
-public sealed class MailAppFixture
+public sealed class MailAppFixture : IDisposable
 {
     public WinApplication App { get; }
     public string Root { get; }
@@ -366,5 +359,11 @@ public sealed class MailAppFixture
         task.Subject = subject;
         os.CommitChanges();
         return task.Oid;
+    }
+
+    public void Dispose()
+    {
+        App.Dispose();
+        Directory.Delete(Root, true);
     }
 }
