@@ -17,9 +17,6 @@ using Elledex.Module.BusinessObjects.Config;
 using Elledex.UserProperties.Module;
 using Xunit;
 
-// The tests start the application, whose types info, configuration and connection string are process-wide.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Elledex.Tests;
 
 /// <summary>Starts the program's application as Program.Main does (in-memory store), updated and logged on as Admin.</summary>
