@@ -410,10 +410,10 @@ namespace DevExpress.ExpressApp
         public virtual void ExtendModelInterfaces(ModelInterfaceExtenders extenders) { }
         public virtual IEnumerable<ModuleUpdater> GetModuleUpdaters(IObjectSpace objectSpace, Version versionFromDB) => ModuleUpdater.EmptyModuleUpdaters;
 
-        protected virtual IEnumerable<Type> GetRegularTypes() => GetType().Assembly.GetTypes().Where(t => !t.IsAbstract || t.IsSealed);
+        protected virtual IEnumerable<Type> GetRegularTypes() => GetType().Assembly.GetTypes().Where(t => (!t.IsAbstract || t.IsSealed) && IsOwnType(t));
         /// <summary>The business classes of the module's own assembly (public persistent or domain component classes);
         /// the DevExpress stand-in modules declare theirs through AdditionalExportedTypes.</summary>
-        protected virtual IEnumerable<Type> GetDeclaredExportedTypes() => ExportedTypesHelper.GetBusinessClasses(GetType().Assembly);
+        protected virtual IEnumerable<Type> GetDeclaredExportedTypes() => ExportedTypesHelper.GetBusinessClasses(GetType().Assembly).Where(IsOwnType);
         protected virtual IEnumerable<Type> GetDeclaredControllerTypes()
             => GetRegularTypes().Where(t => typeof(Controller).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters && t.IsPublic);
 
