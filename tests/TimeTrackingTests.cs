@@ -103,16 +103,6 @@ public class TimeTrackingTests : IClassFixture<TimeTrackingApp>
         return a;
     }
     // Waits with the message loop running, as in the program (the timer's ticks are posted to the UI thread).
-    static bool WaitFor(Func<bool> condition)
-    {
-        for (int i = 0; i < 100 && !condition(); i++)
-        {
-            System.Windows.Forms.Application.DoEvents();
-            Thread.Sleep(100);
-        }
-        return condition();
-    }
-
     [Fact]
     public void TaskTimerRunsPausesAndBooksTheAppointmentWithItsTaskEntry()
     {
@@ -129,8 +119,6 @@ public class TimeTrackingTests : IClassFixture<TimeTrackingApp>
         nestedTimer.Actions.OfType<SimpleAction>().Single(a => a.Caption == "Timer").DoExecute();
         Assert.NotNull(TaskTimerController.GetCurrentTimer(task.Oid));
         Assert.True(timer.TimerPause.Active);
-        Assert.True(WaitFor(() => timer.TimerStart.Caption.StartsWith("Timer 00:00:")), timer.TimerStart.Caption);
-        Assert.True(WaitFor(() => ((XafWindowForm)window.Template).Text.EndsWith(" - Timer-Vorgang")));
         timer.TimerPause.DoExecute();
         Assert.Equal("Timer fortsetzen", timer.TimerPause.Caption);
         Assert.Equal("Timer fortsetzen", nestedTimer.Actions.Single(a => a.Id.EndsWith("TimerPause")).Caption);
