@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Actions;
+using DevExpress.ExpressApp.Security;
+using DevExpress.ExpressApp.SystemModule;
+using Elledex.Module;
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.Config;
+using Elledex.Module.BusinessObjects.MasterData;
+using Elledex.Module.Win.Controllers;
+using Elledex.Phone.Module.Win;
+using Elledex.Phone.Module.Win.Controllers;
+using Elledex.Phone.Module.Win.Telephony;
+using Elledex.PhoneServers;
+using Xunit;
+
+namespace Elledex.Tests;
+
+/// <summary>
+/// The application as Program.Main builds it (in-memory store, updaters, logon as Admin) with its main window. The
+/// Phone module loads only with a licence, so its window controllers are created here as the module would have them
+/// created in the main window. Views opened by actions go to the plain show-view strategy (no forms).
+/// </summary>
+public sealed class PhoneAppFixture : IDisposable
+{
+    public XafApplication App { get; }
+
+    public PhoneAppFixture()
+    {
+        const string cs = "XpoProvider=InMemoryDataStore;Database=ElledexPhoneTests";
+        ElledexModule.CS = cs.ToSecureString(true);
+        App = Elledex.Win.ApplicationBuilder.BuildApplication(cs, true);
+        App.Setup();
+        typeof(XafApplication).GetMethod("CheckCompatibility", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(App, null);
+        ((AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters).UserName = "Admin";
+        App.Logon();
+        App.ShowViewStrategy = new ShowViewStrategyBase(App);
+        // The window controllers post to the "UI thread" they were created on: here the thread pool, not xunit's
+        // test scheduler (whose few threads the waiting tests occupy).
+        var testContext = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        var phoneControllers = new Controller[] { App.CreateController<PhoneProviderController>(), App.CreateController<InComingCallProtocolController>() };
+        typeof(XafApplication).GetProperty("MainWindow").SetValue(App, App.CreateWindow(TemplateContext.ApplicationWindow, phoneControllers, true, true));
+        SynchronizationContext.SetSynchronizationContext(testContext);
+    }
+
+    public void Dispose() => App.Dispose();
+}
+
+public class PhoneTests : IClassFixture<PhoneAppFixture>
+{
+    readonly XafApplication app;
+    public PhoneTests(PhoneAppFixture fixture) => app = fixture.App;
+
+    PhoneProviderController Controller => app.MainWindow.GetController<PhoneProviderController>();
+
+    /// <summary>Replaces the telephony configuration with one provider entry and the current user's entry for it.</summary>
+    (PhoneProviderConfig, PhoneProviderUserConfig) Configure(PhoneProviderType type, Action<PhoneProviderConfig, PhoneProviderUserConfig> set)
+    {
+        using var os = app.CreateObjectSpace(typeof(PhoneProviderConfig));
+        os.Delete(os.GetObjects<PhoneProviderUserConfig>().ToList());
+        os.Delete(os.GetObjects<PhoneProviderConfig>().ToList());
+        os.CommitChanges();
+        var cfg = os.CreateObject<PhoneProviderConfig>();
+        cfg.ProviderType = type;
+        var userCfg = os.CreateObject<PhoneProviderUserConfig>();
+        userCfg.ProviderType = type;
+        userCfg.User = os.GetObjectByKey<ApplicationUser>(SecuritySystem.CurrentUserId);
+        set(cfg, userCfg);
+        os.CommitChanges();
+        return (cfg, userCfg);
+    }
+
+    static void WaitFor(Func<bool> condition, int seconds = 10)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.Now < end, "timed out");
+            Thread.Sleep(50);
+        }
+    }
+
+    static void AsteriskSettings(PhoneProviderConfig cfg, PhoneProviderUserConfig userCfg, AsteriskAmiServer server)
+    {
+        cfg.Url = "127.0.0.1";
+        cfg.Port = server.Port;
+        cfg.UserName = "elledex";
+        cfg.Password = "geheim";
+        userCfg.Extension = "100";
+    }
+
+    [Fact]
+    public void OwnCredentialsOpenWithoutNewOrDeleteAndTheirTestLogsInOrIsRefused()
+    {
+        using var server = new AsteriskAmiServer("elledex", "geheim");
+        var (_, userCfgSaved) = Configure(PhoneProviderType.Asterisk, (c, u) => AsteriskSettings(c, u, server));
+
+        // "Meine Telefonie-Zugangsdaten" from the phone call list: the own entries, without New and Delete.
+        var callsWindow = app.CreateWindow(TemplateContext.View, null, true, false);
+        callsWindow.SetView(app.CreateListView(app.CreateObjectSpace(typeof(PhoneCall)), typeof(PhoneCall), true));
+        var open = (SimpleAction)callsWindow.GetController<PhoneProviderUserConfigPhoneCallListViewController>().Actions.Single(a => a.Caption == "Meine Telefonie-Zugangsdaten");
+        View opened = null;
+        app.ShowViewStrategy.ViewShown += (_, e) => opened = e.ShowViewParameters.CreatedView;
+        open.DoExecute();
+        var list = Assert.IsAssignableFrom<ListView>(opened);
+        Assert.Equal(typeof(PhoneProviderUserConfig), list.ObjectTypeInfo.Type);
+        var listWindow = app.ShowViewStrategy.Windows.Single(w => w.View == list);
+        Assert.False(listWindow.GetController<NewObjectViewController>().NewObjectAction.Active.ResultValue);
+        Assert.False(listWindow.GetController<DeleteObjectsViewController>().DeleteAction.Active.ResultValue);
+
+        // "Teste Telefonie-Zugangsdaten" on the entry logs in at the AMI server.
+        var os = app.CreateObjectSpace(typeof(PhoneProviderUserConfig));
+        var detailWindow = app.CreateWindow(TemplateContext.View, null, true, false);
+        detailWindow.SetView(app.CreateDetailView(os, os.GetObject(userCfgSaved)));
+        var test = (SimpleAction)detailWindow.GetController<PhoneProviderUserConfigController>().Actions.Single(a => a.Caption == "Teste Telefonie-Zugangsdaten");
+        string message = null;
+        app.ShowViewStrategy.CustomShowMessage += (_, e) => { message = e.MessageOptions.Message; e.Handled = true; };
+        test.DoExecute();
+        Assert.Equal("Verbindung erfolgreich hergestellt.", message);
+
+        // A wrong AMI secret in the global entry: the server refuses the login and the test says so.
+        using (var cfgOs = app.CreateObjectSpace(typeof(PhoneProviderConfig)))
+        {
+            cfgOs.GetObjects<PhoneProviderConfig>().Single().Password = "falsch";
+            cfgOs.CommitChanges();
+        }
+        message = null;
+        var refused = Assert.Throws<UserFriendlyException>(() => test.DoExecute());
+        Assert.Contains("Anmeldung abgelehnt: Authentication failed", refused.Message);
+        Assert.Null(message);
+    }
+
+    [Fact]
+    public void IncomingFritzBoxCallIsRecordedAndToastedAndTheWatchdogEndsItAfterAnOutage()
+    {
+        using var box = new FritzBoxServer("tr064", "pw", "Elledex-Telefon");
+        Configure(PhoneProviderType.FritzBox, (cfg, userCfg) =>
+        {
+            cfg.Url = "http://127.0.0.1:" + box.Tr064Port;
+            cfg.Port = box.CallMonitorPort;
+            cfg.LocalNumbers = "030 123456";
+            cfg.UserName = "tr064";
+            cfg.Password = "pw";
+            cfg.EndCallsOnOutage = true;
+            cfg.OutageSeconds = 5;
+            userCfg.Extension = "4";
+            userCfg.PhoneId = "Elledex-Telefon";
+        });
+        using (var os = app.CreateObjectSpace(typeof(PhoneProviderConfig)))
+        {
+            // An inactive 3CX entry would come first in the registry's order, but is not active.
+            var inactive = os.CreateObject<PhoneProviderConfig>();
+            inactive.ProviderType = PhoneProviderType._3CX;
+            inactive.IsActive = false;
+            inactive.Url = "https://127.0.0.1:1";
+            inactive.ClientId = "x";
+            inactive.ClientSecret = "y";
+            os.CommitChanges();
+        }
+        var toasts = new BlockingCollection<object>();
+        EventHandler onToast = (s, _) => toasts.Add(s);
+        InComingCallProtocolController.IncomingPhoneCallCreated += onToast;
+        try
+        {
+            Controller.Reinitialize();
+            WaitFor(() => box.MonitorClients == 1);
+
+            box.Ring(7, "0401112222", "030123456");
+            if (!toasts.TryTake(out var toastController, 10000))
+            {
+                using var dos = app.CreateObjectSpace(typeof(PhoneCall));
+                Assert.Fail("no toast; calls: " + string.Join(",", dos.GetObjects<PhoneCall>().Select(p => p.Number)));
+            }
+            Assert.Same(app.MainWindow.GetController<InComingCallProtocolController>(), toastController);
+            PhoneCall Call(IObjectSpace os) => os.GetObjects<PhoneCall>().Single(p => p.Number.EndsWith("401112222"));
+            using (var os = app.CreateObjectSpace(typeof(PhoneCall)))
+                Assert.Equal(EntryDirection.Incoming, Call(os).Direction);
+
+            box.Connect(7, "4", "0401112222");
+            Assert.True(toasts.TryTake(out _, 10000), "no toast for the connected call");
+            using (var os = app.CreateObjectSpace(typeof(PhoneCall)))
+                Assert.Equal(TimeSpan.FromMinutes(1), Call(os).Duration);
+
+            // The box goes away without a DISCONNECT: after the outage wait the open call ends with its measured duration.
+            box.StopCallMonitor();
+            WaitFor(() =>
+            {
+                using var os = app.CreateObjectSpace(typeof(PhoneCall));
+                return Call(os).Duration < TimeSpan.FromSeconds(30);
+            }, 20);
+        }
+        finally
+        {
+            InComingCallProtocolController.IncomingPhoneCallCreated -= onToast;
+        }
+    }
+
+    [Fact]
+    public void DialAsyncOriginatesAtAsteriskAndReturnsFalseWhereTheCallerFallsBack()
+    {
+        using var server = new AsteriskAmiServer("elledex", "geheim");
+        Configure(PhoneProviderType.Asterisk, (c, u) => AsteriskSettings(c, u, server));
+        Controller.Reinitialize();
+        WaitFor(() => server.EventSessions == 1);
+        var dial = new PhoneDialService();
+
+        Assert.True(dial.DialAsync("+49 30 1234-567").GetAwaiter().GetResult());
+        Assert.True(server.Originates.TryTake(out var originate, 5000));
+        Assert.Equal("PJSIP/100", originate["Channel"]);
+        Assert.Equal("+49301234567", originate["Exten"]);
+        Assert.Equal("from-internal", originate["Context"]);
+
+        // Not a dialable number: nothing goes to the PBX and the caller dials itself.
+        Assert.False(dial.DialAsync("Zentrale").GetAwaiter().GetResult());
+
+        // The user chose dialling through the protocol handler.
+        using (var os = app.CreateObjectSpace(typeof(PhoneProviderUserConfig)))
+        {
+            os.GetObjects<PhoneProviderUserConfig>().Single().DialViaProtocol = true;
+            os.CommitChanges();
+        }
+        int logins = server.Logins;
+        Controller.Reinitialize();
+        WaitFor(() => server.Logins > logins);
+        Assert.False(dial.DialAsync("0301234567").GetAwaiter().GetResult());
+        Assert.Empty(server.Originates);
+    }
+}
