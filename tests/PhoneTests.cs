@@ -15,8 +15,12 @@ using Elledex.Module.Win.Controllers;
 using Elledex.Phone.Module.Win;
 using Elledex.Phone.Module.Win.Controllers;
 using Elledex.Phone.Module.Win.Telephony;
+using Elledex.Phone.Module.Win.Telephony.Providers.Asterisk;
+using Elledex.Phone.Module.Win.Telephony.Providers.FritzBox;
 using Elledex.PhoneServers;
 using Xunit;
+using CallState = Elledex.Phone.Module.Win.Telephony.CallState;
+using TapiCallEventArgs = Elledex.Phone.Module.Win.Telephony.TapiCallEventArgs;
 
 namespace Elledex.Tests;
 
@@ -45,10 +49,22 @@ public sealed class PhoneAppFixture : IDisposable
         SynchronizationContext.SetSynchronizationContext(null);
         var phoneControllers = new Controller[] { App.CreateController<PhoneProviderController>(), App.CreateController<InComingCallProtocolController>() };
         typeof(XafApplication).GetProperty("MainWindow").SetValue(App, App.CreateWindow(TemplateContext.ApplicationWindow, phoneControllers, true, true));
+        // The window knows it is the main window only after its controllers were added: activate the module's two now.
+        foreach (var c in phoneControllers.Select(c => App.MainWindow.GetController(c.GetType())))
+        {
+            c.Active["main window"] = false;
+            c.Active.RemoveItem("main window");
+        }
         SynchronizationContext.SetSynchronizationContext(testContext);
     }
 
-    public void Dispose() => App.Dispose();
+    public void Dispose()
+    {
+        // Deactivated as when the main window closes: the toast manager lets go of its tray icon while X is still there.
+        App.MainWindow.GetController<InComingCallProtocolController>().Active["closed"] = false;
+        App.MainWindow.Close();
+        App.Dispose();
+    }
 }
 
 public class PhoneTests : IClassFixture<PhoneAppFixture>
@@ -229,5 +245,85 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         WaitFor(() => server.Logins > logins);
         Assert.False(dial.DialAsync("0301234567").GetAwaiter().GetResult());
         Assert.Empty(server.Originates);
+    }
+
+    /// <summary>Unsaved provider entries (the provider reads them as given).</summary>
+    (PhoneProviderConfig, PhoneProviderUserConfig) Entries(PhoneProviderType type, Action<PhoneProviderConfig, PhoneProviderUserConfig> set)
+    {
+        var os = app.CreateObjectSpace(typeof(PhoneProviderConfig));
+        var cfg = os.CreateObject<PhoneProviderConfig>();
+        cfg.ProviderType = type;
+        var userCfg = os.CreateObject<PhoneProviderUserConfig>();
+        userCfg.ProviderType = type;
+        set(cfg, userCfg);
+        return (cfg, userCfg);
+    }
+
+    [Fact]
+    public void FritzBoxMonitorReportsOnlyCallsOfTheOwnNumbersAndExtension()
+    {
+        using var box = new FritzBoxServer("tr064", "pw", "Elledex-Telefon");
+        var (cfg, userCfg) = Entries(PhoneProviderType.FritzBox, (c, u) =>
+        {
+            c.Url = "127.0.0.1";
+            c.Port = box.CallMonitorPort;
+            c.LocalNumbers = "030123456; 030 654321";
+            c.DialViaProtocol = true;
+            u.Extension = "4";
+        });
+        var integration = new FritzBoxPhoneProvider().Create(cfg, userCfg);
+        Assert.Equal(0, (int)(integration.Capabilities & TelephonyCapabilities.CallControl));
+        var events = new BlockingCollection<TapiCallEventArgs>();
+        integration.CallStateChanged += (_, e) => events.Add(e);
+        integration.StartAsync().GetAwaiter().GetResult();
+        WaitFor(() => box.MonitorClients == 1);
+        TapiCallEventArgs Next() { Assert.True(events.TryTake(out var e, 5000), "no call event"); return e; }
+
+        box.Ring(1, "0401111", "0309999");                 // not an own number
+        box.Call(2, "5", "030123456", "0402222");          // another extension dials out
+        box.Call(3, "4", "030654321", "0403333");          // the own extension dials out
+        var dialing = Next();
+        Assert.Equal((CallState.Dialing, CallDirection.Outgoing, "030654321", "0403333"), (dialing.State, dialing.Direction, dialing.CallerId, dialing.CalledId));
+        box.Disconnect(3, 0);
+        Assert.Equal(CallState.Ended, Next().State);
+
+        // An incoming call picked up at another extension: on hold for us, and its end is no longer reported.
+        box.Ring(4, "0404444", "030123456");
+        var ringing = Next();
+        Assert.Equal((CallState.Ringing, CallDirection.Incoming, "0404444"), (ringing.State, ringing.Direction, ringing.CallerId));
+        box.Connect(4, "5", "0404444");
+        Assert.Equal(CallState.OnHold, Next().State);
+        box.Disconnect(4, 12);
+        box.Ring(5, "0405555", "030123456");
+        Assert.Equal("0405555", Next().CallerId);
+        Assert.Empty(events);
+        integration.DisposeAsync().AsTask().Wait();
+    }
+
+    [Fact]
+    public void AsteriskReportsOnlyTheOwnExtensionsCallFromRingToHangUp()
+    {
+        using var server = new AsteriskAmiServer("elledex", "geheim");
+        var (cfg, userCfg) = Entries(PhoneProviderType.Asterisk, (c, u) => AsteriskSettings(c, u, server));
+        var integration = new AsteriskPhoneProvider().Create(cfg, userCfg);
+        var events = new BlockingCollection<TapiCallEventArgs>();
+        integration.CallStateChanged += (_, e) => events.Add(e);
+        integration.StartAsync().GetAwaiter().GetResult();
+        WaitFor(() => server.EventSessions == 1);
+        TapiCallEventArgs Next() { Assert.True(events.TryTake(out var e, 5000), "no call event"); return e; }
+
+        server.Ring("PJSIP/200", "0301111");     // another extension's phone rings: not ours
+        var call = server.Ring("PJSIP/100", "0402222");
+        var ringing = Next();
+        Assert.Equal((CallState.Ringing, CallDirection.Incoming, "0402222", "100", call), (ringing.State, ringing.Direction, ringing.CallerId, ringing.CalledId, ringing.CallId));
+        server.Answer(call);
+        Assert.Equal(CallState.Connected, Next().State);
+
+        // Hanging up from Elledex goes to the PBX, whose Hangup event ends the call.
+        integration.HangUpAsync(call).GetAwaiter().GetResult();
+        var ended = Next();
+        Assert.Equal((CallState.Ended, call), (ended.State, ended.CallId));
+        Assert.Empty(events);
+        integration.DisposeAsync().AsTask().Wait();
     }
 }

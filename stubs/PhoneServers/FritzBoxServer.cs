@@ -132,7 +132,7 @@ namespace Elledex.PhoneServers
                     var response = new StringBuilder();
                     response.Append("HTTP/1.1 ").Append(status).Append("\r\n");
                     foreach (var h in extraHeaders) response.Append(h).Append("\r\n");
-                    response.Append("Content-Type: text/xml; charset=\"utf-8\"\r\nContent-Length: ").Append(bytes.Length).Append("\r\nConnection: close\r\n\r\n");
+                    response.Append("Content-Type: text/xml; charset=utf-8\r\nContent-Length: ").Append(bytes.Length).Append("\r\nConnection: close\r\n\r\n");
                     var headBytes = Encoding.ASCII.GetBytes(response.ToString());
                     stream.Write(headBytes, 0, headBytes.Length);
                     stream.Write(bytes, 0, bytes.Length);
