@@ -38,6 +38,8 @@ public sealed class PhoneAppFixture : IDisposable
         const string cs = "XpoProvider=InMemoryDataStore;Database=ElledexPhoneTests";
         ElledexModule.CS = cs.ToSecureString(true);
         App = Elledex.Win.ApplicationBuilder.BuildApplication(cs, true);
+        // What the licence branch of ApplicationBuilder does for ModulPhone: the tests start behind the check.
+        App.Modules.Add<Elledex.Phone.Module.Win.PhoneModule>();
         App.Setup();
         typeof(XafApplication).GetMethod("CheckCompatibility", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(App, null);
         ((AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters).UserName = "Admin";
