@@ -11,11 +11,10 @@ using DevExpress.XtraScheduler;
 namespace DevExpress.ExpressApp.Scheduler.Win
 {
     [ToolboxItemFilter("Xaf.Platform.Win")]
-    public sealed partial class SchedulerWindowsFormsModule : ModuleBase
+    public sealed partial class SchedulerWindowsFormsModule : DevExpress.ExpressApp.Scheduler.SchedulerModuleBase
     {
         public SchedulerWindowsFormsModule()
         {
-            RequiredModuleTypes.Add(typeof(DevExpress.ExpressApp.Scheduler.SchedulerModuleBase));
             RequiredModuleTypes.Add(typeof(SystemWindowsFormsModule));
         }
     }

@@ -12,11 +12,10 @@ using DevExpress.XtraTreeList;
 namespace DevExpress.ExpressApp.TreeListEditors.Win
 {
     [ToolboxItemFilter("Xaf.Platform.Win")]
-    public sealed partial class TreeListEditorsWindowsFormsModule : ModuleBase
+    public sealed partial class TreeListEditorsWindowsFormsModule : DevExpress.ExpressApp.TreeListEditors.TreeListEditorsModuleBase
     {
         public TreeListEditorsWindowsFormsModule()
         {
-            RequiredModuleTypes.Add(typeof(DevExpress.ExpressApp.TreeListEditors.TreeListEditorsModuleBase));
             RequiredModuleTypes.Add(typeof(SystemWindowsFormsModule));
         }
     }

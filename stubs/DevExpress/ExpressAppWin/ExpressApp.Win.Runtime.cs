@@ -97,7 +97,7 @@ namespace DevExpress.ExpressApp.Win
                 if (parameters != null)
                 {
                     var type = parameters.GetType();
-                    var view = CreateDetailView(null, FindDetailViewId(type) ?? GetDefaultDetailViewId(type), true, parameters);
+                    var view = CreateDetailView(CreateObjectSpace(type), FindDetailViewId(type) ?? GetDefaultDetailViewId(type), true, parameters);
                     window.SetView(view);
                 }
                 form.ShowDialog();
