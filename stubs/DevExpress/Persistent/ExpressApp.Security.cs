@@ -439,7 +439,10 @@ namespace DevExpress.ExpressApp.Security
 
         public virtual IPrincipal GetCurrentPrincipal()
         {
-            return System.Threading.Thread.CurrentPrincipal ?? (IsWindows() ? WindowsPrincipalOrNull() : null);
+            // The thread's principal when it names an account, else the account the process runs under.
+            var current = System.Threading.Thread.CurrentPrincipal;
+            if (!string.IsNullOrEmpty(current?.Identity?.Name)) return current;
+            return IsWindows() ? WindowsPrincipalOrNull() : new GenericPrincipal(new GenericIdentity(Environment.UserName, "Unix"), new string[0]);
         }
 
         static bool IsWindows() => Environment.OSVersion.Platform == PlatformID.Win32NT;
