@@ -337,7 +337,7 @@ namespace DevExpress.ExpressApp
     public partial class ViewController<TView> : ViewController where TView : View
     {
         public ViewController() { TypeOfView = typeof(TView); }
-        public new TView View => (TView)base.View;
+        public new TView View => base.View as TView;
         protected override bool FitsView(View view) => view is TView && base.FitsView(view);
     }
 

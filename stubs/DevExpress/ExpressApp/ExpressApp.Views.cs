@@ -318,7 +318,7 @@ namespace DevExpress.ExpressApp
         public virtual Type ObjectType => ObjectTypeInfo?.Type;
         public CriteriaDictionary Criteria { get; } = new CriteriaDictionary();
         public IList<SortProperty> Sorting { get; set; } = new List<SortProperty>();
-        public string DisplayableProperties { get; set; }
+        public string DisplayableProperties { get; set; } = string.Empty;
         public CollectionSourceDataAccessMode DataAccessMode { get; set; } = CollectionSourceDataAccessMode.Client;
         public int TopReturnedObjects { get; set; }
         public bool AllowAdd { get; set; } = true;

@@ -142,6 +142,7 @@ namespace DevExpress.ExpressApp.Xpo
         protected override void RollbackCore()
         {
             // A fresh unit of work drops all changes; objects are loaded again on demand.
+            RestoreModifiedObjects();
             var old = session;
             SetSession(createUnitOfWork());
             old?.Dispose();
@@ -158,8 +159,15 @@ namespace DevExpress.ExpressApp.Xpo
         }
         public override void Dispose()
         {
+            // Changes that were not saved end with the object space.
+            if (!IsDisposed) RestoreModifiedObjects();
             base.Dispose();
             session?.Dispose();
+        }
+        private void RestoreModifiedObjects()
+        {
+            foreach (var o in ModifiedObjects.OfType<DevExpress.Xpo.PersistentBase>().ToList())
+                if (!IsNewObject(o)) o.RestoreOldValues();
         }
     }
 

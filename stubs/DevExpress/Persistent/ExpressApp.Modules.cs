@@ -30,10 +30,10 @@ namespace DevExpress.ExpressApp.ViewVariantsModule
 
 namespace DevExpress.ExpressApp.TreeListEditors
 {
-    /// <summary>Base of the tree list editors modules.</summary>
-    public abstract partial class TreeListEditorsModuleBase : ModuleBase
+    /// <summary>The platform-independent tree list editors module (required by the WinForms one).</summary>
+    public partial class TreeListEditorsModuleBase : ModuleBase
     {
-        protected TreeListEditorsModuleBase()
+        public TreeListEditorsModuleBase()
         {
             AdditionalExportedTypes.Add(typeof(DevExpress.Persistent.BaseImpl.HCategory));
         }
@@ -42,10 +42,10 @@ namespace DevExpress.ExpressApp.TreeListEditors
 
 namespace DevExpress.ExpressApp.Scheduler
 {
-    /// <summary>Base of the scheduler modules: exports Event and Resource.</summary>
-    public abstract partial class SchedulerModuleBase : ModuleBase
+    /// <summary>The platform-independent scheduler module (required by the WinForms one): exports Event and Resource.</summary>
+    public partial class SchedulerModuleBase : ModuleBase
     {
-        protected SchedulerModuleBase()
+        public SchedulerModuleBase()
         {
             AdditionalExportedTypes.Add(typeof(DevExpress.Persistent.BaseImpl.Event));
             AdditionalExportedTypes.Add(typeof(DevExpress.Persistent.BaseImpl.Resource));

@@ -1,0 +1,243 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Actions;
+using DevExpress.ExpressApp.Security;
+using DevExpress.ExpressApp.SystemModule;
+using Elledex.Module;
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.Config;
+using Elledex.Module.BusinessObjects.MasterData;
+using Elledex.Module.Controllers;
+using Elledex.Module.Services;
+using Elledex.Module.Services.BranchMoveLog;
+using Elledex.Module.Win.Controllers;
+using Xunit;
+using Task = Elledex.Module.BusinessObjects.Task;
+
+namespace Elledex.Tests;
+
+/// <summary>
+/// The application as Program.Main builds it (in-memory store, updaters, logon as Admin), with two branch root paths
+/// in a temporary folder. The message boxes and the wait form are answered by <see cref="UserStandIn"/>, and windows
+/// are not shown (the dialogs are driven through their actions).
+/// </summary>
+public sealed class BranchMoveFixture : IDisposable
+{
+    public XafApplication App { get; }
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "elledex-branchmove-" + Guid.NewGuid().ToString("N")[..8]);
+    public string DefaultRoot => Path.Combine(Root, "A");
+    public string BranchRoot => Path.Combine(Root, "B");
+    public UserStandIn User { get; }
+    public TaskBranchMoveService MoveService { get; }
+    public int BranchOid { get; }
+
+    public BranchMoveFixture()
+    {
+        const string cs = "XpoProvider=InMemoryDataStore;Database=ElledexBranchMoveTests";
+        ElledexModule.CS = cs.ToSecureString(true);
+        App = Elledex.Win.ApplicationBuilder.BuildApplication(cs, true);
+        App.Setup();
+        typeof(XafApplication).GetMethod("CheckCompatibility", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(App, null);
+        ((AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters).UserName = "Admin";
+        Directory.CreateDirectory(DefaultRoot);
+        Directory.CreateDirectory(BranchRoot);
+        using (var os = App.CreateObjectSpace(typeof(DocumentPathConfig)))
+        {
+            var defaultPath = os.CreateObject<DocumentPathConfig>();
+            defaultPath.RootPath = DefaultRoot;
+            var branch = os.CreateObject<Branch>();
+            branch.Name = "Nord";
+            var branchPath = os.CreateObject<DocumentPathConfig>();
+            branchPath.Branch = branch;
+            branchPath.RootPath = BranchRoot;
+            os.CommitChanges();
+            BranchOid = branch.Oid;
+        }
+        App.Logon();
+        User = new UserStandIn();
+        var folders = new TempLogFolders(Path.Combine(Root, "logs"), Path.Combine(Root, "trace"));
+        MoveService = new TaskBranchMoveService((IApplicationProvider)App.ServiceProvider.GetService(typeof(IApplicationProvider)), User, User, folders);
+        App.ServiceProvider = new ServicesWithUser(App.ServiceProvider, User, folders, MoveService);
+        App.ShowViewStrategy = new ShowViewStrategyBase(App);
+    }
+
+    /// <summary>A task of the default branch with one file per name under the default root ("missing:" names get no file on disk).</summary>
+    public Guid CreateTask(string subject, params string[] fileNames)
+    {
+        using var os = App.CreateObjectSpace(typeof(Task));
+        var task = os.CreateObject<Task>();
+        task.Subject = subject;
+        foreach (var name in fileNames)
+        {
+            bool missing = name.StartsWith("missing:");
+            // The program builds the paths with backslashes ("{RootPath}\\{Index1}\\..."); MONO_IOMAP maps them.
+            var path = $"{DefaultRoot}\\{subject}\\{name.Replace("missing:", "")}";
+            if (!missing)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, name);
+            }
+            var entry = os.CreateObject<TaskEntry>();
+            entry.File = os.CreateObject<Document>();
+            entry.File.FullName = path;
+            task.Entries.Add(entry);
+        }
+        os.CommitChanges();
+        return task.Oid;
+    }
+
+    /// <summary>Opens a root list view of the type in a window with the given controllers (created as the module
+    /// registers them), the rows selected.</summary>
+    public (Window window, ListView view) OpenList<T>(Guid[] selected, params Type[] controllers)
+    {
+        var os = App.CreateObjectSpace(typeof(T));
+        var view = App.CreateListView(os, typeof(T), true);
+        var window = App.CreateWindow(TemplateContext.View, controllers.Select(c => App.CreateController(c)).ToList(), false, false);
+        window.SetView(view);
+        view.SetSelection(selected.Select(x => os.GetObjectByKey(typeof(T), x)).ToList());
+        return (window, view);
+    }
+
+    /// <summary>Runs an item of the "Bereich ändern" action and returns the dialog it opens (if any).</summary>
+    public Window RunBranchMoveItem(Frame frame, string itemId)
+    {
+        Window dialog = null;
+        EventHandler<ShowViewEventArgs> shown = (s, e) => dialog = App.ShowViewStrategy.Windows.LastOrDefault();
+        App.ShowViewStrategy.ViewShown += shown;
+        try
+        {
+            var action = (SingleChoiceAction)frame.Controllers.Values.SelectMany(c => c.Actions).First(a => a.Id.EndsWith("BranchMoveAction"));
+            action.DoExecute(action.Items.First(i => i.Id == itemId));
+        }
+        finally
+        {
+            App.ShowViewStrategy.ViewShown -= shown;
+        }
+        return dialog;
+    }
+
+    public void Dispose()
+    {
+        App.Dispose();
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>The user at the message boxes (answers yes, remembers the texts) and the wait form.</summary>
+public sealed class UserStandIn : IMessagingService, IProgressViewFactory, IProgressView
+{
+    public List<string> Messages { get; } = new();
+    public bool Answer { get; set; } = true;
+    /// <summary>Set to hold the first progress report until released (a run that is still going).</summary>
+    public ManualResetEventSlim Hold { get; set; }
+    public ManualResetEventSlim Holding { get; } = new(false);
+
+    public System.Threading.Tasks.Task<bool> GetUserChoiceAsync(string message, string caption = "Elledex")
+    {
+        lock (Messages) Messages.Add(message);
+        return System.Threading.Tasks.Task.FromResult(Answer);
+    }
+
+    public System.Threading.Tasks.Task<string> GetUserChoiceAsync(string message, string caption, IReadOnlyList<string> options)
+        => System.Threading.Tasks.Task.FromResult(options[0]);
+
+    public void ShowInfoBox(string message, string caption = "Elledex")
+    {
+        lock (Messages) Messages.Add(message);
+    }
+
+    public string WaitForMessage(string part)
+    {
+        for (int i = 0; i < 400; i++)
+        {
+            lock (Messages)
+            {
+                var m = Messages.LastOrDefault(x => x.Contains(part));
+                if (m != null) return m;
+            }
+            Thread.Sleep(25);
+        }
+        lock (Messages) throw new TimeoutException($"No message with '{part}'. Messages: {string.Join(" | ", Messages)}");
+    }
+
+    public IProgressView Create() => this;
+
+    public void Report(ProgressInfo value)
+    {
+        var hold = Hold;
+        if (hold == null) return;
+        Holding.Set();
+        hold.Wait(10000);
+    }
+
+    public void Dispose() { }
+}
+
+sealed class TempLogFolders : IBranchMoveLogFolders
+{
+    public TempLogFolders(string local, string central) { LocalFolder = local; CentralFolder = central; }
+    public string LocalFolder { get; }
+    public string CentralFolder { get; }
+}
+
+/// <summary>The application's services, with the user stand-in in place of the message boxes and wait form.</summary>
+sealed class ServicesWithUser : IServiceProvider
+{
+    readonly IServiceProvider inner;
+    readonly UserStandIn user;
+    readonly IBranchMoveLogFolders folders;
+    readonly ITaskBranchMoveService moveService;
+
+    public ServicesWithUser(IServiceProvider inner, UserStandIn user, IBranchMoveLogFolders folders, ITaskBranchMoveService moveService)
+    {
+        this.inner = inner; this.user = user; this.folders = folders; this.moveService = moveService;
+    }
+
+    public object GetService(Type serviceType)
+    {
+        if (serviceType == typeof(IMessagingService) || serviceType == typeof(IProgressViewFactory)) return user;
+        if (serviceType == typeof(IBranchMoveLogFolders)) return folders;
+        if (serviceType == typeof(ITaskBranchMoveService)) return moveService;
+        return inner.GetService(serviceType);
+    }
+}
+
+public class BranchMoveTests : IClassFixture<BranchMoveFixture>
+{
+    readonly BranchMoveFixture f;
+    public BranchMoveTests(BranchMoveFixture fixture) => f = fixture;
+
+    static T Load<T>(IObjectSpace os, Guid oid) => os.GetObjectByKey<T>(oid);
+
+    [Fact]
+    public void TaskListMovesSelectedTasksWithTheirFilesAndLogsWhatStays()
+    {
+        var t1 = f.CreateTask("Vertrag", "a.pdf", "b.txt");
+        var t2 = f.CreateTask("Angebot", "missing:fehlt.pdf");
+        var (window, view) = f.OpenList<Task>(new[] { t1, t2 }, typeof(TaskBranchMoveControllerWin));
+
+        var dialog = f.RunBranchMoveItem(window, "MoveToBranch");
+        var options = (TaskBranchMoveOptions)dialog.View.CurrentObject;
+        options.Target = dialog.View.ObjectSpace.GetObjects<DocumentPathConfig>().Single(x => x.Branch?.Oid == f.BranchOid);
+        var accept = dialog.GetController<DialogController>().AcceptAction;
+        accept.DoExecute();
+        var summary = f.User.WaitForMessage("Bereichsänderung");
+
+        Assert.True(summary.Contains("2 Vorgänge geändert, 2 Dateien verschoben"), string.Join(" | ", f.User.Messages));
+        Assert.Contains("1 Datei konnte nicht verschoben werden", summary);
+        using var os = f.App.CreateObjectSpace(typeof(Task));
+        var task = Load<Task>(os, t1);
+        Assert.Equal("Nord", task.Branch?.Name);
+        Assert.All(task.Entries, e => Assert.StartsWith(f.BranchRoot, e.File.FullName));
+        Assert.Equal("a.pdf", File.ReadAllText(Path.Combine(f.BranchRoot, "Vertrag", "a.pdf")));
+        Assert.False(File.Exists(Path.Combine(f.DefaultRoot, "Vertrag", "a.pdf")));
+        var log = Directory.GetFiles(Path.Combine(f.Root, "trace"), "BranchMove_*.jsonl").Select(File.ReadAllText).Single(x => x.Contains(t2.ToString()));
+        Assert.Contains("FileMissing", log);
+        window.Close();
+    }
+}
