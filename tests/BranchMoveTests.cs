@@ -212,7 +212,7 @@ public class BranchMoveTests : IClassFixture<BranchMoveFixture>
     readonly BranchMoveFixture f;
     public BranchMoveTests(BranchMoveFixture fixture) => f = fixture;
 
-    static T Load<T>(IObjectSpace os, Guid oid) => os.GetObjectByKey<T>(oid);
+    static T Load<T>(IObjectSpace os, object key) => os.GetObjectByKey<T>(key);
 
     [Fact]
     public void TaskListMovesSelectedTasksWithTheirFilesAndLogsWhatStays()
@@ -238,6 +238,126 @@ public class BranchMoveTests : IClassFixture<BranchMoveFixture>
         Assert.False(File.Exists(Path.Combine(f.DefaultRoot, "Vertrag", "a.pdf")));
         var log = Directory.GetFiles(Path.Combine(f.Root, "trace"), "BranchMove_*.jsonl").Select(File.ReadAllText).Single(x => x.Contains(t2.ToString()));
         Assert.Contains("FileMissing", log);
+        window.Close();
+    }
+
+    [Fact]
+    public void ContactListMovesTheContactsAndTheirTasksWithFiles()
+    {
+        Guid c1, c2;
+        using (var os = f.App.CreateObjectSpace(typeof(Contact)))
+        {
+            var a = os.CreateObject<Contact>(); a.LastName = "Meier";
+            var b = os.CreateObject<Contact>(); b.LastName = "Huber";
+            os.CommitChanges();
+            c1 = a.Oid; c2 = b.Oid;
+        }
+        var t = f.CreateTask("Kaufvertrag", "k.pdf");
+        using (var os = f.App.CreateObjectSpace(typeof(Task)))
+        {
+            Load<Task>(os, t).Contact = Load<Contact>(os, c1);
+            os.CommitChanges();
+        }
+        var (window, _) = f.OpenList<Contact>(new[] { c1, c2 }, typeof(ContactBranchMoveControllerWin));
+
+        var dialog = f.RunBranchMoveItem(window, "MoveToBranch");
+        var options = (ContactBranchMoveOptions)dialog.View.CurrentObject;
+        options.Target = dialog.View.ObjectSpace.GetObjects<DocumentPathConfig>().Single(x => x.Branch?.Oid == f.BranchOid);
+        options.TaskScope = ContactTaskScope.AllTasks;
+        dialog.GetController<DialogController>().AcceptAction.DoExecute();
+        var summary = f.User.WaitForMessage("Der Vorgang wurde");
+
+        Assert.Equal("Der Vorgang wurde in den Bereich 'Nord' verschoben (1 Datei).", summary);
+        using var check = f.App.CreateObjectSpace(typeof(Contact));
+        Assert.All(new[] { c1, c2 }, c => Assert.Equal("Nord", Load<Contact>(check, c).Branch?.Name));
+        Assert.Equal($"{f.BranchRoot}\\Kaufvertrag\\k.pdf", Load<Task>(check, t).Entries.Single().File.FullName);
+        Assert.True(File.Exists(Path.Combine(f.BranchRoot, "Kaufvertrag", "k.pdf")));
+        window.Close();
+    }
+
+    [Fact]
+    public void MoveIsRefusedWithoutTargetRootPathAndWhileAnotherRuns()
+    {
+        var t = f.CreateTask("Miete", "m.pdf");
+        var original = Path.Combine(f.DefaultRoot, "Miete", "m.pdf");
+        using var os = f.App.CreateObjectSpace(typeof(Branch));
+        var branch = Load<Branch>(os, f.BranchOid);
+
+        var refused = f.MoveService.MoveAsync(new[] { t }, branch, Path.Combine(f.Root, "gibt-es-nicht")).Result;
+
+        Assert.True(refused.Aborted);
+        Assert.Contains("gibt-es-nicht' ist nicht verfügbar. Es wurde nichts geändert.", f.User.Messages.Last());
+        Assert.True(File.Exists(original));
+        using (var check = f.App.CreateObjectSpace(typeof(Task)))
+            Assert.Null(Load<Task>(check, t).Branch);
+
+        // A run that is still going (held at its first progress report) refuses a second one and keeps the main
+        // window open.
+        f.User.Hold = new ManualResetEventSlim(false);
+        var first = f.MoveService.MoveAsync(new[] { t }, branch, f.BranchRoot);
+        Assert.True(f.User.Holding.Wait(10000));
+        var second = f.MoveService.MoveAsync(new[] { t }, branch, f.BranchRoot).Result;
+        var closing = new System.Windows.Forms.FormClosingEventArgs(System.Windows.Forms.CloseReason.UserClosing, false);
+        var windowController = f.App.CreateController<TaskBranchMoveWindowControllerWin>();
+        f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { windowController }, false, true);
+        typeof(TaskBranchMoveWindowControllerWin).GetMethod("OnWindowClosing", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(windowController, new object[] { null, closing });
+        f.User.Hold.Set();
+        f.User.Hold = null;
+        var done = first.Result;
+
+        Assert.True(second.Aborted);
+        Assert.Contains(f.User.Messages, m => m.StartsWith("Es läuft bereits ein Lauf von \"Bereich ändern\""));
+        Assert.True(closing.Cancel);
+        Assert.Equal(1, done.Changed);
+        Assert.False(f.MoveService.IsRunning);
+    }
+
+    [Fact]
+    public void ShowLogListsTheFoldedEntriesAndOpensTheirTask()
+    {
+        var t = f.CreateTask("Pacht");
+        var failedOid = Guid.NewGuid();
+        var unclearOid = Guid.NewGuid();
+        string logFile;
+        using (var log = new BranchMoveLogWriter(Path.Combine(f.Root, "logs")))
+        {
+            var at = DateTime.Now;
+            log.Write(new BranchMoveLogLine { Oid = failedOid, UpdatedAt = at, Type = BranchMoveLogType.TaskFailed, Status = BranchMoveLogStatus.Open, TaskOid = t, TaskSubject = "Pacht", ReasonMessage = "Zugriff verweigert" });
+            log.Write(new BranchMoveLogLine { Oid = unclearOid, UpdatedAt = at, Type = BranchMoveLogType.SaveUnclear, Status = BranchMoveLogStatus.Open, TaskOid = t, SourcePath = "/a/p.pdf" });
+            log.Write(new BranchMoveLogLine { Oid = failedOid, UpdatedAt = at.AddSeconds(1), Status = BranchMoveLogStatus.Done });
+            logFile = log.FilePath;
+        }
+        File.AppendAllText(logFile, "{kaputt\n");
+        var (window, _) = f.OpenList<Task>(new Guid[0], typeof(TaskBranchMoveControllerWin), typeof(ListViewProcessCurrentObjectController),
+            typeof(BranchMoveLogEntryDoubleClickController), typeof(BranchMoveLogController), typeof(BranchMoveLogReadOnlyController));
+        var showLog = ((SingleChoiceAction)window.GetController<TaskBranchMoveControllerWin>().BranchMoveAction).Items.First(i => i.Id == "ShowLog");
+        for (int i = 0; i < 200 && !showLog.Active; i++) Thread.Sleep(25);
+        Assert.True(showLog.Active);
+
+        var hints = new List<string>();
+        f.App.ShowViewStrategy.CustomShowMessage += (s, e) => hints.Add(e.MessageOptions.Message);
+        f.RunBranchMoveItem(window, "ShowLog");
+        var logView = (ListView)window.View;
+        var entries = logView.CollectionSource.List.Cast<BranchMoveLogEntry>().Where(x => x.TaskOid == t).ToList();
+
+        Assert.Equal(2, entries.Count);
+        var failed = entries.Single(x => x.Oid == failedOid);
+        Assert.Equal((BranchMoveLogType.TaskFailed, BranchMoveLogStatus.Done, "Zugriff verweigert"), (failed.Type, failed.Status, failed.ReasonMessage));
+        Assert.Equal(BranchMoveLogType.SaveUnclear, entries.Single(x => x.Oid == unclearOid).Type);
+        Assert.False(logView.AllowEdit);
+        Assert.Contains(hints, m => m.Contains("1 Zeile nicht gelesen werden"));
+
+        logView.SetSelection(new[] { failed });
+        View opened = null;
+        EventHandler<ShowViewEventArgs> shown = (s, e) => opened = e.ShowViewParameters.CreatedView;
+        f.App.ShowViewStrategy.ViewShown += shown;
+        window.GetController<ListViewProcessCurrentObjectController>().ProcessCurrentObjectAction.DoExecute();
+        f.App.ShowViewStrategy.ViewShown -= shown;
+        Assert.Equal(t, ((Task)((DetailView)opened).CurrentObject).Oid);
+
+        logView.SetSelection(entries);
+        window.GetController<BranchMoveLogController>().ProcessEntriesAction.DoExecute();
+        Assert.Equal("Die Nachbearbeitung wird nachgeliefert.", f.User.Messages.Last());
         window.Close();
     }
 }
