@@ -133,7 +133,8 @@ public sealed class UserStandIn : IMessagingService, IProgressViewFactory, IProg
 {
     public List<string> Messages { get; } = new();
     public bool Answer { get; set; } = true;
-    /// <summary>Set to hold the first progress report until released (a run that is still going).</summary>
+    /// <summary>Set to hold the first progress report of a task (made in the run's worker) until released: a run that
+    /// is still going.</summary>
     public ManualResetEventSlim Hold { get; set; }
     public ManualResetEventSlim Holding { get; } = new(false);
 
@@ -170,7 +171,7 @@ public sealed class UserStandIn : IMessagingService, IProgressViewFactory, IProg
     public void Report(ProgressInfo value)
     {
         var hold = Hold;
-        if (hold == null) return;
+        if (hold == null || value.Current == 0) return;
         Holding.Set();
         hold.Wait(10000);
     }
@@ -210,7 +211,11 @@ sealed class ServicesWithUser : IServiceProvider
 public class BranchMoveTests : IClassFixture<BranchMoveFixture>
 {
     readonly BranchMoveFixture f;
-    public BranchMoveTests(BranchMoveFixture fixture) => f = fixture;
+    public BranchMoveTests(BranchMoveFixture fixture)
+    {
+        f = fixture;
+        f.User.Messages.Clear();
+    }
 
     static T Load<T>(IObjectSpace os, object key) => os.GetObjectByKey<T>(key);
 
@@ -358,6 +363,57 @@ public class BranchMoveTests : IClassFixture<BranchMoveFixture>
         logView.SetSelection(entries);
         window.GetController<BranchMoveLogController>().ProcessEntriesAction.DoExecute();
         Assert.Equal("Die Nachbearbeitung wird nachgeliefert.", f.User.Messages.Last());
+        window.Close();
+    }
+
+    [Fact]
+    public void ShowHelpShowsTheGuideRenderedFromMarkdown()
+    {
+        var (window, _) = f.OpenList<Task>(new Guid[0], typeof(TaskBranchMoveControllerWin));
+
+        f.RunBranchMoveItem(window, "ShowHelp");
+
+        var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Single(x => x.Text == "Bereich ändern – Anleitung");
+        var html = form.Controls.OfType<DevExpress.XtraRichEdit.RichEditControl>().Single().HtmlText;
+        form.Close();
+        window.Close();
+        Assert.Contains("<h1>Bereich ändern</h1>", html);
+        Assert.Contains("<table border=\"1\" cellpadding=\"4\" cellspacing=\"0\">", html);
+        Assert.Contains("<strong>Originale\ngelöscht</strong>", html);
+    }
+
+    [Fact]
+    public void DetailViewMovesTheFilesWhenTheBranchIsChangedAndConfirmed()
+    {
+        var t = f.CreateTask("Gutachten", "g.pdf");
+        var os = f.App.CreateObjectSpace(typeof(Task));
+        var task = Load<Task>(os, t);
+        var window = f.App.CreateWindow(TemplateContext.View, new Controller[] {
+            f.App.CreateController<TaskBranchMoveDetailControllerWin>(), f.App.CreateController<ModificationsController>() }, false, false);
+        window.SetView(f.App.CreateDetailView(os, task, true));
+
+        // The question comes as a message box on the UI thread: the user answers "Ja" (a timer of that thread's
+        // message loop presses the button while the box is open).
+        using var user = new System.Windows.Forms.Timer { Interval = 50 };
+        user.Tick += (s, e) =>
+        {
+            var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"));
+            if (box == null) return;
+            user.Stop();
+            box.DialogResult = System.Windows.Forms.DialogResult.Yes;
+        };
+        user.Start();
+        task.Branch = Load<Branch>(os, f.BranchOid);
+        for (int i = 0; i < 1000 && !f.User.Messages.Any(x => x.StartsWith("Der Vorgang wurde")); i++)
+        {
+            System.Windows.Forms.Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        var summary = f.User.WaitForMessage("Der Vorgang wurde");
+
+        Assert.Equal("Der Vorgang wurde in den Bereich 'Nord' verschoben (1 Datei).", summary);
+        Assert.Equal($"{f.BranchRoot}\\Gutachten\\g.pdf", task.Entries.Single().File.FullName);
+        Assert.False(File.Exists(Path.Combine(f.DefaultRoot, "Gutachten", "g.pdf")));
         window.Close();
     }
 }

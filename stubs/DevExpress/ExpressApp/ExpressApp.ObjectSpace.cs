@@ -404,7 +404,11 @@ namespace DevExpress.ExpressApp
         protected void TrackPropertyChanges(object obj)
         {
             if (!(obj is INotifyPropertyChanged npc) || !trackedObjects.Add(obj)) return;
-            npc.PropertyChanged += (s, e) => { if (!IsDisposed) OnObjectChanged(s, null, e.PropertyName, null, null); };
+            // Persistent objects report the old and new value with their change.
+            if (obj is DevExpress.Xpo.PersistentBase pb)
+                pb.Changed += (s, e) => { if (!IsDisposed && e.PropertyName != null && (e.Reason == DevExpress.Xpo.ObjectChangeReason.PropertyChanged || e.Reason == DevExpress.Xpo.ObjectChangeReason.SetPropertyValue)) OnObjectChanged(s, null, e.PropertyName, e.OldValue, e.NewValue); };
+            else
+                npc.PropertyChanged += (s, e) => { if (!IsDisposed) OnObjectChanged(s, null, e.PropertyName, null, null); };
         }
         private sealed class ReferenceEqualityComparer : IEqualityComparer<object>
         {

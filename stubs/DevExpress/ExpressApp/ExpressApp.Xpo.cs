@@ -137,6 +137,13 @@ namespace DevExpress.ExpressApp.Xpo
         {
             foreach (var o in toDelete) session.Delete(o);
             foreach (var o in toSave) if (IsPersistentType(o.GetType())) session.Save(o);
+            // Objects changed through references of the saved ones (e.g. a task's entries' documents) belong to this
+            // session too.
+            var seen = new HashSet<object>(toSave);
+            var queue = new Queue<DevExpress.Xpo.PersistentBase>(toSave.OfType<DevExpress.Xpo.PersistentBase>());
+            while (queue.Count > 0)
+                foreach (var r in queue.Dequeue().GetLoadedReferences())
+                    if (seen.Add(r)) { queue.Enqueue(r); if (r.HasPendingChanges && !toDelete.Contains(r)) session.Save(r); }
             session.CommitChanges();
         }
         protected override void RollbackCore()
