@@ -121,6 +121,18 @@ public sealed class BranchMoveFixture : IDisposable
         return dialog;
     }
 
+    /// <summary>Lets a run of the previous test end: the summary comes before the run is released, and a run started
+    /// from the UI thread finishes through that thread's message loop.</summary>
+    public void Settle()
+    {
+        for (int i = 0; i < 1000 && MoveService.IsRunning; i++)
+        {
+            System.Windows.Forms.Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        User.Messages.Clear();
+    }
+
     public void Dispose()
     {
         App.Dispose();
@@ -214,7 +226,7 @@ public class BranchMoveTests : IClassFixture<BranchMoveFixture>
     public BranchMoveTests(BranchMoveFixture fixture)
     {
         f = fixture;
-        f.User.Messages.Clear();
+        f.Settle();
     }
 
     static T Load<T>(IObjectSpace os, object key) => os.GetObjectByKey<T>(key);
@@ -415,5 +427,35 @@ public class BranchMoveTests : IClassFixture<BranchMoveFixture>
         Assert.Equal($"{f.BranchRoot}\\Gutachten\\g.pdf", task.Entries.Single().File.FullName);
         Assert.False(File.Exists(Path.Combine(f.DefaultRoot, "Gutachten", "g.pdf")));
         window.Close();
+    }
+
+    [Fact]
+    public void TaskWhoseOldRootIsOfflineIsRolledBackAndLoggedAsFailed()
+    {
+        var t = f.CreateTask("Erbschaft", "e.pdf");
+        using var os = f.App.CreateObjectSpace(typeof(Branch));
+        var offline = f.DefaultRoot + "-offline";
+        Directory.Move(f.DefaultRoot, offline);
+        TaskBranchMoveResult result;
+        try
+        {
+            result = f.MoveService.MoveAsync(new[] { t }, Load<Branch>(os, f.BranchOid), f.BranchRoot).Result;
+        }
+        finally
+        {
+            Directory.Move(offline, f.DefaultRoot);
+        }
+
+        Assert.Equal((0, 1), (result.Changed, result.Failures.Count));
+        Assert.Contains("1 Vorgang nicht geändert (unverändert geblieben)", f.User.Messages.Last());
+        using (var check = f.App.CreateObjectSpace(typeof(Task)))
+        {
+            var task = Load<Task>(check, t);
+            Assert.Null(task.Branch);
+            Assert.StartsWith(f.DefaultRoot, task.Entries.Single().File.FullName);
+        }
+        var entry = BranchMoveLogLoader.Load(new TempLogFolders(Path.Combine(f.Root, "logs"), Path.Combine(f.Root, "trace"))).Entries.Single(x => x.TaskOid == t);
+        Assert.Equal(BranchMoveLogType.TaskFailed, entry.Type);
+        Assert.Contains("ist nicht verfügbar. Der Vorgang wurde nicht geändert.", entry.ReasonMessage);
     }
 }

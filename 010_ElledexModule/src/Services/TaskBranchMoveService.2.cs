@@ -548,7 +548,7 @@ public class TaskBranchMoveService : ITaskBranchMoveService {
             }
 
             // With an unclear outcome neither copies nor originals are deleted. The wrapper makes
-            // WriteFailureLog record it as TaskStatusUnclear.
+            // WriteFailureLog record it as SaveUnclear.
             if (state == CommitState.Unclear) {
                 throw new CommitUnclearException(e);
             }
