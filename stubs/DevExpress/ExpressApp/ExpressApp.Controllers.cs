@@ -370,7 +370,8 @@ namespace DevExpress.ExpressApp
 
         public override void SetFrame(Frame frame)
         {
-            if (frame != Frame) OnWindowChanging(frame as Window);
+            // Raised when the controller is given a window (not for nested frames or when it is taken from its window).
+            if (frame != Frame && frame is Window window) OnWindowChanging(window);
             base.SetFrame(frame);
         }
         protected virtual void OnWindowChanging(Window window) { }
@@ -594,6 +595,8 @@ namespace DevExpress.ExpressApp
             Closing?.Invoke(this, e);
             if (e.Cancel) return false;
             if (View != null && !View.CanClose()) return false;
+            // The view's model settings are saved when its window closes (ModelSaving can cancel that).
+            SaveModel();
             IsClosed = true;
             // The Win host closes the window's form on Closed.
             Closed?.Invoke(this, EventArgs.Empty);

@@ -97,7 +97,8 @@ namespace DevExpress.ExpressApp.Win
                 if (parameters != null)
                 {
                     var type = parameters.GetType();
-                    var view = CreateDetailView(null, FindDetailViewId(type) ?? GetDefaultDetailViewId(type), true, parameters);
+                    // The logon parameters are shown in an object space of their own (the non-persistent provider's).
+                    var view = CreateDetailView(CreateObjectSpace(type), FindDetailViewId(type) ?? GetDefaultDetailViewId(type), true, parameters);
                     window.SetView(view);
                 }
                 form.ShowDialog();
@@ -116,7 +117,12 @@ namespace DevExpress.ExpressApp.Win
         protected override ShowViewStrategyBase CreateShowViewStrategy() => CreateDefaultShowViewStrategy();
 
         public override Window CreateWindow(TemplateContext context, ICollection<Controller> controllers, bool createAllControllers, bool isMain)
-            => new WinWindow(this, context, CreateControllers(typeof(Controller), createAllControllers, controllers), isMain, true);
+        {
+            var window = new WinWindow(this, context, CreateControllers(typeof(Controller), createAllControllers, controllers), isMain, true);
+            // The main window is the application's main window from its creation on.
+            if (isMain) MainWindow = window;
+            return window;
+        }
 
         /// <summary>Shows an exception: CustomHandleException first, else a message box with its message.</summary>
         public void HandleException(Exception exception)
