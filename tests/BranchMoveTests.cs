@@ -58,6 +58,7 @@ public sealed class BranchMoveFixture : IDisposable
             os.CommitChanges();
             BranchOid = branch.Oid;
         }
+        previousSecurity = SecuritySystem.Instance;
         App.Logon();
         User = new UserStandIn();
         var folders = new TempLogFolders(Path.Combine(Root, "logs"), Path.Combine(Root, "trace"));
@@ -133,8 +134,12 @@ public sealed class BranchMoveFixture : IDisposable
         User.Messages.Clear();
     }
 
+    // The logon sets the process-wide security instance; the other tests' application gets its own back.
+    readonly ISecurityStrategyBase previousSecurity;
+
     public void Dispose()
     {
+        if (previousSecurity != null) SecuritySystem.SetInstance(previousSecurity);
         App.Dispose();
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
@@ -220,6 +225,11 @@ sealed class ServicesWithUser : IServiceProvider
     }
 }
 
+/// <summary>Runs alone: the application's logon and root paths are process-wide.</summary>
+[CollectionDefinition(nameof(BranchMoveTests), DisableParallelization = true)]
+public class BranchMoveCollection { }
+
+[Collection(nameof(BranchMoveTests))]
 public class BranchMoveTests : IClassFixture<BranchMoveFixture>
 {
     readonly BranchMoveFixture f;

@@ -322,7 +322,7 @@ namespace DevExpress.ExpressApp
         public virtual Type ObjectType => ObjectTypeInfo?.Type;
         public CriteriaDictionary Criteria { get; } = new CriteriaDictionary();
         public IList<SortProperty> Sorting { get; set; } = new List<SortProperty>();
-        public string DisplayableProperties { get; set; } = string.Empty;
+        public string DisplayableProperties { get; set; }
         public CollectionSourceDataAccessMode DataAccessMode { get; set; } = CollectionSourceDataAccessMode.Client;
         public int TopReturnedObjects { get; set; }
         public bool AllowAdd { get; set; } = true;
