@@ -1,0 +1,154 @@
+using System;
+using System.IO;
+using System.Linq;
+using DevExpress.Data.Filtering;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Security;
+using DevExpress.ExpressApp.Win;
+using Elledex.Module;
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.Config;
+using Elledex.Module.Services;
+using Elledex.Module.Win.Controllers;
+using Elledex.Module.Win.Services;
+using Microsoft.Extensions.DependencyInjection;
+using MimeKit;
+using Xunit;
+using TaskObject = Elledex.Module.BusinessObjects.Task;
+
+namespace Elledex.Tests;
+
+/// <summary>The application built as Program.Main builds it, with the e-mail import module added as the licence branch of ApplicationBuilder adds it.</summary>
+public sealed class EmailImportAppFixture : IDisposable
+{
+    public WinApplication App { get; }
+    public string Root { get; }
+
+    public EmailImportAppFixture()
+    {
+        const string cs = "XpoProvider=InMemoryDataStore;Database=EmailImportTests";
+        ElledexModule.CS = Elledex.StringConverter.ToSecureString(cs, true);
+        App = Elledex.Win.ApplicationBuilder.BuildApplication(cs);
+        App.Modules.Add<EmailImport.Module.EmailImportModule>();
+        App.Setup();
+        App.CreateDatabaseUpdater().Update();
+        ((AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters).UserName = "Admin";
+        App.Logon();
+        Root = Path.Combine(Path.GetTempPath(), "emailimport-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Root);
+        using (var os = App.CreateObjectSpace(typeof(DocumentPathConfig)))
+        {
+            os.CreateObject<DocumentPathConfig>().RootPath = Root;
+            os.CommitChanges();
+        }
+        FilePathOptions.LoadRootPathSettings(App);
+    }
+
+    /// <summary>The service as the licence branch registers it (scoped, built from the application provider).</summary>
+    public IEmailImportService Service()
+    {
+        var provider = App.ServiceProvider?.GetService<IApplicationProvider>();
+        if (provider?.Application is null)
+        {
+            var win = new WinApplicationProvider();
+            win.SetApplication(App);
+            provider = win;
+        }
+        return new EmailImportService(provider, SystemMailFileSystem.Instance, new Elledex.Mapi.MailSourceFactory());
+    }
+
+    public void Dispose()
+    {
+        App.Dispose();
+        Directory.Delete(Root, true);
+    }
+}
+
+public class EmailImportTests : IClassFixture<EmailImportAppFixture>
+{
+    readonly EmailImportAppFixture f;
+    public EmailImportTests(EmailImportAppFixture fixture) => f = fixture;
+
+    static string WriteEml(string folder, string name, string subject, string body)
+    {
+        var message = new MimeMessage { Subject = subject, Date = new DateTimeOffset(2026, 3, 4, 10, 20, 30, TimeSpan.Zero) };
+        message.From.Add(new MailboxAddress("Anna Absender", "anna@example.org"));
+        message.To.Add(new MailboxAddress("Service", "service@example.org"));
+        message.Body = new TextPart("plain") { Text = body };
+        var path = Path.Combine(folder, name);
+        message.WriteTo(path);
+        return path;
+    }
+
+    ImportProfile NewProfile(IObjectSpace os, string name, string subject, string folder)
+    {
+        var profile = os.CreateObject<ImportProfile>();
+        profile.Name = name;
+        profile.EmailSubject = subject;
+        profile.Separator = ":";
+        profile.MonitoredFolder = folder;
+        profile.Prioritaet = 5;
+        var company = os.CreateObject<MappingtItem>();
+        company.NameInEMail = "Firma";
+        company.NameInElledex = "Contact.CompanyName";
+        profile.Mappings.Add(company);
+        var subjectMap = os.CreateObject<MappingtItem>();
+        subjectMap.NameInEMail = "Betreff";
+        subjectMap.NameInElledex = "Subject";
+        profile.Mappings.Add(subjectMap);
+        return profile;
+    }
+
+    [Fact]
+    public void ImportProfileWithMappingsIsStoredAndListed()
+    {
+        using (var os = f.App.CreateObjectSpace(typeof(ImportProfile)))
+        {
+            NewProfile(os, "Formular", "Anfrage*", f.Root);
+            os.CommitChanges();
+        }
+        using var os2 = f.App.CreateObjectSpace(typeof(ImportProfile));
+        var stored = os2.GetObjects<ImportProfile>(new BinaryOperator("Name", "Formular")).Single();
+        Assert.Equal(new[] { "Betreff", "Firma" }, stored.Mappings.Select(m => m.NameInEMail).OrderBy(n => n).ToArray());
+        Assert.All(stored.Mappings, m => Assert.Same(stored, m.ImportProfile));
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task FolderImportFilesMatchingMailsAsTaskEntriesAndToastsTheCount()
+    {
+        var folder = Path.Combine(f.Root, "import-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var matching = WriteEml(folder, "a.eml", "Anfrage Web", "Betreff: Heizung defekt\nFirma: Acme Import GmbH\n");
+        var other = WriteEml(folder, "b.eml", "Newsletter", "Betreff: Nichts\n");
+        Guid profileOid;
+        using (var os = f.App.CreateObjectSpace(typeof(ImportProfile)))
+        {
+            profileOid = NewProfile(os, "Web", "Anfrage*", folder).Oid;
+            os.CommitChanges();
+        }
+
+        var toasts = new System.Collections.Generic.List<string>();
+        EventHandler<DevExpress.ExpressApp.ShowMessageEventArgs> onMessage = (s, e) => { toasts.Add(e.MessageOptions.Message); e.Handled = true; };
+        f.App.ShowViewStrategy.CustomShowMessage += onMessage;
+        try
+        {
+            using var pos = f.App.CreateObjectSpace(typeof(ImportProfile));
+            var profile = pos.GetObjectByKey<ImportProfile>(profileOid);
+            var result = await f.Service().ImportFromMonitoredFolderAsync(profile);
+            EMailImportMainWindowController.ShowImportResult(result, f.App);
+        }
+        finally
+        {
+            f.App.ShowViewStrategy.CustomShowMessage -= onMessage;
+        }
+
+        Assert.Equal(new[] { "1 E-Mails wurden importiert." }, toasts);
+        Assert.False(File.Exists(matching));
+        Assert.True(File.Exists(other));
+        using var check = f.App.CreateObjectSpace(typeof(TaskObject));
+        var task = check.GetObjects<TaskObject>(new BinaryOperator("Subject", "Heizung defekt")).Single();
+        Assert.Equal("Acme Import GmbH", task.Contact?.CompanyName);
+        Assert.Equal("anna@example.org", task.Contact?.Email1Address);
+        Assert.Contains(task.Entries, x => x.Subject == "Anfrage Web");
+    }
+}
