@@ -54,7 +54,7 @@ public sealed class EmailImportAppFixture : IDisposable
             win.SetApplication(App);
             provider = win;
         }
-        return new EmailImportService(provider, SystemMailFileSystem.Instance, new Elledex.Mapi.MailSourceFactory());
+        return new EmailImportService(provider, Elledex.Mail.SystemMailFileSystem.Instance, new Elledex.Mapi.MailSourceFactory());
     }
 
     public void Dispose()
