@@ -92,10 +92,10 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
         company.NameInEMail = "Firma";
         company.NameInElledex = "Contact.CompanyName";
         profile.Mappings.Add(company);
-        var subjectMap = os.CreateObject<MappingtItem>();
-        subjectMap.NameInEMail = "Betreff";
-        subjectMap.NameInElledex = "Subject";
-        profile.Mappings.Add(subjectMap);
+        var lastName = os.CreateObject<MappingtItem>();
+        lastName.NameInEMail = "Name";
+        lastName.NameInElledex = "Contact.LastName";
+        profile.Mappings.Add(lastName);
         return profile;
     }
 
@@ -109,7 +109,7 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
         }
         using var os2 = f.App.CreateObjectSpace(typeof(ImportProfile));
         var stored = os2.GetObjects<ImportProfile>(new BinaryOperator("Name", "Formular")).Single();
-        Assert.Equal(new[] { "Betreff", "Firma" }, stored.Mappings.Select(m => m.NameInEMail).OrderBy(n => n).ToArray());
+        Assert.Equal(new[] { "Firma", "Name" }, stored.Mappings.Select(m => m.NameInEMail).OrderBy(n => n).ToArray());
         Assert.All(stored.Mappings, m => Assert.Same(stored, m.ImportProfile));
     }
 
@@ -118,8 +118,8 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
     {
         var folder = Path.Combine(f.Root, "import-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
-        var matching = WriteEml(folder, "a.eml", "Anfrage Web", "Betreff: Heizung defekt\nFirma: Acme Import GmbH\n");
-        var other = WriteEml(folder, "b.eml", "Newsletter", "Betreff: Nichts\n");
+        var matching = WriteEml(folder, "a.eml", "Anfrage Web", "Name: Ahrens\nFirma: Acme Import GmbH\n");
+        var other = WriteEml(folder, "b.eml", "Newsletter", "Name: Nichts\n");
         Guid profileOid;
         using (var os = f.App.CreateObjectSpace(typeof(ImportProfile)))
         {
@@ -146,8 +146,9 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
         Assert.False(File.Exists(matching));
         Assert.True(File.Exists(other));
         using var check = f.App.CreateObjectSpace(typeof(TaskObject));
-        var task = check.GetObjects<TaskObject>(new BinaryOperator("Subject", "Heizung defekt")).Single();
+        var task = check.GetObjects<TaskObject>(new BinaryOperator("Subject", "Anfrage Web")).Single();
         Assert.Equal("Acme Import GmbH", task.Contact?.CompanyName);
+        Assert.Equal("Ahrens", task.Contact?.LastName);
         Assert.Equal("anna@example.org", task.Contact?.Email1Address);
         Assert.Contains(task.Entries, x => x.Subject == "Anfrage Web");
     }
