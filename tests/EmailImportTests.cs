@@ -152,4 +152,53 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
         Assert.Equal("anna@example.org", task.Contact?.Email1Address);
         Assert.Contains(task.Entries, x => x.Subject == "Anfrage Web");
     }
+    [Fact]
+    public async System.Threading.Tasks.Task MisconfiguredProfilesLeaveTheMailInTheFolderAndShowTheErrorFlyout()
+    {
+        var unknownField = Path.Combine(f.Root, "unknown-" + Guid.NewGuid().ToString("N"));
+        var noTarget = Path.Combine(f.Root, "notarget-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(unknownField);
+        Directory.CreateDirectory(noTarget);
+        var mail1 = WriteEml(unknownField, "a.eml", "Auftrag 1", "Name: Berg\nUPGibtsNicht: 1\n");
+        var mail2 = WriteEml(noTarget, "a.eml", "Auftrag 2", "Name: Berg\n");
+        Guid p1, p2;
+        using (var os = f.App.CreateObjectSpace(typeof(ImportProfile)))
+        {
+            p1 = NewProfile(os, "Unbekannt", "Auftrag*", unknownField).Oid;
+            var profile2 = NewProfile(os, "OhneZiel", "Auftrag*", noTarget);
+            var missing = os.CreateObject<MappingtItem>();
+            missing.NameInEMail = "Kategorie";
+            missing.DefaultValueString = "Web";
+            profile2.Mappings.Add(missing);
+            p2 = profile2.Oid;
+            os.CommitChanges();
+        }
+
+        var toasts = new System.Collections.Generic.List<string>();
+        EventHandler<DevExpress.ExpressApp.ShowMessageEventArgs> onMessage = (s, e) => { toasts.Add(e.MessageOptions.Message); e.Handled = true; };
+        f.App.ShowViewStrategy.CustomShowMessage += onMessage;
+        try
+        {
+            using var pos = f.App.CreateObjectSpace(typeof(ImportProfile));
+            foreach (var oid in new[] { p1, p2 })
+            {
+                var result = await f.Service().ImportFromMonitoredFolderAsync(pos.GetObjectByKey<ImportProfile>(oid));
+                Assert.Equal(0, result.ImportedEMailsCount);
+                EMailImportMainWindowController.ShowImportResult(result, f.App);
+            }
+        }
+        finally
+        {
+            f.App.ShowViewStrategy.CustomShowMessage -= onMessage;
+        }
+
+        Assert.Equal(2, toasts.Count);
+        Assert.StartsWith("Es wurden keine E-Mails importiert.", toasts[0]);
+        Assert.Contains("UPGibtsNicht existiert / existieren nicht.", toasts[0]);
+        Assert.Contains("Die Feldzuordnung 'Kategorie' hat den Standardwert 'Web', aber keinen 'Name in Elledex'.", toasts[1]);
+        Assert.True(File.Exists(mail1));
+        Assert.True(File.Exists(mail2));
+        using var check = f.App.CreateObjectSpace(typeof(TaskObject));
+        Assert.Empty(check.GetObjects<TaskObject>(CriteriaOperator.Parse("StartsWith(Subject, 'Auftrag')")));
+    }
 }
