@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using DevExpress.Data.Filtering;
 using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.Security;
 using DevExpress.ExpressApp.Win;
 using Elledex.Module;
@@ -130,16 +131,27 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
         var toasts = new System.Collections.Generic.List<string>();
         EventHandler<DevExpress.ExpressApp.ShowMessageEventArgs> onMessage = (s, e) => { toasts.Add(e.MessageOptions.Message); e.Handled = true; };
         f.App.ShowViewStrategy.CustomShowMessage += onMessage;
+        Window main = null, list = null;
         try
         {
-            using var pos = f.App.CreateObjectSpace(typeof(ImportProfile));
-            var profile = pos.GetObjectByKey<ImportProfile>(profileOid);
-            var result = await f.Service().ImportFromMonitoredFolderAsync(profile);
-            EMailImportMainWindowController.ShowImportResult(result, f.App);
+            // The main window with the module's window controller, then the profile list with its list controller.
+            main = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { f.App.CreateController<EMailImportMainWindowController>() }, false, true);
+            var pos = f.App.CreateObjectSpace(typeof(ImportProfile));
+            var view = f.App.CreateListView(pos, typeof(ImportProfile), true);
+            list = f.App.CreateWindow(TemplateContext.View, new Controller[] { f.App.CreateController<ImportProfileListViewController>() }, false, false);
+            list.SetView(view);
+            view.SetSelection(new[] { pos.GetObjectByKey<ImportProfile>(profileOid) }.ToList());
+            var action = (SimpleAction)list.GetController<ImportProfileListViewController>().Actions.First(a => a.Caption == "Profil ausführen für 'Import-Ordner'");
+            Assert.True(action.Active && action.Enabled);
+            action.DoExecute();
+            for (var i = 0; i < 100 && toasts.Count == 0; i++)
+                await System.Threading.Tasks.Task.Delay(100);
         }
         finally
         {
             f.App.ShowViewStrategy.CustomShowMessage -= onMessage;
+            list?.Close();
+            main?.Close();
         }
 
         Assert.Equal(new[] { "1 E-Mails wurden importiert." }, toasts);
