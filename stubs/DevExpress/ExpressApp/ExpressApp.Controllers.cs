@@ -577,8 +577,6 @@ namespace DevExpress.ExpressApp
             : base(application, context, controllers)
         {
             IsMain = isMain;
-            // The frame registered the controllers before IsMain was known: main-window-only controllers are activated now.
-            foreach (var c in Controllers.Values) c.UpdateActivation();
         }
         public Window(XafApplication application, TemplateContext context, ICollection<Controller> controllers, bool isMain)
             : this(application, context, controllers, isMain, true) { }
