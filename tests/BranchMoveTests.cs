@@ -196,6 +196,17 @@ public sealed class UserStandIn : IMessagingService, IProgressViewFactory, IProg
     public void Dispose() { }
 }
 
+/// <summary>A test thread's loop for the posts of the code under test: <see cref="Run"/> runs them on that thread.</summary>
+sealed class TestThreadContext : SynchronizationContext
+{
+    readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> posts = new();
+    public override void Post(SendOrPostCallback d, object state) => posts.Enqueue((d, state));
+    public void Run()
+    {
+        while (posts.TryDequeue(out var post)) post.Item1(post.Item2);
+    }
+}
+
 sealed class TempLogFolders : IBranchMoveLogFolders
 {
     public TempLogFolders(string local, string central) { LocalFolder = local; CentralFolder = central; }
@@ -404,9 +415,23 @@ public class BranchMoveTests : IClassFixture<BranchMoveFixture>
         Assert.Contains("<strong>Originale\ngelöscht</strong>", html);
     }
 
-    [Fact(Skip = "Passes alone (-class Elledex.Tests.BranchMoveTests); fails after the other application fixtures in one process: shared program state still to be found")]
+    [Fact]
     public void DetailViewMovesTheFilesWhenTheBranchIsChangedAndConfirmed()
     {
+        // The controllers post the question to the synchronization context of the thread that creates them, and the
+        // move goes on through the context of the thread that answers. Mono's WinForms context posts to the process's
+        // first WinForms thread; xunit may run this test on another thread, where nothing pumps that one: then this
+        // thread's loop below takes the posts, as the program's UI thread would.
+        bool pumpedHere = false;
+        new System.Windows.Forms.WindowsFormsSynchronizationContext().Post(_ => pumpedHere = true, null);
+        System.Windows.Forms.Application.DoEvents();
+        var ui = pumpedHere ? null : new TestThreadContext();
+        var autoInstall = System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall;
+        if (ui != null)
+        {
+            SynchronizationContext.SetSynchronizationContext(ui);
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+        }
         var t = f.CreateTask("Gutachten", "g.pdf");
         var os = f.App.CreateObjectSpace(typeof(Task));
         var task = Load<Task>(os, t);
@@ -428,9 +453,11 @@ public class BranchMoveTests : IClassFixture<BranchMoveFixture>
         task.Branch = Load<Branch>(os, f.BranchOid);
         for (int i = 0; i < 1000 && !f.User.Messages.Any(x => x.StartsWith("Der Vorgang wurde")); i++)
         {
+            ui?.Run();
             System.Windows.Forms.Application.DoEvents();
             Thread.Sleep(10);
         }
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
         var summary = f.User.WaitForMessage("Der Vorgang wurde");
 
         Assert.Equal("Der Vorgang wurde in den Bereich 'Nord' verschoben (1 Datei).", summary);
@@ -439,7 +466,7 @@ public class BranchMoveTests : IClassFixture<BranchMoveFixture>
         window.Close();
     }
 
-    [Fact(Skip = "Passes alone (-class Elledex.Tests.BranchMoveTests); fails after the other application fixtures in one process: shared program state still to be found")]
+    [Fact]
     public void TaskWhoseOldRootIsOfflineIsRolledBackAndLoggedAsFailed()
     {
         var t = f.CreateTask("Erbschaft", "e.pdf");
