@@ -38,12 +38,8 @@ public sealed class BranchMoveFixture : IDisposable
 
     public BranchMoveFixture()
     {
-        const string cs = "XpoProvider=InMemoryDataStore;Database=ElledexBranchMoveTests";
-        ElledexModule.CS = cs.ToSecureString(true);
-        App = Elledex.Win.ApplicationBuilder.BuildApplication(cs, true);
-        App.Setup();
-        typeof(XafApplication).GetMethod("CheckCompatibility", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(App, null);
-        ((AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters).UserName = "Admin";
+        previousSecurity = SecuritySystem.Instance;
+        App = ElledexStart.Start("ElledexBranchMoveTests");
         Directory.CreateDirectory(DefaultRoot);
         Directory.CreateDirectory(BranchRoot);
         using (var os = App.CreateObjectSpace(typeof(DocumentPathConfig)))
@@ -58,8 +54,6 @@ public sealed class BranchMoveFixture : IDisposable
             os.CommitChanges();
             BranchOid = branch.Oid;
         }
-        previousSecurity = SecuritySystem.Instance;
-        App.Logon();
         User = new UserStandIn();
         var folders = new TempLogFolders(Path.Combine(Root, "logs"), Path.Combine(Root, "trace"));
         MoveService = new TaskBranchMoveService((IApplicationProvider)App.ServiceProvider.GetService(typeof(IApplicationProvider)), User, User, folders);

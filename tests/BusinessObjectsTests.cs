@@ -24,16 +24,7 @@ public sealed class ElledexAppFixture : IDisposable
 {
     public XafApplication App { get; }
 
-    public ElledexAppFixture()
-    {
-        const string cs = "XpoProvider=InMemoryDataStore;Database=ElledexBusinessObjectsTests";
-        ElledexModule.CS = cs.ToSecureString(true);
-        App = Elledex.Win.ApplicationBuilder.BuildApplication(cs, true);
-        App.Setup();
-        typeof(XafApplication).GetMethod("CheckCompatibility", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(App, null);
-        ((AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters).UserName = "Admin";
-        App.Logon();
-    }
+    public ElledexAppFixture() => App = ElledexStart.Start("ElledexBusinessObjectsTests");
 
     public void Dispose() => App.Dispose();
 }

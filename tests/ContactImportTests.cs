@@ -19,30 +19,6 @@ using Xunit;
 
 namespace Elledex.Tests;
 
-/// <summary>Starts the program's application as Program.Main does (in-memory store), updated and logged on as Admin.</summary>
-static class ElledexStart
-{
-    public static XafApplication Start(string cs)
-    {
-        ElledexModule.CS = cs.ToSecureString(true);
-        GlobalConfig.Reset();
-        XafTypesInfo.HardReset();
-        var app = Elledex.Win.ApplicationBuilder.BuildApplication(cs, true);
-        app.Setup();
-        typeof(XafApplication).GetMethod("CheckCompatibility", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(app, null);
-        ((AuthenticationStandardLogonParameters)((SecurityStrategy)app.Security).Authentication.LogonParameters).UserName = "Admin";
-        app.Logon();
-        return app;
-    }
-
-    public static void Commit(string cs, Action<UnitOfWork> change)
-    {
-        using var uow = new UnitOfWork(XpoDefault.GetDataLayer(cs, AutoCreateOption.DatabaseAndSchema));
-        change(uow);
-        uow.CommitChanges();
-    }
-}
-
 /// <summary>The program started with GlobalConfig.ConnectionStringContactImporter pointing at the external view's store.</summary>
 public sealed class ContactImportFixture : IDisposable
 {

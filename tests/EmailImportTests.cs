@@ -27,22 +27,8 @@ public sealed class EmailImportAppFixture : IDisposable
 
     public EmailImportAppFixture()
     {
-        const string cs = "XpoProvider=InMemoryDataStore;Database=EmailImportTests";
-        ElledexModule.CS = Elledex.StringConverter.ToSecureString(cs, true);
-        App = Elledex.Win.ApplicationBuilder.BuildApplication(cs);
-        App.Modules.Add<EmailImport.Module.EmailImportModule>();
-        App.Setup();
-        App.CreateDatabaseUpdater().Update();
-        ((AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters).UserName = "Admin";
-        App.Logon();
-        Root = Path.Combine(Path.GetTempPath(), "emailimport-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Root);
-        using (var os = App.CreateObjectSpace(typeof(DocumentPathConfig)))
-        {
-            os.CreateObject<DocumentPathConfig>().RootPath = Root;
-            os.CommitChanges();
-        }
-        FilePathOptions.LoadRootPathSettings(App);
+        App = ElledexStart.Start("EmailImportTests", app => app.Modules.Add<EmailImport.Module.EmailImportModule>());
+        Root = ElledexStart.AddDocumentRoot(App, "emailimport");
     }
 
     /// <summary>The service as the licence branch registers it (scoped, built from the application provider).</summary>

@@ -333,23 +333,8 @@ public sealed class MailAppFixture : IDisposable
 
     public MailAppFixture()
     {
-        const string cs = "XpoProvider=InMemoryDataStore;Database=MailFilingTests";
-        ElledexModule.CS = Elledex.StringConverter.ToSecureString(cs, true);
-        App = Elledex.Win.ApplicationBuilder.BuildApplication(cs);
-        App.Setup();
-        App.CreateDatabaseUpdater().Update();
-        // The logon form's answer: Admin with the empty password the updater gives him.
-        var parameters = (AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters;
-        parameters.UserName = "Admin";
-        App.Logon();
-        Root = Path.Combine(Path.GetTempPath(), "mailfiling-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Root);
-        using (var os = App.CreateObjectSpace(typeof(DocumentPathConfig)))
-        {
-            os.CreateObject<DocumentPathConfig>().RootPath = Root;
-            os.CommitChanges();
-        }
-        FilePathOptions.LoadRootPathSettings(App);
+        App = ElledexStart.Start("MailFilingTests");
+        Root = ElledexStart.AddDocumentRoot(App, "mailfiling");
     }
 
     public Guid NewTask(string subject)

@@ -35,15 +35,8 @@ public sealed class PhoneAppFixture : IDisposable
 
     public PhoneAppFixture()
     {
-        const string cs = "XpoProvider=InMemoryDataStore;Database=ElledexPhoneTests";
-        ElledexModule.CS = cs.ToSecureString(true);
-        App = Elledex.Win.ApplicationBuilder.BuildApplication(cs, true);
         // What the licence branch of ApplicationBuilder does for ModulPhone: the tests start behind the check.
-        App.Modules.Add<Elledex.Phone.Module.Win.PhoneModule>();
-        App.Setup();
-        typeof(XafApplication).GetMethod("CheckCompatibility", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(App, null);
-        ((AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters).UserName = "Admin";
-        App.Logon();
+        App = ElledexStart.Start("ElledexPhoneTests", app => app.Modules.Add<Elledex.Phone.Module.Win.PhoneModule>());
         App.ShowViewStrategy = new ShowViewStrategyBase(App);
         // The window controllers post to the "UI thread" they were created on: here the thread pool, not xunit's
         // test scheduler (whose few threads the waiting tests occupy).

@@ -34,16 +34,9 @@ public sealed class TimeTrackingApp : IDisposable
     public TimeTrackingStrategy Strategy { get; }
     public TimeTrackingApp()
     {
-        const string cs = "XpoProvider=InMemoryDataStore;Database=TimeTrackingTests";
-        ElledexModule.CS = cs.ToSecureString(true);
-        App = Elledex.Win.ApplicationBuilder.BuildApplication(cs);
-        App.Modules.Add<TimeWinModule>();
-        App.Setup();
+        App = ElledexStart.Start("TimeTrackingTests", app => app.Modules.Add<TimeWinModule>());
         // ElledexWindowsFormsModule.Setup sets the product's strategy; the tests use it without modal dialogs.
         App.ShowViewStrategy = Strategy = new TimeTrackingStrategy(App);
-        App.CreateDatabaseUpdater().Update();
-        ((AuthenticationStandardLogonParameters)((SecurityStrategy)App.Security).Authentication.LogonParameters).UserName = "Admin";
-        App.Logon();
         // As WinApplication.Start after the logon: the main window and its form (not shown).
         Strategy.ShowStartupWindow();
     }

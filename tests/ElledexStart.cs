@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.DC;
+using DevExpress.ExpressApp.Security;
+using DevExpress.ExpressApp.Win;
+using DevExpress.Xpo;
+using DevExpress.Xpo.DB;
+using Elledex.Module;
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.Config;
+
+namespace Elledex.Tests;
+
+/// <summary>Starts the program's application as Program.Main does (in-memory store), updated and logged on as Admin.
+/// Modules that load only with a licence are added by <paramref name="addModules"/> as the licence branch of
+/// ApplicationBuilder adds them: those tests start behind the check.</summary>
+static class ElledexStart
+{
+    public static WinApplication Start(string cs, Action<WinApplication> addModules = null)
+    {
+        if (!cs.Contains("=")) cs = "XpoProvider=InMemoryDataStore;Database=" + cs;
+        ElledexModule.CS = cs.ToSecureString(true);
+        GlobalConfig.Reset();
+        XafTypesInfo.HardReset();
+        var app = Elledex.Win.ApplicationBuilder.BuildApplication(cs, true);
+        addModules?.Invoke(app);
+        app.Setup();
+        typeof(XafApplication).GetMethod("CheckCompatibility", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(app, null);
+        ((AuthenticationStandardLogonParameters)((SecurityStrategy)app.Security).Authentication.LogonParameters).UserName = "Admin";
+        app.Logon();
+        return app;
+    }
+
+    /// <summary>A temporary folder stored as the document root path (DocumentPathConfig) and loaded as the program loads it.</summary>
+    public static string AddDocumentRoot(XafApplication app, string name)
+    {
+        var root = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        using (var os = app.CreateObjectSpace(typeof(DocumentPathConfig)))
+        {
+            os.CreateObject<DocumentPathConfig>().RootPath = root;
+            os.CommitChanges();
+        }
+        FilePathOptions.LoadRootPathSettings(app);
+        return root;
+    }
+
+    public static void Commit(string cs, Action<UnitOfWork> change)
+    {
+        using var uow = new UnitOfWork(XpoDefault.GetDataLayer(cs, AutoCreateOption.DatabaseAndSchema));
+        change(uow);
+        uow.CommitChanges();
+    }
+}
