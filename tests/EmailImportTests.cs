@@ -203,4 +203,57 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
         using var check = f.App.CreateObjectSpace(typeof(TaskObject));
         Assert.Empty(check.GetObjects<TaskObject>(CriteriaOperator.Parse("StartsWith(Subject, 'Auftrag')")));
     }
+
+    [Fact]
+    public async System.Threading.Tasks.Task WorkerImportsAllProfilesAndMovesFailedFilesIntoTheManualImportFolder()
+    {
+        var folder = Path.Combine(f.Root, "worker-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var good = WriteEml(folder, "gut.eml", "Worker Anfrage", "Name: Lang\n");
+        var bad = WriteEml(folder, "fehler.eml", "Worker Fehler", "Name: Kurz\nUPFehlt: 1\n");
+        using (var os = f.App.CreateObjectSpace(typeof(ImportProfile)))
+        {
+            NewProfile(os, "Worker", "Worker*", folder);
+            os.CommitChanges();
+        }
+        // The manual import folder (Documents\ElledexFileImport), made by FileImportController when it starts.
+        var manual = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ElledexFileImport");
+        Directory.CreateDirectory(manual);
+        MessageOptions flyout = null;
+        EventHandler<DevExpress.ExpressApp.ShowMessageEventArgs> onMessage = (s, e) => { flyout = e.MessageOptions; e.Handled = true; };
+        f.App.ShowViewStrategy.CustomShowMessage += onMessage;
+        DevExpress.XtraEditors.XtraMessageBox.Answer = (text, caption) => System.Windows.Forms.DialogResult.Yes;
+        var main = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { f.App.CreateController<EMailImportMainWindowController>(), f.App.CreateController<EMailImportWorkerController>() }, false, true);
+        try
+        {
+            foreach (var c in new Controller[] { main.GetController<EMailImportMainWindowController>(), main.GetController<EMailImportWorkerController>() })
+            {
+                c.Active.SetItemValue("test", false);
+                c.Active.RemoveItem("test");
+            }
+            // What the controller does 15 s after the start (and then hourly).
+            main.GetController<EMailImportWorkerController>().StartWorker();
+            for (var i = 0; i < 100 && flyout == null; i++)
+                await System.Threading.Tasks.Task.Delay(100);
+            Assert.Contains("UPFehlt existiert / existieren nicht.", flyout.Message);
+            Assert.False(File.Exists(good));
+            flyout.OkDelegate();
+            for (var i = 0; i < 50 && File.Exists(bad); i++)
+                await System.Threading.Tasks.Task.Delay(100);
+            Assert.True(File.Exists(Path.Combine(manual, "fehler.eml")));
+        }
+        finally
+        {
+            f.App.ShowViewStrategy.CustomShowMessage -= onMessage;
+            DevExpress.XtraEditors.XtraMessageBox.Answer = null;
+            main.Close();
+            main.Dispose();
+            File.Delete(Path.Combine(manual, "fehler.eml"));
+        }
+        // With the main window closed no instance owns the import: a run started now stops at once.
+        var late = WriteEml(folder, "spaet.eml", "Worker Spät", "Name: Spät\n");
+        var after = await EMailImportMainWindowController.ImportFromMonitoredFolderAllProfilesAsync();
+        Assert.Equal(0, after.ImportedEMailsCount);
+        Assert.True(File.Exists(late));
+    }
 }
