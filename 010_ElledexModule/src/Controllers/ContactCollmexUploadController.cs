@@ -115,7 +115,7 @@ public class ContactCollmexUploadController : BusinessObjectViewController<Conta
 
         // A response containing a message line with an error marker is raised as an exception so
         // the caller shows it as an error.
-        if(response.Contains("MESSAGE")&&response.Contains("E"))
+        if(response.Contains("MESSAGE;E;"))
         {
             throw new System.Exception("Collmex-Fehler: "+response);
         }

@@ -15,7 +15,13 @@ namespace Elledex.Module.Helpers {
         public const string BaseUrl = "https://api.lexware.io/v1/";
         private const int MaxAttempts = 5;
 
-        private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(100) };
+        private static HttpClient Http = NewHttp(null);
+
+        /// <summary>Hands in the HTTP handler all clients send through (null: the framework's own).</summary>
+        public static HttpMessageHandler Handler { set => Http = NewHttp(value); }
+
+        private static HttpClient NewHttp(HttpMessageHandler handler) =>
+            new(handler ?? new HttpClientHandler()) { Timeout = TimeSpan.FromSeconds(100) };
 
         internal static readonly JsonSerializerOptions JsonOptions = new() {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
