@@ -131,7 +131,7 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesApp>
     }
 
     /// <summary>Two customers with their appointments in the list; Lexware's answers come from the stand-in handler.</summary>
-    (Window window, AppointmentLexwareListViewController controller, Guid[] appointments) LexwareSetup(LexwareAnswers lexware)
+    (Window window, AppointmentLexwareListViewController controller, Guid[] appointments) LexwareSetup(LexwareAnswers lexware, params (string Customer, string Subject, int Minutes)[] more)
     {
         LexwareApiClient.Handler = lexware;
         GlobalConfig.Instance.LexwareAPIKey = "lexware-key";
@@ -155,14 +155,15 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesApp>
             var activity = os.CreateObject<Activity>();
             activity.Name = "Beratung";
             activity.CostRate = 100;
-            foreach (var (customer, subject, minutes) in new[] { ("1001", "Workshop", 90), ("1001", "Nachbereitung", 45), ("1002", "Telefonat", 60) })
+            foreach (var (customer, subject, minutes) in new[] { ("1001", "Workshop", 90), ("1001", "Nachbereitung", 45), ("1002", "Telefonat", 60) }.Concat(more))
             {
                 var contact = os.FindObject<Contact>(new DevExpress.Data.Filtering.BinaryOperator(nameof(Contact.CustomerID), customer));
                 if (contact == null)
                 {
                     contact = os.CreateObject<Contact>();
                     contact.CustomerID = customer;
-                    if (customer == "1001") contact.CompanyName = "Acme GmbH"; else { contact.FirstName = "Bea"; contact.LastName = "Berg"; }
+                    if (customer == "1002") { contact.FirstName = "Bea"; contact.LastName = "Berg"; }
+                    else contact.CompanyName = customer == "1001" ? "Acme GmbH" : "Unbekannt GmbH";
                 }
                 var a = os.CreateObject<Appointment>();
                 a.Subject = subject;
@@ -226,26 +227,29 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesApp>
     }
 
     [Fact]
-    public void LexwareWaitsOnTheRateLimitAndAnInvoiceRefusedLeavesOnlyItsCustomerOpen()
+    public void LexwareWaitsOnTheRateLimitAndARefusedInvoiceOrAnUnknownCustomerLeavesOnlyThatCustomerOpen()
     {
         var lexware = new LexwareAnswers();
         // The first list request hits the rate limit, the repeat gets the contacts.
         lexware.Add("GET contacts?limit=500&page=0", "{\"message\":\"Too many requests\"}", 429);
         lexware.Add("POST invoices", "{\"id\":\"i1\"}");
         lexware.Add("POST invoices", "{\"message\":\"Invalid lineItems\"}", 406);
-        var (window, controller, ids) = LexwareSetup(lexware);
+        // Customer 1003 is not in Lexware, and master data may not be created there.
+        GlobalConfig.Instance.LexwareCreateMasterData = false;
+        var (window, controller, ids) = LexwareSetup(lexware, ("1003", "Vorgespräch", 30));
         try
         {
             Run(controller.LexwareCreateInvoice).GetController<DialogController>().AcceptAction.DoExecute();
             var error = WaitForMessage("Fehler bei folgenden Kundennummern");
             Assert.Contains("1002: Lexware: 406", error);
             Assert.Contains("Invalid lineItems", error);
+            Assert.Contains("1003: Kontakt 'Unbekannt GmbH' konnte nicht eindeutig in Lexware gefunden werden.", error);
             lock (f.Messages)
             {
                 Assert.Single(f.Messages, m => m == "⏳ Warte auf Lexware…");
                 Assert.Contains("Folgende Kunden wurden abgerechnet:\n1001", f.Messages);
             }
-            Assert.Equal(new AppointmentBillingStatus?[] { AppointmentBillingStatus.Billed, AppointmentBillingStatus.Billed, AppointmentBillingStatus.Open }, Status(ids));
+            Assert.Equal(new AppointmentBillingStatus?[] { AppointmentBillingStatus.Billed, AppointmentBillingStatus.Billed, AppointmentBillingStatus.Open, AppointmentBillingStatus.Open }, Status(ids));
         }
         finally { window.Close(); }
     }
