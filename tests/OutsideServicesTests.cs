@@ -82,10 +82,10 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesApp>
         return window;
     }
     /// <summary>Runs the action and returns the modal window it opened.</summary>
-    Window Run(ActionBase action)
+    Window Run(SimpleAction action)
     {
         var before = f.Strategy.Shown.Count;
-        if (action is SingleChoiceAction choice) choice.DoExecute(choice.SelectedItem); else ((SimpleAction)action).DoExecute();
+        action.DoExecute();
         Assert.True(f.Strategy.Shown.Count > before, "no window: " + action.Caption);
         return f.Strategy.Shown.Last();
     }
@@ -122,6 +122,7 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesApp>
         // Without the password nothing is sent: the error shows and the dialog stays.
         accept.AcceptAction.DoExecute();
         Assert.Equal("Bitte alle Felder ausfüllen.", WaitForMessage("Felder"));
+        Assert.False(dialog.IsClosed);
 
         // The record the upload sends for the contact (the server's fixed address is not called here).
         var service = new CollmexService(credentials.CustomerId, credentials.Username, "pw");
