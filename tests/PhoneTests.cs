@@ -17,6 +17,7 @@ using Elledex.Phone.Module.Win.Controllers;
 using Elledex.Phone.Module.Win.Telephony;
 using Elledex.Phone.Module.Win.Telephony.Providers.Asterisk;
 using Elledex.Phone.Module.Win.Telephony.Providers.FritzBox;
+using Elledex.Phone.Module.Win.Telephony.Providers.Starface;
 using Elledex.PhoneServers;
 using Xunit;
 using CallState = Elledex.Phone.Module.Win.Telephony.CallState;
@@ -320,5 +321,89 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         Assert.Equal((CallState.Ended, call), (ended.State, ended.CallId));
         Assert.Empty(events);
         integration.DisposeAsync().AsTask().Wait();
+    }
+
+    /// <summary>
+    /// The configured provider connects through the controller, the stand-in's incoming call becomes a PhoneCall
+    /// record, and a dial through PhoneDialService reaches the server.
+    /// </summary>
+    void RingIsRecordedAndDialReachesTheServer(PhoneProviderType type, Action<PhoneProviderConfig, PhoneProviderUserConfig> set, Action ring, string callerDigits, Func<string> dialed)
+    {
+        Configure(type, set);
+        Controller.Reinitialize();
+        ring();
+        WaitFor(() =>
+        {
+            using var os = app.CreateObjectSpace(typeof(PhoneCall));
+            return os.GetObjects<PhoneCall>().Any(p => p.Number != null && p.Number.EndsWith(callerDigits) && p.Direction == EntryDirection.Incoming);
+        }, 20);
+        Assert.True(new PhoneDialService().DialAsync("030 7654321").GetAwaiter().GetResult());
+        Assert.Equal("0307654321", dialed());
+    }
+
+    [Fact]
+    public void FritzBoxDialsOverTr064WithDigestLogin()
+    {
+        using var box = new FritzBoxServer("tr064", "pw", "Elledex-Telefon");
+        RingIsRecordedAndDialReachesTheServer(PhoneProviderType.FritzBox, (c, u) =>
+        {
+            c.Url = "http://127.0.0.1:" + box.Tr064Port;
+            c.Port = box.CallMonitorPort;
+            c.LocalNumbers = "030123456";
+            c.UserName = "tr064";
+            c.Password = "pw";
+            u.Extension = "4";
+            u.PhoneId = "Elledex-Telefon";
+        }, () => { WaitFor(() => box.MonitorClients == 1); box.Ring(21, "0402100", "030123456"); }, "402100",
+            () => box.Dialed.TryTake(out var n, 10000) ? n : null);
+        box.Disconnect(21, 0);
+    }
+
+    [Fact]
+    public void StarfaceCallIsPolledAndDialPlacesACall()
+    {
+        using var trust = MiniHttpServer.TrustCertificate();
+        using var server = new StarfaceServer("anna", "geheim");
+        string call = null;
+        RingIsRecordedAndDialReachesTheServer(PhoneProviderType.Starface, (c, u) =>
+        {
+            c.Url = "https://localhost:" + server.Port + "/";
+            u.UserName = "anna";
+            u.Password = "geheim";
+            u.Extension = "100";
+            u.PhoneId = "SIP/anna";
+        }, () => call = server.Ring("0402200", "100"), "402200", () => server.Placed.TryTake(out var p, 10000) && p.PhoneId == "SIP/anna" ? p.Number : null);
+        server.HangUp(call);
+    }
+
+    [Fact]
+    public void OpenScapeEventIsRecordedAndDialMakesACall()
+    {
+        using var server = new OpenScapeServer("anna", "geheim");
+        RingIsRecordedAndDialReachesTheServer(PhoneProviderType.SiemensHiPath, (c, u) =>
+        {
+            c.Url = "https://127.0.0.1:" + server.Port;
+            u.UserName = "anna";
+            u.Password = "geheim";
+            u.Extension = "100";
+        }, () => server.Ring("0402300", "100"), "402300", () => server.Calls.TryTake(out var m, 10000) && m.Device == "100" ? m.Number : null);
+        Assert.True(server.Monitored.ContainsKey("100"));
+        server.HangUp();
+    }
+
+    [Fact]
+    public void ThreeCxParticipantIsRecordedAndDialMakesACall()
+    {
+        using var trust = MiniHttpServer.TrustCertificate();
+        using var server = new ThreeCxServer("elledex", "secret", "100");
+        int participant = 0;
+        RingIsRecordedAndDialReachesTheServer(PhoneProviderType._3CX, (c, u) =>
+        {
+            c.Url = "https://localhost:" + server.Port;
+            c.ClientId = "elledex";
+            c.ClientSecret = "secret";
+            u.Extension = "100";
+        }, () => participant = server.Ring("0402400"), "402400", () => server.MakeCalls.TryTake(out var m, 10000) ? m.Destination : null);
+        server.HangUp(participant);
     }
 }
