@@ -402,8 +402,10 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
             c.Url = "https://localhost:" + server.Port;
             c.ClientId = "elledex";
             c.ClientSecret = "secret";
+            c.DialViaProtocol = false;  // a new 3CX entry dials through the protocol handler
             u.Extension = "100";
-        }, () => participant = server.Ring("0402400"), "402400", () => server.MakeCalls.TryTake(out var m, 10000) ? m.Destination : null);
+        }, () => participant = server.Ring("0402400"), "402400", 
+            () => server.MakeCalls.TryTake(out var m, 10000) ? m.Destination.Replace(" ", "") : null);  // 3CX gets the number as typed
         server.HangUp(participant);
     }
 }
