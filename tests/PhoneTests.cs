@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -17,7 +19,6 @@ using Elledex.Phone.Module.Win.Controllers;
 using Elledex.Phone.Module.Win.Telephony;
 using Elledex.Phone.Module.Win.Telephony.Providers.Asterisk;
 using Elledex.Phone.Module.Win.Telephony.Providers.FritzBox;
-using Elledex.Phone.Module.Win.Telephony.Providers.Starface;
 using Elledex.PhoneServers;
 using Xunit;
 using CallState = Elledex.Phone.Module.Win.Telephony.CallState;
@@ -407,5 +408,66 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         }, () => participant = server.Ring("0402400"), "402400", 
             () => server.MakeCalls.TryTake(out var m, 10000) ? m.Destination.Replace(" ", "") : null);  // 3CX gets the number as typed
         server.HangUp(participant);
+    }
+
+    [Fact]
+    public void AgfeoCommandLinesAreRecordedAndDialWithoutTkSuiteFallsBack()
+    {
+        // AGFEO's dashboard starts "Elledex.Win.exe incomingCall:<number> state=... uid=...", which hands the command
+        // line to the running program through the watched folder.
+        void CommandLine(string text) => File.WriteAllText(Path.Combine(InComingCallProtocolController.GetIOpenFolderPath(), Path.GetRandomFileName()), text);
+        Configure(PhoneProviderType.Agfeo, (c, u) => { });
+        Controller.Reinitialize();
+        WaitFor(() => InComingCallProtocolController.GetIOpenFolderPath() != null);
+        Thread.Sleep(500);
+        CommandLine("Elledex.Win.exe;incomingCall:0402500 state=called uid=a1");
+        PhoneCall Call(IObjectSpace os) => os.GetObjects<PhoneCall>().SingleOrDefault(p => p.Number != null && p.Number.EndsWith("402500"));
+        WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os)?.Direction == EntryDirection.Incoming; });
+        // Picked up and hung up: the provider's events end the call with its measured duration.
+        CommandLine("Elledex.Win.exe;incomingCall:0402500 state=connect uid=a1");
+        WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os).Duration == TimeSpan.FromMinutes(1); });
+        CommandLine("Elledex.Win.exe;incomingCall:0402500 state=finished uid=a1");
+        WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os).Duration < TimeSpan.FromSeconds(30); });
+
+        // Dialling starts a tksuite: URI; without TK-Suite's URL scheme the caller dials itself.
+        Assert.False(new PhoneDialService().DialAsync("030 7654321").GetAwaiter().GetResult());
+    }
+
+    /// <summary>The TAPI interop types are embedded (TypeIdentifier): the test reaches them by name.</summary>
+    static object Tapi(string name, string member = null)
+    {
+        var type = typeof(TapiManager).Assembly.GetType("Interop.TAPI3Lib." + name);
+        return member == null ? type : Enum.Parse(type, member);
+    }
+
+    /// <summary>A TAPI call or event object, as the COM server hands it over: each getter answers from the map.</summary>
+    sealed class TapiObject(Dictionary<string, object> values) : Castle.DynamicProxy.IInterceptor
+    {
+        public static object Of(string iface, Dictionary<string, object> values) =>
+            new Castle.DynamicProxy.ProxyGenerator().CreateInterfaceProxyWithoutTarget((Type)Tapi(iface), new TapiObject(values));
+        public void Intercept(Castle.DynamicProxy.IInvocation i)
+        {
+            var key = i.Method.Name == "get_CallInfoString" ? i.Arguments[0].ToString() : i.Method.Name.Substring(4);
+            i.ReturnValue = values.TryGetValue(key, out var v) ? v : i.Method.ReturnType == typeof(string) ? throw new System.Runtime.InteropServices.COMException("no such field") : null;
+        }
+    }
+
+    [Fact]
+    public void TapiEventsMapToCallStatesWithTheCallersFallbackFields()
+    {
+        var tapi = new TapiManager();
+        var events = new List<Elledex.Module.Win.Controllers.TapiCallEventArgs>();
+        tapi.CallStateChanged += (_, e) => events.Add(e);
+        void Event(string kind, object e) => typeof(TapiManager).GetMethod("Event").Invoke(tapi, new[] { Tapi("TAPI_EVENT", kind), e });
+        // The line gives no caller number: the calling party id stands in for it and for the call id.
+        var call = TapiObject.Of("ITCallInfo", new() { ["CallState"] = Tapi("CALL_STATE", "CS_OFFERING"), ["CIS_CALLINGPARTYID"] = "0402600", ["CIS_CALLEDIDNAME"] = "Zentrale" });
+        Event("TE_CALLNOTIFICATION", TapiObject.Of("ITCallNotificationEvent", new() { ["Call"] = call }));
+        foreach (var state in new[] { "CS_CONNECTED", "CS_HOLD", "CS_QUEUED", "CS_DISCONNECTED", "CS_IDLE" })
+            Event("TE_CALLSTATE", TapiObject.Of("ITCallStateEvent", new() { ["Call"] = call, ["State"] = Tapi("CALL_STATE", state) }));
+        Event("TE_CALLSTATE", "not a call event");  // swallowed
+
+        // TapiManager raises the line states of Elledex.Module.Win.Controllers.CallState.
+        Assert.Equal(new[] { "Offering", "Connected", "OnHold", "Unknown", "Disconnected", "Idle" }, events.Select(e => e.State.ToString()));
+        Assert.All(events, e => Assert.Equal(("0402600", "Zentrale", "0402600", null), (e.CallerId, e.CalledId, e.CallId, e.LineName)));
     }
 }
