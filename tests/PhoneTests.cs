@@ -325,28 +325,33 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
     }
 
     /// <summary>
-    /// The configured provider connects through the controller, the stand-in's incoming call becomes a PhoneCall
-    /// record, and a dial through PhoneDialService reaches the server.
+    /// The configured provider connects through the controller; the stand-in's incoming call becomes a PhoneCall record,
+    /// is picked up (default duration) and hung up (measured duration); a dial through PhoneDialService reaches the server.
     /// </summary>
-    void RingIsRecordedAndDialReachesTheServer(PhoneProviderType type, Action<PhoneProviderConfig, PhoneProviderUserConfig> set, Action ring, string callerDigits, Func<string> dialed)
+    void CallFromRingToHangUpAndDial(PhoneProviderType type, Action<PhoneProviderConfig, PhoneProviderUserConfig> set, string caller, Action ring, Action answer, Action hangUp, Func<string> dialed)
     {
         Configure(type, set);
         Controller.Reinitialize();
-        ring();
-        WaitFor(() =>
+        bool Call(Func<PhoneCall, bool> condition)
         {
             using var os = app.CreateObjectSpace(typeof(PhoneCall));
-            return os.GetObjects<PhoneCall>().Any(p => p.Number != null && p.Number.EndsWith(callerDigits) && p.Direction == EntryDirection.Incoming);
-        }, 20);
+            return os.GetObjects<PhoneCall>().Any(p => p.Number != null && p.Number.EndsWith(caller.Substring(1)) && p.Direction == EntryDirection.Incoming && condition(p));
+        }
+        ring();
+        WaitFor(() => Call(_ => true), 20);
+        answer();
+        WaitFor(() => Call(p => p.Duration == TimeSpan.FromMinutes(1)));
+        hangUp();
+        WaitFor(() => Call(p => p.Duration < TimeSpan.FromSeconds(30)));
         Assert.True(new PhoneDialService().DialAsync("030 7654321").GetAwaiter().GetResult());
         Assert.Equal("0307654321", dialed());
     }
 
     [Fact]
-    public void FritzBoxDialsOverTr064WithDigestLogin()
+    public void FritzBoxDialsOverTr064WithDigestLoginOnlyOnTheConfiguredPhone()
     {
         using var box = new FritzBoxServer("tr064", "pw", "Elledex-Telefon");
-        RingIsRecordedAndDialReachesTheServer(PhoneProviderType.FritzBox, (c, u) =>
+        Configure(PhoneProviderType.FritzBox, (c, u) =>
         {
             c.Url = "http://127.0.0.1:" + box.Tr064Port;
             c.Port = box.CallMonitorPort;
@@ -355,9 +360,18 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
             c.Password = "pw";
             u.Extension = "4";
             u.PhoneId = "Elledex-Telefon";
-        }, () => { WaitFor(() => box.MonitorClients == 1); box.Ring(21, "0402100", "030123456"); }, "402100",
-            () => box.Dialed.TryTake(out var n, 10000) ? n : null);
-        box.Disconnect(21, 0);
+        });
+        Controller.Reinitialize();
+        WaitFor(() => box.MonitorClients == 1);
+        var dial = new PhoneDialService();
+        Assert.True(dial.DialAsync("030 7654321").GetAwaiter().GetResult());
+        Assert.True(box.Dialed.TryTake(out var number, 5000));
+        Assert.Equal("0307654321", number);
+
+        // The box's dial helper was switched to another handset: nothing is dialed there, the caller dials itself.
+        box.DialPhoneName = "Küche";
+        Assert.False(dial.DialAsync("030 7654321").GetAwaiter().GetResult());
+        Assert.Empty(box.Dialed);
     }
 
     [Fact]
@@ -366,48 +380,47 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         using var trust = MiniHttpServer.TrustCertificate();
         using var server = new StarfaceServer("anna", "geheim");
         string call = null;
-        RingIsRecordedAndDialReachesTheServer(PhoneProviderType.Starface, (c, u) =>
+        CallFromRingToHangUpAndDial(PhoneProviderType.Starface, (c, u) =>
         {
             c.Url = "https://localhost:" + server.Port + "/";
             u.UserName = "anna";
             u.Password = "geheim";
             u.Extension = "100";
             u.PhoneId = "SIP/anna";
-        }, () => call = server.Ring("0402200", "100"), "402200", () => server.Placed.TryTake(out var p, 10000) && p.PhoneId == "SIP/anna" ? p.Number : null);
-        server.HangUp(call);
+        }, "0402200", () => call = server.Ring("0402200", "100"), () => server.Answer(call), () => server.HangUp(call),
+            () => server.Placed.TryTake(out var p, 10000) && p.PhoneId == "SIP/anna" ? p.Number : null);
     }
 
     [Fact]
-    public void OpenScapeEventIsRecordedAndDialMakesACall()
+    public void OpenScapeEventsAreRecordedAndDialMakesACall()
     {
         using var server = new OpenScapeServer("anna", "geheim");
-        RingIsRecordedAndDialReachesTheServer(PhoneProviderType.SiemensHiPath, (c, u) =>
+        CallFromRingToHangUpAndDial(PhoneProviderType.SiemensHiPath, (c, u) =>
         {
             c.Url = "https://127.0.0.1:" + server.Port;
             u.UserName = "anna";
             u.Password = "geheim";
             u.Extension = "100";
-        }, () => server.Ring("0402300", "100"), "402300", () => server.Calls.TryTake(out var m, 10000) && m.Device == "100" ? m.Number : null);
+        }, "0402300", () => server.Ring("0402300", "100"), () => server.Answer("0402300", "100"), server.HangUp,
+            () => server.Calls.TryTake(out var m, 10000) && m.Device == "100" ? m.Number : null);
         Assert.True(server.Monitored.ContainsKey("100"));
-        server.HangUp();
     }
 
     [Fact]
-    public void ThreeCxParticipantIsRecordedAndDialMakesACall()
+    public void ThreeCxParticipantsAreRecordedAndDialMakesACall()
     {
         using var trust = MiniHttpServer.TrustCertificate();
         using var server = new ThreeCxServer("elledex", "secret", "100");
         int participant = 0;
-        RingIsRecordedAndDialReachesTheServer(PhoneProviderType._3CX, (c, u) =>
+        CallFromRingToHangUpAndDial(PhoneProviderType._3CX, (c, u) =>
         {
             c.Url = "https://localhost:" + server.Port;
             c.ClientId = "elledex";
             c.ClientSecret = "secret";
             c.DialViaProtocol = false;  // a new 3CX entry dials through the protocol handler
             u.Extension = "100";
-        }, () => participant = server.Ring("0402400"), "402400", 
+        }, "0402400", () => participant = server.Ring("0402400"), () => server.Answer(participant), () => server.HangUp(participant),
             () => server.MakeCalls.TryTake(out var m, 10000) ? m.Destination.Replace(" ", "") : null);  // 3CX gets the number as typed
-        server.HangUp(participant);
     }
 
     [Fact]
