@@ -19,6 +19,9 @@ using Elledex.Phone.Module.Win.Controllers;
 using Elledex.Phone.Module.Win.Telephony;
 using Elledex.Phone.Module.Win.Telephony.Providers.Asterisk;
 using Elledex.Phone.Module.Win.Telephony.Providers.FritzBox;
+using Elledex.Phone.Module.Win.Telephony.Providers.OpenScape;
+using Elledex.Phone.Module.Win.Telephony.Providers.Starface;
+using Elledex.Phone.Module.Win.Telephony.Providers.ThreeCx;
 using Elledex.PhoneServers;
 using Xunit;
 using CallState = Elledex.Phone.Module.Win.Telephony.CallState;
@@ -482,5 +485,33 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         // TapiManager raises the line states of Elledex.Module.Win.Controllers.CallState.
         Assert.Equal(new[] { "Offering", "Connected", "OnHold", "Unknown", "Disconnected", "Idle" }, events.Select(e => e.State.ToString()));
         Assert.All(events, e => Assert.Equal(("0402600", "Zentrale", "0402600", null), (e.CallerId, e.CalledId, e.CallId, e.LineName)));
+    }
+
+    [Fact]
+    public void ConnectionTestsOfStarfaceOpenScapeAnd3CxLogInOrReportTheRefusal()
+    {
+        using var trust = MiniHttpServer.TrustCertificate();
+        using var starface = new StarfaceServer("anna", "geheim");
+        using var openScape = new OpenScapeServer("anna", "geheim");
+        using var threeCx = new ThreeCxServer("elledex", "secret", "100");
+        void Check(IPhoneProvider provider, PhoneProviderType type, string url, string expectedRefusal)
+        {
+            var (cfg, userCfg) = Entries(type, (c, u) =>
+            {
+                c.Url = url;
+                c.ClientId = "elledex";
+                c.ClientSecret = "secret";
+                u.UserName = "anna";
+                u.Password = "geheim";
+                u.Extension = "100";
+            });
+            provider.TestAsync(cfg, userCfg).GetAwaiter().GetResult();
+            userCfg.Password = cfg.ClientSecret = "falsch";
+            var refused = Assert.Throws<UserFriendlyException>(() => provider.TestAsync(cfg, userCfg).GetAwaiter().GetResult());
+            Assert.Contains(expectedRefusal, refused.Message);
+        }
+        Check(new StarfacePhoneProvider(), PhoneProviderType.Starface, "https://localhost:" + starface.Port + "/", "STARFACE-UCI-Anmeldung abgelehnt.");
+        Check(new OpenScapePhoneProvider(), PhoneProviderType.SiemensHiPath, "https://127.0.0.1:" + openScape.Port, "Benutzername oder Passwort unbekannt");
+        Check(new ThreeCxPhoneProvider(), PhoneProviderType._3CX, "https://localhost:" + threeCx.Port, "HTTP 401");
     }
 }

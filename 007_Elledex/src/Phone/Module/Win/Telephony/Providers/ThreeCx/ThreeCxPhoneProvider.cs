@@ -32,8 +32,8 @@ public sealed class ThreeCxPhoneProvider : IPhoneProvider
     // verständlichen Meldung gemeldet.
     public async Task TestAsync(PhoneProviderConfig cfg, PhoneProviderUserConfig userCfg)
     {
-        // Creating and disposing the integration checks the configuration and credentials without
-        // keeping a connection open.
+        // Creating and disposing the integration checks the configuration without keeping a
+        // connection open.
         ITelephonyIntegration? integration;
         try
         {
@@ -78,6 +78,11 @@ public sealed class ThreeCxPhoneProvider : IPhoneProvider
             throw new UserFriendlyException(
                 $"Die Nebenstelle '{userCfg.Extension}' ist in 3CX unbekannt oder für die API-Anwendung nicht freigegeben (HTTP {status}).{Environment.NewLine}" +
                 "Bitte die Nebenstelle prüfen bzw. in 3CX die Rolle/Abteilung der API-Anwendung ergänzen.");
+        }
+        catch (TelephonyApiException ex) when (ex.Kind == TelephonyApiError.Authentication)
+        {
+            throw new UserFriendlyException(
+                "Verbindungstest fehlgeschlagen:" + Environment.NewLine + ex.Message);
         }
         catch (Exception ex)
         {
