@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -17,6 +19,9 @@ using Elledex.Phone.Module.Win.Controllers;
 using Elledex.Phone.Module.Win.Telephony;
 using Elledex.Phone.Module.Win.Telephony.Providers.Asterisk;
 using Elledex.Phone.Module.Win.Telephony.Providers.FritzBox;
+using Elledex.Phone.Module.Win.Telephony.Providers.OpenScape;
+using Elledex.Phone.Module.Win.Telephony.Providers.Starface;
+using Elledex.Phone.Module.Win.Telephony.Providers.ThreeCx;
 using Elledex.PhoneServers;
 using Xunit;
 using CallState = Elledex.Phone.Module.Win.Telephony.CallState;
@@ -320,5 +325,193 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         Assert.Equal((CallState.Ended, call), (ended.State, ended.CallId));
         Assert.Empty(events);
         integration.DisposeAsync().AsTask().Wait();
+    }
+
+    /// <summary>
+    /// The configured provider connects through the controller; the stand-in's incoming call becomes a PhoneCall record,
+    /// is picked up (default duration) and hung up (measured duration); a dial through PhoneDialService reaches the server.
+    /// </summary>
+    void CallFromRingToHangUpAndDial(PhoneProviderType type, Action<PhoneProviderConfig, PhoneProviderUserConfig> set, string caller, Action ring, Action answer, Action hangUp, Func<string> dialed)
+    {
+        Configure(type, set);
+        Controller.Reinitialize();
+        bool Call(Func<PhoneCall, bool> condition)
+        {
+            using var os = app.CreateObjectSpace(typeof(PhoneCall));
+            return os.GetObjects<PhoneCall>().Any(p => p.Number != null && p.Number.EndsWith(caller.Substring(1)) && p.Direction == EntryDirection.Incoming && condition(p));
+        }
+        ring();
+        WaitFor(() => Call(_ => true), 20);
+        answer();
+        WaitFor(() => Call(p => p.Duration == TimeSpan.FromMinutes(1)));
+        hangUp();
+        WaitFor(() => Call(p => p.Duration < TimeSpan.FromSeconds(30)));
+        Assert.True(new PhoneDialService().DialAsync("030 7654321").GetAwaiter().GetResult());
+        Assert.Equal("0307654321", dialed());
+    }
+
+    [Fact]
+    public void FritzBoxDialsOverTr064WithDigestLoginOnlyOnTheConfiguredPhone()
+    {
+        using var box = new FritzBoxServer("tr064", "pw", "Elledex-Telefon");
+        Configure(PhoneProviderType.FritzBox, (c, u) =>
+        {
+            c.Url = "http://127.0.0.1:" + box.Tr064Port;
+            c.Port = box.CallMonitorPort;
+            c.LocalNumbers = "030123456";
+            c.UserName = "tr064";
+            c.Password = "pw";
+            u.Extension = "4";
+            u.PhoneId = "Elledex-Telefon";
+        });
+        Controller.Reinitialize();
+        WaitFor(() => box.MonitorClients == 1);
+        var dial = new PhoneDialService();
+        Assert.True(dial.DialAsync("030 7654321").GetAwaiter().GetResult());
+        Assert.True(box.Dialed.TryTake(out var number, 5000));
+        Assert.Equal("0307654321", number);
+
+        // The box's dial helper was switched to another handset: nothing is dialed there, the caller dials itself.
+        box.DialPhoneName = "Küche";
+        Assert.False(dial.DialAsync("030 7654321").GetAwaiter().GetResult());
+        Assert.Empty(box.Dialed);
+    }
+
+    [Fact]
+    public void StarfaceCallIsPolledAndDialPlacesACall()
+    {
+        using var trust = MiniHttpServer.TrustCertificate();
+        using var server = new StarfaceServer("anna", "geheim");
+        string call = null;
+        CallFromRingToHangUpAndDial(PhoneProviderType.Starface, (c, u) =>
+        {
+            c.Url = "https://localhost:" + server.Port + "/";
+            u.UserName = "anna";
+            u.Password = "geheim";
+            u.Extension = "100";
+            u.PhoneId = "SIP/anna";
+        }, "0402200", () => call = server.Ring("0402200", "100"), () => server.Answer(call), () => server.HangUp(call),
+            () => server.Placed.TryTake(out var p, 10000) && p.PhoneId == "SIP/anna" ? p.Number : null);
+    }
+
+    [Fact]
+    public void OpenScapeEventsAreRecordedAndDialMakesACall()
+    {
+        using var server = new OpenScapeServer("anna", "geheim");
+        CallFromRingToHangUpAndDial(PhoneProviderType.SiemensHiPath, (c, u) =>
+        {
+            c.Url = "https://127.0.0.1:" + server.Port;
+            u.UserName = "anna";
+            u.Password = "geheim";
+            u.Extension = "100";
+        }, "0402300", () => server.Ring("0402300", "100"), () => server.Answer("0402300", "100"), server.HangUp,
+            () => server.Calls.TryTake(out var m, 10000) && m.Device == "100" ? m.Number : null);
+        Assert.True(server.Monitored.ContainsKey("100"));
+    }
+
+    [Fact]
+    public void ThreeCxParticipantsAreRecordedAndDialMakesACall()
+    {
+        using var trust = MiniHttpServer.TrustCertificate();
+        using var server = new ThreeCxServer("elledex", "secret", "100");
+        int participant = 0;
+        CallFromRingToHangUpAndDial(PhoneProviderType._3CX, (c, u) =>
+        {
+            c.Url = "https://localhost:" + server.Port;
+            c.ClientId = "elledex";
+            c.ClientSecret = "secret";
+            c.DialViaProtocol = false;  // a new 3CX entry dials through the protocol handler
+            u.Extension = "100";
+        }, "0402400", () => participant = server.Ring("0402400"), () => server.Answer(participant), () => server.HangUp(participant),
+            () => server.MakeCalls.TryTake(out var m, 10000) ? m.Destination.Replace(" ", "") : null);  // 3CX gets the number as typed
+    }
+
+    [Fact]
+    public void AgfeoCommandLinesAreRecordedAndDialWithoutTkSuiteFallsBack()
+    {
+        // AGFEO's dashboard starts "Elledex.Win.exe incomingCall:<number> state=... uid=...", which hands the command
+        // line to the running program through the watched folder.
+        void CommandLine(string text) => File.WriteAllText(Path.Combine(InComingCallProtocolController.GetIOpenFolderPath(), Path.GetRandomFileName()), text);
+        Configure(PhoneProviderType.Agfeo, (c, u) => { });
+        Controller.Reinitialize();
+        WaitFor(() => InComingCallProtocolController.GetIOpenFolderPath() != null);
+        Thread.Sleep(500);
+        CommandLine("Elledex.Win.exe;incomingCall:0402500 state=called uid=a1");
+        PhoneCall Call(IObjectSpace os) => os.GetObjects<PhoneCall>().SingleOrDefault(p => p.Number != null && p.Number.EndsWith("402500"));
+        WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os)?.Direction == EntryDirection.Incoming; });
+        // Picked up and hung up: the provider's events end the call with its measured duration.
+        CommandLine("Elledex.Win.exe;incomingCall:0402500 state=connect uid=a1");
+        WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os).Duration == TimeSpan.FromMinutes(1); });
+        CommandLine("Elledex.Win.exe;incomingCall:0402500 state=finished uid=a1");
+        WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os).Duration < TimeSpan.FromSeconds(30); });
+
+        // Dialling starts a tksuite: URI; without TK-Suite's URL scheme the caller dials itself.
+        Assert.False(new PhoneDialService().DialAsync("030 7654321").GetAwaiter().GetResult());
+    }
+
+    /// <summary>The TAPI interop types are embedded (TypeIdentifier): the test reaches them by name.</summary>
+    static object Tapi(string name, string member = null)
+    {
+        var type = typeof(TapiManager).Assembly.GetType("Interop.TAPI3Lib." + name);
+        return member == null ? type : Enum.Parse(type, member);
+    }
+
+    /// <summary>A TAPI call or event object, as the COM server hands it over: each getter answers from the map.</summary>
+    sealed class TapiObject(Dictionary<string, object> values) : Castle.DynamicProxy.IInterceptor
+    {
+        public static object Of(string iface, Dictionary<string, object> values) =>
+            new Castle.DynamicProxy.ProxyGenerator().CreateInterfaceProxyWithoutTarget((Type)Tapi(iface), new TapiObject(values));
+        public void Intercept(Castle.DynamicProxy.IInvocation i)
+        {
+            var key = i.Method.Name == "get_CallInfoString" ? i.Arguments[0].ToString() : i.Method.Name.Substring(4);
+            i.ReturnValue = values.TryGetValue(key, out var v) ? v : i.Method.ReturnType == typeof(string) ? throw new System.Runtime.InteropServices.COMException("no such field") : null;
+        }
+    }
+
+    [Fact]
+    public void TapiEventsMapToCallStatesWithTheCallersFallbackFields()
+    {
+        var tapi = new TapiManager();
+        var events = new List<Elledex.Module.Win.Controllers.TapiCallEventArgs>();
+        tapi.CallStateChanged += (_, e) => events.Add(e);
+        void Event(string kind, object e) => typeof(TapiManager).GetMethod("Event").Invoke(tapi, new[] { Tapi("TAPI_EVENT", kind), e });
+        // The line gives no caller number: the calling party id stands in for it and for the call id.
+        var call = TapiObject.Of("ITCallInfo", new() { ["CallState"] = Tapi("CALL_STATE", "CS_OFFERING"), ["CIS_CALLINGPARTYID"] = "0402600", ["CIS_CALLEDIDNAME"] = "Zentrale" });
+        Event("TE_CALLNOTIFICATION", TapiObject.Of("ITCallNotificationEvent", new() { ["Call"] = call }));
+        foreach (var state in new[] { "CS_CONNECTED", "CS_HOLD", "CS_QUEUED", "CS_DISCONNECTED", "CS_IDLE" })
+            Event("TE_CALLSTATE", TapiObject.Of("ITCallStateEvent", new() { ["Call"] = call, ["State"] = Tapi("CALL_STATE", state) }));
+        Event("TE_CALLSTATE", "not a call event");  // swallowed
+
+        // TapiManager raises the line states of Elledex.Module.Win.Controllers.CallState.
+        Assert.Equal(new[] { "Offering", "Connected", "OnHold", "Unknown", "Disconnected", "Idle" }, events.Select(e => e.State.ToString()));
+        Assert.All(events, e => Assert.Equal(("0402600", "Zentrale", "0402600", null), (e.CallerId, e.CalledId, e.CallId, e.LineName)));
+    }
+
+    [Fact]
+    public void ConnectionTestsOfStarfaceOpenScapeAnd3CxLogInOrReportTheRefusal()
+    {
+        using var trust = MiniHttpServer.TrustCertificate();
+        using var starface = new StarfaceServer("anna", "geheim");
+        using var openScape = new OpenScapeServer("anna", "geheim");
+        using var threeCx = new ThreeCxServer("elledex", "secret", "100");
+        void Check(IPhoneProvider provider, PhoneProviderType type, string url, string expectedRefusal)
+        {
+            var (cfg, userCfg) = Entries(type, (c, u) =>
+            {
+                c.Url = url;
+                c.ClientId = "elledex";
+                c.ClientSecret = "secret";
+                u.UserName = "anna";
+                u.Password = "geheim";
+                u.Extension = "100";
+            });
+            provider.TestAsync(cfg, userCfg).GetAwaiter().GetResult();
+            userCfg.Password = cfg.ClientSecret = "falsch";
+            var refused = Assert.Throws<UserFriendlyException>(() => provider.TestAsync(cfg, userCfg).GetAwaiter().GetResult());
+            Assert.Contains(expectedRefusal, refused.Message);
+        }
+        Check(new StarfacePhoneProvider(), PhoneProviderType.Starface, "https://localhost:" + starface.Port + "/", "STARFACE-UCI-Anmeldung abgelehnt.");
+        Check(new OpenScapePhoneProvider(), PhoneProviderType.SiemensHiPath, "https://127.0.0.1:" + openScape.Port, "Benutzername oder Passwort unbekannt");
+        Check(new ThreeCxPhoneProvider(), PhoneProviderType._3CX, "https://localhost:" + threeCx.Port, "HTTP 401");
     }
 }
