@@ -58,7 +58,7 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
     }
 
     static string Ask(params ChatMessage[] messages) =>
-        AIExtensionsContainerDesktop.Default.ChatClient.GetResponseAsync(messages).GetAwaiter().GetResult().Text;
+        System.Threading.Tasks.Task.Run(() => AIExtensionsContainerDesktop.Default.ChatClient.GetResponseAsync(messages)).Result.Text;
 
     [Fact]
     public void SmartPasteOfAContactGoesToTheConfiguredEndpointAndFillsTitleAndPhones()
@@ -94,6 +94,77 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
         finally
         {
             window.Close();
+        }
+    }
+
+    [Fact]
+    public void TheFilterEditorOfAListViewLimitsTheColumnsSentToTheModelToTheVisibleOnes()
+    {
+        var window = f.App.CreateWindow(TemplateContext.View, new Controller[] { f.App.CreateController<ListViewAiFilterContextController>() }, false, false);
+        var list = f.App.CreateListView(f.App.CreateObjectSpace(typeof(Contact)), typeof(Contact), true);
+        // The host's list grid is a plain DataGridView: the list view gets its grid editor with columns as XAF's WinForms host gives it.
+        var editor = new GridListEditor(list.Model);
+        list.Editor = editor;
+        editor.CreateControls();
+        editor.GridView.Columns.AddVisible("FullName", "Name");
+        editor.GridView.Columns.AddVisible("Email", "E-Mail");
+        editor.GridView.Columns.AddField("Notes").Visible = false;
+        editor.GridView.Columns.AddVisible("City", "Ort");
+        window.SetView(list);
+        list.CreateControls();
+        var grid = editor.GridView;
+        grid.FilterEditorCreated += (_, e) => e.ShowFilterEditor = false;
+        grid.ShowFilterEditor(null);
+        Assert.True(AiFilterContext.VisibleColumns.SetEquals(new[] { "FullName", "Name", "Email", "E-Mail", "City", "Ort" }));
+        window.Close();
+
+        string Filter(params string[] columns)
+        {
+            f.Ai.Requests.TryTake(out _);
+            Ask(new ChatMessage(ChatRole.System, "Build a filter. The following columns are available: " + string.Join(" ||| ", columns)
+                + "; The following constants are available: Today"), new ChatMessage(ChatRole.User, "alle aus Stuttgart"));
+            Assert.True(f.Ai.Requests.TryTake(out var request, 1000));
+            return request;
+        }
+        // Hidden columns and the nested levels of visible ones are dropped.
+        var sent = Filter("[Name] a -> Children: [Sub] s", "[Email] b", "[Notes] h", "[Ort] c");
+        Assert.Contains("available: [Name] a ||| [Email] b ||| [Ort] c; The following constants", sent);
+        Assert.DoesNotContain("Notes", sent);
+        Assert.DoesNotContain("Children", sent);
+        // Fewer than three visible columns: the list belongs to another grid and goes out as it was.
+        sent = Filter("[Name] a", "[Other] o", "[Notes] h");
+        Assert.Contains("available: [Name] a ||| [Other] o ||| [Notes] h; The following constants", sent);
+    }
+
+    [Fact]
+    public void TheProviderComesFromTheEnvironmentBeforeTheConfigurationAndAWrongOneLeavesAiOff()
+    {
+        using var other = new OpenAiChatServer(_ => "von der Umgebung");
+        var log = Path.Combine(Path.GetTempPath(), "Elledex-AI.log");
+        bool Build(string provider, string model, string endpoint)
+        {
+            Environment.SetEnvironmentVariable("ELLEDEX_AI_PROVIDER", provider);
+            Environment.SetEnvironmentVariable("ELLEDEX_AI_MODEL", model);
+            Environment.SetEnvironmentVariable("ELLEDEX_AI_ENDPOINT", endpoint);
+            Environment.SetEnvironmentVariable("ELLEDEX_AI_KEY", provider == "anthropic" ? "sk-ant-test" : null);
+            using var app = Elledex.Win.ApplicationBuilder.BuildApplication(AiAndM365App.Cs, true);
+            return app.Modules.Any(m => m is DevExpress.ExpressApp.AIIntegration.Win.AIIntegrationWindowsFormsModule);
+        }
+        try
+        {
+            // The environment's endpoint wins over the stored one (Azure OpenAI's v1 path).
+            Assert.True(Build(null, null, other.Url.Replace("/v1", "/openai/v1/")));
+            Assert.Equal("von der Umgebung", Ask(new ChatMessage(ChatRole.User, "Hallo")));
+            Assert.True(other.Requests.TryTake(out var request, 1000));
+            Assert.Contains("\"model\":\"gpt-4.1\"", request);
+            Assert.True(Build("anthropic", "claude-haiku-4", null));
+            Assert.Equal("anthropic", AIExtensionsContainerDesktop.Default.ChatClient.GetService<ChatClientMetadata>().ProviderName);
+            Assert.False(Build("mistral", null, null));
+            Assert.Contains("unbekannter Anbieter 'mistral'", File.ReadAllText(log));
+        }
+        finally
+        {
+            Build(null, null, null);
         }
     }
 }
