@@ -32,6 +32,9 @@ public sealed class AiAndM365App : IDisposable
         ElledexStart.Commit(Cs, uow => new GlobalConfig(uow) { AiModel = "gpt-4.1", AiEndpoint = Ai.Url });
         App = ElledexStart.Start(Cs);
         App.ShowViewStrategy = new ShowViewStrategyBase(App);
+        // The document root's ".Logs" is the logging folder (trace log, AD import log), set up as Program.Main does.
+        ElledexStart.AddDocumentRoot(App, "AiAndM365");
+        Elledex.Module.ElledexTracing.ConfigureAndInitTrace(null);
     }
 
     public void Dispose()
@@ -165,6 +168,59 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
         finally
         {
             Build(null, null, null);
+        }
+    }
+
+    [Fact]
+    public void SupportRequestWritesAMsgWithTheZippedLogAndRemoteSupportStartsTheToolWhenPresent()
+    {
+        DevExpress.Persistent.Base.Tracing.Tracer.LogError("Supportfall");
+        var window = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { f.App.CreateController<SupportController>() }, false, true);
+        var support = window.GetController<SupportController>();
+        // The window knows it is the main window only after its controllers were added (see PhoneAppFixture).
+        support.Active["main window"] = false;
+        support.Active.RemoveItem("main window");
+        var actions = support.Actions;
+        var before = Directory.GetFiles(Path.GetTempPath(), "*.msg");
+        try { Assert.True(((SimpleAction)actions.Single(a => a.Caption == "Supportanfrage")).DoExecute()); }
+        catch (DevExpress.ExpressApp.UserFriendlyException) { } // no program here opens the .msg (after it was written)
+        var msgPath = Directory.GetFiles(Path.GetTempPath(), "*.msg").Except(before).Single();
+        using (var msg = new MsgReader.Outlook.Storage.Message(msgPath))
+        {
+            Assert.StartsWith("Supportanfrage Elledex - ", msg.Subject);
+            Assert.Equal("support@vendor.example", msg.Recipients.Single().Email);
+            var zip = Assert.IsType<MsgReader.Outlook.Storage.Attachment>(msg.Attachments.Single());
+            Assert.EndsWith(".zip", zip.FileName);
+            // The zip's first entry (local header, name, then the deflated log).
+            var data = zip.Data;
+            int nameLength = BitConverter.ToUInt16(data, 26), offset = 30 + nameLength + BitConverter.ToUInt16(data, 28);
+            Assert.StartsWith("Elledex-", System.Text.Encoding.UTF8.GetString(data, 30, nameLength));
+            using var log = new StreamReader(new System.IO.Compression.DeflateStream(new MemoryStream(data, offset, data.Length - offset), System.IO.Compression.CompressionMode.Decompress));
+            Assert.Contains("Supportfall", log.ReadToEnd());
+        }
+        File.Delete(msgPath);
+
+        // "Fernwartung starten": the tool beside the program is copied to the temp folder and started from there.
+        var tool = Path.Combine(Path.GetDirectoryName(typeof(SupportController).Assembly.Location), "pcvisit.exe");
+        var ran = Path.Combine(Path.GetTempPath(), "pcvisit.ran");
+        File.Delete(ran);
+        var start = (SimpleAction)actions.Single(a => a.Caption == "Fernwartung starten");
+        start.DoExecute();
+        Assert.False(File.Exists(ran));
+        File.WriteAllText(tool, "#!/bin/sh\necho \"$0\" > \"$(dirname \"$0\")/pcvisit.ran\"\n");
+        try
+        {
+            System.Diagnostics.Process.Start("chmod", "+x " + tool).WaitForExit();
+            start.DoExecute();
+            WaitFor(() => File.Exists(ran) && File.ReadAllText(ran).Length > 0);
+            Assert.Equal(Path.Combine(Path.GetTempPath(), "pcvisit.exe"), File.ReadAllText(ran).Trim());
+        }
+        finally
+        {
+            File.Delete(tool);
+            File.Delete(Path.Combine(Path.GetTempPath(), "pcvisit.exe"));
+            File.Delete(ran);
+            window.Close();
         }
     }
 }
