@@ -223,4 +223,118 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
             window.Close();
         }
     }
+
+    /// <summary>Entra ID sign-in configured as an administrator enters it (password sign-in stays on).</summary>
+    static IDisposable EntraId()
+    {
+        var cfg = GlobalConfig.Instance;
+        cfg.EntraIDClientId = "11111111-2222-3333-4444-555555555555";
+        cfg.EntraIDTenantId = "66666666-7777-8888-9999-000000000000";
+        cfg.EntraIDInstance = "https://login.microsoftonline.com/";
+        cfg.UseEntraIDAuthentication = true;
+        return new Undo(() => cfg.UseEntraIDAuthentication = false);
+    }
+
+    sealed class Undo(Action undo) : IDisposable { public void Dispose() => undo(); }
+
+    [Fact]
+    public void EntraIdLogonLinksTheDirectoryAccountToTheUserOfThatName()
+    {
+        using (var os = f.App.CreateObjectSpace(typeof(ApplicationUser)))
+        {
+            os.CreateObject<ApplicationUser>().UserName = "erika@firma.example";
+            os.CommitChanges();
+        }
+        using (EntraId())
+        using (var app = Elledex.Win.ApplicationBuilder.BuildApplication(AiAndM365App.Cs))
+        {
+            var mixed = (DevExpress.ExpressApp.Security.AuthenticationMixed)((DevExpress.ExpressApp.Security.SecurityStrategy)app.Security).Authentication;
+            Assert.Equal(new[] { "Password", "EntraID" }, mixed.Providers.Select(p => p.Name));
+        }
+        // After the token the signed-in account is the thread's principal (as the host sets it); the product's provider
+        // links it to the user of that name.
+        var provider = new Elledex.Module.CustomAuthenticationProvider(new DevExpress.ExpressApp.Security.UserManager());
+        var previous = Thread.CurrentPrincipal;
+        try
+        {
+            Thread.CurrentPrincipal = new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity("erika@firma.example", "EntraID"), new string[0]);
+            using (var os = f.App.CreateObjectSpace(typeof(ApplicationUser)))
+            {
+                var user = (ApplicationUser)((DevExpress.ExpressApp.Security.UserResultBase)provider.Authenticate(os)).User;
+                Assert.Equal("erika@firma.example", user.UserName);
+                Assert.False(user.ComparePassword(""));
+            }
+            using (var os = f.App.CreateObjectSpace(typeof(ApplicationUser)))
+                Assert.NotNull(provider.Authenticate(os));
+            Thread.CurrentPrincipal = new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity("max@firma.example", "EntraID"), new string[0]);
+            using (var os = f.App.CreateObjectSpace(typeof(ApplicationUser)))
+                Assert.Null(provider.Authenticate(os));
+        }
+        finally
+        {
+            Thread.CurrentPrincipal = previous;
+        }
+    }
+
+    [Fact]
+    public void CalendarSyncWithEntraIdGoesToGraphThroughTheSignInAndMapsEventsToAppointments()
+    {
+        var log = DevExpress.Persistent.Base.Tracing.LogName + ".log";
+        int Failures() => File.Exists(log) ? File.ReadAllText(log).Split(new[] { "Fehler bei der Synchronisation:" }, StringSplitOptions.None).Length - 1 : 0;
+        int before = Failures();
+        using var entra = EntraId();
+        // The main window starts the sync; Graph goes first as Entra ID is configured.
+        var window = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] {
+            f.App.CreateController<Elledex.Module.Win.Controllers.Sync.SyncAppointmentMasterController>(),
+            f.App.CreateController<Elledex.Module.Win.Controllers.Sync.Appointment365SyncWorkerController>() }, false, true);
+        try
+        {
+            foreach (var c in window.Controllers.Cast<Controller>().ToList()) { c.Active["main window"] = false; c.Active.RemoveItem("main window"); }
+            var worker = window.GetController<Elledex.Module.Win.Controllers.Sync.Appointment365SyncWorkerController>();
+            var running = (SimpleAction)worker.Actions.Single();
+            // Graph asks MSAL for the token: no cached account, so the interactive sign-in starts, which cannot reach the
+            // directory here. The failure is logged and the worker is free for the next run.
+            WaitFor(() => Failures() == before + 1 && running.Enabled);
+            Assert.Contains("at Elledex.Mivovia.MsalProvider.AcquireInteractiveInternalAsync", File.ReadAllText(log));
+            var syncAction = (SimpleAction)window.GetController<Elledex.Module.Win.Controllers.Sync.SyncAppointmentMasterController>().Actions.Single(a => a.Caption == "Kalender synchronisieren");
+            syncAction.DoExecute();
+            WaitFor(() => Failures() == before + 2 && running.Enabled);
+
+            // An event of the calendar view as the scheduler sync hands it to the merge handler.
+            var merge = typeof(Elledex.Module.Win.Controllers.Sync.Appointment365SyncWorkerController).GetMethod("Sync_MergeSingleItem", BindingFlags.Instance | BindingFlags.NonPublic);
+            var ev = new Microsoft.Graph.Models.Event
+            {
+                Id = "AAMkAD1", ICalUId = "040000008200E0", Subject = "Arzttermin", Sensitivity = Microsoft.Graph.Models.Sensitivity.Private,
+                ShowAs = Microsoft.Graph.Models.FreeBusyStatus.Oof, Calendar = new Microsoft.Graph.Models.Calendar { Id = "cal-1" },
+                Start = new Microsoft.Graph.Models.DateTimeTimeZone { DateTime = "2026-12-14T08:00:00.0000000", TimeZone = "UTC" },
+                End = new Microsoft.Graph.Models.DateTimeTimeZone { DateTime = "2026-12-14T09:30:00.0000000", TimeZone = "UTC" },
+                LastModifiedDateTime = new DateTimeOffset(2026, 12, 1, 10, 0, 0, TimeSpan.Zero),
+            };
+            DevExpress.XtraScheduler.Microsoft365Calendar.Outlook365CalendarMergeEventArgs Merge(Microsoft.Graph.Models.Event e)
+            {
+                var args = new DevExpress.XtraScheduler.Microsoft365Calendar.Outlook365CalendarMergeEventArgs(e, null);
+                merge.Invoke(worker, new object[] { null, args });
+                return args;
+            }
+            var merged = Merge(ev);
+            Assert.Equal(DevExpress.XtraScheduler.Microsoft365Calendar.MergeActionType.Add, merged.ActionType);
+            var appointment = merged.TargetSchedulerAppointment;
+            Assert.Equal(("Privat", 3, "cal-1", "AAMkAD1"), (appointment.Subject, appointment.StatusKey, (string)appointment.CustomFields["outlook365_calendar_id"], (string)appointment.CustomFields["outlook365_event_id"]));
+            Merge(ev);
+            using (var os = f.App.CreateObjectSpace(typeof(Appointment365)))
+            {
+                var row = os.GetObjects<Appointment365>().Single(a => a.ForeignID == "AAMkAD1");
+                Assert.Equal(("Privat", 3, "Admin", "040000008200E0"), (row.Subject, row.Status, row.User?.UserName, row.ForeignUniquePublicID));
+                Assert.Equal(new DateTime(2026, 12, 14, 8, 0, 0, DateTimeKind.Utc).ToLocalTime(), row.StartOn);
+                Assert.Equal(TimeSpan.FromMinutes(90), row.EndOn - row.StartOn);
+            }
+            // Without an iCal id the event is left out.
+            ev.ICalUId = null;
+            Assert.Equal(DevExpress.XtraScheduler.Microsoft365Calendar.MergeActionType.None, Merge(ev).ActionType);
+        }
+        finally
+        {
+            window.Close();
+        }
+    }
 }

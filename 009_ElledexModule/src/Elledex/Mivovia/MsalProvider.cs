@@ -53,7 +53,7 @@ namespace Elledex.Mivovia
 
 			// MsalCacheHelper keeps tokens in a file under the app's local folder, so sign-in
 			// survives restarts.
-			var props = new StorageCreationPropertiesBuilder("msal_cache.bin3", dir).Build();
+			var props = new StorageCreationPropertiesBuilder("msal_cache.bin3", dir).WithLinuxUnprotectedFile().Build();
 			var helper = await MsalCacheHelper.CreateAsync(props).ConfigureAwait(false);
 			helper.RegisterCache(pca.UserTokenCache);
 		}
