@@ -337,4 +337,111 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
             window.Close();
         }
     }
+
+    [Fact]
+    public void AdImportAsksForTheDirectoryAndReportsOneThatDoesNotAnswer()
+    {
+        var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Pelnenix Software", "Elledex.Win", "ADImportcache", "ad_credentials.bin");
+        File.Delete(cache);
+        var window = f.App.CreateWindow(TemplateContext.View, new Controller[] { f.App.CreateController<ADImportController>() }, false, false);
+        window.SetView(f.App.CreateListView(f.App.CreateObjectSpace(typeof(ApplicationUser)), typeof(ApplicationUser), true));
+        var import = (SingleChoiceAction)window.GetController<ADImportController>().Actions.Single(a => a.Caption == "AD-Import");
+        View shown = null;
+        var messages = new List<string>();
+        EventHandler<ShowViewEventArgs> viewShown = (_, e) => shown = e.ShowViewParameters.CreatedView;
+        EventHandler<ShowMessageEventArgs> message = (_, e) => { messages.Add(e.MessageOptions.Message); e.Handled = true; };
+        f.App.ShowViewStrategy.ViewShown += viewShown;
+        f.App.ShowViewStrategy.CustomShowMessage += message;
+        try
+        {
+            // No stored credentials: the dialog asks for them (the Windows user's own sign-in is preset).
+            Assert.True(import.DoExecute(import.Items.Single(i => (string)i.Data == "Import")));
+            var cred = Assert.IsType<ADCredentialObject>(((DetailView)shown).CurrentObject);
+            Assert.True(cred.UseCurrentWindowsUser);
+            var dialog = f.App.ShowViewStrategy.Windows.Single(w => w.View == shown).GetController<DialogController>();
+            dialog.AcceptAction.DoExecute();
+            Assert.Equal("AD-Zugangsdaten oder Root-Gruppe fehlen.\n\nBitte füllen Sie alle erforderlichen Felder aus.", messages.Last());
+            // A directory host without LDAP: every sign-in variant fails, the dialog says so and stays open; nothing is cached.
+            cred.UseCurrentWindowsUser = false;
+            (cred.Domain, cred.Username, cred.Password, cred.GroupName) = ("127.0.0.1", "import", "geheim", "Elledex-Benutzer");
+            dialog.AcceptAction.DoExecute();
+            Assert.StartsWith("AD-Verbindung fehlgeschlagen:\n\nAD-Verbindung zu '127.0.0.1' fehlgeschlagen. Alle Anmeldeversuche schlugen fehl.", messages.Last());
+            Assert.False(File.Exists(cache));
+        }
+        finally
+        {
+            f.App.ShowViewStrategy.ViewShown -= viewShown;
+            f.App.ShowViewStrategy.CustomShowMessage -= message;
+            window.Close();
+        }
+    }
+
+    [Fact]
+    public void AdImportAppliesTheScannedUsersAndRolesAndWritesTheLog()
+    {
+        using (var os = f.App.CreateObjectSpace(typeof(ApplicationUser)))
+        {
+            os.CreateObject<DevExpress.Persistent.BaseImpl.PermissionPolicy.PermissionPolicyRole>().Name = "Vertrieb";
+            var technik = os.CreateObject<DevExpress.Persistent.BaseImpl.PermissionPolicy.PermissionPolicyRole>();
+            technik.Name = "Technik";
+            var old = os.CreateObject<ApplicationUser>();
+            (old.UserName, old.ForeignID, old.FirstName, old.IsActive) = ("hans", "S-1-5-21-2", "Hans", true);
+            old.Roles.Add(technik);
+            var gone = os.CreateObject<ApplicationUser>();
+            (gone.UserName, gone.ForeignID, gone.IsActive) = ("ex", "S-1-5-21-3", true);
+            os.CommitChanges();
+        }
+        // The preview rows as the directory scan fills them.
+        var preview = f.App.CreateObjectSpace(typeof(ApplicationUser));
+        ApplicationUser Row(string name, string sid, Action<ApplicationUser> set)
+        {
+            var u = preview.CreateObject<ApplicationUser>();
+            (u.UserName, u.ForeignID) = (name, sid);
+            set(u);
+            return u;
+        }
+        var rows = new List<ApplicationUser> {
+            Row("erika", "S-1-5-21-1", u => { u.IsNewADUser = true; u.FirstName = "Erika"; u.NewRoles = "Vertrieb, Unbekannt"; }),
+            Row("hans", "S-1-5-21-2", u => { u.IsUpdatedADUser = true; u.FirstName = "Johannes"; u.NewRoles = "Vertrieb"; u.RemovedRoles = "Technik"; }),
+            Row("ex", "S-1-5-21-3", u => u.IsDeletedFromAD = true),
+        };
+        var window = f.App.CreateWindow(TemplateContext.View, new Controller[] { f.App.CreateController<ADImportController>() }, false, false);
+        window.SetView(f.App.CreateListView(f.App.CreateObjectSpace(typeof(ApplicationUser)), typeof(ApplicationUser), true));
+        var controller = window.GetController<ADImportController>();
+        object Call(string name, object arg) => typeof(ADImportController).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(controller, new[] { arg });
+        string summary = null;
+        EventHandler<ShowMessageEventArgs> message = (_, e) => { summary = e.MessageOptions.Message; e.Handled = true; };
+        f.App.ShowViewStrategy.CustomShowMessage += message;
+        // The question whether to open the log comes as a message box: "Nein".
+        using var user = new System.Windows.Forms.Timer { Interval = 50 };
+        user.Tick += (_, _) =>
+        {
+            var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"));
+            if (box != null) box.DialogResult = System.Windows.Forms.DialogResult.No;
+        };
+        user.Start();
+        try
+        {
+            var dtos = Call("CreateUserChangeDtos", rows);
+            preview.Dispose();
+            Call("ApplyChangesToRealUsers", dtos);
+        }
+        finally
+        {
+            f.App.ShowViewStrategy.CustomShowMessage -= message;
+            window.Close();
+        }
+        Assert.Contains("🆕 Neue Benutzer: 1\n✅ Aktualisiert: 1\n🗑️ Deaktiviert: 1\n❌ Fehler: 0\n📊 Verarbeitet: 3 von 3", summary);
+        using (var os = f.App.CreateObjectSpace(typeof(ApplicationUser)))
+        {
+            string Roles(string name) => string.Join(",", os.FindObject<ApplicationUser>(DevExpress.Data.Filtering.CriteriaOperator.Parse("UserName = ?", name)).Roles.Select(r => r.Name).OrderBy(n => n));
+            Assert.Equal("Default,Vertrieb", Roles("erika"));
+            Assert.Equal("Default,Vertrieb", Roles("hans"));
+            Assert.False(os.FindObject<ApplicationUser>(DevExpress.Data.Filtering.CriteriaOperator.Parse("UserName = 'ex'")).IsActive);
+        }
+        var log = File.ReadAllText(Directory.GetFiles(Path.Combine(Elledex.Module.ElledexTracing.GetLoggingFolder(), "ADImport"), "ADImport_*.log").Single());
+        Assert.Contains("┌─ 🆕 NEU: erika", log);
+        Assert.Contains("│  Vorname: \"Hans\" → \"Johannes\"\n│  📋 Vorherige Rollen: Technik\n│  ➕ Rollen hinzugefügt: Vertrieb\n│  ➖ Rollen entfernt: Technik", log.Replace("\r\n", "\n"));
+        Assert.Contains("┌─ 🗑️ DEAKTIVIERT: ex", log);
+    }
 }

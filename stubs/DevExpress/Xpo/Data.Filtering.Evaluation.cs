@@ -562,6 +562,9 @@ namespace DevExpress.Data.Filtering
                     case "All": return new NotOperator(new AggregateOperand(collection, null, Aggregate.Exists, new NotOperator(condition)));
                 }
             }
+            // A collection's own Contains (List<T>.Contains(x.Field)) is an IN of its values, like Enumerable.Contains.
+            if (m.Name == "Contains" && call.Object != null && call.Arguments.Count == 1 && !DependsOnParameter(call.Object))
+                return new InOperator(Visit(call.Arguments[0]), ((IEnumerable)EvaluateClosure(call.Object) ?? new object[0]).Cast<object>().Select(v => (CriteriaOperator)new OperandValue(v)));
             if (m.DeclaringType?.Name == "CurrentUserIdOperator" && m.Name == "CurrentUserId")
                 return new FunctionOperator("CurrentUserId");
             throw new NotSupportedException("Method not supported in criteria: " + m);
