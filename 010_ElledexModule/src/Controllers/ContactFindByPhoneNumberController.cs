@@ -44,14 +44,16 @@ public class ContactFindByPhoneNumberController:BusinessObjectListViewController
             {
                 var newView=Application.Model.Views.AddNode<IModelListView>(ListViewId);
                 newView.ModelClass=Application.Model.BOModel.GetClass(typeof(Contact));
-                // Matches an exact number or one that starts with the input; the criteria are
-                // stored with the number of the first search.
-                newView.Criteria=CriteriaOperator.Parse("(PhoneNumbers[Number = ?]) or (PhoneNumbers[Number like ?])",p,p+"*").ToString();
             }
             // A fresh object space keeps the result list apart from the current view.
             var os=Application.CreateObjectSpace(typeof(Contact));
-            var dv=Application.CreateListView(Contact.ListViewId,Application.CreateCollectionSource(os,typeof(Contact),Contact.ListViewId),false);
-            e.ShowViewParameters.CreatedView=dv;
+            var cs=Application.CreateCollectionSource(os,typeof(Contact),ListViewId);
+            // Matches an exact number or one that starts with the input.
+            cs.Criteria[STR_FilterName]=CriteriaOperator.Parse("(PhoneNumbers[Number = ?]) or (PhoneNumbers[Number like ?])",p,p+"*");
+            var dv=Application.CreateListView(ListViewId,cs,false);
+            dv.Caption=STR_View_Caption;
+            // The popup is accepted after the action has run, so the list is shown here.
+            Application.ShowViewStrategy.ShowView(new ShowViewParameters(dv),new ShowViewSource(Frame,findAction));
 
         },() => { },"Nummer:","Bitte geben Sie die Nummer, nach der gesucht werden soll ein.");
     }

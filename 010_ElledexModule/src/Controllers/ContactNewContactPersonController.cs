@@ -55,12 +55,12 @@ public class ContactNewContactPersonController:BusinessObjectDetailViewControlle
         var newContactPerson=(Contact)cloner.CloneTo(os.GetObject(CurrentObject),typeof(Contact));
 
         CurrentObject.PhoneNumbers.ForEach(x =>
-        // PhoneNumbers whose phone type (field) is not marked NonCloneable are added
+        // PhoneNumbers whose phone type (field) is not marked NonCloneable are copied (the original stays with the contact)
         {
             // Phone types are enum values; a number is copied unless its enum field carries the
             // non-cloneable attribute.
             if(x.PhoneType.GetType().GetField(x.PhoneType.ToString()).GetCustomAttribute<NonCloneableAttribute>().IsNull())
-                newContactPerson.PhoneNumbers.Add(os.GetObject(x));
+                newContactPerson.PhoneNumbers.Add((PhoneNumber)cloner.CloneTo(os.GetObject(x),typeof(PhoneNumber)));
         }
         );
 

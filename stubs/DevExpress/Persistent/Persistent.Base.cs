@@ -480,10 +480,12 @@ namespace DevExpress.Persistent.Base
         {
             if (sourceObject is DevExpress.Xpo.XPBaseObject xp && xp.Session != null)
             {
-                var ctor = targetType.GetConstructor(new[] { xp.Session.GetType() }) ?? targetType.GetConstructor(new[] { typeof(DevExpress.Xpo.Session) });
+                // The stand-in's sessions share their instances: the session is that of the object space the source was last taken into.
+                var session = (DevExpress.ExpressApp.Xpo.XPObjectSpace.FindObjectSpaceByObject(xp) as DevExpress.ExpressApp.Xpo.XPObjectSpace)?.Session ?? xp.Session;
+                var ctor = targetType.GetConstructor(new[] { session.GetType() }) ?? targetType.GetConstructor(new[] { typeof(DevExpress.Xpo.Session) });
                 if (ctor != null)
                 {
-                    return ctor.Invoke(new object[] { xp.Session });
+                    return ctor.Invoke(new object[] { session });
                 }
             }
             return Activator.CreateInstance(targetType);

@@ -46,7 +46,7 @@ namespace DevExpress.Data.Filtering
                 if (prop != null && prop.GetIndexParameters().Length == 0) { current = prop.GetValue(current, null); continue; }
                 var field = FindField(type, part);
                 if (field != null) { current = field.GetValue(current); continue; }
-                if (current is DevExpress.Xpo.PersistentBase pb) { current = pb.GetStoredValue(part); continue; }
+                if (current is DevExpress.Xpo.PersistentBase pb) { current = pb.GetMemberValue(part); continue; }
                 return null;
             }
             return current;

@@ -43,8 +43,9 @@ namespace Elledex.Module.Win.Controllers.DockPanels
         {
             base.OnActivated();
 
-            // The dock manager is used here without a null check, unlike in OnDeactivated.
-            GetDockManager().ActivePanelChanged += ActivePanelChanged;
+            // A main form without a dock manager has no panels to follow, as in OnDeactivated.
+            if (GetDockManager() is { } dockManager)
+                dockManager.ActivePanelChanged += ActivePanelChanged;
         }
         protected override void OnDeactivated()
         {

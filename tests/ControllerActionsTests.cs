@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DevExpress.Data.Filtering;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Actions;
+using DevExpress.ExpressApp.SystemModule;
+using DevExpress.ExpressApp.Win;
+using DevExpress.Persistent.BaseImpl;
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.Controllers;
+using Xunit;
+using Task = Elledex.Module.BusinessObjects.Task;
+
+namespace Elledex.Tests;
+
+/// <summary>The application as Program.Main builds it (in-memory store, updaters, logon as Admin); views shown by
+/// actions go to the plain show-view strategy, which keeps them in windows without forms.</summary>
+public sealed class ControllerActionsFixture : IDisposable
+{
+    public XafApplication App { get; }
+    public List<ShowViewParameters> Shown { get; } = new();
+
+    public ControllerActionsFixture()
+    {
+        App = ElledexStart.Start("ElledexControllerActionsTests");
+        App.ShowViewStrategy = new ShowViewStrategyBase(App);
+        App.ShowViewStrategy.ViewShown += (_, e) => Shown.Add(e.ShowViewParameters);
+        // The main window and its form (not shown): controllers of the views look for them.
+        var main = (WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, null, true, true);
+        typeof(XafApplication).GetProperty("MainWindow").SetValue(App, main);
+        mainForm = new XafWindowForm(main, true);
+    }
+
+    readonly XafWindowForm mainForm;
+
+    public void Dispose()
+    {
+        App.MainWindow.Close();
+        mainForm.Dispose();
+        App.Dispose();
+    }
+}
+
+public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
+{
+    readonly XafApplication app;
+    readonly ControllerActionsFixture fixture;
+    public ControllerActionsTests(ControllerActionsFixture fixture) => (this.fixture, app) = (fixture, fixture.App);
+
+    View LastShown => fixture.Shown.Last().CreatedView;
+
+    Window Open(View view)
+    {
+        var window = app.CreateWindow(TemplateContext.View, null, true, false);
+        window.SetView(view);
+        return window;
+    }
+
+    /// <summary>A list of the master's collection in a nested frame, as the host nests it in the master's detail view.</summary>
+    Frame OpenNested(DetailView master, string member)
+    {
+        var frame = app.CreateNestedFrame(null, TemplateContext.NestedFrame);
+        var id = $"{master.ObjectTypeInfo.Type.Name}_{member}_ListView";
+        frame.SetView(app.CreateListView(id, app.CreatePropertyCollectionSource(master.ObjectSpace, master.ObjectTypeInfo.Type, master.CurrentObject, master.ObjectTypeInfo.FindMember(member), id), false));
+        return frame;
+    }
+
+    static T Action<T>(Frame frame, string caption) where T : ActionBase
+        => frame.Controllers.Values.SelectMany(c => c.Actions).OfType<T>().First(a => a.Caption == caption && a.Active.ResultValue);
+
+    void Accept(View popup) => app.ShowViewStrategy.Windows.Single(w => w.View == popup).GetController<DialogController>().AcceptAction.DoExecute();
+
+    [Fact]
+    public void ContactActionsCopyFindShowHistoryOpenLinksAndWorkOnTheTaskContacts()
+    {
+        var os = app.CreateObjectSpace(typeof(Contact));
+        var company = os.CreateObject<Contact>();
+        company.CompanyName = "Kontakt AG";
+        company.LastName = "Meier";
+        foreach (var (type, number) in new[] { (PhoneType.Business, "030 1234"), (PhoneType.Mobile, "0171 999") })
+        {
+            var n = os.CreateObject<PhoneNumber>();
+            n.PhoneType = type;
+            n.Number = number;
+            company.PhoneNumbers.Add(n);
+        }
+        var other = os.CreateObject<Contact>();
+        other.LastName = "Schulz";
+        var link = os.CreateObject<ContactLink>();
+        link.Contact = other;
+        company.ContactLinks.Add(link);
+        var gone = os.CreateObject<Contact>();
+        var category = os.CreateObject<Category>();
+        foreach (var c in new[] { company, gone })
+        {
+            var cl = os.CreateObject<CategoryToContactLink>();
+            cl.Category = category;
+            cl.Contact = c;
+        }
+        os.CommitChanges();
+        os.Delete(gone);
+        os.CommitChanges();
+
+        // "Neuer Ansprechpartner": a new contact of the company with its business number (the mobile one is personal).
+        var detail = Open(app.CreateDetailView(os, company));
+        detail.GetController<ContactNewContactPersonController>().NewContactPerson.DoExecute();
+        var person = (Contact)LastShown.CurrentObject;
+        Assert.Equal("Kontakt AG", person.CompanyName);
+        Assert.Null(person.LastName);
+        Assert.Equal(new[] { "030 1234" }, person.PhoneNumbers.Select(p => p.Number));
+        LastShown.ObjectSpace.CommitChanges();
+        Assert.Equal(2, company.PhoneNumbers.Count);
+
+        // "Historie": the audit entries of the contact in a popup list.
+        Action<SimpleAction>(detail, "Historie").DoExecute();
+        Assert.Equal(typeof(AuditDataItemPersistent), ((ListView)LastShown).ObjectTypeInfo.Type);
+        Assert.Equal(TemplateContext.PopupWindow, fixture.Shown.Last().Context);
+
+        // "Kontakt per Nummer finden": the number from the input popup filters the list that is shown.
+        var list = Open(app.CreateListView(app.CreateObjectSpace(typeof(Contact)), typeof(Contact), true));
+        Action<SimpleAction>(list, "Kontakt per Nummer finden").DoExecute();
+        var input = LastShown;
+        ((StringInputObject)input.CurrentObject).InputText = "030 1234";
+        Accept(input);
+        var found = (ListView)LastShown;
+        Assert.Equal("Contact_ListView_ContactFindByPhoneNumber", found.Id);
+        Assert.Equal(new[] { company.Oid, person.Oid }.OrderBy(x => x), found.CollectionSource.List.Cast<Contact>().Select(c => c.Oid).OrderBy(x => x));
+
+        // A double click on a contact link opens the linked contact in a new window.
+        var links = OpenNested((DetailView)detail.View, nameof(Contact.ContactLinks));
+        ((ListView)links.View).SetSelection(new[] { link });
+        links.GetController<ListViewProcessCurrentObjectController>().ProcessCurrentObjectAction.DoExecute();
+        Assert.Equal(other.Oid, ((Contact)LastShown.CurrentObject).Oid);
+        Assert.Equal(TargetWindow.NewWindow, fixture.Shown.Last().TargetWindow);
+
+        // The category links leave out a link left pointing at a deleted contact.
+        category.CategoryToContactLinks.Single(l => l.Contact == null).Contact = gone;
+        os.CommitChanges();
+        var categoryLinks = Open(app.CreateListView(app.CreateObjectSpace(typeof(CategoryToContactLink)), typeof(CategoryToContactLink), true));
+        Assert.Equal(new[] { company.Oid }, ((ListView)categoryLinks.View).CollectionSource.List.Cast<CategoryToContactLink>().Select(l => l.Contact.Oid));
+
+        // In a task's external contacts: "Als Vorgangskontakt" swaps with the task contact, "Neuer Eintrag" records a call with the linked contact.
+        var tos = app.CreateObjectSpace(typeof(Task));
+        var task = tos.CreateObject<Task>();
+        task.Subject = "Vorgang mit Verteiler";
+        task.Contact = tos.GetObject(company);
+        task.Contacts.Add(tos.GetObject(other));
+        tos.CommitChanges();
+        var taskView = app.CreateDetailView(tos, task);
+        Open(taskView);
+        var contacts = OpenNested(taskView, nameof(Task.Contacts));
+        ((ListView)contacts.View).SetSelection(new[] { other });
+        var newEntry = Action<SingleChoiceAction>(contacts, "Neuer Eintrag");
+        newEntry.DoExecute(newEntry.Items.Single(i => i.Caption == "Ausgehender Anruf"));
+        var call = Assert.Single(task.Entries);
+        Assert.Equal(other, call.Contact);
+        Assert.Equal(EntryDirection.Outgoing, call.Direction);
+        Action<SimpleAction>(contacts, "Als Vorgangskontakt").DoExecute();
+        Assert.Equal(other, task.Contact);
+        Assert.Equal(new[] { company }, task.Contacts);
+    }
+}
