@@ -4,10 +4,14 @@ using System.Linq;
 using DevExpress.Data.Filtering;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
+using DevExpress.ExpressApp.Security;
 using DevExpress.ExpressApp.SystemModule;
 using DevExpress.ExpressApp.Win;
+using DevExpress.ExpressApp.Xpo;
 using DevExpress.Persistent.BaseImpl;
+using DevExpress.XtraEditors;
 using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.MasterData;
 using Elledex.Module.Controllers;
 using Xunit;
 using Task = Elledex.Module.BusinessObjects.Task;
@@ -159,5 +163,100 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Action<SimpleAction>(contacts, "Als Vorgangskontakt").DoExecute();
         Assert.Equal(other, task.Contact);
         Assert.Equal(new[] { company }, task.Contacts);
+    }
+
+    static Task NewTask(IObjectSpace os, string subject, Contact contact)
+    {
+        var task = os.CreateObject<Task>();
+        task.Subject = subject;
+        task.Contact = contact;
+        return task;
+    }
+
+    static void Run(SingleChoiceAction action, string item) => action.DoExecute(action.Items.Single(i => i.Caption == item));
+
+    [Fact]
+    public void TaskActionsAddEntriesFollowUpsTemplatesFiltersAndRecordLockAndDeadline()
+    {
+        var os = app.CreateObjectSpace(typeof(Task));
+        var vogel = os.CreateObject<Contact>();
+        vogel.LastName = "Vogel";
+        vogel.CompanyName = "Vogel GmbH";
+        var fink = os.CreateObject<Contact>();
+        fink.LastName = "Fink";
+        fink.CompanyName = "Vogel GmbH";
+        var template = os.CreateObject<TextTemplate>();
+        template.Name = "Gruß";
+        template.Text = "Mit freundlichen Grüßen";
+        var bernd = os.CreateObject<ApplicationUser>();
+        bernd.UserName = "Bernd";
+        var task = NewTask(os, "Hauptvorgang", vogel);
+        var done = NewTask(os, "Erledigt", fink);
+        done.Status = TaskStatus.Completed;
+        var foreign = NewTask(os, "Fremd", os.CreateObject<Contact>());
+        os.CommitChanges();
+
+        // Another user has the task open: opening it names him.
+        task.Lock(bernd, ((XPObjectSpace)os).Session.DataLayer).Wait();
+        var messages = new List<string>();
+        app.ShowViewStrategy.CustomShowMessage += (_, e) => { messages.Add(e.MessageOptions.Message + e.MessageOptions.Win.Caption); e.Handled = true; };
+        var tos = app.CreateObjectSpace(typeof(Task));
+        // The task is loaded into the open view, as a detail view with asynchronous object load gets it.
+        var window = Open(app.CreateDetailView(tos, app.FindDetailViewId(typeof(Task)), true));
+        var current = tos.GetObject(task);
+        window.View.CurrentObject = current;
+        Assert.Contains(messages, m => m.Contains("Bernd"));
+
+        // "Neuer Eintrag": a note, the two calls and a post (in its own window).
+        var newEntry = window.GetController<TaskNewEntryController>().NewTaskEntry;
+        foreach (var item in new[] { "Neuer Eintrag", "Eingehender Anruf", "Ausgehender Anruf" }) Run(newEntry, item);
+        Run(newEntry, "Post");
+        Assert.Equal(TargetWindow.NewModalWindow, fixture.Shown.Last().TargetWindow);
+        var post = (TaskEntry)LastShown.CurrentObject;
+        LastShown.ObjectSpace.CommitChanges();
+        Assert.Equal(EntryType.Post, post.Type);
+        Assert.Equal(new[] { EntryType.Text, EntryType.PhoneCall, EntryType.PhoneCall, EntryType.Post }.OrderBy(x => x), current.Entries.Select(x => x.Type).OrderBy(x => x));
+
+        // "Textbausteine": the template becomes an entry; a changed deadline records who changed it.
+        current.Deadline = DateTime.Today.AddDays(3);
+        Run(Action<SingleChoiceAction>(window, "Textbausteine"), "Gruß");
+        Assert.Contains(current.Entries, x => x.TemplateIdTextTemplate == template.Oid && x.Text.Contains("Mit freundlichen"));
+        Assert.Equal(SecuritySystem.CurrentUserId, current.DeadlineCompositor?.Oid);
+
+        // "Folgevorgang": a new task with the staple of this one; saving it notes the follow-up in this one.
+        XtraMessageBox.Answer = (_, _) => System.Windows.Forms.DialogResult.No;
+        try { Run(Action<SingleChoiceAction>(window, "Folgevorgang"), "Folgevorgang"); }
+        finally { XtraMessageBox.Answer = null; }
+        var followUp = (Task)LastShown.CurrentObject;
+        Assert.NotNull(current.StapleID);
+        Assert.Equal(current.StapleID, followUp.StapleID);
+        Assert.Contains(followUp.Entries, x => x.Type == EntryType.Task && x.TaskLink?.Oid == current.Oid);
+        LastShown.ObjectSpace.CommitChanges();
+        for (int i = 0; i < 100 && !current.Entries.Any(x => x.TaskLink?.Oid == followUp.Oid); i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+        Assert.Contains(current.Entries, x => x.Type == EntryType.Task && x.TaskLink?.Oid == followUp.Oid);
+
+        // "Folgevorgang zuordnen": the task picked in the lookup list joins the staple.
+        Run(Action<SingleChoiceAction>(window, "Folgevorgang"), "Folgevorgang zuordnen");
+        var lookup = (ListView)LastShown;
+        lookup.SetSelection(new[] { lookup.ObjectSpace.GetObject(foreign) });
+        Accept(lookup);
+        Assert.Equal(current.StapleID, app.CreateObjectSpace(typeof(Task)).GetObjectByKey<Task>(foreign.Oid).StapleID);
+
+        // The task list: active tasks only, then all; "Vorgänge zur Firma" of the preview's contact; all filters off.
+        var list = Open(app.CreateListView(app.CreateObjectSpace(typeof(Task)), typeof(Task), true));
+        var listed = () => ((ListView)list.View).CollectionSource.List.Cast<Task>().Select(t => t.Subject).ToList();
+        Assert.DoesNotContain("Erledigt", listed());
+        Action<SimpleAction>(list, "Alle Vorgänge").DoExecute();
+        Assert.Contains("Erledigt", listed());
+        var filter = list.GetController<TaskFilterController>();
+        filter.EnableContactScope(() => vogel);
+        Assert.Equal(TaskFilterController.ContactScope.Company, filter.SetScope(TaskFilterController.ContactScope.Company));
+        Assert.Equal(new[] { "Erledigt", "Hauptvorgang", "Hauptvorgang" }, listed().OrderBy(x => x));
+        Action<SimpleAction>(list, "Alle Filter deaktivieren").DoExecute();
+        Assert.Contains("Fremd", listed());
+
+        // "Historie" of the task.
+        Action<SimpleAction>(window, "Historie").DoExecute();
+        Assert.Equal(typeof(AuditDataItemPersistent), ((ListView)LastShown).ObjectTypeInfo.Type);
     }
 }
