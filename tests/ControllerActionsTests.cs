@@ -10,6 +10,7 @@ using DevExpress.ExpressApp.Win;
 using DevExpress.ExpressApp.Xpo;
 using DevExpress.Persistent.BaseImpl;
 using DevExpress.XtraEditors;
+using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.MasterData;
 using Elledex.Module.Controllers;
@@ -258,5 +259,20 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         // "Historie" of the task.
         Action<SimpleAction>(window, "Historie").DoExecute();
         Assert.Equal(typeof(AuditDataItemPersistent), ((ListView)LastShown).ObjectTypeInfo.Type);
+
+        // Deleting a task with more than text entries offers them for deletion too; the task is deleted.
+        var dos = app.CreateObjectSpace(typeof(Task));
+        var doomed = NewTask(dos, "Zu löschen", null);
+        doomed.Entries.Add(dos.CreateObject<TaskEntry>());
+        doomed.AddTaskEntryPost(dos, EntryDirection.Incoming);
+        dos.CommitChanges();
+        var deleting = Open(app.CreateDetailView(dos, doomed));
+        // The offer is answered while the delete waits (a modal dialog in the program): its list is read when shown.
+        List<TaskEntry> offered = null;
+        app.ShowViewStrategy.ViewShown += (_, e) => offered ??= ((ListView)e.ShowViewParameters.CreatedView).CollectionSource.List.Cast<TaskEntry>().ToList();
+        deleting.GetController<DeleteObjectsViewController>().DeleteAction.DoExecute();
+        Assert.StartsWith("Sollen ALLE Dateien", LastShown.Caption);
+        Assert.Equal(EntryType.Post, Assert.Single(offered).Type);
+        Assert.True(doomed.IsDeleted);
     }
 }
