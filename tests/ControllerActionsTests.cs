@@ -275,4 +275,62 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.Equal(EntryType.Post, Assert.Single(offered).Type);
         Assert.True(doomed.IsDeleted);
     }
+
+    [Fact]
+    public void TaskEntryActionsOpenLinksMarkResetTextAndDeleteWithTheFollowUpLinks()
+    {
+        var os = app.CreateObjectSpace(typeof(Task));
+        var task = NewTask(os, "Eintragsvorgang", null);
+        var next = NewTask(os, "Nachfolger", null);
+        task.StapleID = next.StapleID = "S-1";
+        TaskEntry Entry(Task owner, EntryType type)
+        {
+            var entry = os.CreateObject<TaskEntry>();
+            entry.Type = type;
+            owner.Entries.Add(entry);
+            return entry;
+        }
+        var toNext = Entry(task, EntryType.Task);
+        toNext.TaskLink = next;
+        Entry(next, EntryType.Task).TaskLink = task;
+        var note = Entry(task, EntryType.Text);
+        note.Text = "<p><b>fett</b> gesetzt</p>";
+        var meeting = Entry(task, EntryType.Appointment);
+        meeting.Appointment = os.CreateObject<Appointment>();
+        meeting.Appointment.Subject = "Termin";
+        os.CommitChanges();
+
+        // The root entry list: "Vorgang öffnen" opens the entry's task, a double click the linked task or the appointment.
+        var list = Open(app.CreateListView(app.CreateObjectSpace(typeof(TaskEntry)), typeof(TaskEntry), true));
+        void Select(Frame frame, params TaskEntry[] entries) => ((ListView)frame.View).SetSelection(entries.Select(frame.View.ObjectSpace.GetObject).ToList());
+        Select(list, toNext);
+        Action<SimpleAction>(list, "Vorgang öffnen").DoExecute();
+        Assert.Equal(task.Oid, ((Task)LastShown.CurrentObject).Oid);
+        var open = list.GetController<ListViewProcessCurrentObjectController>().ProcessCurrentObjectAction;
+        open.DoExecute();
+        Assert.Equal(next.Oid, ((Task)LastShown.CurrentObject).Oid);
+        Select(list, meeting);
+        open.DoExecute();
+        Assert.Equal("Termin", ((Appointment)LastShown.CurrentObject).Subject);
+        Assert.Equal(TargetWindow.NewModalWindow, fixture.Shown.Last().TargetWindow);
+
+        // In the task's entries: mark, reset the text format, delete the follow-up link and the appointment.
+        var tos = app.CreateObjectSpace(typeof(Task));
+        var taskView = app.CreateDetailView(tos, tos.GetObject(task));
+        Open(taskView);
+        var entries = OpenNested(taskView, nameof(Task.Entries));
+        Select(entries, note, toNext);
+        Run(Action<SingleChoiceAction>(entries, "Einträge markieren"), "Einträge markieren");
+        Assert.True(note.IsMarked && toNext.IsMarked);
+        Action<SimpleAction>(entries, "Textformatierung zurücksetzen").DoExecute();
+        Assert.DoesNotContain("<b>", note.Text);
+        Assert.Contains("fett gesetzt", note.Text);
+        Select(entries, toNext, meeting);
+        entries.GetController<DeleteObjectsViewController>().DeleteAction.DoExecute();
+        var check = app.CreateObjectSpace(typeof(Task));
+        Assert.Empty(check.GetObjectByKey<Task>(next.Oid).Entries);
+        Assert.Null(check.GetObjectByKey<Task>(next.Oid).StapleID);
+        Assert.Null(check.GetObjectByKey<Task>(task.Oid).StapleID);
+        Assert.True(meeting.Appointment.IsDeleted);
+    }
 }
