@@ -333,4 +333,49 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.Null(check.GetObjectByKey<Task>(task.Oid).StapleID);
         Assert.True(meeting.Appointment.IsDeleted);
     }
+
+    [Fact]
+    public void ChangingATextTemplateRewritesTheEntriesOfOpenTasksThatUseIt()
+    {
+        var os = app.CreateObjectSpace(typeof(TextTemplate));
+        var template = os.CreateObject<TextTemplate>();
+        template.Name = "Mahnung";
+        const string original = "<p>Guten Tag,</p><p>bitte zahlen Sie bis Freitag.</p><p>Gruß</p>";
+        template.Text = original;
+        os.CommitChanges();
+        TaskEntry Use(string subject, TaskStatus status)
+        {
+            var task = NewTask(os, subject, null);
+            task.Status = status;
+            var entry = os.CreateObject<TaskEntry>();
+            entry.Text = original;
+            entry.TemplateIdTextTemplate = template.Oid;
+            task.Entries.Add(entry);
+            return entry;
+        }
+        var open = Use("Offen", TaskStatus.NotStarted);
+        var closed = Use("Erledigt", TaskStatus.Completed);
+        os.CommitChanges();
+
+        // Changing a line, dropping one and adding one: saving asks, OK rewrites the open task's entry with the history.
+        var tos = app.CreateObjectSpace(typeof(TextTemplate));
+        var window = Open(app.CreateDetailView(tos, app.FindDetailViewId(typeof(TextTemplate)), true));
+        var edited = tos.GetObject(template);
+        window.View.CurrentObject = edited;
+        edited.Text = "<p>Neu: Hinweis</p><p>Guten Tag,</p><p>bitte zahlen Sie bis Montag.</p>";
+        tos.CommitChanges();
+        Assert.StartsWith("1 verknüpfte Vorgangseinträge", LastShown.Caption);
+        Accept(LastShown);
+        var check = app.CreateObjectSpace(typeof(TaskEntry));
+        Assert.Equal(edited.Text, check.GetObjectByKey<TextTemplate>(template.Oid).Text);
+        Assert.Equal("<p>Neu: Hinweis</p><p>Guten Tag,</p><p><span class=\"template-history\"><s>bitte zahlen Sie bis Freitag.</s></span><br>bitte zahlen Sie bis Montag.</p><p><span class=\"template-history\"><s>Gru&szlig;</s></span></p>",
+            check.GetObjectByKey<TaskEntry>(open.Oid).Text);
+        Assert.Equal(original, check.GetObjectByKey<TaskEntry>(closed.Oid).Text);
+
+        // A line added at the end of the template goes after the entry's line that precedes it in the template.
+        edited.Text += "<p>Danke.</p>";
+        tos.CommitChanges();
+        Accept(LastShown);
+        Assert.Contains("bis Montag.</p><p>Danke.</p><p>", check.GetObjectByKey<TaskEntry>(open.Oid).Text);
+    }
 }

@@ -297,8 +297,8 @@ namespace Elledex.Module.Controllers
                     continue;
                 }
 
-                // Old line equals the next new line, so n was inserted at position j.
-                if (i < oldLines.Count && j + 1 < newLines.Count && string.Equals(o, newLines[j + 1], StringComparison.Ordinal))
+                // Old line equals the next new line (or the old lines are used up), so n was inserted at position j.
+                if (o is null || (i < oldLines.Count && j + 1 < newLines.Count && string.Equals(o, newLines[j + 1], StringComparison.Ordinal)))
                 {
                     // insertion
                     changes.Add(new LineChange
@@ -313,8 +313,8 @@ namespace Elledex.Module.Controllers
                     continue;
                 }
 
-                // Next old line equals the current new line, so o was deleted.
-                if (i + 1 < oldLines.Count && string.Equals(oldLines[i + 1], n, StringComparison.Ordinal))
+                // Next old line equals the current new line (or the new lines are used up), so o was deleted.
+                if (n is null || (i + 1 < oldLines.Count && string.Equals(oldLines[i + 1], n, StringComparison.Ordinal)))
                 {
                     // deletion
                     changes.Add(new LineChange

@@ -463,7 +463,9 @@ namespace DevExpress.ExpressApp
 
         protected override object CreateObjectCore(Type type)
         {
-            var obj = Activator.CreateInstance(type);
+            // Non-persistent XPO classes are made with a session of their own, as XPO makes them.
+            var sessionCtor = type.GetConstructor(new[] { typeof(DevExpress.Xpo.Session) });
+            var obj = sessionCtor != null ? sessionCtor.Invoke(new object[] { new DevExpress.Xpo.UnitOfWork() }) : Activator.CreateInstance(type);
             objects.Add(obj);
             return obj;
         }
