@@ -14,6 +14,7 @@ using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.MasterData;
 using Elledex.Module.Controllers;
+using Elledex.Module.Model;
 using Xunit;
 using Task = Elledex.Module.BusinessObjects.Task;
 
@@ -377,5 +378,51 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         tos.CommitChanges();
         Accept(LastShown);
         Assert.Contains("bis Montag.</p><p>Danke.</p><p>", check.GetObjectByKey<TaskEntry>(open.Oid).Text);
+    }
+
+    [Fact]
+    public void ViewActionsToggleUserSettingsSaveTheLayoutAndPublishAViewWithABackup()
+    {
+        var os = app.CreateObjectSpace(typeof(Task));
+        NewTask(os, "Längst erledigt", null).Status = TaskStatus.Completed;
+        // The model differences as the database model store keeps them: the global one and the user's.
+        void Diff(string userId, string contextId, string xml)
+        {
+            var diff = os.CreateObject<ModelDifference>();
+            diff.UserId = userId;
+            diff.ContextId = contextId;
+            var aspect = os.CreateObject<ModelDifferenceAspect>();
+            aspect.Xml = xml;
+            diff.Aspects.Add(aspect);
+        }
+        Diff(null, "", "<Application><Views><ListView Id=\"Contact_ListView\" IsFooterVisible=\"True\" /></Views></Application>");
+        Diff(SecuritySystem.CurrentUserId.ToString(), "Win", "<Application><Views><ListView Id=\"Task_ListView\" IsGroupPanelVisible=\"True\" /></Views></Application>");
+        Diff("Backup-alt-20250101_000000", "Backup", "<Application />");
+        os.CommitChanges();
+
+        // "Erledigte Vorgänge in Listen anzeigen": the next task list opens with the completed tasks.
+        Frame OpenTasks() => Open(app.CreateListView(app.CreateObjectSpace(typeof(Task)), typeof(Task), true));
+        var list = OpenTasks();
+        Assert.Equal(new[] { "alt-20250101_000000" }, Action<SingleChoiceAction>(list, "Globales Modell wiederherstellen").Items.Select(i => i.Caption));
+        var settings = app.GetUserSettings().Task;
+        var toggle = list.Controllers.Values.SelectMany(c => c.Actions).OfType<SimpleAction>().First(a => a.Caption.StartsWith("Erledigte Vorgänge in Listen anzeigen"));
+        toggle.DoExecute();
+        if (!settings.ShowTasksCompleted) toggle.DoExecute();
+        Assert.Equal("Erledigte Vorgänge in Listen anzeigen", toggle.Caption);
+        Assert.Contains(((ListView)OpenTasks().View).CollectionSource.List.Cast<Task>(), t => t.Subject == "Längst erledigt");
+
+        // "Layout speichern" and "Ansicht veröffentlichen": the user's layout of the view goes into the global model, the
+        // global model before it into a backup named from the input, and the user's own copy is dropped.
+        Action<SimpleAction>(list, "Layout speichern").DoExecute();
+        Action<SimpleAction>(list, "Ansicht veröffentlichen (BETA!)").DoExecute();
+        ((StringInputObject)LastShown.CurrentObject).InputText = "vor Test";
+        Accept(LastShown);
+        var diffs = app.CreateObjectSpace(typeof(ModelDifference)).GetObjects<ModelDifference>().ToDictionary(d => d.UserId ?? "", d => d.Aspects.Single().Xml);
+        Assert.Contains("<ListView Id=\"Contact_ListView\" IsFooterVisible=\"True\" />", diffs[""]);
+        Assert.Contains("<ListView Id=\"Task_ListView\" IsGroupPanelVisible=\"True\" />", diffs[""]);
+        Assert.DoesNotContain("Task_ListView", diffs.Single(d => d.Key.StartsWith("Backup-vor-Test-")).Value);
+        Assert.DoesNotContain("Task_ListView", diffs[SecuritySystem.CurrentUserId.ToString()]);
+        // Publishing and restoring stay disabled until the program restarts.
+        Assert.False(Action<SingleChoiceAction>(OpenTasks(), "Globales Modell wiederherstellen").Enabled.ResultValue);
     }
 }
