@@ -411,6 +411,14 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.Equal("Erledigte Vorgänge in Listen anzeigen", toggle.Caption);
         Assert.Contains(((ListView)OpenTasks().View).CollectionSource.List.Cast<Task>(), t => t.Subject == "Längst erledigt");
 
+        // Copying the predefined status mail report gives an editable copy without the "(Standard)" suffix.
+        var reports = Open(app.CreateListView(app.CreateObjectSpace(typeof(ReportDataV2)), typeof(ReportDataV2), true));
+        ((ListView)reports.View).SetSelection(reports.View.ObjectSpace.GetObjects<ReportDataV2>().Where(r => r.DisplayName == "Statusmail (Standard)").ToList());
+        reports.GetController<ReportsCopyPredefinedReportsController>().CopyPredefinedReportAction.DoExecute();
+        var copy = app.CreateObjectSpace(typeof(ReportDataV2)).GetObjects<ReportDataV2>().Single(r => r.DisplayName == "Statusmail_Copy");
+        Assert.Null(copy.PredefinedReportType);
+        Assert.Equal(typeof(Task), copy.DataType);
+
         // "Layout speichern" and "Ansicht veröffentlichen": the user's layout of the view goes into the global model, the
         // global model before it into a backup named from the input, and the user's own copy is dropped.
         Action<SimpleAction>(list, "Layout speichern").DoExecute();

@@ -208,6 +208,8 @@ namespace DevExpress.ExpressApp.ReportsV2
                 var report = ReportDataProvider.GetReportStorage(Application?.ServiceProvider).LoadReport(source);
                 ReportDataProvider.GetReportStorage(Application?.ServiceProvider).SaveReport(copy, report);
             }
+            // The copies are saved at once and found by name afterwards.
+            objectSpace.CommitChanges();
         }
     }
 }
