@@ -20,6 +20,16 @@ using Task = Elledex.Module.BusinessObjects.Task;
 
 namespace Elledex.Tests;
 
+/// <summary>A WinForms strategy (the product's controllers expect one) whose windows get no forms and whose messages are
+/// not shown: the tests read what was shown from ViewShown and CustomShowMessage.</summary>
+public sealed class RecordingStrategy : WinShowViewStrategyBase
+{
+    public RecordingStrategy(XafApplication application) : base(application) { }
+    protected override bool CanShowWindows => false;
+    protected override void ShowViewInWindow(Window window, bool isModal) { }
+    protected override void ShowMessageCore(MessageOptions options) { }
+}
+
 /// <summary>The application as Program.Main builds it (in-memory store, updaters, logon as Admin); views shown by
 /// actions go to the plain show-view strategy, which keeps them in windows without forms.</summary>
 public sealed class ControllerActionsFixture : IDisposable
@@ -30,7 +40,7 @@ public sealed class ControllerActionsFixture : IDisposable
     public ControllerActionsFixture()
     {
         App = ElledexStart.Start("ElledexControllerActionsTests");
-        App.ShowViewStrategy = new ShowViewStrategyBase(App);
+        App.ShowViewStrategy = new RecordingStrategy(App);
         App.ShowViewStrategy.ViewShown += (_, e) => Shown.Add(e.ShowViewParameters);
         // The main window and its form (not shown): controllers of the views look for them.
         var main = (WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, null, true, true);
@@ -410,6 +420,16 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         if (!settings.ShowTasksCompleted) toggle.DoExecute();
         Assert.Equal("Erledigte Vorgänge in Listen anzeigen", toggle.Caption);
         Assert.Contains(((ListView)OpenTasks().View).CollectionSource.List.Cast<Task>(), t => t.Subject == "Längst erledigt");
+
+        // "Persönliche Ansichten" > "Als neue Ansicht speichern": the named variant is offered in "Auswahl Ansichten" and can be chosen.
+        Run(Action<SingleChoiceAction>(list, "Persönliche Ansichten"), "Als neue Ansicht speichern");
+        ((ViewSettingsStore)LastShown.CurrentObject).Name = "Meine Vorgänge";
+        Accept(LastShown);
+        var variants = Action<SingleChoiceAction>(list, "Auswahl Ansichten");
+        Assert.Equal(new[] { "Standard", "Meine Vorgänge" }, variants.Items.Select(i => i.Caption));
+        Assert.Equal("Meine Vorgänge", variants.SelectedItem.Caption);
+        Run(variants, "Standard");
+        Assert.Equal("Standard", variants.SelectedItem.Caption);
 
         // Copying the predefined status mail report gives an editable copy without the "(Standard)" suffix.
         var reports = Open(app.CreateListView(app.CreateObjectSpace(typeof(ReportDataV2)), typeof(ReportDataV2), true));

@@ -202,7 +202,7 @@ namespace DevExpress.ExpressApp.Actions
         public SingleChoiceAction(Controller owner, string id, PredefinedCategory category) : base(owner, id, category) { Items = new ChoiceActionItemCollection(null); }
 
         public ChoiceActionItemCollection Items { get; }
-        public SingleChoiceActionItemType ItemType { get; set; } = SingleChoiceActionItemType.ItemIsOperation;
+        public SingleChoiceActionItemType ItemType { get; set; } = SingleChoiceActionItemType.ItemIsMode;
         public DefaultItemMode DefaultItemMode { get; set; }
         public EmptyItemsBehavior EmptyItemsBehavior { get; set; }
         public bool ShowItemsOnClick { get; set; }
@@ -273,7 +273,17 @@ namespace DevExpress.ExpressApp.Actions
         public event EventHandler Cancel;
 
         /// <summary>Asks the handlers for the view to show in the popup.</summary>
+        /// <summary>The popup's parameters for a caller that shows the view itself with their dialog controller: OK runs
+        /// the action with the dialog's window, Cancel raises Cancel.</summary>
         public CustomizePopupWindowParamsEventArgs GetPopupWindowParams()
+        {
+            var e = CreatePopupWindowParams();
+            var dialog = e.DialogController;
+            dialog.Accepting += (s, a) => DoExecute(dialog.Window);
+            dialog.Cancelling += (s, a) => DoCancel();
+            return e;
+        }
+        private CustomizePopupWindowParamsEventArgs CreatePopupWindowParams()
         {
             var e = new CustomizePopupWindowParamsEventArgs(this, Application);
             CustomizePopupWindowParams?.Invoke(this, e);
@@ -292,7 +302,7 @@ namespace DevExpress.ExpressApp.Actions
         /// window unless a handler set CanCloseWindow to false; Cancel raises Cancel. Without a UI host it is accepted at once.</summary>
         public void ShowPopup()
         {
-            var p = GetPopupWindowParams();
+            var p = CreatePopupWindowParams();
             if (p.View == null) return;
             var dialog = p.DialogController ?? Application?.CreateController<DialogController>() ?? new DialogController();
             if (AcceptButtonCaption != null) dialog.AcceptAction.Caption = AcceptButtonCaption;

@@ -506,7 +506,8 @@ namespace DevExpress.ExpressApp
 
         public virtual bool SetView(View view) => SetView(view, true, null);
         public virtual bool SetView(View view, Frame sourceFrame) => SetView(view, true, sourceFrame);
-        public virtual bool SetView(View view, bool updateControllers) => SetView(view, updateControllers, null);
+        // Detaching and setting the same view again (SetView(null, true) ... SetView(view)) keeps the view: not disposed here.
+        public virtual bool SetView(View view, bool updateControllers) => SetView(view, updateControllers, null, false);
         public virtual bool SetView(View view, bool updateControllers, Frame sourceFrame) => SetView(view, updateControllers, sourceFrame, true);
         public virtual bool SetView(View view, bool updateControllers, Frame sourceFrame, bool disposeOldView)
         {
