@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DevExpress.Data.Filtering;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.Security;
@@ -31,7 +30,7 @@ public sealed class RecordingStrategy : WinShowViewStrategyBase
 }
 
 /// <summary>The application as Program.Main builds it (in-memory store, updaters, logon as Admin); views shown by
-/// actions go to the plain show-view strategy, which keeps them in windows without forms.</summary>
+/// actions go to the recording strategy (windows without forms), popups are answered through their dialog controller.</summary>
 public sealed class ControllerActionsFixture : IDisposable
 {
     public XafApplication App { get; }
