@@ -93,6 +93,9 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         var company = os.CreateObject<Contact>();
         company.CompanyName = "Kontakt AG";
         company.LastName = "Meier";
+        company.BusinessAddress = os.CreateObject<Address>();
+        company.BusinessAddress.City = "Köln";
+        company.SelectedMailingAddress = MailingAddress.Home;
         foreach (var (type, number) in new[] { (PhoneType.Business, "030 1234"), (PhoneType.Mobile, "0171 999") })
         {
             var n = os.CreateObject<PhoneNumber>();
@@ -117,13 +120,15 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         os.Delete(gone);
         os.CommitChanges();
 
-        // "Neuer Ansprechpartner": a new contact of the company with its business number (the mobile one is personal).
+        // "Neuer Ansprechpartner": a new contact of the company with its business number (the mobile one is personal),
+        // mailing to the business address instead of the home one.
         var detail = Open(app.CreateDetailView(os, company));
         detail.GetController<ContactNewContactPersonController>().NewContactPerson.DoExecute();
         var person = (Contact)LastShown.CurrentObject;
         Assert.Equal("Kontakt AG", person.CompanyName);
         Assert.Null(person.LastName);
         Assert.Equal(new[] { "030 1234" }, person.PhoneNumbers.Select(p => p.Number));
+        Assert.Equal(MailingAddress.Business, person.SelectedMailingAddress);
         LastShown.ObjectSpace.CommitChanges();
         Assert.Equal(2, company.PhoneNumbers.Count);
 
@@ -259,9 +264,10 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.DoesNotContain("Erledigt", listed());
         Action<SimpleAction>(list, "Alle Vorgänge").DoExecute();
         Assert.Contains("Erledigt", listed());
-        var filter = list.GetController<TaskFilterController>();
-        filter.EnableContactScope(() => vogel);
-        Assert.Equal(TaskFilterController.ContactScope.Company, filter.SetScope(TaskFilterController.ContactScope.Company));
+        list.GetController<TaskFilterController>().EnableContactScope(() => vogel);
+        Action<SimpleAction>(list, "Vorgänge zum Kontakt").DoExecute();
+        Assert.Equal(new[] { "Hauptvorgang", "Hauptvorgang" }, listed());
+        Action<SimpleAction>(list, "Vorgänge zur Firma").DoExecute();
         Assert.Equal(new[] { "Erledigt", "Hauptvorgang", "Hauptvorgang" }, listed().OrderBy(x => x));
         Action<SimpleAction>(list, "Alle Filter deaktivieren").DoExecute();
         Assert.Contains("Fremd", listed());
