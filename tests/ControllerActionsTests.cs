@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DevExpress.Data.Filtering;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.Security;
@@ -8,6 +9,7 @@ using DevExpress.ExpressApp.SystemModule;
 using DevExpress.ExpressApp.Win;
 using DevExpress.ExpressApp.Xpo;
 using DevExpress.Persistent.BaseImpl;
+using DevExpress.Persistent.BaseImpl.PermissionPolicy;
 using DevExpress.XtraEditors;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
@@ -435,6 +437,17 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.Equal("Meine Vorgänge", variants.SelectedItem.Caption);
         Run(variants, "Standard");
         Assert.Equal("Standard", variants.SelectedItem.Caption);
+
+        // "Klonen" in the role list: a copy of the role opens to be saved beside it.
+        var roles = Open(app.CreateListView(app.CreateObjectSpace(typeof(PermissionPolicyRole)), typeof(PermissionPolicyRole), true));
+        var role = roles.View.ObjectSpace.GetObjects<PermissionPolicyRole>().First(r => !r.IsAdministrative);
+        ((ListView)roles.View).SetSelection(new[] { role });
+        Action<SimpleAction>(roles, "Klonen").DoExecute();
+        var clone = (PermissionPolicyRole)LastShown.CurrentObject;
+        Assert.Equal(role.Name + "_Copy", clone.Name);
+        Assert.Equal(role.PermissionPolicy, clone.PermissionPolicy);
+        LastShown.ObjectSpace.CommitChanges();
+        Assert.NotNull(app.CreateObjectSpace(typeof(PermissionPolicyRole)).FindObject<PermissionPolicyRole>(CriteriaOperator.Parse("Name = ?", clone.Name)));
 
         // Copying the predefined status mail report gives an editable copy without the "(Standard)" suffix.
         var reports = Open(app.CreateListView(app.CreateObjectSpace(typeof(ReportDataV2)), typeof(ReportDataV2), true));
