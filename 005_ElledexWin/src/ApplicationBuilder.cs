@@ -276,6 +276,8 @@ public class ApplicationBuilder : IDesignTimeApplicationFactory
                         user.UserName = userName;
                         // Das Passwort ist fuer echte AD-Logins irrelevant, daher eine zufällige Guid.
                         user.SetPassword(System.Guid.NewGuid().ToString());
+                        if (objectSpace.FirstOrDefault<PermissionPolicyRole>(r => r.Name == "Default") is { } defaultRole)
+                            user.Roles.Add(defaultRole);
 
                         objectSpace.CommitChanges();
                         return user;

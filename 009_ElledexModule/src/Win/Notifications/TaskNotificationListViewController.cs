@@ -24,9 +24,9 @@ namespace Elledex.Module.Win.Notifications
             NewTaskNotification.Execute += NewTaskNotification_Execute;
         }
 
-        protected override void OnFrameAssigned()
+        protected override void OnActivated()
         {
-            base.OnFrameAssigned();
+            base.OnActivated();
 
             // The standard New action is hidden in favour of this controller's own, which links
             // the task.
