@@ -267,8 +267,11 @@ namespace DevExpress.ExpressApp
         {
             var creating = new DetailViewCreatingEventArgs(detailViewId, objectSpace, obj, isRoot);
             DetailViewCreating?.Invoke(this, creating);
-            var view = creating.View ?? new DetailView(FindModelView(creating.ViewID) as IModelDetailView, objectSpace, obj, this, isRoot);
-            if (view.Id == null) view.Id = creating.ViewID;
+            // A view variant of the designer model (not in the sources), e.g. "Appointment_Timer_DetailView", falls back to
+            // the default detail view of the class its id starts with; the view keeps the id asked for.
+            var model = FindModelView(creating.ViewID) as IModelDetailView ?? FindModelView(creating.ViewID?.Split('_')[0] + "_DetailView") as IModelDetailView;
+            var view = creating.View ?? new DetailView(model, objectSpace, obj, this, isRoot);
+            if (creating.View == null) view.Id = creating.ViewID;
             DetailViewCreated?.Invoke(this, new DetailViewCreatedEventArgs(view));
             ViewCreated?.Invoke(this, new ViewCreatedEventArgs(view));
             return view;
