@@ -9,6 +9,7 @@ using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.Editors;
 using DevExpress.ExpressApp.Win;
 using Elledex.Module.BusinessObjects;
+using Elledex.Module.Controllers;
 using Elledex.Module.Win.Controllers;
 using Elledex.Module.Win.Controllers.BaseControllers;
 using Xunit;
@@ -113,5 +114,67 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         }
         var shown = WaitFor(() => f.Strategy.Shown.FirstOrDefault(w => (w.View?.CurrentObject as Task)?.Oid == oid));
         Assert.Equal(ViewEditMode.View, ((DetailView)shown.View).ViewEditMode);
+    }
+    Window Open(View view)
+    {
+        var window = app.CreateWindow(TemplateContext.View, null, true, false);
+        window.SetView(view);
+        return window;
+    }
+
+    static T Action<T>(Window window, string caption) where T : ActionBase
+        => window.Controllers.SelectMany(c => c.Actions).OfType<T>().Single(a => a.Caption == caption && a.Active && a.Enabled);
+
+    [Fact]
+    public void TaskAndContactHelpersOpenPostponeCopyAndHintAtADuplicateNumber()
+    {
+        var os = app.CreateObjectSpace(typeof(Task));
+        var contact = os.CreateObject<Contact>();
+        contact.LastName = "Helfer";
+        var a = NewTask(os, "Helfer A");
+        a.Contact = contact;
+        var b = NewTask(os, "Helfer B");
+        b.Deadline = DateTime.Today.AddDays(3);
+        os.CommitChanges();
+        var list = app.CreateListView(os, typeof(Task), true);
+        var window = Open(list);
+        list.SetSelection(new[] { a, b });
+
+        // "Öffnen": one window per selected task.
+        var before = f.Strategy.Shown.Count;
+        Action<SimpleAction>(window, "Öffnen").DoExecute();
+        Assert.Equal(new[] { "Helfer A", "Helfer B" }, f.Strategy.Shown.Skip(before).Select(w => ((Task)w.View.CurrentObject).Subject));
+
+        // "Fällig ändern" past B's deadline moves only A.
+        var due = DateTime.Today.AddDays(5);
+        Action<ParametrizedAction>(window, "Fällig ändern").DoExecute(due);
+        os.Refresh();
+        Assert.Equal(due, a.DueDate);
+        Assert.NotEqual(due, b.DueDate);
+
+        // "Kontakt öffnen" on the task.
+        var taskWindow = Open(app.CreateDetailView(os, a));
+        Action<SimpleAction>(taskWindow, "Kontakt öffnen").DoExecute();
+        Assert.Same(contact, os.GetObject(f.Strategy.Shown.Last().View.CurrentObject));
+
+        // The same number twice on the contact: the hint names it after saving.
+        var cos = app.CreateObjectSpace(typeof(Contact));
+        var c = cos.GetObject(contact);
+        var contactWindow = Open(app.CreateDetailView(cos, c));
+        foreach (var n in new[] { "0221 12345", "0221-12345" })
+            c.PhoneNumbers.Add(new PhoneNumber(((DevExpress.ExpressApp.Xpo.XPObjectSpace)cos).Session) { Number = n });
+        string hint = null;
+        DevExpress.XtraEditors.XtraMessageBox.Answer = (text, caption) => { hint = caption + ": " + text; return System.Windows.Forms.DialogResult.OK; };
+        try { cos.CommitChanges(); }
+        finally { DevExpress.XtraEditors.XtraMessageBox.Answer = null; }
+        Assert.Equal("Doppelte Telefonnummer: Diese Telefonnummer ist bei diesem Kontakt mehrfach eingetragen:\n\n" + PhoneNumber.ToPureNumber("0221 12345"), hint);
+
+        // "Nummer kopieren" from the contact's numbers.
+        var numbers = app.CreateListView(cos, typeof(PhoneNumber), true);
+        var numbersWindow = Open(numbers);
+        numbers.SetSelection(c.PhoneNumbers.ToList());
+        Action<SimpleAction>(numbersWindow, "Nummer kopieren").DoExecute();
+        Assert.Equal(((PhoneNumber)numbers.CurrentObject).Number, System.Windows.Forms.Clipboard.GetText());
+        foreach (var w in new[] { window, taskWindow, contactWindow, numbersWindow }) w.Close();
     }
 }

@@ -542,7 +542,7 @@ namespace DevExpress.ExpressApp
             template?.SetView(view);
             TemplateChanged?.Invoke(this, EventArgs.Empty);
         }
-        public virtual void CreateTemplate() { /* TODO(issue 3): the real host creates the window template here. */ }
+        public virtual void CreateTemplate() => SetTemplate(Application?.CreateTemplate(Context));
 
         public void ClearTemplate() => SetTemplate(null);
 
