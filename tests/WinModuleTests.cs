@@ -7,7 +7,10 @@ using System.Threading;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.Editors;
+using DevExpress.ExpressApp.Templates;
 using DevExpress.ExpressApp.Win;
+using DevExpress.ExpressApp.Win.Templates;
+using DevExpress.XtraBars.Docking;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.Controllers;
 using Elledex.Module.Win.Controllers;
@@ -176,5 +179,29 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         Action<SimpleAction>(numbersWindow, "Nummer kopieren").DoExecute();
         Assert.Equal(((PhoneNumber)numbers.CurrentObject).Number, System.Windows.Forms.Clipboard.GetText());
         foreach (var w in new[] { window, taskWindow, contactWindow, numbersWindow }) w.Close();
+    }
+    [Fact]
+    public void DockPanelShowsTheContactsTasksHidesWhenTheViewClosesAndIsReset()
+    {
+        f.Activate<DockPanelVisibilityController>();
+        var os = app.CreateObjectSpace(typeof(Contact));
+        var contact = os.CreateObject<Contact>();
+        contact.LastName = "Dock";
+        NewTask(os, "Dock 1").Contact = contact;
+        NewTask(os, "Dock 2").Contact = contact;
+        os.CommitChanges();
+        var view = app.CreateDetailView(os, contact);
+        var window = Open(view);
+        var dock = ((IDockManagerHolder)((WinWindow)app.MainWindow).Form).DockManager;
+        var tasks = dock.Panels.Where(p => p.Text == "Vorgänge" && p.Visibility != DockVisibility.Hidden)
+            .Select(p => ((IViewHolder)p.ControlContainer.Controls[0]).View).Single(v => v?.Tag == view);
+        Assert.Equal(new[] { "Dock 1", "Dock 2" }, ((ListView)tasks).CollectionSource.List.Cast<Task>().Select(t => t.Subject).OrderBy(x => x));
+
+        // The view closes: the panels registered for views are hidden; "Registerkarten zurücksetzen" removes them.
+        view.Close();
+        window.Close();
+        Assert.All(dock.Panels, p => Assert.Equal(DockVisibility.Hidden, p.Visibility));
+        Action<SimpleAction>((Window)app.MainWindow, "Registerkarten zurücksetzen").DoExecute();
+        Assert.Empty(dock.Panels);
     }
 }

@@ -527,6 +527,8 @@ namespace DevExpress.ExpressApp
                 OnViewControllersActivated();
             }
             if (oldView != null && disposeOldView && oldView != view) oldView.Dispose();
+            // The template shows the frame's new view.
+            template?.SetView(view);
             ViewChanged?.Invoke(this, new ViewChangedEventArgs(view, sourceFrame));
             return true;
         }
