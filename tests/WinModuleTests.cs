@@ -32,13 +32,22 @@ public sealed class WinModuleApp : IDisposable
     {
         App = ElledexStart.Start("WinModuleTests");
         App.ShowViewStrategy = Strategy = new WinModuleStrategy(App);
+        OnUi(() => { Strategy.ShowStartupWindow(); return 0; });
+    }
+
+    /// <summary>Runs <paramref name="make"/> with the queue as the thread's context: what it makes posts there.</summary>
+    public T OnUi<T>(Func<T> make)
+    {
         var context = SynchronizationContext.Current;
         var autoInstall = System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall;
         System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
         SynchronizationContext.SetSynchronizationContext(Ui);
-        Strategy.ShowStartupWindow();
-        SynchronizationContext.SetSynchronizationContext(context);
-        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+        try { return make(); }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+        }
     }
 
     /// <summary>The window knows it is the main window only after its controllers were added: activates one now.</summary>
@@ -203,5 +212,45 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         Assert.All(dock.Panels, p => Assert.Equal(DockVisibility.Hidden, p.Visibility));
         Action<SimpleAction>((Window)app.MainWindow, "Registerkarten zurücksetzen").DoExecute();
         Assert.Empty(dock.Panels);
+    }
+    [Fact]
+    public void PreviewPanelShowsTheEntrysFileByTypeAndEmptiesForAMissingOne()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "preview-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "brief.html"), "<html><body>Hallo Vorschau</body></html>");
+        File.WriteAllText(Path.Combine(dir, "rechnung.pdf"), "%PDF-1.4");
+        var os = app.CreateObjectSpace(typeof(TaskEntry));
+        var task = NewTask(os, "Vorschau");
+        TaskEntry Entry(string name)
+        {
+            var e = os.CreateObject<TaskEntry>();
+            e.Task = task;
+            e.File = os.CreateObject<Document>();
+            e.File.FullName = Path.Combine(dir, name);
+            e.File.FileName = name;
+            return e;
+        }
+        var entries = new[] { Entry("brief.html"), Entry("rechnung.pdf"), Entry("weg.xlsx") };
+        os.CommitChanges();
+        var list = app.CreateListView(os, typeof(TaskEntry), true);
+        var window = f.OnUi(() => Open(list));
+        var panel = ((IDockManagerHolder)((WinWindow)app.MainWindow).Form).DockManager.Panels.Single(p => p.ID == new Guid("2B49CC50-A3CF-4E3C-9069-E9CBFDF8DE66"));
+        var host = panel.ControlContainer.Controls.OfType<DevExpress.XtraEditors.PanelControl>().Single();
+        T Shown<T>() where T : class => WaitFor(() => host.Controls.OfType<T>().FirstOrDefault());
+        // Selected as on the UI thread: the preview's awaits come back to it.
+        void Select(TaskEntry e) => f.OnUi(() => list.CurrentObject = e);
+
+        // The auto-hidden panel shows the current entry when it slides out.
+        Select(entries[0]);
+        f.OnUi(() => panel.Visibility = DockVisibility.Visible);
+        Assert.Contains("Hallo Vorschau", Shown<DevExpress.XtraRichEdit.RichEditControl>().Text);
+        Select(entries[1]);
+        Shown<DevExpress.XtraPdfViewer.PdfViewer>();
+        // A missing file (its share answers): the preview is emptied, no hint.
+        Select(entries[2]);
+        WaitFor(() => host.Controls.Count == 1 ? host : null);
+        Assert.False(host.Controls.OfType<DevExpress.XtraEditors.LabelControl>().Single().Visible);
+        window.Close();
     }
 }
