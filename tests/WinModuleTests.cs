@@ -11,7 +11,10 @@ using DevExpress.ExpressApp.Templates;
 using DevExpress.ExpressApp.Win;
 using DevExpress.ExpressApp.Win.Templates;
 using DevExpress.XtraBars.Docking;
+using Elledex.Extensions;
+using Elledex.Module;
 using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Controllers;
 using Elledex.Module.Win.Controllers;
 using Elledex.Module.Win.Controllers.BaseControllers;
@@ -252,5 +255,27 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         WaitFor(() => host.Controls.Count == 1 ? host : null);
         Assert.False(host.Controls.OfType<DevExpress.XtraEditors.LabelControl>().Single().Visible);
         window.Close();
+    }
+    [Fact]
+    public void WithoutAValidLicenceTheAdministratorGetsOnlyTheLicenceViewAndTheWarning()
+    {
+        ElledexModule.GetLhc();
+        Assert.False(ElledexModule.IsLhcValid);
+        f.Activate<LhcController>();
+        Assert.All(app.GetModelRootNavigationItems().Items, i => Assert.False(i.Visible));
+        Assert.False(app.MainWindow.GetController<DevExpress.ExpressApp.Win.SystemModule.WinShowStartupNavigationItemController>().Active);
+
+        // The main form loads: the licence record opens, then the warning (the administrator may enter a licence).
+        string warning = null;
+        DevExpress.XtraEditors.XtraMessageBox.Answer = (text, caption) => { warning = caption + ": " + text; return System.Windows.Forms.DialogResult.OK; };
+        try
+        {
+            f.OnUi(() => { f.Strategy.Load(); return 0; });
+            Assert.IsType<GlobalConfig>(f.Strategy.Shown.Last().View.CurrentObject);
+            WaitFor(() => warning);
+        }
+        finally { DevExpress.XtraEditors.XtraMessageBox.Answer = null; }
+        // Without a licence the user count cannot pass either (CheckUsersCount is false), and its message is the one shown.
+        Assert.Equal("Lizenz ungültig: Die Anzahl der aktiven Benutzer ist überschritten. Tragen Sie eine neue Lizenz ein oder wenden Sie sich an den Support.", warning);
     }
 }
