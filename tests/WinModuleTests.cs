@@ -278,4 +278,41 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         // Without a licence the user count cannot pass either (CheckUsersCount is false), and its message is the one shown.
         Assert.Equal("Lizenz ungültig: Die Anzahl der aktiven Benutzer ist überschritten. Tragen Sie eine neue Lizenz ein oder wenden Sie sich an den Support.", warning);
     }
+    [Fact]
+    public void RemindersOfATaskAreAddedComeDueArePostponedAndDismissed()
+    {
+        var os = app.CreateObjectSpace(typeof(Task));
+        var task = NewTask(os, "Erinnerung");
+        os.CommitChanges();
+        var window = Open(app.CreateDetailView(os, task));
+
+        // "Erinnerungen": the task's reminders; "Neu" adds one for the task, due a minute ago.
+        Action<SimpleAction>(window, "Erinnerungen").DoExecute();
+        var reminders = f.Strategy.Shown.Last();
+        Action<SimpleAction>(reminders, "Neu").DoExecute();
+        var reminder = (TaskNotification)((ListView)reminders.View).CollectionSource.List.Cast<object>().Single();
+        Assert.Same(task, os.GetObject(reminder.Task));
+        reminder.AlarmTime = DateTime.Now.AddMinutes(-1);
+        reminders.View.ObjectSpace.CommitChanges();
+
+        var module = app.Modules.FindModule<DevExpress.ExpressApp.Notifications.NotificationsModule>();
+        var service = module.NotificationsService;
+        DevExpress.ExpressApp.Notifications.INotificationItem Due()
+        {
+            service.Refresh();
+            return service.Items.SingleOrDefault(i => i.NotificationSource is TaskNotification n && n.Oid == reminder.Oid);
+        }
+        // Postponed by ten minutes it is no longer due; dismissed (no repeat) it is gone.
+        module.DefaultNotificationsProvider.Postpone(new[] { Due() }, TimeSpan.FromMinutes(10));
+        Assert.Null(Due());
+        var nos = app.CreateObjectSpace(typeof(TaskNotification));
+        var postponed = nos.GetObjectByKey<TaskNotification>(reminder.Oid);
+        Assert.True(postponed.IsPostponed && postponed.AlarmTime > DateTime.Now.AddMinutes(9));
+        postponed.AlarmTime = DateTime.Now.AddMinutes(-1);
+        nos.CommitChanges();
+        module.DefaultNotificationsProvider.Dismiss(new[] { Due() });
+        Assert.Null(Due());
+        Assert.Null(app.CreateObjectSpace(typeof(TaskNotification)).GetObjectByKey<TaskNotification>(reminder.Oid));
+        window.Close();
+    }
 }

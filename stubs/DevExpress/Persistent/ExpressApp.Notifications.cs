@@ -70,14 +70,16 @@ namespace DevExpress.ExpressApp.Notifications
         {
             var now = GetCurrentTime();
             var result = new List<INotificationItem>();
-            foreach (var type in NotificationTypes)
+            // Without listed types, every persistent class that implements ISupportNotifications is checked.
+            var types = NotificationTypes.Count > 0 ? NotificationTypes : DevExpress.ExpressApp.XafTypesInfo.Instance.PersistentTypes
+                .Where(t => t.Type != null && !t.Type.IsAbstract && typeof(ISupportNotifications).IsAssignableFrom(t.Type)).Select(t => t.Type).ToList();
+            foreach (var type in types)
             {
                 var args = new CustomizeCollectionCriteriaEventArgs(type);
                 CustomizeNotificationCollectionCriteria?.Invoke(this, args);
                 var os = GetObjectSpace(type);
                 if (os == null) continue;
-                // TODO(issue 3): apply args.Criteria when loading the objects (needs the XPO criteria evaluator).
-                foreach (var o in os.GetObjects(type))
+                foreach (var o in args.Criteria is null ? os.GetObjects(type) : os.GetObjects(type, args.Criteria))
                 {
                     if (o is ISupportNotifications n && n.AlarmTime.HasValue && n.AlarmTime.Value <= now)
                         result.Add(new NotificationItem(n));

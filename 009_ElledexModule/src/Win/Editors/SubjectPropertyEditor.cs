@@ -6,6 +6,7 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid.Editors;
 using Elledex.Module.BusinessObjects.MasterData;
+using Elledex.Module.Win.Controllers;
 using System;
 using System.Linq;
 using System.Windows.Forms;
@@ -76,20 +77,5 @@ namespace Elledex.Module.Win.Editors {
             ((RepositoryItemComboBox)item).ImmediatePopup = true;
         }
 
-    }
-    public class MouseWheelFilter : IMessageFilter {
-        public bool Active { get; set; }
-
-        /// <summary>
-        /// Returning true drops the wheel message before any control sees it; false passes every
-        /// other message through unchanged.
-        /// </summary>
-        public bool PreFilterMessage(ref Message m) {
-            const int WM_MOUSEWHEEL = 0x20A;
-            if (Active && m.Msg == WM_MOUSEWHEEL) {
-                return true;
-            }
-            return false;
-        }
     }
 }
