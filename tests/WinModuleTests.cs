@@ -15,6 +15,7 @@ using Elledex.Extensions;
 using Elledex.Module;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Config;
+using Elledex.Module.Model;
 using Elledex.Module.Controllers;
 using Elledex.Module.Win.Controllers;
 using Elledex.Module.Win.Controllers.BaseControllers;
@@ -314,5 +315,21 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         Assert.Null(Due());
         Assert.Null(app.CreateObjectSpace(typeof(TaskNotification)).GetObjectByKey<TaskNotification>(reminder.Oid));
         window.Close();
+    }
+    [Fact]
+    public void RibbonLayoutFollowsTheUserSettingAndIsSwitched()
+    {
+        var controller = f.OnUi(() => f.Activate<RibbonOptionsController>());
+        var form = (DevExpress.XtraBars.Ribbon.RibbonForm)((WinWindow)app.MainWindow).Form;
+        var layout = (SingleChoiceAction)controller.Actions.Single(a => a.Caption == "Ribbon Layout");
+        WaitFor(() => layout.SelectedItem);
+        Assert.Equal(app.GetUserSettings().Common.RibbonCommandLayout == 0 ? "Klassisch" : "Vereinfacht", layout.SelectedItem.Caption);
+        foreach (var (caption, value) in new[] { ("Vereinfacht", 1), ("Klassisch", 0) })
+        {
+            layout.DoExecute(layout.Items.Single(i => i.Caption == caption));
+            Assert.Equal((DevExpress.XtraBars.Ribbon.CommandLayout)value, form.Ribbon.CommandLayout);
+            Assert.Equal(value, app.GetUserSettings().Common.RibbonCommandLayout);
+            Assert.Equal("Check", layout.Items.Single(i => i.Caption == caption).ImageName);
+        }
     }
 }

@@ -192,7 +192,7 @@ namespace DevExpress.ExpressApp.Win
 
     /// <summary>The form of a window: navigation tree (main window only), a tool strip of the frame's active actions,
     /// the view's control, buttons for the popup actions (OK, Cancel, Log In) and a status line.</summary>
-    public partial class XafWindowForm : Form
+    public partial class XafWindowForm : DevExpress.XtraBars.Ribbon.RibbonForm
     {
         private readonly WinWindow window;
         private readonly bool isMain;
@@ -212,6 +212,9 @@ namespace DevExpress.ExpressApp.Win
         {
             this.window = window;
             this.isMain = isMain;
+            // A ribbon form: its ribbon with the status bar (not drawn; the tool strip shows the actions).
+            Ribbon = new DevExpress.XtraBars.Ribbon.RibbonControl { StatusBar = new DevExpress.XtraBars.Ribbon.RibbonStatusBar() };
+            StatusBar = Ribbon.StatusBar;
             Font = SystemFonts.MessageBoxFont ?? Font;
             var content = new Panel { Dock = DockStyle.Fill };
             content.Controls.Add(viewPanel);
