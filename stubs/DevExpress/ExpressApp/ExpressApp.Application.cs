@@ -267,8 +267,14 @@ namespace DevExpress.ExpressApp
         {
             var creating = new DetailViewCreatingEventArgs(detailViewId, objectSpace, obj, isRoot);
             DetailViewCreating?.Invoke(this, creating);
-            var view = creating.View ?? new DetailView(FindModelView(creating.ViewID) as IModelDetailView, objectSpace, obj, this, isRoot);
-            if (view.Id == null) view.Id = creating.ViewID;
+            var model = FindModelView(creating.ViewID) as IModelDetailView;
+            // A view the model lacks (its differences are not loaded here) shows, without an object, the class its id
+            // starts with ("Appointment_Timer_DetailView": Appointment), as its model's ModelClass would.
+            if (model == null && obj == null && creating.View == null)
+                model = XafTypesInfo.Instance?.PersistentTypes.FirstOrDefault(t => t.Type != null && creating.ViewID?.StartsWith(t.Type.Name + "_") == true) is ITypeInfo t
+                    ? FindModelView(GetDefaultDetailViewId(t.Type)) as IModelDetailView : null;
+            var view = creating.View ?? new DetailView(model, objectSpace, obj, this, isRoot);
+            if (view.Id == null || model != null && model.Id != creating.ViewID) view.Id = creating.ViewID;
             DetailViewCreated?.Invoke(this, new DetailViewCreatedEventArgs(view));
             ViewCreated?.Invoke(this, new ViewCreatedEventArgs(view));
             return view;
