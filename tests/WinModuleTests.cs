@@ -191,6 +191,13 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         numbers.SetSelection(c.PhoneNumbers.ToList());
         Action<SimpleAction>(numbersWindow, "Nummer kopieren").DoExecute();
         Assert.Equal(((PhoneNumber)numbers.CurrentObject).Number, System.Windows.Forms.Clipboard.GetText());
+
+        // "Aus Zwischenablage aktualisieren": a copied signature fills the e-mail address, a new number and the address.
+        System.Windows.Forms.Clipboard.SetText("Max Helfer\r\nBeispielweg 1\r\n50667 Köln\r\nmax@helfer.de\r\nMobil: 0171 5551234");
+        Action<SimpleAction>(contactWindow, "Aus Zwischenablage aktualisieren").DoExecute();
+        Assert.Equal("max@helfer.de", c.Email1Address);
+        Assert.Equal(("Beispielweg 1", "50667", "Köln"), (c.BusinessAddress.Street, c.BusinessAddress.ZipPostal, c.BusinessAddress.City));
+        Assert.Contains(c.PhoneNumbers, n => n.PhoneType == PhoneType.Mobile && n.PureNumber.EndsWith("1715551234"));
         foreach (var w in new[] { window, taskWindow, contactWindow, numbersWindow }) w.Close();
     }
     [Fact]
@@ -331,5 +338,20 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
             Assert.Equal(value, app.GetUserSettings().Common.RibbonCommandLayout);
             Assert.Equal("Check", layout.Items.Single(i => i.Caption == caption).ImageName);
         }
+    }
+    [Fact]
+    public void IOpenFilesWithAnUnknownOrOverlongIdOpenNothingAndAreRemoved()
+    {
+        f.Activate<IOpenProtocolController>();
+        var dir = WaitFor(() => IOpenProtocolController.GetIOpenFolderPath());
+        var before = f.Strategy.Shown.Count;
+        var files = new[] { Guid.NewGuid().ToString(), new string('1', 38) }.Select(id =>
+        {
+            var path = Path.Combine(dir, Path.GetRandomFileName());
+            File.WriteAllText(path, id);
+            return path;
+        }).ToList();
+        WaitFor(() => files.All(p => !File.Exists(p)) ? files : null);
+        Assert.Equal(before, f.Strategy.Shown.Count);
     }
 }
