@@ -354,4 +354,28 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         WaitFor(() => files.All(p => !File.Exists(p)) ? files : null);
         Assert.Equal(before, f.Strategy.Shown.Count);
     }
+    [Fact]
+    public void CallRecordsThePhoneCallAndHandsTheNumberToTheRunningPhoneClient()
+    {
+        // A process named as the phone client runs (it watches the clipboard).
+        var client = Path.Combine(Path.GetTempPath(), "Elledex.Phone");
+        File.Copy("/bin/sleep", client, true);
+        using var phone = Process.Start(client, "60");
+        try
+        {
+            var os = app.CreateObjectSpace(typeof(Contact));
+            var contact = os.CreateObject<Contact>();
+            contact.LastName = "Anrufer";
+            contact.PhoneNumbers.Add(new PhoneNumber(((DevExpress.ExpressApp.Xpo.XPObjectSpace)os).Session) { Number = "0221 424242", PhoneType = PhoneType.Business });
+            os.CommitChanges();
+            var window = Open(app.CreateDetailView(os, contact));
+            var call = Action<SingleChoiceAction>(window, "Anruf");
+            call.DoExecute(call.Items[0]);
+            var record = app.CreateObjectSpace(typeof(PhoneCall)).GetObjects<PhoneCall>().Single(x => x.Contact?.Oid == contact.Oid);
+            Assert.Equal(("0221 424242", EntryDirection.Outgoing), (record.Number, record.Direction));
+            Assert.Equal("0221 424242", System.Windows.Forms.Clipboard.GetText());
+            window.Close();
+        }
+        finally { phone.Kill(); }
+    }
 }
