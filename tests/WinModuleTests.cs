@@ -378,4 +378,26 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         }
         finally { phone.Kill(); }
     }
+    [Fact]
+    public void PropertyEditorsOfferSubjectsAndTitlesAndShowThePercent()
+    {
+        var os = app.CreateObjectSpace(typeof(Task));
+        os.CreateObject<Elledex.Module.BusinessObjects.MasterData.Subject>().Name = "Angebot";
+        os.CreateObject<Elledex.Module.BusinessObjects.MasterData.Title>().Name = "Dr.";
+        var task = NewTask(os, "Angebot");
+        task.PercentComplete = 45;
+        var contact = os.CreateObject<Contact>();
+        contact.LastName = "Editor";
+        os.CommitChanges();
+        T Editor<T>(object obj, string member)
+        {
+            var view = app.CreateDetailView(os, obj);
+            view.CreateControls();
+            return (T)((DevExpress.ExpressApp.Editors.PropertyEditor)view.FindItem(member)).Control;
+        }
+        Assert.Contains("Angebot", Editor<DevExpress.XtraEditors.ComboBoxEdit>(task, nameof(Task.Subject)).Properties.Items.Cast<object>());
+        Assert.Contains("Dr.", Editor<DevExpress.XtraEditors.ComboBoxEdit>(contact, nameof(Contact.Title)).Properties.Items.Cast<object>());
+        var percent = Editor<DevExpress.XtraEditors.SpinEdit>(task, nameof(Task.PercentComplete));
+        Assert.Equal((0m, 100m, "{0:n0}%"), (percent.Properties.MinValue, percent.Properties.MaxValue, percent.Properties.DisplayFormat.FormatString));
+    }
 }

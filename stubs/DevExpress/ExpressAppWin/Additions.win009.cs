@@ -54,3 +54,40 @@ namespace DevExpress.ExpressApp.Win.Templates.Bars
         }
     }
 }
+
+namespace DevExpress.ExpressApp
+{
+    using System;
+    using System.Linq;
+    using DevExpress.ExpressApp.Editors;
+    using DevExpress.ExpressApp.Model;
+
+    public partial class DetailView
+    {
+        /// <summary>With its controls the view gets its property editors: one per model item, of the editor type the
+        /// model names (the member's [EditorAlias] or the default editor), set up and showing the current object.</summary>
+        protected override object CreateControlsCore()
+        {
+            foreach (var item in Model?.Items?.OfType<IModelPropertyEditor>().ToList() ?? new System.Collections.Generic.List<IModelPropertyEditor>())
+            {
+                var type = item.PropertyEditorType;
+                var ctor = type == null || type.IsAbstract || !typeof(PropertyEditor).IsAssignableFrom(type) ? null : type.GetConstructor(new[] { typeof(Type), typeof(IModelMemberViewItem) });
+                if (ctor == null || FindItem(item.Id) != null) continue;
+                var editor = (PropertyEditor)ctor.Invoke(new object[] { ObjectTypeInfo?.Type, item });
+                editor.SetView(this);
+                (editor as IComplexViewItem)?.Setup(ObjectSpace, Application);
+                AddItem(editor);
+                editor.CurrentObject = CurrentObject;
+                editor.CreateControl();
+            }
+            CurrentObjectChanged -= SetItemsCurrentObject;
+            CurrentObjectChanged += SetItemsCurrentObject;
+            return base.CreateControlsCore();
+        }
+
+        private void SetItemsCurrentObject(object sender, EventArgs e)
+        {
+            foreach (var item in Items) item.CurrentObject = CurrentObject;
+        }
+    }
+}

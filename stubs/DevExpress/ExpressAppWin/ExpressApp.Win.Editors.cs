@@ -96,7 +96,9 @@ namespace DevExpress.ExpressApp.Win.Editors
 
         protected override void OnControlCreated()
         {
-            RepositoryItem = CreateRepositoryItem();
+            // The control's own settings are set up when they are of the editor's repository item type.
+            var item = CreateRepositoryItem();
+            RepositoryItem = item != null && (base.Control as BaseEdit)?.Properties is RepositoryItem own && own.GetType() == item.GetType() ? own : item;
             if (RepositoryItem != null)
             {
                 SetupRepositoryItem(RepositoryItem);
