@@ -98,7 +98,11 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         {
             Assert.True(DateTime.Now < end, "timed out");
             Thread.Sleep(50);
-            f.Ui.Run();
+            // The posts run with the queue as the thread's context, as on the UI thread.
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(f.Ui);
+            try { f.Ui.Run(); }
+            finally { SynchronizationContext.SetSynchronizationContext(context); }
         }
         return result;
     }
@@ -231,6 +235,7 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         Directory.CreateDirectory(dir);
         File.WriteAllText(Path.Combine(dir, "brief.html"), "<html><body>Hallo Vorschau</body></html>");
         File.WriteAllText(Path.Combine(dir, "rechnung.pdf"), "%PDF-1.4");
+        File.WriteAllText(Path.Combine(dir, "mail.eml"), "From: a@example.com\r\nTo: b@example.com\r\nSubject: Gruss\r\nMIME-Version: 1.0\r\nContent-Type: text/html; charset=utf-8\r\n\r\n<html><body>Hallo aus der Mail</body></html>\r\n");
         var os = app.CreateObjectSpace(typeof(TaskEntry));
         var task = NewTask(os, "Vorschau");
         TaskEntry Entry(string name)
@@ -242,7 +247,7 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
             e.File.FileName = name;
             return e;
         }
-        var entries = new[] { Entry("brief.html"), Entry("rechnung.pdf"), Entry("weg.xlsx") };
+        var entries = new[] { Entry("brief.html"), Entry("rechnung.pdf"), Entry("weg.xlsx"), Entry("mail.eml") };
         os.CommitChanges();
         var list = app.CreateListView(os, typeof(TaskEntry), true);
         var window = f.OnUi(() => Open(list));
@@ -262,6 +267,9 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         Select(entries[2]);
         WaitFor(() => host.Controls.Count == 1 ? host : null);
         Assert.False(host.Controls.OfType<DevExpress.XtraEditors.LabelControl>().Single().Visible);
+        // A mail is extracted first (on the UI thread, waiting for the extraction) and shown as rich text.
+        Select(entries[3]);
+        Assert.Contains("Hallo aus der Mail", Shown<DevExpress.XtraRichEdit.RichEditControl>().Text);
         window.Close();
     }
     [Fact]

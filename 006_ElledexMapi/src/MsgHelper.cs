@@ -29,14 +29,14 @@ namespace Elledex.Mapi
                 using var timeoutToken = new CancellationTokenSource(timeout);
                 try
                 {
-                    return await ExtractToTempFolderAsync(file, timeoutToken.Token);
+                    return await ExtractToTempFolderAsync(file, timeoutToken.Token).ConfigureAwait(false);
                 }
                 catch (System.Security.Cryptography.CryptographicException)
                 {
                     // Decryption and the second extraction share this one token.
                     using var decryptionToken = new CancellationTokenSource(timeout);
-                    file = await DecryptMsgFileSaveToEmlAsync(file, decryptionToken.Token);
-                    return await ExtractToTempFolderAsync(file, decryptionToken.Token);
+                    file = await DecryptMsgFileSaveToEmlAsync(file, decryptionToken.Token).ConfigureAwait(false);
+                    return await ExtractToTempFolderAsync(file, decryptionToken.Token).ConfigureAwait(false);
                 }
             }
             catch (OperationCanceledException)
@@ -99,7 +99,7 @@ namespace Elledex.Mapi
                     }
                 }
                 return file;
-            }, ct);
+            }, ct).ConfigureAwait(false);
         }
     }
 }
