@@ -291,8 +291,7 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
             WaitFor(() => warning);
         }
         finally { DevExpress.XtraEditors.XtraMessageBox.Answer = null; }
-        // Without a licence the user count cannot pass either (CheckUsersCount is false), and its message is the one shown.
-        Assert.Equal("Lizenz ungültig: Die Anzahl der aktiven Benutzer ist überschritten. Tragen Sie eine neue Lizenz ein oder wenden Sie sich an den Support.", warning);
+        Assert.Equal("Lizenz ungültig: Die Lizenz ist ungültig oder abgelaufen. Tragen Sie eine neue Lizenz ein oder wenden Sie sich an den Support.", warning);
     }
     [Fact]
     public void RemindersOfATaskAreAddedComeDueArePostponedAndDismissed()

@@ -82,8 +82,9 @@ public class LhcController : MainWinWindowController
     private bool CheckUsersCount()
     {
         var lhc = ElledexModule.GetLhc();
+        // Without a licence there are no seats to count; the invalid licence itself restricts the program.
         if (lhc.IsNull())
-            return false;
+            return true;
 
         var currentUser = Application.Security.User as ApplicationUser;
 
