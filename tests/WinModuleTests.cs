@@ -407,4 +407,25 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         var percent = Editor<DevExpress.XtraEditors.SpinEdit>(task, nameof(Task.PercentComplete));
         Assert.Equal((0m, 100m, "{0:n0}%"), (percent.Properties.MinValue, percent.Properties.MaxValue, percent.Properties.DisplayFormat.FormatString));
     }
+    [Fact]
+    public void DashboardGridDoubleClickOpensTheRowsObject()
+    {
+        var os = app.CreateObjectSpace(typeof(DevExpress.Persistent.BaseImpl.DashboardData));
+        var task = NewTask(os, "Dashboard-Vorgang");
+        var dashboard = os.CreateObject<DevExpress.Persistent.BaseImpl.DashboardData>();
+        dashboard.Title = "Übersicht";
+        os.CommitChanges();
+        var view = app.CreateDetailView(os, dashboard);
+        var window = Open(view);
+        view.CreateControls();
+        var viewer = ((DevExpress.ExpressApp.Dashboards.Win.WinDashboardViewerViewItem)view.FindItem("DashboardViewer")).Viewer;
+        viewer.Dashboard = new DevExpress.DashboardCommon.Dashboard();
+        viewer.Dashboard.Items.Add(new DevExpress.DashboardCommon.GridDashboardItem { ComponentName = "gridTasks" });
+        var row = new DevExpress.DashboardCommon.ViewerData.AxisPoint();
+        var data = new DevExpress.DashboardCommon.ViewerData.MultiDimensionalData();
+        data.SetValue(row, new DevExpress.DashboardCommon.ViewerData.MeasureDescriptor { DataMember = "Oid" }, task.Oid);
+        viewer.OnDashboardItemDoubleClick(new DevExpress.DashboardWin.DashboardItemMouseActionEventArgs("gridTasks", data, row));
+        Assert.Equal(task.Oid, ((Task)f.Strategy.Shown.Last().View.CurrentObject).Oid);
+        window.Close();
+    }
 }

@@ -80,6 +80,8 @@ namespace DevExpress.ExpressApp
                 editor.CurrentObject = CurrentObject;
                 editor.CreateControl();
             }
+            // The other items (e.g. a dashboard viewer) get their controls too.
+            foreach (var item in Items.ToList()) item.CreateControl();
             CurrentObjectChanged -= SetItemsCurrentObject;
             CurrentObjectChanged += SetItemsCurrentObject;
             return base.CreateControlsCore();
@@ -89,5 +91,35 @@ namespace DevExpress.ExpressApp
         {
             foreach (var item in Items) item.CurrentObject = CurrentObject;
         }
+    }
+}
+
+namespace DevExpress.ExpressApp.Dashboards.Win
+{
+    public sealed partial class DashboardsWindowsFormsModule
+    {
+        /// <summary>The detail views of dashboards get the module's viewer item ("DashboardViewer").</summary>
+        public override void Setup(XafApplication application)
+        {
+            base.Setup(application);
+            application.DetailViewCreated += (s, e) =>
+            {
+                if (e.View.ObjectTypeInfo?.Type is System.Type type && typeof(DevExpress.Persistent.Base.IDashboardData).IsAssignableFrom(type) && e.View.FindItem("DashboardViewer") == null)
+                {
+                    var item = new WinDashboardViewerViewItem(type, "DashboardViewer");
+                    item.SetView(e.View);
+                    e.View.AddItem(item);
+                }
+            };
+        }
+    }
+}
+
+namespace DevExpress.DashboardWin
+{
+    public partial class DashboardViewer
+    {
+        /// <summary>What a double-click on a dashboard item raises.</summary>
+        public void OnDashboardItemDoubleClick(DashboardItemMouseActionEventArgs e) => DashboardItemDoubleClick?.Invoke(this, e);
     }
 }
