@@ -99,10 +99,7 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
             Assert.True(DateTime.Now < end, "timed out");
             Thread.Sleep(50);
             // The posts run with the queue as the thread's context, as on the UI thread.
-            var context = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(f.Ui);
-            try { f.Ui.Run(); }
-            finally { SynchronizationContext.SetSynchronizationContext(context); }
+            f.OnUi(() => { f.Ui.Run(); return 0; });
         }
         return result;
     }
