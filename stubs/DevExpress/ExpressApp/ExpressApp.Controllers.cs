@@ -528,6 +528,8 @@ namespace DevExpress.ExpressApp
                 OnViewControllersActivated();
             }
             if (oldView != null && disposeOldView && oldView != view) oldView.Dispose();
+            // The template shows the frame's new view.
+            template?.SetView(view);
             ViewChanged?.Invoke(this, new ViewChangedEventArgs(view, sourceFrame));
             return true;
         }
@@ -543,7 +545,7 @@ namespace DevExpress.ExpressApp
             template?.SetView(view);
             TemplateChanged?.Invoke(this, EventArgs.Empty);
         }
-        public virtual void CreateTemplate() => SetTemplate(new DevExpress.ExpressApp.Win.NestedFrameTemplate());
+        public virtual void CreateTemplate() => SetTemplate(Application?.CreateTemplate(Context));
 
         public void ClearTemplate() => SetTemplate(null);
 
