@@ -249,8 +249,14 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.NotNull(current.StapleID);
         Assert.Equal(current.StapleID, followUp.StapleID);
         Assert.Contains(followUp.Entries, x => x.Type == EntryType.Task && x.TaskLink?.Oid == current.Oid);
+        // The note is written after a delay on the saving thread's context: here the test thread's own queue (Mono's
+        // WinForms context may belong to the thread of another test class).
+        var ui = new TestThreadContext();
+        var previous = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(ui);
         LastShown.ObjectSpace.CommitChanges();
-        for (int i = 0; i < 100 && !current.Entries.Any(x => x.TaskLink?.Oid == followUp.Oid); i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+        System.Threading.SynchronizationContext.SetSynchronizationContext(previous);
+        for (int i = 0; i < 100 && !current.Entries.Any(x => x.TaskLink?.Oid == followUp.Oid); i++) { ui.Run(); System.Threading.Thread.Sleep(20); }
         Assert.Contains(current.Entries, x => x.Type == EntryType.Task && x.TaskLink?.Oid == followUp.Oid);
 
         // "Folgevorgang zuordnen": the task picked in the lookup list joins the staple.
