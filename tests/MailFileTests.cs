@@ -335,6 +335,8 @@ public sealed class MailAppFixture : IDisposable
     {
         App = ElledexStart.Start("MailFilingTests");
         Root = ElledexStart.AddDocumentRoot(App, "mailfiling");
+        // Views opened by actions go to the plain show-view strategy (no forms); the tests answer their dialogs.
+        ((XafApplication)App).ShowViewStrategy = new ShowViewStrategyBase(App);
     }
 
     public Guid NewTask(string subject)
