@@ -28,7 +28,7 @@ using TaskObject = Elledex.Module.BusinessObjects.Task;
 
 namespace Elledex.Tests;
 
-public class MailFileTests : IClassFixture<MailAppFixture>
+public partial class MailFileTests : IClassFixture<MailAppFixture>
 {
     readonly MailAppFixture f;
     public MailFileTests(MailAppFixture fixture) => f = fixture;
@@ -335,8 +335,7 @@ public sealed class MailAppFixture : IDisposable
     {
         App = ElledexStart.Start("MailFilingTests");
         Root = ElledexStart.AddDocumentRoot(App, "mailfiling");
-        // Views opened by actions go to the plain show-view strategy (no forms); the tests answer their dialogs.
-        ((XafApplication)App).ShowViewStrategy = new ShowViewStrategyBase(App);
+        App.ShowViewStrategy = new FormlessShowViewStrategy(App);
     }
 
     public Guid NewTask(string subject)
@@ -353,4 +352,13 @@ public sealed class MailAppFixture : IDisposable
         App.Dispose();
         Directory.Delete(Root, true);
     }
+}
+
+/// <summary>The Win host's show-view strategy without forms: the windows of views opened by actions are kept (the
+/// product looks them up) but not shown, so the tests answer their dialogs; messages are not shown either.</summary>
+public sealed class FormlessShowViewStrategy : MdiShowViewStrategy
+{
+    public FormlessShowViewStrategy(XafApplication application) : base(application) { }
+    protected override void ShowViewInWindow(Window window, bool isModal) => AddWindow(window as WinWindow);
+    protected override void ShowMessageCore(MessageOptions options) { }
 }

@@ -14,12 +14,10 @@ using Task = Elledex.Module.BusinessObjects.Task;
 
 namespace Elledex.Tests;
 
-/// <summary>Files of a task: the actions of the task's entry list, import folders, the mail worker.</summary>
-public class TaskFilesTests : IClassFixture<MailAppFixture>
-{
-    readonly MailAppFixture f;
-    public TaskFilesTests(MailAppFixture fixture) => f = fixture;
-    ShowViewStrategyBase Views => ((XafApplication)f.App).ShowViewStrategy;
+/// <summary>Files of a task: the actions of the task's entry list, import folders, the mail worker. Part of
+/// MailFileTests: one application (the document root and GlobalConfig are process-wide), one test at a time.</summary>
+public partial class MailFileTests
+{    ShowViewStrategyBase Views => f.App.ShowViewStrategy;
 
     static void WaitFor(Func<bool> condition, int seconds = 10)
     {
@@ -214,6 +212,62 @@ public class TaskFilesTests : IClassFixture<MailAppFixture>
         {
             Environment.SetEnvironmentVariable("PATH", oldPath);
             Views.ViewShown -= user;
+        }
+    }
+
+    [Fact]
+    public void FileInAWatchedImportFolderIsFiledIntoANewTask()
+    {
+        // A further import folder of GlobalConfig.FileImportFolders feeds the user's ElledexFileImport folder.
+        var extra = Path.Combine(f.Root, "scanner");
+        Directory.CreateDirectory(extra);
+        using (var os = f.App.CreateObjectSpace(typeof(GlobalConfig)))
+        {
+            os.GetObjects<GlobalConfig>().Single().FileImportFolders = extra;
+            os.CommitChanges();
+        }
+        // The user takes "Neuer Vorgang" in the task selection and accepts the proposed file path.
+        EventHandler<ShowViewEventArgs> user = (s, e) =>
+        {
+            var select = e.ShowViewParameters.Controllers.OfType<Elledex.Module.Win.Controllers.TaskSelectFileDialogOptionsViewControllerWin>().SingleOrDefault();
+            if (e.ShowViewParameters.CreatedView.Id == "TaskSelectFileDialogOptions_DetailView") select.NewTask.DoExecute();
+            else e.ShowViewParameters.Controllers.OfType<DialogController>().SingleOrDefault()?.AcceptAction.DoExecute();
+        };
+        Views.ViewShown += user;
+        // The watcher posts to the "UI thread" the controller was made on: here the thread pool.
+        var testContext = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        var controller = f.App.CreateController<Elledex.Module.Win.Controllers.FileImportController>();
+        SynchronizationContext.SetSynchronizationContext(testContext);
+        var window = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { controller }, false, true);
+        var name = "Gutachten-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        try
+        {
+            // The window knows it is the main window only after its controllers were added: activated now.
+            controller.Active["main window"] = false;
+            controller.Active.RemoveItem("main window");
+            Thread.Sleep(1000); // the watchers start on a pool thread
+            File.WriteAllText(Path.Combine(extra, name + ".pdf"), "%PDF-1.4 Gutachten");
+            Task task = null;
+            WaitFor(() =>
+            {
+                using var os = f.App.CreateObjectSpace(typeof(Task));
+                task = os.GetObjects<Task>().SingleOrDefault(x => x.Subject == name);
+                return task?.Entries.Count == 1;
+            });
+            var file = task.Entries.Single().FilePath;
+            Assert.StartsWith(f.Root, file);
+            Assert.Equal("%PDF-1.4 Gutachten", File.ReadAllText(file));
+            Assert.Empty(Directory.GetFiles(extra));
+            Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ElledexFileImport", name + ".pdf")));
+        }
+        finally
+        {
+            window.Close();
+            Views.ViewShown -= user;
+            using var os = f.App.CreateObjectSpace(typeof(GlobalConfig));
+            os.GetObjects<GlobalConfig>().Single().FileImportFolders = null;
+            os.CommitChanges();
         }
     }
 }
