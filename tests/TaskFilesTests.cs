@@ -6,7 +6,11 @@ using System.Threading;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.SystemModule;
+using Elledex.Mail;
+using Elledex.Mapi;
 using Elledex.Module.BusinessObjects;
+using Elledex.Module.Win.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Elledex.Module.BusinessObjects.Config;
 using Xunit;
 using Forms = System.Windows.Forms;
@@ -269,5 +273,46 @@ public partial class MailFileTests
             os.GetObjects<GlobalConfig>().Single().FileImportFolders = null;
             os.CommitChanges();
         }
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task SentMailIsFiledIntoItsTaskByTheMailWorker()
+    {
+        var taskOid = f.NewTask("Versand");
+        var sp = f.App.ServiceProvider;
+        var queueFolder = Path.Combine(f.Root, "MailWorkerItems");
+        var errors = new System.Collections.Concurrent.ConcurrentQueue<Exception>();
+        // The worker as ApplicationBuilder registers it (its Outlook session on the NetOffice stand-in), with its own
+        // queue folder and the start delay and batch window shortened.
+        using var worker = new Elledex.Module.Win.Services.MailWorkerService(
+            new Elledex.Module.Win.Services.FileMailWorkerItemStore(() => queueFolder, () => false),
+            sp.GetRequiredService<Elledex.Module.Win.Services.IMailWorkerOutlookSessionFactory>(),
+            () => sp.GetRequiredService<IMailFilingService>(),
+            sp.GetRequiredService<Elledex.Module.Win.Services.ITaskViewUpdaterFactory>(),
+            errors.Enqueue,
+            new Elledex.Module.Win.Services.MailWorkerTimings(TimeSpan.Zero, TimeSpan.FromMilliseconds(200), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(30)));
+        await worker.StartAsync(new Elledex.Module.Win.Services.SynchronizationContextUiDispatcher(new SynchronizationContext()));
+
+        // A new mail for the task, written and sent in Outlook: MailSender queues it for the worker.
+        using (var os = f.App.CreateObjectSpace(typeof(Task)))
+        {
+            var sender = new Elledex.Mapi.MailSender(worker);
+            var item = new Elledex.Mapi.MailWorkerItem(os.GetObjectByKey<Task>(taskOid), "Angebot") { SendTo = "kunde@example.org", Subject = "Angebot 7" };
+            // The mail is made and shown; bringing its inspector to the front calls user32, which Mono lacks.
+            Assert.Throws<EntryPointNotFoundException>(() => sender.CreateOlMailItem(item, "Guten Tag"));
+            sender.SendOlMail();
+        }
+
+        WaitFor(() => EntryCount(taskOid) == 1 || !errors.IsEmpty, 20);
+        Assert.Empty(errors);
+        using (var os = f.App.CreateObjectSpace(typeof(Task)))
+        {
+            var entry = os.GetObjects<TaskEntry>().Single(x => x.Task?.Oid == taskOid);
+            Assert.Equal("Email", entry.Type.ToString());
+            Assert.StartsWith(f.Root, entry.FilePath);
+            Assert.Equal("Angebot 7", MailFileReader.Read(entry.FilePath, new MailReadOptions()).Subject);
+        }
+        // The filed item leaves the queue folder.
+        WaitFor(() => !Directory.Exists(queueFolder) || Directory.GetFiles(queueFolder).Length == 0);
     }
 }

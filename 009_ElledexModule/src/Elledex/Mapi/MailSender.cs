@@ -521,6 +521,8 @@ namespace Elledex.Mapi
                         x.Save();
                     }
                     mwi.MailID = mailID;
+                    // The mail worker finds the sent mail in the Sent folder by this internet header.
+                    olMail.SetMapiProperty("http://schemas.microsoft.com/mapi/string/{00020386-0000-0000-C000-000000000046}/X-FS-MailID/0x0000001F", mailID);
 
                     // The SendUsingAccount delivery store is dereferenced without a null check.
                     // SetAccount tries to assign the first session account beforehand.

@@ -36,6 +36,9 @@ namespace Elledex.Module.Win.Controllers {
 		private readonly CompositeDisposable dispColl = new CompositeDisposable();
 		bool isInit = false;
 		public MailWorkerController() {
+			// MailWorkerService (started at logon by ApplicationBuilder) works the queue; this older copy stays off so
+			// one worker runs.
+			Active["MailWorkerService"] = false;
 		}
 
 		protected  override async void OnActivated() {
