@@ -174,6 +174,9 @@ public partial class MailFileTests
             Run(entries, "Datei(en) konvertieren", "In PDF zusammenführen", letter, letterPdf);
             var merged = Added(8);
             Assert.Equal(".pdf", Path.GetExtension(merged.FilePath));
+            // The pages of both: the text's conversion and the PDF.
+            var mergedText = File.ReadAllText(merged.FilePath, System.Text.Encoding.GetEncoding(28591));
+            Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(mergedText, @"/Type\s*/Page(?!s)").Count);
             Run(entries, "Datei(en) konvertieren", "In Zip zusammenführen", letter, letterPdf);
             var zip = Added(9);
             // The zip's headers name its files.

@@ -7,9 +7,7 @@ using System.Windows.Forms;
 
 namespace DevExpress.Pdf
 {
-    /// <summary>
-    /// Builds a PDF from other PDF files. TODO(issue 3): pages are not merged; SaveDocument writes the first appended document.
-    /// </summary>
+    /// <summary>Builds a PDF from the pages of other PDF files (joined with PDFsharp).</summary>
     public partial class PdfDocumentProcessor : IDisposable
     {
         private readonly List<string> documents = new List<string>();
@@ -33,12 +31,19 @@ namespace DevExpress.Pdf
 
         public void SaveDocument(string path) => SaveDocument(path, false);
 
+        /// <summary>Writes the pages of the appended documents, in order, to <paramref name="path"/>.</summary>
         public void SaveDocument(string path, bool detachStream)
         {
-            string first = documents.FirstOrDefault(File.Exists);
-            if (first == null) return;
-            if (!string.Equals(Path.GetFullPath(first), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase))
-                File.Copy(first, path, true);
+            var sources = documents.Where(File.Exists).ToList();
+            if (sources.Count == 0) return;
+            using var target = new PdfSharp.Pdf.PdfDocument();
+            foreach (var source in sources)
+            {
+                // Read into memory first: the target may be one of the sources.
+                using var input = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(File.ReadAllBytes(source)), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+                foreach (var page in input.Pages) target.AddPage(page);
+            }
+            target.Save(path);
         }
 
         public void Dispose() { }
