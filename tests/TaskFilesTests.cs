@@ -162,7 +162,8 @@ public partial class MailFileTests
             Directory.CreateDirectory(importFolder);
             var import = Path.Combine(importFolder, "Import-" + Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllText(import, "Import");
-            Run(entries, "Datei / Ordner hinzufügen", "Datei hinzufügen aus Fileimport-Ordner");
+            // One file there is taken directly (with other files there the dialog shows the folder: it is answered too).
+            using (Answer(import)) Run(entries, "Datei / Ordner hinzufügen", "Datei hinzufügen aus Fileimport-Ordner");
             Assert.Equal("Import", File.ReadAllText(Added(6).FilePath));
             Assert.False(File.Exists(import));
 
@@ -270,6 +271,8 @@ public partial class MailFileTests
         }
         finally
         {
+            // Deactivated as when the main window closes: the watchers stop.
+            controller.Active["closed"] = false;
             window.Close();
             Views.ViewShown -= user;
             using var os = f.App.CreateObjectSpace(typeof(GlobalConfig));
