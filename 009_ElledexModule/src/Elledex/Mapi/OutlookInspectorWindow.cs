@@ -73,10 +73,16 @@ namespace Elledex.Mapi
 
             // The last fallback can return the main Outlook window instead of the inspector. It is
             // still an Outlook window, so it can serve as owner.
-            var foreground = GetForegroundWindow();
-            if (foreground != IntPtr.Zero && IsOutlookWindow(foreground))
+            try
             {
-                return new OutlookInspectorWindow(foreground);
+                var foreground = GetForegroundWindow();
+                if (foreground != IntPtr.Zero && IsOutlookWindow(foreground))
+                {
+                    return new OutlookInspectorWindow(foreground);
+                }
+            }
+            catch (Exception)
+            {
             }
 
             return null;

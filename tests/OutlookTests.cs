@@ -1,0 +1,110 @@
+using System;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using DevExpress.Data.Filtering;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Actions;
+using Elledex.Mapi;
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.Win.Controllers;
+using Elledex.Module.Win.Services;
+using Microsoft.Extensions.DependencyInjection;
+using NetOffice.OutlookApi;
+using NetOffice.OutlookApi.Enums;
+using Xunit;
+using OlApp = NetOffice.OutlookApi.Application;
+using MailItem = NetOffice.OutlookApi.MailItem;
+using TaskObject = Elledex.Module.BusinessObjects.Task;
+
+namespace Elledex.Tests;
+
+/// <summary>The application as Program.Main builds it, on a machine where Outlook (the in-memory stand-in) is registered.</summary>
+public sealed class OutlookAppFixture : IDisposable
+{
+    /// <summary>Outlook's class registration, as its setup leaves it (Mono keeps the registry per user); the e-mail actions look for it once per process.</summary>
+    [ModuleInitializer]
+    internal static void RegisterOutlook() => Microsoft.Win32.Registry.ClassesRoot.CreateSubKey("Outlook.Application")?.Dispose();
+
+    public XafApplication App { get; }
+    public string Root { get; }
+
+    public OutlookAppFixture()
+    {
+        App = ElledexStart.Start("OutlookTests");
+        Root = ElledexStart.AddDocumentRoot(App, "outlook");
+        App.ShowViewStrategy = new ShowViewStrategyBase(App);
+        // A main window without its controllers: the views' controllers ask for it.
+        typeof(XafApplication).GetProperty("MainWindow").SetValue(App, App.CreateWindow(TemplateContext.ApplicationWindow, null, false, true));
+    }
+
+    public void Dispose()
+    {
+        App.MainWindow.Close();
+        App.Dispose();
+        System.IO.Directory.Delete(Root, true);
+    }
+}
+
+public class OutlookTests : IClassFixture<OutlookAppFixture>
+{
+    readonly XafApplication app;
+    public OutlookTests(OutlookAppFixture fixture) => app = fixture.App;
+
+    static NameSpace Outlook => new OlApp().Session;
+
+    Window Show(object obj, out IObjectSpace os)
+    {
+        os = app.CreateObjectSpace(obj.GetType());
+        var window = app.CreateWindow(TemplateContext.View, null, true, false);
+        window.SetView(app.CreateDetailView(os, os.GetObject(obj)));
+        return window;
+    }
+
+    (Contact, TaskObject) NewTask(string lastName)
+    {
+        using var os = app.CreateObjectSpace(typeof(TaskObject));
+        var contact = os.CreateObject<Contact>();
+        contact.FirstName = "Erika";
+        contact.LastName = lastName;
+        contact.Email1Address = lastName.ToLower() + "@example.org";
+        contact.LetterTitle = "Sehr geehrte Frau " + lastName;
+        var task = os.CreateObject<TaskObject>();
+        task.Subject = "Anfrage " + lastName;
+        task.Contact = contact;
+        os.CommitChanges();
+        return (contact, task);
+    }
+
+    [Fact]
+    public void NewEmailToContactAndTaskIsShownInOutlookAndQueuedOnSend()
+    {
+        var (contact, task) = NewTask("Muster");
+        var window = Show(contact, out _);
+        var action = window.GetController<ContactNewEmailController>().NewEmailParent;
+        Assert.True(action.Active && action.Enabled);
+        action.DoExecute(action.Items[0]);
+        var mail = (MailItem)new OlApp().ActiveInspector().CurrentItem;
+        Assert.Equal("muster@example.org", mail.To);
+        Assert.StartsWith("Sehr geehrte Frau Muster", mail.Body);
+        mail.Close(OlInspectorClose.olDiscard);
+        window.Close();
+
+        // "E-Mail (direkt)" on the task: the contact's address, the greeting, the task tag; Send queues it for filing.
+        window = Show(task, out _);
+        var reply = window.GetController<TaskNewEmailReplyControllerWin>();
+        reply.NewEmailParent.DoExecute(reply.NewEmailDirect);
+        mail = (MailItem)new OlApp().ActiveInspector().CurrentItem;
+        Assert.Equal("muster@example.org", mail.To);
+        Assert.StartsWith("Sehr geehrte Frau Muster", mail.Body);
+        Assert.Contains($"<VorgangID:{task.OITaskID}>", mail.Body);
+        mail.Send();
+        window.Close();
+        Assert.Contains(mail, Outlook.GetDefaultFolder(OlDefaultFolders.olFolderSentMail).Items);
+        var store = app.ServiceProvider.GetRequiredService<IMailWorkerItemStore>();
+        MailWorkerItem queued = null;
+        for (var i = 0; i < 50 && queued == null; i++, System.Threading.Thread.Sleep(100))
+            queued = store.LoadAllAsync().Result.Items.FirstOrDefault(x => x.TaskOid == task.Oid);
+        Assert.NotNull(queued);
+        store.DeleteAsync(queued).Wait();
+    }
+}
