@@ -34,7 +34,9 @@ public sealed class OutlookAppFixture : IDisposable
         Root = ElledexStart.AddDocumentRoot(App, "outlook");
         App.ShowViewStrategy = new ShowViewStrategyBase(App);
         // A main window without its controllers: the views' controllers ask for it.
-        typeof(XafApplication).GetProperty("MainWindow").SetValue(App, App.CreateWindow(TemplateContext.ApplicationWindow, null, false, true));
+        var main = (DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, null, false, true);
+        main.SetForm(new System.Windows.Forms.Form());
+        typeof(XafApplication).GetProperty("MainWindow").SetValue(App, main);
     }
 
     public void Dispose()
@@ -48,7 +50,8 @@ public sealed class OutlookAppFixture : IDisposable
 public class OutlookTests : IClassFixture<OutlookAppFixture>
 {
     readonly XafApplication app;
-    public OutlookTests(OutlookAppFixture fixture) => app = fixture.App;
+    readonly string root;
+    public OutlookTests(OutlookAppFixture fixture) => (app, root) = (fixture.App, fixture.Root);
 
     static NameSpace Outlook => new OlApp().Session;
 
@@ -106,5 +109,57 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
             queued = store.LoadAllAsync().Result.Items.FirstOrDefault(x => x.TaskOid == task.Oid);
         Assert.NotNull(queued);
         store.DeleteAsync(queued).Wait();
+    }
+
+    [Fact]
+    public void ReplyAddAddressesAndVcfFillTheOpenOutlookMail()
+    {
+        var (contact, task) = NewTask("Reply");
+        var original = (MailItem)new OlApp().CreateItem(OlItemType.olMailItem);
+        original.Subject = "Frage";
+        original.Body = "Wann kommt die Lieferung?";
+        original.SendUsingAccount = null;
+        original.To = "service@example.org";
+        original.Send();
+        original.SenderEmailAddress = "reply@example.org";
+        var msg = System.IO.Path.Combine(root, "Frage.msg");
+        original.SaveAs(msg, OlSaveAsType.olMSG);
+
+        // "Antworten" on the entry's mail: the dialog's options as the reply controller hands them to the mail sender.
+        var os = app.CreateObjectSpace(typeof(TaskObject));
+        var options = new EmailDialogOptions
+        {
+            ReplyOption = MailReplyOption.Reply,
+            ReplyMailPath = msg,
+            FilePathOptions = new FilePathOptions { Task = os.GetObject(task), Contact = os.GetObject(contact) },
+        };
+        new MailSender(app.ServiceProvider.GetRequiredService<IMailWorkerQueue>()).CreateOlMailItem(new MailWorkerItem(options), "");
+        var reply = (MailItem)new OlApp().ActiveInspector().CurrentItem;
+        Assert.Equal("RE: Frage", reply.Subject);
+        Assert.Equal("reply@example.org", reply.To);
+        Assert.StartsWith("Sehr geehrte Frau Reply", reply.Body);
+        Assert.Contains("Wann kommt die Lieferung?", reply.Body);
+
+        // "Mail-Adressen hinzufügen" -> Cc from the contact list: into the open mail.
+        var listWindow = app.CreateWindow(TemplateContext.View, new Controller[] { app.CreateController<Elledex.Module.Controllers.ContactEMailAddChoiceController>(), app.CreateController<ContactVCFController>() }, false, false);
+        var listOs = app.CreateObjectSpace(typeof(Contact));
+        var list = app.CreateListView(listOs, typeof(Contact), true);
+        listWindow.SetView(list);
+        list.SetSelection(new[] { listOs.GetObject(contact) });
+        var add = (SingleChoiceAction)listWindow.GetController<Elledex.Module.Controllers.ContactEMailAddChoiceController>().Actions.Single();
+        add.DoExecute(add.Items.Single(i => i.Caption == "Cc"));
+        Assert.Equal("reply@example.org", reply.CC);
+
+        // "Als VCF weiterleiten": a new mail with the contact's vCard.
+        var vcf = (SimpleAction)listWindow.GetController<ContactVCFController>().Actions.Single();
+        vcf.DoExecute();
+        MailItem forward = null;
+        for (var i = 0; i < 50 && (forward == null || forward == reply); i++, System.Threading.Thread.Sleep(100))
+            forward = new OlApp().ActiveInspector()?.CurrentItem as MailItem;
+        listWindow.Close();
+        Assert.Equal("Erika Reply.vcf", forward.Attachments[1].FileName);
+        Assert.Empty(Outlook.GetDefaultFolder(OlDefaultFolders.olFolderContacts).Items);
+        reply.Close(OlInspectorClose.olDiscard);
+        forward.Close(OlInspectorClose.olDiscard);
     }
 }

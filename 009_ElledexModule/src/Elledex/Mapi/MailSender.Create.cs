@@ -29,11 +29,13 @@ namespace Elledex.Mapi
             if (mwi.ReplyOption != MailReplyOption.None && mwi.ReplyMailPath.IsNotEmpty() && File.Exists(mwi.ReplyMailPath))
                 olMail = GetOlMailItemForReplyFromMSG(mwi.ReplyMailPath);
             // Without a reply source, or when the file yields no reply, a new mail is created.
+            var isNewMail = olMail == null;
             olMail ??= (NetOffice.OutlookApi.MailItem)olApp.CreateItem(OlItemType.olMailItem);
             olInsp = olMail.GetInspector;
 
             SetAccount(sendAs);
-            if (mwi.Subject.IsNotEmpty())
+            // The work item's subject is meant for a new mail only; a reply or forward keeps its own.
+            if (isNewMail && mwi.Subject.IsNotEmpty())
                 olMail.Subject = mwi.Subject;
             if (mwi.Categories.IsNotEmpty())
                 olMail.Categories = mwi.Categories;
