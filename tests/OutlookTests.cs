@@ -162,4 +162,53 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         reply.Close(OlInspectorClose.olDiscard);
         forward.Close(OlInspectorClose.olDiscard);
     }
+
+    [Fact]
+    public void DraftMailIsCreatedFiledEditedAndSentThroughOutlook()
+    {
+        var (contact, task) = NewTask("Entwurf");
+        var os = app.CreateObjectSpace(typeof(TaskObject));
+        app.CreateDetailView(os, os.GetObject(task));
+        var entries = app.CreateListView(os, typeof(TaskEntry), false);
+        var window = app.CreateWindow(TemplateContext.View, new Controller[] { app.CreateController<TaskEmailDraftDocumentControllerWin>(), app.CreateController<TaskEntryEMailDraftDocumentEditControllerWin>() }, false, false);
+        window.SetView(entries);
+        View shown = null;
+        EventHandler<ShowViewEventArgs> onShown = (_, e) => shown = e.ShowViewParameters.CreatedView;
+        app.ShowViewStrategy.ViewShown += onShown;
+        try
+        {
+            // "Entwurfs-E-Mail erstellen": the options dialog, accepted, opens the new draft.
+            window.GetController<TaskEmailDraftDocumentControllerWin>().CreateEmailDraft.DoExecute();
+            app.ShowViewStrategy.Windows.Single(w => w.View == shown).GetController<DialogController>().AcceptAction.DoExecute();
+            shown = app.ShowViewStrategy.Windows.Last(w => w.View?.CurrentObject is EmailDraftDocument).View;
+            var draft = (EmailDraftDocument)shown.CurrentObject;
+            shown.CreateControls(); // as the host does when it shows the window
+            draft.ToAddress = "entwurf@example.org";
+            draft.Text = "Hier ist der Entwurf.";
+            shown.ObjectSpace.CommitChanges();
+            var draftWindow = app.ShowViewStrategy.Windows.Single(w => w.View == shown);
+            draftWindow.Close();
+            var entry = app.CreateObjectSpace(typeof(TaskEntry)).GetObjects<TaskEntry>().Single(x => x.EmailDraftDocument?.Oid == draft.Oid);
+            Assert.Equal(task.Oid, entry.Task.Oid);
+
+            // "Entwurf editieren" on the entry opens the draft again; "E-Mail senden" sends it (the draft is the full body).
+            entries.SetSelection(new[] { os.GetObject(entry) });
+            var edit = (SimpleAction)window.GetController<TaskEntryEMailDraftDocumentEditControllerWin>().Actions.Single();
+            edit.DoExecute();
+            var editView = shown;
+            Assert.Equal(draft.Oid, ((EmailDraftDocument)editView.CurrentObject).Oid);
+            ((EmailDraftDocument)editView.CurrentObject).FullBody = true;
+            var send = app.ShowViewStrategy.Windows.Single(w => w.View == editView).GetController<Elledex.Module.Controllers.EmailDraftDocumentSendMailDetailViewControllerWin>().SendMailAction;
+            Assert.True(send.Enabled);
+            send.DoExecute();
+        }
+        finally
+        {
+            app.ShowViewStrategy.ViewShown -= onShown;
+            window.Close();
+        }
+        var sent = Outlook.GetDefaultFolder(OlDefaultFolders.olFolderSentMail).Items.Cast<MailItem>().Single(m => m.To == "entwurf@example.org");
+        Assert.Contains("Hier ist der Entwurf.", sent.Body);
+        Assert.Contains($"<VorgangID:{task.OITaskID}>", sent.Body);
+    }
 }

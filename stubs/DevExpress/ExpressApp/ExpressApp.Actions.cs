@@ -71,10 +71,10 @@ namespace DevExpress.ExpressApp.Actions
         public bool IsDisposed { get; private set; }
 
         private ISelectionContext selectionContext;
-        /// <summary>Where the selected objects come from: set by the UI, else the controller's view.</summary>
+        /// <summary>Where the selected objects come from: set by the UI, else the view of the controller (or of its window).</summary>
         public ISelectionContext SelectionContext
         {
-            get => selectionContext ?? (Controller as ViewController)?.View;
+            get => selectionContext ?? (Controller as ViewController)?.View ?? Controller?.Frame?.View;
             set => selectionContext = value;
         }
         /// <summary>The objects the action works on: the selection of the selection context.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.SystemModule;
@@ -53,6 +54,8 @@ public partial class TaskEmailDraftDocumentControllerWin
         var draft = draftOs.CreateObject<EmailDraftDocument>();
         draft.Task = draftOs.GetObject(fpo.Task);
         draft.EmailDialogOptionsJSON = options.SaveToString();
+        // The attachments go in their reduced form (path and type), which the entries list of the options does not serialize.
+        draft.AttachmentsJSON = (options.Entries?.Select(x => new EmailDraftDocument.EmailAttachmentSimple { FilePath = x.Entry.FilePath, AttTyp = x.AttTyp }).ToList() ?? []).SaveToString();
         draft.Subject = fpo.GetFormattedSubject(fpo.Task.Subject);
         Application.OpenDetailViewUnsavedItems(draft, draftOs);
     }
