@@ -6,6 +6,7 @@ using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
 using Elledex.Mapi;
 using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Win.Controllers;
 using Elledex.Module.Win.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -210,5 +211,50 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         var sent = Outlook.GetDefaultFolder(OlDefaultFolders.olFolderSentMail).Items.Cast<MailItem>().Single(m => m.To == "entwurf@example.org");
         Assert.Contains("Hier ist der Entwurf.", sent.Body);
         Assert.Contains($"<VorgangID:{task.OITaskID}>", sent.Body);
+    }
+
+    [Fact]
+    public void StatusMailIsRenderedIntoOutlookAndSentWhenTheViewClosesAfterTheAssigneeChanged()
+    {
+        var (_, task) = NewTask("Status");
+        var users = new System.Collections.Generic.List<Elledex.Module.BusinessObjects.MasterData.ApplicationUser>();
+        using (var os = app.CreateObjectSpace(typeof(TaskObject)))
+        {
+            foreach (var name in new[] { "Berta", "Carl" })
+            {
+                var user = os.CreateObject<Elledex.Module.BusinessObjects.MasterData.ApplicationUser>();
+                user.UserName = name;
+                user.EmailAddress = name.ToLower() + "@example.org";
+                users.Add(user);
+            }
+            os.GetObject(task).User = users[0];
+            // The status mail uses the report named "Statusmail": here the predefined one (copies keep no layout in the stand-in).
+            os.GetObjects<DevExpress.Persistent.BaseImpl.ReportDataV2>().Single(r => r.DisplayName == "Statusmail (Standard)").DisplayName = "Statusmail";
+            os.CommitChanges();
+        }
+
+        // "StatusMail erstellen" -> "Zuständig": the rendered report in a new Outlook mail to the assignee, shown.
+        var window = Show(task, out var taskOs);
+        var action = (SingleChoiceAction)window.GetController<TaskStatusMailControllerWin>().Actions.Single();
+        action.DoExecute(action.Items.Single(i => i.Caption == "Zuständig"));
+        var mail = (MailItem)new OlApp().ActiveInspector().CurrentItem;
+        Assert.Equal("berta@example.org", mail.To);
+        Assert.Equal("Info: Anfrage Status", mail.Subject);
+        Assert.Contains("Statusmail", mail.Body); // the rendered report (the reports stand-in renders its title)
+        mail.Close(OlInspectorClose.olDiscard);
+
+        // Status mails on: a new assignee is told when the view closes.
+        GlobalConfig.Instance.SendStatusMails = true;
+        try
+        {
+            window.Close();
+            window = Show(task, out taskOs);
+            ((TaskObject)window.View.CurrentObject).User = taskOs.GetObject(users[1]);
+            taskOs.CommitChanges();
+            window.Close();
+        }
+        finally { GlobalConfig.Instance.SendStatusMails = false; }
+        var sent = Outlook.GetDefaultFolder(OlDefaultFolders.olFolderSentMail).Items.Cast<MailItem>().Single(m => m.To == "carl@example.org");
+        Assert.Equal("Zuständig: Anfrage Status", sent.Subject);
     }
 }

@@ -257,6 +257,11 @@ namespace DevExpress.ExpressApp
                 this.view.ControlsCreated -= View_ControlsCreated;
                 this.view.SelectionChanged -= View_SelectionChanged;
                 this.view.CurrentObjectChanged -= View_SelectionChanged;
+                if (this.view.ObjectSpace != null)
+                {
+                    this.view.ObjectSpace.ObjectChanged -= ObjectSpace_ObjectChanged;
+                    this.view.ObjectSpace.Committed -= View_SelectionChanged;
+                }
                 DeactivateIfActive();
             }
             this.view = view;
@@ -265,6 +270,12 @@ namespace DevExpress.ExpressApp
                 view.ControlsCreated += View_ControlsCreated;
                 view.SelectionChanged += View_SelectionChanged;
                 view.CurrentObjectChanged += View_SelectionChanged;
+                // Actions with target-object criteria follow the changes of the objects they look at.
+                if (view.ObjectSpace != null)
+                {
+                    view.ObjectSpace.ObjectChanged += ObjectSpace_ObjectChanged;
+                    view.ObjectSpace.Committed += View_SelectionChanged;
+                }
             }
             UpdateActionsState();
             OnViewChanged();
@@ -274,6 +285,7 @@ namespace DevExpress.ExpressApp
         }
 
         private void View_SelectionChanged(object sender, EventArgs e) => UpdateActionsState();
+        private void ObjectSpace_ObjectChanged(object sender, ObjectChangedEventArgs e) => UpdateActionsState();
 
         /// <summary>Enables actions by their SelectionDependencyType and deactivates them when the view does not fit their targets.</summary>
         protected void UpdateActionsState()
@@ -287,6 +299,15 @@ namespace DevExpress.ExpressApp
                     case SelectionDependencyType.RequireMultipleObjects: a.Enabled.SetItemValue("ByContext_RequireMultipleObjects", count >= 1); break;
                 }
                 a.Active.SetItemValue("ByViewTarget", view == null || a.FitsView(view));
+                if (!string.IsNullOrEmpty(a.TargetObjectsCriteria))
+                {
+                    // Enabled while the selected objects fit the criteria (at least one, or all of them by the mode).
+                    var criteria = CriteriaOperator.Parse(a.TargetObjectsCriteria);
+                    var selected = view?.SelectedObjects?.Cast<object>().ToList() ?? new List<object>();
+                    bool Fits(object o) => view.ObjectSpace?.IsObjectFitForCriteria(o, criteria) ?? CriteriaOperator.Fit(criteria, o);
+                    a.Enabled.SetItemValue("ByCriteria", selected.Count > 0
+                        && (a.TargetObjectsCriteriaMode == TargetObjectsCriteriaMode.TrueForAll ? selected.All(Fits) : selected.Any(Fits)));
+                }
             }
         }
 
@@ -598,6 +619,8 @@ namespace DevExpress.ExpressApp
             // The view's model settings are saved when its window closes (ModelSaving can cancel that).
             SaveModel();
             IsClosed = true;
+            // The view closes with its window (View.Closing/Closed while the controllers are still active).
+            View?.Close(false);
             // The Win host closes the window's form on Closed.
             Closed?.Invoke(this, EventArgs.Empty);
             return true;
