@@ -8,6 +8,7 @@ using Elledex.Mapi;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Win.Controllers;
+using Elledex.Module.Win.Controllers.Exports;
 using Elledex.Module.Win.Services;
 using Microsoft.Extensions.DependencyInjection;
 using NetOffice.OutlookApi;
@@ -33,11 +34,19 @@ public sealed class OutlookAppFixture : IDisposable
     {
         App = ElledexStart.Start("OutlookTests");
         Root = ElledexStart.AddDocumentRoot(App, "outlook");
-        App.ShowViewStrategy = new ShowViewStrategyBase(App);
+        App.ShowViewStrategy = new OutlookTestStrategy(App);
         // A main window without its controllers: the views' controllers ask for it.
-        var main = (DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, null, false, true);
+        // A main window with the contact export worker (only): the views' controllers ask for it.
+        var testContext = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        var main = (DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { App.CreateController<ExportContactToOutlookWorkerController>() }, false, true);
         main.SetForm(new System.Windows.Forms.Form());
         typeof(XafApplication).GetProperty("MainWindow").SetValue(App, main);
+        // The window knows it is the main window only after its controllers were added: activate the worker now.
+        var worker = main.GetController<ExportContactToOutlookWorkerController>();
+        worker.Active["main window"] = false;
+        worker.Active.RemoveItem("main window");
+        System.Threading.SynchronizationContext.SetSynchronizationContext(testContext);
     }
 
     public void Dispose()
@@ -46,6 +55,14 @@ public sealed class OutlookAppFixture : IDisposable
         App.Dispose();
         System.IO.Directory.Delete(Root, true);
     }
+}
+
+/// <summary>The Win strategy without forms: shown windows are kept in its lists, nothing is put on screen (no modal loops).</summary>
+public sealed class OutlookTestStrategy : DevExpress.ExpressApp.Win.WinShowViewStrategyBase
+{
+    public OutlookTestStrategy(XafApplication application) : base(application) { }
+    protected override void ShowViewInWindow(Window window, bool isModal) => AddWindow(window as DevExpress.ExpressApp.Win.WinWindow);
+    protected override void ShowMessageCore(MessageOptions options) { }
 }
 
 public class OutlookTests : IClassFixture<OutlookAppFixture>
@@ -256,5 +273,65 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         finally { GlobalConfig.Instance.SendStatusMails = false; }
         var sent = Outlook.GetDefaultFolder(OlDefaultFolders.olFolderSentMail).Items.Cast<MailItem>().Single(m => m.To == "carl@example.org");
         Assert.Equal("Zuständig: Anfrage Status", sent.Subject);
+    }
+
+    /// <summary>Runs an action whose async handler continues on the thread pool (the test thread waits meanwhile).</summary>
+    static void Execute(Action run)
+    {
+        var context = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        try { run(); }
+        finally { System.Threading.SynchronizationContext.SetSynchronizationContext(context); }
+    }
+
+    static void WaitFor(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++)
+            System.Threading.Thread.Sleep(100);
+        Assert.True(condition(), "timed out");
+    }
+
+    [Fact]
+    public void ContactsSelectedInOutlookAreImportedAndTheFilteredContactsExportedToOutlook()
+    {
+        // "Aus Outlook importieren": the contact selected in Outlook becomes a contact.
+        var olContact = (ContactItem)Outlook.GetDefaultFolder(OlDefaultFolders.olFolderContacts).Items.Add(OlItemType.olContactItem);
+        olContact.FirstName = "Olga";
+        olContact.LastName = "Outlook";
+        olContact.Email1Address = "olga@example.org";
+        olContact.CompanyName = "Import AG";
+        olContact.Save();
+        new OlApp().ActiveExplorer().Selection.Add(olContact);
+        var os = app.CreateObjectSpace(typeof(Contact));
+        var window = app.CreateWindow(TemplateContext.View, new Controller[] { app.CreateController<ContactImportListViewController>(), app.CreateController<ExportContactToOutlookController>() }, false, false);
+        window.SetView(app.CreateListView(os, typeof(Contact), true));
+        var messages = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        EventHandler<ShowMessageEventArgs> onMessage = (_, e) => { messages.Enqueue(e.MessageOptions.Message); e.Handled = true; };
+        app.ShowViewStrategy.CustomShowMessage += onMessage;
+        try
+        {
+            Execute(() => window.GetController<ContactImportListViewController>().Actions.OfType<SimpleAction>().Single(a => a.Caption == "Aus Outlook importieren").DoExecute());
+            WaitFor(() => messages.Contains("Es wurden 1 Kontakte aus Outlook importiert."));
+        }
+        finally { app.ShowViewStrategy.CustomShowMessage -= onMessage; }
+        var imported = app.CreateObjectSpace(typeof(Contact)).GetObjects<Contact>(CriteriaOperator.Parse("Email1Address = 'olga@example.org'")).Single();
+        Assert.Equal(("Olga", "Outlook", "Import AG"), (imported.FirstName, imported.LastName, imported.CompanyName));
+
+        // "Kontakte Export" -> "Export starten" with the saved filter: the matching contact goes into the Outlook contacts folder.
+        var (exported, _) = NewTask("Exportiert");
+        using (var sos = app.CreateObjectSpace(typeof(ContactExportToOutlookSettings)))
+        {
+            var settings = sos.CreateObject<ContactExportToOutlookSettings>();
+            settings.User = sos.GetObjectByKey<Elledex.Module.BusinessObjects.MasterData.ApplicationUser>(DevExpress.ExpressApp.SecuritySystem.CurrentUserId);
+            settings.Criterion = "[LastName] = 'Exportiert'";
+            sos.CommitChanges();
+        }
+        var export = (SingleChoiceAction)window.GetController<ExportContactToOutlookController>().Actions.Single();
+        Execute(() => export.DoExecute(export.Items.Single(i => i.Caption == "Export starten")));
+        ContactItem InOutlook() => Outlook.GetDefaultFolder(OlDefaultFolders.olFolderContacts).Items.OfType<ContactItem>().FirstOrDefault(c => c.Email1Address == "exportiert@example.org");
+        WaitFor(() => InOutlook() != null && !ExportContactToOutlookWorkerController.IsRunning);
+        Assert.Equal(exported.Oid.ToString(), InOutlook().UserProperties.Find("ElledexOid").Value);
+        Assert.StartsWith("ElledexSync", InOutlook().Categories);
+        window.Close();
     }
 }

@@ -848,7 +848,8 @@ public static partial class OutlookExtensions
         {
             // Selected items without an entry ID are dropped; a missing explorer gives null, which
             // callers must check.
-            return explorer?.Selection.Select(x => (string)((dynamic)x).EntryID).IgnoreNulls();
+            // Read now: the selection is cleared in finally, before a lazy query would run.
+            return explorer?.Selection.Select(x => (string)((dynamic)x).EntryID).IgnoreNulls().ToList();
         }
         finally
         {

@@ -387,6 +387,26 @@ namespace DevExpress.Xpo
             public RootReplacer(XPQuery<T> root) { this.root = root; }
             protected override Expression VisitConstant(ConstantExpression node)
                 => ReferenceEquals(node.Value, root) ? Expression.Constant(root.Snapshot(), typeof(IQueryable<T>)) : node;
+
+            /// <summary>A persistent reference compared with a key value (x.User == userId) compares the referenced object's key, as XPO's LINQ does.</summary>
+            protected override Expression VisitBinary(BinaryExpression node)
+            {
+                if ((node.NodeType == ExpressionType.Equal || node.NodeType == ExpressionType.NotEqual) && node.Method == null)
+                {
+                    Expression Strip(Expression e) => e.NodeType == ExpressionType.Convert ? ((UnaryExpression)e).Operand : e;
+                    bool Persistent(Type t) => typeof(PersistentBase).IsAssignableFrom(t);
+                    var left = Strip(node.Left);
+                    var right = Strip(node.Right);
+                    if (Persistent(left.Type) != Persistent(right.Type))
+                    {
+                        var call = Expression.Call(Expression.Constant(root.Session), typeof(Session).GetMethod(nameof(Session.GetKeyValue)), Expression.Convert(Visit(Persistent(left.Type) ? left : right), typeof(object)));
+                        var other = Expression.Convert(Visit(Persistent(left.Type) ? right : left), typeof(object));
+                        Expression equal = Expression.Call(typeof(object).GetMethod(nameof(object.Equals), new[] { typeof(object), typeof(object) }), call, other);
+                        return node.NodeType == ExpressionType.Equal ? equal : Expression.Not(equal);
+                    }
+                }
+                return base.VisitBinary(node);
+            }
         }
 
         sealed class Query<TElement> : IOrderedQueryable<TElement>
