@@ -334,4 +334,47 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         Assert.StartsWith("ElledexSync", InOutlook().Categories);
         window.Close();
     }
+
+    [Fact]
+    public void OutlookMeetingIsFiledOnSaveAndTheCalendarSyncsWithoutEntraId()
+    {
+        // "Outlook Termin" -> "Meeting": the Outlook item with the contact invited and the iopen: link; saved, it becomes a task entry.
+        var (_, task) = NewTask("Termin");
+        var window = Show(task, out _);
+        var action = (SingleChoiceAction)window.GetController<TaskNewOLAppointmentController>().Actions.Single();
+        action.DoExecute(action.Items.Single(i => i.Caption == "Meeting"));
+        var meeting = (AppointmentItem)new OlApp().ActiveInspector().CurrentItem;
+        Assert.Equal("Anfrage Termin", meeting.Subject);
+        Assert.Equal("termin@example.org", meeting.Recipients[1].Address);
+        Assert.Contains($"iopen:{task.Oid}", ((NetOffice.WordApi.Document)meeting.GetInspector.WordEditor).Hyperlinks.Single().Address);
+        meeting.Start = DateTime.Today.AddDays(1).AddHours(10);
+        meeting.End = meeting.Start.AddHours(1);
+        meeting.Close(OlInspectorClose.olSave);
+        window.Close();
+        var entry = app.CreateObjectSpace(typeof(TaskEntry)).GetObjects<TaskEntry>().Single(x => x.Task?.Oid == task.Oid && x.Type == EntryType.Appointment);
+        Assert.Equal("Anfrage Termin", entry.Subject);
+
+        // "Kalender synchronisieren" (Outlook sync on, no Entra ID): the calendar's appointments become Appointment365 records.
+        var main = app.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { app.CreateController<Elledex.Module.Win.Controllers.Sync.SyncAppointmentMasterController>(), app.CreateController<Elledex.Module.Win.Controllers.Sync.OutlookSyncWorkerController>() }, false, true);
+        var messages = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        EventHandler<ShowMessageEventArgs> onMessage = (_, e) => { messages.Enqueue(e.MessageOptions.Message); e.Handled = true; };
+        app.ShowViewStrategy.CustomShowMessage += onMessage;
+        GlobalConfig.Instance.EnableOutlookCalendarSync = true;
+        try
+        {
+            var master = main.GetController<Elledex.Module.Win.Controllers.Sync.SyncAppointmentMasterController>();
+            // The window knows it is the main window only after its controllers were added: activate the sync now.
+            Execute(() => { master.Active["main window"] = false; master.Active.RemoveItem("main window"); });
+            Execute(() => ((SimpleAction)master.Actions.Single(a => a.Caption == "Kalender synchronisieren")).DoExecute());
+            WaitFor(() => messages.Contains("Outlook Sync abgeschlossen.") && app.CreateObjectSpace(typeof(Appointment365)).GetObjects<Appointment365>().Any(a => a.ForeignID == meeting.EntryID));
+        }
+        finally
+        {
+            GlobalConfig.Instance.EnableOutlookCalendarSync = false;
+            app.ShowViewStrategy.CustomShowMessage -= onMessage;
+            main.Close();
+        }
+        var synced = app.CreateObjectSpace(typeof(Appointment365)).GetObjects<Appointment365>().Single(a => a.ForeignID == meeting.EntryID);
+        Assert.Equal(("Anfrage Termin", meeting.Start), (synced.Subject, synced.StartOn));
+    }
 }
