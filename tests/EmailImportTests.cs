@@ -203,4 +203,81 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
         using var check = f.App.CreateObjectSpace(typeof(TaskObject));
         Assert.Empty(check.GetObjects<TaskObject>(CriteriaOperator.Parse("StartsWith(Subject, 'Auftrag')")));
     }
+
+    static NetOffice.OutlookApi.MailItem InOutlookInbox(string subject, string body, string sender)
+    {
+        var outlook = new NetOffice.OutlookApi.Application();
+        var mail = (NetOffice.OutlookApi.MailItem)outlook.CreateItem(NetOffice.OutlookApi.Enums.OlItemType.olMailItem);
+        mail.Subject = subject;
+        mail.Body = body;
+        mail.SenderEmailAddress = sender;
+        mail.To = "service@example.org";
+        mail.Move(outlook.Session.GetDefaultFolder(NetOffice.OutlookApi.Enums.OlDefaultFolders.olFolderInbox));
+        outlook.ActiveExplorer().Selection.Add(mail);
+        return mail;
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task MarkedOutlookMailsImportWithTheChosenOrHighestPriorityProfileAndAreFlaggedOrDeleted()
+    {
+        Guid low;
+        using (var os = f.App.CreateObjectSpace(typeof(ImportProfile)))
+        {
+            low = NewProfile(os, "Outlook niedrig", "Outlook*", f.Root).Oid;
+            var high = NewProfile(os, "Outlook hoch", "Outlook*", f.Root);
+            high.Prioritaet = 9;
+            high.Mappings.Single(m => m.NameInEMail == "Name").NameInElledex = "Contact.FirstName";
+            os.CommitChanges();
+        }
+        var toasts = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        EventHandler<DevExpress.ExpressApp.ShowMessageEventArgs> onMessage = (s, e) => { toasts.Enqueue(e.MessageOptions.Message); e.Handled = true; };
+        f.App.ShowViewStrategy.CustomShowMessage += onMessage;
+        Window main = null, list = null, tasks = null;
+        var context = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        try
+        {
+            main = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { f.App.CreateController<EMailImportMainWindowController>() }, false, true);
+            var mainController = main.GetController<EMailImportMainWindowController>();
+            mainController.Active.SetItemValue("test", false);
+            mainController.Active.RemoveItem("test");
+
+            // "E-Mail importieren (Markierte in Outlook)" with the chosen profile: filed, the Outlook mail flagged done.
+            var first = InOutlookInbox("Outlook Anfrage 1", "Name: Kranz\nFirma: Olk GmbH\n", "kranz@example.org");
+            var pos = f.App.CreateObjectSpace(typeof(ImportProfile));
+            var view = f.App.CreateListView(pos, typeof(ImportProfile), true);
+            list = f.App.CreateWindow(TemplateContext.View, new Controller[] { f.App.CreateController<ImportProfileListViewController>() }, false, false);
+            list.SetView(view);
+            view.SetSelection(new[] { pos.GetObjectByKey<ImportProfile>(low) }.ToList());
+            ((SimpleAction)list.GetController<ImportProfileListViewController>().Actions.First(a => a.Caption == "E-Mail importieren (Markierte in Outlook)")).DoExecute();
+            for (var i = 0; i < 100 && (toasts.Count == 0 || first.FlagStatus != NetOffice.OutlookApi.Enums.OlFlagStatus.olFlagComplete); i++)
+                await System.Threading.Tasks.Task.Delay(100);
+            Assert.Equal(new[] { "1 E-Mails wurden importiert." }, toasts);
+            Assert.Equal(NetOffice.OutlookApi.Enums.OlFlagStatus.olFlagComplete, first.FlagStatus);
+
+            // "E-Mail importieren" in the task list: the highest-priority matching profile; with "move to Elledex" the mail is deleted.
+            GlobalConfig.Instance.MoveToElledexEMail = true;
+            var second = InOutlookInbox("Outlook Anfrage 2", "Name: Lind\nFirma: Olk GmbH\n", "lind@example.org");
+            tasks = f.App.CreateWindow(TemplateContext.View, new Controller[] { f.App.CreateController<TaskEmailImportController>() }, false, false);
+            tasks.SetView(f.App.CreateListView(f.App.CreateObjectSpace(typeof(TaskObject)), typeof(TaskObject), true));
+            ((SimpleAction)tasks.GetController<TaskEmailImportController>().Actions.Single()).DoExecute();
+            var inbox = new NetOffice.OutlookApi.Application().Session.GetDefaultFolder(NetOffice.OutlookApi.Enums.OlDefaultFolders.olFolderInbox);
+            for (var i = 0; i < 100 && (toasts.Count < 2 || inbox.Items.Contains(second)); i++)
+                await System.Threading.Tasks.Task.Delay(100);
+            Assert.Equal("1 E-Mails wurden importiert.", toasts.Last());
+            Assert.DoesNotContain(second, inbox.Items);
+        }
+        finally
+        {
+            GlobalConfig.Instance.MoveToElledexEMail = false;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+            f.App.ShowViewStrategy.CustomShowMessage -= onMessage;
+            tasks?.Close();
+            list?.Close();
+            main?.Close();
+        }
+        using var check = f.App.CreateObjectSpace(typeof(TaskObject));
+        Assert.Equal("Kranz", check.GetObjects<TaskObject>(new BinaryOperator("Subject", "Outlook Anfrage 1")).Single().Contact?.LastName);
+        Assert.Equal("Lind", check.GetObjects<TaskObject>(new BinaryOperator("Subject", "Outlook Anfrage 2")).Single().Contact?.FirstName);
+    }
 }
