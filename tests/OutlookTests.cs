@@ -9,6 +9,7 @@ using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Win.Controllers;
 using Elledex.Module.Win.Controllers.Exports;
+using Elledex.Module.Win.Controllers.Sync;
 using Elledex.Module.Win.Services;
 using Microsoft.Extensions.DependencyInjection;
 using NetOffice.OutlookApi;
@@ -36,16 +37,18 @@ public sealed class OutlookAppFixture : IDisposable
         Root = ElledexStart.AddDocumentRoot(App, "outlook");
         App.ShowViewStrategy = new OutlookTestStrategy(App);
         // A main window without its controllers: the views' controllers ask for it.
-        // A main window with the contact export worker (only): the views' controllers ask for it.
+        // A main window with the contact export and calendar sync workers (only): the views' controllers ask for it.
         var testContext = System.Threading.SynchronizationContext.Current;
         System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-        var main = (DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { App.CreateController<ExportContactToOutlookWorkerController>() }, false, true);
+        var main = (DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { App.CreateController<ExportContactToOutlookWorkerController>(),
+            App.CreateController<SyncAppointmentMasterController>(), App.CreateController<OutlookSyncWorkerController>() }, false, true);
         main.SetForm(new System.Windows.Forms.Form());
-        typeof(XafApplication).GetProperty("MainWindow").SetValue(App, main);
-        // The window knows it is the main window only after its controllers were added: activate the worker now.
-        var worker = main.GetController<ExportContactToOutlookWorkerController>();
-        worker.Active["main window"] = false;
-        worker.Active.RemoveItem("main window");
+        // The window knows it is the main window only after its controllers were added: activate the workers now.
+        foreach (Controller worker in new Controller[] { main.GetController<ExportContactToOutlookWorkerController>(), main.GetController<SyncAppointmentMasterController>() })
+        {
+            worker.Active["main window"] = false;
+            worker.Active.RemoveItem("main window");
+        }
         System.Threading.SynchronizationContext.SetSynchronizationContext(testContext);
     }
 
@@ -284,9 +287,9 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         finally { System.Threading.SynchronizationContext.SetSynchronizationContext(context); }
     }
 
-    static void WaitFor(Func<bool> condition)
+    static void WaitFor(Func<bool> condition, int tenthsOfSeconds = 100)
     {
-        for (var i = 0; i < 100 && !condition(); i++)
+        for (var i = 0; i < tenthsOfSeconds && !condition(); i++)
             System.Threading.Thread.Sleep(100);
         Assert.True(condition(), "timed out");
     }
@@ -329,7 +332,8 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         var export = (SingleChoiceAction)window.GetController<ExportContactToOutlookController>().Actions.Single();
         Execute(() => export.DoExecute(export.Items.Single(i => i.Caption == "Export starten")));
         ContactItem InOutlook() => Outlook.GetDefaultFolder(OlDefaultFolders.olFolderContacts).Items.OfType<ContactItem>().FirstOrDefault(c => c.Email1Address == "exportiert@example.org");
-        WaitFor(() => InOutlook() != null && !ExportContactToOutlookWorkerController.IsRunning);
+        // The export waits up to 5 s for a CPU counter of Outlook first.
+        WaitFor(() => InOutlook()?.UserProperties.Find("ElledexOid") != null && !ExportContactToOutlookWorkerController.IsRunning, 300);
         Assert.Equal(exported.Oid.ToString(), InOutlook().UserProperties.Find("ElledexOid").Value);
         Assert.StartsWith("ElledexSync", InOutlook().Categories);
         window.Close();
@@ -355,16 +359,13 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         Assert.Equal("Anfrage Termin", entry.Subject);
 
         // "Kalender synchronisieren" (Outlook sync on, no Entra ID): the calendar's appointments become Appointment365 records.
-        var main = app.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { app.CreateController<Elledex.Module.Win.Controllers.Sync.SyncAppointmentMasterController>(), app.CreateController<Elledex.Module.Win.Controllers.Sync.OutlookSyncWorkerController>() }, false, true);
         var messages = new System.Collections.Concurrent.ConcurrentQueue<string>();
         EventHandler<ShowMessageEventArgs> onMessage = (_, e) => { messages.Enqueue(e.MessageOptions.Message); e.Handled = true; };
         app.ShowViewStrategy.CustomShowMessage += onMessage;
         GlobalConfig.Instance.EnableOutlookCalendarSync = true;
         try
         {
-            var master = main.GetController<Elledex.Module.Win.Controllers.Sync.SyncAppointmentMasterController>();
-            // The window knows it is the main window only after its controllers were added: activate the sync now.
-            Execute(() => { master.Active["main window"] = false; master.Active.RemoveItem("main window"); });
+            var master = app.MainWindow.GetController<SyncAppointmentMasterController>();
             Execute(() => ((SimpleAction)master.Actions.Single(a => a.Caption == "Kalender synchronisieren")).DoExecute());
             WaitFor(() => messages.Contains("Outlook Sync abgeschlossen.") && app.CreateObjectSpace(typeof(Appointment365)).GetObjects<Appointment365>().Any(a => a.ForeignID == meeting.EntryID));
         }
@@ -372,7 +373,6 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         {
             GlobalConfig.Instance.EnableOutlookCalendarSync = false;
             app.ShowViewStrategy.CustomShowMessage -= onMessage;
-            main.Close();
         }
         var synced = app.CreateObjectSpace(typeof(Appointment365)).GetObjects<Appointment365>().Single(a => a.ForeignID == meeting.EntryID);
         Assert.Equal(("Anfrage Termin", meeting.Start), (synced.Subject, synced.StartOn));
