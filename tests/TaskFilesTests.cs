@@ -304,8 +304,7 @@ public partial class MailFileTests
         {
             var sender = new Elledex.Mapi.MailSender(worker);
             var item = new Elledex.Mapi.MailWorkerItem(os.GetObjectByKey<Task>(taskOid), "Angebot") { SendTo = "kunde@example.org", Subject = "Angebot 7" };
-            // The mail is made and shown; bringing its inspector to the front calls user32, which Mono lacks.
-            Assert.Throws<EntryPointNotFoundException>(() => sender.CreateOlMailItem(item, "Guten Tag"));
+            sender.CreateOlMailItem(item, "Guten Tag");
             sender.SendOlMail();
         }
 

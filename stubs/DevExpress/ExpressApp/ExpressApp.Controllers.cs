@@ -301,12 +301,13 @@ namespace DevExpress.ExpressApp
                 a.Active.SetItemValue("ByViewTarget", view == null || a.FitsView(view));
                 if (!string.IsNullOrEmpty(a.TargetObjectsCriteria))
                 {
-                    // Enabled while the selected objects fit the criteria (at least one, or all of them by the mode).
+                    // Enabled while the selected objects fit the criteria (at least one, or all of them by the mode); an
+                    // action independent of the selection stays enabled while nothing is selected.
                     var criteria = CriteriaOperator.Parse(a.TargetObjectsCriteria);
                     var selected = view?.SelectedObjects?.Cast<object>().ToList() ?? new List<object>();
                     bool Fits(object o) => view.ObjectSpace?.IsObjectFitForCriteria(o, criteria) ?? CriteriaOperator.Fit(criteria, o);
-                    a.Enabled.SetItemValue("ByCriteria", selected.Count > 0
-                        && (a.TargetObjectsCriteriaMode == TargetObjectsCriteriaMode.TrueForAll ? selected.All(Fits) : selected.Any(Fits)));
+                    a.Enabled.SetItemValue("ByCriteria", selected.Count == 0 ? a.SelectionDependencyType == SelectionDependencyType.Independent
+                        : (a.TargetObjectsCriteriaMode == TargetObjectsCriteriaMode.TrueForAll ? selected.All(Fits) : selected.Any(Fits)));
                 }
             }
         }
