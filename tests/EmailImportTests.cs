@@ -122,10 +122,6 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
         {
             // The main window with the module's window controller, then the profile list with its list controller.
             main = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { f.App.CreateController<EMailImportMainWindowController>() }, false, true);
-            // The Window stand-in registers its controllers before it knows it is the main window: a toggle re-checks it.
-            var mainController = main.GetController<EMailImportMainWindowController>();
-            mainController.Active.SetItemValue("test", false);
-            mainController.Active.RemoveItem("test");
             var pos = f.App.CreateObjectSpace(typeof(ImportProfile));
             var view = f.App.CreateListView(pos, typeof(ImportProfile), true);
             list = f.App.CreateWindow(TemplateContext.View, new Controller[] { f.App.CreateController<ImportProfileListViewController>() }, false, false);
@@ -226,11 +222,6 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
         var main = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { f.App.CreateController<EMailImportMainWindowController>(), f.App.CreateController<EMailImportWorkerController>() }, false, true);
         try
         {
-            foreach (var c in new Controller[] { main.GetController<EMailImportMainWindowController>(), main.GetController<EMailImportWorkerController>() })
-            {
-                c.Active.SetItemValue("test", false);
-                c.Active.RemoveItem("test");
-            }
             // What the controller does 15 s after the start (and then hourly).
             main.GetController<EMailImportWorkerController>().StartWorker();
             for (var i = 0; i < 100 && flyout == null; i++)

@@ -32,7 +32,7 @@ namespace Elledex.Tests;
 /// <summary>
 /// The application as Program.Main builds it (in-memory store, updaters, logon as Admin) with its main window. The
 /// Phone module loads only with a licence, so its window controllers are created here as the module would have them
-/// created in the main window. Views opened by actions go to the plain show-view strategy (no forms).
+/// created in the main window. Views opened by actions go to the product's strategy, which records them (no forms).
 /// </summary>
 public sealed class PhoneAppFixture : IDisposable
 {
@@ -42,19 +42,13 @@ public sealed class PhoneAppFixture : IDisposable
     {
         // What the licence branch of ApplicationBuilder does for ModulPhone: the tests start behind the check.
         App = ElledexStart.Start("ElledexPhoneTests", app => app.Modules.Add<Elledex.Phone.Module.Win.PhoneModule>());
-        App.ShowViewStrategy = new ShowViewStrategyBase(App);
+        App.ShowViewStrategy = new WinModuleStrategy((DevExpress.ExpressApp.Win.WinApplication)App);
         // The window controllers post to the "UI thread" they were created on: here the thread pool, not xunit's
         // test scheduler (whose few threads the waiting tests occupy).
         var testContext = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(null);
         var phoneControllers = new Controller[] { App.CreateController<PhoneProviderController>(), App.CreateController<InComingCallProtocolController>() };
         typeof(XafApplication).GetProperty("MainWindow").SetValue(App, App.CreateWindow(TemplateContext.ApplicationWindow, phoneControllers, true, true));
-        // The window knows it is the main window only after its controllers were added: activate the module's two now.
-        foreach (var c in phoneControllers.Select(c => App.MainWindow.GetController(c.GetType())))
-        {
-            c.Active["main window"] = false;
-            c.Active.RemoveItem("main window");
-        }
         SynchronizationContext.SetSynchronizationContext(testContext);
     }
 

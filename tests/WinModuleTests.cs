@@ -54,18 +54,6 @@ public sealed class WinModuleApp : IDisposable
         }
     }
 
-    /// <summary>The window knows it is the main window only after its controllers were added: activates one now.</summary>
-    public T Activate<T>() where T : Controller
-    {
-        var c = App.MainWindow.GetController<T>();
-        if (!c.Active)
-        {
-            c.Active["main window"] = false;
-            c.Active.RemoveItem("main window");
-        }
-        return c;
-    }
-
     public void Dispose()
     {
         App.MainWindow.GetController<IOpenProtocolController>().Active["closed"] = false;
@@ -114,7 +102,6 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
     [Fact]
     public void IOpenLinkOfASecondStartOpensTheTaskInTheRunningProgram()
     {
-        f.Activate<IOpenProtocolController>();
         Guid oid;
         using (var os = app.CreateObjectSpace(typeof(Task)))
         {
@@ -204,7 +191,6 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
     [Fact]
     public void DockPanelShowsTheContactsTasksHidesWhenTheViewClosesAndIsReset()
     {
-        f.Activate<DockPanelVisibilityController>();
         var os = app.CreateObjectSpace(typeof(Contact));
         var contact = os.CreateObject<Contact>();
         contact.LastName = "Dock";
@@ -274,7 +260,6 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
     {
         ElledexModule.GetLhc();
         Assert.False(ElledexModule.IsLhcValid);
-        f.Activate<LhcController>();
         Assert.All(app.GetModelRootNavigationItems().Items, i => Assert.False(i.Visible));
         Assert.False(app.MainWindow.GetController<DevExpress.ExpressApp.Win.SystemModule.WinShowStartupNavigationItemController>().Active);
 
@@ -330,7 +315,7 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
     [Fact]
     public void RibbonLayoutFollowsTheUserSettingAndIsSwitched()
     {
-        var controller = f.OnUi(() => f.Activate<RibbonOptionsController>());
+        var controller = app.MainWindow.GetController<RibbonOptionsController>();
         var form = (DevExpress.XtraBars.Ribbon.RibbonForm)((WinWindow)app.MainWindow).Form;
         var layout = (SingleChoiceAction)controller.Actions.Single(a => a.Caption == "Ribbon Layout");
         WaitFor(() => layout.SelectedItem);
@@ -346,7 +331,6 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
     [Fact]
     public void IOpenFilesWithAnUnknownOrOverlongIdOpenNothingAndAreRemoved()
     {
-        f.Activate<IOpenProtocolController>();
         var dir = WaitFor(() => IOpenProtocolController.GetIOpenFolderPath());
         var before = f.Strategy.Shown.Count;
         var files = new[] { Guid.NewGuid().ToString(), new string('1', 38) }.Select(id =>

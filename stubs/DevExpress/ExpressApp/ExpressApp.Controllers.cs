@@ -577,9 +577,11 @@ namespace DevExpress.ExpressApp
     public partial class Window : Frame
     {
         public Window(XafApplication application, TemplateContext context, ICollection<Controller> controllers, bool isMain, bool activateControllersImmediately)
-            : base(application, context, controllers)
+            : base(application, context, null)
         {
+            // Known before the controllers are registered: main-window controllers check it when they activate.
             IsMain = isMain;
+            if (controllers != null) RegisterControllers(controllers);
         }
         public Window(XafApplication application, TemplateContext context, ICollection<Controller> controllers, bool isMain)
             : this(application, context, controllers, isMain, true) { }
