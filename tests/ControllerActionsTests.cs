@@ -408,19 +408,12 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
     {
         var os = app.CreateObjectSpace(typeof(Task));
         NewTask(os, "Längst erledigt", null).Status = TaskStatus.Completed;
-        // The model differences as the database model store keeps them: the global one and the user's.
-        void Diff(string userId, string contextId, string xml)
-        {
-            var diff = os.CreateObject<ModelDifference>();
-            diff.UserId = userId;
-            diff.ContextId = contextId;
-            var aspect = os.CreateObject<ModelDifferenceAspect>();
-            aspect.Xml = xml;
-            diff.Aspects.Add(aspect);
-        }
-        Diff(null, "", "<Application><Views><ListView Id=\"Contact_ListView\" IsFooterVisible=\"True\" /></Views></Application>");
-        Diff(SecuritySystem.CurrentUserId.ToString(), "Win", "<Application><Views><ListView Id=\"Task_ListView\" IsGroupPanelVisible=\"True\" /></Views></Application>");
-        Diff("Backup-alt-20250101_000000", "Backup", "<Application />");
+        // The global model differences (the shared store made them at logon) with a view published before, and an older backup.
+        os.GetObjects<ModelDifference>().Single(d => d.UserId == null).Aspects.Single().Xml = "<Application><Views><ListView Id=\"Contact_ListView\" IsFooterVisible=\"True\" /></Views></Application>";
+        var backup = os.CreateObject<ModelDifference>();
+        backup.UserId = "Backup-alt-20250101_000000";
+        backup.Aspects.Add(os.CreateObject<ModelDifferenceAspect>());
+        backup.Aspects[0].Xml = "<Application />";
         os.CommitChanges();
 
         // "Erledigte Vorgänge in Listen anzeigen": the next task list opens with the completed tasks.
@@ -463,8 +456,10 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.Null(copy.PredefinedReportType);
         Assert.Equal(typeof(Task), copy.DataType);
 
-        // "Layout speichern" and "Ansicht veröffentlichen": the user's layout of the view goes into the global model, the
-        // global model before it into a backup named from the input, and the user's own copy is dropped.
+        // "Layout speichern" and "Ansicht veröffentlichen" after the user showed the group panel: the user's model differences
+        // are saved, the user's layout of the view goes into the global model, the global model before it into a backup named
+        // from the input, and the user's own copy is dropped.
+        ((DevExpress.ExpressApp.Model.IModelListView)list.View.Model).IsGroupPanelVisible = true;
         Action<SimpleAction>(list, "Layout speichern").DoExecute();
         Action<SimpleAction>(list, "Ansicht veröffentlichen (BETA!)").DoExecute();
         ((StringInputObject)LastShown.CurrentObject).InputText = "vor Test";

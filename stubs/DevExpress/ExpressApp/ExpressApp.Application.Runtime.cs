@@ -27,7 +27,7 @@ namespace DevExpress.ExpressApp
         }
 
         /// <summary>Builds the application model once the modules' Setup and CustomizeTypesInfo ran, then raises
-        /// UserDifferencesLoaded. TODO(issue 3): load the model differences (xafml, ModelDifference objects).</summary>
+        /// UserDifferencesLoaded. The model differences are applied at logon (Additions.modeldiff.cs).</summary>
         private void SetupModel()
         {
             var extenders = new ModelInterfaceExtenders();
@@ -91,6 +91,7 @@ namespace DevExpress.ExpressApp
                 SecuritySystem.SetInstance(strategy);
             }
             IsLoggedOn = true;
+            LoadModelDifferences();
             LoggedOn?.Invoke(this, new LogonEventArgs(parameters));
         }
 

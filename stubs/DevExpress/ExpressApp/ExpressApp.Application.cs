@@ -161,10 +161,8 @@ namespace DevExpress.ExpressApp
         protected virtual void OnCreateCustomLogonParameterStore(CreateCustomLogonParameterStoreEventArgs args) => CreateCustomLogonParameterStore?.Invoke(this, args);
         protected virtual void OnCustomizeLanguagesList(CustomizeLanguagesListEventArgs args) => CustomizeLanguagesList?.Invoke(this, args);
 
-        public virtual void SaveModelChanges()
-        {
-            // TODO(issue 3): write the user model differences to the model store.
-        }
+        /// <summary>Writes the user's model differences to the user store (Additions.modeldiff.cs).</summary>
+        public virtual void SaveModelChanges() => SaveUserModelDifferences();
 
         // --- object spaces ---
         public IObjectSpace CreateObjectSpace() => CreateObjectSpace(null);

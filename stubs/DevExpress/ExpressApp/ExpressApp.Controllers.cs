@@ -602,6 +602,8 @@ namespace DevExpress.ExpressApp
             if (View != null && !View.CanClose()) return false;
             // The view's model settings are saved when its window closes (ModelSaving can cancel that).
             SaveModel();
+            // The main window's closing writes the user's model differences.
+            if (IsMain) Application?.SaveModelChanges();
             IsClosed = true;
             // The Win host closes the window's form on Closed.
             Closed?.Invoke(this, EventArgs.Empty);
