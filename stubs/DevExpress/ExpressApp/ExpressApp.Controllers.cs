@@ -599,9 +599,11 @@ namespace DevExpress.ExpressApp
     public partial class Window : Frame
     {
         public Window(XafApplication application, TemplateContext context, ICollection<Controller> controllers, bool isMain, bool activateControllersImmediately)
-            : base(application, context, controllers)
+            : base(application, context, null)
         {
+            // Known before the controllers are registered: main-window controllers check it when they activate.
             IsMain = isMain;
+            if (controllers != null) RegisterControllers(controllers);
         }
         public Window(XafApplication application, TemplateContext context, ICollection<Controller> controllers, bool isMain)
             : this(application, context, controllers, isMain, true) { }
@@ -622,6 +624,8 @@ namespace DevExpress.ExpressApp
             if (View != null && !View.CanClose()) return false;
             // The view's model settings are saved when its window closes (ModelSaving can cancel that).
             SaveModel();
+            // The main window's closing writes the user's model differences.
+            if (IsMain) Application?.SaveModelChanges();
             IsClosed = true;
             // The view closes with its window (View.Closing/Closed while the controllers are still active).
             View?.Close(false);
