@@ -177,9 +177,6 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
         DevExpress.Persistent.Base.Tracing.Tracer.LogError("Supportfall");
         var window = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { f.App.CreateController<SupportController>() }, false, true);
         var support = window.GetController<SupportController>();
-        // The window knows it is the main window only after its controllers were added (see PhoneAppFixture).
-        support.Active["main window"] = false;
-        support.Active.RemoveItem("main window");
         var actions = support.Actions;
         var before = Directory.GetFiles(Path.GetTempPath(), "*.msg");
         try { Assert.True(((SimpleAction)actions.Single(a => a.Caption == "Supportanfrage")).DoExecute()); }

@@ -282,9 +282,6 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
         try
         {
             main = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { f.App.CreateController<EMailImportMainWindowController>() }, false, true);
-            var mainController = main.GetController<EMailImportMainWindowController>();
-            mainController.Active.SetItemValue("test", false);
-            mainController.Active.RemoveItem("test");
 
             // "E-Mail importieren (Markierte in Outlook)" with the chosen profile: filed, the Outlook mail flagged done.
             var first = InOutlookInbox("Outlook Anfrage 1", "Name: Kranz\nFirma: Olk GmbH\n", "kranz@example.org");

@@ -43,12 +43,6 @@ public sealed class OutlookAppFixture : IDisposable
         var main = (DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { App.CreateController<ExportContactToOutlookWorkerController>(),
             App.CreateController<SyncAppointmentMasterController>(), App.CreateController<OutlookSyncWorkerController>() }, false, true);
         main.SetForm(new System.Windows.Forms.Form());
-        // The window knows it is the main window only after its controllers were added: activate the workers now.
-        foreach (Controller worker in new Controller[] { main.GetController<ExportContactToOutlookWorkerController>(), main.GetController<SyncAppointmentMasterController>() })
-        {
-            worker.Active["main window"] = false;
-            worker.Active.RemoveItem("main window");
-        }
         System.Threading.SynchronizationContext.SetSynchronizationContext(testContext);
     }
 

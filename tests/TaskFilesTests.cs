@@ -251,9 +251,6 @@ public partial class MailFileTests
         var name = "Gutachten-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         try
         {
-            // The window knows it is the main window only after its controllers were added: activated now.
-            controller.Active["main window"] = false;
-            controller.Active.RemoveItem("main window");
             Thread.Sleep(1000); // the watchers start on a pool thread
             File.WriteAllText(Path.Combine(extra, name + ".pdf"), "%PDF-1.4 Gutachten");
             Task task = null;
@@ -263,6 +260,8 @@ public partial class MailFileTests
                 task = os.GetObjects<Task>().SingleOrDefault(x => x.Subject == name);
                 return task?.Entries.Count == 1;
             });
+            // The new task opens in its view (on the watcher's thread) once filed.
+            WaitFor(() => Views.Windows.Any(w => (w.View?.CurrentObject as Task)?.Subject == name));
             var file = task.Entries.Single().FilePath;
             Assert.StartsWith(f.Root, file);
             Assert.Equal("%PDF-1.4 Gutachten", File.ReadAllText(file));

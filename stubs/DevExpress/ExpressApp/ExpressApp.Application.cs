@@ -341,6 +341,8 @@ namespace DevExpress.ExpressApp
             if (disposing)
             {
                 ModuleUpdater.StatusUpdating -= ModuleUpdater_StatusUpdating;
+                // The main window's controllers end with the application (their watchers and timers stop).
+                foreach (var c in MainWindow?.Controllers.ToList() ?? new List<Controller>()) c.Active["Application disposed"] = false;
                 foreach (var p in objectSpaceProviders) p.Dispose();
                 foreach (var m in Modules.ToList()) m.Dispose();
             }
