@@ -425,4 +425,128 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         Assert.Equal(task.Oid, ((Task)f.Strategy.Shown.Last().View.CurrentObject).Oid);
         window.Close();
     }
+    [Fact]
+    public void CategoryBatchEditCompanyPropertiesRunIndexAndNumberFormatting()
+    {
+        var os = app.CreateObjectSpace(typeof(Task));
+        var category = os.CreateObject<Category>();
+        category.Name = "Stapel";
+        var a = NewTask(os, "Stapel A");
+        var b = NewTask(os, "Stapel B");
+        os.CommitChanges();
+        var list = app.CreateListView(os, typeof(Task), true);
+        var window = Open(list);
+        list.SetSelection(new[] { a, b });
+        // The popups of "Kategorie ergänzen" and "Vorgänge bearbeiten", filled and accepted.
+        void Accept(string caption, Action<object> fill)
+        {
+            var action = Action<PopupWindowShowAction>(window, caption);
+            var popup = app.CreateWindow(TemplateContext.PopupWindow, null, false, false);
+            popup.SetView(action.GetPopupWindowParams().View);
+            fill(popup.View.CurrentObject);
+            action.DoExecute(popup);
+        }
+        Accept("Kategorie ergänzen", p => ((CategoryInputObject)p).Category = category);
+        Accept("Vorgänge bearbeiten", p => ((TaskBatchEditParameter)p).Status = TaskStatus.Completed);
+        var check = app.CreateObjectSpace(typeof(Task));
+        Assert.All(new[] { a, b }.Select(check.GetObject), t =>
+            Assert.Equal(("Stapel", TaskStatus.Completed), (t.Categories.Single().Name, t.Status)));
+        window.Close();
+
+        // "Firmen-Eigenschaften ändern" on saving a renamed company: the colleague is renamed after "Ja".
+        var cos = app.CreateObjectSpace(typeof(Contact));
+        var first = cos.CreateObject<Contact>();
+        first.LastName = "Erste";
+        first.CompanyName = "Alt GmbH";
+        var colleague = cos.CreateObject<Contact>();
+        colleague.LastName = "Kollege";
+        colleague.CompanyName = "Alt GmbH";
+        cos.CommitChanges();
+        var contactWindow = Open(app.CreateDetailView(cos, first));
+        first.CompanyName = "Neu GmbH";
+        using (var user = new System.Windows.Forms.Timer { Interval = 50 })
+        {
+            user.Tick += (s, e) =>
+            {
+                var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"));
+                if (box != null) box.DialogResult = System.Windows.Forms.DialogResult.Yes;
+            };
+            user.Start();
+            cos.CommitChanges();
+        }
+        Assert.Equal("Neu GmbH", app.CreateObjectSpace(typeof(Contact)).GetObjectByKey<Contact>(colleague.Oid).CompanyName);
+
+        // "Ausführen": the configured program gets the contact's properties.
+        var dir = Path.Combine(Path.GetTempPath(), "run-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var program = Path.Combine(dir, "merker.exe");
+        File.WriteAllText(program, "#!/bin/sh\necho \"$@\" > \"$0.txt\"\n");
+        Process.Start("chmod", $"+x {program}").WaitForExit();
+        var config = GlobalConfig.Instance;
+        var configured = config.ProcessStartConfigContact;
+        config.ProcessStartConfigContact = program + " {AdrLastName}";
+        try
+        {
+            var runWindow = Open(app.CreateDetailView(cos, first));
+            Action<SimpleAction>(runWindow, "Ausführen").DoExecute();
+            Assert.Equal("Erste", WaitFor(() => File.Exists(program + ".txt") ? File.ReadAllText(program + ".txt") : null).Trim());
+            runWindow.Close();
+        }
+        finally { config.ProcessStartConfigContact = configured; }
+        contactWindow.Close();
+
+        // "Neuen Index erstellen" (for the listed licence holders) numbers on from the highest index.
+        var licenceName = config.LicenseName;
+        config.LicenseName = "Northwind Holding AG";
+        try
+        {
+            var tos = app.CreateObjectSpace(typeof(Task));
+            tos.CreateObject<Elledex.Module.BusinessObjects.MasterData.Index3>().Name = "IDX-009";
+            tos.CommitChanges();
+            var taskWindow = Open(app.CreateDetailView(tos, NewTask(tos, "Index")));
+            Action<SimpleAction>(taskWindow, "Neuen Index erstellen").DoExecute();
+            Assert.Equal("IDX-010", ((Task)taskWindow.View.CurrentObject).Index3.Name);
+            taskWindow.Close();
+        }
+        finally { config.LicenseName = licenceName; }
+
+        // A typed number is formatted when the editor is left.
+        var pos = app.CreateObjectSpace(typeof(PhoneNumber));
+        var number = pos.CreateObject<PhoneNumber>();
+        var numberView = app.CreateDetailView(pos, number);
+        var numberWindow = Open(numberView);
+        numberView.CreateControls();
+        var edit = (DevExpress.ExpressApp.Win.Editors.StringEdit)((PropertyEditor)numberView.FindItem(nameof(PhoneNumber.Number))).Control;
+        edit.EditValue = "0221/4456";
+        edit.DoValidate();
+        Assert.Equal("+49 (221) 44 56", edit.EditValue);
+        numberWindow.Close();
+    }
+    [Fact]
+    public void DueReminderOpensTheNotificationsWindowWhichClosesWhenNoneIsDueAnyMore()
+    {
+        f.Activate<Elledex.Module.Win.Notifications.WinNotificationsControllerEx>();
+        var os = app.CreateObjectSpace(typeof(TaskNotification));
+        var reminder = os.CreateObject<TaskNotification>();
+        reminder.Task = NewTask(os, "Fällige Erinnerung");
+        reminder.AlarmTime = DateTime.Now.AddMinutes(-1);
+        os.CommitChanges();
+        foreach (var w in f.Strategy.Shown.Where(w => w.View?.CurrentObject is DevExpress.ExpressApp.Notifications.NotificationsObject)) w.View.Close();
+        // The refresh timer ticks: the due reminder opens the notifications window.
+        var before = f.Strategy.Shown.Count;
+        app.Modules.FindModule<DevExpress.ExpressApp.Notifications.NotificationsModule>().NotificationsService.Refresh();
+        var view = (DetailView)f.Strategy.Shown.Skip(before).Single().View;
+        Assert.Contains(((DevExpress.ExpressApp.Notifications.NotificationsObject)view.CurrentObject).Notifications,
+            n => n.NotificationSource is TaskNotification t && t.Oid == reminder.Oid);
+        var layout = (System.Windows.Forms.Control)view.Control;
+        using var form = new System.Windows.Forms.Form();
+        form.Controls.Add(layout);
+        form.Show();
+        // "Zurückstellen": nothing is due any more, the window closes.
+        var postpone = layout.Controls.OfType<DevExpress.ExpressApp.Win.Templates.ActionContainers.ButtonsContainer>().Single()
+            .Controls.OfType<DevExpress.XtraEditors.SimpleButton>().Single(b => b.Text == "Zurückstellen");
+        postpone.PerformClick();
+        Assert.True(app.CreateObjectSpace(typeof(TaskNotification)).GetObjectByKey<TaskNotification>(reminder.Oid).AlarmTime > DateTime.Now);
+        Assert.True(form.IsDisposed);
+    }
 }

@@ -84,7 +84,7 @@ namespace DevExpress.ExpressApp
             foreach (var item in Items.ToList()) item.CreateControl();
             CurrentObjectChanged -= SetItemsCurrentObject;
             CurrentObjectChanged += SetItemsCurrentObject;
-            return base.CreateControlsCore();
+            return DevExpress.ExpressApp.Win.Layout.XafLayoutControl.Create(this, base.CreateControlsCore());
         }
 
         private void SetItemsCurrentObject(object sender, EventArgs e)
