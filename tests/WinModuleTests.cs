@@ -140,7 +140,7 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
     }
 
     static T Action<T>(Window window, string caption) where T : ActionBase
-        => window.Controllers.SelectMany(c => c.Actions).OfType<T>().Single(a => a.Caption == caption && a.Active && a.Enabled);
+        => window.Controllers.SelectMany(c => c.Actions).OfType<T>().Distinct().Single(a => a.Caption == caption && a.Active && a.Enabled);
 
     [Fact]
     public void TaskAndContactHelpersOpenPostponeCopyAndHintAtADuplicateNumber()
@@ -548,5 +548,50 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         postpone.PerformClick();
         Assert.True(app.CreateObjectSpace(typeof(TaskNotification)).GetObjectByKey<TaskNotification>(reminder.Oid).AlarmTime > DateTime.Now);
         Assert.True(form.IsDisposed);
+    }
+    [Fact]
+    public void SchedulerShowsUsersAsResourcesCaptionsByKindSwitchesViewsAndRefusesEditsOfForeignEvents()
+    {
+        var os = app.CreateObjectSpace(typeof(Appointment));
+        var user = os.GetObjectByKey<Elledex.Module.BusinessObjects.MasterData.ApplicationUser>(DevExpress.ExpressApp.SecuritySystem.CurrentUserId);
+        var start = DateTime.Today.AddHours(9);
+        var task = NewTask(os, "Planung");
+        task.StartDate = start;
+        task.User = user;
+        var meeting = os.CreateObject<Appointment>();
+        meeting.Subject = "Besprechung";
+        meeting.StartOn = start.AddHours(2);
+        meeting.EndOn = start.AddHours(3);
+        meeting.User = user;
+        os.CommitChanges();
+        // The list editor the list view of all appointments names, set up for the view's collection.
+        var list = app.CreateListView(os, typeof(DevExpress.Persistent.BaseImpl.Event), true);
+        var editor = new Elledex.Module.Win.Editors.SchedulerListEditorRessourcesAllAppointments(list.Model);
+        editor.Setup(list.CollectionSource, app);
+        list.Editor = editor;
+        editor.DataSource = list.CollectionSource.List;
+        var window = Open(list);
+        list.CreateControls();
+        var scheduler = editor.SchedulerControl;
+        Assert.Contains(scheduler.Storage.Resources.Items, r => r.SourceObject is Elledex.Module.BusinessObjects.MasterData.ApplicationUser u && u.Oid == user.Oid);
+        Assert.Equal(DateTime.Today.AddHours(7), scheduler.Start);
+        scheduler.RefreshView(); // painted
+        var shown = scheduler.Controls.OfType<System.Windows.Forms.ListBox>().Single(l => l.GetType() == typeof(System.Windows.Forms.ListBox)).Items.Cast<string>().ToList();
+        Assert.Contains(shown, t => t.EndsWith("[V]: Planung"));
+        Assert.Contains(shown, t => t.EndsWith("[ZN]: Besprechung"));
+
+        var switchView = Action<SingleChoiceAction>(window, "Ansicht wechseln");
+        switchView.DoExecute(switchView.Items.Single(i => i.Caption == "Monat"));
+        Assert.Equal(DevExpress.XtraScheduler.SchedulerViewType.Month, scheduler.ActiveViewType);
+
+        // A moved appointment is refused and reset; a moved task is saved.
+        var moved = (Appointment)os.GetObject(meeting);
+        moved.StartOn = start.AddDays(1);
+        Assert.Throws<DevExpress.ExpressApp.UserFriendlyException>(() => os.CommitChanges());
+        Assert.Equal(start.AddHours(2), moved.StartOn);
+        ((Task)os.GetObject(task)).StartDate = start.AddDays(1);
+        os.CommitChanges();
+        Assert.Equal(start.AddDays(1), app.CreateObjectSpace(typeof(Task)).GetObjectByKey<Task>(task.Oid).StartDate);
+        window.Close();
     }
 }

@@ -247,7 +247,8 @@ namespace DevExpress.ExpressApp
             var e = new CustomizeDisplayablePropertiesEventArgs(CollectionSource?.DisplayableProperties);
             CustomizeDisplayableProperties?.Invoke(this, e);
             if (CollectionSource != null) CollectionSource.DisplayableProperties = e.DisplayableProperties;
-            return base.CreateControlsCore();
+            // A list editor shows the list in its own control.
+            return Editor?.CreateControls() ?? base.CreateControlsCore();
         }
         public event EventHandler<CustomProcessSelectedItemEventArgs> ProcessSelectedItem;
 

@@ -115,3 +115,57 @@ namespace DevExpress.ExpressApp.Notifications.Win
         }
     }
 }
+
+namespace DevExpress.ExpressApp.Scheduler.Win
+{
+    using System;
+    using System.Collections;
+    using System.ComponentModel;
+    using System.Linq;
+    using System.Text.RegularExpressions;
+    using DevExpress.Persistent.Base.General;
+    using DevExpress.XtraScheduler;
+
+    public partial class SchedulerListEditor
+    {
+        /// <summary>The resources are the objects of the application's resource class (a product class before the
+        /// stand-in's own); handlers of ResourceDataSourceCreated may filter or replace the collection.</summary>
+        private void CreateResources()
+        {
+            var types = XafTypesInfo.Instance.PersistentTypes.Where(t => !t.IsAbstract && t.Type != null && typeof(IResource).IsAssignableFrom(t.Type)).Select(t => t.Type).ToList();
+            var resourceType = types.FirstOrDefault(t => !t.Namespace.StartsWith("DevExpress", StringComparison.Ordinal)) ?? types.FirstOrDefault();
+            if (resourceType == null || !(ObjectSpace is DevExpress.ExpressApp.Xpo.XPObjectSpace objectSpace)) return;
+            var e = new ResourceDataSourceCreatedEventArgs(new DevExpress.Xpo.XPCollection(objectSpace.Session, resourceType));
+            OnResourceDataSourceCreated(e);
+            foreach (var resource in ((e.DataSource as IEnumerable) ?? new object[0]).OfType<IResource>())
+                SchedulerControl.Storage.Resources.Add(new Resource(resource.Id, resource.Caption) { SourceObject = resource });
+        }
+
+        /// <summary>One appointment per event of the list, in the list's order, on the first resource of its ResourceId
+        /// ("&lt;ResourceIds&gt;&lt;ResourceId Type=.. Value=.. /&gt;..").</summary>
+        protected override void AssignDataSourceToControl(object dataSource)
+        {
+            if (SchedulerControl == null) return;
+            var list = dataSource as IList ?? (dataSource as IListSource)?.GetList();
+            var storage = SchedulerControl.Storage;
+            SchedulerControl.BeginUpdate();
+            try
+            {
+                storage.Appointments.DataSource = list;
+                storage.Appointments.Clear();
+                foreach (var ev in (list ?? new object[0]).OfType<IEvent>())
+                {
+                    var resource = Regex.Match(ev.ResourceId ?? "", "<ResourceId Type=\"(?<type>[^\"]+)\" Value=\"(?<value>[^\"]+)\"");
+                    storage.Appointments.Add(new Appointment
+                    {
+                        Id = ev.AppointmentId, Subject = ev.Subject, Description = ev.Description, Location = ev.Location,
+                        Start = ev.StartOn, End = ev.EndOn, AllDay = ev.AllDay, SourceObject = ev,
+                        ResourceId = !resource.Success ? null : resource.Groups["type"].Value == typeof(Guid).FullName
+                            ? (object)Guid.Parse(resource.Groups["value"].Value) : resource.Groups["value"].Value,
+                    });
+                }
+            }
+            finally { SchedulerControl.EndUpdate(); }
+        }
+    }
+}

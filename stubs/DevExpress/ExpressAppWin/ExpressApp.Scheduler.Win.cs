@@ -55,8 +55,8 @@ namespace DevExpress.ExpressApp.Scheduler.Win
 
         protected override object CreateControlsCore()
         {
-            // TODO(issue 3): fill the scheduler's storage from the collection source.
             SchedulerControl = new SchedulerControl();
+            CreateResources();
             return SchedulerControl;
         }
     }
