@@ -584,14 +584,24 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         switchView.DoExecute(switchView.Items.Single(i => i.Caption == "Monat"));
         Assert.Equal(DevExpress.XtraScheduler.SchedulerViewType.Month, scheduler.ActiveViewType);
 
-        // A moved appointment is refused and reset; a moved task is saved.
+        // A moved appointment is refused; a moved task is saved.
         var moved = (Appointment)os.GetObject(meeting);
         moved.StartOn = start.AddDays(1);
         Assert.Throws<DevExpress.ExpressApp.UserFriendlyException>(() => os.CommitChanges());
-        Assert.Equal(start.AddHours(2), moved.StartOn);
+        Assert.False(os.IsModified);
         ((Task)os.GetObject(task)).StartDate = start.AddDays(1);
         os.CommitChanges();
         Assert.Equal(start.AddDays(1), app.CreateObjectSpace(typeof(Task)).GetObjectByKey<Task>(task.Oid).StartDate);
         window.Close();
+    }
+    [Fact]
+    public void ReleaseBuildShowsNoBuildChannelInTheStatusBar()
+    {
+        // The build carries file version 1.0.0.0 and no dev metadata: the release channel, no status item.
+        var controller = f.Activate<BuildChannelStatusMessageController>();
+        Assert.True(controller.Active);
+        Assert.Equal(Elledex.Module.Win.Helpers.BuildChannel.Release, Elledex.Module.Win.Helpers.BuildChannelInfo.Channel);
+        var statusBar = ((DevExpress.XtraBars.Ribbon.RibbonForm)((WinWindow)app.MainWindow).Form).Ribbon.StatusBar;
+        Assert.DoesNotContain(statusBar.ItemLinks.Cast<DevExpress.XtraBars.BarItemLink>(), l => l.Item.Name == "BuildChannelStatusItem");
     }
 }

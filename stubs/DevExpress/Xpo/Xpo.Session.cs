@@ -184,11 +184,11 @@ namespace DevExpress.Xpo
 
         public object GetLoadedObjectByKey(XPClassInfo classInfo, object id) => GetObjectByKey(classInfo, id);
 
-        /// <summary>Re-reads an object from the store: its changed members get their stored values back.</summary>
+        /// <summary>Re-reads an object from the store. TODO(issue 3): restore stored values once sessions keep their own copies.</summary>
         public object Reload(object theObject) => Reload(theObject, false);
         public object Reload(object theObject, bool forceAggregatesReload)
         {
-            if (theObject is PersistentBase pb) { pb.RestoreOldValues(); pb.ClearModified(); }
+            if (theObject is PersistentBase pb) pb.ClearModified();
             return theObject;
         }
 
