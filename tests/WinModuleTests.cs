@@ -127,7 +127,7 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
     }
 
     static T Action<T>(Window window, string caption) where T : ActionBase
-        => window.Controllers.SelectMany(c => c.Actions).OfType<T>().Single(a => a.Caption == caption && a.Active && a.Enabled);
+        => window.Controllers.SelectMany(c => c.Actions).OfType<T>().Distinct().Single(a => a.Caption == caption && a.Active && a.Enabled);
 
     [Fact]
     public void TaskAndContactHelpersOpenPostponeCopyAndHintAtADuplicateNumber()
@@ -408,5 +408,184 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         viewer.OnDashboardItemDoubleClick(new DevExpress.DashboardWin.DashboardItemMouseActionEventArgs("gridTasks", data, row));
         Assert.Equal(task.Oid, ((Task)f.Strategy.Shown.Last().View.CurrentObject).Oid);
         window.Close();
+    }
+    [Fact]
+    public void CategoryBatchEditCompanyPropertiesRunIndexAndNumberFormatting()
+    {
+        var os = app.CreateObjectSpace(typeof(Task));
+        var category = os.CreateObject<Category>();
+        category.Name = "Stapel";
+        var a = NewTask(os, "Stapel A");
+        var b = NewTask(os, "Stapel B");
+        os.CommitChanges();
+        var list = app.CreateListView(os, typeof(Task), true);
+        var window = Open(list);
+        list.SetSelection(new[] { a, b });
+        // The popups of "Kategorie ergänzen" and "Vorgänge bearbeiten", filled and accepted.
+        void Accept(string caption, Action<object> fill)
+        {
+            var action = Action<PopupWindowShowAction>(window, caption);
+            var popup = app.CreateWindow(TemplateContext.PopupWindow, null, false, false);
+            popup.SetView(action.GetPopupWindowParams().View);
+            fill(popup.View.CurrentObject);
+            action.DoExecute(popup);
+        }
+        Accept("Kategorie ergänzen", p => ((CategoryInputObject)p).Category = category);
+        Accept("Vorgänge bearbeiten", p => ((TaskBatchEditParameter)p).Status = TaskStatus.Completed);
+        var check = app.CreateObjectSpace(typeof(Task));
+        Assert.All(new[] { a, b }.Select(check.GetObject), t =>
+            Assert.Equal(("Stapel", TaskStatus.Completed), (t.Categories.Single().Name, t.Status)));
+        window.Close();
+
+        // "Firmen-Eigenschaften ändern" on saving a renamed company: the colleague is renamed after "Ja".
+        var cos = app.CreateObjectSpace(typeof(Contact));
+        var first = cos.CreateObject<Contact>();
+        first.LastName = "Erste";
+        first.CompanyName = "Alt GmbH";
+        var colleague = cos.CreateObject<Contact>();
+        colleague.LastName = "Kollege";
+        colleague.CompanyName = "Alt GmbH";
+        cos.CommitChanges();
+        var contactWindow = Open(app.CreateDetailView(cos, first));
+        first.CompanyName = "Neu GmbH";
+        using (var user = new System.Windows.Forms.Timer { Interval = 50 })
+        {
+            user.Tick += (s, e) =>
+            {
+                var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"));
+                if (box != null) box.DialogResult = System.Windows.Forms.DialogResult.Yes;
+            };
+            user.Start();
+            cos.CommitChanges();
+        }
+        Assert.Equal("Neu GmbH", app.CreateObjectSpace(typeof(Contact)).GetObjectByKey<Contact>(colleague.Oid).CompanyName);
+
+        // "Ausführen": the configured program gets the contact's properties.
+        var dir = Path.Combine(Path.GetTempPath(), "run-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var program = Path.Combine(dir, "merker.exe");
+        File.WriteAllText(program, "#!/bin/sh\necho \"$@\" > \"$0.txt\"\n");
+        Process.Start("chmod", $"+x {program}").WaitForExit();
+        var config = GlobalConfig.Instance;
+        var configured = config.ProcessStartConfigContact;
+        config.ProcessStartConfigContact = program + " {AdrLastName}";
+        try
+        {
+            var runWindow = Open(app.CreateDetailView(cos, first));
+            Action<SimpleAction>(runWindow, "Ausführen").DoExecute();
+            Assert.Equal("Erste", WaitFor(() => File.Exists(program + ".txt") ? File.ReadAllText(program + ".txt") : null).Trim());
+            runWindow.Close();
+        }
+        finally { config.ProcessStartConfigContact = configured; }
+        contactWindow.Close();
+
+        // "Neuen Index erstellen" (for the listed licence holders) numbers on from the highest index.
+        var licenceName = config.LicenseName;
+        config.LicenseName = "Northwind Holding AG";
+        try
+        {
+            var tos = app.CreateObjectSpace(typeof(Task));
+            tos.CreateObject<Elledex.Module.BusinessObjects.MasterData.Index3>().Name = "IDX-009";
+            tos.CommitChanges();
+            var taskWindow = Open(app.CreateDetailView(tos, NewTask(tos, "Index")));
+            Action<SimpleAction>(taskWindow, "Neuen Index erstellen").DoExecute();
+            Assert.Equal("IDX-010", ((Task)taskWindow.View.CurrentObject).Index3.Name);
+            taskWindow.Close();
+        }
+        finally { config.LicenseName = licenceName; }
+
+        // A typed number is formatted when the editor is left.
+        var pos = app.CreateObjectSpace(typeof(PhoneNumber));
+        var number = pos.CreateObject<PhoneNumber>();
+        var numberView = app.CreateDetailView(pos, number);
+        var numberWindow = Open(numberView);
+        numberView.CreateControls();
+        var edit = (DevExpress.ExpressApp.Win.Editors.StringEdit)((PropertyEditor)numberView.FindItem(nameof(PhoneNumber.Number))).Control;
+        edit.EditValue = "0221/4456";
+        edit.DoValidate();
+        Assert.Equal("+49 (221) 44 56", edit.EditValue);
+        numberWindow.Close();
+    }
+    [Fact]
+    public void DueReminderOpensTheNotificationsWindowWhichClosesWhenNoneIsDueAnyMore()
+    {
+        f.Activate<Elledex.Module.Win.Notifications.WinNotificationsControllerEx>();
+        var os = app.CreateObjectSpace(typeof(TaskNotification));
+        var reminder = os.CreateObject<TaskNotification>();
+        reminder.Task = NewTask(os, "Fällige Erinnerung");
+        reminder.AlarmTime = DateTime.Now.AddMinutes(-1);
+        os.CommitChanges();
+        foreach (var w in f.Strategy.Shown.Where(w => w.View?.CurrentObject is DevExpress.ExpressApp.Notifications.NotificationsObject)) w.View.Close();
+        // The refresh timer ticks: the due reminder opens the notifications window.
+        var before = f.Strategy.Shown.Count;
+        app.Modules.FindModule<DevExpress.ExpressApp.Notifications.NotificationsModule>().NotificationsService.Refresh();
+        var view = (DetailView)f.Strategy.Shown.Skip(before).Single().View;
+        Assert.Contains(((DevExpress.ExpressApp.Notifications.NotificationsObject)view.CurrentObject).Notifications,
+            n => n.NotificationSource is TaskNotification t && t.Oid == reminder.Oid);
+        var layout = (System.Windows.Forms.Control)view.Control;
+        using var form = new System.Windows.Forms.Form();
+        form.Controls.Add(layout);
+        form.Show();
+        // "Zurückstellen": nothing is due any more, the window closes.
+        var postpone = layout.Controls.OfType<DevExpress.ExpressApp.Win.Templates.ActionContainers.ButtonsContainer>().Single()
+            .Controls.OfType<DevExpress.XtraEditors.SimpleButton>().Single(b => b.Text == "Zurückstellen");
+        postpone.PerformClick();
+        Assert.True(app.CreateObjectSpace(typeof(TaskNotification)).GetObjectByKey<TaskNotification>(reminder.Oid).AlarmTime > DateTime.Now);
+        Assert.True(form.IsDisposed);
+    }
+    [Fact]
+    public void SchedulerShowsUsersAsResourcesCaptionsByKindSwitchesViewsAndRefusesEditsOfForeignEvents()
+    {
+        var os = app.CreateObjectSpace(typeof(Appointment));
+        var user = os.GetObjectByKey<Elledex.Module.BusinessObjects.MasterData.ApplicationUser>(DevExpress.ExpressApp.SecuritySystem.CurrentUserId);
+        var start = DateTime.Today.AddHours(9);
+        var task = NewTask(os, "Planung");
+        task.StartDate = start;
+        task.User = user;
+        var meeting = os.CreateObject<Appointment>();
+        meeting.Subject = "Besprechung";
+        meeting.StartOn = start.AddHours(2);
+        meeting.EndOn = start.AddHours(3);
+        meeting.User = user;
+        os.CommitChanges();
+        // The list editor the list view of all appointments names, set up for the view's collection.
+        var list = app.CreateListView(os, typeof(DevExpress.Persistent.BaseImpl.Event), true);
+        var editor = new Elledex.Module.Win.Editors.SchedulerListEditorRessourcesAllAppointments(list.Model);
+        editor.Setup(list.CollectionSource, app);
+        list.Editor = editor;
+        editor.DataSource = list.CollectionSource.List;
+        var window = Open(list);
+        list.CreateControls();
+        var scheduler = editor.SchedulerControl;
+        Assert.Contains(scheduler.Storage.Resources.Items, r => r.SourceObject is Elledex.Module.BusinessObjects.MasterData.ApplicationUser u && u.Oid == user.Oid);
+        Assert.Equal(DateTime.Today.AddHours(7), scheduler.Start);
+        scheduler.RefreshView(); // painted
+        var shown = scheduler.Controls.OfType<System.Windows.Forms.ListBox>().Single(l => l.GetType() == typeof(System.Windows.Forms.ListBox)).Items.Cast<string>().ToList();
+        Assert.Contains(shown, t => t.EndsWith("[V]: Planung"));
+        Assert.Contains(shown, t => t.EndsWith("[ZN]: Besprechung"));
+
+        var switchView = Action<SingleChoiceAction>(window, "Ansicht wechseln");
+        switchView.DoExecute(switchView.Items.Single(i => i.Caption == "Monat"));
+        Assert.Equal(DevExpress.XtraScheduler.SchedulerViewType.Month, scheduler.ActiveViewType);
+
+        // A moved appointment is refused; a moved task is saved.
+        var moved = (Appointment)os.GetObject(meeting);
+        moved.StartOn = start.AddDays(1);
+        Assert.Throws<DevExpress.ExpressApp.UserFriendlyException>(() => os.CommitChanges());
+        Assert.False(os.IsModified);
+        ((Task)os.GetObject(task)).StartDate = start.AddDays(1);
+        os.CommitChanges();
+        Assert.Equal(start.AddDays(1), app.CreateObjectSpace(typeof(Task)).GetObjectByKey<Task>(task.Oid).StartDate);
+        window.Close();
+    }
+    [Fact]
+    public void ReleaseBuildShowsNoBuildChannelInTheStatusBar()
+    {
+        // The build carries file version 1.0.0.0 and no dev metadata: the release channel, no status item.
+        var controller = f.Activate<BuildChannelStatusMessageController>();
+        Assert.True(controller.Active);
+        Assert.Equal(Elledex.Module.Win.Helpers.BuildChannel.Release, Elledex.Module.Win.Helpers.BuildChannelInfo.Channel);
+        var statusBar = ((DevExpress.XtraBars.Ribbon.RibbonForm)((WinWindow)app.MainWindow).Form).Ribbon.StatusBar;
+        Assert.DoesNotContain(statusBar.ItemLinks.Cast<DevExpress.XtraBars.BarItemLink>(), l => l.Item.Name == "BuildChannelStatusItem");
     }
 }
