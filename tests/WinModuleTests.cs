@@ -509,7 +509,7 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
     [Fact]
     public void DueReminderOpensTheNotificationsWindowWhichClosesWhenNoneIsDueAnyMore()
     {
-        f.Activate<Elledex.Module.Win.Notifications.WinNotificationsControllerEx>();
+        app.MainWindow.GetController<Elledex.Module.Win.Notifications.WinNotificationsControllerEx>();
         var os = app.CreateObjectSpace(typeof(TaskNotification));
         var reminder = os.CreateObject<TaskNotification>();
         reminder.Task = NewTask(os, "Fällige Erinnerung");
@@ -582,7 +582,7 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
     public void ReleaseBuildShowsNoBuildChannelInTheStatusBar()
     {
         // The build carries file version 1.0.0.0 and no dev metadata: the release channel, no status item.
-        var controller = f.Activate<BuildChannelStatusMessageController>();
+        var controller = app.MainWindow.GetController<BuildChannelStatusMessageController>();
         Assert.True(controller.Active);
         Assert.Equal(Elledex.Module.Win.Helpers.BuildChannel.Release, Elledex.Module.Win.Helpers.BuildChannelInfo.Channel);
         var statusBar = ((DevExpress.XtraBars.Ribbon.RibbonForm)((WinWindow)app.MainWindow).Form).Ribbon.StatusBar;
