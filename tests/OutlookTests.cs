@@ -35,7 +35,7 @@ public sealed class OutlookAppFixture : IDisposable
     {
         App = ElledexStart.Start("OutlookTests");
         Root = ElledexStart.AddDocumentRoot(App, "outlook");
-        App.ShowViewStrategy = new OutlookTestStrategy(App);
+        App.ShowViewStrategy = new FormlessShowViewStrategy(App);
         // A main window without its controllers: the views' controllers ask for it.
         // A main window with the contact export and calendar sync workers (only): the views' controllers ask for it.
         var testContext = System.Threading.SynchronizationContext.Current;
@@ -52,14 +52,6 @@ public sealed class OutlookAppFixture : IDisposable
         App.Dispose();
         System.IO.Directory.Delete(Root, true);
     }
-}
-
-/// <summary>The Win strategy without forms: shown windows are kept in its lists, nothing is put on screen (no modal loops).</summary>
-public sealed class OutlookTestStrategy : DevExpress.ExpressApp.Win.WinShowViewStrategyBase
-{
-    public OutlookTestStrategy(XafApplication application) : base(application) { }
-    protected override void ShowViewInWindow(Window window, bool isModal) => AddWindow(window as DevExpress.ExpressApp.Win.WinWindow);
-    protected override void ShowMessageCore(MessageOptions options) { }
 }
 
 public class OutlookTests : IClassFixture<OutlookAppFixture>
