@@ -105,20 +105,15 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
     {
         var window = f.App.CreateWindow(TemplateContext.View, new Controller[] { f.App.CreateController<ListViewAiFilterContextController>() }, false, false);
         var list = f.App.CreateListView(f.App.CreateObjectSpace(typeof(Contact)), typeof(Contact), true);
-        // The host's list grid is a plain DataGridView: the list view gets its grid editor with columns as XAF's WinForms host gives it.
-        var editor = new GridListEditor(list.Model);
-        list.Editor = editor;
-        editor.CreateControls();
-        editor.GridView.Columns.AddVisible("FullName", "Name");
-        editor.GridView.Columns.AddVisible("Email", "E-Mail");
-        editor.GridView.Columns.AddField("Notes").Visible = false;
-        editor.GridView.Columns.AddVisible("City", "Ort");
         window.SetView(list);
         list.CreateControls();
-        var grid = editor.GridView;
+        var grid = ((GridListEditor)list.Editor).GridView;
         grid.FilterEditorCreated += (_, e) => e.ShowFilterEditor = false;
         grid.ShowFilterEditor(null);
-        Assert.True(AiFilterContext.VisibleColumns.SetEquals(new[] { "FullName", "Name", "Email", "E-Mail", "City", "Ort" }));
+        // The list's grid has the model's columns: the visible ones (field name and caption) are offered, the hidden ones not.
+        var visible = list.Model.Columns.Where(c => c.Index >= 0).ToList();
+        Assert.Contains(list.Model.Columns, c => c.Index < 0);
+        Assert.True(AiFilterContext.VisibleColumns.SetEquals(visible.Select(c => c.PropertyName).Concat(visible.Select(c => c.Caption ?? c.PropertyName))));
         window.Close();
 
         string Filter(params string[] columns)
@@ -130,13 +125,15 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
             return request;
         }
         // Hidden columns and the nested levels of visible ones are dropped.
-        var sent = Filter("[Name] a -> Children: [Sub] s", "[Email] b", "[Notes] h", "[Ort] c");
-        Assert.Contains("available: [Name] a ||| [Email] b ||| [Ort] c; The following constants", sent);
-        Assert.DoesNotContain("Notes", sent);
+        var (a, b, c) = (visible[0].PropertyName, visible[1].PropertyName, visible[2].PropertyName);
+        var h = list.Model.Columns.First(x => x.Index < 0).PropertyName;
+        var sent = Filter($"[{a}] a -> Children: [Sub] s", $"[{b}] b", $"[{h}] h", $"[{c}] c");
+        Assert.Contains($"available: [{a}] a ||| [{b}] b ||| [{c}] c; The following constants", sent);
+        Assert.DoesNotContain($"[{h}]", sent);
         Assert.DoesNotContain("Children", sent);
         // Fewer than three visible columns: the list belongs to another grid and goes out as it was.
-        sent = Filter("[Name] a", "[Other] o", "[Notes] h");
-        Assert.Contains("available: [Name] a ||| [Other] o ||| [Notes] h; The following constants", sent);
+        sent = Filter($"[{a}] a", "[Other] o", "[Notes] h");
+        Assert.Contains($"available: [{a}] a ||| [Other] o ||| [Notes] h; The following constants", sent);
     }
 
     [Fact]

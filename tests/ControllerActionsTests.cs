@@ -6,7 +6,9 @@ using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.Security;
 using DevExpress.ExpressApp.SystemModule;
+using DevExpress.ExpressApp.Model;
 using DevExpress.ExpressApp.Win;
+using DevExpress.ExpressApp.Win.Editors;
 using DevExpress.ExpressApp.Xpo;
 using DevExpress.Persistent.BaseImpl;
 using DevExpress.Persistent.BaseImpl.PermissionPolicy;
@@ -43,6 +45,8 @@ public sealed class ControllerActionsFixture : IDisposable
         App = ElledexStart.Start("ElledexControllerActionsTests");
         App.ShowViewStrategy = new RecordingStrategy(App);
         App.ShowViewStrategy.ViewShown += (_, e) => Shown.Add(e.ShowViewParameters);
+        // Task lists default to the product's scheduler (which hides the task filters); the task list here is the grid.
+        ((IModelListView)App.FindModelView("Task_ListView")).EditorType = typeof(GridListEditor);
         // The main window and its form (not shown): controllers of the views look for them.
         var main = (WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, null, true, true);
         typeof(XafApplication).GetProperty("MainWindow").SetValue(App, main);
@@ -241,14 +245,21 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.Contains(current.Entries, x => x.TemplateIdTextTemplate == template.Oid && x.Text.Contains("Mit freundlichen"));
         Assert.Equal(SecuritySystem.CurrentUserId, current.DeadlineCompositor?.Oid);
 
-        // "Folgevorgang": a new task with the staple of this one; saving it notes the follow-up in this one.
+        // "Folgevorgang": a new task with the staple of this one and a copy of the entry marked in the entries' list; saving it notes the follow-up in this one.
+        window.View.CreateControls();
+        window.View.GetTaskEntriesListPropertyEditorFromDetailView().ListView.SetSelection(new[] { current.Entries.First(x => x.Type == EntryType.Post) });
         XtraMessageBox.Answer = (_, _) => System.Windows.Forms.DialogResult.No;
+        // The question whether to copy the marked entry comes as a message box: "Ja".
+        using var user = new System.Windows.Forms.Timer { Interval = 50 };
+        user.Tick += (_, _) => System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"))?.DialogResult = System.Windows.Forms.DialogResult.Yes;
+        user.Start();
         try { Run(Action<SingleChoiceAction>(window, "Folgevorgang"), "Folgevorgang"); }
-        finally { XtraMessageBox.Answer = null; }
+        finally { XtraMessageBox.Answer = null; user.Stop(); }
         var followUp = (Task)LastShown.CurrentObject;
         Assert.NotNull(current.StapleID);
         Assert.Equal(current.StapleID, followUp.StapleID);
         Assert.Contains(followUp.Entries, x => x.Type == EntryType.Task && x.TaskLink?.Oid == current.Oid);
+        Assert.Single(followUp.Entries, x => x.Type == EntryType.Post);
         // The note is written after a delay on the saving thread's context: here the test thread's own queue (Mono's
         // WinForms context may belong to the thread of another test class).
         var ui = new TestThreadContext();
@@ -268,6 +279,7 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
 
         // The task list: active tasks only, then all; "Vorgänge zur Firma" of the preview's contact; all filters off.
         var list = Open(app.CreateListView(app.CreateObjectSpace(typeof(Task)), typeof(Task), true));
+        list.View.CreateControls();
         var listed = () => ((ListView)list.View).CollectionSource.List.Cast<Task>().Select(t => t.Subject).ToList();
         Assert.DoesNotContain("Erledigt", listed());
         Action<SimpleAction>(list, "Alle Vorgänge").DoExecute();
@@ -279,6 +291,10 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.Equal(new[] { "Erledigt", "Hauptvorgang", "Hauptvorgang" }, listed().OrderBy(x => x));
         Action<SimpleAction>(list, "Alle Filter deaktivieren").DoExecute();
         Assert.Contains("Fremd", listed());
+        // "Fällig ab": the grid's due date column is filtered from that day on.
+        Action<ParametrizedAction>(list, "Fällig ab").DoExecute(DateTime.Today.AddHours(12));
+        var dueFilter = ((GridListEditor)((ListView)list.View).Editor).GridView.Columns["DueDate"].FilterInfo.FilterCriteria;
+        Assert.Equal(CriteriaOperator.Parse("[DueDate] >= ?", DateTime.Today).ToString(), dueFilter.ToString());
 
         // "Historie" of the task.
         Action<SimpleAction>(window, "Historie").DoExecute();
@@ -291,13 +307,21 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         doomed.AddTaskEntryPost(dos, EntryDirection.Incoming);
         dos.CommitChanges();
         var deleting = Open(app.CreateDetailView(dos, doomed));
+        deleting.View.CreateControls();
         // The offer is answered while the delete waits (a modal dialog in the program): its list is read when shown.
         List<TaskEntry> offered = null;
-        app.ShowViewStrategy.ViewShown += (_, e) => offered ??= ((ListView)e.ShowViewParameters.CreatedView).CollectionSource.List.Cast<TaskEntry>().ToList();
+        // Answered with OK, the entries' list in the task's view deletes the offered entries.
+        app.ShowViewStrategy.ViewShown += (_, e) =>
+        {
+            if (offered != null) return;
+            offered = ((ListView)e.ShowViewParameters.CreatedView).CollectionSource.List.Cast<TaskEntry>().ToList();
+            Accept(e.ShowViewParameters.CreatedView);
+        };
         deleting.GetController<DeleteObjectsViewController>().DeleteAction.DoExecute();
         Assert.StartsWith("Sollen ALLE Dateien", LastShown.Caption);
         Assert.Equal(EntryType.Post, Assert.Single(offered).Type);
         Assert.True(doomed.IsDeleted);
+        Assert.True(app.CreateObjectSpace(typeof(TaskEntry)).GetObjectByKey<TaskEntry>(offered[0].Oid)?.IsDeleted ?? true);
     }
 
     [Fact]

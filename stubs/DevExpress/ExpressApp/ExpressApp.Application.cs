@@ -250,7 +250,7 @@ namespace DevExpress.ExpressApp
             ListViewCreating?.Invoke(this, creating);
             var view = creating.View ?? new ListView(model, collectionSource, this, isRoot);
             if (view.Id == null) view.Id = id;
-            // TODO(issue 3): create the list editor from the model; the Win host shows list views in its own grid meanwhile.
+            if (view.Editor == null) view.Editor = CreateListEditor(model, collectionSource);
             ListViewCreated?.Invoke(this, new ListViewCreatedEventArgs(view));
             ViewCreated?.Invoke(this, new ViewCreatedEventArgs(view));
             return view;

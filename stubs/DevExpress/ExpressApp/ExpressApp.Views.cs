@@ -247,6 +247,7 @@ namespace DevExpress.ExpressApp
             var e = new CustomizeDisplayablePropertiesEventArgs(CollectionSource?.DisplayableProperties);
             CustomizeDisplayableProperties?.Invoke(this, e);
             if (CollectionSource != null) CollectionSource.DisplayableProperties = e.DisplayableProperties;
+            CreateEditorControls();
             return base.CreateControlsCore();
         }
         public event EventHandler<CustomProcessSelectedItemEventArgs> ProcessSelectedItem;

@@ -297,11 +297,25 @@ namespace DevExpress.ExpressApp.Editors
             Application = application;
         }
 
+        /// <summary>A nested frame (with the application's nested controllers) shows the member's list view
+        /// (the model item's View) of the current object's collection; its template's control is the editor's control.</summary>
         protected override object CreateControlCore()
         {
-            // TODO(issue 3): create a nested frame with the member's list view (Application.CreateNestedFrame)
-            // and return its template control.
-            return null;
+            var member = MemberInfo;
+            if (Application == null || member == null) return null;
+            var id = (Model as IModelPropertyEditor)?.View?.Id ?? Application.FindListViewId(member.ListElementType);
+            var nested = Application.CreateNestedFrame(this, TemplateContext.NestedFrame);
+            var source = Application.CreatePropertyCollectionSource(ObjectSpace, ObjectType, CurrentObject, member, id);
+            nested.CreateTemplate();
+            nested.SetView(Application.CreateListView(id, source, false));
+            Frame = nested;
+            return nested.Template;
+        }
+
+        protected override void OnCurrentObjectChanged()
+        {
+            base.OnCurrentObjectChanged();
+            (ListView?.CollectionSource as PropertyCollectionSource)?.SetMasterObject(CurrentObject);
         }
     }
 

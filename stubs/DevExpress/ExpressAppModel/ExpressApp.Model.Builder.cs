@@ -239,6 +239,7 @@ namespace DevExpress.ExpressApp.Model.Core
         {
             var listView = views.AddNode<IModelListView>(id);
             listView.ModelClass = modelClass;
+            listView.EditorType = ListEditorDefaults.Find(modelClass.TypeInfo.Type);
             var index = 0;
             var defaultProperty = modelClass.DefaultProperty;
             foreach (var member in members)

@@ -1,6 +1,7 @@
 // Stand-in for the DevExpress XAF WinForms editors (DevExpress.ExpressApp.Win.Editors): only the members Elledex calls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 using System.Reflection;
 using System.Windows.Forms;
@@ -281,13 +282,25 @@ namespace DevExpress.ExpressApp.Win.Editors
 
         protected virtual void OnShowingReadOnlyEditor(ShowingReadOnlyEditorEventArgs e) => ShowingReadOnlyEditor?.Invoke(this, e);
 
+        /// <summary>The grid with one column per model column (hidden below index 0), wrapped in Columns.</summary>
         protected override object CreateControlsCore()
         {
-            // TODO(issue 3): the grid shows the collection source's objects in a DataGridView.
             Grid = new GridControl();
             GridView = new XafGridView();
             Grid.MainView = GridView;
+            foreach (var c in Model?.Columns?.Where(c => !string.IsNullOrEmpty(c.PropertyName)).ToList() ?? new List<IModelColumn>())
+            {
+                var column = GridView.Columns.AddVisible(c.PropertyName, c.Caption);
+                column.Visible = (c.Index ?? 0) >= 0;
+                column.VisibleIndex = c.Index ?? 0;
+                Columns.Add(new WinGridColumnWrapper(column));
+            }
             return Grid;
+        }
+
+        protected override void AssignDataSourceToControl(object dataSource)
+        {
+            if (Grid != null) Grid.DataSource = dataSource;
         }
     }
 
