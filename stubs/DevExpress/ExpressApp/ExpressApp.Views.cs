@@ -247,8 +247,10 @@ namespace DevExpress.ExpressApp
             var e = new CustomizeDisplayablePropertiesEventArgs(CollectionSource?.DisplayableProperties);
             CustomizeDisplayableProperties?.Invoke(this, e);
             if (CollectionSource != null) CollectionSource.DisplayableProperties = e.DisplayableProperties;
-            // A list editor shows the list in its own control.
-            return Editor?.CreateControls() ?? base.CreateControlsCore();
+            CreateEditorControls();
+            // A list editor other than the grid (the scheduler) shows the list in its own control; the host's list grid
+            // shows the others.
+            return Editor != null && !(Editor is DevExpress.ExpressApp.Win.Editors.GridListEditor) ? Editor.Control : base.CreateControlsCore();
         }
         public event EventHandler<CustomProcessSelectedItemEventArgs> ProcessSelectedItem;
 
