@@ -490,7 +490,7 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Accept(LastShown);
         var diffs = app.CreateObjectSpace(typeof(ModelDifference)).GetObjects<ModelDifference>().ToDictionary(d => d.UserId ?? "", d => d.Aspects.Single().Xml);
         Assert.Contains("<ListView Id=\"Contact_ListView\" IsFooterVisible=\"True\" />", diffs[""]);
-        Assert.Contains("<ListView Id=\"Task_ListView\" IsGroupPanelVisible=\"True\" />", diffs[""]);
+        Assert.Matches("<ListView Id=\"Task_ListView\"[^>]* IsGroupPanelVisible=\"True\"", diffs[""]);
         Assert.DoesNotContain("Task_ListView", diffs.Single(d => d.Key.StartsWith("Backup-vor-Test-")).Value);
         Assert.DoesNotContain("Task_ListView", diffs[SecuritySystem.CurrentUserId.ToString()]);
         // Publishing and restoring stay disabled until the program restarts.

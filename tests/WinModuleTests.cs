@@ -35,6 +35,8 @@ public sealed class WinModuleApp : IDisposable
     public WinModuleApp()
     {
         App = ElledexStart.Start("WinModuleTests");
+        // Task lists default to the product's scheduler (which hides the task actions); the task list here is the grid.
+        ((DevExpress.ExpressApp.Model.IModelListView)App.FindModelView("Task_ListView")).EditorType = typeof(DevExpress.ExpressApp.Win.Editors.GridListEditor);
         App.ShowViewStrategy = Strategy = new WinModuleStrategy(App);
         OnUi(() => { Strategy.ShowStartupWindow(); return 0; });
     }
