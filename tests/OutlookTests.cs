@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using DevExpress.Data.Filtering;
 using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Actions;
+using Elledex.Extensions;
 using Elledex.Mapi;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Config;
@@ -132,15 +133,25 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         var msg = System.IO.Path.Combine(root, "Frage.msg");
         original.SaveAs(msg, OlSaveAsType.olMSG);
 
-        // "Antworten" on the entry's mail: the dialog's options as the reply controller hands them to the mail sender.
-        var os = app.CreateObjectSpace(typeof(TaskObject));
-        var options = new EmailDialogOptions
+        // "Antworten" on the mail entry selected in the task's entries list: the dialog, accepted, opens the reply.
+        using (var eos = app.CreateObjectSpace(typeof(TaskEntry)))
         {
-            ReplyOption = MailReplyOption.Reply,
-            ReplyMailPath = msg,
-            FilePathOptions = new FilePathOptions { Task = os.GetObject(task), Contact = os.GetObject(contact) },
-        };
-        new MailSender(app.ServiceProvider.GetRequiredService<IMailWorkerQueue>()).CreateOlMailItem(new MailWorkerItem(options), "");
+            var entry = eos.CreateObject<TaskEntry>();
+            entry.File = eos.CreateObject<Email>();
+            entry.File.FullName = msg;
+            eos.GetObject(task).Entries.Add(entry);
+            eos.CommitChanges();
+        }
+        var window = Show(task, out _);
+        window.View.CreateControls();
+        var entries = window.View.GetTaskEntriesListPropertyEditorFromDetailView();
+        // The task view's MasterFrameController finds no editors when activated (the stand-in makes them with the controls): the master frame as it would pass it.
+        entries.Frame.GetController<Elledex.Module.Controllers.BaseControllers.MasterFrameController>().MasterFrame = window;
+        entries.ListView.SetSelection(new[] { ((TaskObject)window.View.CurrentObject).Entries.Single(x => x.File is Email) });
+        var answer = (SingleChoiceAction)entries.Frame.GetController<TaskEntryNewEmailReplyControllerWin>().Actions.Single();
+        answer.DoExecute(answer.Items.Single(i => i.Caption == "Antworten"));
+        app.ShowViewStrategy.Windows.Last(w => w.View?.CurrentObject is EmailDialogOptions).GetController<DialogController>().AcceptAction.DoExecute();
+        window.Close();
         var reply = (MailItem)new OlApp().ActiveInspector().CurrentItem;
         Assert.Equal("RE: Frage", reply.Subject);
         Assert.Equal("reply@example.org", reply.To);
@@ -306,16 +317,16 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         var imported = app.CreateObjectSpace(typeof(Contact)).GetObjects<Contact>(CriteriaOperator.Parse("Email1Address = 'olga@example.org'")).Single();
         Assert.Equal(("Olga", "Outlook", "Import AG"), (imported.FirstName, imported.LastName, imported.CompanyName));
 
-        // "Kontakte Export" -> "Export starten" with the saved filter: the matching contact goes into the Outlook contacts folder.
+        // "Kontakte Export" -> "Filter speichern" (asked: "Ja") keeps the grid's filter; "Export starten": the matching contact goes into the Outlook contacts folder.
         var (exported, _) = NewTask("Exportiert");
-        using (var sos = app.CreateObjectSpace(typeof(ContactExportToOutlookSettings)))
-        {
-            var settings = sos.CreateObject<ContactExportToOutlookSettings>();
-            settings.User = sos.GetObjectByKey<Elledex.Module.BusinessObjects.MasterData.ApplicationUser>(DevExpress.ExpressApp.SecuritySystem.CurrentUserId);
-            settings.Criterion = "[LastName] = 'Exportiert'";
-            sos.CommitChanges();
-        }
+        window.View.CreateControls();
+        window.View.TryGetGridView().ActiveFilterCriteria = CriteriaOperator.Parse("[LastName] = 'Exportiert'");
+        using var user = new System.Windows.Forms.Timer { Interval = 50 };
+        user.Tick += (_, _) => System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"))?.DialogResult = System.Windows.Forms.DialogResult.Yes;
+        user.Start();
         var export = (SingleChoiceAction)window.GetController<ExportContactToOutlookController>().Actions.Single();
+        export.DoExecute(export.Items.Single(i => i.Caption == "Filter speichern"));
+        user.Stop();
         Execute(() => export.DoExecute(export.Items.Single(i => i.Caption == "Export starten")));
         ContactItem InOutlook() => Outlook.GetDefaultFolder(OlDefaultFolders.olFolderContacts).Items.OfType<ContactItem>().FirstOrDefault(c => c.Email1Address == "exportiert@example.org");
         // The export waits up to 5 s for a CPU counter of Outlook first.
