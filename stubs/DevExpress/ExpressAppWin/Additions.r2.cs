@@ -31,7 +31,6 @@ namespace DevExpress.ExpressApp.Scheduler.Win
         /// <summary>Connects the editor to the collection source it shows.</summary>
         public void Setup(CollectionSourceBase collectionSource, XafApplication application)
         {
-            // TODO(issue 3): the stand-in ListView does not call Setup yet when it gets its editor.
             ObjectSpace = collectionSource?.ObjectSpace;
         }
     }

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using DevExpress.ExpressApp;
-using DevExpress.ExpressApp.SystemModule;
 using Elledex.Extensions;
 using Elledex.Module.BusinessObjects;
 
@@ -62,19 +61,7 @@ public static class StaticFilePathOptionsExtensions
         // The view does not own the object space: it belongs to the caller's view.
         var detailView = application.CreateDetailView(os, fpo, false);
         detailView.Caption = $"Verschieben / Umbenennen: {Path.GetFileName(fpo.TemplatePath)}";
-        var showViewParameters = new ShowViewParameters
-        {
-            CreatedView = detailView,
-            TargetWindow = TargetWindow.NewModalWindow,
-            CreateAllControllers = false
-        };
-        showViewParameters.Controllers.Add(application.CreateController<FillActionContainersController>());
-        showViewParameters.Controllers.Add(application.CreateController<WindowTemplateController>());
-        var dialogController = application.CreateController<DialogController>();
-        // The options are not persistent; the caller moves the file with them.
-        dialogController.SaveOnAccept = false;
-        dialogController.Accepting += (s, args) => result = args.AcceptActionArgs?.CurrentObject as FilePathOptions ?? fpo;
-        showViewParameters.Controllers.Add(dialogController);
+        var showViewParameters = application.CreateFilePathOptionsDialog(detailView, fpo, accepted => result = accepted, out _);
         // The modal window returns when it is closed.
         application.ShowViewStrategy.ShowView(showViewParameters, new ShowViewSource(application.MainWindow, null));
         return result;

@@ -67,24 +67,12 @@ public static partial class TaskFPOExtensions
         var detailView = application.CreateDetailView(os, fpo, true);
         detailView.Caption = $"Datei ablegen: {Path.GetFileName(fileToAdd)}";
 
-        var showViewParameters = new ShowViewParameters
-        {
-            CreatedView = detailView,
-            TargetWindow = TargetWindow.NewModalWindow,
-            CreateAllControllers = false
-        };
-        showViewParameters.Controllers.Add(application.CreateController<FillActionContainersController>());
-        showViewParameters.Controllers.Add(application.CreateController<WindowTemplateController>());
-        var dialogController = application.CreateController<DialogController>();
-        // The options are not persistent; the caller files with them.
-        dialogController.SaveOnAccept = false;
-        dialogController.Accepting += (s, args) => result.TrySetResult(args.AcceptActionArgs?.CurrentObject as FilePathOptions ?? fpo);
+        var showViewParameters = application.CreateFilePathOptionsDialog(detailView, fpo, accepted => result.TrySetResult(accepted), out var dialogController);
         dialogController.Cancelling += (s, args) =>
         {
             setProgressInVisible?.Invoke();
             result.TrySetResult(null);
         };
-        showViewParameters.Controllers.Add(dialogController);
         // Closing the window without a button counts as cancelling.
         detailView.Closed += (s, args) =>
         {
@@ -96,5 +84,28 @@ public static partial class TaskFPOExtensions
         setProgressInVisible?.Invoke();
         application.ShowViewStrategy.ShowView(showViewParameters, new ShowViewSource(frame, null));
         return result.Task;
+    }
+
+    /// <summary>
+    /// The modal file path dialog showing <paramref name="detailView"/>: OK hands the accepted options
+    /// (else <paramref name="fpo"/>) to <paramref name="accepted"/>. The options are not persistent,
+    /// so accepting saves nothing; the caller files or moves with them.
+    /// </summary>
+    internal static ShowViewParameters CreateFilePathOptionsDialog(this XafApplication application, DetailView detailView,
+        FilePathOptions fpo, Action<FilePathOptions> accepted, out DialogController dialogController)
+    {
+        var showViewParameters = new ShowViewParameters
+        {
+            CreatedView = detailView,
+            TargetWindow = TargetWindow.NewModalWindow,
+            CreateAllControllers = false
+        };
+        showViewParameters.Controllers.Add(application.CreateController<FillActionContainersController>());
+        showViewParameters.Controllers.Add(application.CreateController<WindowTemplateController>());
+        dialogController = application.CreateController<DialogController>();
+        dialogController.SaveOnAccept = false;
+        dialogController.Accepting += (s, args) => accepted(args.AcceptActionArgs?.CurrentObject as FilePathOptions ?? fpo);
+        showViewParameters.Controllers.Add(dialogController);
+        return showViewParameters;
     }
 }
