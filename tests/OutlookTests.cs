@@ -317,22 +317,39 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         var imported = app.CreateObjectSpace(typeof(Contact)).GetObjects<Contact>(CriteriaOperator.Parse("Email1Address = 'olga@example.org'")).Single();
         Assert.Equal(("Olga", "Outlook", "Import AG"), (imported.FirstName, imported.LastName, imported.CompanyName));
 
-        // "Kontakte Export" -> "Filter speichern" (asked: "Ja") keeps the grid's filter; "Export starten": the matching contact goes into the Outlook contacts folder.
+        // "Kontakte Export" -> "Filter speichern" (asked: "Ja") keeps the grid's filter; "Ordner festlegen" picks a contacts folder;
+        // "Export starten": the matching contact goes into that folder; "Keine Kontakte" (asked: OK) removes it again.
         var (exported, _) = NewTask("Exportiert");
+        var folder = Outlook.GetDefaultFolder(OlDefaultFolders.olFolderContacts).Folders.Add("Elledex Kontakte", OlDefaultFolders.olFolderContacts);
         window.View.CreateControls();
         window.View.TryGetGridView().ActiveFilterCriteria = CriteriaOperator.Parse("[LastName] = 'Exportiert'");
         using var user = new System.Windows.Forms.Timer { Interval = 50 };
-        user.Tick += (_, _) => System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"))?.DialogResult = System.Windows.Forms.DialogResult.Yes;
+        user.Tick += (_, _) =>
+        {
+            var form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal);
+            if (form?.Text == "Select Folder")
+            {
+                var list = form.Controls.OfType<System.Windows.Forms.ListBox>().Single();
+                list.SelectedItem = list.Items.Cast<object>().Single(x => x.ToString().EndsWith("Elledex Kontakte"));
+                form.DialogResult = System.Windows.Forms.DialogResult.OK;
+            }
+            else if (form?.GetType().Name.Contains("MessageBox") == true) form.DialogResult = System.Windows.Forms.DialogResult.Yes;
+        };
         user.Start();
         var export = (SingleChoiceAction)window.GetController<ExportContactToOutlookController>().Actions.Single();
         export.DoExecute(export.Items.Single(i => i.Caption == "Filter speichern"));
-        user.Stop();
+        export.DoExecute(export.Items.Single(i => i.Caption == "Outlook Kontakte-Ordner").Items.Single(i => i.Caption == "Ordner festlegen"));
         Execute(() => export.DoExecute(export.Items.Single(i => i.Caption == "Export starten")));
-        ContactItem InOutlook() => Outlook.GetDefaultFolder(OlDefaultFolders.olFolderContacts).Items.OfType<ContactItem>().FirstOrDefault(c => c.Email1Address == "exportiert@example.org");
+        ContactItem InOutlook() => folder.Items.OfType<ContactItem>().FirstOrDefault(c => c.Email1Address == "exportiert@example.org");
         // The export waits up to 5 s for a CPU counter of Outlook first.
         WaitFor(() => InOutlook()?.UserProperties.Find("ElledexOid") != null && !ExportContactToOutlookWorkerController.IsRunning, 300);
         Assert.Equal(exported.Oid.ToString(), InOutlook().UserProperties.Find("ElledexOid").Value);
         Assert.StartsWith("ElledexSync", InOutlook().Categories);
+        Execute(() => export.DoExecute(export.Items.Single(i => i.Caption == "Keine Kontakte")));
+        user.Stop();
+        // The question's dialog left the UI thread's context in place: the run continues there, so the wait keeps it pumping.
+        WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return InOutlook() == null && !ExportContactToOutlookWorkerController.IsRunning; }, 300);
+        Assert.Null(app.CreateObjectSpace(typeof(Contact)).GetCurrentUserContactExportToOutlookSettings());
         window.Close();
     }
 

@@ -87,6 +87,11 @@ namespace Elledex.Module.Win.Controllers.Exports
             if (IsRunning) return;
 
             _isRunning = true;
+            // Read before the first await: the caller may change or delete the settings right after
+            // starting the run (the removal run of "Keine Kontakte").
+            var showMSG = isTimerStarted;
+            using var settingsOs = WinApplication.CreateObjectSpace<ContactExportToOutlookSettings>();
+            var settings = settingsOs.GetCurrentUserContactExportToOutlookSettings();
 
             try
             {
@@ -99,7 +104,7 @@ namespace Elledex.Module.Win.Controllers.Exports
                 cpuCounter = await CreatePerformanceCounter();
 
                 // Move the export operation itself to background thread
-                await Task.Run(() => StartExport(isTimerStarted), CancellationToken);
+                await Task.Run(() => StartExport(showMSG, settings), CancellationToken);
             }
             catch (Exception ex)
             {
@@ -136,10 +141,9 @@ namespace Elledex.Module.Win.Controllers.Exports
             StartWorker();
         }
 
-        private IEnumerable<ContactDto> GetItemsToExport()
+        private IEnumerable<ContactDto> GetItemsToExport(ContactExportToOutlookSettings settings)
         {
             using var os = WinApplication.CreateObjectSpace<Contact>();
-            var settings = os.GetCurrentUserContactExportToOutlookSettings();
 
             if (settings.IsNull()) return [];
 
@@ -200,7 +204,7 @@ namespace Elledex.Module.Win.Controllers.Exports
                                         }, true).ToArray();
         }
 
-        private void StartExport(bool showMSG)
+        private void StartExport(bool showMSG, ContactExportToOutlookSettings settings)
         {
             try
             {
@@ -213,9 +217,6 @@ namespace Elledex.Module.Win.Controllers.Exports
                 var parameters = typeof(ContactDto).GetProperties()
                                                    .Where(x => x.Name.EqualsNone("Birthday", "Categories", "HtmlBody", "ElledexOid", "OIContactID", "LastModificationTime")).ToArray();
                 using var ol = new Application();
-                using var os = WinApplication.CreateObjectSpace<Contact>();
-
-                var settings = os.GetCurrentUserContactExportToOutlookSettings();
 
                 ol.AddSyncCategoryToMasterList(STR_Category_ElledexSync, OlCategoryColor.olCategoryColorNone);
                 if (settings.FolderEntryId.IsEmpty()) noMAPIFolder = ol.Session.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
@@ -243,7 +244,7 @@ namespace Elledex.Module.Win.Controllers.Exports
                 var i = 0;
                 var e = 0;
 
-                foreach (var item in GetItemsToExport())
+                foreach (var item in GetItemsToExport(settings))
                 {
                     ContactItem contact = null;
                     try
