@@ -1,6 +1,6 @@
 // Stand-in for NetOffice Word (NetOffice.WordApi): Word does not run here. Documents are kept in memory as
 // Word's text model (paragraphs end with '\r'), with ranges, find, selection, hyperlinks and mail merge settings;
-// .docx files are read (text and MERGEFIELD codes). Saving back to the file is not done yet.
+// .docx files are read (text and MERGEFIELD codes); saving writes the merge fields and settings back (WordApi/Additions.word8.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -76,6 +76,7 @@ namespace NetOffice.WordApi
             var existing = _documents.FirstOrDefault(d => string.Equals(d.FullName, path, StringComparison.OrdinalIgnoreCase));
             if (existing != null) return existing;
             var doc = new Document(_application, path, Path.GetFileName(path), DocxReader.Read(path));
+            DocxMailMerge.Read(doc.MailMerge, path);
             doc.Saved = true;
             return Register(doc);
         }
@@ -168,8 +169,12 @@ namespace NetOffice.WordApi
 
         public void Activate() => Application.ActiveDocument = this;
 
-        /// <summary>Marks the document saved. TODO(issue 3): write the text back into the .docx file.</summary>
-        public void Save() => Saved = true;
+        /// <summary>Saves a document opened from a Word file: its merge fields and mail merge settings (DocxMailMerge).</summary>
+        public void Save()
+        {
+            if (Path.IsPathRooted(FullName) && DocxReader.IsWordFile(FullName)) DocxMailMerge.Save(this);
+            Saved = true;
+        }
 
         public void Close(object saveChanges = null, object originalFormat = null, object routeDocument = null)
         {
@@ -650,7 +655,7 @@ namespace NetOffice.WordApi
             if (!File.Exists(path)) throw new COMException($"Sorry, we couldn't find your file. Was it moved, renamed, or deleted? ({path})");
             var ext = Path.GetExtension(path).ToLowerInvariant();
             if (ext == ".txt") return new DocxContent(File.ReadAllText(path), new List<string>());
-            if (ext != ".docx" && ext != ".dotx" && ext != ".docm" && ext != ".dotm")
+            if (!IsWordFile(path))
                 return DocxContent.Empty; // TODO(issue 3): binary .doc/.dot and .rtf content is not read.
             using (var zip = ZipFile.OpenRead(path))
             {
@@ -678,6 +683,8 @@ namespace NetOffice.WordApi
                 return new DocxContent(text.ToString(), fields);
             }
         }
+
+        internal static bool IsWordFile(string path) => new[] { ".docx", ".dotx", ".docm", ".dotm" }.Contains(Path.GetExtension(path).ToLowerInvariant());
 
         private static void AddField(List<string> fields, StringBuilder instr)
         {

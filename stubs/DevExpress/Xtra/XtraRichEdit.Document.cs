@@ -637,6 +637,7 @@ namespace DevExpress.XtraRichEdit
                 case DocumentFormat.Dotm:
                 case DocumentFormat.FlatOpc:
                     document.Text = OpenXmlText.Read(data);
+                    OpenXmlText.ReadProperties(document, data);
                     break;
                 default:
                     if (data.Length > 1 && data[0] == (byte)'P' && data[1] == (byte)'K') document.Text = OpenXmlText.Read(data);
@@ -661,7 +662,7 @@ namespace DevExpress.XtraRichEdit
                 case DocumentFormat.Docm:
                 case DocumentFormat.Dotx:
                 case DocumentFormat.Dotm:
-                    data = OpenXmlText.Write(document.Text);
+                    data = OpenXmlText.Write(document.Text, document);
                     break;
                 default:
                     data = Encoding.UTF8.GetBytes(document.Text);
@@ -671,8 +672,8 @@ namespace DevExpress.XtraRichEdit
         }
     }
 
-    /// <summary>Plain text in and out of a .docx package (paragraph text only).</summary>
-    internal static class OpenXmlText
+    /// <summary>Plain text in and out of a .docx package (paragraph text, fields, document properties).</summary>
+    internal static partial class OpenXmlText
     {
         private const string WordNs = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
 
@@ -699,7 +700,7 @@ namespace DevExpress.XtraRichEdit
             return string.Join(Environment.NewLine, paragraphs);
         }
 
-        public static byte[] Write(string text)
+        public static byte[] Write(string text, Document properties)
         {
             var ms = new MemoryStream();
             using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Create, true))
@@ -709,8 +710,8 @@ namespace DevExpress.XtraRichEdit
                     using var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
                     writer.Write(content);
                 }
-                Add("[Content_Types].xml", "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>");
-                Add("_rels/.rels", "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>");
+                Add("[Content_Types].xml", "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/><Override PartName=\"/docProps/core.xml\" ContentType=\"application/vnd.openxmlformats-package.core-properties+xml\"/><Override PartName=\"/docProps/custom.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.custom-properties+xml\"/></Types>");
+                Add("_rels/.rels", "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/><Relationship Id=\"rId2\" Type=\"http://schemas.openxmlformats.org/package/2006/relationships/metadata/core-properties\" Target=\"docProps/core.xml\"/><Relationship Id=\"rId3\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/custom-properties\" Target=\"docProps/custom.xml\"/></Relationships>");
                 var body = new StringBuilder();
                 foreach (var line in (text ?? string.Empty).Replace("\r\n", "\n").Split('\n'))
                 {
@@ -721,10 +722,11 @@ namespace DevExpress.XtraRichEdit
                     {
                         if (i > 0) body.Append("<w:r><w:br w:type=\"page\"/></w:r>");
                         string clean = new string(parts[i].Where(c => c == '\t' || c >= ' ').ToArray());
-                        if (clean.Length > 0) body.Append("<w:r><w:t xml:space=\"preserve\">").Append(System.Security.SecurityElement.Escape(clean)).Append("</w:t></w:r>");
+                        if (clean.Length > 0) AppendRuns(body, clean);
                     }
                     body.Append("</w:p>");
                 }
+                WriteProperties(zip, properties);
                 Add("word/document.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><w:document xmlns:w=\"" + WordNs + "\"><w:body>" + body + "</w:body></w:document>");
             }
             return ms.ToArray();

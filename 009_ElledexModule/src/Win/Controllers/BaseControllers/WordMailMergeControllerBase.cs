@@ -41,7 +41,7 @@ public abstract partial class WordMailMergeControllerBase<TView, TObjectType> :
             Caption = "Word Seriendruck",
             ImageName = "MailMerge_Word2",
             ItemType = SingleChoiceActionItemType.ItemIsOperation,
-            SelectionDependencyType = SelectionDependencyType.RequireSingleObject,
+            SelectionDependencyType = SelectionDependencyType.RequireMultipleObjects,
             ShowItemsOnClick = true,
 
         };

@@ -1,0 +1,136 @@
+using System;
+using System.IO;
+using System.Linq;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Actions;
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.Config;
+using Elledex.Module.Helpers;
+using Elledex.Module.Win.Controllers;
+using Xunit;
+using TaskObject = Elledex.Module.BusinessObjects.Task;
+
+namespace Elledex.Tests;
+
+/// <summary>The program started with GlobalConfig.TemplateFolder pointing at a temporary template folder (with its
+/// "Seriendruck" folder) and a document root; opened files go to a stand-in "xdg-open" that logs them.</summary>
+public sealed class WordApp : IDisposable
+{
+    const string Cs = "XpoProvider=InMemoryDataStore;Database=WordTests";
+    public XafApplication App { get; }
+    public string Templates { get; } = Path.Combine(Path.GetTempPath(), "word-templates-" + Guid.NewGuid().ToString("N"));
+    public string Opened => Templates + "-bin/opened.log";
+    readonly string path = Environment.GetEnvironmentVariable("PATH");
+
+    public WordApp()
+    {
+        Directory.CreateDirectory(Path.Combine(Templates, "Seriendruck"));
+        Directory.CreateDirectory(Templates + "-bin");
+        File.WriteAllText(Templates + "-bin/xdg-open", $"#!/bin/sh\necho \"$@\" >> '{Opened}'\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{Templates}-bin/xdg-open\"").WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", Templates + "-bin:" + path);
+        ElledexStart.Commit(Cs, uow => new GlobalConfig(uow) { TemplateFolder = Templates });
+        App = ElledexStart.Start(Cs);
+        App.ShowViewStrategy = new FormlessShowViewStrategy(App);
+        ElledexStart.AddDocumentRoot(App, "word");
+        // A main window and its form (not shown), without controllers: the views' controllers ask for it.
+        var testContext = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        ((DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[0], false, true)).SetForm(new System.Windows.Forms.Form());
+        System.Threading.SynchronizationContext.SetSynchronizationContext(testContext);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PATH", path);
+        App.MainWindow.Close();
+        App.Dispose();
+        Directory.Delete(Templates, true);
+        Directory.Delete(Templates + "-bin", true);
+    }
+}
+
+public class WordTests : IClassFixture<WordApp>
+{
+    readonly WordApp f;
+    readonly XafApplication app;
+    public WordTests(WordApp fixture) => (f, app) = (fixture, fixture.App);
+
+    /// <summary>A Word file of the text followed by the merge fields, written with the document server.</summary>
+    static void Docx(string path, string text, params string[] mergeFields)
+    {
+        using var server = new DevExpress.XtraRichEdit.RichEditDocumentServer { Text = text };
+        foreach (var field in mergeFields) server.Document.Fields.Create(server.Document.Range.End, "MERGEFIELD " + field);
+        server.SaveDocument(path, DevExpress.XtraRichEdit.DocumentFormat.OpenXml);
+    }
+
+    (Contact, Contact) NewContacts(string lastName)
+    {
+        using var os = app.CreateObjectSpace(typeof(Contact));
+        Contact New(string first)
+        {
+            var c = os.CreateObject<Contact>();
+            (c.FirstName, c.LastName, c.Email1Address, c.LetterTitle) = (first, lastName, first.ToLower() + "@example.org", "Hallo " + first);
+            return c;
+        }
+        var result = (New("Erika"), New("Max"));
+        os.CommitChanges();
+        return result;
+    }
+
+    static ChoiceActionItem Item(SingleChoiceAction action, string caption) => action.Items.Single(x => x.Caption == caption);
+
+    [Fact]
+    public void WordSeriendruckMergesTheSelectedContacts()
+    {
+        var name = "Serienbrief-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        Docx(Path.Combine(f.Templates, "Seriendruck", name + ".dotx"), "An ", "Briefanrede", "Nachname", "Ort");
+        TemplateFolderCaches.MailMerge.Reload().Wait();
+        var (erika, max) = NewContacts("Merge");
+        // No context on this thread (it has no message loop): what the views start and post runs on the thread pool.
+        var context = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+        try
+        {
+            var os = app.CreateObjectSpace(typeof(Contact));
+            var window = app.CreateWindow(TemplateContext.View, null, true, false);
+            var list = app.CreateListView(os, typeof(Contact), true);
+            window.SetView(list);
+            list.CreateControls();
+            list.SetSelection(new[] { os.GetObject(erika), os.GetObject(max) });
+            var action = (SingleChoiceAction)window.GetController<ContactWordMailMergeController>().Actions.Single();
+            Assert.True(action.Active && action.Enabled, "Word Seriendruck");
+            action.DoExecute(Item(action, name + ".dotx"));
+            window.Close();
+        }
+        finally
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+        }
+
+        var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        var (doc, source) = (Path.Combine(docs, name + ".docx"), Path.Combine(docs, name + ".xlsx"));
+        try
+        {
+            // Word keeps the merge settings in the document: field codes without dots, the sheet of the data source.
+            var word = new NetOffice.WordApi.Application();
+            var merge = word.Documents.Open(doc).MailMerge;
+            Assert.Equal(new[] { "MERGEFIELD LetterTitle", "MERGEFIELD LastName", "MERGEFIELD MailingAddressCity" }, merge.Fields.Select(x => x.Code.Text.Trim()));
+            Assert.Equal(source, merge.DataSource.Name);
+            Assert.Equal("SELECT * FROM `Tabelle1$`", merge.DataSource.QueryString);
+            word.Quit();
+            using var workbook = new DevExpress.Spreadsheet.Workbook();
+            workbook.LoadDocument(source);
+            var sheet = workbook.Worksheets["Tabelle1"];
+            Assert.Equal("LetterTitle", sheet.Cells["A1"].Value.Value);
+            Assert.Equal(new[] { "Hallo Erika", "Hallo Max" }, new[] { sheet.Cells["A2"].Value.Value, sheet.Cells["A3"].Value.Value }.OrderBy(x => x));
+        }
+        finally
+        {
+            File.Delete(doc);
+            File.Delete(source);
+        }
+    }
+}
