@@ -13,26 +13,21 @@ using TaskObject = Elledex.Module.BusinessObjects.Task;
 namespace Elledex.Tests;
 
 /// <summary>The program started with GlobalConfig.TemplateFolder pointing at a temporary template folder (with its
-/// "Seriendruck" folder) and a document root; opened files go to a stand-in "xdg-open" that logs them.</summary>
+/// "Seriendruck" folder) and a document root.</summary>
 public sealed class WordApp : IDisposable
 {
     const string Cs = "XpoProvider=InMemoryDataStore;Database=WordTests";
     public XafApplication App { get; }
     public string Templates { get; } = Path.Combine(Path.GetTempPath(), "word-templates-" + Guid.NewGuid().ToString("N"));
-    public string Opened => Templates + "-bin/opened.log";
-    readonly string path = Environment.GetEnvironmentVariable("PATH");
+    public string Root { get; }
 
     public WordApp()
     {
         Directory.CreateDirectory(Path.Combine(Templates, "Seriendruck"));
-        Directory.CreateDirectory(Templates + "-bin");
-        File.WriteAllText(Templates + "-bin/xdg-open", $"#!/bin/sh\necho \"$@\" >> '{Opened}'\n");
-        System.Diagnostics.Process.Start("chmod", $"+x \"{Templates}-bin/xdg-open\"").WaitForExit();
-        Environment.SetEnvironmentVariable("PATH", Templates + "-bin:" + path);
         ElledexStart.Commit(Cs, uow => new GlobalConfig(uow) { TemplateFolder = Templates });
         App = ElledexStart.Start(Cs);
         App.ShowViewStrategy = new FormlessShowViewStrategy(App);
-        ElledexStart.AddDocumentRoot(App, "word");
+        Root = ElledexStart.AddDocumentRoot(App, "word");
         // A main window and its form (not shown), without controllers: the views' controllers ask for it.
         var testContext = System.Threading.SynchronizationContext.Current;
         System.Threading.SynchronizationContext.SetSynchronizationContext(null);
@@ -42,11 +37,10 @@ public sealed class WordApp : IDisposable
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("PATH", path);
         App.MainWindow.Close();
         App.Dispose();
         Directory.Delete(Templates, true);
-        Directory.Delete(Templates + "-bin", true);
+        Directory.Delete(Root, true);
     }
 }
 
@@ -56,11 +50,11 @@ public class WordTests : IClassFixture<WordApp>
     readonly XafApplication app;
     public WordTests(WordApp fixture) => (f, app) = (fixture, fixture.App);
 
-    /// <summary>A Word file of the text followed by the merge fields, written with the document server.</summary>
-    static void Docx(string path, string text, params string[] mergeFields)
+    /// <summary>A Word file of the text followed by the fields, written with the document server.</summary>
+    static void Docx(string path, string text, params string[] fields)
     {
         using var server = new DevExpress.XtraRichEdit.RichEditDocumentServer { Text = text };
-        foreach (var field in mergeFields) server.Document.Fields.Create(server.Document.Range.End, "MERGEFIELD " + field);
+        foreach (var field in fields) server.Document.Fields.Create(server.Document.Range.End, field);
         server.SaveDocument(path, DevExpress.XtraRichEdit.DocumentFormat.OpenXml);
     }
 
@@ -84,7 +78,7 @@ public class WordTests : IClassFixture<WordApp>
     public void WordSeriendruckMergesTheSelectedContacts()
     {
         var name = "Serienbrief-" + Guid.NewGuid().ToString("N").Substring(0, 6);
-        Docx(Path.Combine(f.Templates, "Seriendruck", name + ".dotx"), "An ", "Briefanrede", "Nachname", "Ort");
+        Docx(Path.Combine(f.Templates, "Seriendruck", name + ".dotx"), "An ", "MERGEFIELD Briefanrede", "MERGEFIELD Nachname", "MERGEFIELD Ort");
         TemplateFolderCaches.MailMerge.Reload().Wait();
         var (erika, max) = NewContacts("Merge");
         // No context on this thread (it has no message loop): what the views start and post runs on the thread pool.
@@ -132,5 +126,67 @@ public class WordTests : IClassFixture<WordApp>
             File.Delete(doc);
             File.Delete(source);
         }
+    }
+
+    /// <summary>Runs the choice of the view's "Dokument" action (no context on this thread, as for the merge).</summary>
+    void CreateDocument<T>(object obj, string template) where T : Controller
+    {
+        var context = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+        try
+        {
+            var os = app.CreateObjectSpace(obj.GetType());
+            var window = app.CreateWindow(TemplateContext.View, null, true, false);
+            var view = app.CreateDetailView(os, os.GetObject(obj));
+            window.SetView(view);
+            view.CreateControls();
+            var action = (SingleChoiceAction)window.GetController<T>().Actions.Single();
+            Assert.True(action.Active && action.Enabled, "Dokument");
+            // The document is opened last: Mono's shell start has no program for documents, its error comes back.
+            Assert.ThrowsAny<System.ComponentModel.Win32Exception>(() => action.DoExecute(Item(action, template)));
+            window.Close();
+        }
+        finally
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+        }
+    }
+
+    [Fact]
+    public void DokumentFromWordAndExcelTemplatesIsFilledAndFiled()
+    {
+        Docx(Path.Combine(f.Templates, "Brief.docx"), "Betreff: ", "DOCPROPERTY AdrLetterTitle");
+        using (var book = new DevExpress.Spreadsheet.Workbook())
+        {
+            book.Worksheets.Add("Liste").Cells["A1"].Value = "{AdrLetterTitle}!";
+            book.SaveDocument(Path.Combine(f.Templates, "Liste.xlsx"));
+        }
+        TemplateFolderCaches.Documents.Reload().Wait();
+        var (erika, _) = NewContacts("Dokument");
+        TaskObject task;
+        using (var os = app.CreateObjectSpace(typeof(TaskObject)))
+        {
+            task = os.CreateObject<TaskObject>();
+            (task.Subject, task.Contact) = ("Angebot", os.GetObject(erika));
+            os.CommitChanges();
+        }
+
+        // Word on the task: a new document entry of the task, with the subject as title and the contact's greeting as a property.
+        CreateDocument<DocumentTemplateTaskController>(task, "Brief.docx");
+        using var check = app.CreateObjectSpace(typeof(TaskObject));
+        var entry = check.GetObjectByKey<TaskObject>(task.Oid).Entries.Single();
+        using var word = new DevExpress.XtraRichEdit.RichEditDocumentServer();
+        word.LoadDocument(entry.FilePath);
+        Assert.Equal("Hallo Erika", word.Document.CustomProperties["AdrLetterTitle"]);
+        Assert.Equal("Angebot", word.Document.DocumentProperties.Title);
+        Assert.Contains("{DOCPROPERTY AdrLetterTitle}", word.Text);
+
+        // Excel on the contact: the placeholders of the cells are filled, the workbook lies in the contact's folder.
+        CreateDocument<DocumentTemplateContactController>(erika, "Liste.xlsx");
+        using var book2 = new DevExpress.Spreadsheet.Workbook();
+        book2.LoadDocument(Directory.GetFiles(f.Root, "Liste_*.xlsx", SearchOption.AllDirectories).Single());
+        Assert.Equal("Hallo Erika!", book2.Worksheets["Liste"].Cells["A1"].Value.Value);
     }
 }
