@@ -6,7 +6,12 @@ using DevExpress.ExpressApp.Actions;
 using Elledex.Module.BusinessObjects;
 using Elledex.Module.BusinessObjects.Config;
 using Elledex.Module.Helpers;
+using Elledex.Extensions;
+using Elledex.Mapi;
+using Elledex.Module.Controllers;
 using Elledex.Module.Win.Controllers;
+using Elledex.Module.Win.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using TaskObject = Elledex.Module.BusinessObjects.Task;
 
@@ -72,6 +77,21 @@ public class WordTests : IClassFixture<WordApp>
         return result;
     }
 
+    /// <summary>Runs the views without a context on this thread (it has no message loop): what they start and post runs
+    /// on the thread pool, and no WinForms context is installed here.</summary>
+    static void WithoutContext(Action run)
+    {
+        var context = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+        try { run(); }
+        finally
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+        }
+    }
+
     static ChoiceActionItem Item(SingleChoiceAction action, string caption) => action.Items.Single(x => x.Caption == caption);
 
     [Fact]
@@ -81,11 +101,7 @@ public class WordTests : IClassFixture<WordApp>
         Docx(Path.Combine(f.Templates, "Seriendruck", name + ".dotx"), "An ", "MERGEFIELD Briefanrede", "MERGEFIELD Nachname", "MERGEFIELD Ort");
         TemplateFolderCaches.MailMerge.Reload().Wait();
         var (erika, max) = NewContacts("Merge");
-        // No context on this thread (it has no message loop): what the views start and post runs on the thread pool.
-        var context = System.Threading.SynchronizationContext.Current;
-        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
-        try
+        WithoutContext(() =>
         {
             var os = app.CreateObjectSpace(typeof(Contact));
             var window = app.CreateWindow(TemplateContext.View, null, true, false);
@@ -97,12 +113,7 @@ public class WordTests : IClassFixture<WordApp>
             Assert.True(action.Active && action.Enabled, "Word Seriendruck");
             action.DoExecute(Item(action, name + ".dotx"));
             window.Close();
-        }
-        finally
-        {
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
-            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
-        }
+        });
 
         var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         var (doc, source) = (Path.Combine(docs, name + ".docx"), Path.Combine(docs, name + ".xlsx"));
@@ -128,31 +139,20 @@ public class WordTests : IClassFixture<WordApp>
         }
     }
 
-    /// <summary>Runs the choice of the view's "Dokument" action (no context on this thread, as for the merge).</summary>
-    void CreateDocument<T>(object obj, string template) where T : Controller
+    /// <summary>Runs the choice of the "Dokument" action on the object's detail view.</summary>
+    void CreateDocument<T>(object obj, string template) where T : Controller => WithoutContext(() =>
     {
-        var context = System.Threading.SynchronizationContext.Current;
-        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
-        try
-        {
-            var os = app.CreateObjectSpace(obj.GetType());
-            var window = app.CreateWindow(TemplateContext.View, null, true, false);
-            var view = app.CreateDetailView(os, os.GetObject(obj));
-            window.SetView(view);
-            view.CreateControls();
-            var action = (SingleChoiceAction)window.GetController<T>().Actions.Single();
-            Assert.True(action.Active && action.Enabled, "Dokument");
-            // The document is opened last: Mono's shell start has no program for documents, its error comes back.
-            Assert.ThrowsAny<System.ComponentModel.Win32Exception>(() => action.DoExecute(Item(action, template)));
-            window.Close();
-        }
-        finally
-        {
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
-            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
-        }
-    }
+        var os = app.CreateObjectSpace(obj.GetType());
+        var window = app.CreateWindow(TemplateContext.View, null, true, false);
+        var view = app.CreateDetailView(os, os.GetObject(obj));
+        window.SetView(view);
+        view.CreateControls();
+        var action = (SingleChoiceAction)window.GetController<T>().Actions.Single();
+        Assert.True(action.Active && action.Enabled, "Dokument");
+        // The document is opened last: Mono's shell start has no program for documents, its error comes back.
+        Assert.ThrowsAny<System.ComponentModel.Win32Exception>(() => action.DoExecute(Item(action, template)));
+        window.Close();
+    });
 
     [Fact]
     public void DokumentFromWordAndExcelTemplatesIsFilledAndFiled()
@@ -188,5 +188,41 @@ public class WordTests : IClassFixture<WordApp>
         using var book2 = new DevExpress.Spreadsheet.Workbook();
         book2.LoadDocument(Directory.GetFiles(f.Root, "Liste_*.xlsx", SearchOption.AllDirectories).Single());
         Assert.Equal("Hallo Erika!", book2.Worksheets["Liste"].Cells["A1"].Value.Value);
+    }
+
+    [Fact]
+    public void EmailDraftGetsTheSalutationThroughWordAtItsPlaceholder()
+    {
+        var (erika, _) = NewContacts("Entwurf");
+        EmailDraftDocument draft;
+        using (var os = app.CreateObjectSpace(typeof(TaskObject)))
+        {
+            var task = os.CreateObject<TaskObject>();
+            (task.Subject, task.Contact) = ("Rückfrage", os.GetObject(erika));
+            // The draft as "E-Mail-Entwurf" stores it; its text holds the placeholder of the greeting.
+            draft = os.CreateObject<EmailDraftDocument>();
+            draft.Task = task;
+            draft.EmailDialogOptionsJSON = new EmailDialogOptions { MailType = MailType.Email, FilePathOptions = new FilePathOptions { Task = task } }.SaveToString();
+            (draft.Subject, draft.ToAddress, draft.FullBody, draft.AttachmentsJSON) = ("Rückfrage Entwurf", erika.Email1Address, true, "[]");
+            draft.Text = "Vorab per E-Mail:\n{AdrLetterTitle}danke für Ihren Anruf.";
+            os.CommitChanges();
+        }
+        WithoutContext(() =>
+        {
+            var os = app.CreateObjectSpace(typeof(EmailDraftDocument));
+            var window = app.CreateWindow(TemplateContext.View, null, true, false);
+            window.SetView(app.CreateDetailView(os, os.GetObject(draft)));
+            window.GetController<EmailDraftDocumentSendMailDetailViewControllerWin>().SendMailAction.DoExecute();
+        });
+
+        var sent = new NetOffice.OutlookApi.Application().Session.GetDefaultFolder(NetOffice.OutlookApi.Enums.OlDefaultFolders.olFolderSentMail)
+            .Items.OfType<NetOffice.OutlookApi.MailItem>().Single(x => x.Subject == "Rückfrage Entwurf");
+        Assert.Matches(@"^Vorab per E-Mail:\s+Hallo Erika,\s+danke für Ihren Anruf\.", sent.Body);
+        sent.Delete();
+        var store = app.ServiceProvider.GetRequiredService<IMailWorkerItemStore>();
+        MailWorkerItem queued = null;
+        for (var i = 0; i < 50 && queued == null; i++, System.Threading.Thread.Sleep(100))
+            queued = store.LoadAllAsync().Result.Items.FirstOrDefault(x => x.TaskOid == draft.Task.Oid);
+        store.DeleteAsync(queued).Wait();
     }
 }
