@@ -1,0 +1,228 @@
+using System;
+using System.IO;
+using System.Linq;
+using DevExpress.ExpressApp;
+using DevExpress.ExpressApp.Actions;
+using Elledex.Module.BusinessObjects;
+using Elledex.Module.BusinessObjects.Config;
+using Elledex.Module.Helpers;
+using Elledex.Extensions;
+using Elledex.Mapi;
+using Elledex.Module.Controllers;
+using Elledex.Module.Win.Controllers;
+using Elledex.Module.Win.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using TaskObject = Elledex.Module.BusinessObjects.Task;
+
+namespace Elledex.Tests;
+
+/// <summary>The program started with GlobalConfig.TemplateFolder pointing at a temporary template folder (with its
+/// "Seriendruck" folder) and a document root.</summary>
+public sealed class WordApp : IDisposable
+{
+    const string Cs = "XpoProvider=InMemoryDataStore;Database=WordTests";
+    public XafApplication App { get; }
+    public string Templates { get; } = Path.Combine(Path.GetTempPath(), "word-templates-" + Guid.NewGuid().ToString("N"));
+    public string Root { get; }
+
+    public WordApp()
+    {
+        Directory.CreateDirectory(Path.Combine(Templates, "Seriendruck"));
+        ElledexStart.Commit(Cs, uow => new GlobalConfig(uow) { TemplateFolder = Templates });
+        App = ElledexStart.Start(Cs);
+        App.ShowViewStrategy = new FormlessShowViewStrategy(App);
+        Root = ElledexStart.AddDocumentRoot(App, "word");
+        // A main window and its form (not shown), without controllers: the views' controllers ask for it.
+        var testContext = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        ((DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[0], false, true)).SetForm(new System.Windows.Forms.Form());
+        System.Threading.SynchronizationContext.SetSynchronizationContext(testContext);
+    }
+
+    public void Dispose()
+    {
+        App.MainWindow.Close();
+        App.Dispose();
+        Directory.Delete(Templates, true);
+        Directory.Delete(Root, true);
+    }
+}
+
+public class WordTests : IClassFixture<WordApp>
+{
+    readonly WordApp f;
+    readonly XafApplication app;
+    public WordTests(WordApp fixture) => (f, app) = (fixture, fixture.App);
+
+    /// <summary>A Word file of the text followed by the fields, written with the document server.</summary>
+    static void Docx(string path, string text, params string[] fields)
+    {
+        using var server = new DevExpress.XtraRichEdit.RichEditDocumentServer { Text = text };
+        foreach (var field in fields) server.Document.Fields.Create(server.Document.Range.End, field);
+        server.SaveDocument(path, DevExpress.XtraRichEdit.DocumentFormat.OpenXml);
+    }
+
+    (Contact, Contact) NewContacts(string lastName)
+    {
+        using var os = app.CreateObjectSpace(typeof(Contact));
+        Contact New(string first)
+        {
+            var c = os.CreateObject<Contact>();
+            (c.FirstName, c.LastName, c.Email1Address, c.LetterTitle) = (first, lastName, first.ToLower() + "@example.org", "Hallo " + first);
+            return c;
+        }
+        var result = (New("Erika"), New("Max"));
+        os.CommitChanges();
+        return result;
+    }
+
+    /// <summary>Runs the views without a context on this thread (it has no message loop): what they start and post runs
+    /// on the thread pool, and no WinForms context is installed here.</summary>
+    static void WithoutContext(Action run)
+    {
+        var context = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+        try { run(); }
+        finally
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+        }
+    }
+
+    static ChoiceActionItem Item(SingleChoiceAction action, string caption) => action.Items.Single(x => x.Caption == caption);
+
+    [Fact]
+    public void WordSeriendruckMergesTheSelectedContacts()
+    {
+        var name = "Serienbrief-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        Docx(Path.Combine(f.Templates, "Seriendruck", name + ".dotx"), "An ", "MERGEFIELD Briefanrede", "MERGEFIELD Nachname", "MERGEFIELD Ort");
+        TemplateFolderCaches.MailMerge.Reload().Wait();
+        var (erika, max) = NewContacts("Merge");
+        WithoutContext(() =>
+        {
+            var os = app.CreateObjectSpace(typeof(Contact));
+            var window = app.CreateWindow(TemplateContext.View, null, true, false);
+            var list = app.CreateListView(os, typeof(Contact), true);
+            window.SetView(list);
+            list.CreateControls();
+            list.SetSelection(new[] { os.GetObject(erika), os.GetObject(max) });
+            var action = (SingleChoiceAction)window.GetController<ContactWordMailMergeController>().Actions.Single();
+            Assert.True(action.Active && action.Enabled, "Word Seriendruck");
+            action.DoExecute(Item(action, name + ".dotx"));
+            window.Close();
+        });
+
+        var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        var (doc, source) = (Path.Combine(docs, name + ".docx"), Path.Combine(docs, name + ".xlsx"));
+        try
+        {
+            // Word keeps the merge settings in the document: field codes without dots, the sheet of the data source.
+            var word = new NetOffice.WordApi.Application();
+            var merge = word.Documents.Open(doc).MailMerge;
+            Assert.Equal(new[] { "MERGEFIELD LetterTitle", "MERGEFIELD LastName", "MERGEFIELD MailingAddressCity" }, merge.Fields.Select(x => x.Code.Text.Trim()));
+            Assert.Equal(source, merge.DataSource.Name);
+            Assert.Equal("SELECT * FROM `Tabelle1$`", merge.DataSource.QueryString);
+            word.Quit();
+            using var workbook = new DevExpress.Spreadsheet.Workbook();
+            workbook.LoadDocument(source);
+            var sheet = workbook.Worksheets["Tabelle1"];
+            Assert.Equal("LetterTitle", sheet.Cells["A1"].Value.Value);
+            Assert.Equal(new[] { "Hallo Erika", "Hallo Max" }, new[] { sheet.Cells["A2"].Value.Value, sheet.Cells["A3"].Value.Value }.OrderBy(x => x));
+        }
+        finally
+        {
+            File.Delete(doc);
+            File.Delete(source);
+        }
+    }
+
+    /// <summary>Runs the choice of the "Dokument" action on the object's detail view.</summary>
+    void CreateDocument<T>(object obj, string template) where T : Controller => WithoutContext(() =>
+    {
+        var os = app.CreateObjectSpace(obj.GetType());
+        var window = app.CreateWindow(TemplateContext.View, null, true, false);
+        var view = app.CreateDetailView(os, os.GetObject(obj));
+        window.SetView(view);
+        view.CreateControls();
+        var action = (SingleChoiceAction)window.GetController<T>().Actions.Single();
+        Assert.True(action.Active && action.Enabled, "Dokument");
+        // The document is opened last: Mono's shell start has no program for documents, its error comes back.
+        Assert.ThrowsAny<System.ComponentModel.Win32Exception>(() => action.DoExecute(Item(action, template)));
+        window.Close();
+    });
+
+    [Fact]
+    public void DokumentFromWordAndExcelTemplatesIsFilledAndFiled()
+    {
+        Docx(Path.Combine(f.Templates, "Brief.docx"), "Betreff: ", "DOCPROPERTY AdrLetterTitle");
+        using (var book = new DevExpress.Spreadsheet.Workbook())
+        {
+            book.Worksheets.Add("Liste").Cells["A1"].Value = "{AdrLetterTitle}!";
+            book.SaveDocument(Path.Combine(f.Templates, "Liste.xlsx"));
+        }
+        TemplateFolderCaches.Documents.Reload().Wait();
+        var (erika, _) = NewContacts("Dokument");
+        TaskObject task;
+        using (var os = app.CreateObjectSpace(typeof(TaskObject)))
+        {
+            task = os.CreateObject<TaskObject>();
+            (task.Subject, task.Contact) = ("Angebot", os.GetObject(erika));
+            os.CommitChanges();
+        }
+
+        // Word on the task: a new document entry of the task, with the subject as title and the contact's greeting as a property.
+        CreateDocument<DocumentTemplateTaskController>(task, "Brief.docx");
+        using var check = app.CreateObjectSpace(typeof(TaskObject));
+        var entry = check.GetObjectByKey<TaskObject>(task.Oid).Entries.Single();
+        using var word = new DevExpress.XtraRichEdit.RichEditDocumentServer();
+        word.LoadDocument(entry.FilePath);
+        Assert.Equal("Hallo Erika", word.Document.CustomProperties["AdrLetterTitle"]);
+        Assert.Equal("Angebot", word.Document.DocumentProperties.Title);
+        Assert.Contains("{DOCPROPERTY AdrLetterTitle}", word.Text);
+
+        // Excel on the contact: the placeholders of the cells are filled, the workbook lies in the contact's folder.
+        CreateDocument<DocumentTemplateContactController>(erika, "Liste.xlsx");
+        using var book2 = new DevExpress.Spreadsheet.Workbook();
+        book2.LoadDocument(Directory.GetFiles(f.Root, "Liste_*.xlsx", SearchOption.AllDirectories).Single());
+        Assert.Equal("Hallo Erika!", book2.Worksheets["Liste"].Cells["A1"].Value.Value);
+    }
+
+    [Fact]
+    public void EmailDraftGetsTheSalutationThroughWordAtItsPlaceholder()
+    {
+        var (erika, _) = NewContacts("Entwurf");
+        EmailDraftDocument draft;
+        using (var os = app.CreateObjectSpace(typeof(TaskObject)))
+        {
+            var task = os.CreateObject<TaskObject>();
+            (task.Subject, task.Contact) = ("Rückfrage", os.GetObject(erika));
+            // The draft as "E-Mail-Entwurf" stores it; its text holds the placeholder of the greeting.
+            draft = os.CreateObject<EmailDraftDocument>();
+            draft.Task = task;
+            draft.EmailDialogOptionsJSON = new EmailDialogOptions { MailType = MailType.Email, FilePathOptions = new FilePathOptions { Task = task } }.SaveToString();
+            (draft.Subject, draft.ToAddress, draft.FullBody, draft.AttachmentsJSON) = ("Rückfrage Entwurf", erika.Email1Address, true, "[]");
+            draft.Text = "Vorab per E-Mail:\n{AdrLetterTitle}danke für Ihren Anruf.";
+            os.CommitChanges();
+        }
+        WithoutContext(() =>
+        {
+            var os = app.CreateObjectSpace(typeof(EmailDraftDocument));
+            var window = app.CreateWindow(TemplateContext.View, null, true, false);
+            window.SetView(app.CreateDetailView(os, os.GetObject(draft)));
+            window.GetController<EmailDraftDocumentSendMailDetailViewControllerWin>().SendMailAction.DoExecute();
+        });
+
+        var sent = new NetOffice.OutlookApi.Application().Session.GetDefaultFolder(NetOffice.OutlookApi.Enums.OlDefaultFolders.olFolderSentMail)
+            .Items.OfType<NetOffice.OutlookApi.MailItem>().Single(x => x.Subject == "Rückfrage Entwurf");
+        Assert.Matches(@"^Vorab per E-Mail:\s+Hallo Erika,\s+danke für Ihren Anruf\.", sent.Body);
+        sent.Delete();
+        var store = app.ServiceProvider.GetRequiredService<IMailWorkerItemStore>();
+        MailWorkerItem queued = null;
+        for (var i = 0; i < 50 && queued == null; i++, System.Threading.Thread.Sleep(100))
+            queued = store.LoadAllAsync().Result.Items.FirstOrDefault(x => x.TaskOid == draft.Task.Oid);
+        store.DeleteAsync(queued).Wait();
+    }
+}
