@@ -235,7 +235,13 @@ namespace DevExpress.ExpressApp
         public ListEditor Editor
         {
             get => editor;
-            set { editor = value; EditorChanged?.Invoke(this, EventArgs.Empty); }
+            set
+            {
+                editor = value;
+                // The view's current object follows the editor's focused object.
+                if (value != null) value.FocusedObjectChanged += (s, e) => { if (s == editor) CurrentObject = editor.FocusedObject; };
+                EditorChanged?.Invoke(this, EventArgs.Empty);
+            }
         }
         public event EventHandler EditorChanged;
         public event EventHandler<CustomizeDisplayablePropertiesEventArgs> CustomizeDisplayableProperties;

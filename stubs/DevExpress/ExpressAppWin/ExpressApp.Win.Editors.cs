@@ -288,6 +288,7 @@ namespace DevExpress.ExpressApp.Win.Editors
             Grid = new GridControl();
             GridView = new XafGridView();
             Grid.MainView = GridView;
+            GridView.FocusedRowObjectChanged += (s, e) => FocusedObject = e.Row;
             foreach (var c in Model?.Columns?.Where(c => !string.IsNullOrEmpty(c.PropertyName)).ToList() ?? new List<IModelColumn>())
             {
                 var column = GridView.Columns.AddVisible(c.PropertyName, c.Caption);

@@ -238,7 +238,6 @@ public class TaskDropFileController : BusinessObjectListViewController<Task>
         // Only a hit on a data row counts; group rows, headers and empty space return null and the
         // drop is refused.
         if (hi != null &&
-            hi.HitTest == GridHitTest.Row &&
             hi.InDataRow)
         {
             // The focus change is wrapped in Begin/EndSelection so selection updates are batched
