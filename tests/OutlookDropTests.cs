@@ -6,6 +6,7 @@ using DevExpress.ExpressApp;
 using DevExpress.ExpressApp.Model;
 using DevExpress.ExpressApp.Win.Editors;
 using Elledex.Module.BusinessObjects;
+using Elledex.Module.Win.Controllers;
 using NetOffice.OutlookApi.Enums;
 using Xunit;
 using Forms = System.Windows.Forms;
@@ -15,7 +16,7 @@ using TaskObject = Elledex.Module.BusinessObjects.Task;
 
 namespace Elledex.Tests;
 
-/// <summary>The application as Program.Main builds it, task lists as the grid, with a main window (no controllers).</summary>
+/// <summary>The application as Program.Main builds it, task lists as the grid, views shown without forms.</summary>
 public sealed class OutlookDropFixture : IDisposable
 {
     public XafApplication App { get; } = ElledexStart.Start("OutlookDropTests");
@@ -25,7 +26,9 @@ public sealed class OutlookDropFixture : IDisposable
     {
         Root = ElledexStart.AddDocumentRoot(App, "outlookdrop");
         ((IModelListView)App.FindModelView("Task_ListView")).EditorType = typeof(GridListEditor);
-        App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[0], false, true);
+        App.ShowViewStrategy = new FormlessShowViewStrategy(App);
+        // A main window with one of the main-window controllers (the drop looks for the open task windows through it).
+        App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { App.CreateController<ResetDockPanelsController>() }, false, true);
     }
 
     public void Dispose()
@@ -47,6 +50,7 @@ public class OutlookDropTests : IClassFixture<OutlookDropFixture>
         var mail = (OlMail)ol.CreateItem(OlItemType.olMailItem);
         (mail.Subject, mail.Body, mail.SenderEmailAddress, mail.To) = (subject, body, "kunde@example.org", "service@example.org");
         mail.Move(ol.Session.GetDefaultFolder(OlDefaultFolders.olFolderInbox));
+        ol.ActiveExplorer().ClearSelection();
         ol.ActiveExplorer().Selection.Add(mail);
         return mail;
     }
@@ -72,6 +76,7 @@ public class OutlookDropTests : IClassFixture<OutlookDropFixture>
         var window = app.CreateWindow(TemplateContext.View, null, true, false);
         var form = new Forms.Form { Width = 900, Height = 400 };
         var user = new Forms.Timer { Interval = 50 };
+        Window opened = null;
         try
         {
             var list = app.CreateListView(app.CreateObjectSpace(typeof(TaskObject)), typeof(TaskObject), true);
@@ -121,10 +126,19 @@ public class OutlookDropTests : IClassFixture<OutlookDropFixture>
             var plain = InInbox("Neue Anfrage", "Bitte um Rückruf.");
             Drop(4, () => !inbox.Items.Contains(plain));
             Assert.Equal((1, 1), (questions, Entries(row)));
+
+            // With the named task open in a window, the drop is filed there (that window's task).
+            var open = app.CreateObjectSpace(typeof(TaskObject));
+            app.ShowViewStrategy.ShowView(new ShowViewParameters(app.CreateDetailView(open, open.GetObjectByKey<TaskObject>(named))), new ShowViewSource(null, null));
+            opened = ((FormlessShowViewStrategy)app.ShowViewStrategy).Windows.Last();
+            var again = InInbox("AW: AW: Anfrage", $"Noch eine Frage.\r\n<VorgangID:{namedId}>");
+            Drop(0, () => again.FlagStatus == OlFlagStatus.olFlagComplete);
+            Assert.Equal((2, 2), (questions, Entries(named)));
         }
         finally
         {
             user.Dispose();
+            opened?.Close();
             window.Close();
             form.Dispose();
             System.Threading.SynchronizationContext.SetSynchronizationContext(context);

@@ -134,7 +134,7 @@ public partial class FileImportController
                     }
                     if (window != null)
                     {
-                        await DragDropExtensions.DoDragDrop(e, window, null, [mail], null).ConfigureAwait(true);
+                        await DragDropExtensions.DoDragDrop(e, window, null, [mail], taskWithMailLinkInBody).ConfigureAwait(true);
                     }
                     // The mail is fully handled by the drop onto the window, so the selection
                     // dialog is skipped.

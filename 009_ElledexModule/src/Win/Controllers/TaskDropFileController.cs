@@ -191,7 +191,7 @@ public class TaskDropFileController : BusinessObjectListViewController<Task>
             // task is not edited in two places.
             if (firstWindow.IsNotNull())
             {
-                await e.DoDragDrop(firstWindow, null, mails, null).ConfigureAwait(true);
+                await e.DoDragDrop(firstWindow, null, mails, os2).ConfigureAwait(true);
             }
             else
             {
