@@ -73,6 +73,8 @@ public class OutlookDropTests : IClassFixture<OutlookDropFixture>
         var ui = new TestThreadContext();
         var context = System.Threading.SynchronizationContext.Current;
         System.Threading.SynchronizationContext.SetSynchronizationContext(ui);
+        // Mono's controls would put their WinForms context in its place (posts to the thread of the process's first control).
+        Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
         var window = app.CreateWindow(TemplateContext.View, null, true, false);
         var form = new Forms.Form { Width = 900, Height = 400 };
         var user = new Forms.Timer { Interval = 50 };
@@ -142,6 +144,7 @@ public class OutlookDropTests : IClassFixture<OutlookDropFixture>
             window.Close();
             form.Dispose();
             System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+            Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
         }
     }
 }
