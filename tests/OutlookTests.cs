@@ -280,8 +280,14 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
     {
         var context = System.Threading.SynchronizationContext.Current;
         System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        // A dialog shown meanwhile would install WinForms' context again.
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
         try { run(); }
-        finally { System.Threading.SynchronizationContext.SetSynchronizationContext(context); }
+        finally
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+        }
     }
 
     static void WaitFor(Func<bool> condition, int tenthsOfSeconds = 100)
@@ -347,8 +353,7 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         Assert.StartsWith("ElledexSync", InOutlook().Categories);
         Execute(() => export.DoExecute(export.Items.Single(i => i.Caption == "Keine Kontakte")));
         user.Stop();
-        // The question's dialog left the UI thread's context in place: the run continues there, so the wait keeps it pumping.
-        WaitFor(() => { System.Windows.Forms.Application.DoEvents(); return InOutlook() == null && !ExportContactToOutlookWorkerController.IsRunning; }, 300);
+        WaitFor(() => InOutlook() == null && !ExportContactToOutlookWorkerController.IsRunning, 300);
         Assert.Null(app.CreateObjectSpace(typeof(Contact)).GetCurrentUserContactExportToOutlookSettings());
         window.Close();
     }
