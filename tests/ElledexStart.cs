@@ -54,4 +54,19 @@ static class ElledexStart
         change(uow);
         uow.CommitChanges();
     }
+
+    /// <summary>Runs the views without a context on this thread (it has no message loop): what they start and post runs
+    /// on the thread pool, and no WinForms context is installed here, not even by a dialog shown meanwhile.</summary>
+    public static void WithoutContext(Action run)
+    {
+        var context = System.Threading.SynchronizationContext.Current;
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+        try { run(); }
+        finally
+        {
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+        }
+    }
 }

@@ -275,21 +275,6 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         Assert.Equal("Zuständig: Anfrage Status", sent.Subject);
     }
 
-    /// <summary>Runs an action whose async handler continues on the thread pool (the test thread waits meanwhile).</summary>
-    static void Execute(Action run)
-    {
-        var context = System.Threading.SynchronizationContext.Current;
-        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-        // A dialog shown meanwhile would install WinForms' context again.
-        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
-        try { run(); }
-        finally
-        {
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
-            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
-        }
-    }
-
     static void WaitFor(Func<bool> condition, int tenthsOfSeconds = 100)
     {
         for (var i = 0; i < tenthsOfSeconds && !condition(); i++)
@@ -316,7 +301,7 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         app.ShowViewStrategy.CustomShowMessage += onMessage;
         try
         {
-            Execute(() => window.GetController<ContactImportListViewController>().Actions.OfType<SimpleAction>().Single(a => a.Caption == "Aus Outlook importieren").DoExecute());
+            ElledexStart.WithoutContext(() => window.GetController<ContactImportListViewController>().Actions.OfType<SimpleAction>().Single(a => a.Caption == "Aus Outlook importieren").DoExecute());
             WaitFor(() => messages.Contains("Es wurden 1 Kontakte aus Outlook importiert."));
         }
         finally { app.ShowViewStrategy.CustomShowMessage -= onMessage; }
@@ -345,13 +330,13 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         var export = (SingleChoiceAction)window.GetController<ExportContactToOutlookController>().Actions.Single();
         export.DoExecute(export.Items.Single(i => i.Caption == "Filter speichern"));
         export.DoExecute(export.Items.Single(i => i.Caption == "Outlook Kontakte-Ordner").Items.Single(i => i.Caption == "Ordner festlegen"));
-        Execute(() => export.DoExecute(export.Items.Single(i => i.Caption == "Export starten")));
+        ElledexStart.WithoutContext(() => export.DoExecute(export.Items.Single(i => i.Caption == "Export starten")));
         ContactItem InOutlook() => folder.Items.OfType<ContactItem>().FirstOrDefault(c => c.Email1Address == "exportiert@example.org");
         // The export waits up to 5 s for a CPU counter of Outlook first.
         WaitFor(() => InOutlook()?.UserProperties.Find("ElledexOid") != null && !ExportContactToOutlookWorkerController.IsRunning, 300);
         Assert.Equal(exported.Oid.ToString(), InOutlook().UserProperties.Find("ElledexOid").Value);
         Assert.StartsWith("ElledexSync", InOutlook().Categories);
-        Execute(() => export.DoExecute(export.Items.Single(i => i.Caption == "Keine Kontakte")));
+        ElledexStart.WithoutContext(() => export.DoExecute(export.Items.Single(i => i.Caption == "Keine Kontakte")));
         user.Stop();
         WaitFor(() => InOutlook() == null && !ExportContactToOutlookWorkerController.IsRunning, 300);
         Assert.Null(app.CreateObjectSpace(typeof(Contact)).GetCurrentUserContactExportToOutlookSettings());
@@ -385,7 +370,7 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         try
         {
             var master = app.MainWindow.GetController<SyncAppointmentMasterController>();
-            Execute(() => ((SimpleAction)master.Actions.Single(a => a.Caption == "Kalender synchronisieren")).DoExecute());
+            ElledexStart.WithoutContext(() => ((SimpleAction)master.Actions.Single(a => a.Caption == "Kalender synchronisieren")).DoExecute());
             WaitFor(() => messages.Contains("Outlook Sync abgeschlossen.") && app.CreateObjectSpace(typeof(Appointment365)).GetObjects<Appointment365>().Any(a => a.ForeignID == meeting.EntryID));
         }
         finally

@@ -77,21 +77,6 @@ public class WordTests : IClassFixture<WordApp>
         return result;
     }
 
-    /// <summary>Runs the views without a context on this thread (it has no message loop): what they start and post runs
-    /// on the thread pool, and no WinForms context is installed here.</summary>
-    static void WithoutContext(Action run)
-    {
-        var context = System.Threading.SynchronizationContext.Current;
-        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
-        try { run(); }
-        finally
-        {
-            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
-            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
-        }
-    }
-
     static ChoiceActionItem Item(SingleChoiceAction action, string caption) => action.Items.Single(x => x.Caption == caption);
 
     [Fact]
@@ -101,7 +86,7 @@ public class WordTests : IClassFixture<WordApp>
         Docx(Path.Combine(f.Templates, "Seriendruck", name + ".dotx"), "An ", "MERGEFIELD Briefanrede", "MERGEFIELD Nachname", "MERGEFIELD Ort");
         TemplateFolderCaches.MailMerge.Reload().Wait();
         var (erika, max) = NewContacts("Merge");
-        WithoutContext(() =>
+        ElledexStart.WithoutContext(() =>
         {
             var os = app.CreateObjectSpace(typeof(Contact));
             var window = app.CreateWindow(TemplateContext.View, null, true, false);
@@ -140,7 +125,7 @@ public class WordTests : IClassFixture<WordApp>
     }
 
     /// <summary>Runs the choice of the "Dokument" action on the object's detail view.</summary>
-    void CreateDocument<T>(object obj, string template) where T : Controller => WithoutContext(() =>
+    void CreateDocument<T>(object obj, string template) where T : Controller => ElledexStart.WithoutContext(() =>
     {
         var os = app.CreateObjectSpace(obj.GetType());
         var window = app.CreateWindow(TemplateContext.View, null, true, false);
@@ -207,7 +192,7 @@ public class WordTests : IClassFixture<WordApp>
             draft.Text = "Vorab per E-Mail:\n{AdrLetterTitle}danke für Ihren Anruf.";
             os.CommitChanges();
         }
-        WithoutContext(() =>
+        ElledexStart.WithoutContext(() =>
         {
             var os = app.CreateObjectSpace(typeof(EmailDraftDocument));
             var window = app.CreateWindow(TemplateContext.View, null, true, false);
