@@ -238,8 +238,14 @@ namespace DevExpress.ExpressApp
             set
             {
                 editor = value;
-                // The view's current object follows the editor's focused object.
-                if (value != null) value.FocusedObjectChanged += (s, e) => { if (s == editor) CurrentObject = editor.FocusedObject; };
+                // The view's current object follows the editor's focused object, its selection the editor's selection;
+                // the editor's ProcessSelectedItem (double click, Enter) is the view's.
+                if (value != null)
+                {
+                    value.FocusedObjectChanged += (s, e) => { if (s == editor) CurrentObject = editor.FocusedObject; };
+                    value.SelectionChanged += (s, e) => { if (s == editor) SetSelection(editor.SelectedObjects); };
+                    value.ProcessSelectedItem += (s, e) => { if (s == editor) ProcessSelectedItem?.Invoke(this, new CustomProcessSelectedItemEventArgs(CurrentObject)); };
+                }
                 EditorChanged?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -254,9 +260,8 @@ namespace DevExpress.ExpressApp
             CustomizeDisplayableProperties?.Invoke(this, e);
             if (CollectionSource != null) CollectionSource.DisplayableProperties = e.DisplayableProperties;
             CreateEditorControls();
-            // A list editor other than the grid (the scheduler) shows the list in its own control; the host's list grid
-            // shows the others.
-            return Editor != null && !(Editor is DevExpress.ExpressApp.Win.Editors.GridListEditor) ? Editor.Control : base.CreateControlsCore();
+            // The list editor's control is the view's control; the host's list grid shows views without an editor.
+            return Editor?.Control ?? base.CreateControlsCore();
         }
         public event EventHandler<CustomProcessSelectedItemEventArgs> ProcessSelectedItem;
 

@@ -63,6 +63,11 @@ namespace DevExpress.ExpressApp
         private void CreateEditorControls()
         {
             if (Editor == null) return;
+            if (CollectionSource != null && Editor.Control == null)
+            {
+                CollectionSource.CollectionChanged += EditorSource_Changed;
+                CollectionSource.CollectionReloaded += EditorSource_Changed;
+            }
             Editor.DataSource = CollectionSource?.List;
             Editor.CreateControls();
         }

@@ -159,8 +159,11 @@ namespace DevExpress.ExpressApp.SystemModule
             var args = new CustomizeWindowStatusMessagesEventArgs(Application, Frame?.View, new List<string>());
             CustomizeWindowStatusMessages?.Invoke(this, args);
             StatusMessages = args.StatusMessages;
-            // TODO(issue 3): the Win template shows StatusMessages in its status bar.
+            StatusMessagesChanged?.Invoke(this, EventArgs.Empty);
         }
+
+        /// <summary>Raised after UpdateWindowStatusMessage; the Win host shows StatusMessages in the window's status line.</summary>
+        public event EventHandler StatusMessagesChanged;
 
         public void UpdateWindowCaption()
         {

@@ -296,6 +296,7 @@ namespace DevExpress.ExpressApp.Win.Editors
                 column.VisibleIndex = c.Index ?? 0;
                 Columns.Add(new WinGridColumnWrapper(column));
             }
+            SetUpRows();
             return Grid;
         }
 

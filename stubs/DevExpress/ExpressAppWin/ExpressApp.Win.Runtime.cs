@@ -12,6 +12,7 @@ using DevExpress.ExpressApp.Actions;
 using DevExpress.ExpressApp.Model;
 using DevExpress.ExpressApp.Security;
 using DevExpress.ExpressApp.SystemModule;
+using DevExpress.ExpressApp.Win.Editors;
 
 namespace DevExpress.ExpressApp.Win
 {
@@ -142,8 +143,11 @@ namespace DevExpress.ExpressApp.Win
             objectSpace.Committed += (s, e) =>
             {
                 foreach (var window in (ShowViewStrategy?.Windows ?? new System.Collections.ObjectModel.ReadOnlyCollection<WinWindow>(new List<WinWindow>())).ToList())
-                    if (window.View is ListView lv && lv.ObjectSpace != objectSpace && !lv.IsDisposed)
-                        (lv.Control as XafListGrid)?.ReloadLater();
+                    if (window.View is ListView lv && !lv.IsDisposed)
+                    {
+                        if (lv.Control is XafListGrid grid) { if (lv.ObjectSpace != objectSpace) grid.ReloadLater(); }
+                        else if (lv.Editor is GridListEditor && lv.Control == lv.Editor.Control) WinViewControls.ReloadLater(lv);
+                    }
             };
         }
     }
@@ -246,6 +250,8 @@ namespace DevExpress.ExpressApp.Win
                 c.Deactivated += (s, e) => RebuildActionsLater();
             }
             if (isMain) BuildNavigation();
+            var template = window.GetController<WindowTemplateController>();
+            if (template != null) template.StatusMessagesChanged += (s, e) => BeginInvokeSafe(UpdateStatus);
             ShowView(window.View);
             UpdateStatus();
         }
@@ -330,6 +336,7 @@ namespace DevExpress.ExpressApp.Win
                 shownView.SelectionChanged -= View_SelectionChanged;
                 shownView.CurrentObjectChanged -= View_SelectionChanged;
                 shownView.Closed -= View_Closed;
+                if (shownView is ListView shownList) shownList.ProcessSelectedItem -= View_ProcessSelectedItem;
             }
             foreach (Control c in viewPanel.Controls.Cast<Control>().ToList())
             {
@@ -349,11 +356,25 @@ namespace DevExpress.ExpressApp.Win
                 view.SelectionChanged += View_SelectionChanged;
                 view.CurrentObjectChanged += View_SelectionChanged;
                 view.Closed += View_Closed;
+                if (view is ListView list)
+                {
+                    list.ProcessSelectedItem -= View_ProcessSelectedItem;
+                    list.ProcessSelectedItem += View_ProcessSelectedItem;
+                }
                 if (!isMain && window.Context != TemplateContext.LogonWindow) Text = view.Caption;
                 ApplyStandardActionStates();
             }
             RebuildActions();
             UpdateStatus();
+            window.GetController<WindowTemplateController>()?.UpdateWindowStatusMessage();
+        }
+
+        /// <summary>The list editor's double click or Enter opens the current object as the host's list grid does.</summary>
+        private void View_ProcessSelectedItem(object sender, CustomProcessSelectedItemEventArgs e)
+        {
+            if (e.Handled) return;
+            e.Handled = true;
+            ProcessCurrentObject();
         }
 
         private void View_SelectionChanged(object sender, EventArgs e) => RebuildActionsLater();
@@ -576,8 +597,10 @@ namespace DevExpress.ExpressApp.Win
         {
             var user = (window.Application?.Security as SecurityStrategy)?.UserName;
             var view = window.View;
-            var count = view is ListView ? (view.Control as DataGridView)?.Rows.Count : null;
-            statusLabel.Text = string.Join("   ", new[] { user == null ? null : "User: " + user, view?.Caption, count == null ? null : count + " object(s)" }.Where(s => !string.IsNullOrEmpty(s)));
+            var count = view is ListView ? ((view.Control as DevExpress.XtraGrid.GridControl)?.DataGridView ?? view.Control as DataGridView)?.Rows.Count : null;
+            // Then the messages of WindowTemplateController.CustomizeWindowStatusMessages.
+            var messages = window.GetController<WindowTemplateController>()?.StatusMessages ?? new List<string>();
+            statusLabel.Text = string.Join("   ", new[] { user == null ? null : "User: " + user, view?.Caption, count == null ? null : count + " object(s)" }.Concat(messages).Where(s => !string.IsNullOrEmpty(s)));
         }
 
         // ------------------------------------------------------------------ closing
@@ -629,6 +652,15 @@ namespace DevExpress.ExpressApp.Win
                 case DetailView detailView: return new XafDetailPropertyGrid(detailView);
                 default: return new Label { Text = view?.Caption, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter };
             }
+        }
+
+        /// <summary>Reloads a list view's collection on its control's thread (the list editor then shows the new objects).</summary>
+        internal static void ReloadLater(ListView view)
+        {
+            if (!(view.Control is Control control) || control.IsDisposed) return;
+            Action reload = () => { if (!view.IsDisposed) view.CollectionSource?.Reload(); };
+            if (control.IsHandleCreated && control.InvokeRequired) control.BeginInvoke(reload);
+            else reload();
         }
 
         /// <summary>The value of a property path ("Country.Name") of an object, or null.</summary>
@@ -769,7 +801,7 @@ namespace DevExpress.ExpressApp.Win
             UpdateSelection();
         }
 
-        private static object Format(object value)
+        internal static object Format(object value)
         {
             switch (value)
             {

@@ -29,7 +29,7 @@ namespace DevExpress.XtraGrid
 
         public GridControl()
         {
-            dataGridView = new DataGridView
+            dataGridView = new GridRows(this)
             {
                 Dock = DockStyle.Fill,
                 AllowUserToAddRows = false,
@@ -42,7 +42,7 @@ namespace DevExpress.XtraGrid
             {
                 if (MainView is ColumnView cv && dataGridView.CurrentCell != null) cv.FocusedRowHandle = dataGridView.CurrentCell.RowIndex;
             };
-            dataGridView.SelectionChanged += (s, e) => (MainView as ColumnView)?.RaiseSelectionChanged();
+            dataGridView.SelectionChanged += (s, e) => (MainView as ColumnView)?.SelectRows(dataGridView.SelectedRows.Cast<DataGridViewRow>().Select(r => r.Index));
             dataGridView.CellClick += (s, e) => (MainView as GridView)?.RaiseRowClick(e.RowIndex, 1);
             dataGridView.CellDoubleClick += (s, e) => (MainView as GridView)?.RaiseRowClick(e.RowIndex, 2);
             dataGridView.MouseClick += (s, e) => MainView?.RaiseClick(new DXMouseEventArgs(e.Button, e.Clicks, e.X, e.Y, e.Delta));
