@@ -32,6 +32,8 @@ public class HostGridTests
         var context = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(ui);
         Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+        // The licence warning (no licence is stored) is answered without a box.
+        DevExpress.XtraEditors.XtraMessageBox.Answer = (_, _) => Forms.DialogResult.OK;
         XafWindowForm main = null;
         try
         {
@@ -58,6 +60,7 @@ public class HostGridTests
         {
             main?.Close();
             app.Dispose();
+            DevExpress.XtraEditors.XtraMessageBox.Answer = null;
             Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
             SynchronizationContext.SetSynchronizationContext(context);
         }

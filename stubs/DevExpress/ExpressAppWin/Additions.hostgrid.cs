@@ -1,11 +1,13 @@
 // Stand-in for the XAF WinForms grid list editor (DevExpress.ExpressApp.Win.Editors.GridListEditor) as the list view's
 // control: the grid shows the model's columns read-only, a double click or Enter processes the focused object, the grid's
-// selected rows are the editor's selection, and the grid follows its list view's collection.
+// selected rows are the editor's selection, the grid follows its list view's collection and shows only the objects the
+// logged-on user may read.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using DevExpress.ExpressApp.Security;
 using DevExpress.ExpressApp.Win;
 
 namespace DevExpress.ExpressApp.Win.Editors
@@ -42,6 +44,25 @@ namespace DevExpress.ExpressApp.Win.Editors
                 OnProcessSelectedItem();
             };
             GridView.SelectionChanged += (s, e) => OnSelectionChanged();
+        }
+
+        private CollectionSourceBase collectionSource;
+        private XafApplication application;
+
+        /// <summary>Connects the editor to its collection source and the application (whose user's permissions decide the rows).</summary>
+        public void Setup(CollectionSourceBase collectionSource, XafApplication application)
+        {
+            this.collectionSource = collectionSource;
+            this.application = application;
+        }
+
+        /// <summary>Plainest secured list: objects the logged-on user may not read are not shown.</summary>
+        private object ReadableRows(object dataSource)
+        {
+            var strategy = application?.Security as SecurityStrategy;
+            if (strategy == null || !strategy.IsAuthenticated || !(dataSource is IList list)) return dataSource;
+            var readable = list.Cast<object>().Where(o => o == null || strategy.IsGranted(new PermissionRequest(collectionSource?.ObjectSpace, o.GetType(), SecurityOperations.Read, o))).ToList();
+            return readable.Count == list.Count ? dataSource : readable;
         }
 
         /// <summary>The objects of the grid's selected rows in row order; the focused object when no row is selected.</summary>

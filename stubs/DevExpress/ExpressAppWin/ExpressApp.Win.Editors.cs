@@ -302,7 +302,7 @@ namespace DevExpress.ExpressApp.Win.Editors
 
         protected override void AssignDataSourceToControl(object dataSource)
         {
-            if (Grid != null) Grid.DataSource = dataSource;
+            if (Grid != null) Grid.DataSource = ReadableRows(dataSource);
         }
     }
 

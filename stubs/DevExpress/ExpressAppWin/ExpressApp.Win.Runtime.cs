@@ -1,6 +1,6 @@
 // Stand-in for the runtime of the XAF WinForms host (DevExpress.ExpressApp.Win): start, logon window, plain WinForms
-// windows for views (a DataGridView for list views, a PropertyGrid for detail views, a tool strip of the frame's actions,
-// a navigation tree in the main window). No DevExpress rendering is rebuilt.
+// windows for views (a list view's editor control, else a DataGridView for list views, a PropertyGrid for detail views,
+// a tool strip of the frame's actions, a navigation tree in the main window). No DevExpress rendering is rebuilt.
 using System;
 using System.Collections;
 using System.Collections.Generic;
