@@ -296,12 +296,13 @@ namespace DevExpress.ExpressApp.Win.Editors
                 column.VisibleIndex = c.Index ?? 0;
                 Columns.Add(new WinGridColumnWrapper(column));
             }
+            SetUpRows();
             return Grid;
         }
 
         protected override void AssignDataSourceToControl(object dataSource)
         {
-            if (Grid != null) Grid.DataSource = dataSource;
+            if (Grid != null) Grid.DataSource = ReadableRows(dataSource);
         }
     }
 
