@@ -49,17 +49,6 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
     readonly AiAndM365App f;
     public AiAndM365Tests(AiAndM365App fixture) => f = fixture;
 
-    static void WaitFor(Func<bool> condition, Action pump = null)
-    {
-        var end = DateTime.Now.AddSeconds(10);
-        while (!condition())
-        {
-            Assert.True(DateTime.Now < end, "timed out");
-            pump?.Invoke();
-            Thread.Sleep(50);
-        }
-    }
-
     static string Ask(params ChatMessage[] messages) =>
         System.Threading.Tasks.Task.Run(() => AIExtensionsContainerDesktop.Default.ChatClient.GetResponseAsync(messages)).Result.Text;
 
@@ -89,7 +78,7 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
             Assert.True(f.Ai.Requests.TryTake(out var request, 1000));
             Assert.Contains("\"model\":\"gpt-4.1\"", request);
             Assert.Contains("USER_DATA: Dr. Erika Muster", request);
-            WaitFor(() => contact.PhoneNumbers.Count == 3, ui.Run);
+            ElledexStart.WaitFor(() => contact.PhoneNumbers.Count == 3, pump: ui.Run);
             Assert.Equal("Dr.", contact.TitleAcademic);
             Assert.Equal(new[] { "Business:+49 (711) 12 34 56", "FaxBusiness:+49 (711) 12 34 57", "Mobile:+49 (171) 23 45 67 8" }.OrderBy(x => x),
                 contact.PhoneNumbers.Select(p => p.PhoneType + ":" + p.Number).OrderBy(x => x));
@@ -206,7 +195,7 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
         {
             System.Diagnostics.Process.Start("chmod", "+x " + tool).WaitForExit();
             start.DoExecute();
-            WaitFor(() => File.Exists(ran) && File.ReadAllText(ran).Length > 0);
+            ElledexStart.WaitFor(() => File.Exists(ran) && File.ReadAllText(ran).Length > 0);
             Assert.Equal(Path.Combine(Path.GetTempPath(), "pcvisit.exe"), File.ReadAllText(ran).Trim());
         }
         finally
@@ -288,11 +277,11 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
             var running = (SimpleAction)worker.Actions.Single();
             // Graph asks MSAL for the token: no cached account, so the interactive sign-in starts, which cannot reach the
             // directory here. The failure is logged and the worker is free for the next run.
-            WaitFor(() => Failures() == before + 1 && running.Enabled);
+            ElledexStart.WaitFor(() => Failures() == before + 1 && running.Enabled);
             Assert.Contains("at Elledex.Mivovia.MsalProvider.AcquireInteractiveInternalAsync", File.ReadAllText(log));
             var syncAction = (SimpleAction)window.GetController<Elledex.Module.Win.Controllers.Sync.SyncAppointmentMasterController>().Actions.Single(a => a.Caption == "Kalender synchronisieren");
             syncAction.DoExecute();
-            WaitFor(() => Failures() == before + 2 && running.Enabled);
+            ElledexStart.WaitFor(() => Failures() == before + 2 && running.Enabled);
 
             // An event of the calendar view as the scheduler sync hands it to the merge handler.
             var merge = typeof(Elledex.Module.Win.Controllers.Sync.Appointment365SyncWorkerController).GetMethod("Sync_MergeSingleItem", BindingFlags.Instance | BindingFlags.NonPublic);

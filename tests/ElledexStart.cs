@@ -69,4 +69,17 @@ static class ElledexStart
             System.Threading.SynchronizationContext.SetSynchronizationContext(context);
         }
     }
+
+    /// <summary>Waits up to <paramref name="seconds"/> for <paramref name="condition"/>, running <paramref name="pump"/>
+    /// (if any) between the looks.</summary>
+    public static void WaitFor(Func<bool> condition, int seconds = 10, Action pump = null)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            Xunit.Assert.True(DateTime.Now < end, "timed out");
+            pump?.Invoke();
+            System.Threading.Thread.Sleep(50);
+        }
+    }
 }

@@ -85,16 +85,6 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         return (cfg, userCfg);
     }
 
-    static void WaitFor(Func<bool> condition, int seconds = 10)
-    {
-        var end = DateTime.Now.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.Now < end, "timed out");
-            Thread.Sleep(50);
-        }
-    }
-
     static void AsteriskSettings(PhoneProviderConfig cfg, PhoneProviderUserConfig userCfg, AsteriskAmiServer server)
     {
         cfg.Url = "127.0.0.1";
@@ -178,7 +168,7 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         try
         {
             Controller.Reinitialize();
-            WaitFor(() => box.MonitorClients == 1);
+            ElledexStart.WaitFor(() => box.MonitorClients == 1);
 
             box.Ring(7, "0401112222", "030123456");
             if (!toasts.TryTake(out var toastController, 10000))
@@ -198,7 +188,7 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
 
             // The box goes away without a DISCONNECT: after the outage wait the open call ends with its measured duration.
             box.StopCallMonitor();
-            WaitFor(() =>
+            ElledexStart.WaitFor(() =>
             {
                 using var os = app.CreateObjectSpace(typeof(PhoneCall));
                 return Call(os).Duration < TimeSpan.FromSeconds(30);
@@ -216,7 +206,7 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         using var server = new AsteriskAmiServer("elledex", "geheim");
         Configure(PhoneProviderType.Asterisk, (c, u) => AsteriskSettings(c, u, server));
         Controller.Reinitialize();
-        WaitFor(() => server.EventSessions == 1);
+        ElledexStart.WaitFor(() => server.EventSessions == 1);
         var dial = new PhoneDialService();
 
         Assert.True(dial.DialAsync("+49 30 1234-567").GetAwaiter().GetResult());
@@ -236,7 +226,7 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         }
         int logins = server.Logins;
         Controller.Reinitialize();
-        WaitFor(() => server.Logins > logins);
+        ElledexStart.WaitFor(() => server.Logins > logins);
         Assert.False(dial.DialAsync("0301234567").GetAwaiter().GetResult());
         Assert.Empty(server.Originates);
     }
@@ -270,7 +260,7 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         var events = new BlockingCollection<TapiCallEventArgs>();
         integration.CallStateChanged += (_, e) => events.Add(e);
         integration.StartAsync().GetAwaiter().GetResult();
-        WaitFor(() => box.MonitorClients == 1);
+        ElledexStart.WaitFor(() => box.MonitorClients == 1);
         TapiCallEventArgs Next() { Assert.True(events.TryTake(out var e, 5000), "no call event"); return e; }
 
         box.Ring(1, "0401111", "0309999");                 // not an own number
@@ -303,7 +293,7 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         var events = new BlockingCollection<TapiCallEventArgs>();
         integration.CallStateChanged += (_, e) => events.Add(e);
         integration.StartAsync().GetAwaiter().GetResult();
-        WaitFor(() => server.EventSessions == 1);
+        ElledexStart.WaitFor(() => server.EventSessions == 1);
         TapiCallEventArgs Next() { Assert.True(events.TryTake(out var e, 5000), "no call event"); return e; }
 
         server.Ring("PJSIP/200", "0301111");     // another extension's phone rings: not ours
@@ -335,11 +325,11 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
             return os.GetObjects<PhoneCall>().Any(p => p.Number != null && p.Number.EndsWith(caller.Substring(1)) && p.Direction == EntryDirection.Incoming && condition(p));
         }
         ring();
-        WaitFor(() => Call(_ => true), 20);
+        ElledexStart.WaitFor(() => Call(_ => true), 20);
         answer();
-        WaitFor(() => Call(p => p.Duration == TimeSpan.FromMinutes(1)));
+        ElledexStart.WaitFor(() => Call(p => p.Duration == TimeSpan.FromMinutes(1)));
         hangUp();
-        WaitFor(() => Call(p => p.Duration < TimeSpan.FromSeconds(30)));
+        ElledexStart.WaitFor(() => Call(p => p.Duration < TimeSpan.FromSeconds(30)));
         Assert.True(new PhoneDialService().DialAsync("030 7654321").GetAwaiter().GetResult());
         Assert.Equal("0307654321", dialed());
     }
@@ -359,7 +349,7 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
             u.PhoneId = "Elledex-Telefon";
         });
         Controller.Reinitialize();
-        WaitFor(() => box.MonitorClients == 1);
+        ElledexStart.WaitFor(() => box.MonitorClients == 1);
         var dial = new PhoneDialService();
         Assert.True(dial.DialAsync("030 7654321").GetAwaiter().GetResult());
         Assert.True(box.Dialed.TryTake(out var number, 5000));
@@ -428,16 +418,16 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
         void CommandLine(string text) => File.WriteAllText(Path.Combine(InComingCallProtocolController.GetIOpenFolderPath(), Path.GetRandomFileName()), text);
         Configure(PhoneProviderType.Agfeo, (c, u) => { });
         Controller.Reinitialize();
-        WaitFor(() => InComingCallProtocolController.GetIOpenFolderPath() != null);
+        ElledexStart.WaitFor(() => InComingCallProtocolController.GetIOpenFolderPath() != null);
         Thread.Sleep(500);
         CommandLine("Elledex.Win.exe;incomingCall:0402500 state=called uid=a1");
         PhoneCall Call(IObjectSpace os) => os.GetObjects<PhoneCall>().SingleOrDefault(p => p.Number != null && p.Number.EndsWith("402500"));
-        WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os)?.Direction == EntryDirection.Incoming; });
+        ElledexStart.WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os)?.Direction == EntryDirection.Incoming; });
         // Picked up and hung up: the provider's events end the call with its measured duration.
         CommandLine("Elledex.Win.exe;incomingCall:0402500 state=connect uid=a1");
-        WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os).Duration == TimeSpan.FromMinutes(1); });
+        ElledexStart.WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os).Duration == TimeSpan.FromMinutes(1); });
         CommandLine("Elledex.Win.exe;incomingCall:0402500 state=finished uid=a1");
-        WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os).Duration < TimeSpan.FromSeconds(30); });
+        ElledexStart.WaitFor(() => { using var os = app.CreateObjectSpace(typeof(PhoneCall)); return Call(os).Duration < TimeSpan.FromSeconds(30); });
 
         // Dialling starts a tksuite: URI; without TK-Suite's URL scheme the caller dials itself.
         Assert.False(new PhoneDialService().DialAsync("030 7654321").GetAwaiter().GetResult());
