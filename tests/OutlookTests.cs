@@ -275,13 +275,6 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         Assert.Equal("Zuständig: Anfrage Status", sent.Subject);
     }
 
-    static void WaitFor(Func<bool> condition, int tenthsOfSeconds = 100)
-    {
-        for (var i = 0; i < tenthsOfSeconds && !condition(); i++)
-            System.Threading.Thread.Sleep(100);
-        Assert.True(condition(), "timed out");
-    }
-
     [Fact]
     public void ContactsSelectedInOutlookAreImportedAndTheFilteredContactsExportedToOutlook()
     {
@@ -302,7 +295,7 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         try
         {
             ElledexStart.WithoutContext(() => window.GetController<ContactImportListViewController>().Actions.OfType<SimpleAction>().Single(a => a.Caption == "Aus Outlook importieren").DoExecute());
-            WaitFor(() => messages.Contains("Es wurden 1 Kontakte aus Outlook importiert."));
+            ElledexStart.WaitFor(() => messages.Contains("Es wurden 1 Kontakte aus Outlook importiert."));
         }
         finally { app.ShowViewStrategy.CustomShowMessage -= onMessage; }
         var imported = app.CreateObjectSpace(typeof(Contact)).GetObjects<Contact>(CriteriaOperator.Parse("Email1Address = 'olga@example.org'")).Single();
@@ -333,12 +326,12 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         ElledexStart.WithoutContext(() => export.DoExecute(export.Items.Single(i => i.Caption == "Export starten")));
         ContactItem InOutlook() => folder.Items.OfType<ContactItem>().FirstOrDefault(c => c.Email1Address == "exportiert@example.org");
         // The export waits up to 5 s for a CPU counter of Outlook first.
-        WaitFor(() => InOutlook()?.UserProperties.Find("ElledexOid") != null && !ExportContactToOutlookWorkerController.IsRunning, 300);
+        ElledexStart.WaitFor(() => InOutlook()?.UserProperties.Find("ElledexOid") != null && !ExportContactToOutlookWorkerController.IsRunning, 30);
         Assert.Equal(exported.Oid.ToString(), InOutlook().UserProperties.Find("ElledexOid").Value);
         Assert.StartsWith("ElledexSync", InOutlook().Categories);
         ElledexStart.WithoutContext(() => export.DoExecute(export.Items.Single(i => i.Caption == "Keine Kontakte")));
         user.Stop();
-        WaitFor(() => InOutlook() == null && !ExportContactToOutlookWorkerController.IsRunning, 300);
+        ElledexStart.WaitFor(() => InOutlook() == null && !ExportContactToOutlookWorkerController.IsRunning, 30);
         Assert.Null(app.CreateObjectSpace(typeof(Contact)).GetCurrentUserContactExportToOutlookSettings());
         window.Close();
     }
@@ -371,7 +364,7 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         {
             var master = app.MainWindow.GetController<SyncAppointmentMasterController>();
             ElledexStart.WithoutContext(() => ((SimpleAction)master.Actions.Single(a => a.Caption == "Kalender synchronisieren")).DoExecute());
-            WaitFor(() => messages.Contains("Outlook Sync abgeschlossen.") && app.CreateObjectSpace(typeof(Appointment365)).GetObjects<Appointment365>().Any(a => a.ForeignID == meeting.EntryID));
+            ElledexStart.WaitFor(() => messages.Contains("Outlook Sync abgeschlossen.") && app.CreateObjectSpace(typeof(Appointment365)).GetObjects<Appointment365>().Any(a => a.ForeignID == meeting.EntryID));
         }
         finally
         {

@@ -23,17 +23,6 @@ namespace Elledex.Tests;
 public partial class MailFileTests
 {    ShowViewStrategyBase Views => f.App.ShowViewStrategy;
 
-    static void WaitFor(Func<bool> condition, int seconds = 10)
-    {
-        var end = DateTime.Now.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.Now < end, "timed out");
-            Forms.Application.DoEvents();
-            Thread.Sleep(20);
-        }
-    }
-
     /// <summary>The user answers the next file or folder dialog with <paramref name="path"/> (a timer of this
     /// thread's message loop fills it in while the dialog is open).</summary>
     static Forms.Timer Answer(string path)
@@ -132,7 +121,7 @@ public partial class MailFileTests
         {
             var (entries, os) = OpenTask(a);
             TaskEntry[] Entries(Guid task) { os.Refresh(); return os.GetObjects<TaskEntry>().Where(x => x.Task?.Oid == task).OrderBy(x => x.CreatedOn).ToArray(); }
-            TaskEntry Added(int count) { WaitFor(() => Entries(a).Length == count); return Entries(a).Last(); }
+            TaskEntry Added(int count) { ElledexStart.WaitFor(() => Entries(a).Length == count, pump: Forms.Application.DoEvents); return Entries(a).Last(); }
 
             // A .pdf and a .docx dropped onto the open task become document entries.
             var pdf = NewFile("Scan.pdf", "%PDF-1.4");
@@ -196,7 +185,7 @@ public partial class MailFileTests
             Run(entries, "Eintrag in anderen Vorgang ...", "Kopieren", letter);
             Run(entries, "Eintrag in anderen Vorgang ...", "Verlinken", letter);
             Run(entries, "Eintrag in anderen Vorgang ...", "Verschieben", copy);
-            WaitFor(() => Entries(b).Length == 3);
+            ElledexStart.WaitFor(() => Entries(b).Length == 3, pump: Forms.Application.DoEvents);
             var inB = Entries(b);
             Assert.Contains(inB, x => x.Oid == copy.Oid);
             Assert.Contains(inB, x => x.FilePath == letter.FilePath);
@@ -206,7 +195,7 @@ public partial class MailFileTests
             // "Ordner öffnen" shows the file in the Explorer. A double click opens the file with its program (no detail
             // view): Mono's shell start has no program for documents, its error comes back.
             Run(entries, "Ordner öffnen", null, letter);
-            WaitFor(() => File.Exists(opened));
+            ElledexStart.WaitFor(() => File.Exists(opened), pump: Forms.Application.DoEvents);
             Assert.Equal("/select, " + letter.FilePath, File.ReadAllText(opened).Trim());
             ((ListView)entries.View).SetSelection(new[] { letter });
             View shown = null;
@@ -254,14 +243,14 @@ public partial class MailFileTests
             Thread.Sleep(1000); // the watchers start on a pool thread
             File.WriteAllText(Path.Combine(extra, name + ".pdf"), "%PDF-1.4 Gutachten");
             Task task = null;
-            WaitFor(() =>
+            ElledexStart.WaitFor(() =>
             {
                 using var os = f.App.CreateObjectSpace(typeof(Task));
                 task = os.GetObjects<Task>().SingleOrDefault(x => x.Subject == name);
                 return task?.Entries.Count == 1;
-            });
+            }, pump: Forms.Application.DoEvents);
             // The new task opens in its view (on the watcher's thread) once filed.
-            WaitFor(() => Views.Windows.Any(w => (w.View?.CurrentObject as Task)?.Subject == name));
+            ElledexStart.WaitFor(() => Views.Windows.Any(w => (w.View?.CurrentObject as Task)?.Subject == name), pump: Forms.Application.DoEvents);
             var file = task.Entries.Single().FilePath;
             Assert.StartsWith(f.Root, file);
             Assert.Equal("%PDF-1.4 Gutachten", File.ReadAllText(file));
@@ -307,7 +296,7 @@ public partial class MailFileTests
             sender.SendOlMail();
         }
 
-        WaitFor(() => EntryCount(taskOid) == 1 || !errors.IsEmpty, 20);
+        ElledexStart.WaitFor(() => EntryCount(taskOid) == 1 || !errors.IsEmpty, 20, Forms.Application.DoEvents);
         Assert.Empty(errors);
         using (var os = f.App.CreateObjectSpace(typeof(Task)))
         {
@@ -317,6 +306,6 @@ public partial class MailFileTests
             Assert.Equal("Angebot 7", MailFileReader.Read(entry.FilePath, new MailReadOptions()).Subject);
         }
         // The filed item leaves the queue folder.
-        WaitFor(() => !Directory.Exists(queueFolder) || Directory.GetFiles(queueFolder).Length == 0);
+        ElledexStart.WaitFor(() => !Directory.Exists(queueFolder) || Directory.GetFiles(queueFolder).Length == 0, pump: Forms.Application.DoEvents);
     }
 }
