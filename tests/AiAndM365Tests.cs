@@ -396,13 +396,7 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
         EventHandler<ShowMessageEventArgs> message = (_, e) => { summary = e.MessageOptions.Message; e.Handled = true; };
         f.App.ShowViewStrategy.CustomShowMessage += message;
         // The question whether to open the log comes as a message box: "Nein".
-        using var user = new System.Windows.Forms.Timer { Interval = 50 };
-        user.Tick += (_, _) =>
-        {
-            var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"));
-            if (box != null) box.DialogResult = System.Windows.Forms.DialogResult.No;
-        };
-        user.Start();
+        using var user = ElledexStart.AnswerMessageBoxes(System.Windows.Forms.DialogResult.No);
         try
         {
             var dtos = Call("CreateUserChangeDtos", rows);

@@ -250,9 +250,7 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         window.View.GetTaskEntriesListPropertyEditorFromDetailView().ListView.SetSelection(new[] { current.Entries.First(x => x.Type == EntryType.Post) });
         XtraMessageBox.Answer = (_, _) => System.Windows.Forms.DialogResult.No;
         // The question whether to copy the marked entry comes as a message box: "Ja".
-        using var user = new System.Windows.Forms.Timer { Interval = 50 };
-        user.Tick += (_, _) => System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"))?.DialogResult = System.Windows.Forms.DialogResult.Yes;
-        user.Start();
+        using var user = ElledexStart.AnswerMessageBoxes(System.Windows.Forms.DialogResult.Yes);
         try { Run(Action<SingleChoiceAction>(window, "Folgevorgang"), "Folgevorgang"); }
         finally { XtraMessageBox.Answer = null; user.Stop(); }
         var followUp = (Task)LastShown.CurrentObject;

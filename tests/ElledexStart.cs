@@ -82,4 +82,18 @@ static class ElledexStart
             System.Threading.Thread.Sleep(50);
         }
     }
+
+    /// <summary>The user answers each message box with <paramref name="answer"/> (a timer of this thread's message loop
+    /// presses the button while a box is open) until the returned timer is stopped or disposed.</summary>
+    public static System.Windows.Forms.Timer AnswerMessageBoxes(System.Windows.Forms.DialogResult answer)
+    {
+        var user = new System.Windows.Forms.Timer { Interval = 50 };
+        user.Tick += (_, _) =>
+        {
+            var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"));
+            if (box != null) box.DialogResult = answer;
+        };
+        user.Start();
+        return user;
+    }
 }

@@ -450,16 +450,8 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         cos.CommitChanges();
         var contactWindow = Open(app.CreateDetailView(cos, first));
         first.CompanyName = "Neu GmbH";
-        using (var user = new System.Windows.Forms.Timer { Interval = 50 })
-        {
-            user.Tick += (s, e) =>
-            {
-                var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(x => x.Modal && x.GetType().Name.Contains("MessageBox"));
-                if (box != null) box.DialogResult = System.Windows.Forms.DialogResult.Yes;
-            };
-            user.Start();
+        using (ElledexStart.AnswerMessageBoxes(System.Windows.Forms.DialogResult.Yes))
             cos.CommitChanges();
-        }
         Assert.Equal("Neu GmbH", app.CreateObjectSpace(typeof(Contact)).GetObjectByKey<Contact>(colleague.Oid).CompanyName);
 
         // "Ausführen": the configured program gets the contact's properties.
