@@ -39,12 +39,12 @@ public sealed class OutlookAppFixture : IDisposable
         App.ShowViewStrategy = new FormlessShowViewStrategy(App);
         // A main window without its controllers: the views' controllers ask for it.
         // A main window with the contact export and calendar sync workers (only): the views' controllers ask for it.
-        var testContext = System.Threading.SynchronizationContext.Current;
-        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-        var main = (DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { App.CreateController<ExportContactToOutlookWorkerController>(),
-            App.CreateController<SyncAppointmentMasterController>(), App.CreateController<OutlookSyncWorkerController>() }, false, true);
-        main.SetForm(new System.Windows.Forms.Form());
-        System.Threading.SynchronizationContext.SetSynchronizationContext(testContext);
+        ElledexStart.WithoutContext(() =>
+        {
+            var main = (DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { App.CreateController<ExportContactToOutlookWorkerController>(),
+                App.CreateController<SyncAppointmentMasterController>(), App.CreateController<OutlookSyncWorkerController>() }, false, true);
+            main.SetForm(new System.Windows.Forms.Form());
+        });
     }
 
     public void Dispose()

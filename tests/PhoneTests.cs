@@ -45,11 +45,11 @@ public sealed class PhoneAppFixture : IDisposable
         App.ShowViewStrategy = new WinModuleStrategy((DevExpress.ExpressApp.Win.WinApplication)App);
         // The window controllers post to the "UI thread" they were created on: here the thread pool, not xunit's
         // test scheduler (whose few threads the waiting tests occupy).
-        var testContext = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(null);
-        var phoneControllers = new Controller[] { App.CreateController<PhoneProviderController>(), App.CreateController<InComingCallProtocolController>() };
-        typeof(XafApplication).GetProperty("MainWindow").SetValue(App, App.CreateWindow(TemplateContext.ApplicationWindow, phoneControllers, true, true));
-        SynchronizationContext.SetSynchronizationContext(testContext);
+        ElledexStart.WithoutContext(() =>
+        {
+            var phoneControllers = new Controller[] { App.CreateController<PhoneProviderController>(), App.CreateController<InComingCallProtocolController>() };
+            typeof(XafApplication).GetProperty("MainWindow").SetValue(App, App.CreateWindow(TemplateContext.ApplicationWindow, phoneControllers, true, true));
+        });
     }
 
     public void Dispose()

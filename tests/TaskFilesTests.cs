@@ -232,10 +232,8 @@ public partial class MailFileTests
         };
         Views.ViewShown += user;
         // The watcher posts to the "UI thread" the controller was made on: here the thread pool.
-        var testContext = SynchronizationContext.Current;
-        SynchronizationContext.SetSynchronizationContext(null);
-        var controller = f.App.CreateController<Elledex.Module.Win.Controllers.FileImportController>();
-        SynchronizationContext.SetSynchronizationContext(testContext);
+        Elledex.Module.Win.Controllers.FileImportController controller = null;
+        ElledexStart.WithoutContext(() => controller = f.App.CreateController<Elledex.Module.Win.Controllers.FileImportController>());
         var window = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { controller }, false, true);
         var name = "Gutachten-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         try

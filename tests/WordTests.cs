@@ -34,10 +34,7 @@ public sealed class WordApp : IDisposable
         App.ShowViewStrategy = new FormlessShowViewStrategy(App);
         Root = ElledexStart.AddDocumentRoot(App, "word");
         // A main window and its form (not shown), without controllers: the views' controllers ask for it.
-        var testContext = System.Threading.SynchronizationContext.Current;
-        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
-        ((DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[0], false, true)).SetForm(new System.Windows.Forms.Form());
-        System.Threading.SynchronizationContext.SetSynchronizationContext(testContext);
+        ElledexStart.WithoutContext(() => ((DevExpress.ExpressApp.Win.WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[0], false, true)).SetForm(new System.Windows.Forms.Form()));
     }
 
     public void Dispose()
