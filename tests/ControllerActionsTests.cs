@@ -49,7 +49,6 @@ public sealed class ControllerActionsFixture : IDisposable
         ((IModelListView)App.FindModelView("Task_ListView")).EditorType = typeof(GridListEditor);
         // The main window and its form (not shown): controllers of the views look for them.
         var main = (WinWindow)App.CreateWindow(TemplateContext.ApplicationWindow, null, true, true);
-        typeof(XafApplication).GetProperty("MainWindow").SetValue(App, main);
         mainForm = new XafWindowForm(main, true);
     }
 

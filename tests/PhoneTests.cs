@@ -48,7 +48,7 @@ public sealed class PhoneAppFixture : IDisposable
         ElledexStart.WithoutContext(() =>
         {
             var phoneControllers = new Controller[] { App.CreateController<PhoneProviderController>(), App.CreateController<InComingCallProtocolController>() };
-            typeof(XafApplication).GetProperty("MainWindow").SetValue(App, App.CreateWindow(TemplateContext.ApplicationWindow, phoneControllers, true, true));
+            App.CreateWindow(TemplateContext.ApplicationWindow, phoneControllers, true, true);
         });
     }
 
