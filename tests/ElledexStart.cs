@@ -96,4 +96,13 @@ static class ElledexStart
         user.Start();
         return user;
     }
+
+    /// <summary>The item the mail worker queued for the task's sent mail (looked for up to 5 s), or null.</summary>
+    public static Elledex.Mapi.MailWorkerItem QueuedMail(Elledex.Module.Win.Services.IMailWorkerItemStore store, Guid taskOid)
+    {
+        Elledex.Mapi.MailWorkerItem queued = null;
+        for (var i = 0; i < 50 && queued == null; i++, System.Threading.Thread.Sleep(100))
+            queued = store.LoadAllAsync().Result.Items.FirstOrDefault(x => x.TaskOid == taskOid);
+        return queued;
+    }
 }

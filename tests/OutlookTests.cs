@@ -112,9 +112,7 @@ public class OutlookTests : IClassFixture<OutlookAppFixture>
         window.Close();
         Assert.Contains(mail, Outlook.GetDefaultFolder(OlDefaultFolders.olFolderSentMail).Items);
         var store = app.ServiceProvider.GetRequiredService<IMailWorkerItemStore>();
-        MailWorkerItem queued = null;
-        for (var i = 0; i < 50 && queued == null; i++, System.Threading.Thread.Sleep(100))
-            queued = store.LoadAllAsync().Result.Items.FirstOrDefault(x => x.TaskOid == task.Oid);
+        var queued = ElledexStart.QueuedMail(store, task.Oid);
         Assert.NotNull(queued);
         store.DeleteAsync(queued).Wait();
     }

@@ -202,9 +202,7 @@ public class WordTests : IClassFixture<WordApp>
         Assert.Matches(@"^Vorab per E-Mail:\s+Hallo Erika,\s+danke für Ihren Anruf\.", sent.Body);
         sent.Delete();
         var store = app.ServiceProvider.GetRequiredService<IMailWorkerItemStore>();
-        MailWorkerItem queued = null;
-        for (var i = 0; i < 50 && queued == null; i++, System.Threading.Thread.Sleep(100))
-            queued = store.LoadAllAsync().Result.Items.FirstOrDefault(x => x.TaskOid == draft.Task.Oid);
+        var queued = ElledexStart.QueuedMail(store, draft.Task.Oid);
         store.DeleteAsync(queued).Wait();
     }
 }
