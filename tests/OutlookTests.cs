@@ -37,7 +37,6 @@ public sealed class OutlookAppFixture : IDisposable
         App = ElledexStart.Start("OutlookTests");
         Root = ElledexStart.AddDocumentRoot(App, "outlook");
         App.ShowViewStrategy = new FormlessShowViewStrategy(App);
-        // A main window without its controllers: the views' controllers ask for it.
         // A main window with the contact export and calendar sync workers (only): the views' controllers ask for it.
         ElledexStart.WithoutContext(() =>
         {
