@@ -1,4 +1,4 @@
-// Stand-in for the HTTP(S) front of the telephony servers (Starface, OpenScape, 3CX): a small HTTP/1.1 server on
+// Stand-in for the HTTP(S) front of the telephony servers (Starface, OpenScape, 3CX) and of the AI chat endpoint (AiServer): a small HTTP/1.1 server on
 // 127.0.0.1, one request per connection, optionally over TLS with a fixed self-signed test certificate (CN "Elledex
 // PhoneServers stand-in", SAN localhost and 127.0.0.1; its key is a test key and guards nothing).
 using System;
