@@ -7,7 +7,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using DevExpress.ExpressApp.Security;
 using DevExpress.ExpressApp.Win;
 
 namespace DevExpress.ExpressApp.Win.Editors
@@ -56,12 +55,11 @@ namespace DevExpress.ExpressApp.Win.Editors
             this.application = application;
         }
 
-        /// <summary>Plainest secured list: objects the logged-on user may not read are not shown.</summary>
+        /// <summary>Plainest secured list: objects the logged-on user may not read are not shown (as in the host's list grid).</summary>
         private object ReadableRows(object dataSource)
         {
-            var strategy = application?.Security as SecurityStrategy;
-            if (strategy == null || !strategy.IsAuthenticated || !(dataSource is IList list)) return dataSource;
-            var readable = list.Cast<object>().Where(o => o == null || strategy.IsGranted(new PermissionRequest(collectionSource?.ObjectSpace, o.GetType(), SecurityOperations.Read, o))).ToList();
+            if (!(dataSource is IList list)) return dataSource;
+            var readable = WinViewControls.Readable(application, collectionSource?.ObjectSpace, list);
             return readable.Count == list.Count ? dataSource : readable;
         }
 

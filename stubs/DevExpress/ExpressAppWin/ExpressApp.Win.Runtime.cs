@@ -663,6 +663,15 @@ namespace DevExpress.ExpressApp.Win
             else reload();
         }
 
+        /// <summary>Plainest secured list: the objects the logged-on user may read (all of them without an authenticated security strategy).</summary>
+        internal static List<object> Readable(XafApplication application, IObjectSpace objectSpace, IEnumerable list)
+        {
+            var objects = list.Cast<object>().ToList();
+            var strategy = application?.Security as SecurityStrategy;
+            if (strategy == null || !strategy.IsAuthenticated) return objects;
+            return objects.Where(o => o == null || strategy.IsGranted(new PermissionRequest(objectSpace, o.GetType(), SecurityOperations.Read, o))).ToList();
+        }
+
         /// <summary>The value of a property path ("Country.Name") of an object, or null.</summary>
         public static object GetValue(object obj, string path)
         {
@@ -774,13 +783,9 @@ namespace DevExpress.ExpressApp.Win
                 Rows.Clear();
                 rowObjects.Clear();
                 var list = view.CollectionSource?.List;
-                var strategy = view.Application?.Security as SecurityStrategy;
-                bool secured = strategy != null && strategy.IsAuthenticated;
                 if (list != null)
-                    foreach (var obj in list.Cast<object>().ToList())
+                    foreach (var obj in WinViewControls.Readable(view.Application, view.ObjectSpace, list))
                     {
-                        // Plainest secured list: objects the user may not read are not shown.
-                        if (secured && obj != null && !strategy.IsGranted(new PermissionRequest(view.ObjectSpace, obj.GetType(), SecurityOperations.Read, obj))) continue;
                         rowObjects.Add(obj);
                         var values = columns.Select(c => Format(WinViewControls.GetValue(obj, c.Path))).ToArray();
                         int index = Rows.Add(values);
