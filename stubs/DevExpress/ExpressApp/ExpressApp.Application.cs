@@ -335,6 +335,8 @@ namespace DevExpress.ExpressApp
             => new Window(this, context, CreateControllers(typeof(Controller), createAllControllers, controllers), isMain, true);
         public Window CreatePopupWindow(TemplateContext context, string id, bool createAllControllers, params Controller[] controllers)
             => new Window(this, context, CreateControllers(typeof(Controller), createAllControllers, controllers), false, true);
+        /// <summary>The template of a frame (Frame.CreateTemplate): none without a UI host (WinApplication makes nested frames' templates).</summary>
+        public virtual IFrameTemplate CreateTemplate(TemplateContext context) => null;
 
         protected override void Dispose(bool disposing)
         {

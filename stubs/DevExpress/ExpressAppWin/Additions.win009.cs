@@ -23,14 +23,6 @@ namespace DevExpress.ExpressApp.Win
     }
 }
 
-namespace DevExpress.ExpressApp
-{
-    public partial class XafApplication
-    {
-        public virtual IFrameTemplate CreateTemplate(TemplateContext context) => null;
-    }
-}
-
 namespace DevExpress.ExpressApp.Win.Templates.Bars
 {
     /// <summary>Shows the frame's view control below its tool bar.</summary>
