@@ -272,7 +272,6 @@ namespace DevExpress.ExpressApp.Actions
         public event PopupWindowShowActionExecuteEventHandler Execute;
         public event EventHandler Cancel;
 
-        /// <summary>Asks the handlers for the view to show in the popup.</summary>
         /// <summary>The popup's parameters for a caller that shows the view itself with their dialog controller: OK runs
         /// the action with the dialog's window, Cancel raises Cancel.</summary>
         public CustomizePopupWindowParamsEventArgs GetPopupWindowParams()
@@ -283,6 +282,7 @@ namespace DevExpress.ExpressApp.Actions
             dialog.Cancelling += (s, a) => DoCancel();
             return e;
         }
+        /// <summary>Asks the handlers for the view to show in the popup.</summary>
         private CustomizePopupWindowParamsEventArgs CreatePopupWindowParams()
         {
             var e = new CustomizePopupWindowParamsEventArgs(this, Application);

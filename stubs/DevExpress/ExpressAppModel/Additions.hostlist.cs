@@ -1,4 +1,5 @@
-// Stand-in additions for XAF list editors (DevExpress.ExpressApp.Editors): the default list editor of a class, from [ListEditor] attributes.
+// Stand-in additions for XAF list editors (DevExpress.ExpressApp.Editors): the default list editor of a class, from [ListEditor] attributes;
+// XafApplication's creation of a list view's editor and ListView's making of the editor's controls (DevExpress.ExpressApp).
 using System;
 using System.Collections.Concurrent;
 using System.Linq;

@@ -1,7 +1,7 @@
 // Stand-in for the XAF WinForms grid list editor (DevExpress.ExpressApp.Win.Editors.GridListEditor) as the list view's
 // control: the grid shows the model's columns read-only, a double click or Enter processes the focused object, the grid's
 // selected rows are the editor's selection, the grid follows its list view's collection and shows only the objects the
-// logged-on user may read.
+// logged-on user may read; the list view hands its collection's new objects to the editor (DevExpress.ExpressApp.ListView).
 using System;
 using System.Collections;
 using System.Collections.Generic;

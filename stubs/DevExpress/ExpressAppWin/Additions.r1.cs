@@ -1,4 +1,4 @@
-// Stand-in for DevExpress XAF WinForms file attachments additions (DevExpress.ExpressApp.FileAttachments.Win): only the members Elledex calls.
+// Stand-in for DevExpress XAF WinForms file attachments and office additions (DevExpress.ExpressApp.FileAttachments.Win, DevExpress.ExpressApp.Office.Win): only the members Elledex calls.
 using DevExpress.ExpressApp.Actions;
 using DevExpress.Persistent.Base;
 

@@ -1,4 +1,6 @@
-// Stand-in for DevExpress XAF WinForms templates and docking (DevExpress.ExpressApp.Win): the main form's dock manager and the nested frame template.
+// Stand-in for DevExpress XAF WinForms templates and docking (DevExpress.ExpressApp.Win): the main form's dock manager and the nested frame template;
+// the detail view's property editors made from the model (DevExpress.ExpressApp.DetailView) and the dashboard viewer item of the Dashboards
+// Win module with the viewer's double-click (DevExpress.ExpressApp.Dashboards.Win, DevExpress.DashboardWin).
 using System.Collections.Generic;
 using System.Windows.Forms;
 using DevExpress.ExpressApp.Templates;

@@ -1,4 +1,6 @@
-// Stand-in for the DevExpress XAF WinForms detail view layout (DevExpress.ExpressApp.Win.Layout): the view's control holds the property editors' controls.
+// Stand-in for the DevExpress XAF WinForms detail view layout (DevExpress.ExpressApp.Win.Layout): the view's control holds the property editors' controls;
+// the default string and enum editors (DevExpress.ExpressApp.Win.Editors), the notifications window (DevExpress.ExpressApp.Notifications.Win) and
+// the scheduler list editor's resources and appointments (DevExpress.ExpressApp.Scheduler.Win).
 using System.Linq;
 using System.Windows.Forms;
 using DevExpress.ExpressApp.Win.Editors;

@@ -1,4 +1,5 @@
-// Stand-in for DevExpress.Persistent.Base / .BaseImpl additions (ObjectFormatter, IndexAttribute, ModelExportedValuesAttribute, ReflectionHelper, NonPersistentBaseObject): only the members Elledex calls.
+// Stand-in for DevExpress.Persistent.Base / .BaseImpl additions (ObjectFormatter, IndexAttribute, ModelExportedValuesAttribute, ReflectionHelper, NonPersistentBaseObject,
+// PermissionPolicyUser), XAF security (UserFriendlySecurityException, SecuredXPObjectSpace) and office (RichTextShowInDocumentControllerBase): only the members Elledex calls.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,4 +1,5 @@
-// Stand-in for DevExpress XPO additions (DevExpress.Xpo.DisplayNameAttribute, DevExpress.Xpo.DB DBTable/DBColumn and the SQL column type hook): only the members Elledex calls.
+// Stand-in for DevExpress XPO additions (DevExpress.Xpo.DisplayNameAttribute, DevExpress.Xpo.DB DBTable/DBColumn and the SQL column type hook) and the grids'
+// server-mode core (DevExpress.Data.Helpers.ServerModeCore): only the members Elledex calls.
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,5 @@
 // Stand-in for the DevExpress grid's selection (DevExpress.XtraGrid.Views.Base.ColumnView): the rows selected in the grid
-// control are the view's selected rows (SelectedRowsCount).
+// control are the view's selected rows (SelectedRowsCount); Enter in the grid's rows goes to the main view's KeyDown first (DevExpress.XtraGrid.GridControl).
 using System.Collections.Generic;
 
 namespace DevExpress.XtraGrid.Views.Base

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress WinForms docking additions (DevExpress.XtraBars.Docking): only the members Elledex calls.
+// Stand-in for DevExpress WinForms docking, rich edit control and grid column additions (DevExpress.XtraBars.Docking, DevExpress.XtraRichEdit, DevExpress.XtraGrid.Columns): only the members Elledex calls.
 using System.Linq;
 
 namespace DevExpress.XtraBars.Docking
