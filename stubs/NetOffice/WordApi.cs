@@ -648,7 +648,7 @@ namespace NetOffice.WordApi
     /// <summary>Reads a Word file: the text and merge fields of .docx/.dotx/.docm/.dotm, plain text of .txt.</summary>
     internal static class DocxReader
     {
-        private static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+        internal static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
 
         public static DocxContent Read(string path)
         {
@@ -659,10 +659,8 @@ namespace NetOffice.WordApi
                 return DocxContent.Empty; // TODO(issue 3): binary .doc/.dot and .rtf content is not read.
             using (var zip = ZipFile.OpenRead(path))
             {
-                var entry = zip.GetEntry("word/document.xml");
-                if (entry == null) return DocxContent.Empty;
-                XDocument xml;
-                using (var stream = entry.Open()) xml = XDocument.Load(stream);
+                var xml = Load(zip, "word/document.xml");
+                if (xml == null) return DocxContent.Empty;
                 var text = new StringBuilder();
                 var fields = new List<string>();
                 foreach (var p in xml.Descendants(W + "p"))
@@ -684,13 +682,23 @@ namespace NetOffice.WordApi
             }
         }
 
+        /// <summary>The XML of a part of the package, or null.</summary>
+        internal static XDocument Load(ZipArchive zip, string name)
+        {
+            var entry = zip.GetEntry(name);
+            if (entry == null) return null;
+            using (var stream = entry.Open()) return XDocument.Load(stream);
+        }
+
+        internal static bool IsMergeField(string code) => code.TrimStart().StartsWith("MERGEFIELD", StringComparison.OrdinalIgnoreCase);
+
         internal static bool IsWordFile(string path) => new[] { ".docx", ".dotx", ".docm", ".dotm" }.Contains(Path.GetExtension(path).ToLowerInvariant());
 
         private static void AddField(List<string> fields, StringBuilder instr)
         {
             var code = instr.ToString();
             instr.Clear();
-            if (code.TrimStart().StartsWith("MERGEFIELD", StringComparison.OrdinalIgnoreCase))
+            if (IsMergeField(code))
                 fields.Add(code);
         }
     }

@@ -12,7 +12,7 @@ namespace NetOffice.WordApi
 {
     internal static class DocxMailMerge
     {
-        private static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
+        private static readonly XNamespace W = DocxReader.W;
         private static readonly XNamespace R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
         private static readonly XNamespace Rels = "http://schemas.openxmlformats.org/package/2006/relationships";
         private const string SourceType = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/mailMergeSource";
@@ -23,13 +23,6 @@ namespace NetOffice.WordApi
             (WdMailMergeMainDocType.wdEnvelopes, "envelopes"), (WdMailMergeMainDocType.wdCatalog, "catalog"),
             (WdMailMergeMainDocType.wdEMail, "email"), (WdMailMergeMainDocType.wdFax, "fax")
         };
-
-        private static XDocument Load(ZipArchive zip, string name)
-        {
-            var entry = zip.GetEntry(name);
-            if (entry == null) return null;
-            using (var stream = entry.Open()) return XDocument.Load(stream);
-        }
 
         private static void Store(ZipArchive zip, string name, XDocument xml)
         {
@@ -42,29 +35,29 @@ namespace NetOffice.WordApi
         {
             using (var zip = ZipFile.Open(document.FullName, ZipArchiveMode.Update))
             {
-                var body = Load(zip, "word/document.xml");
+                var body = DocxReader.Load(zip, "word/document.xml");
                 var codes = document.MailMerge.Fields.Select(f => f.Code.Text).GetEnumerator();
                 XElement first = null;
                 foreach (var node in body.Descendants().ToList())
                 {
-                    if (node.Name == W + "fldSimple" && ((string)node.Attribute(W + "instr") ?? "").TrimStart().StartsWith("MERGEFIELD", StringComparison.OrdinalIgnoreCase) && codes.MoveNext())
+                    if (node.Name == W + "fldSimple" && DocxReader.IsMergeField((string)node.Attribute(W + "instr") ?? "") && codes.MoveNext())
                         node.SetAttributeValue(W + "instr", codes.Current);
                     else if (node.Name == W + "fldChar" && (string)node.Attribute(W + "fldCharType") == "begin") first = null;
-                    else if (node.Name == W + "instrText" && first == null && node.Value.TrimStart().StartsWith("MERGEFIELD", StringComparison.OrdinalIgnoreCase) && codes.MoveNext())
+                    else if (node.Name == W + "instrText" && first == null && DocxReader.IsMergeField(node.Value) && codes.MoveNext())
                         (first = node).Value = codes.Current;
                     else if (node.Name == W + "instrText" && first != null) node.Value = string.Empty;
                 }
                 Store(zip, "word/document.xml", body);
 
-                var settings = Load(zip, "word/settings.xml");
+                var settings = DocxReader.Load(zip, "word/settings.xml");
                 if (settings == null)
                 {
                     settings = new XDocument(new XElement(W + "settings", new XAttribute(XNamespace.Xmlns + "w", W), new XAttribute(XNamespace.Xmlns + "r", R)));
-                    var types = Load(zip, "[Content_Types].xml");
+                    var types = DocxReader.Load(zip, "[Content_Types].xml");
                     types.Root.Add(new XElement(types.Root.Name.Namespace + "Override", new XAttribute("PartName", "/word/settings.xml"),
                         new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.wordprocessingml.settings+xml")));
                     Store(zip, "[Content_Types].xml", types);
-                    var documentRels = Load(zip, "word/_rels/document.xml.rels") ?? new XDocument(new XElement(Rels + "Relationships"));
+                    var documentRels = DocxReader.Load(zip, "word/_rels/document.xml.rels") ?? new XDocument(new XElement(Rels + "Relationships"));
                     documentRels.Root.Add(Relationship("rIdSettings", "http://schemas.openxmlformats.org/officeDocument/2006/relationships/settings", "settings.xml", false));
                     Store(zip, "word/_rels/document.xml.rels", documentRels);
                 }
@@ -99,13 +92,13 @@ namespace NetOffice.WordApi
             if (!DocxReader.IsWordFile(path)) return;
             using (var zip = ZipFile.OpenRead(path))
             {
-                var element = Load(zip, "word/settings.xml")?.Root.Element(W + "mailMerge");
+                var element = DocxReader.Load(zip, "word/settings.xml")?.Root.Element(W + "mailMerge");
                 if (element == null) return;
                 string ValueOf(string name) => (string)element.Element(W + name)?.Attribute(W + "val");
                 merge.MainDocumentType = Types.FirstOrDefault(t => t.Name == ValueOf("mainDocumentType")).Type;
                 merge.MailAddressFieldName = ValueOf("addressFieldName");
                 var id = (string)element.Element(W + "dataSource")?.Attribute(R + "id");
-                var target = (string)Load(zip, "word/_rels/settings.xml.rels")?.Root.Elements(Rels + "Relationship").FirstOrDefault(r => (string)r.Attribute("Id") == id)?.Attribute("Target");
+                var target = (string)DocxReader.Load(zip, "word/_rels/settings.xml.rels")?.Root.Elements(Rels + "Relationship").FirstOrDefault(r => (string)r.Attribute("Id") == id)?.Attribute("Target");
                 if (target != null)
                     merge.SetDataSource(new MailMergeDataSource(new Uri(target).LocalPath, ValueOf("connectString"), ValueOf("query")));
             }
