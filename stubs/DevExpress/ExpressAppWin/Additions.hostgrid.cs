@@ -1,13 +1,12 @@
 // Stand-in for the XAF WinForms grid list editor (DevExpress.ExpressApp.Win.Editors.GridListEditor) as the list view's
 // control: the grid shows the model's columns read-only, a double click or Enter processes the focused object, the grid's
 // selected rows are the editor's selection, the grid follows its list view's collection and shows only the objects the
-// logged-on user may read.
+// logged-on user may read; the list view hands its collection's new objects to the editor (DevExpress.ExpressApp.ListView).
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using DevExpress.ExpressApp.Security;
 using DevExpress.ExpressApp.Win;
 
 namespace DevExpress.ExpressApp.Win.Editors
@@ -56,12 +55,11 @@ namespace DevExpress.ExpressApp.Win.Editors
             this.application = application;
         }
 
-        /// <summary>Plainest secured list: objects the logged-on user may not read are not shown.</summary>
+        /// <summary>Plainest secured list: objects the logged-on user may not read are not shown (as in the host's list grid).</summary>
         private object ReadableRows(object dataSource)
         {
-            var strategy = application?.Security as SecurityStrategy;
-            if (strategy == null || !strategy.IsAuthenticated || !(dataSource is IList list)) return dataSource;
-            var readable = list.Cast<object>().Where(o => o == null || strategy.IsGranted(new PermissionRequest(collectionSource?.ObjectSpace, o.GetType(), SecurityOperations.Read, o))).ToList();
+            if (!(dataSource is IList list)) return dataSource;
+            var readable = WinViewControls.Readable(application, collectionSource?.ObjectSpace, list);
             return readable.Count == list.Count ? dataSource : readable;
         }
 
