@@ -288,7 +288,11 @@ public class BranchMoveTests : IClassFixture<BranchMoveFixture>
         using (var os = f.App.CreateObjectSpace(typeof(Task)))
         {
             Load<Task>(os, t).Contact = Load<Contact>(os, c1);
+            // The move finds its target branch by key: every branch gets a key of its own when first saved.
+            var south = os.CreateObject<Branch>();
+            south.Name = "Süd";
             os.CommitChanges();
+            Assert.True(south.Oid > 0 && f.BranchOid > 0 && south.Oid != f.BranchOid);
         }
         var (window, _) = f.OpenList<Contact>(new[] { c1, c2 }, typeof(ContactBranchMoveControllerWin));
 

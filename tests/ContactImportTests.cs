@@ -29,7 +29,12 @@ public sealed class ContactImportFixture : IDisposable
     {
         const string cs = "XpoProvider=InMemoryDataStore;Database=ContactImportTests";
         ElledexModule.CS = cs.ToSecureString(true);
-        ElledexStart.Commit(cs, uow => (uow.Query<GlobalConfig>().FirstOrDefault() ?? new GlobalConfig(uow)).ConnectionStringContactImporter = ViewCs);
+        ElledexStart.Commit(cs, uow =>
+        {
+            (uow.Query<GlobalConfig>().FirstOrDefault() ?? new GlobalConfig(uow)).ConnectionStringContactImporter = ViewCs;
+            var info = new UserPropertyInfo(uow);
+            (info.ObjectType, info.Name, info.Type, info.IsPublished) = (typeof(Contact), "UPBelegSperre", typeof(bool), true);
+        });
         App = ElledexStart.Start(cs);
     }
 
@@ -71,12 +76,6 @@ public class ContactImportTests : IClassFixture<ContactImportFixture>
     public void ImportActionOnContactListImportsTheViewRows()
     {
         Assert.Contains(app.Modules, m => m is ContactImporterModule);
-        using (var uos = app.CreateObjectSpace(typeof(UserPropertyInfo)))
-        {
-            var info = uos.CreateObject<UserPropertyInfo>();
-            (info.ObjectType, info.Name, info.Type, info.IsPublished) = (typeof(Contact), "UPBelegSperre", typeof(bool), true);
-            uos.CommitChanges();
-        }
         SetViewRows(cv =>
         {
             cv.Oid = "4711"; cv.CustomerID = "K100"; cv.CompanyName = " Acme GmbH "; cv.FirstName = "Hans"; cv.LastName = "Meier"; cv.UPBelegSperre = true;

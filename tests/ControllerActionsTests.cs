@@ -175,15 +175,88 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         var taskView = app.CreateDetailView(tos, task);
         Open(taskView);
         var contacts = OpenNested(taskView, nameof(Task.Contacts));
-        ((ListView)contacts.View).SetSelection(new[] { other });
+        ((ListView)contacts.View).SetSelection(new[] { tos.GetObject(other) });
         var newEntry = Action<SingleChoiceAction>(contacts, "Neuer Eintrag");
         newEntry.DoExecute(newEntry.Items.Single(i => i.Caption == "Ausgehender Anruf"));
         var call = Assert.Single(task.Entries);
-        Assert.Equal(other, call.Contact);
+        Assert.Equal(tos.GetObject(other), call.Contact);
         Assert.Equal(EntryDirection.Outgoing, call.Direction);
         Action<SimpleAction>(contacts, "Als Vorgangskontakt").DoExecute();
-        Assert.Equal(other, task.Contact);
-        Assert.Equal(new[] { company }, task.Contacts);
+        Assert.Equal(tos.GetObject(other), task.Contact);
+        Assert.Equal(new[] { tos.GetObject(company) }, task.Contacts);
+    }
+
+    [Fact]
+    public void CancelledEditOfAContactIsGone()
+    {
+        var os = app.CreateObjectSpace(typeof(Contact));
+        var anna = os.CreateObject<Contact>();
+        (anna.FirstName, anna.LastName) = ("Anna", "Alt");
+        os.CommitChanges();
+
+        var edit = app.CreateObjectSpace(typeof(Contact));
+        var window = Open(app.CreateDetailView(edit, edit.GetObject(anna)));
+        ((Contact)window.View.CurrentObject).LastName = "Neu";
+        Assert.Equal("Alt", app.CreateObjectSpace(typeof(Contact)).GetObjectByKey<Contact>(anna.Oid).LastName);
+        window.GetController<ModificationsController>().CancelAction.DoExecute();
+        Assert.Equal("Alt", ((Contact)window.View.CurrentObject).LastName);
+        Assert.Equal("Alt", app.CreateObjectSpace(typeof(Contact)).GetObjectByKey<Contact>(anna.Oid).LastName);
+    }
+
+    [Fact]
+    public void TheLastAdministratorKeepsTheAdministratorsRoleAndANewUserGetsTheDefaultRoleOnce()
+    {
+        var os = app.CreateObjectSpace(typeof(ApplicationUser));
+        var admin = os.FindObject<ApplicationUser>(CriteriaOperator.Parse("UserName = 'Admin'"));
+        Open(app.CreateDetailView(os, admin));
+        admin.Roles.Remove(admin.Roles.Single(r => r.IsAdministrative));
+        Assert.Throws<UserFriendlySecurityException>(() => os.CommitChanges());
+        Assert.Contains(app.CreateObjectSpace(typeof(ApplicationUser)).GetObject(admin).Roles, r => r.IsAdministrative);
+        os.Rollback();
+
+        var uos = app.CreateObjectSpace(typeof(ApplicationUser));
+        var user = uos.CreateObject<ApplicationUser>();
+        user.UserName = "Neu ohne Rolle";
+        Open(app.CreateDetailView(uos, user));
+        uos.CommitChanges();
+        Assert.Equal(new[] { "Default" }, app.CreateObjectSpace(typeof(ApplicationUser)).GetObject(user).Roles.Select(r => r.Name));
+    }
+
+    [Fact]
+    public void HistoryOfAContactAndATaskListsTheirCreationAndChanges()
+    {
+        var os = app.CreateObjectSpace(typeof(Task));
+        var contact = os.CreateObject<Contact>();
+        contact.LastName = "Alt";
+        var task = NewTask(os, "Historie", contact);
+        os.CommitChanges();
+        (contact.LastName, task.Subject) = ("Neu", "Historie geändert");
+        os.CommitChanges();
+        foreach (var (shown, member, oldValue) in new (object, string, string)[] { (contact, "LastName", "Alt"), (task, "Subject", "Historie") })
+        {
+            Action<SimpleAction>(Open(app.CreateDetailView(os, shown)), "Historie").DoExecute();
+            var rows = ((ListView)LastShown).CollectionSource.List.Cast<AuditDataItemPersistent>().ToList();
+            Assert.Contains(rows, r => r.OperationType == "ObjectCreated" && r.UserName == "Admin");
+            Assert.Contains(rows, r => r.OperationType == "ObjectChanged" && r.PropertyName == member && r.OldValue == oldValue);
+        }
+    }
+
+    [Fact]
+    public void ABranchWithPresetsChosenOnANewTaskFillsItsIndexes()
+    {
+        var os = app.CreateObjectSpace(typeof(BranchPresets));
+        var branch = os.CreateObject<Branch>();
+        branch.Name = "Vorgaben";
+        var offer = os.CreateObject<Index2>();
+        offer.Name = "Angebot";
+        var presets = os.CreateObject<BranchPresets>();
+        (presets.Branch, presets.Index2Default) = (branch, offer);
+        os.CommitChanges();
+        var tos = app.CreateObjectSpace(typeof(Task));
+        var task = tos.CreateObject<Task>();
+        Open(app.CreateDetailView(tos, task));
+        task.Branch = tos.GetObject(branch);
+        Assert.Equal("Angebot", task.Index2?.Name);
     }
 
     static Task NewTask(IObjectSpace os, string subject, Contact contact)
@@ -235,6 +308,8 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.Equal(TargetWindow.NewModalWindow, fixture.Shown.Last().TargetWindow);
         var post = (TaskEntry)LastShown.CurrentObject;
         LastShown.ObjectSpace.CommitChanges();
+        // Saving the post changed the task: the open view reads it again.
+        tos.ReloadObject(current);
         Assert.Equal(EntryType.Post, post.Type);
         Assert.Equal(new[] { EntryType.Text, EntryType.PhoneCall, EntryType.PhoneCall, EntryType.Post }.OrderBy(x => x), current.Entries.Select(x => x.Type).OrderBy(x => x));
 
@@ -366,17 +441,17 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         var entries = OpenNested(taskView, nameof(Task.Entries));
         Select(entries, note, toNext);
         Run(Action<SingleChoiceAction>(entries, "Einträge markieren"), "Einträge markieren");
-        Assert.True(note.IsMarked && toNext.IsMarked);
+        Assert.True(tos.GetObject(note).IsMarked && tos.GetObject(toNext).IsMarked);
         Action<SimpleAction>(entries, "Textformatierung zurücksetzen").DoExecute();
-        Assert.DoesNotContain("<b>", note.Text);
-        Assert.Contains("fett gesetzt", note.Text);
+        Assert.DoesNotContain("<b>", tos.GetObject(note).Text);
+        Assert.Contains("fett gesetzt", tos.GetObject(note).Text);
         Select(entries, toNext, meeting);
         entries.GetController<DeleteObjectsViewController>().DeleteAction.DoExecute();
         var check = app.CreateObjectSpace(typeof(Task));
         Assert.Empty(check.GetObjectByKey<Task>(next.Oid).Entries);
         Assert.Null(check.GetObjectByKey<Task>(next.Oid).StapleID);
         Assert.Null(check.GetObjectByKey<Task>(task.Oid).StapleID);
-        Assert.True(meeting.Appointment.IsDeleted);
+        Assert.True(check.GetObject(meeting.Appointment).IsDeleted);
     }
 
     [Fact]
@@ -421,7 +496,7 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         edited.Text += "<p>Danke.</p>";
         tos.CommitChanges();
         Accept(LastShown);
-        Assert.Contains("bis Montag.</p><p>Danke.</p><p>", check.GetObjectByKey<TaskEntry>(open.Oid).Text);
+        Assert.Contains("bis Montag.</p><p>Danke.</p><p>", app.CreateObjectSpace(typeof(TaskEntry)).GetObjectByKey<TaskEntry>(open.Oid).Text);
     }
 
     [Fact]

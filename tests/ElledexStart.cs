@@ -48,6 +48,21 @@ static class ElledexStart
         return root;
     }
 
+    /// <summary>A new, empty PostgreSQL database of the tests' role (.ci/run makes the role); the connection string names
+    /// the product's provider.</summary>
+    public static string NewPostgresDatabase()
+    {
+        const string server = "Server=localhost;Port=5432;User ID=elledex;Password=elledex";
+        var name = "elledex_test_" + Guid.NewGuid().ToString("N");
+        using (var connection = new Npgsql.NpgsqlConnection(server + ";Database=postgres"))
+        {
+            connection.Open();
+            using var command = new Npgsql.NpgsqlCommand($"CREATE DATABASE {name}", connection);
+            command.ExecuteNonQuery();
+        }
+        return $"XpoProvider=PostgreSqlCitext;{server};Database={name}";
+    }
+
     public static void Commit(string cs, Action<UnitOfWork> change)
     {
         using var uow = new UnitOfWork(XpoDefault.GetDataLayer(cs, AutoCreateOption.DatabaseAndSchema));

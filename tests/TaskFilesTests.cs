@@ -223,6 +223,8 @@ public partial class MailFileTests
             os.GetObjects<GlobalConfig>().Single().FileImportFolders = extra;
             os.CommitChanges();
         }
+        // The program reads the settings once (GlobalConfig.Instance): as at its next start.
+        GlobalConfig.Reset();
         // The user takes "Neuer Vorgang" in the task selection and accepts the proposed file path.
         EventHandler<ShowViewEventArgs> user = (s, e) =>
         {

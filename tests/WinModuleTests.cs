@@ -434,6 +434,8 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         }
         Accept("Kategorie ergänzen", p => ((CategoryInputObject)p).Category = category);
         Accept("Vorgänge bearbeiten", p => ((TaskBatchEditParameter)p).Status = TaskStatus.Completed);
+        // The list is editable: its changes are saved with it.
+        os.CommitChanges();
         var check = app.CreateObjectSpace(typeof(Task));
         Assert.All(new[] { a, b }.Select(check.GetObject), t =>
             Assert.Equal(("Stapel", TaskStatus.Completed), (t.Categories.Single().Name, t.Status)));

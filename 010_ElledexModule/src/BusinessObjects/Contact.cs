@@ -333,7 +333,7 @@ namespace Elledex.Module.BusinessObjects {
         [ModelDefault("DocumentStorageFormat", "Html")][NonCloneable()]
         public string Notes {
             get { return GetDelayedPropertyValue<string>("Notes"); }
-            set { SetDelayedPropertyValue<string>(value, "Notes"); }
+            set { SetDelayedPropertyValue<string>("Notes", value); }
         }
 
         [Size(SizeAttribute.Unlimited)]

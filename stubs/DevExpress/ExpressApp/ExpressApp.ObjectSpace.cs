@@ -345,8 +345,9 @@ namespace DevExpress.ExpressApp
                 if (o is IXafEntityObject entity) entity.OnSaving();
             }
             CommitChangesCore(toSave, deletedObjects.ToList());
-            foreach (var o in toSave) ObjectSaved?.Invoke(this, new ObjectManipulatingEventArgs(o));
+            // A handler that commits again commits only what changed since.
             ClearTracking();
+            foreach (var o in toSave) ObjectSaved?.Invoke(this, new ObjectManipulatingEventArgs(o));
             Committed?.Invoke(this, EventArgs.Empty);
         }
         public void Rollback() => Rollback(false);
@@ -405,7 +406,7 @@ namespace DevExpress.ExpressApp
             if (!(obj is INotifyPropertyChanged npc) || !trackedObjects.Add(obj)) return;
             // Persistent objects report the old and new value with their change.
             if (obj is DevExpress.Xpo.PersistentBase pb)
-                pb.Changed += (s, e) => { if (!IsDisposed && e.PropertyName != null && (e.Reason == DevExpress.Xpo.ObjectChangeReason.PropertyChanged || e.Reason == DevExpress.Xpo.ObjectChangeReason.SetPropertyValue)) OnObjectChanged(s, null, e.PropertyName, e.OldValue, e.NewValue); };
+                pb.Changed += (s, e) => { if (!IsDisposed && e.PropertyName != null && (e.Reason == DevExpress.Xpo.ObjectChangeReason.PropertyChanged || e.Reason == DevExpress.Xpo.ObjectChangeReason.SetPropertyValue || e.Reason == DevExpress.Xpo.ObjectChangeReason.CollectionChanged)) OnObjectChanged(s, null, e.PropertyName, e.OldValue, e.NewValue); };
             else
                 npc.PropertyChanged += (s, e) => { if (!IsDisposed) OnObjectChanged(s, null, e.PropertyName, null, null); };
         }

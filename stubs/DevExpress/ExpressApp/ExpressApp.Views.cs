@@ -202,9 +202,10 @@ namespace DevExpress.ExpressApp
             set { if (viewEditMode == value) return; viewEditMode = value; ViewEditModeChanged?.Invoke(this, EventArgs.Empty); }
         }
         public event EventHandler ViewEditModeChanged;
+        /// <summary>The property editors show the current object's values again.</summary>
         public override void Refresh()
         {
-            if (CurrentObject != null && ObjectSpace != null) CurrentObject = ObjectSpace.ReloadObject(CurrentObject) ?? CurrentObject;
+            foreach (var editor in GetItems<PropertyEditor>()) editor.Refresh();
         }
     }
 

@@ -40,17 +40,11 @@ namespace DevExpress.ExpressApp.Xpo
     {
         private static readonly ConditionalWeakTable<object, XPObjectSpace> objectOwners = new ConditionalWeakTable<object, XPObjectSpace>();
         private static readonly ConditionalWeakTable<Session, XPObjectSpace> sessionOwners = new ConditionalWeakTable<Session, XPObjectSpace>();
-        private readonly Func<UnitOfWork> createUnitOfWork;
         private UnitOfWork session;
 
-        public XPObjectSpace(ITypesInfo typesInfo, Func<UnitOfWork> createUnitOfWork) : base(typesInfo)
-        {
-            this.createUnitOfWork = createUnitOfWork;
-            SetSession(createUnitOfWork());
-        }
+        public XPObjectSpace(ITypesInfo typesInfo, Func<UnitOfWork> createUnitOfWork) : this(typesInfo, createUnitOfWork()) { }
         public XPObjectSpace(ITypesInfo typesInfo, UnitOfWork unitOfWork) : base(typesInfo)
         {
-            createUnitOfWork = () => new UnitOfWork(unitOfWork.DataLayer);
             SetSession(unitOfWork);
         }
 
@@ -110,7 +104,9 @@ namespace DevExpress.ExpressApp.Xpo
         {
             var other = FindAdditionalObjectSpace(type);
             if (other != null && !IsPersistentType(type)) return other.FindObject(type, criteria, inTransaction);
-            return Track(session.FindObject(type, criteria));
+            var obj = session.FindObject(type, criteria);
+            if (obj != null) RaiseLoaded(obj);
+            return Track(obj);
         }
         public override IQueryable<T> GetObjectsQuery<T>(bool inTransaction = false) => session.Query<T>();
         public override object GetObject(object obj)
@@ -137,22 +133,13 @@ namespace DevExpress.ExpressApp.Xpo
         {
             foreach (var o in toDelete) session.Delete(o);
             foreach (var o in toSave) if (IsPersistentType(o.GetType())) session.Save(o);
-            // Objects changed through references of the saved ones (e.g. a task's entries' documents) belong to this
-            // session too.
-            var seen = new HashSet<object>(toSave);
-            var queue = new Queue<DevExpress.Xpo.PersistentBase>(toSave.OfType<DevExpress.Xpo.PersistentBase>());
-            while (queue.Count > 0)
-                foreach (var r in queue.Dequeue().GetLoadedReferences())
-                    if (seen.Add(r)) { queue.Enqueue(r); if (r.HasPendingChanges && !toDelete.Contains(r)) session.Save(r); }
             session.CommitChanges();
         }
+        /// <summary>Drops the changes and reads the loaded objects' stored values again (Rollback and Refresh).</summary>
         protected override void RollbackCore()
         {
-            // A fresh unit of work drops all changes; objects are loaded again on demand.
-            RestoreModifiedObjects();
-            var old = session;
-            SetSession(createUnitOfWork());
-            old?.Dispose();
+            session.RollbackTransaction();
+            session.ReloadObjects();
         }
         protected override object ReloadObjectCore(object obj)
         {
@@ -166,15 +153,8 @@ namespace DevExpress.ExpressApp.Xpo
         }
         public override void Dispose()
         {
-            // Changes that were not saved end with the object space.
-            if (!IsDisposed) RestoreModifiedObjects();
             base.Dispose();
             session?.Dispose();
-        }
-        private void RestoreModifiedObjects()
-        {
-            foreach (var o in ModifiedObjects.OfType<DevExpress.Xpo.PersistentBase>().ToList())
-                if (!IsNewObject(o)) o.RestoreOldValues();
         }
     }
 

@@ -330,6 +330,8 @@ namespace DevExpress.ExpressApp.DC
                 return existing;
             var member = new XafMemberInfo(this, memberName, memberType, expression);
             createdMembers.Add(member);
+            if (expression == null && typeof(DevExpress.Xpo.IXPSimpleObject).IsAssignableFrom(Type) && (memberType == typeof(string) || !typeof(System.Collections.IEnumerable).IsAssignableFrom(memberType)))
+                DevExpress.Xpo.Metadata.XPClassInfo.AddCreatedMember(Type, memberName, memberType);
             return member;
         }
 

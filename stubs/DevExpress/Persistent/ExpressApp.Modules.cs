@@ -86,5 +86,16 @@ namespace DevExpress.ExpressApp.AuditTrail
         }
 
         public Type AuditDataItemPersistentType { get; set; } = typeof(DevExpress.Persistent.BaseImpl.AuditDataItemPersistent);
+
+        /// <summary>The sessions of the application's XPO object spaces are audited.</summary>
+        public override void Setup(XafApplication application)
+        {
+            base.Setup(application);
+            application.ObjectSpaceCreated += (s, e) =>
+            {
+                if (e.ObjectSpace is DevExpress.ExpressApp.Xpo.XPObjectSpace os)
+                    DevExpress.Persistent.BaseImpl.AuditTrail.AuditTrailService.GetService(application.ServiceProvider).BeginSessionAudit(os.Session);
+            };
+        }
     }
 }

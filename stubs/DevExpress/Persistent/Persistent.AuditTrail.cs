@@ -9,53 +9,28 @@ using DevExpress.Xpo;
 
 namespace DevExpress.Persistent.AuditTrail
 {
-    /// <summary>Which types and members are audited.</summary>
+    /// <summary>Which types and members are audited: every persistent type with all its members, less what is removed.</summary>
     public partial class AuditTrailSettings
     {
-        readonly Dictionary<Type, HashSet<string>> types = new Dictionary<Type, HashSet<string>>();
-
-        /// <summary>Audits all public properties of the type.</summary>
-        public void AddType(Type type)
-        {
-            if (type == null) return;
-            types[type] = new HashSet<string>(type.GetProperties().Select(p => p.Name));
-        }
-
-        public void AddType(Type type, params string[] properties)
-        {
-            if (type == null) return;
-            types[type] = new HashSet<string>(properties ?? Array.Empty<string>());
-        }
+        readonly HashSet<Type> removedTypes = new HashSet<Type>();
+        readonly Dictionary<Type, HashSet<string>> removedProperties = new Dictionary<Type, HashSet<string>>();
 
         public void RemoveType(Type type)
         {
-            if (type != null) types.Remove(type);
+            if (type != null) removedTypes.Add(type);
         }
 
         public void RemoveProperties(Type type, params string[] properties)
         {
             if (type == null || properties == null) return;
-            if (!types.TryGetValue(type, out var members))
-            {
-                AddType(type);
-                members = types[type];
-            }
-            foreach (var p in properties) members.Remove(p);
+            if (!removedProperties.TryGetValue(type, out var members)) removedProperties[type] = members = new HashSet<string>();
+            members.UnionWith(properties);
         }
 
-        public void Clear() => types.Clear();
-
-        /// <summary>With no settings every type is audited; otherwise the type (or a base type) must be added.</summary>
-        public bool IsTypeToAudit(Type type) => type != null && (types.Count == 0 || types.Keys.Any(t => t.IsAssignableFrom(type)));
+        public bool IsTypeToAudit(Type type) => type != null && !removedTypes.Any(t => t.IsAssignableFrom(type));
 
         public bool IsPropertyToAudit(Type type, string property)
-        {
-            if (type == null) return false;
-            if (types.Count == 0) return true;
-            foreach (var pair in types)
-                if (pair.Key.IsAssignableFrom(type)) return pair.Value.Contains(property);
-            return false;
-        }
+            => IsTypeToAudit(type) && !removedProperties.Any(p => p.Key.IsAssignableFrom(type) && p.Value.Contains(property));
     }
 
     public partial class CustomizeAuditTrailSettingsEventArgs : EventArgs
@@ -105,6 +80,32 @@ namespace DevExpress.Persistent.BaseImpl.AuditTrail
 
         /// <summary>Forgets the settings so CustomizeAuditTrailSettings is raised again.</summary>
         public void ResetSettings() => settings = null;
+
+        /// <summary>Records, in each commit of the session, the creation, every changed member (old and new value) and the
+        /// deletion of the audited objects, as AuditDataItemPersistent rows with the user and the time.</summary>
+        public void BeginSessionAudit(Session session)
+        {
+            session.ObjectSaving += (s, e) => Audit(session, e.Object, session.IsNewObject(e.Object) ? "ObjectCreated" : null);
+            session.ObjectDeleting += (s, e) => Audit(session, e.Object, "ObjectDeleted");
+        }
+
+        void Audit(Session session, object obj, string operation)
+        {
+            if (obj is AuditDataItemPersistent || obj is AuditedObjectWeakReference || !Settings.IsTypeToAudit(obj.GetType())) return;
+            var changed = operation != null ? new List<DevExpress.Xpo.Metadata.XPMemberInfo>()
+                : session.GetClassInfo(obj).PersistentProperties.Where(m => !(m is DevExpress.Xpo.Metadata.Helpers.ServiceField) && m.GetModified(obj) && Settings.IsPropertyToAudit(obj.GetType(), m.Name)).ToList();
+            if (operation == null && changed.Count == 0) return;
+            var key = session.GetKeyValue(obj);
+            var target = (AuditedObjectWeakReference)session.LoadObjects(typeof(AuditedObjectWeakReference), key is int ? "IntId" : "GuidId", key).FirstOrDefault()
+                ?? new AuditedObjectWeakReference(session, obj);
+            void Add(string operationType, string property, object oldValue, object newValue) => new AuditDataItemPersistent(session)
+            {
+                AuditedObject = target, OperationType = operationType, PropertyName = property, OldValue = oldValue?.ToString(), NewValue = newValue?.ToString(),
+                ModifiedOn = DateTime.Now, UserName = DevExpress.ExpressApp.SecuritySystem.CurrentUserName,
+            };
+            if (operation != null) Add(operation, null, null, null);
+            foreach (var m in changed) Add("ObjectChanged", m.Name, m.GetOldValue(obj), m.GetValue(obj));
+        }
     }
 }
 
@@ -153,8 +154,9 @@ namespace DevExpress.Persistent.BaseImpl
         /// <summary>Loads the audit records of the object into the session (the records are returned).</summary>
         public static IList<AuditDataItemPersistent> GetAuditTrail(Session session, object obj)
         {
-            // TODO(issue 3): query AuditDataItemPersistent where AuditedObject.GuidId/IntId is the object's key.
-            return new List<AuditDataItemPersistent>();
+            var key = session.GetKeyValue(obj);
+            return session.LoadObjects(typeof(AuditedObjectWeakReference), key is int ? "IntId" : "GuidId", key)
+                .SelectMany(r => ((AuditedObjectWeakReference)r).AuditDataItems).ToList();
         }
     }
 

@@ -23,6 +23,8 @@ namespace DevExpress.Xpo.DB
         public DBTable(string name) { Name = name; }
         public string Name { get; set; }
         public List<DBColumn> Columns { get; } = new List<DBColumn>();
+        /// <summary>The persistent class kept in the table (null for the link table of a many-to-many association).</summary>
+        internal Type ObjectType { get; set; }
     }
 
     /// <summary>A column of a database table.</summary>
@@ -33,6 +35,8 @@ namespace DevExpress.Xpo.DB
         public string Name { get; set; }
         /// <summary>The length limit of a string column; 0 means unlimited.</summary>
         public int Size { get; set; }
+        /// <summary>The type of the values the column keeps.</summary>
+        internal Type StorageType { get; set; }
     }
 
     public abstract partial class ConnectionProviderSql

@@ -396,8 +396,14 @@ namespace DevExpress.Data.Filtering
             if (left.Equals(right)) return true;
             if (IsNumeric(left) && IsNumeric(right))
                 return Convert.ToDecimal(left, CultureInfo.InvariantCulture) == Convert.ToDecimal(right, CultureInfo.InvariantCulture);
-            return false;
+            return left is DevExpress.Xpo.PersistentBase l && right is DevExpress.Xpo.PersistentBase r && SameStoredObject(l, r);
         }
+
+        /// <summary>Two sessions' instances of one stored object (as a database compares the keys).</summary>
+        public static bool SameStoredObject(DevExpress.Xpo.PersistentBase left, DevExpress.Xpo.PersistentBase right)
+            => (left.GetType().IsInstanceOfType(right) || right.GetType().IsInstanceOfType(left))
+                && !left.Session.IsNewObject(left) && !right.Session.IsNewObject(right)
+                && Equals(left.Session.GetKeyValue(left), right.Session.GetKeyValue(right));
 
         static bool IsNumeric(object v) => v is byte || v is sbyte || v is short || v is ushort || v is int || v is uint || v is long || v is ulong || v is float || v is double || v is decimal || v is Enum;
 

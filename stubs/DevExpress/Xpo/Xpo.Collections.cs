@@ -127,17 +127,15 @@ namespace DevExpress.Xpo
             loaded = true;
             if (owner != null)
             {
-                // Association: stored (and this session's new) objects whose reference points back to the owner.
+                // Association: stored (and this session's new) objects whose reference points back to the owner, or
+                // the objects a many-to-many association links to it.
                 var back = ownerMember?.GetAssociatedMember();
-                if (back != null && !back.IsCollection)
-                {
-                    var candidates = Session.QueryObjects(ObjectType, null, SelectDeleted)
-                        .Concat(Session.GetObjectsToSave().Cast<object>().Where(ObjectType.IsInstanceOfType));
-                    foreach (var o in candidates)
-                        if (!items.Contains(o) && ReferenceEquals(back.GetValue(o), owner) && !(o is PersistentBase pb && pb.IsDeleted && !SelectDeleted))
-                            items.Add(o);
-                }
-                // TODO(issue 3): many-to-many links are kept only in memory on both ends.
+                if (back == null) return;
+                var candidates = Session.LoadAssociated(ownerMember, back, owner)
+                    .Concat(back.IsCollection ? new object[0] : Session.GetObjectsToSave().Cast<object>().Where(ObjectType.IsInstanceOfType));
+                foreach (var o in candidates)
+                    if (!items.Contains(o) && (back.IsCollection || ReferenceEquals(back.GetValue(o), owner)) && !(o is PersistentBase pb && pb.IsDeleted && !SelectDeleted))
+                        items.Add(o);
                 return;
             }
             items.Clear();
@@ -196,7 +194,11 @@ namespace DevExpress.Xpo
             var back = ownerMember?.GetAssociatedMember();
             if (back == null) return;
             if (back.IsCollection)
+            {
+                Session.NoteLinkChange(ownerMember, owner, child, true);
+                (owner as PersistentBase)?.RaiseCollectionChanged(ownerMember.Name);
                 (back.GetValue(child) as XPBaseCollection)?.AddFromAssociation(owner);
+            }
             else if (!ReferenceEquals(back.GetValue(child), owner))
                 back.SetValue(child, owner);
         }
@@ -206,9 +208,22 @@ namespace DevExpress.Xpo
             var back = ownerMember?.GetAssociatedMember();
             if (back == null) return;
             if (back.IsCollection)
+            {
+                Session.NoteLinkChange(ownerMember, owner, child, false);
+                (owner as PersistentBase)?.RaiseCollectionChanged(ownerMember.Name);
                 (back.GetValue(child) as XPBaseCollection)?.RemoveFromAssociation(owner);
+            }
             else if (ReferenceEquals(back.GetValue(child), owner))
                 back.SetValue(child, null);
+        }
+
+        /// <summary>An association collection forgets its items and reads them again on next use.</summary>
+        internal void ResetLoaded()
+        {
+            if (owner == null || !loaded) return;
+            loaded = false;
+            items.Clear();
+            ListChanged?.Invoke(this, new ListChangedEventArgs(ListChangedType.Reset, -1));
         }
 
         internal void AddFromAssociation(object child)
@@ -348,11 +363,8 @@ namespace DevExpress.Xpo
         public Expression Expression { get; }
         public IQueryProvider Provider { get; }
 
-        internal IQueryable<T> Snapshot()
-        {
-            // TODO(issue 3): with InTransaction also include this session's unsaved changes.
-            return Session.QueryObjects(typeof(T), null).Cast<T>().ToList().AsQueryable();
-        }
+        /// <summary>The session's instances of the stored objects of T (with the session's unsaved changes to them).</summary>
+        internal IQueryable<T> Snapshot() => Session.QueryObjects(typeof(T), null).Cast<T>().ToList().AsQueryable();
 
         public IEnumerator<T> GetEnumerator() => Snapshot().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -388,7 +400,7 @@ namespace DevExpress.Xpo
             protected override Expression VisitConstant(ConstantExpression node)
                 => ReferenceEquals(node.Value, root) ? Expression.Constant(root.Snapshot(), typeof(IQueryable<T>)) : node;
 
-            /// <summary>A persistent reference compared with a key value (x.User == userId) compares the referenced object's key, as XPO's LINQ does.</summary>
+            /// <summary>A persistent reference compared with a key value (x.User == userId) or with an object of another session compares the keys, as XPO's LINQ does.</summary>
             protected override Expression VisitBinary(BinaryExpression node)
             {
                 if ((node.NodeType == ExpressionType.Equal || node.NodeType == ExpressionType.NotEqual) && node.Method == null)
@@ -397,6 +409,11 @@ namespace DevExpress.Xpo
                     bool Persistent(Type t) => typeof(PersistentBase).IsAssignableFrom(t);
                     var left = Strip(node.Left);
                     var right = Strip(node.Right);
+                    if (Persistent(left.Type) && Persistent(right.Type))
+                    {
+                        Expression same = Expression.Call(typeof(CriteriaEvaluator).GetMethod(nameof(CriteriaEvaluator.AreEqual)), Expression.Convert(Visit(left), typeof(object)), Expression.Convert(Visit(right), typeof(object)));
+                        return node.NodeType == ExpressionType.Equal ? same : Expression.Not(same);
+                    }
                     if (Persistent(left.Type) != Persistent(right.Type))
                     {
                         var call = Expression.Call(Expression.Constant(root.Session), typeof(Session).GetMethod(nameof(Session.GetKeyValue)), Expression.Convert(Visit(Persistent(left.Type) ? left : right), typeof(object)));

@@ -43,7 +43,7 @@ namespace DevExpress.Xpo
         }
     }
 
-    /// <summary>A data layer that several threads may use at once (the in-memory store locks itself).</summary>
+    /// <summary>A data layer that several threads may use at once (the stores lock themselves).</summary>
     public partial class ThreadSafeDataLayer : SimpleDataLayer
     {
         public ThreadSafeDataLayer(IDataStore provider) : base(provider) { }
@@ -83,14 +83,12 @@ namespace DevExpress.Xpo
         public static IDataStore GetConnectionProvider(string connectionString, AutoCreateOption autoCreateOption)
             => GetConnectionProvider(connectionString, autoCreateOption, out _);
 
-        /// <summary>A registered provider when the connection string names one (XpoProvider=...), else the process-wide in-memory store of that connection string.</summary>
+        /// <summary>The store of the provider the connection string names (XpoProvider=...); with no connection string, the process's in-memory store.</summary>
         public static IDataStore GetConnectionProvider(string connectionString, AutoCreateOption autoCreateOption, out IDisposable[] objectsToDisposeOnDisconnect)
         {
-            var store = DataStoreBase.QueryDataStore(connectionString, autoCreateOption, out objectsToDisposeOnDisconnect);
-            if (store != null) return store;
             objectsToDisposeOnDisconnect = new IDisposable[0];
-            // TODO(issue 3): real database providers (PostgreSQL/MSSQL); objects live in memory for now.
-            return InMemoryDataStore.GetShared(connectionString, autoCreateOption);
+            if (string.IsNullOrEmpty(connectionString)) return InMemoryDataStore.GetShared("", autoCreateOption);
+            return DataStoreBase.QueryDataStore(connectionString, autoCreateOption, out objectsToDisposeOnDisconnect);
         }
 
         public static IDataLayer GetDataLayer(string connectionString, AutoCreateOption autoCreateOption)

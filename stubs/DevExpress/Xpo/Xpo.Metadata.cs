@@ -89,7 +89,7 @@ namespace DevExpress.Xpo.Metadata
 
         public bool IsAssignableTo(XPClassInfo other) => other != null && other.ClassType.IsAssignableFrom(ClassType);
 
-        public IList<XPMemberInfo> Members { get { EnsureMembers(); return new ReadOnlyCollection<XPMemberInfo>(members); } }
+        public IList<XPMemberInfo> Members => new ReadOnlyCollection<XPMemberInfo>(AllMembers());
         public IList<XPMemberInfo> PersistentProperties => Members.Where(m => m.IsPersistent).ToList();
         public IList<XPMemberInfo> CollectionProperties => Members.Where(m => m.IsAssociationList).ToList();
         public IList<XPMemberInfo> ObjectProperties => Members.Where(m => m.ReferenceType != null).ToList();
@@ -133,10 +133,10 @@ namespace DevExpress.Xpo.Metadata
         public XPMemberInfo FindMember(string memberName)
         {
             if (string.IsNullOrEmpty(memberName)) return null;
-            EnsureMembers();
+            var all = AllMembers();
             var dot = memberName.IndexOf('.');
-            if (dot < 0) return members.FirstOrDefault(m => m.Name == memberName);
-            var first = members.FirstOrDefault(m => m.Name == memberName.Substring(0, dot));
+            if (dot < 0) return all.FirstOrDefault(m => m.Name == memberName);
+            var first = all.FirstOrDefault(m => m.Name == memberName.Substring(0, dot));
             return first?.ReferenceType?.FindMember(memberName.Substring(dot + 1));
         }
 
@@ -149,6 +149,53 @@ namespace DevExpress.Xpo.Metadata
         public bool HasModifications(object theObject) => Members.Any(m => m.GetModified(theObject));
 
         public object CreateNewObject(Session session) => Activator.CreateInstance(ClassType, session);
+
+        /// <summary>True for a class whose objects the store keeps: persistent, not abstract, with a key.</summary>
+        internal bool IsStored => IsPersistent && !IsAbstract && KeyProperty != null;
+
+        // Members XAF creates at run time (ITypeInfo.CreateMember) on persistent classes, for every dictionary; their values are kept in the objects' value store.
+        static readonly Dictionary<Type, Dictionary<string, Type>> createdMembers = new Dictionary<Type, Dictionary<string, Type>>();
+        static int createdVersion;
+        readonly Dictionary<string, XPMemberInfo> createdInfos = new Dictionary<string, XPMemberInfo>();
+
+        /// <summary>A stored member without a CLR property, added to a persistent class at run time.</summary>
+        public static void AddCreatedMember(Type classType, string name, Type memberType)
+        {
+            lock (createdMembers)
+            {
+                if (!createdMembers.TryGetValue(classType, out var byName)) createdMembers[classType] = byName = new Dictionary<string, Type>();
+                byName[name] = memberType;
+                createdVersion++;
+            }
+        }
+
+        List<XPMemberInfo> AllMembers()
+        {
+            EnsureMembers();
+            lock (createdMembers)
+            {
+                var created = createdMembers.Where(p => p.Key.IsAssignableFrom(ClassType)).SelectMany(p => p.Value).Where(c => members.All(m => m.Name != c.Key)).ToList();
+                if (created.Count == 0) return members;
+                foreach (var c in created.Where(c => !createdInfos.ContainsKey(c.Key))) createdInfos[c.Key] = new Helpers.CreatedMemberInfo(this, c.Key, c.Value);
+                return members.Concat(createdInfos.Values).ToList();
+            }
+        }
+
+        DB.DBTable table;
+        int tableVersion;
+        /// <summary>The class's table: a column for each persistent member, its own and inherited.</summary>
+        internal DB.DBTable Table
+        {
+            get
+            {
+                if (table != null && tableVersion == createdVersion) return table;
+                tableVersion = createdVersion;
+                var t = new DB.DBTable(TableName) { ObjectType = ClassType };
+                foreach (var m in PersistentProperties.GroupBy(m => m.MappingField).Select(g => g.First()))
+                    t.Columns.Add(new DB.DBColumn(m.MappingField, m.MemberType == typeof(string) ? m.MappingFieldSize : 0) { StorageType = m.StorageType });
+                return table = t;
+            }
+        }
         public object GetId(object obj) => KeyProperty?.GetValue(obj);
 
         public override string ToString() => FullName;
@@ -165,10 +212,14 @@ namespace DevExpress.Xpo.Metadata
                 {
                     foreach (var p in t.GetProperties(flags | BindingFlags.DeclaredOnly))
                     {
-                        if (p.GetIndexParameters().Length > 0 || seen.Contains(p.Name)) continue;
+                        if (p.GetIndexParameters().Length > 0) continue;
                         bool isPublic = p.GetMethod?.IsPublic == true;
                         if (!isPublic && p.GetCustomAttribute<PersistentAttribute>(true) == null) continue;
                         if (p.DeclaringType == typeof(PersistentBase) || p.DeclaringType == typeof(XPBaseObject)) continue;
+                        // A read-only property hiding a stored one ('new Oid => base.Oid') leaves the stored one the member.
+                        var hiding = members.FindIndex(m => m.Name == p.Name);
+                        if (hiding >= 0 && (members[hiding].IsPersistent || !new XPMemberInfo(this, p).IsPersistent)) continue;
+                        if (hiding >= 0) members.RemoveAt(hiding);
                         seen.Add(p.Name);
                         members.Add(new XPMemberInfo(this, p));
                     }
@@ -205,7 +256,17 @@ namespace DevExpress.Xpo.Metadata
         public XPClassInfo Owner { get; }
         public string Name { get; }
         public Type MemberType { get; }
-        public Type StorageType => Converter?.StorageType ?? MemberType;
+        /// <summary>The type of the value kept in the store: a reference's key type, an enum's number, a converter's type.</summary>
+        public Type StorageType
+        {
+            get
+            {
+                if (ReferenceType != null) return ReferenceType.KeyProperty?.StorageType ?? typeof(object);
+                if (Converter != null) return Converter.StorageType;
+                var type = Nullable.GetUnderlyingType(MemberType) ?? MemberType;
+                return type.IsEnum ? Enum.GetUnderlyingType(type) : type == typeof(char) ? typeof(string) : type;
+            }
+        }
 
         MemberInfo Member => (MemberInfo)property ?? fieldInfo;
 
@@ -312,6 +373,18 @@ namespace DevExpress.Xpo.Metadata
 
 namespace DevExpress.Xpo.Metadata.Helpers
 {
+    /// <summary>A stored member created at run time: its value is kept in the object's value store.</summary>
+    public partial class CreatedMemberInfo : XPMemberInfo
+    {
+        public CreatedMemberInfo(XPClassInfo owner, string name, Type memberType) : base(owner, name, memberType) { }
+
+        public override bool IsPersistent => true;
+        public override bool IsReadOnly => false;
+
+        public override object GetValue(object theObject) => (theObject as PersistentBase)?.GetStoredValue(Name);
+        public override void SetValue(object theObject, object theValue) => (theObject as PersistentBase)?.SetStoredValue(Name, theValue);
+    }
+
     /// <summary>Members XPO adds itself: OptimisticLockField and GCRecord.</summary>
     public partial class ServiceField : XPMemberInfo
     {
