@@ -582,4 +582,28 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         var statusBar = ((DevExpress.XtraBars.Ribbon.RibbonForm)((WinWindow)app.MainWindow).Form).Ribbon.StatusBar;
         Assert.DoesNotContain(statusBar.ItemLinks.Cast<DevExpress.XtraBars.BarItemLink>(), l => l.Item.Name == "BuildChannelStatusItem");
     }
+    [Fact]
+    public void F7InTheContactsNotesMarksAMisspeltWordButNotInflectedOnes()
+    {
+        // The program's folder is the tests' output folder (the build puts the German dictionary there), not xunit's.
+        var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(AppDomain.CurrentDomain);
+        var runnerFolder = setup.ApplicationBase;
+        setup.ApplicationBase = Path.GetDirectoryName(typeof(WinModuleTests).Assembly.Location) + Path.DirectorySeparatorChar;
+        var os = app.CreateObjectSpace(typeof(Contact));
+        var window = app.CreateWindow(TemplateContext.View, null, true, false);
+        var view = app.CreateDetailView(os, os.CreateObject<Contact>());
+        window.SetView(view);
+        view.CreateControls();
+        var notes = (System.Windows.Forms.Control)((DevExpress.ExpressApp.Editors.PropertyEditor)view.FindItem(nameof(Contact.Notes))).Control;
+        var checker = (DevExpress.XtraSpellChecker.SpellChecker)typeof(SpellCheckController).GetField("spellChecker", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(window.GetController<SpellCheckController>());
+        var marked = new List<string>();
+        checker.SpellingErrorFound += (_, e) => marked.Add(e.Word);
+        // The user writes the notes and presses F7.
+        notes.Text = "Die Rechnungen und Vorgänge zum Angeboot";
+        typeof(System.Windows.Forms.Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Invoke(notes, new object[] { new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.F7) });
+        setup.ApplicationBase = runnerFolder;
+        Assert.Equal(new[] { "Angeboot" }, marked.Distinct());
+        window.Close();
+    }
 }

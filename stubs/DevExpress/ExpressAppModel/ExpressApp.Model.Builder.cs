@@ -144,11 +144,19 @@ namespace DevExpress.ExpressApp.Model.Core
             ApplyModelDefaults(node, attributes);
         }
 
-        /// <summary>Stores the [ModelDefault(property, value)] values on the node (as text; read back converted).</summary>
+        /// <summary>Stores the [ModelDefault(property, value)] values on the node (as text; read back converted) and the
+        /// values that [ModelExportedValues] attributes export.</summary>
         private static void ApplyModelDefaults(ModelNode node, IEnumerable<Attribute> attributes)
         {
             foreach (var attribute in attributes.OfType<ModelDefaultAttribute>())
                 node.SetSerializedValue(attribute.PropertyName, attribute.PropertyValue);
+            foreach (var attribute in attributes.OfType<DevExpress.Persistent.Base.ModelExportedValuesAttribute>())
+            {
+                var values = new Dictionary<string, object>();
+                attribute.FillValues(values);
+                foreach (var value in values)
+                    node.SetValue<object>(value.Key, value.Value);
+            }
         }
 
         // ------------------------------------------------------------------ Views

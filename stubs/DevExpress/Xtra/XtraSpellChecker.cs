@@ -1,5 +1,6 @@
 // Stand-in for the DevExpress spell checker (DevExpress.XtraSpellChecker, .Native): only the members Elledex calls.
-// Words are checked against the loaded word lists; misspelled words are reported, nothing is underlined.
+// Words are checked against the loaded word lists (Hunspell dictionaries through WeCantSpell.Hunspell); misspelled words
+// are reported, nothing is underlined.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -44,31 +45,28 @@ namespace DevExpress.XtraSpellChecker
 
         public virtual bool Contains(string word) => Words.Contains(word);
 
-        public int WordCount => Words.Count;
+        public virtual int WordCount => Words.Count;
 
         public virtual void Load() { Loaded = true; }
     }
 
-    /// <summary>A Hunspell dictionary (.dic word list; affix rules from the .aff file are not applied).</summary>
+    /// <summary>A Hunspell dictionary: the .dic word list with the affix rules of the .aff file (GrammarPath).</summary>
     public partial class HunspellDictionary : SpellCheckerDictionaryBase
     {
+        private WeCantSpell.Hunspell.WordList wordList;
+
         public string DictionaryPath { get; set; }
         public string GrammarPath { get; set; }
 
+        public override bool Contains(string word) => wordList != null && wordList.Check(word);
+
+        public override int WordCount => wordList?.RootCount ?? 0;
+
         public override void Load()
         {
-            ResetWords();
+            wordList = null;
             if (!string.IsNullOrEmpty(DictionaryPath) && File.Exists(DictionaryPath))
-            {
-                var lines = File.ReadAllLines(DictionaryPath, Encoding.UTF8);
-                foreach (var line in lines.Skip(1))
-                {
-                    int slash = line.IndexOf('/');
-                    string word = (slash >= 0 ? line.Substring(0, slash) : line).Trim();
-                    if (word.Length > 0) Words.Add(word);
-                }
-            }
-            // TODO(issue 3): expand words with the affix rules of GrammarPath.
+                wordList = WeCantSpell.Hunspell.WordList.CreateFromFiles(DictionaryPath, GrammarPath);
             base.Load();
         }
     }
