@@ -458,17 +458,6 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Run(variants, "Standard");
         Assert.Equal("Standard", variants.SelectedItem.Caption);
 
-        // "Klonen" in the role list: a copy of the role opens to be saved beside it.
-        var roles = Open(app.CreateListView(app.CreateObjectSpace(typeof(PermissionPolicyRole)), typeof(PermissionPolicyRole), true));
-        var role = roles.View.ObjectSpace.GetObjects<PermissionPolicyRole>().First(r => !r.IsAdministrative);
-        ((ListView)roles.View).SetSelection(new[] { role });
-        Action<SimpleAction>(roles, "Klonen").DoExecute();
-        var clone = (PermissionPolicyRole)LastShown.CurrentObject;
-        Assert.Equal(role.Name + "_Copy", clone.Name);
-        Assert.Equal(role.PermissionPolicy, clone.PermissionPolicy);
-        LastShown.ObjectSpace.CommitChanges();
-        Assert.NotNull(app.CreateObjectSpace(typeof(PermissionPolicyRole)).FindObject<PermissionPolicyRole>(CriteriaOperator.Parse("Name = ?", clone.Name)));
-
         // Copying the predefined status mail report gives an editable copy without the "(Standard)" suffix.
         var reports = Open(app.CreateListView(app.CreateObjectSpace(typeof(ReportDataV2)), typeof(ReportDataV2), true));
         ((ListView)reports.View).SetSelection(reports.View.ObjectSpace.GetObjects<ReportDataV2>().Where(r => r.DisplayName == "Statusmail (Standard)").ToList());
@@ -492,5 +481,26 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Assert.DoesNotContain("Task_ListView", diffs[SecuritySystem.CurrentUserId.ToString()]);
         // Publishing and restoring stay disabled until the program restarts.
         Assert.False(Action<SingleChoiceAction>(OpenTasks(), "Globales Modell wiederherstellen").Enabled.ResultValue);
+    }
+
+    [Fact]
+    public void KlonenOfARoleSavesACopyWithTheRolesPermissions()
+    {
+        // "Klonen" in the role list: a copy of the role opens to be saved beside it, with copies of its permissions.
+        var roles = Open(app.CreateListView(app.CreateObjectSpace(typeof(PermissionPolicyRole)), typeof(PermissionPolicyRole), true));
+        var role = roles.View.ObjectSpace.GetObjects<PermissionPolicyRole>().First(r => !r.IsAdministrative);
+        ((ListView)roles.View).SetSelection(new[] { role });
+        Action<SimpleAction>(roles, "Klonen").DoExecute();
+        var clone = (PermissionPolicyRole)LastShown.CurrentObject;
+        Assert.Equal(role.Name + "_Copy", clone.Name);
+        LastShown.ObjectSpace.CommitChanges();
+        var os = app.CreateObjectSpace(typeof(PermissionPolicyRole));
+        var (original, saved) = (os.FindObject<PermissionPolicyRole>(CriteriaOperator.Parse("Name = ?", role.Name)), os.FindObject<PermissionPolicyRole>(CriteriaOperator.Parse("Name = ?", clone.Name)));
+        static string Permissions(PermissionPolicyRole r) => string.Join("; ", r.TypePermissions
+            .Select(p => $"{p.TargetType?.Name} {p.ReadState} {p.WriteState} {p.CreateState} {p.DeleteState} {p.NavigateState} {p.MemberPermissions.Count} {p.ObjectPermissions.Count}")
+            .Concat(r.NavigationPermissions.Select(p => $"{p.ItemPath} {p.NavigateState}")).OrderBy(x => x));
+        Assert.NotEmpty(original.TypePermissions);
+        Assert.Equal(Permissions(original), Permissions(saved));
+        Assert.Equal(original.PermissionPolicy, saved.PermissionPolicy);
     }
 }

@@ -461,7 +461,9 @@ namespace DevExpress.Persistent.Base
 
     // ---------------------------------------------------------------- cloning
 
-    /// <summary>Copies a business object into a new object of the same session, skipping [NonCloneable] members and keys.</summary>
+    /// <summary>Copies a business object into a new object of the same session, skipping [NonCloneable] members and keys;
+    /// the items of [Aggregated] collections are cloned into the copy's collection, references to an object cloned here
+    /// point to its clone.</summary>
     public partial class Cloner
     {
         readonly Dictionary<object, object> clonedObjects = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
@@ -509,9 +511,16 @@ namespace DevExpress.Persistent.Base
             foreach (var sp in sourceObject.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
                 var tp = targetType.GetProperty(sp.Name, BindingFlags.Public | BindingFlags.Instance);
+                if (tp != null && !tp.CanWrite && sp.IsDefined(typeof(DevExpress.Xpo.AggregatedAttribute), true) && !sp.IsDefined(typeof(NonCloneableAttribute), true)
+                    && sp.GetValue(sourceObject) is IList items && tp.GetValue(targetObject) is IList targetItems)
+                {
+                    foreach (var item in items.Cast<object>().ToList()) targetItems.Add(CloneTo(item, item.GetType()));
+                    continue;
+                }
                 if (!IsCloneable(sp, tp)) continue;
                 if (!tp.PropertyType.IsAssignableFrom(sp.PropertyType)) continue;
-                try { tp.SetValue(targetObject, sp.GetValue(sourceObject)); }
+                var value = sp.GetValue(sourceObject);
+                try { tp.SetValue(targetObject, value != null && clonedObjects.TryGetValue(value, out var clone) ? clone : value); }
                 catch (TargetInvocationException) { }
             }
         }
