@@ -76,13 +76,13 @@ public class WordTests : IClassFixture<WordApp>
 
     static ChoiceActionItem Item(SingleChoiceAction action, string caption) => action.Items.Single(x => x.Caption == caption);
 
-    [Fact]
-    public void WordSeriendruckMergesTheSelectedContacts()
+    /// <summary>Runs "Word Seriendruck" with a new template of the fields on the contacts selected in the contact list, then
+    /// checks Word's merge settings of the document and the data source's sheet (both files are deleted after).</summary>
+    void Seriendruck(Contact[] contacts, string[] fields, Action<NetOffice.WordApi.MailMerge, DevExpress.Spreadsheet.Worksheet, string> check)
     {
         var name = "Serienbrief-" + Guid.NewGuid().ToString("N").Substring(0, 6);
-        Docx(Path.Combine(f.Templates, "Seriendruck", name + ".dotx"), "An ", "MERGEFIELD Briefanrede", "MERGEFIELD Nachname", "MERGEFIELD Ort");
+        Docx(Path.Combine(f.Templates, "Seriendruck", name + ".dotx"), "An ", fields);
         TemplateFolderCaches.MailMerge.Reload().Wait();
-        var (erika, max) = NewContacts("Merge");
         ElledexStart.WithoutContext(() =>
         {
             var os = app.CreateObjectSpace(typeof(Contact));
@@ -90,7 +90,7 @@ public class WordTests : IClassFixture<WordApp>
             var list = app.CreateListView(os, typeof(Contact), true);
             window.SetView(list);
             list.CreateControls();
-            list.SetSelection(new[] { os.GetObject(erika), os.GetObject(max) });
+            list.SetSelection(contacts.Select(os.GetObject).ToArray());
             var action = (SingleChoiceAction)window.GetController<ContactWordMailMergeController>().Actions.Single();
             Assert.True(action.Active && action.Enabled, "Word Seriendruck");
             action.DoExecute(Item(action, name + ".dotx"));
@@ -101,24 +101,51 @@ public class WordTests : IClassFixture<WordApp>
         var (doc, source) = (Path.Combine(docs, name + ".docx"), Path.Combine(docs, name + ".xlsx"));
         try
         {
-            // Word keeps the merge settings in the document: field codes without dots, the sheet of the data source.
             var word = new NetOffice.WordApi.Application();
             var merge = word.Documents.Open(doc).MailMerge;
-            Assert.Equal(new[] { "MERGEFIELD LetterTitle", "MERGEFIELD LastName", "MERGEFIELD MailingAddressCity" }, merge.Fields.Select(x => x.Code.Text.Trim()));
-            Assert.Equal(source, merge.DataSource.Name);
-            Assert.Equal("SELECT * FROM `Tabelle1$`", merge.DataSource.QueryString);
-            word.Quit();
             using var workbook = new DevExpress.Spreadsheet.Workbook();
             workbook.LoadDocument(source);
-            var sheet = workbook.Worksheets["Tabelle1"];
-            Assert.Equal("LetterTitle", sheet.Cells["A1"].Value.Value);
-            Assert.Equal(new[] { "Hallo Erika", "Hallo Max" }, new[] { sheet.Cells["A2"].Value.Value, sheet.Cells["A3"].Value.Value }.OrderBy(x => x));
+            check(merge, workbook.Worksheets["Tabelle1"], source);
+            word.Quit();
         }
         finally
         {
             File.Delete(doc);
             File.Delete(source);
         }
+    }
+
+    [Fact]
+    public void WordSeriendruckMergesTheSelectedContacts()
+    {
+        var (erika, max) = NewContacts("Merge");
+        Seriendruck([erika, max], ["MERGEFIELD Briefanrede", "MERGEFIELD Nachname", "MERGEFIELD Ort"], (merge, sheet, source) =>
+        {
+            // Word keeps the merge settings in the document: field codes without dots, the sheet of the data source.
+            Assert.Equal(new[] { "MERGEFIELD LetterTitle", "MERGEFIELD LastName", "MERGEFIELD MailingAddressCity" }, merge.Fields.Select(x => x.Code.Text.Trim()));
+            Assert.Equal(source, merge.DataSource.Name);
+            Assert.Equal("SELECT * FROM `Tabelle1$`", merge.DataSource.QueryString);
+            Assert.Equal("LetterTitle", sheet.Cells["A1"].Value.Value);
+            Assert.Equal(new[] { "Hallo Erika", "Hallo Max" }, new[] { sheet.Cells["A2"].Value.Value, sheet.Cells["A3"].Value.Value }.OrderBy(x => x));
+        });
+    }
+
+    [Fact]
+    public void WordSeriendruckMapsEachFieldBehindLongerAndShorterNames()
+    {
+        var (erika, _) = NewContacts("Längen");
+        using (var os = app.CreateObjectSpace(typeof(Contact)))
+        {
+            os.GetObject(erika).CompanyName = "Längen GmbH";
+            os.CommitChanges();
+        }
+        // "Vorname" becomes the longer "FirstName", "Firma" the longer "CompanyName", "Nachname" the shorter "LastName".
+        Seriendruck([erika], ["MERGEFIELD Vorname", "MERGEFIELD Firma", "MERGEFIELD Nachname", "MERGEFIELD PLZ"], (merge, sheet, source) =>
+        {
+            Assert.Equal(new[] { "MERGEFIELD FirstName", "MERGEFIELD CompanyName", "MERGEFIELD LastName", "MERGEFIELD MailingAddressZipPostal" }, merge.Fields.Select(x => x.Code.Text.Trim()));
+            Assert.Equal(new object[] { "FirstName", "CompanyName", "LastName", "MailingAddressZipPostal", "Erika", "Längen GmbH", "Längen" },
+                new[] { "A1", "B1", "C1", "D1", "A2", "B2", "C2" }.Select(c => sheet.Cells[c].Value.Value));
+        });
     }
 
     /// <summary>Runs the choice of the "Dokument" action on the object's detail view.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the DevExpress rich-text document API (DevExpress.XtraRichEdit.API.Native, DevExpress.Office, DevExpress.Drawing):
 // only the members Elledex calls. A document is backed by a plain string; RTF or HTML that was loaded is kept as-is
-// until the text is edited through the API. Fields are written into the text as "{CODE ...}".
+// until the text is edited through the API. Fields are written into the text as "{CODE ...}". The ranges and positions
+// the document hands out move with the edits before them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -63,7 +64,7 @@ namespace DevExpress.XtraRichEdit.API.Native
     {
         public DocumentPosition(int offset) { Offset = offset; }
 
-        internal int Offset { get; }
+        internal int Offset { get; set; }
 
 
         public int CompareTo(DocumentPosition other) => Offset.CompareTo(other?.Offset ?? 0);
@@ -146,7 +147,7 @@ namespace DevExpress.XtraRichEdit.API.Native
 
         private List<Field> Parse() =>
             FieldPattern.Matches(document.Text).Cast<Match>()
-                .Select(m => new Field(new DocumentRange(m.Index, m.Length), new DocumentRange(m.Groups[1].Index, m.Groups[1].Length)))
+                .Select(m => new Field(document.Track(new DocumentRange(m.Index, m.Length)), document.Track(new DocumentRange(m.Groups[1].Index, m.Groups[1].Length))))
                 .ToList();
 
         public int Count => Parse().Count;
@@ -156,8 +157,8 @@ namespace DevExpress.XtraRichEdit.API.Native
         /// <summary>Inserts a field with the given code at the position.</summary>
         public Field Create(DocumentPosition position, string code)
         {
-            document.InsertText(position, "{" + code + "}");
-            return new Field(new DocumentRange(position.Offset, code.Length + 2), new DocumentRange(position.Offset + 1, code.Length));
+            var range = document.InsertText(position, "{" + code + "}");
+            return new Field(range, document.Track(new DocumentRange(range.Start.Offset + 1, code.Length)));
         }
 
         public Field Create(DocumentRange range, string code) => Create(range.Start, code);
@@ -193,7 +194,7 @@ namespace DevExpress.XtraRichEdit.API.Native
                 if (i == text.Length || text[i] == '\n')
                 {
                     int end = i > start && text[i - 1] == '\r' ? i - 1 : i;
-                    list.Add(new Paragraph(new DocumentRange(start, end - start)));
+                    list.Add(new Paragraph(document.Track(new DocumentRange(start, end - start))));
                     start = i + 1;
                 }
             }
@@ -208,13 +209,13 @@ namespace DevExpress.XtraRichEdit.API.Native
         public Paragraph Append()
         {
             document.AppendText(Environment.NewLine);
-            return new Paragraph(new DocumentRange(document.Length, 0));
+            return new Paragraph(document.Track(new DocumentRange(document.Length, 0)));
         }
 
         public Paragraph Insert(DocumentPosition position)
         {
-            document.InsertText(position, Environment.NewLine);
-            return new Paragraph(new DocumentRange(position.Offset + Environment.NewLine.Length, 0));
+            var range = document.InsertText(position, Environment.NewLine);
+            return new Paragraph(document.Track(new DocumentRange(range.End.Offset, 0)));
         }
 
         public IEnumerator<Paragraph> GetEnumerator() => Parse().GetEnumerator();
@@ -438,9 +439,25 @@ namespace DevExpress.XtraRichEdit.API.Native
         }
 
 
-        public DocumentRange CreateRange(int start, int length) => new DocumentRange(start, length);
+        public DocumentRange CreateRange(int start, int length) => Track(new DocumentRange(start, length));
 
-        public DocumentRange CreateRange(DocumentPosition start, int length) => new DocumentRange(start.Offset, length);
+        public DocumentRange CreateRange(DocumentPosition start, int length) => Track(new DocumentRange(start.Offset, length));
+
+        // The positions handed out (weakly held): each edit moves those after it.
+        private readonly List<WeakReference<DocumentPosition>> positions = new List<WeakReference<DocumentPosition>>();
+        private int prunePositionsAt = 64;
+
+        internal DocumentRange Track(DocumentRange range)
+        {
+            if (positions.Count >= prunePositionsAt)
+            {
+                positions.RemoveAll(w => !w.TryGetTarget(out _));
+                prunePositionsAt = Math.Max(64, positions.Count * 2);
+            }
+            positions.Add(new WeakReference<DocumentPosition>(range.Start));
+            positions.Add(new WeakReference<DocumentPosition>(range.End));
+            return range;
+        }
 
         public string GetText(DocumentRange range)
         {
@@ -460,6 +477,12 @@ namespace DevExpress.XtraRichEdit.API.Native
             int e = Shift(selection.End.Offset);
             selection = new DocumentRange(s, e - s);
             caret = new DocumentPosition(Shift(caret.Offset));
+            // Handed-out positions at an insertion point move behind the inserted text; at a deletion they stay.
+            foreach (var reference in positions)
+            {
+                if (reference.TryGetTarget(out var position) && (position.Offset > changeAt || position.Offset == changeAt && removed == 0))
+                    position.Offset = Math.Max(changeAt, position.Offset - removed) + inserted;
+            }
             ClampSelection();
             RaiseContentChanged();
         }
@@ -469,7 +492,7 @@ namespace DevExpress.XtraRichEdit.API.Native
             value ??= string.Empty;
             int at = Math.Max(0, Math.Min(position?.Offset ?? text.Length, text.Length));
             SetTextKeepingSelection(text.Insert(at, value), at, 0, value.Length);
-            return new DocumentRange(at, value.Length);
+            return Track(new DocumentRange(at, value.Length));
         }
 
         public DocumentRange AppendText(string value) => InsertText(new DocumentPosition(text.Length), value);
@@ -498,10 +521,10 @@ namespace DevExpress.XtraRichEdit.API.Native
             string pattern = Regex.Escape(value);
             if ((options & SearchOptions.WholeWord) != 0) pattern = @"(?<!\w)" + pattern + @"(?!\w)";
             var regexOptions = (options & SearchOptions.CaseSensitive) != 0 ? RegexOptions.None : RegexOptions.IgnoreCase;
-            return Regex.Matches(text, pattern, regexOptions).Cast<Match>().Select(m => new DocumentRange(m.Index, m.Length)).ToArray();
+            return Regex.Matches(text, pattern, regexOptions).Cast<Match>().Select(m => Track(new DocumentRange(m.Index, m.Length))).ToArray();
         }
 
-        public DocumentRange[] FindAll(Regex regex) => regex.Matches(text).Cast<Match>().Select(m => new DocumentRange(m.Index, m.Length)).ToArray();
+        public DocumentRange[] FindAll(Regex regex) => regex.Matches(text).Cast<Match>().Select(m => Track(new DocumentRange(m.Index, m.Length))).ToArray();
 
         /// <summary>Replaces every match and returns how many were replaced.</summary>
         public int ReplaceAll(string find, string replaceWith, SearchOptions options)
