@@ -606,4 +606,44 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         Assert.Equal(new[] { "Angeboot" }, marked.Distinct());
         window.Close();
     }
+    [Fact]
+    public void SeriendruckOfTasksShowsTheSendersInitialsAndFirmInTheLetter()
+    {
+        // Rich-text mail merge is switched on with its template class; the signed-on sender has initials and a firm.
+        app.Modules.FindModule<DevExpress.ExpressApp.Office.Win.OfficeWindowsFormsModule>().RichTextMailMergeDataType = typeof(DevExpress.Persistent.BaseImpl.RichTextMailMergeData);
+        var sender = (Elledex.Module.BusinessObjects.MasterData.ApplicationUser)app.Security.User;
+        (sender.ShortName, sender.CompanyName) = ("AB", "Muster GmbH");
+        var os = app.CreateObjectSpace(typeof(Task));
+        var template = os.CreateObject<DevExpress.Persistent.BaseImpl.RichTextMailMergeData>();
+        (template.Name, template.DataType) = ("Serienbrief", typeof(Task));
+        using (var server = new DevExpress.XtraRichEdit.RichEditDocumentServer { Text = "Betreff: {MERGEFIELD Subject}\nUnser Zeichen: {DOCPROPERTY AbsKurzzeichen}, {DOCPROPERTY AbsFirma}" })
+        using (var docx = new MemoryStream())
+        {
+            server.SaveDocument(docx, DevExpress.XtraRichEdit.DocumentFormat.OpenXml);
+            template.Template = docx.ToArray();
+        }
+        var tasks = new[] { NewTask(os, "Brief A"), NewTask(os, "Brief B") };
+        os.CommitChanges();
+        DevExpress.ExpressApp.Office.InplaceDocumentCache.ClearCache();
+        var list = app.CreateListView(os, typeof(Task), true);
+        var window = f.OnUi(() => Open(list));
+        list.SetSelection(tasks);
+        // The user reads the merged letter in its preview and closes it.
+        string letter = null;
+        using var reader = new System.Windows.Forms.Timer { Interval = 50 };
+        reader.Tick += (_, _) =>
+        {
+            var preview = System.Windows.Forms.Application.OpenForms.OfType<DevExpress.ExpressApp.Office.Win.RichTextRibbonForm>().FirstOrDefault();
+            if (preview == null) return;
+            letter = preview.RichEditControl.Text;
+            preview.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+        };
+        reader.Start();
+        var merge = Action<SingleChoiceAction>(window, "Seriendruck");
+        f.OnUi(() => { merge.DoExecute(merge.Items.Single(i => i.Caption == "Serienbrief")); return 0; });
+        WaitFor(() => letter);
+        (sender.ShortName, sender.CompanyName) = (null, null);
+        Assert.Matches(@"^Betreff: Brief [AB]\s+Unser Zeichen: AB, Muster GmbH\s+\f\s*Betreff: Brief [AB]\s+Unser Zeichen: AB, Muster GmbH$", letter);
+        window.Close();
+    }
 }

@@ -190,7 +190,8 @@ public class WordTests : IClassFixture<WordApp>
         word.LoadDocument(entry.FilePath);
         Assert.Equal("Hallo Erika", word.Document.CustomProperties["AdrLetterTitle"]);
         Assert.Equal("Angebot", word.Document.DocumentProperties.Title);
-        Assert.Contains("{DOCPROPERTY AdrLetterTitle}", word.Text);
+        // The document property field shows the greeting.
+        Assert.Equal("Betreff: Hallo Erika", word.Text);
 
         // Excel on the contact: the placeholders of the cells are filled, the workbook lies in the contact's folder.
         CreateDocument<DocumentTemplateContactController>(erika, "Liste.xlsx");

@@ -546,10 +546,27 @@ namespace DevExpress.XtraRichEdit.API.Native
             }
         }
 
-        /// <summary>Field results are not computed by the stand-in; the field codes stay in the text.</summary>
+        private static readonly Regex ValueFieldPattern = new Regex(@"\{\s*(DOCPROPERTY|MERGEFIELD)\s+""?([^""}\s\\]+)""?[^}]*\}", RegexOptions.IgnoreCase);
+
+        /// <summary>The record whose values the MERGEFIELD fields show (the current record of a mail merge), or null.</summary>
+        internal object MailMergeRecord { get; set; }
+
+        /// <summary>Puts each DOCPROPERTY field's custom document property and each MERGEFIELD's value of the current
+        /// mail-merge record in place of the field (the stand-in keeps no field code beside a result); a field without a
+        /// value (no such property, no current record) stays.</summary>
         public void UpdateAllFields()
         {
-            // TODO(issue 3): evaluate DOCPROPERTY / MERGEFIELD results.
+            BeginUpdate();
+            foreach (var field in ValueFieldPattern.Matches(text).Cast<Match>().Reverse())
+            {
+                string name = field.Groups[2].Value, value;
+                if (field.Groups[1].Value.Equals("MERGEFIELD", StringComparison.OrdinalIgnoreCase))
+                    value = MailMergeRecord == null ? null : Convert.ToString(RichEditCore.GetValue(MailMergeRecord, name));
+                else
+                    value = CustomProperties.Names.Contains(name, StringComparer.OrdinalIgnoreCase) ? Convert.ToString(CustomProperties[name]) : null;
+                if (value != null) Replace(new DocumentRange(field.Index, field.Length), value);
+            }
+            EndUpdate();
         }
 
         public void LoadDocument(string fileName) => LoadDocument(fileName, DocumentFormatDetector.FromFileName(fileName));

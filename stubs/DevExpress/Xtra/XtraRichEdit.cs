@@ -158,7 +158,7 @@ namespace DevExpress.XtraRichEdit
 
         /// <summary>
         /// Merges the template with every record of the data source: each "{MERGEFIELD Name}" field is replaced by the
-        /// record's Name value, and the record documents are appended to one result document.
+        /// record's Name value (the record document's UpdateAllFields), and the record documents are appended to one result document.
         /// </summary>
         public static Document MailMerge(object sender, Document template, MailMergeOptions options, object defaultDataSource,
             MailMergeRecordFinishedEventHandler recordFinished, MailMergeFinishedEventHandler finished)
@@ -168,12 +168,11 @@ namespace DevExpress.XtraRichEdit
             if (source is IListSource listSource) source = listSource.GetList();
             var records = source is IEnumerable enumerable && !(source is string) ? enumerable.Cast<object>().ToList() : new List<object>();
             int last = options != null && options.LastRecordIndex >= 0 ? Math.Min(options.LastRecordIndex, records.Count - 1) : records.Count - 1;
-            var merge = new Regex(@"\{\s*MERGEFIELD\s+""?([^""}\s\\]+)""?[^}]*\}", RegexOptions.IgnoreCase);
             for (int i = options?.FirstRecordIndex ?? 0; i <= last; i++)
             {
                 object record = records[i];
-                var recordDocument = new Document();
-                recordDocument.Text = merge.Replace(template.Text, m => Convert.ToString(GetValue(record, m.Groups[1].Value)));
+                var recordDocument = new Document { MailMergeRecord = record, Text = template.Text };
+                recordDocument.UpdateAllFields();
                 if (result.Length > 0) result.AppendText(Environment.NewLine + "\f");
                 result.AppendText(recordDocument.Text);
                 recordFinished?.Invoke(sender, new MailMergeRecordFinishedEventArgs(result, recordDocument, i));
@@ -182,7 +181,7 @@ namespace DevExpress.XtraRichEdit
             return result;
         }
 
-        private static object GetValue(object record, string name)
+        internal static object GetValue(object record, string name)
         {
             if (record == null) return null;
             var property = TypeDescriptor.GetProperties(record).Find(name, true);
