@@ -590,7 +590,8 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         var runnerFolder = setup.ApplicationBase;
         setup.ApplicationBase = Path.GetDirectoryName(typeof(WinModuleTests).Assembly.Location) + Path.DirectorySeparatorChar;
         var os = app.CreateObjectSpace(typeof(Contact));
-        var window = app.CreateWindow(TemplateContext.View, null, true, false);
+        // A window with the spell check only: the contact's dock panels would join the main window from this test's thread.
+        var window = app.CreateWindow(TemplateContext.View, new Controller[] { app.CreateController<SpellCheckController>() }, false, false);
         var view = app.CreateDetailView(os, os.CreateObject<Contact>());
         window.SetView(view);
         view.CreateControls();
