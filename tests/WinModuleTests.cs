@@ -584,4 +584,69 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         var statusBar = ((DevExpress.XtraBars.Ribbon.RibbonForm)((WinWindow)app.MainWindow).Form).Ribbon.StatusBar;
         Assert.DoesNotContain(statusBar.ItemLinks.Cast<DevExpress.XtraBars.BarItemLink>(), l => l.Item.Name == "BuildChannelStatusItem");
     }
+    [Fact]
+    public void F7InTheContactsNotesMarksAMisspeltWordButNotInflectedOnes()
+    {
+        // The program's folder is the tests' output folder (the build puts the German dictionary there), not xunit's.
+        var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(AppDomain.CurrentDomain);
+        var runnerFolder = setup.ApplicationBase;
+        setup.ApplicationBase = Path.GetDirectoryName(typeof(WinModuleTests).Assembly.Location) + Path.DirectorySeparatorChar;
+        var os = app.CreateObjectSpace(typeof(Contact));
+        // A window with the spell check only: the contact's dock panels would join the main window from this test's thread.
+        var window = app.CreateWindow(TemplateContext.View, new Controller[] { app.CreateController<SpellCheckController>() }, false, false);
+        var view = app.CreateDetailView(os, os.CreateObject<Contact>());
+        window.SetView(view);
+        view.CreateControls();
+        var notes = (System.Windows.Forms.Control)((DevExpress.ExpressApp.Editors.PropertyEditor)view.FindItem(nameof(Contact.Notes))).Control;
+        var checker = (DevExpress.XtraSpellChecker.SpellChecker)typeof(SpellCheckController).GetField("spellChecker", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(window.GetController<SpellCheckController>());
+        var marked = new List<string>();
+        checker.SpellingErrorFound += (_, e) => marked.Add(e.Word);
+        // The user writes the notes and presses F7.
+        notes.Text = "Die Rechnungen und Vorgänge zum Angeboot";
+        typeof(System.Windows.Forms.Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Invoke(notes, new object[] { new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.F7) });
+        setup.ApplicationBase = runnerFolder;
+        Assert.Equal(new[] { "Angeboot" }, marked.Distinct());
+        window.Close();
+    }
+    [Fact]
+    public void SeriendruckOfTasksShowsTheSendersInitialsAndFirmInTheLetter()
+    {
+        // Rich-text mail merge is switched on with its template class; the signed-on sender has initials and a firm.
+        app.Modules.FindModule<DevExpress.ExpressApp.Office.Win.OfficeWindowsFormsModule>().RichTextMailMergeDataType = typeof(DevExpress.Persistent.BaseImpl.RichTextMailMergeData);
+        var sender = (Elledex.Module.BusinessObjects.MasterData.ApplicationUser)app.Security.User;
+        (sender.ShortName, sender.CompanyName) = ("AB", "Muster GmbH");
+        var os = app.CreateObjectSpace(typeof(Task));
+        var template = os.CreateObject<DevExpress.Persistent.BaseImpl.RichTextMailMergeData>();
+        (template.Name, template.DataType) = ("Serienbrief", typeof(Task));
+        using (var server = new DevExpress.XtraRichEdit.RichEditDocumentServer { Text = "Betreff: {MERGEFIELD Subject}\nUnser Zeichen: {DOCPROPERTY AbsKurzzeichen}, {DOCPROPERTY AbsFirma}" })
+        using (var docx = new MemoryStream())
+        {
+            server.SaveDocument(docx, DevExpress.XtraRichEdit.DocumentFormat.OpenXml);
+            template.Template = docx.ToArray();
+        }
+        var tasks = new[] { NewTask(os, "Brief A"), NewTask(os, "Brief B") };
+        os.CommitChanges();
+        DevExpress.ExpressApp.Office.InplaceDocumentCache.ClearCache();
+        var list = app.CreateListView(os, typeof(Task), true);
+        var window = f.OnUi(() => Open(list));
+        list.SetSelection(tasks);
+        // The user reads the merged letter in its preview and closes it.
+        string letter = null;
+        using var reader = new System.Windows.Forms.Timer { Interval = 50 };
+        reader.Tick += (_, _) =>
+        {
+            var preview = System.Windows.Forms.Application.OpenForms.OfType<DevExpress.ExpressApp.Office.Win.RichTextRibbonForm>().FirstOrDefault();
+            if (preview == null) return;
+            letter = preview.RichEditControl.Text;
+            preview.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+        };
+        reader.Start();
+        var merge = Action<SingleChoiceAction>(window, "Seriendruck");
+        f.OnUi(() => { merge.DoExecute(merge.Items.Single(i => i.Caption == "Serienbrief")); return 0; });
+        WaitFor(() => letter);
+        (sender.ShortName, sender.CompanyName) = (null, null);
+        Assert.Matches(@"^Betreff: Brief [AB]\s+Unser Zeichen: AB, Muster GmbH\s+\f\s*Betreff: Brief [AB]\s+Unser Zeichen: AB, Muster GmbH$", letter);
+        window.Close();
+    }
 }
