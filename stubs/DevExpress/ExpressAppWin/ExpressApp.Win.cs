@@ -223,9 +223,11 @@ namespace DevExpress.ExpressApp.Win
         }
 
         /// <summary>Creates the main window (with all controllers) and its form: navigation, the current view and the
-        /// tool strip of the frame's actions (see ExpressApp.Win.Runtime.cs).</summary>
+        /// tool strip of the frame's actions (see ExpressApp.Win.Runtime.cs). The main window's (UI) thread runs in the
+        /// application's value-manager context from here on.</summary>
         public virtual void ShowStartupWindow()
         {
+            if (!AmbientContext.ValueManagerContext.IsActive) AmbientContext.ValueManagerContext.Enter();
             var window = (WinWindow)Application.CreateWindow(TemplateContext.ApplicationWindow, null, true, true);
             var form = new XafWindowForm(window, true)
             {

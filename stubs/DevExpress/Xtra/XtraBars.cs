@@ -434,6 +434,13 @@ namespace DevExpress.XtraBars.Docking
         }
 
         public new void Show() => Visibility = DockVisibility.Visible;
+
+        /// <summary>The panel the focus moves into becomes its manager's active panel.</summary>
+        protected override void OnEnter(EventArgs e)
+        {
+            base.OnEnter(e);
+            if (DockManager != null) DockManager.ActivePanel = this;
+        }
     }
 
     public partial class DockingOptions

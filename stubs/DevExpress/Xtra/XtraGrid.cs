@@ -1,5 +1,5 @@
 // Stand-in for the DevExpress grid (DevExpress.XtraGrid, .Columns, .Views.Base, .Views.Grid, .Views.*.ViewInfo):
-// only the members Elledex calls. GridControl is a UserControl that shows the rows of its DataSource in a DataGridView.
+// only the members Elledex calls. GridControl is a UserControl that shows the rows of its DataSource in a DataGridView (those that fit the main view's filter).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -25,6 +25,7 @@ namespace DevExpress.XtraGrid
     {
         private readonly DataGridView dataGridView;
         private object dataSource;
+        private IList filteredRows;
         private BaseView mainView;
 
         public GridControl()
@@ -58,6 +59,9 @@ namespace DevExpress.XtraGrid
 
         /// <summary>The inner DataGridView that displays the rows.</summary>
         public DataGridView DataGridView => dataGridView;
+
+        /// <summary>The grid has the focus while its rows (or an editor in them) have it.</summary>
+        public override bool Focused => ContainsFocus;
 
         public object DataSource
         {
@@ -94,10 +98,14 @@ namespace DevExpress.XtraGrid
         /// <summary>The view at the given client point (the main view when the point lies inside the control).</summary>
         public BaseView GetViewAt(Point point) => ClientRectangle.Contains(point) ? MainView : null;
 
-        /// <summary>Re-reads the data source and refreshes the views.</summary>
+        /// <summary>Re-reads the data source and refreshes the views; with a filter on the main view the rows show only the
+        /// objects that fit it.</summary>
         public void RefreshDataSource()
         {
-            if (dataGridView.DataSource != dataSource) dataGridView.DataSource = dataSource;
+            var filter = mainView?.DataController.FilterCriteria;
+            filteredRows = filter is null ? null : new ArrayList(AllRows().Cast<object>().Where(o => CriteriaOperator.Fit(filter, o)).ToList());
+            var shown = filteredRows ?? dataSource;
+            if (dataGridView.DataSource != shown) dataGridView.DataSource = shown;
             (dataGridView.DataSource as CurrencyManager)?.Refresh();
             dataGridView.Refresh();
             mainView?.OnDataSourceChanged();
@@ -142,7 +150,10 @@ namespace DevExpress.XtraGrid
             workbook.SaveDocument(filePath);
         }
 
-        internal IList GetRows()
+        /// <summary>The rows the views show: those that fit the main view's filter.</summary>
+        internal IList GetRows() => filteredRows ?? AllRows();
+
+        private IList AllRows()
         {
             object source = dataSource;
             if (source is IListSource listSource) source = listSource.GetList();
@@ -555,6 +566,8 @@ namespace DevExpress.XtraGrid.Views.Base
                 activeFilterCriteria = value;
                 DataController.FilterCriteria = ActiveFilterEnabled ? value : null;
                 ColumnFilterChanged?.Invoke(this, EventArgs.Empty);
+                // The grid shows the rows that fit (RowCountChanged follows).
+                GridControl?.RefreshDataSource();
             }
         }
 

@@ -11,7 +11,7 @@ namespace Elledex.Module.Win.Controllers.BaseControllers {
     public abstract class TaskDockPanelSubsequentTaskControllerBase<TView> : DockPanelListViewController<TView, Task, Task> where TView : ObjectView {
         #region Constructors
         public TaskDockPanelSubsequentTaskControllerBase() : base() {
-            TargetViewNesting = Nesting.Nested;
+            TargetViewNesting = Nesting.Root;
         }
         protected override string DockPanelText => "Folgevorgänge";
         protected override string DockPanelImageUri => "BO_Task";

@@ -13,7 +13,7 @@ namespace Elledex.Module.Win.Controllers.BaseControllers {
     public abstract class TaskDockPanelTaskControllerBase<TView> : DockPanelListViewController<TView, Task, Task> where TView : ObjectView {
         #region Constructors
         public TaskDockPanelTaskControllerBase() : base() {
-            TargetViewNesting = Nesting.Nested;
+            TargetViewNesting = Nesting.Root;
         }
         #endregion
         #region Properties
