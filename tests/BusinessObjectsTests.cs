@@ -19,12 +19,17 @@ using Task = Elledex.Module.BusinessObjects.Task;
 
 namespace Elledex.Tests;
 
-/// <summary>The application as Program.Main builds and starts it (in-memory store): set up, database updated, logged on as Admin.</summary>
+/// <summary>The application as Program.Main builds and starts it (in-memory store): set up, database updated, logged on as Admin,
+/// with a main window (without controllers: the views' controllers look for it).</summary>
 public sealed class ElledexAppFixture : IDisposable
 {
     public XafApplication App { get; }
 
-    public ElledexAppFixture() => App = ElledexStart.Start("ElledexBusinessObjectsTests");
+    public ElledexAppFixture()
+    {
+        App = ElledexStart.Start("ElledexBusinessObjectsTests");
+        App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[0], false, true);
+    }
 
     public void Dispose() => App.Dispose();
 }

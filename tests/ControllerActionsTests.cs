@@ -488,8 +488,9 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         var diffs = app.CreateObjectSpace(typeof(ModelDifference)).GetObjects<ModelDifference>().ToDictionary(d => d.UserId ?? "", d => d.Aspects.Single().Xml);
         Assert.Contains("<ListView Id=\"Contact_ListView\" IsFooterVisible=\"True\" />", diffs[""]);
         Assert.Matches("<ListView Id=\"Task_ListView\"[^>]* IsGroupPanelVisible=\"True\"", diffs[""]);
-        Assert.DoesNotContain("Task_ListView", diffs.Single(d => d.Key.StartsWith("Backup-vor-Test-")).Value);
-        Assert.DoesNotContain("Task_ListView", diffs[SecuritySystem.CurrentUserId.ToString()]);
+        // (The task list's dock panels keep their own view, Task_ListView_DP, in the user's model.)
+        Assert.DoesNotContain("Id=\"Task_ListView\"", diffs.Single(d => d.Key.StartsWith("Backup-vor-Test-")).Value);
+        Assert.DoesNotContain("Id=\"Task_ListView\"", diffs[SecuritySystem.CurrentUserId.ToString()]);
         // Publishing and restoring stay disabled until the program restarts.
         Assert.False(Action<SingleChoiceAction>(OpenTasks(), "Globales Modell wiederherstellen").Enabled.ResultValue);
     }

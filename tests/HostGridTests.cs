@@ -48,6 +48,7 @@ public class HostGridTests
         }
         finally
         {
+            foreach (var window in ((WinShowViewStrategyBase)app.ShowViewStrategy).Windows.Where(w => !w.IsMain).ToList()) window.Close();
             main?.Close();
             app.Dispose();
             DevExpress.XtraEditors.XtraMessageBox.Answer = null;
