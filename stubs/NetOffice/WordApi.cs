@@ -656,7 +656,7 @@ namespace NetOffice.WordApi
             var ext = Path.GetExtension(path).ToLowerInvariant();
             if (ext == ".txt") return new DocxContent(File.ReadAllText(path), new List<string>());
             if (!IsWordFile(path))
-                return DocxContent.Empty; // TODO(issue 3): binary .doc/.dot and .rtf content is not read.
+                return DocxContent.Empty; // Binary .doc/.dot and .rtf content is not read.
             using (var zip = ZipFile.OpenRead(path))
             {
                 var xml = Load(zip, "word/document.xml");

@@ -11,7 +11,7 @@ namespace DevExpress.ExpressApp.Xpo
         public Task<T> FindObjectAsync<T>(CriteriaOperator criteria, CancellationToken cancellationToken = default)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // TODO(issue 3): query the data store asynchronously; the stand-in reads synchronously.
+            // The stand-in reads synchronously.
             return Task.FromResult(FindObject<T>(criteria));
         }
     }

@@ -8,7 +8,7 @@ namespace DevExpress.ExpressApp
     {
         /// <summary>
         /// A detail view whose current object is the object with this key, loaded in the given object space.
-        /// TODO(issue 3): load the object in the background; it is loaded at once today.
+        /// The object is loaded at once, not in the background.
         /// </summary>
         public DetailView CreateDetailViewWithAsyncObjectLoad(IObjectSpace objectSpace, object obj, object objectKey)
         {

@@ -774,6 +774,6 @@ namespace DevExpress.ExpressApp
         public bool IsSharedModelStore { get; }
         public string ContextId { get; }
         public override string Name => GetType().Name;
-        // TODO(issue 3): read/write the ModelDifference objects through an object space.
+        // Left out by the stand-in: read/write the ModelDifference objects through an object space.
     }
 }

@@ -18,7 +18,7 @@ namespace DevExpress.ExpressApp.ApplicationBuilder
     public static partial class XpoObjectSpaceProviderBuilderExtensions
     {
         /// <summary>Adds an XPO object space provider whose object spaces the security system guards.
-        /// TODO(issue 3): object spaces do not filter objects by permission; the UI hides what the roles deny.</summary>
+        /// Object spaces do not filter objects by permission; the UI hides what the roles deny.</summary>
         public static IObjectSpaceProviderBuilder<TContext> AddSecuredXpo<TContext>(this IObjectSpaceProviderBuilder<TContext> builder, Action<XafApplication, XPObjectSpaceProviderOptions> configureOptions)
             => builder.Add((application, serviceProvider) => CreateProvider(application, configureOptions, true));
 

@@ -266,7 +266,7 @@ namespace DevExpress.ExpressApp
         public virtual IList CreateCollection(Type objectType, CriteriaOperator criteria, IList<SortProperty> sorting) => GetObjects(objectType, criteria);
         public virtual IList CreateDataView(Type objectType, string expressions, CriteriaOperator criteria, IList<SortProperty> sorting)
         {
-            // TODO(issue 3): evaluate the expressions per row; for now the rows are records over the objects.
+            // Left out by the stand-in: evaluate the expressions per row; the rows are records over the objects.
             var names = (expressions ?? string.Empty).Split(';').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
             return GetObjects(objectType, criteria).Cast<object>().Select(o => (object)new ObjectRecord(o, GetKeyValue(o), names)).ToList();
         }
@@ -474,7 +474,7 @@ namespace DevExpress.ExpressApp
         {
             var other = FindAdditionalObjectSpace(type);
             if (other != null) return other.GetObjects(type, criteria, inTransaction);
-            // TODO(issue 3): filter by criteria.
+            // Left out by the stand-in: filter by criteria.
             return objects.Where(type.IsInstanceOfType).ToList();
         }
         protected override object GetObjectByKeyCore(Type type, object key)

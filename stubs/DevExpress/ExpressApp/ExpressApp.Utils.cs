@@ -115,7 +115,7 @@ namespace DevExpress.ExpressApp.Utils
         public static ImageLoader Instance { get; } = new ImageLoader();
 
         public void RegisterImage(string imageName, DevExpress.Drawing.DXImage image) => images[imageName] = image;
-        // TODO(issue 3): load the named image from the DevExpress image resources.
+        // Left out by the stand-in: load the named image from the DevExpress image resources.
         public ImageInfo GetImageInfo(string imageName)
             => imageName != null && images.TryGetValue(imageName, out var img) ? new ImageInfo(imageName, img) : new ImageInfo(imageName, null);
         public ImageInfo GetLargeImageInfo(string imageName) => GetImageInfo(imageName);

@@ -435,7 +435,7 @@ namespace DevExpress.ExpressApp
         {
             if (MasterObject == null || MemberInfo == null) return new List<object>();
             var value = MemberInfo.GetValue(MasterObject) as IEnumerable;
-            // TODO(issue 3): apply Criteria to the property's collection.
+            // Left out by the stand-in: apply Criteria to the property's collection.
             // The property's own list (an association collection): objects added to it show in the view.
             return value as IList ?? value?.Cast<object>().ToList() ?? new List<object>();
         }

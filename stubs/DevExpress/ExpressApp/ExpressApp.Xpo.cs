@@ -31,7 +31,7 @@ namespace DevExpress.ExpressApp.Xpo
     {
         public static void CustomizeTypesInfo(ITypesInfo typesInfo)
         {
-            // TODO(issue 3): register the alias expressions as persistent aliases of the members (needs the XPO dictionary).
+            // Left out by the stand-in: register the alias expressions as persistent aliases of the members (needs the XPO dictionary).
         }
     }
 

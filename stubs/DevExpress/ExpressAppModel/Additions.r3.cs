@@ -56,7 +56,7 @@ namespace DevExpress.ExpressApp.Utils
         public static void SetUserDifferences(IModelNode node, Dictionary<string, string> differences)
         {
             if (!(node is ModelNode modelNode) || differences == null) return;
-            // TODO(issue 3): aspects other than the default one are not kept apart yet.
+            // Aspects other than the default one are not kept apart.
             foreach (var xml in differences.Values)
                 ModelDifferences.Apply(modelNode, xml);
         }

@@ -357,7 +357,7 @@ namespace DevExpress.ExpressApp.Editors
 
         protected override object CreateControlCore()
         {
-            // TODO(issue 3): create a nested frame, put the inner view in it and return its template control.
+            // Left out by the stand-in: create a nested frame, put the inner view in it and return its template control.
             return null;
         }
     }

@@ -15,7 +15,7 @@ namespace DevExpress.ExpressApp.Model.Core
 {
     /// <summary>Builds the application model. XafApplication.Setup calls Build once the modules have registered
     /// their types and extension interfaces.
-    /// TODO(issue 3): not generated yet: list view sorting, the layout beyond Main and [DetailViewLayout] groups,
+    /// Not generated: list view sorting, the layout beyond Main and [DetailViewLayout] groups,
     /// creatable items, action nodes from the controllers, and the modules' ModelNodesGeneratorUpdaters.</summary>
     public static partial class ApplicationModelBuilder
     {

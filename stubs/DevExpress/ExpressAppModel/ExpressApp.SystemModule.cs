@@ -167,7 +167,7 @@ namespace DevExpress.ExpressApp.SystemModule
 
         public void UpdateWindowCaption()
         {
-            // TODO(issue 3): the Win template sets its form caption from the view caption.
+            // The Win template sets its form caption from the view caption.
         }
     }
 
@@ -303,7 +303,7 @@ namespace DevExpress.ExpressApp.SystemModule
         /// <summary>Drops the view's model differences and recreates the view.</summary>
         protected virtual void ResetViewSettings()
         {
-            // TODO(issue 3): remove the user's differences of View.Model and reopen the view.
+            // Left out by the stand-in: remove the user's differences of View.Model and reopen the view.
         }
     }
 
@@ -323,7 +323,7 @@ namespace DevExpress.ExpressApp.SystemModule
 
         protected virtual void ExportModelDifferences()
         {
-            // TODO(issue 3): write the user's model differences (Model.xafml) into ExportedModelDifferencesPath.
+            // Left out by the stand-in: write the user's model differences (Model.xafml) into ExportedModelDifferencesPath.
         }
     }
 

@@ -67,7 +67,7 @@ namespace DevExpress.ExpressApp.TreeListEditors.Win
 
         protected override object CreateControlsCore()
         {
-            // TODO(issue 3): fill the tree from the collection source.
+            // Left out by the stand-in: fill the tree from the collection source.
             TreeList = new TreeList();
             TreeList.MouseClick += (sender, e) => TreeListMouseClick?.Invoke(this, new TreeListMouseClickEventArgs(e));
             TreeList.DoubleClick += (sender, e) => TreeListDoubleClick?.Invoke(this, new TreeListDoubleClickEventArgs(e));

@@ -148,14 +148,14 @@ namespace DevExpress.ExpressApp.Win.SystemModule
         {
             var args = new CustomPrintEventArgs();
             OnCustomPrint(args);
-            // TODO(issue 3): print the view's control when no handler printed it.
+            // Left out by the stand-in: print the view's control when no handler printed it.
         }
 
         public void ShowPrintPreview()
         {
             var args = new CustomShowPrintPreviewEventArgs();
             OnCustomShowPrintPreview(args);
-            // TODO(issue 3): show the print preview of the view's control when no handler showed it.
+            // Left out by the stand-in: show the print preview of the view's control when no handler showed it.
         }
     }
 

@@ -223,7 +223,7 @@ namespace DevExpress.ExpressApp.Security
 {
     /// <summary>
     /// The XPO object space of applications that use the security system (AddSecuredXpo).
-    /// TODO(issue 3): filter objects and members by the user's permissions; today it behaves as XPObjectSpace.
+    /// Left out by the stand-in: filter objects and members by the user's permissions; it behaves as XPObjectSpace.
     /// </summary>
     public partial class SecuredXPObjectSpace : DevExpress.ExpressApp.Xpo.XPObjectSpace
     {

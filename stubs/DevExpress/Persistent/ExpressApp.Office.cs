@@ -195,7 +195,7 @@ namespace DevExpress.ExpressApp.Office
         /// <summary>Lets merge fields load images of the merged objects.</summary>
         protected void RegisterImageStreamProvider(IList realObjects, RichEditDocumentServer documentServer)
         {
-            // TODO(issue 3): register an IUriStreamProvider that serves image properties of realObjects.
+            // Left out by the stand-in: register an IUriStreamProvider that serves image properties of realObjects.
         }
 
         protected MailMergeOptions CreateMailMergeOptions(RichEditDocumentServer documentServer)

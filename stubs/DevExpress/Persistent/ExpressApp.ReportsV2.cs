@@ -103,7 +103,7 @@ namespace DevExpress.ExpressApp.ReportsV2
             if (report == null) return;
             if (canApplyCriteria && !ReferenceEquals(criteria, null))
                 report.FilterString = criteria.ToString();
-            // TODO(issue 3): bind the report to a CollectionDataSource of the object space, with parameters and sorting.
+            // Left out by the stand-in: bind the report to a CollectionDataSource of the object space, with parameters and sorting.
             BeforeShowPreview?.Invoke(this, new BeforeShowPreviewEventArgs(report));
         }
     }

@@ -43,7 +43,7 @@ namespace DevExpress.ExpressApp.Security
         public bool UsesXpoPermissionsCaching { get; private set; }
         public SecurityEventsOptions Events { get; } = new SecurityEventsOptions();
 
-        /// <summary>Caches permissions per data layer. TODO(issue 3): no cache is kept; permissions are read from the roles each time.</summary>
+        /// <summary>Caches permissions per data layer. No cache is kept; permissions are read from the roles each time.</summary>
         public SecurityOptions UseXpoPermissionsCaching()
         {
             UsesXpoPermissionsCaching = true;

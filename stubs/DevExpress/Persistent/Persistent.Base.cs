@@ -350,7 +350,7 @@ namespace DevExpress.Persistent.Base
         /// <summary>The types offered: the persistent classes found in the loaded assemblies.</summary>
         protected virtual IEnumerable<Type> GetSourceTypes()
         {
-            // TODO(issue 3): ask XafTypesInfo for the exported persistent types instead of scanning assemblies.
+            // Left out by the stand-in: ask XafTypesInfo for the exported persistent types instead of scanning assemblies.
             var result = new List<Type>();
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {

@@ -298,7 +298,7 @@ namespace DevExpress.Persistent.BaseImpl.PermissionPolicy
         /// <summary>Member permission whose criteria is given as a lambda (stored as its criteria text).</summary>
         public static PermissionPolicyMemberPermissionsObject AddMemberPermissionFromLambda<TObject>(this PermissionPolicyRoleBase role, string operations, string members, Expression<Func<TObject, bool>> criteria, SecurityPermissionState? state)
         {
-            // TODO(issue 3): convert the lambda with CriteriaOperator.FromLambda to the XPO criteria language.
+            // Left out by the stand-in: convert the lambda with CriteriaOperator.FromLambda to the XPO criteria language.
             string text = criteria?.Body.ToString();
             return role.AddMemberPermission(typeof(TObject), operations, members, text, state);
         }

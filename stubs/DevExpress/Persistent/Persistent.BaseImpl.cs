@@ -117,7 +117,7 @@ namespace DevExpress.Persistent.BaseImpl
             }
             set
             {
-                // TODO(issue 3): parse the XML and sync Resources through the session.
+                // Left out by the stand-in: parse the XML and sync Resources through the session.
             }
         }
 

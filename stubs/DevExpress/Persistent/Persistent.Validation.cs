@@ -261,7 +261,7 @@ namespace DevExpress.Persistent.Validation
         {
             if (target == null) return false;
             if (Properties.TargetType != null && !Properties.TargetType.IsInstanceOfType(target)) return false;
-            // TODO(issue 3): evaluate Properties.TargetCriteria against the target with the XPO criteria evaluator.
+            // Left out by the stand-in: evaluate Properties.TargetCriteria against the target with the XPO criteria evaluator.
             return true;
         }
 
@@ -341,7 +341,7 @@ namespace DevExpress.Persistent.Validation
         protected override bool IsValidInternal(object target, out string errorMessageTemplate)
         {
             errorMessageTemplate = "The object does not fit \"" + Properties.Criteria + "\".";
-            // TODO(issue 3): evaluate Properties.Criteria against the target with the XPO criteria evaluator.
+            // Left out by the stand-in: evaluate Properties.Criteria against the target with the XPO criteria evaluator.
             return true;
         }
     }
@@ -356,7 +356,7 @@ namespace DevExpress.Persistent.Validation
         protected override bool IsValidInternal(object target, out string errorMessageTemplate)
         {
             errorMessageTemplate = "\"" + Properties.TargetPropertyName + "\" must be unique.";
-            // TODO(issue 3): query the object space for another object with the same value.
+            // Left out by the stand-in: query the object space for another object with the same value.
             return true;
         }
     }
@@ -372,7 +372,7 @@ namespace DevExpress.Persistent.Validation
         protected override bool IsValidInternal(object target, out string errorMessageTemplate)
         {
             errorMessageTemplate = "No object fits \"" + Properties.Criteria + "\".";
-            // TODO(issue 3): query the object space with Criteria; until then the rule reports what InvertResult expects.
+            // Left out by the stand-in: query the object space with Criteria; the rule reports what InvertResult expects.
             return !Properties.InvertResult;
         }
     }
@@ -388,7 +388,7 @@ namespace DevExpress.Persistent.Validation
         protected override bool IsValidInternal(object target, out string errorMessageTemplate)
         {
             errorMessageTemplate = "The combination of \"" + Properties.TargetProperties + "\" must be unique.";
-            // TODO(issue 3): query the object space for another object with the same values.
+            // Left out by the stand-in: query the object space for another object with the same values.
             return true;
         }
     }

@@ -141,7 +141,7 @@ namespace DevExpress.DashboardWin
 
     public delegate void DashboardItemControlUpdatedEventHandler(object sender, DashboardItemControlEventArgs e);
 
-    /// <summary>Shows a dashboard. TODO(issue 3): the stand-in renders nothing; it only holds the dashboard and raises reload events.</summary>
+    /// <summary>Shows a dashboard. The stand-in renders nothing; it only holds the dashboard and raises reload events.</summary>
     public partial class DashboardViewer : UserControl
     {
         public Dashboard Dashboard { get; set; }

@@ -61,7 +61,7 @@ namespace DevExpress.XtraPdfViewer
 
     public enum PdfZoomMode { Custom, ActualSize, FitToWidth, FitToVisible, PageLevel }
 
-    /// <summary>Shows a PDF document. TODO(issue 3): pages are not rendered; the control shows the document size.</summary>
+    /// <summary>Shows a PDF document. Pages are not rendered; the control shows the document size.</summary>
     public partial class PdfViewer : UserControl
     {
         private readonly Label info = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter };

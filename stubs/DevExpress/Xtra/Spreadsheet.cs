@@ -311,7 +311,7 @@ namespace DevExpress.XtraSpreadsheet
 {
     using DevExpress.Spreadsheet;
 
-    /// <summary>Shows a workbook. TODO(issue 3): cells are not displayed; the control lists the sheets and their cell counts.</summary>
+    /// <summary>Shows a workbook. Cells are not displayed; the control lists the sheets and their cell counts.</summary>
     public partial class SpreadsheetControl : UserControl
     {
         private readonly Label info = new Label { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleCenter };

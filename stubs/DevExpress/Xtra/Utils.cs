@@ -437,7 +437,7 @@ namespace DevExpress.Utils.VisualEffects
     /// <summary>Holds the adorner elements drawn over the controls of its owner form.</summary>
     public partial class AdornerUIManager : Component
     {
-        // TODO(issue 3): draw the elements over Owner; only the element bookkeeping is kept here.
+        // Left out by the stand-in: draw the elements over Owner; only the element bookkeeping is kept here.
         public ContainerControl Owner { get; set; }
         public AdornerElementCollection Elements { get; } = new AdornerElementCollection();
     }

@@ -722,7 +722,7 @@ namespace DevExpress.XtraBars.Docking2010.Views.Tabbed
             var document = Documents.OfType<Document>().FirstOrDefault(d => d.Control != null && d.Control.Visible && d.Control.Bounds.Contains(point));
             var info = new TabbedViewHitInfo { HitPoint = point, Document = document };
             info.Info.InDocument = document != null;
-            // TODO(issue 3): the stand-in draws no tab headers, so no point is reported as InHeader.
+            // The stand-in draws no tab headers, so no point is reported as InHeader.
             return info;
         }
     }

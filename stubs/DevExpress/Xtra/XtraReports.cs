@@ -28,7 +28,7 @@ namespace DevExpress.XtraReports.UI
 
     public partial class BandCollection : Collection<Band> { }
 
-    /// <summary>A report definition. TODO(issue 3): layouts are not loaded or rendered; exports contain the report name only.</summary>
+    /// <summary>A report definition. Layouts are not loaded or rendered; exports contain the report name only.</summary>
     public partial class XtraReport : Component
     {
         public string Name { get; set; }

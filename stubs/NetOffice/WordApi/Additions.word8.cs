@@ -1,6 +1,6 @@
 // Stand-in for NetOffice Word (NetOffice.WordApi): saving a document opened from a .docx and reading it again. Word
 // keeps the merge fields' codes in the body and the mail merge settings (main document type, data source, query,
-// address field) in word/settings.xml; the text edited through ranges is not written back (TODO(issue 3)).
+// address field) in word/settings.xml; the text edited through ranges is not written back.
 using System;
 using System.IO;
 using System.IO.Compression;

@@ -19,7 +19,7 @@ namespace Elledex.Mapi
         {
             if (olApp is null)
                 return;
-            // TODO(issue 3): suppress Outlook's object model guard prompts here (needs a security
+            // Outlook's object model guard prompts are not suppressed here (needs a security
             // manager component); until then Outlook's own trust settings apply.
             Interlocked.Exchange(ref activated, 1);
         }
