@@ -482,8 +482,8 @@ namespace DevExpress.Persistent.Base
         {
             if (sourceObject is DevExpress.Xpo.XPBaseObject xp && xp.Session != null)
             {
-                // The stand-in's sessions share their instances: the session is that of the object space the source was last taken into.
-                var session = (DevExpress.ExpressApp.Xpo.XPObjectSpace.FindObjectSpaceByObject(xp) as DevExpress.ExpressApp.Xpo.XPObjectSpace)?.Session ?? xp.Session;
+                // The copy is made in the source's session.
+                var session = xp.Session;
                 var ctor = targetType.GetConstructor(new[] { session.GetType() }) ?? targetType.GetConstructor(new[] { typeof(DevExpress.Xpo.Session) });
                 if (ctor != null)
                 {
