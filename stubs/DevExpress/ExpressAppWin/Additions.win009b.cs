@@ -1,6 +1,9 @@
-// Stand-in for the DevExpress XAF WinForms detail view layout (DevExpress.ExpressApp.Win.Layout): the view's control holds the property editors' controls;
+// Stand-in for the DevExpress XAF WinForms detail view layout (DevExpress.ExpressApp.Win.Layout): the view's control holds the property editors' controls beside their captions in one scrolling column;
 // the default string and enum editors (DevExpress.ExpressApp.Win.Editors), the notifications window (DevExpress.ExpressApp.Notifications.Win) and
 // the scheduler list editor's resources and appointments (DevExpress.ExpressApp.Scheduler.Win).
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
 using DevExpress.ExpressApp.Win.Editors;
@@ -9,25 +12,57 @@ namespace DevExpress.ExpressApp.Win.Layout
 {
     public partial class XafLayoutControl
     {
-        /// <summary>The detail view's layout: the host's control (if any) filling it and each property editor's control,
-        /// bound to its member of the view's current object.</summary>
+        private readonly List<(Label Caption, Control Editor)> rows = new List<(Label, Control)>();
+        private Control host;
+
+        /// <summary>The detail view's layout, one column that scrolls: each property editor's control beside its caption
+        /// (the model's), bound to its member of the view's current object, then the host's control (if any) for the
+        /// other members. The controls are the layout's own children.</summary>
         public static XafLayoutControl Create(DetailView view, object hostControl)
         {
-            var layout = new XafLayoutControl();
-            if (hostControl is Control host)
-            {
-                host.Dock = DockStyle.Fill;
-                layout.Controls.Add(host);
-            }
+            var layout = new XafLayoutControl { AutoScroll = true };
             var source = new BindingSource { DataSource = (object)view.CurrentObject ?? view.ObjectTypeInfo?.Type };
-            view.CurrentObjectChanged += (s, e) => { if (view.CurrentObject != null) source.DataSource = view.CurrentObject; };
+            view.CurrentObjectChanged += (s, e) => { if (view.CurrentObject != null) source.DataSource = view.CurrentObject; layout.PerformLayout(); };
             foreach (var editor in view.GetItems<WinPropertyEditor>().Where(e => e.Control != null && e.Control.Parent == null))
             {
-                editor.Control.Dock = DockStyle.Top;
+                editor.Control.Dock = DockStyle.None;
                 editor.Control.DataBindings.Add(new Binding(editor.ControlBindingProperty, source, editor.PropertyName, true, DataSourceUpdateMode.Never));
+                var caption = new Label { Text = editor.Caption ?? editor.PropertyName, AutoSize = true, AutoEllipsis = true };
+                layout.rows.Add((caption, editor.Control));
+                layout.Controls.Add(caption);
                 layout.Controls.Add(editor.Control);
             }
+            if (hostControl is Control control)
+            {
+                control.Dock = DockStyle.None;
+                layout.host = control;
+                layout.Controls.Add(control);
+            }
             return layout;
+        }
+
+        /// <summary>Places the rows (captions in a column as wide as the widest, at most a third of the width) and below
+        /// them the host's control at the height its items need (a property grid: one line per listed property).</summary>
+        protected override void OnLayout(LayoutEventArgs e)
+        {
+            base.OnLayout(e);
+            const int pad = 4;
+            // The width always leaves room for the vertical scroll bar, so no horizontal one is needed.
+            int width = ClientSize.Width - 2 * pad - SystemInformation.VerticalScrollBarWidth;
+            int captionWidth = rows.Count == 0 ? 0 : Math.Min(width / 3, rows.Max(r => r.Caption.PreferredWidth));
+            int y = AutoScrollPosition.Y + pad;
+            foreach (var (caption, editor) in rows)
+            {
+                int height = Math.Max(editor.Height, caption.PreferredHeight);
+                caption.AutoSize = false;
+                caption.SetBounds(pad, y + (height - caption.PreferredHeight) / 2, captionWidth, caption.PreferredHeight);
+                editor.SetBounds(2 * pad + captionWidth, y, width - captionWidth - pad, editor.Height);
+                y += height + pad;
+            }
+            if (host == null) return;
+            int count = host is XafDetailPropertyGrid grid ? grid.ShownPropertyCount : -1;
+            host.Visible = count != 0;
+            host.SetBounds(pad, y, width, count < 0 ? Math.Max(ClientSize.Height - y - pad, 120) : (count + 1) * (Font.Height + 3) + 4);
         }
     }
 }
@@ -122,8 +157,7 @@ namespace DevExpress.ExpressApp.Scheduler.Win
 {
     using System;
     using System.Collections;
-    using System.ComponentModel;
-    using System.Linq;
+        using System.Linq;
     using System.Text.RegularExpressions;
     using DevExpress.Persistent.Base.General;
     using DevExpress.XtraScheduler;

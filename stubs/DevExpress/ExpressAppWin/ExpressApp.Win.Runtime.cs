@@ -864,8 +864,8 @@ namespace DevExpress.ExpressApp.Win
         }
     }
 
-    /// <summary>A detail view: a PropertyGrid over the current object showing the model's property editors (captions from
-    /// the model), read-only when the view does not allow editing.
+    /// <summary>A detail view: a PropertyGrid over the current object showing the model's property editors that have no
+    /// control of their own (captions from the model), read-only when the view does not allow editing.
     /// TODO(issue 3): lookups for reference properties, nested list views for collections, the layout groups.</summary>
     public partial class XafDetailPropertyGrid : PropertyGrid
     {
@@ -884,9 +884,14 @@ namespace DevExpress.ExpressApp.Win
 
         public DetailView View => view;
 
+        private ViewObjectDescriptor shown;
+
+        /// <summary>How many properties the grid lists (-1 without a current object).</summary>
+        internal int ShownPropertyCount => shown?.GetProperties().Count ?? -1;
+
         private void Bind()
         {
-            SelectedObject = view.CurrentObject == null ? null : new ViewObjectDescriptor(view.CurrentObject, view);
+            SelectedObject = shown = view.CurrentObject == null ? null : new ViewObjectDescriptor(view.CurrentObject, view);
         }
 
         protected override void OnPropertyValueChanged(PropertyValueChangedEventArgs e)
@@ -923,7 +928,8 @@ namespace DevExpress.ExpressApp.Win
                 .OrderBy(i => i.Index ?? int.MaxValue).ThenBy(i => Position(i.PropertyName)).ToList();
             if (items != null && items.Count > 0)
             {
-                foreach (var item in items)
+                // A property whose editor has a control of its own is shown by the layout beside its caption, not here.
+                foreach (var item in items.Where(i => !(view.FindItem(i.Id) is WinPropertyEditor { Control: not null })))
                 {
                     var p = string.IsNullOrEmpty(item.PropertyName) || item.PropertyName.Contains(".") ? null : all[item.PropertyName];
                     if (p != null) result.Add(new ModelPropertyDescriptor(p, item.Caption ?? p.DisplayName, readOnly || !CanWrite(p.Name), view));
