@@ -53,6 +53,8 @@ namespace DevExpress.ExpressApp.Actions
         public BoolList Active { get; }
         public BoolList Enabled { get; }
         public string Caption { get => caption ?? Id; set { caption = value; OnChanged(ActionChangedType.Caption); } }
+        /// <summary>Whether a caption was set (else Caption is the id).</summary>
+        internal bool HasOwnCaption => caption != null;
         public string ImageName { get => imageName; set { imageName = value; OnChanged(ActionChangedType.ImageName); } }
         public string ToolTip { get => toolTip; set { toolTip = value; OnChanged(ActionChangedType.ToolTip); } }
         public string ConfirmationMessage { get; set; }

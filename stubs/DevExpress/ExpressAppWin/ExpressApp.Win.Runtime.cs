@@ -435,9 +435,12 @@ namespace DevExpress.ExpressApp.Win
             else action();
         }
 
+        /// <summary>The active actions of the frame's controllers. An action without a caption of its own in a category of
+        /// the product's (no action container shows it) is run from code only and not shown.</summary>
         private IEnumerable<ActionBase> FrameActions()
             => window.Controllers.ToList().Where(c => c.IsActivated).SelectMany(c => c.Actions)
-                .Where(a => a.Active.ResultValue && a.Category != "ViewsNavigation" && a.Id != "ListViewShowObject");
+                .Where(a => a.Active.ResultValue && a.Category != "ViewsNavigation" && a.Id != "ListViewShowObject")
+                .Where(a => a.HasOwnCaption || Enum.IsDefined(typeof(DevExpress.Persistent.Base.PredefinedCategory), a.Category ?? string.Empty));
 
         private void RebuildActions()
         {
