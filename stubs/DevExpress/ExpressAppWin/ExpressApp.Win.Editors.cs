@@ -97,9 +97,9 @@ namespace DevExpress.ExpressApp.Win.Editors
 
         protected override void OnControlCreated()
         {
-            // The control's own settings are set up when they are of the editor's repository item type.
+            // The control's own settings are set up when they are of the editor's repository item type (or derive from it).
             var item = CreateRepositoryItem();
-            RepositoryItem = item != null && (base.Control as BaseEdit)?.Properties is RepositoryItem own && own.GetType() == item.GetType() ? own : item;
+            RepositoryItem = item != null && (base.Control as BaseEdit)?.Properties is RepositoryItem own && item.GetType().IsInstanceOfType(own) ? own : item;
             if (RepositoryItem != null)
             {
                 SetupRepositoryItem(RepositoryItem);
