@@ -582,4 +582,31 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         var statusBar = ((DevExpress.XtraBars.Ribbon.RibbonForm)((WinWindow)app.MainWindow).Form).Ribbon.StatusBar;
         Assert.DoesNotContain(statusBar.ItemLinks.Cast<DevExpress.XtraBars.BarItemLink>(), l => l.Item.Name == "BuildChannelStatusItem");
     }
+
+    /// <summary>An enum editor of a detail view takes a value's image from the model (Localization | Enums) before the
+    /// value's ImageName attribute.</summary>
+    [Fact]
+    public void EnumEditorsTakeAValuesImageFromTheModelBeforeItsAttribute()
+    {
+        var values = (DevExpress.ExpressApp.Model.IModelLocalizationGroup)app.Model.Localization["Enums"][typeof(EntryDirection).FullName];
+        var incoming = (IModelEnumValueImage)values[nameof(EntryDirection.Incoming)];
+        incoming.ImageName = "Model_Incoming";
+        foreach (var name in new[] { "Model_Incoming", "Arrow1UpGreen" })
+            DevExpress.ExpressApp.Utils.ImageLoader.Instance.RegisterImage(name, DevExpress.Drawing.DXImage.FromImage(new System.Drawing.Bitmap(16, 16)));
+        try
+        {
+            var os = app.CreateObjectSpace(typeof(GlobalConfig));
+            var view = app.CreateDetailView(os, os.GetObjects<GlobalConfig>().First());
+            view.CreateControls();
+            var edit = view.GetItems<DevExpress.ExpressApp.Win.Editors.EnumPropertyEditor>().Single(e => e.PropertyName == nameof(GlobalConfig.FiledropEntryDirection)).Control;
+            string Image(EntryDirection value) => ((System.Windows.Forms.ImageList)edit.Properties.SmallImages).Images.Keys[edit.Properties.Items.GetItem(value).ImageIndex];
+            Assert.Equal("Model_Incoming", Image(EntryDirection.Incoming));
+            Assert.Equal("Arrow1UpGreen", Image(EntryDirection.Outgoing));
+            view.Dispose();
+        }
+        finally
+        {
+            incoming.ImageName = null;
+        }
+    }
 }

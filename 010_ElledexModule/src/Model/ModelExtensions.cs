@@ -1,5 +1,7 @@
+using System;
 using System.ComponentModel;
 using DevExpress.ExpressApp.Model;
+using DevExpress.ExpressApp.Utils;
 using Elledex.Module.Attributes;
 
 namespace Elledex.Module.Model
@@ -52,9 +54,16 @@ namespace Elledex.Module.Model
             if (attached)
                 return;
             attached = true;
-            // TODO(issue 3): the stand-in enum editors take an enum value's image only from its
-            // ImageName attribute (ImageLoader.GetEnumValueImageName); once they offer a lookup
-            // hook, serve the model's IModelEnumValueImage.ImageName here.
+            // The image set in the model (Localization | Enums | <enum type> | <value>) comes
+            // before the value's ImageName attribute.
+            ImageLoader.Instance.CustomGetEnumValueImageName += (sender, e) =>
+            {
+                var type = e.EnumValue.GetType();
+                var enumNode = CaptionHelper.ApplicationModel?.Localization?["Enums"]?[type.FullName] as IModelLocalizationGroup;
+                var imageName = (enumNode?[Enum.GetName(type, e.EnumValue) ?? e.EnumValue.ToString()] as IModelEnumValueImage)?.ImageName;
+                if (!string.IsNullOrEmpty(imageName))
+                    e.ImageName = imageName;
+            };
         }
     }
 }

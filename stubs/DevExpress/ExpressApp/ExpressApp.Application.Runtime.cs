@@ -36,6 +36,7 @@ namespace DevExpress.ExpressApp
             foreach (var t in classes) XafTypesInfo.RegisterEntity(t);
             Model = ApplicationModelBuilder.Build(TypesInfo, classes, extenders);
             if (string.IsNullOrEmpty(Model.Title)) Model.Title = ApplicationName;
+            DevExpress.ExpressApp.Utils.CaptionHelper.Setup(Model);
             RaiseUserDifferencesLoaded();
         }
 

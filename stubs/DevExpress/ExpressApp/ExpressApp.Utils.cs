@@ -51,6 +51,10 @@ namespace DevExpress.ExpressApp.Utils
     {
         private static readonly Dictionary<string, string> localizedTexts = new Dictionary<string, string>();
 
+        /// <summary>The application model (set by the application once its model is built).</summary>
+        public static DevExpress.ExpressApp.Model.IModelApplication ApplicationModel { get; private set; }
+        public static void Setup(DevExpress.ExpressApp.Model.IModelApplication applicationModel) => ApplicationModel = applicationModel;
+
         /// <summary>Registers a localized text (group/item), e.g. from the application model.</summary>
         public static void SetLocalizedText(string groupPath, string itemName, string text) => localizedTexts[groupPath + "/" + itemName] = text;
         public static string GetLocalizedText(string groupPath, string itemName)
@@ -119,17 +123,31 @@ namespace DevExpress.ExpressApp.Utils
         public ImageInfo GetImageInfo(string imageName)
             => imageName != null && images.TryGetValue(imageName, out var img) ? new ImageInfo(imageName, img) : new ImageInfo(imageName, null);
         public ImageInfo GetLargeImageInfo(string imageName) => GetImageInfo(imageName);
-        /// <summary>The image name of an enum value (its ImageName attribute).</summary>
+        /// <summary>Raised by GetEnumValueImageName before the value's ImageName attribute is read: a handler that sets
+        /// ImageName names the value's image.</summary>
+        public event EventHandler<CustomGetEnumValueImageNameEventArgs> CustomGetEnumValueImageName;
+
+        /// <summary>The image name of an enum value: a CustomGetEnumValueImageName handler's, else its ImageName attribute.</summary>
         public string GetEnumValueImageName(object enumValue)
         {
             if (enumValue == null) return null;
+            var e = new CustomGetEnumValueImageNameEventArgs(enumValue);
+            CustomGetEnumValueImageName?.Invoke(this, e);
+            if (!string.IsNullOrEmpty(e.ImageName)) return e.ImageName;
             var field = enumValue.GetType().GetField(enumValue.ToString());
             var attr = field?.GetCustomAttributes(true).FirstOrDefault(a => a.GetType().Name == "ImageNameAttribute");
             return attr?.GetType().GetProperty("ImageName")?.GetValue(attr) as string;
         }
     }
 
-    /// <summary>Captions and values of an enum type.</summary>
+    public partial class CustomGetEnumValueImageNameEventArgs : EventArgs
+    {
+        public CustomGetEnumValueImageNameEventArgs(object enumValue) { EnumValue = enumValue; }
+        public object EnumValue { get; }
+        public string ImageName { get; set; }
+    }
+
+    /// <summary>Captions, images and values of an enum type.</summary>
     public partial class EnumDescriptor
     {
         public EnumDescriptor(Type enumType)
@@ -155,6 +173,8 @@ namespace DevExpress.ExpressApp.Utils
             return value.ToString();
         }
         public string GetCaption(Enum value) => GetCaption((object)value);
+        /// <summary>The image of the value (ImageLoader.GetEnumValueImageName).</summary>
+        public ImageInfo GetImageInfo(object value) => ImageLoader.Instance.GetImageInfo(ImageLoader.Instance.GetEnumValueImageName(value));
         public object ParseCaption(string caption)
         {
             foreach (var v in Values) if (GetCaption(v) == caption) return v;

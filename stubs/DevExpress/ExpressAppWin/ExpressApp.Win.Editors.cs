@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using DevExpress.ExpressApp.Editors;
 using DevExpress.ExpressApp.Model;
+using DevExpress.ExpressApp.Utils;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid;
@@ -155,9 +156,14 @@ namespace DevExpress.ExpressApp.Win.Editors
         protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemDateTimeEdit();
     }
 
-    /// <summary>Combo box listing the values of an enumeration.</summary>
+    /// <summary>Combo box listing the values of an enumeration; its settings are a RepositoryItemEnumEdit.</summary>
     public partial class EnumEdit : ImageComboBoxEdit
     {
+        public new RepositoryItemEnumEdit Properties => (RepositoryItemEnumEdit)base.Properties;
+
+        protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemEnumEdit();
+
+        public override string EditorTypeName => "EnumEdit";
     }
 
     public partial class RepositoryItemEnumEdit : RepositoryItemImageComboBox
@@ -175,6 +181,25 @@ namespace DevExpress.ExpressApp.Win.Editors
         protected override object CreateControlCore() => new EnumEdit();
 
         protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemEnumEdit();
+
+        /// <summary>One item per value of the member's enumeration with its caption and image (EnumDescriptor); the
+        /// images are in SmallImages under their names.</summary>
+        protected override void SetupRepositoryItem(RepositoryItem item)
+        {
+            base.SetupRepositoryItem(item);
+            var type = MemberInfo?.MemberType;
+            if (!(item is RepositoryItemImageComboBox combo) || type == null || !(Nullable.GetUnderlyingType(type) ?? type).IsEnum) return;
+            var descriptor = new EnumDescriptor(type);
+            var images = new ImageList();
+            combo.Items.Clear();
+            foreach (var value in descriptor.Values)
+            {
+                var image = descriptor.GetImageInfo(value);
+                if (!image.IsEmpty && !images.Images.ContainsKey(image.ImageName)) images.Images.Add(image.ImageName, image.Image);
+                combo.Items.Add(new DevExpress.XtraEditors.Controls.ImageComboBoxItem(descriptor.GetCaption(value), value, image.IsEmpty ? -1 : images.Images.IndexOfKey(image.ImageName)));
+            }
+            combo.SmallImages = images;
+        }
     }
 
     /// <summary>Editor that picks a referenced object from a drop-down list.</summary>

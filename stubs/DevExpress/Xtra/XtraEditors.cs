@@ -1091,6 +1091,9 @@ namespace DevExpress.XtraEditors.Repository
 
         public new ImageComboBoxItemCollection Items { get; } = new ImageComboBoxItemCollection();
 
+        /// <summary>The images the items' ImageIndex points into (an ImageList).</summary>
+        public object SmallImages { get; set; }
+
         public override string GetDisplayText(FormatInfo format, object editValue)
         {
             var item = Items.GetItem(editValue);
