@@ -24,7 +24,7 @@ namespace Elledex.Tests;
 public sealed class AiAndM365App : IDisposable
 {
     public const string Cs = "XpoProvider=InMemoryDataStore;Database=AiAndM365Tests";
-    public OpenAiChatServer Ai { get; } = new OpenAiChatServer(_ => "{\"TitleAcademic\":\"Dr.\"}");
+    public OpenAiChatServer Ai { get; } = new OpenAiChatServer(_ => "{\"FirstName\":\"Erika\",\"LastName\":\"Muster\"}");
     public XafApplication App { get; }
 
     public AiAndM365App()
@@ -66,25 +66,30 @@ public class AiAndM365Tests : IClassFixture<AiAndM365App>
         SynchronizationContext.SetSynchronizationContext(ui);
         var contactOs = f.App.CreateObjectSpace(typeof(Contact));
         var contact = contactOs.CreateObject<Contact>();
-        var window = f.App.CreateWindow(TemplateContext.View, new Controller[] { f.App.CreateController<ContactSmartPasteController>() }, false, false);
-        window.SetView(f.App.CreateDetailView(contactOs, contact));
-        SynchronizationContext.SetSynchronizationContext(previous);
+        var window = f.App.CreateWindow(TemplateContext.View, new Controller[] { f.App.CreateController<DevExpress.ExpressApp.AIIntegration.Win.SmartPasteController>(), f.App.CreateController<ContactSmartPasteController>() }, false, false);
+        var view = f.App.CreateDetailView(contactOs, contact);
+        window.SetView(view);
         try
         {
-            // Smart Paste as the editors send it: the field list, then the pasted text.
-            string answer = Ask(new ChatMessage(ChatRole.System, "Fill the form. FIELD TitleAcademic: academic title"),
-                new ChatMessage(ChatRole.User, "USER_DATA: Dr. Erika Muster\nTel. 0711 123456\nFax: 0711 123457\nMobil: 0171 2345678"));
-            Assert.Equal("{\"TitleAcademic\":\"Dr.\"}", answer);
+            // The user copies a signature and takes "Smart Paste": the view's fields and the text go to the model, its
+            // answer fills the names; the product adds the academic title and the phone numbers.
+            System.Windows.Forms.Clipboard.SetText("Dr. Erika Muster\nTel. 0711 123456\nFax: 0711 123457\nMobil: 0171 2345678");
+            var paste = window.GetController<DevExpress.ExpressApp.AIIntegration.Win.SmartPasteController>().SmartPasteAction;
+            Assert.Equal("Smart Paste", paste.Caption);
+            Assert.True(paste.Active);
+            paste.DoExecute();
+            ElledexStart.WaitFor(() => contact.PhoneNumbers.Count == 3, pump: ui.Run);
             Assert.True(f.Ai.Requests.TryTake(out var request, 1000));
             Assert.Contains("\"model\":\"gpt-4.1\"", request);
+            Assert.Contains("FIELD LastName: ", request);
             Assert.Contains("USER_DATA: Dr. Erika Muster", request);
-            ElledexStart.WaitFor(() => contact.PhoneNumbers.Count == 3, pump: ui.Run);
-            Assert.Equal("Dr.", contact.TitleAcademic);
+            Assert.Equal(("Erika", "Muster", "Dr."), (contact.FirstName, contact.LastName, contact.TitleAcademic));
             Assert.Equal(new[] { "Business:+49 (711) 12 34 56", "FaxBusiness:+49 (711) 12 34 57", "Mobile:+49 (171) 23 45 67 8" }.OrderBy(x => x),
                 contact.PhoneNumbers.Select(p => p.PhoneType + ":" + p.Number).OrderBy(x => x));
         }
         finally
         {
+            SynchronizationContext.SetSynchronizationContext(previous);
             window.Close();
         }
     }
