@@ -648,5 +648,32 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         (sender.ShortName, sender.CompanyName) = (null, null);
         Assert.Matches(@"^Betreff: Brief [AB]\s+Unser Zeichen: AB, Muster GmbH\s+\f\s*Betreff: Brief [AB]\s+Unser Zeichen: AB, Muster GmbH$", letter);
         window.Close();
+
+
+    /// <summary>An enum editor of a detail view takes a value's image from the model (Localization | Enums) before the
+    /// value's ImageName attribute.</summary>
+    [Fact]
+    public void EnumEditorsTakeAValuesImageFromTheModelBeforeItsAttribute()
+    {
+        var values = (DevExpress.ExpressApp.Model.IModelLocalizationGroup)app.Model.Localization["Enums"][typeof(EntryDirection).FullName];
+        var incoming = (IModelEnumValueImage)values[nameof(EntryDirection.Incoming)];
+        incoming.ImageName = "Model_Incoming";
+        foreach (var name in new[] { "Model_Incoming", "Arrow1UpGreen" })
+            DevExpress.ExpressApp.Utils.ImageLoader.Instance.RegisterImage(name, DevExpress.Drawing.DXImage.FromImage(new System.Drawing.Bitmap(16, 16)));
+        try
+        {
+            var os = app.CreateObjectSpace(typeof(GlobalConfig));
+            var view = app.CreateDetailView(os, os.GetObjects<GlobalConfig>().First());
+            view.CreateControls();
+            var edit = view.GetItems<DevExpress.ExpressApp.Win.Editors.EnumPropertyEditor>().Single(e => e.PropertyName == nameof(GlobalConfig.FiledropEntryDirection)).Control;
+            string Image(EntryDirection value) => ((System.Windows.Forms.ImageList)edit.Properties.SmallImages).Images.Keys[edit.Properties.Items.GetItem(value).ImageIndex];
+            Assert.Equal("Model_Incoming", Image(EntryDirection.Incoming));
+            Assert.Equal("Arrow1UpGreen", Image(EntryDirection.Outgoing));
+            view.Dispose();
+        }
+        finally
+        {
+            incoming.ImageName = null;
+        }
     }
 }
