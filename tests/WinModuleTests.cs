@@ -648,7 +648,7 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         (sender.ShortName, sender.CompanyName) = (null, null);
         Assert.Matches(@"^Betreff: Brief [AB]\s+Unser Zeichen: AB, Muster GmbH\s+\f\s*Betreff: Brief [AB]\s+Unser Zeichen: AB, Muster GmbH$", letter);
         window.Close();
-
+    }
 
     /// <summary>An enum editor of a detail view takes a value's image from the model (Localization | Enums) before the
     /// value's ImageName attribute.</summary>
