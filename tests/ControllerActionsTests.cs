@@ -195,7 +195,8 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         os.CommitChanges();
 
         var edit = app.CreateObjectSpace(typeof(Contact));
-        var window = Open(app.CreateDetailView(edit, edit.GetObject(anna)));
+        var window = app.CreateWindow(TemplateContext.View, new Controller[] { app.CreateController<ModificationsController>() }, false, false);
+        window.SetView(app.CreateDetailView(edit, edit.GetObject(anna)));
         ((Contact)window.View.CurrentObject).LastName = "Neu";
         Assert.Equal("Alt", app.CreateObjectSpace(typeof(Contact)).GetObjectByKey<Contact>(anna.Oid).LastName);
         window.GetController<ModificationsController>().CancelAction.DoExecute();
@@ -234,7 +235,9 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         os.CommitChanges();
         foreach (var (shown, member, oldValue) in new (object, string, string)[] { (contact, "LastName", "Alt"), (task, "Subject", "Historie") })
         {
-            Action<SimpleAction>(Open(app.CreateDetailView(os, shown)), "Historie").DoExecute();
+            var window = app.CreateWindow(TemplateContext.View, new Controller[] { app.CreateController<ContactHistoryController>(), app.CreateController<TaskHistoryController>() }, false, false);
+            window.SetView(app.CreateDetailView(os, shown));
+            Action<SimpleAction>(window, "Historie").DoExecute();
             var rows = ((ListView)LastShown).CollectionSource.List.Cast<AuditDataItemPersistent>().ToList();
             Assert.Contains(rows, r => r.OperationType == "ObjectCreated" && r.UserName == "Admin");
             Assert.Contains(rows, r => r.OperationType == "ObjectChanged" && r.PropertyName == member && r.OldValue == oldValue);
