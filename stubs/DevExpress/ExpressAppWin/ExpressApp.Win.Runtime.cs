@@ -179,7 +179,7 @@ namespace DevExpress.ExpressApp.Win
         protected override bool CanShowWindows => true;
 
         /// <summary>Errors and warnings in a message box; other messages in the main form's status line for their duration.
-        /// TODO(issue 3): alert/toast/flyout windows.</summary>
+        /// No alert, toast or flyout windows are shown.</summary>
         protected override void ShowMessageCore(MessageOptions options)
         {
             if (options.Type == InformationType.Error || options.Type == InformationType.Warning || !(MainForm is XafWindowForm form) || form.IsDisposed)
@@ -699,7 +699,7 @@ namespace DevExpress.ExpressApp.Win
 
     /// <summary>A list view: one row per object of the collection source, columns from the model (visible columns by
     /// index) or the simple public properties. Double click or Enter opens the current object.
-    /// TODO(issue 3): sorting/grouping from the model, in-place editing, the product's own list editors.</summary>
+    /// Left out by the stand-in: sorting/grouping from the model, in-place editing, the product's own list editors.</summary>
     public partial class XafListGrid : DataGridView
     {
         private readonly ListView view;
@@ -869,7 +869,7 @@ namespace DevExpress.ExpressApp.Win
 
     /// <summary>A detail view: a PropertyGrid over the current object showing the model's property editors that have no
     /// control of their own (captions from the model), read-only when the view does not allow editing.
-    /// TODO(issue 3): lookups for reference properties, nested list views for collections, the layout groups.</summary>
+    /// Left out by the stand-in: lookups for reference properties, nested list views for collections, the layout groups.</summary>
     public partial class XafDetailPropertyGrid : PropertyGrid
     {
         private readonly DetailView view;
@@ -991,7 +991,7 @@ namespace DevExpress.ExpressApp.Win
         }
 
         /// <summary>Lists the objects of a type for a reference property (shown by their ToString).
-        /// TODO(issue 3): the lookup list view of the model (criteria, DataSourceProperty).</summary>
+        /// Left out by the stand-in: the lookup list view of the model (criteria, DataSourceProperty).</summary>
         private sealed class LookupConverter : TypeConverter
         {
             private readonly IObjectSpace objectSpace;

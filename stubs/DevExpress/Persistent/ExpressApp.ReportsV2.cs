@@ -72,7 +72,7 @@ namespace DevExpress.ExpressApp.ReportsV2
 
         public virtual void SaveReport(IReportDataV2 reportData, XtraReport report)
         {
-            // TODO(issue 11): no report layout is serialized by the reports stand-in.
+            // No report layout is serialized by the reports stand-in.
         }
     }
 
