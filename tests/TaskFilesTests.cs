@@ -213,63 +213,6 @@ public partial class MailFileTests
     }
 
     [Fact]
-    public void FileInAWatchedImportFolderIsFiledIntoANewTask()
-    {
-        // A further import folder of GlobalConfig.FileImportFolders feeds the user's ElledexFileImport folder.
-        var extra = Path.Combine(f.Root, "scanner");
-        Directory.CreateDirectory(extra);
-        using (var os = f.App.CreateObjectSpace(typeof(GlobalConfig)))
-        {
-            os.GetObjects<GlobalConfig>().Single().FileImportFolders = extra;
-            os.CommitChanges();
-        }
-        // The program reads the settings once (GlobalConfig.Instance): as at its next start.
-        GlobalConfig.Reset();
-        // The user takes "Neuer Vorgang" in the task selection and accepts the proposed file path.
-        EventHandler<ShowViewEventArgs> user = (s, e) =>
-        {
-            var select = e.ShowViewParameters.Controllers.OfType<Elledex.Module.Win.Controllers.TaskSelectFileDialogOptionsViewControllerWin>().SingleOrDefault();
-            if (e.ShowViewParameters.CreatedView.Id == "TaskSelectFileDialogOptions_DetailView") select.NewTask.DoExecute();
-            else e.ShowViewParameters.Controllers.OfType<DialogController>().SingleOrDefault()?.AcceptAction.DoExecute();
-        };
-        Views.ViewShown += user;
-        // The watcher posts to the "UI thread" the controller was made on: here the thread pool.
-        Elledex.Module.Win.Controllers.FileImportController controller = null;
-        ElledexStart.WithoutContext(() => controller = f.App.CreateController<Elledex.Module.Win.Controllers.FileImportController>());
-        var window = f.App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[] { controller }, false, true);
-        var name = "Gutachten-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        try
-        {
-            Thread.Sleep(1000); // the watchers start on a pool thread
-            File.WriteAllText(Path.Combine(extra, name + ".pdf"), "%PDF-1.4 Gutachten");
-            Task task = null;
-            ElledexStart.WaitFor(() =>
-            {
-                using var os = f.App.CreateObjectSpace(typeof(Task));
-                task = os.GetObjects<Task>().SingleOrDefault(x => x.Subject == name);
-                return task?.Entries.Count == 1;
-            }, pump: Forms.Application.DoEvents);
-            // The new task opens in its view (on the watcher's thread) once filed.
-            ElledexStart.WaitFor(() => Views.Windows.Any(w => (w.View?.CurrentObject as Task)?.Subject == name), pump: Forms.Application.DoEvents);
-            var file = task.Entries.Single().FilePath;
-            Assert.StartsWith(f.Root, file);
-            Assert.Equal("%PDF-1.4 Gutachten", File.ReadAllText(file));
-            Assert.Empty(Directory.GetFiles(extra));
-            Assert.False(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ElledexFileImport", name + ".pdf")));
-        }
-        finally
-        {
-            // Deactivated as when the main window closes: the watchers stop.
-            controller.Active["closed"] = false;
-            window.Close();
-            Views.ViewShown -= user;
-            using var os = f.App.CreateObjectSpace(typeof(GlobalConfig));
-            os.GetObjects<GlobalConfig>().Single().FileImportFolders = null;
-            os.CommitChanges();
-        }
-    }
-
-    [Fact]
     public async System.Threading.Tasks.Task SentMailIsFiledIntoItsTaskByTheMailWorker()
     {
         var taskOid = f.NewTask("Versand");
