@@ -325,7 +325,7 @@ public partial class MailFileTests : IClassFixture<MailAppFixture>
     }
 }
 
-/// <summary>The program's application on an in-memory store, updated and logged on as Admin, with a document root.</summary>
+/// <summary>The program's application on an in-memory store, updated and logged on as Admin, with a document root and a main window.</summary>
 public sealed class MailAppFixture : IDisposable
 {
     public WinApplication App { get; }
@@ -336,6 +336,8 @@ public sealed class MailAppFixture : IDisposable
         App = ElledexStart.Start("MailFilingTests");
         Root = ElledexStart.AddDocumentRoot(App, "mailfiling");
         App.ShowViewStrategy = new FormlessShowViewStrategy(App);
+        // The main window (without controllers): the task views' dock panel controllers look for it.
+        App.CreateWindow(TemplateContext.ApplicationWindow, new Controller[0], false, true);
     }
 
     public Guid NewTask(string subject)
