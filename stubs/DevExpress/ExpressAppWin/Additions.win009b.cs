@@ -157,7 +157,7 @@ namespace DevExpress.ExpressApp.Scheduler.Win
 {
     using System;
     using System.Collections;
-        using System.Linq;
+    using System.Linq;
     using System.Text.RegularExpressions;
     using DevExpress.Persistent.Base.General;
     using DevExpress.XtraScheduler;

@@ -1,4 +1,4 @@
-// Stand-in for DevExpress XPO sessions (DevExpress.Xpo: Session, UnitOfWork, NestedUnitOfWork, event args): tracks new/changed/deleted objects and commits them to the data layer's store.
+// Stand-in for DevExpress XPO sessions (DevExpress.Xpo: Session, UnitOfWork, event args): tracks new/changed/deleted objects and commits them to the data layer's store.
 using System;
 using System.Collections;
 using System.Collections.Generic;
