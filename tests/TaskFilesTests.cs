@@ -99,7 +99,7 @@ public partial class MailFileTests
     }
 
     [Fact]
-    public async System.Threading.Tasks.Task EntryActionsAddConvertCopyPassOnAndOpenFiles()
+    public void EntryActionsAddConvertCopyPassOnAndOpenFiles()
     {
         var a = f.NewTask("Akte A");
         var b = f.NewTask("Akte B");
@@ -123,16 +123,21 @@ public partial class MailFileTests
             TaskEntry[] Entries(Guid task) { os.Refresh(); return os.GetObjects<TaskEntry>().Where(x => x.Task?.Oid == task).OrderBy(x => x.CreatedOn).ToArray(); }
             TaskEntry Added(int count) { ElledexStart.WaitFor(() => Entries(a).Length == count, pump: Forms.Application.DoEvents); return Entries(a).Last(); }
 
-            // A .pdf and a .docx dropped onto the open task become document entries.
+            // A .pdf and a .docx dragged over the open task's entry list and dropped there become document entries.
             var pdf = NewFile("Scan.pdf", "%PDF-1.4");
             var docx = Path.Combine(Path.GetDirectoryName(pdf), "Vertrag.docx");
             File.WriteAllText(docx, "docx");
-            var drop = new Forms.DragEventArgs(new Forms.DataObject(Forms.DataFormats.FileDrop, new[] { pdf, docx }), 0, 0, 0, Forms.DragDropEffects.Copy, Forms.DragDropEffects.Copy);
-            var doDragDrop = typeof(Task).Assembly.GetType("Elledex.Extensions.DragDropExtensions").GetMethod("DoDragDrop");
-            // Without a message loop here the drop's continuations run on the thread pool.
-            Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
-            try { await System.Threading.Tasks.Task.Run(() => (System.Threading.Tasks.Task<int>)doDragDrop.Invoke(null, new object[] { drop, entries, null, null, os.GetObjectByKey<Task>(a) })); }
-            finally { Forms.WindowsFormsSynchronizationContext.AutoInstall = true; }
+            var drop = new Forms.DragEventArgs(new Forms.DataObject(Forms.DataFormats.FileDrop, new[] { pdf, docx }), 0, 0, 0, Forms.DragDropEffects.Copy, Forms.DragDropEffects.None);
+            entries.View.CreateControls();
+            var rows = ((DevExpress.XtraGrid.GridControl)entries.View.Control).DataGridView;
+            // Raised on a pool thread without a context (not one an earlier form left there): the drop's continuations run on the pool.
+            System.Threading.Tasks.Task.Run(() => ElledexStart.WithoutContext(() =>
+            {
+                foreach (var raise in new[] { "OnDragOver", "OnDragDrop" })
+                    typeof(Forms.Control).GetMethod(raise, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(rows, new object[] { drop });
+            })).Wait();
+            Assert.Equal(Forms.DragDropEffects.Copy, drop.Effect);
+            Added(2);
             Assert.Equal(new[] { "Pdf", "Word" }, Entries(a).Select(x => x.Type.ToString()));
             Assert.All(Entries(a), x => Assert.True(x.File is Document && File.Exists(x.FilePath)));
 

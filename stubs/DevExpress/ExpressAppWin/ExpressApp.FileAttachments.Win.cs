@@ -96,6 +96,39 @@ namespace DevExpress.ExpressApp.FileAttachments.Win
         /// <summary>Raised for each attachment object created from a dropped file.</summary>
         public event EventHandler<CustomizeFileAttachmentObjectCreatedEventArgs> CustomizeFileAttachmentObjectCreated;
 
+        private Control control;
+
+        /// <summary>Files dragged over the list view's control raise CustomDragOver, dropped ones CustomizeDragDropFileNames
+        /// (the stand-in makes no attachment objects of the names the handlers leave in the list).</summary>
+        protected override void OnViewControlsCreated()
+        {
+            base.OnViewControlsCreated();
+            if (control != null || !(View.Control is Control viewControl)) return;
+            control = viewControl;
+            control.AllowDrop = true;
+            control.DragOver += Control_DragOver;
+            control.DragDrop += Control_DragDrop;
+        }
+
+        protected override void OnDeactivated()
+        {
+            if (control != null)
+            {
+                control.DragOver -= Control_DragOver;
+                control.DragDrop -= Control_DragDrop;
+                control = null;
+            }
+            base.OnDeactivated();
+        }
+
+        private void Control_DragOver(object sender, DragEventArgs e) => OnCustomDragOver(new CustomDragOverEventArgs(e));
+
+        private void Control_DragDrop(object sender, DragEventArgs e)
+        {
+            if (e.Data?.GetData(DataFormats.FileDrop) is string[] fileNames)
+                OnCustomizeDragDropFileNames(new CustomizeDragDropFileNamesEventArgs(new List<string>(fileNames)));
+        }
+
         protected virtual void OnCustomDragOver(CustomDragOverEventArgs e) => CustomDragOver?.Invoke(this, e);
 
         protected virtual void OnCustomizeDragDropFileNames(CustomizeDragDropFileNamesEventArgs e) => CustomizeDragDropFileNames?.Invoke(this, e);

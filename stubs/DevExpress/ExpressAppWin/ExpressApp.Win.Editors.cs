@@ -31,6 +31,44 @@ namespace DevExpress.ExpressApp.Win.Editors
 
         public new Control Control => base.Control as Control;
 
+        private bool modified;
+
+        /// <summary>Follows the control's value: a change of the user's is written to the member at once with
+        /// ImmediatePostData (OnControlValueChanged), else when the user leaves the control or an action of the window runs.</summary>
+        protected override void OnControlCreated()
+        {
+            base.OnControlCreated();
+            var changed = Control?.GetType().GetEvent(ControlBindingProperty + "Changed");
+            if (changed?.EventHandlerType == typeof(EventHandler))
+                changed.AddEventHandler(Control, new EventHandler((s, e) =>
+                {
+                    var value = GetControlValueCore();
+                    // The layout's binding shows null as DBNull; a read-only member takes no value.
+                    if (Equals(value is DBNull ? null : value, PropertyValue) || MemberInfo?.IsReadOnly == true) return;
+                    modified = true;
+                    OnControlValueChanged();
+                }));
+            if (Control != null) Control.Leave += (s, e) => WritePendingValue();
+        }
+
+        /// <summary>Writes the value the user changed in the control, if it is not written yet.</summary>
+        public void WritePendingValue()
+        {
+            if (modified) WriteValue();
+        }
+
+        /// <summary>The control's value in the member's type; an empty one is the member's empty value.</summary>
+        protected override void WriteValueCore()
+        {
+            object value = GetControlValueCore();
+            Type type = MemberInfo?.MemberType;
+            if (type != null && !type.IsInstanceOfType(value))
+                value = value is null or "" or DBNull ? (type.IsValueType && Nullable.GetUnderlyingType(type) == null ? Activator.CreateInstance(type) : null)
+                    : TypeDescriptor.GetConverter(type).ConvertFrom(value);
+            PropertyValue = value;
+            modified = false;
+        }
+
         protected override void ReadValueCore()
         {
             PropertyInfo property = FindBindingProperty();

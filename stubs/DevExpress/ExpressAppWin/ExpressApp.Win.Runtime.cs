@@ -537,6 +537,8 @@ namespace DevExpress.ExpressApp.Win
                 return;
             Run(() =>
             {
+                // The focused editor's value counts too (Enter in the last field, a click in the tool strip).
+                foreach (var editor in (window.View as DetailView)?.GetItems<WinPropertyEditor>() ?? Enumerable.Empty<WinPropertyEditor>()) editor.WritePendingValue();
                 switch (action)
                 {
                     case SimpleAction simple: simple.DoExecute(); break;

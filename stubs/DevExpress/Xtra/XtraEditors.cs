@@ -206,6 +206,8 @@ namespace DevExpress.XtraEditors
         public TextEdit()
         {
             Controls.Add(maskBox);
+            // Tab and a focus given to the editor reach the inner text box, where the typing happens.
+            TabStop = false;
             Height = maskBox.PreferredHeight + 4;
             maskBox.TextChanged += (s, e) =>
             {
@@ -223,6 +225,12 @@ namespace DevExpress.XtraEditors
         public override string EditorTypeName => "TextEdit";
 
         public TextBox MaskBox => maskBox;
+
+        protected override void OnGotFocus(EventArgs e)
+        {
+            base.OnGotFocus(e);
+            maskBox.Focus();
+        }
 
         public override string Text
         {
@@ -422,7 +430,7 @@ namespace DevExpress.XtraEditors
 
         public override string EditorTypeName => "ComboBoxEdit";
 
-        public int SelectedIndex
+        public virtual int SelectedIndex
         {
             get => Properties.Items.IndexOf(EditValue);
             set => EditValue = value >= 0 && value < Properties.Items.Count ? Properties.Items[value] : null;
@@ -452,6 +460,13 @@ namespace DevExpress.XtraEditors
         protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemImageComboBox();
 
         public override string EditorTypeName => "ImageComboBoxEdit";
+
+        /// <summary>The index of the item whose value is the edit value; picking an item makes its value the edit value.</summary>
+        public override int SelectedIndex
+        {
+            get => Properties.Items.IndexOf(Properties.Items.GetItem(EditValue));
+            set => EditValue = value >= 0 && value < Properties.Items.Count ? (Properties.Items[value] as ImageComboBoxItem)?.Value : null;
+        }
     }
 
     /// <summary>A drop-down of check boxes; the checked values are joined with Properties.SeparatorChar.</summary>
@@ -1073,7 +1088,13 @@ namespace DevExpress.XtraEditors.Repository
     {
         public override string EditorTypeName => "ComboBoxEdit";
 
-        public ComboBoxItemCollection Items { get; } = new ComboBoxItemCollection();
+        private ComboBoxItemCollection items;
+
+        public ComboBoxItemCollection Items => items ??= CreateItemCollection();
+
+        /// <summary>The collection Items holds (an image combo box's holds ImageComboBoxItems).</summary>
+        protected virtual ComboBoxItemCollection CreateItemCollection() => new ComboBoxItemCollection();
+
         public bool ItemAutoHeight { get; set; }
         public bool ImmediatePopup { get; set; }
         public int DropDownRows { get; set; } = 7;
@@ -1089,7 +1110,9 @@ namespace DevExpress.XtraEditors.Repository
     {
         public override string EditorTypeName => "ImageComboBoxEdit";
 
-        public new ImageComboBoxItemCollection Items { get; } = new ImageComboBoxItemCollection();
+        public new ImageComboBoxItemCollection Items => (ImageComboBoxItemCollection)base.Items;
+
+        protected override ComboBoxItemCollection CreateItemCollection() => new ImageComboBoxItemCollection();
 
         /// <summary>The images the items' ImageIndex points into (an ImageList).</summary>
         public object SmallImages { get; set; }
@@ -1202,6 +1225,24 @@ namespace DevExpress.XtraEditors.Popup
                 ListBox.Items.AddRange(ownerEdit.Properties.Items.ToArray());
                 ListBox.SelectedIndex = ownerEdit.SelectedIndex;
             };
+            // An image combo box's items show their image (SmallImages) before the caption.
+            if (ownerEdit.Properties is RepositoryItemImageComboBox imageCombo)
+            {
+                ListBox.DrawMode = DrawMode.OwnerDrawFixed;
+                ListBox.DrawItem += (s, e) =>
+                {
+                    if (e.Index < 0) return;
+                    e.DrawBackground();
+                    var item = ListBox.Items[e.Index];
+                    int x = e.Bounds.X;
+                    if (item is ImageComboBoxItem { ImageIndex: >= 0 } imageItem && imageCombo.SmallImages is ImageList images && imageItem.ImageIndex < images.Images.Count)
+                    {
+                        e.Graphics.DrawImage(images.Images[imageItem.ImageIndex], x, e.Bounds.Y, e.Bounds.Height, e.Bounds.Height);
+                        x += e.Bounds.Height + 2;
+                    }
+                    TextRenderer.DrawText(e.Graphics, item.ToString(), e.Font, new Point(x, e.Bounds.Y), e.ForeColor);
+                };
+            }
             ListBox.Click += (s, e) =>
             {
                 if (ListBox.SelectedIndex >= 0) ownerEdit.SelectedIndex = ListBox.SelectedIndex;
