@@ -194,6 +194,10 @@ namespace DevExpress.ExpressApp
             SetModel(model);
             Id = model?.Id;
             CurrentObject = obj;
+            // Rolled back (Cancel) or reloaded (Refresh): the editors show the object's values again, not what the user typed.
+            if (objectSpace == null) return;
+            objectSpace.RolledBack += (s, e) => { if (!IsDisposed) Refresh(); };
+            objectSpace.Reloaded += (s, e) => { if (!IsDisposed) Refresh(); };
         }
         public new IModelDetailView Model => base.Model as IModelDetailView;
         public ViewEditMode ViewEditMode

@@ -71,6 +71,7 @@ namespace DevExpress.ExpressApp.Win.Editors
 
         protected override void ReadValueCore()
         {
+            modified = false;
             PropertyInfo property = FindBindingProperty();
             if (property != null && property.CanWrite)
             {

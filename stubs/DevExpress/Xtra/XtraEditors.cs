@@ -1108,6 +1108,12 @@ namespace DevExpress.XtraEditors.Repository
 
     public partial class RepositoryItemImageComboBox : RepositoryItemComboBox
     {
+        /// <summary>The value is one of the items: the text box takes no typed text.</summary>
+        public RepositoryItemImageComboBox()
+        {
+            TextEditStyle = TextEditStyles.DisableTextEditor;
+        }
+
         public override string EditorTypeName => "ImageComboBoxEdit";
 
         public new ImageComboBoxItemCollection Items => (ImageComboBoxItemCollection)base.Items;
