@@ -196,8 +196,9 @@ namespace DevExpress.ExpressApp
             CurrentObject = obj;
             // Rolled back (Cancel) or reloaded (Refresh): the editors show the object's values again, not what the user typed.
             if (objectSpace == null) return;
-            objectSpace.RolledBack += (s, e) => { if (!IsDisposed) Refresh(); };
-            objectSpace.Reloaded += (s, e) => { if (!IsDisposed) Refresh(); };
+            EventHandler refresh = (s, e) => { if (!IsDisposed) Refresh(); };
+            objectSpace.RolledBack += refresh;
+            objectSpace.Reloaded += refresh;
         }
         public new IModelDetailView Model => base.Model as IModelDetailView;
         public ViewEditMode ViewEditMode
