@@ -138,6 +138,8 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
             f.App.ShowViewStrategy.CustomShowMessage -= onMessage;
             list?.Close();
             main?.Close();
+            // Disposed as the host disposes a closed window, so its controller gives up the import.
+            main?.Dispose();
         }
 
         Assert.Equal(new[] { "1 E-Mails wurden importiert." }, toasts);
@@ -316,6 +318,8 @@ public class EmailImportTests : IClassFixture<EmailImportAppFixture>
             tasks?.Close();
             list?.Close();
             main?.Close();
+            // Disposed as the host disposes a closed window, so its controller gives up the import.
+            main?.Dispose();
         }
         using var check = f.App.CreateObjectSpace(typeof(TaskObject));
         Assert.Equal("Kranz", check.GetObjects<TaskObject>(new BinaryOperator("Subject", "Outlook Anfrage 1")).Single().Contact?.LastName);

@@ -67,10 +67,13 @@ public class EMailImportMainWindowController : MainWinWindowController
 
     protected override void OnDeactivated()
     {
-        // Deactivating any instance clears the slot and cancels running imports, so a later
+        // Deactivating the owning instance clears the slot and cancels running imports, so a later
         // activation can take over with a fresh source.
-        _instance = null;
-        _importCancellation.Cancel();
+        if (_instance == this)
+        {
+            _instance = null;
+            _importCancellation.Cancel();
+        }
         base.OnDeactivated();
     }
 
