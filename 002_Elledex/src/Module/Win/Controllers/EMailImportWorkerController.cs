@@ -75,7 +75,7 @@ public class EMailImportWorkerController : MainWinWindowController
     /// </summary>
     private void Timer_Elapsed(object sender, ElapsedEventArgs e)
     {
-        this.StartWorker();
+        this.RunInUIThread(() => this.StartWorker());
     }
 
     private void SetTimerSettings(bool activate)
