@@ -52,6 +52,9 @@ namespace Elledex.Module.Controllers {
             // Pending edits to the task are saved first, so the new list reflects the current task
             // and contact.
             this.ObjectSpace.CommitChangesWithConflictCheck(this.CurrentObject, base.Frame);
+            if (e.SelectedChoiceActionItem == ShowZNSCompany && this.CurrentObject.Contact == null) {
+                return;
+            }
             var o2objsp = Application.CreateObjectSpace(typeof(Elledex.Module.BusinessObjects.Task));
             var lvid = Application.GetListViewId(typeof(Appointment));
             var detailLvModel = Application.FindModelView(lvid) as DevExpress.ExpressApp.Model.IModelListView;
@@ -59,8 +62,10 @@ namespace Elledex.Module.Controllers {
                 return;
             }
             // collect the old filters
-            oldFilter = detailLvModel.Filter;
-            oldCriteria = detailLvModel.Criteria;
+            if (detailLvModel.Filter != null || detailLvModel.Criteria != null) {
+                oldFilter = detailLvModel.Filter;
+                oldCriteria = detailLvModel.Criteria;
+            }
             // reset the filters
             detailLvModel.Criteria = null;
             detailLvModel.Filter = null;
@@ -68,8 +73,8 @@ namespace Elledex.Module.Controllers {
             var collectionSo = Application.CreateCollectionSource(o2objsp, currentType, detailLvModel.Id);
 
             // The company choice matches every appointment whose contact has the same company
-            // name; with a blank company name it falls back to this contact only. A null Contact
-            // is not checked here.
+            // name; with a blank company name it falls back to this contact only. A task without a
+            // contact is turned away before the model is touched.
             if (e.SelectedChoiceActionItem == ShowZNSCompany) {
                 DevExpress.Data.Filtering.CriteriaOperator filterExpr = null;
                 if(this.CurrentObject.Contact.CompanyName.IsNotEmptyOrWhiteSpace()) {
