@@ -124,6 +124,7 @@ public class TaskTimerController: BusinessObjectDetailViewController<BusinessObj
                     }
                 }
             }
+            StopVisualTimer();
             CleanupTimerStore();
             os?.Dispose();
         }
@@ -208,7 +209,7 @@ public class TaskTimerController: BusinessObjectDetailViewController<BusinessObj
                 // Registers this controller under the task Oid so GetCurrentTimer and
                 // GetCurrentTimerObjectSpace can find the running timer. TryAdd keeps the first
                 // controller if one is already registered for the task.
-                timerStore.TryAdd(CurrentObject.Oid, this);
+                lock (timerStore) timerStore.TryAdd(CurrentObject.Oid, this);
                 OnCurrentTimerChanged(timer);
 
                 TimerPause.Active[string.Empty] = true;
@@ -505,12 +506,12 @@ public class TaskTimerController: BusinessObjectDetailViewController<BusinessObj
     {
         if (timer?.Task?.Oid != null)
         {
-            timerStore.Remove(timer.Task.Oid);
+            lock (timerStore) timerStore.Remove(timer.Task.Oid);
         }
 
         if (CurrentObject?.Oid != null)
         {
-            timerStore.Remove(CurrentObject.Oid);
+            lock (timerStore) timerStore.Remove(CurrentObject.Oid);
         }
 
         OnCurrentTimerChanged(null);
@@ -520,7 +521,8 @@ public class TaskTimerController: BusinessObjectDetailViewController<BusinessObj
     {
         try
         {
-            timerStore.TryGetValue(currentTaskOid, out var ctrl);
+            TaskTimerController ctrl;
+            lock (timerStore) timerStore.TryGetValue(currentTaskOid, out ctrl);
             return ctrl?.timer;
         }
         catch (Exception x)
@@ -534,7 +536,8 @@ public class TaskTimerController: BusinessObjectDetailViewController<BusinessObj
     {
         try
         {
-            timerStore.TryGetValue(currentTaskOid, out var ctrl);
+            TaskTimerController ctrl;
+            lock (timerStore) timerStore.TryGetValue(currentTaskOid, out ctrl);
             return ctrl?.os;
         }
         catch (Exception x)
