@@ -128,7 +128,7 @@ static class Program
                 }
             }
             // Throws when the dialog still left no connection string; the outer catch then logs it
-            // and shows the message.
+            // and, unless a silent database update runs, shows the message.
             ArgumentNullException.ThrowIfNull(connectionString, nameof(connectionString));
 
             ElledexModule.CS = connectionString.ToSecureString(true);
@@ -187,10 +187,13 @@ static class Program
         catch (Exception e)
         {
             Tracer?.LogError(e);
-            e.Message.ShowMsgBox(MessageBoxButtons.OK, MessageBoxIcon.Error);
+            if (!(args.ContainsArgument("updateDatabase") && args.ContainsArgument("silent")))
+                e.Message.ShowMsgBox(MessageBoxButtons.OK, MessageBoxIcon.Error);
+            if (args.ContainsArgument("updateDatabase"))
+                return 1;
         }
 
-        // Returned after a normal run and also after an error caught here.
+        // Returned after a normal run and also after an error caught here outside a database update.
         return 0;
     }
 
