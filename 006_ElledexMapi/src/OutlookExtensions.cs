@@ -340,7 +340,7 @@ public static partial class OutlookExtensions
     }
 
     /// <summary>
-    /// async void: the caller cannot await it, and an exception from Delete is not caught here.
+    /// async void: the caller cannot await it; an exception from lookup or Delete only goes to Save.
     /// </summary>
     public static async void DeleteOlItem(string eid)
     {
@@ -352,6 +352,10 @@ public static partial class OutlookExtensions
                 using var app = new Application();
                 item = app.Session.GetItemFromID(eid);
                 item.Delete();
+            }
+            catch (Exception exc)
+            {
+                exc.Save();
             }
             finally
             {
@@ -652,10 +656,10 @@ public static partial class OutlookExtensions
             var htmlTempFileName = Path.ChangeExtension(path, "mht");
             olItem.SaveAs(htmlTempFileName, OlSaveAsType.olMHTML);
             var pdfPath = Path.ChangeExtension(path, "pdf");
-            // The converter receives the original path, not the mht file just written; the
+            // The converter receives the mht file just written; the
             // returned pdf path depends on the handler creating it, and a null handler yields a
             // path with no file.
-            ConvertToPdf?.Invoke(path, pdfPath, olItem.Subject);
+            ConvertToPdf?.Invoke(htmlTempFileName, pdfPath, olItem.Subject);
             return pdfPath;
         }
         finally
@@ -918,9 +922,8 @@ public static partial class OutlookExtensions
             var resultList = new List<AppointmentInfo>();
             using (var app = new Application())
             {
-                // No null check here, unlike the mail and contact variants; a missing explorer
-                // makes ToArray throw.
-                foreach (var eid in app.GetEntryIdsFromExplorerSelection(noClearSelection).ToArray())
+                // A missing explorer gives no entry IDs, so the list stays empty.
+                foreach (var eid in app.GetEntryIdsFromExplorerSelection(noClearSelection)?.ToArray() ?? Array.Empty<string>())
                 {
                     var item = app.Session.GetItemFromID(eid) as AppointmentItem;
                     if (item != null)
@@ -989,7 +992,7 @@ public static partial class OutlookExtensions
             var mailItems = new List<OlMailItem>();
             using (var app = new Application())
             {
-                foreach (var eid in app.GetEntryIdsFromExplorerSelection(true).ToArray())
+                foreach (var eid in app.GetEntryIdsFromExplorerSelection(true)?.ToArray() ?? Array.Empty<string>())
                 {
                     var item = app.Session.GetItemFromID(eid) as OlMailItem;
                     if (item != null)
@@ -1387,9 +1390,10 @@ public static partial class OutlookExtensions
         {
             app = new Application();
             folder = app.Session.GetFolderFromID(entryId, storeId);
-            // The folder is released in finally before the caller uses it, so the returned
-            // reference is already released.
-            return folder;
+            // The local is cleared so finally leaves the returned folder to the caller.
+            var result = folder;
+            folder = null;
+            return result;
         }
         catch
         {
@@ -1602,7 +1606,7 @@ public static partial class OutlookExtensions
 
         if (folderInfo == null || folderInfo.EntryID.IsEmptyOrWhiteSpace())
             return result;
-        // The folder comes from GetOutlookFolder, which has already released it in its finally.
+        // The folder comes from GetOutlookFolder.
         MAPIFolder? folder = GetOutlookFolder(folderInfo);
         if (folder == null)
             return result;
@@ -1631,10 +1635,10 @@ public static partial class OutlookExtensions
                 // Dates go into the filter in the current culture's short pattern; only items
                 // starting and ending inside the range are kept.
                 var filter = $"[Start] >= '{startDate.Value:g}' AND [End] <= '{endDate.Value:g}'";
+                // The sort and IncludeRecurrences are set before the filter is applied.
+                items.Sort("[Start]", true);
+                items.IncludeRecurrences = includeRecurrences;
                 restricted = items.Restrict(filter);
-                // The sort comes before IncludeRecurrences is set.
-                restricted.Sort("[Start]", true);
-                restricted.IncludeRecurrences = includeRecurrences;
 
                 foreach (var obj in restricted)
                 {
@@ -1947,7 +1951,7 @@ public static partial class OutlookExtensions
             using (var app = new Application())
             {
                 // Only the first selected item is read, and the selection stays untouched.
-                var eid = app.GetEntryIdsFromExplorerSelection(true).FirstOrDefault();
+                var eid = app.GetEntryIdsFromExplorerSelection(true)?.FirstOrDefault();
                 if (eid != null)
                 {
                     var mail = app.Session.GetItemFromID(eid) as OlMailItem;
@@ -1972,7 +1976,7 @@ public static partial class OutlookExtensions
         {
             using (var app = new Application())
             {
-                var eid = app.GetEntryIdsFromExplorerSelection(true).FirstOrDefault();
+                var eid = app.GetEntryIdsFromExplorerSelection(true)?.FirstOrDefault();
                 if (eid != null)
                 {
                     var mail = app.Session.GetItemFromID(eid) as OlMailItem;
