@@ -104,7 +104,8 @@ public class TapiController : MainWinWindowController
     /// </summary>
     private static readonly TimeSpan _cooldown = TimeSpan.FromMinutes(5);
     /// <summary>
-    /// True once the current call has been written to the folder. Only Disconnected resets it.
+    /// True once the current call has been written to the folder or seen as outgoing. Only
+    /// Disconnected resets it.
     /// </summary>
     private static bool _currentCallSignaled = false;
 
@@ -183,10 +184,14 @@ public class TapiController : MainWinWindowController
             return;
         }
 
-        // Only Offering and Connected can signal. All other states are ignored apart from
-        // Disconnected, handled above.
+        // Only Offering and Connected can signal. Outgoing states mark the call so that its
+        // Connected event is not written; all other states are ignored.
         if (!isOffering && !isConnected)
         {
+            if (e.State is CallState.Dialing or CallState.Ringback or CallState.Proceeding)
+            {
+                lock (_lock) { _currentCallSignaled = true; }
+            }
             if (TapiManager.LogVerbose)
                 new Exception($"TAPI: CallStateChanged – State={e.State}, CallerId='{e.CallerId}' – kein Offering/Connected, übersprungen").Save();
             return;
