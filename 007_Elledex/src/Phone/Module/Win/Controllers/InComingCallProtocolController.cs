@@ -39,11 +39,6 @@ public class InComingCallProtocolController : MainWinWindowController
         this.CheckNewFileAction.Execute += this.CheckNewFileAction_Execute;
         this.OpenPhoneCallView = new ParametrizedAction(this, Elledex.Extensions.MiscellaneousExtensions.GetActionID(this.GetType().Name, nameof(this.OpenPhoneCallView)), "InComingCallProtocolController", typeof(PhoneCall));
         this.OpenPhoneCallView.Execute += this.OpenPhoneCallView_Execute;
-        this.toastManager = new DevExpress.XtraBars.ToastNotifications.ToastNotificationsManager()
-        {
-            ApplicationId = "Elledex.Win",
-        };
-        this.toastManager.Activated += this.ToastManager_Activated;
     }
 
     /// <summary>
@@ -53,6 +48,12 @@ public class InComingCallProtocolController : MainWinWindowController
     protected override async void OnActivated()
     {
         base.OnActivated();
+        // The toast manager is released on deactivation and made again for each activation.
+        this.toastManager = new DevExpress.XtraBars.ToastNotifications.ToastNotificationsManager()
+        {
+            ApplicationId = "Elledex.Win",
+        };
+        this.toastManager.Activated += this.ToastManager_Activated;
         await Init();
     }
 
@@ -62,8 +63,11 @@ public class InComingCallProtocolController : MainWinWindowController
         // deactivated controller.
         _droppedFileWatcher?.Stop();
         _droppedFileWatcher?.Dispose();
+        _droppedFileWatcher = null;
+        this.isInit = false;
         if (this.toastManager != null) this.toastManager.Activated -= this.ToastManager_Activated;
         this.toastManager?.Dispose();
+        this.toastManager = null;
         base.OnDeactivated();
     }
 
@@ -82,7 +86,7 @@ public class InComingCallProtocolController : MainWinWindowController
     private ParametrizedAction OpenPhoneCallView;
     DroppedFileWatcher _droppedFileWatcher;
     bool isInit;
-    private readonly DevExpress.XtraBars.ToastNotifications.ToastNotificationsManager toastManager;
+    private DevExpress.XtraBars.ToastNotifications.ToastNotificationsManager toastManager;
     private DevExpress.XtraBars.ToastNotifications.ToastNotification _lastIncomingToast;
 
     // aktuell verbundener Anruf (Oid des Anrufdatensatzes) und der Zeitpunkt, zu dem das Verbunden-Ereignis eintraf
@@ -316,11 +320,12 @@ public class InComingCallProtocolController : MainWinWindowController
                 var toast = new DevExpress.XtraBars.ToastNotifications.ToastNotification(toastId, (System.Drawing.Image)phoneIcon, header, body, null, ToastNotificationTemplate.ImageAndText03);
                 // Only the latest incoming toast is kept; the previous one is removed before the
                 // new one is added.
-                if (this._lastIncomingToast != null && this.toastManager.Notifications.Contains(this._lastIncomingToast))
+                if (this._lastIncomingToast != null && this.toastManager?.Notifications.Contains(this._lastIncomingToast) == true)
                     this.toastManager.Notifications.Remove(this._lastIncomingToast);
                 this._lastIncomingToast = toast;
-                this.toastManager.Notifications.Add(toast);
-                this.toastManager.ShowNotification(toastId);
+                // A controller deactivated since the call arrived has no toast manager.
+                this.toastManager?.Notifications.Add(toast);
+                this.toastManager?.ShowNotification(toastId);
 
                 IncomingPhoneCallCreated?.Invoke(this, EventArgs.Empty);
             });
