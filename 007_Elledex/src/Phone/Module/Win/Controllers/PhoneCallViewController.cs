@@ -24,6 +24,13 @@ public class PhoneCallViewController : CallControllerBaseWin<ObjectView, PhoneCa
     }
     private DevExpress.ExpressApp.Actions.SimpleAction AddOrOpenToTask;
 
+    protected override void OnActivated()
+    {
+        base.OnActivated();
+        this.AddOrOpenToTask.Execute -= AddToTask_Execute;
+        this.AddOrOpenToTask.Execute += AddToTask_Execute;
+    }
+
 
     protected override void OnDeactivated()
     {
