@@ -174,7 +174,7 @@ internal sealed class ThreeCxLiveCallSource : ICallEventSource, IAsyncDisposable
                     string.Equals(JsonValue.Text(item, "party_caller_id"), "MakeCall", StringComparison.OrdinalIgnoreCase))
                 {
                     caller = line;
-                    called = other;
+                    called = DialedParty(item);
                     direction = CallDirection.Outgoing;
                 }
                 // With no earlier data the direction is only inferred from ringing (incoming) or
@@ -355,6 +355,11 @@ internal sealed class ThreeCxLiveCallSource : ICallEventSource, IAsyncDisposable
     {
         var callerId = JsonValue.NonEmpty(row, "party_caller_id");
         if (callerId != null) return callerId;
+        return DialedParty(row);
+    }
+
+    private static string DialedParty(JsonElement row)
+    {
         var dn = JsonValue.NonEmpty(row, "party_dn");
         var dnType = JsonValue.Text(row, "party_dn_type");
         if (dn != null && !dn.Equals("ROUTER", StringComparison.OrdinalIgnoreCase) &&
