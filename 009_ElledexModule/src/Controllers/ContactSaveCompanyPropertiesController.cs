@@ -95,6 +95,10 @@ public class ContactSaveCompanyPropertiesController : BusinessObjectDetailViewCo
                 {
                     os.GetObjectsQuery<Contact>().Where(c => c.CompanyName == companyName && c.Oid != CurrentObject.Oid).ForEach(c => c.SetMemberValue(propName, os.GetObject(mi?.GetValue(CurrentObject))));
                     os.CommitChanges();
+                    if (propName == nameof(Contact.CompanyName))
+                    {
+                        companyName = CurrentObject.CompanyName;
+                    }
                 }
             }
 
