@@ -50,7 +50,7 @@ namespace Elledex.Module.Controllers
                 // lookup above set; numbering runs against the current object space, which
                 // includes objects created but not yet saved.
                 var idx = ObjectSpace.CreateObject<Index3>();
-                idx.Name = GetNextNumber(ObjectSpace, null);
+                idx.Name = GetNextNumber(ObjectSpace, null, true);
                 CurrentObject.Index3 = idx;
             }
             catch (Exception exc)
