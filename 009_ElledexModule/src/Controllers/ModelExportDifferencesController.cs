@@ -18,7 +18,8 @@ namespace Elledex.Module.Controllers
         protected override void OnActivated()
         {
             base.OnActivated();
-
+            this.ExportModelDifferencesAction.Executing -= ExportModelDifferencesAction_Executing;
+            this.ExportModelDifferencesAction.Executing += ExportModelDifferencesAction_Executing;
         }
         protected override void OnViewControlsCreated()
         {
@@ -27,8 +28,8 @@ namespace Elledex.Module.Controllers
         protected override void OnDeactivated()
         {
             base.OnDeactivated();
-            // The handler is attached in the constructor but detached on deactivation, so a reused
-            // controller instance no longer asks for a folder.
+            // The handler is detached on deactivation and attached again on activation, so a reused
+            // controller instance still asks for a folder.
             this.ExportModelDifferencesAction.Executing -= ExportModelDifferencesAction_Executing;
         }
 
