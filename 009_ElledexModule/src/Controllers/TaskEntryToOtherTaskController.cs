@@ -196,6 +196,8 @@ namespace Elledex.Module.Controllers {
                         ProcessEntry((taskDV.CurrentObject as Task)?.Oid, e.Effect == DragDropEffects.Copy ? TaskEntryAction.Copy : e.Effect == DragDropEffects.Link ? TaskEntryAction.Link : e.Effect == DragDropEffects.Move ? TaskEntryAction.Move : null);
                     }
                 }
+            } catch(Exception ex) {
+                ex.Save();
             } finally {
                 // Event handlers are removed after every drop, whether it succeeded or not, so the
                 // next drag has to be armed by a new mouse-down.
