@@ -59,6 +59,8 @@ public class TaskExportSelectlineControllerWin : BusinessObjectDetailViewControl
     protected override void OnActivated()
     {
         base.OnActivated();
+        CurrentObjectChanged -= TaskEntryActionExportSelectline_CurrentObjectChanged;
+        CurrentObjectChanged += TaskEntryActionExportSelectline_CurrentObjectChanged;
         try
         {
             // Key under which this controller switches its own Active state off; the same key is
@@ -93,8 +95,7 @@ public class TaskExportSelectlineControllerWin : BusinessObjectDetailViewControl
     protected override void OnDeactivated()
     {
         base.OnDeactivated();
-        // Unsubscribed here although subscribed in the constructor, so after a deactivation the
-        // confirmation check no longer runs if the controller is activated again.
+        // Subscribed again on activation, so the confirmation check still runs after a deactivation.
         CurrentObjectChanged -= TaskEntryActionExportSelectline_CurrentObjectChanged;
     }
 
@@ -178,9 +179,8 @@ public class TaskExportSelectlineControllerWin : BusinessObjectDetailViewControl
         string belegtyp = CurrentObject.GetMemberValue("UPBelegtyp")?.ToString();
         string geraeteId = CurrentObject.Contact?.GetMemberValue("UPGeraeteID")?.ToString();
         string mandant = CurrentObject.Contact?.GetMemberValue("UPMandant")?.ToString();
-        // Contact and AdrField3 are dereferenced without null checks here, unlike the member
-        // values above.
-        string adressTyp = CurrentObject.Contact.AdrField3.Name;
+        // Contact and AdrField3 may be missing, like the member values above.
+        string adressTyp = CurrentObject.Contact?.AdrField3?.Name;
         adressTyp = adressTyp switch
         {
             "KundeASP" => "Contoso - ASP",
