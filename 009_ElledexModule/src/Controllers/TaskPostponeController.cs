@@ -362,6 +362,7 @@ namespace Elledex.Module.Controllers
 
             // Adorner entfernen / disposen
             adorner?.DisposeSafely();
+            adorner = null;
 
             base.OnDeactivated();
         }
