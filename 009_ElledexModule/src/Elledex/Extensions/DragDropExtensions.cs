@@ -86,22 +86,28 @@ static class DragDropExtensions
     var progress = new DropProgress();
     var payload = e.GetPayload();
     var keyStates = e.GetDropModifiers();
+    int dropResult;
 
-    // Bewusst OHNE ConfigureAwait(false):
-    // Task-Dateien (FileTaskFileAsync → GetMustCPFromDialog → CheckFilePathOptions) brauchen den
-    // UI-Thread – mit false laufen sie im Thread-Pool, und ein Office-Direktaufruf dort crasht.
-    var (filenamesHandled, mailsHandled) = await HandleFileDropAsync(e, payload, frame, os, task.GetThreadSafeCopyObject(os), keyStates, filenames, mails, progress).ConfigureAwait(true);
-    filenames = filenamesHandled;
-    mails = mailsHandled;
-    await HandleTextDropAsync(e.GetTextDropFormat(payload), os, frame, task.GetThreadSafeCopyObject(os), progress, keyStates.DialogRequested).ConfigureAwait(true);
-    await HandleBitmapDropAsync(e.GetBitmapDropFormat(payload), frame, task.GetThreadSafeCopyObject(os), progress, keyStates.DialogRequested).ConfigureAwait(true);
-    await HandleFileContentsAsync(e.GetFileContentsDropFormat(payload), os, frame, task.GetThreadSafeCopyObject(os), keyStates, progress).ConfigureAwait(true);
-    // This count is read before the mail branch below, so mails filed in HandleMailsAsync are not
-    // part of the returned value.
-    var dropResult = progress.Filed;
-
-    if (waitForm is not null)
-      waitForm.Dispose();
+    try
+    {
+      // Bewusst OHNE ConfigureAwait(false):
+      // Task-Dateien (FileTaskFileAsync → GetMustCPFromDialog → CheckFilePathOptions) brauchen den
+      // UI-Thread – mit false laufen sie im Thread-Pool, und ein Office-Direktaufruf dort crasht.
+      var (filenamesHandled, mailsHandled) = await HandleFileDropAsync(e, payload, frame, os, task.GetThreadSafeCopyObject(os), keyStates, filenames, mails, progress).ConfigureAwait(true);
+      filenames = filenamesHandled;
+      mails = mailsHandled;
+      await HandleTextDropAsync(e.GetTextDropFormat(payload), os, frame, task.GetThreadSafeCopyObject(os), progress, keyStates.DialogRequested).ConfigureAwait(true);
+      await HandleBitmapDropAsync(e.GetBitmapDropFormat(payload), frame, task.GetThreadSafeCopyObject(os), progress, keyStates.DialogRequested).ConfigureAwait(true);
+      await HandleFileContentsAsync(e.GetFileContentsDropFormat(payload), os, frame, task.GetThreadSafeCopyObject(os), keyStates, progress).ConfigureAwait(true);
+      // This count is read before the mail branch below, so mails filed in HandleMailsAsync are not
+      // part of the returned value.
+      dropResult = progress.Filed;
+    }
+    finally
+    {
+      if (waitForm is not null)
+        waitForm.Dispose();
+    }
 
     // Mails are filed in object spaces of their own, so a drop of mails alone leaves os unmodified.
     if (os.IsModified || mails?.Count > 0)
