@@ -202,7 +202,7 @@ namespace Elledex.Mivovia
 			var builder = _pca.AcquireTokenInteractive(scopes);
 
 			if (ParentWindowProvider != null)
-				builder = builder.WithParentActivityOrWindow((object)ParentWindowProvider);
+				builder = builder.WithParentActivityOrWindow(ParentWindowProvider());
 
 			if (knownAccount != null)
 			{
