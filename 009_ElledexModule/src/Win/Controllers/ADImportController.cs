@@ -83,9 +83,10 @@ public class ADImportController : BusinessObjectListViewController<ApplicationUs
         credDc.Accepting += (_, args) =>
         {
             ADCredentialObject cred = (ADCredentialObject)credView.CurrentObject;
-            // The connection is opened once and is disposed when this handler returns. The nested
-            // handlers, which run later, still use this root for scanning.
-            using (DirectoryEntry root = TryCreateDirectoryEntryWithFallback(cred))
+            // The connection is opened once and stays open for the nested handlers, which run later
+            // and use this root for scanning. It is disposed once the preview is built or the debug
+            // dialog is cancelled.
+            DirectoryEntry root = TryCreateDirectoryEntryWithFallback(cred);
             {
                 SaveCredentialsToCache(cred);
                 
@@ -116,6 +117,7 @@ public class ADImportController : BusinessObjectListViewController<ApplicationUs
                         // scan can be retried.
                         return; // ✅ Dialog bleibt offen → erneuter Versuch möglich
                     }
+                    root.Dispose();
 
                     ListView previewView = CreateADImportPreviewListView(osPreview);
                     previewView.ModelSaving += PreviewView_ModelSaving;
@@ -212,7 +214,7 @@ public class ADImportController : BusinessObjectListViewController<ApplicationUs
                     // ✅ Debug OS sofort schließen — Preview hat bereits das fertige User-Objekt
                     osDebug.Dispose();
                 };
-                debugDc.Cancelling += (_, _) => osDebug.Dispose();
+                debugDc.Cancelling += (_, _) => { osDebug.Dispose(); root.Dispose(); };
 
                 args.ShowViewParameters.CreatedView = debugView;
                 args.ShowViewParameters.TargetWindow = TargetWindow.NewModalWindow;
@@ -671,7 +673,12 @@ public class ADImportController : BusinessObjectListViewController<ApplicationUs
                     SaveCredentialsToCache(cred);
                     // On success the action runs again from the start. It reloads the credentials
                     // that were just cached and now passes the check above.
+                    e.ShowViewParameters.CreatedView = null;
+                    e.ShowViewParameters.Controllers.Clear();
                     ADImportAction_Execute(sender, e);
+                    credArgs.ShowViewParameters.CreatedView = e.ShowViewParameters.CreatedView;
+                    credArgs.ShowViewParameters.TargetWindow = e.ShowViewParameters.TargetWindow;
+                    credArgs.ShowViewParameters.Controllers.AddRange(e.ShowViewParameters.Controllers);
                     credViewOS.Dispose();
                 }
             }
