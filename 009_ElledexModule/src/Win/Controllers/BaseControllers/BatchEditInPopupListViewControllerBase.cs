@@ -352,6 +352,8 @@ namespace Elledex.Module.Win.Controllers.BaseControllers
             // and 50. Each batch gets its own object space because object spaces are not shared
             // across threads. Each batch also commits on its own, so batches already committed
             // stay saved if a later one fails.
+            try
+            {
             await Task.Run(() => Parallel.ForEach(ids.Chunk(100), opt, id =>
             {
                 using var os = Application.CreateObjectSpace(typeof(TObjectType)) as XPObjectSpace;
@@ -424,8 +426,15 @@ namespace Elledex.Module.Win.Controllers.BaseControllers
                     throw new UserFriendlyException(ex);
                 }
             }));
-
-            (Application as WinApplication).StopOverlayForm(splashHandle);
+            }
+            catch (Exception ex)
+            {
+                ex.GetBaseException().Message.ShowMsgBox(MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1);
+            }
+            finally
+            {
+                (Application as WinApplication).StopOverlayForm(splashHandle);
+            }
             // The changes were committed through separate object spaces, so the list is refreshed
             // to show the new values.
             Frame.GetController<RefreshController>()?.RefreshAction?.DoExecute();
