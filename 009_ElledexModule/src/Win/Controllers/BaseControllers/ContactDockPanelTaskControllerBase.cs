@@ -29,8 +29,8 @@ public abstract class ContactDockPanelTaskControllerBase<TView> : DockPanelListV
         // Without a current contact no criteria is returned.
         if (CurrentObject.IsNull<Contact>()) return null;
         // This user setting limits the panel to tasks linked to the contact itself; otherwise
-        // tasks of any contact with the same company name are listed too.
-        if (UserSettingsExtension.GetUserSettings(Application).Task.PreviewShowContactTasks)
+        // tasks of any contact with the same company name are listed too, if the contact has one.
+        if (UserSettingsExtension.GetUserSettings(Application).Task.PreviewShowContactTasks || string.IsNullOrEmpty(CurrentObject.CompanyName))
         {
             return CriteriaOperator.FromLambda((Task x) => x.Contact.Oid == CurrentObject.Oid || x.Contacts.Any(v => v.Oid == CurrentObject.Oid));
         }
