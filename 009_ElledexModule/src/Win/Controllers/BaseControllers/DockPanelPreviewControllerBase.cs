@@ -88,9 +88,33 @@ public abstract class DockPanelPreviewControllerBase<TView, TObjectType> : Busin
         // Components are shared through one dock panel; they are cleared only when at most one
         // inspector still carries this controller, so another open detail window keeps its
         // preview.
-        if (((WinShowViewStrategyBase)Application.ShowViewStrategy).Inspectors.Count(x => x.GetController<DockPanelPreviewControllerBase<TView, TObjectType>>().IsNotNull()) <= 1)
+        if (Frame is NestedFrame)
+        {
+            // Nested frames did not set up the shared panel and leave it untouched.
+        }
+        else if (((WinShowViewStrategyBase)Application.ShowViewStrategy).Inspectors.Count(x => x.GetController<DockPanelPreviewControllerBase<TView, TObjectType>>().IsNotNull()) <= 1)
         {
             ClearComponents();
+        }
+        else
+        {
+            // Other windows keep the shared panel; only this controller's parts are released.
+            PreviewPathProbe.DeleteInBackground(_tempFilePath);
+            _tempFilePath = null;
+            DockPanel? dp = GetDockPanel();
+            if (dp is not null)
+            {
+                dp.Expanding -= Dp_Expanding;
+                if (panelControl is not null)
+                    dp.ControlContainer?.Controls?.Remove(panelControl);
+            }
+            _previewSubscription?.Dispose();
+            _previewSubscription = null;
+            _requestedKey = string.Empty;
+            _currentPath = string.Empty;
+            fileExplorerAssistant?.Dispose();
+            panelControl?.Dispose();
+            preview?.Dispose();
         }
 
         // The document manager may already be tearing down when the main window closes;
@@ -223,6 +247,9 @@ public abstract class DockPanelPreviewControllerBase<TView, TObjectType> : Busin
         }
         else
             return;
+        // The Expanding handler, released when a controller deactivates, is attached again.
+        p.Expanding -= Dp_Expanding;
+        p.Expanding += Dp_Expanding;
         // Only this controller's panel control stays visible in the shared container.
         foreach (System.Windows.Forms.Control c in p.ControlContainer.Controls)
             c.Visible = c == panelControl;
