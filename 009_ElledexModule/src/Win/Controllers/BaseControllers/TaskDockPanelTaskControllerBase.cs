@@ -32,6 +32,9 @@ namespace Elledex.Module.Win.Controllers.BaseControllers {
             if( Application.GetUserSettings().Task.PreviewShowContactTasks ) {
                 return CriteriaOperator.FromLambda<Task>(x => x.Contact.Oid == contactOid || x.Contacts.Any(v => v.Oid == contactOid));
             }
+            if( string.IsNullOrEmpty(companyName) ) {
+                return CriteriaOperator.FromLambda<Task>(x => x.Contact.Oid == contactOid || x.StapleID == CurrentObject.StapleID || x.Contacts.Any(v => v.Oid == contactOid));
+            }
             return CriteriaOperator.FromLambda<Task>(x => x.Contact.Oid == contactOid || x.Contact.CompanyName == companyName || x.StapleID == CurrentObject.StapleID || x.Contacts.Any(v => v.Oid == contactOid || v.CompanyName == companyName));
         }
         #endregion
