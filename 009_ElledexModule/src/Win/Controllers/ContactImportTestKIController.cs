@@ -261,15 +261,21 @@ public partial class ContactImportTestKIController
                 ?? throw new InvalidOperationException(
                     "Runtime konnte nicht gestartet werden.");
 
-            var stdout =
-                await process
+            var stdoutTask =
+                process
                     .StandardOutput
                     .ReadToEndAsync();
 
-            var stderr =
-                await process
+            var stderrTask =
+                process
                     .StandardError
                     .ReadToEndAsync();
+
+            var stdout =
+                await stdoutTask;
+
+            var stderr =
+                await stderrTask;
 
             await process.WaitForExitAsync();
 
@@ -531,7 +537,7 @@ public class ContactBlock
         ImpressumAIEntity e)
     {
         var labval =
-            e.label.ToUpperInvariant();
+            e.label.Trim().ToUpperInvariant();
 
         var txt =
             e.text;
@@ -539,6 +545,7 @@ public class ContactBlock
         switch (labval)
         {
             case "ORG" :
+            case "COMPANY" :
                 Company =
                     Company.IsEmptyOrWhiteSpace()
                     ? txt
@@ -546,6 +553,7 @@ public class ContactBlock
                 break;
 
             case "PERSON" :
+            case "NAME" :
                 Person =
                     Person.IsEmptyOrWhiteSpace()
                     ? txt
@@ -553,6 +561,7 @@ public class ContactBlock
                 break;
 
             case "STREET" :
+            case "ADDRESS" :
 
                 Street =
                     Street.IsEmptyOrWhiteSpace()
@@ -561,6 +570,8 @@ public class ContactBlock
                 break;
 
             case "PLZ" :
+            case "ZIP" :
+            case "ZIPCODE" :
                 PostalCode =
                     PostalCode.IsEmptyOrWhiteSpace()
                     ? txt
@@ -568,6 +579,7 @@ public class ContactBlock
                 break;
 
             case "CITY" :
+            case "ORT" :
                 City =
                     City.IsEmptyOrWhiteSpace()
                     ? txt
@@ -575,6 +587,8 @@ public class ContactBlock
                 break;
 
             case "PHONE" :
+            case "TEL" :
+            case "TELEFON" :
                 Phone =
                     Phone.IsEmptyOrWhiteSpace()
                     ? txt
@@ -589,6 +603,7 @@ public class ContactBlock
                 break;
 
             case "EMAIL" :
+            case "MAIL" :
                 Email =
                     Email.IsEmptyOrWhiteSpace()
                     ? txt
@@ -596,6 +611,8 @@ public class ContactBlock
                 break;
 
             case "WEB" :
+            case "WEBSITE" :
+            case "URL" :
                 Website =
                     Website.IsEmptyOrWhiteSpace()
                     ? txt
@@ -603,6 +620,9 @@ public class ContactBlock
                 break;
 
            case "VAT_ID" :
+           case "VAT" :
+           case "UST" :
+           case "UST_ID" :
                 VatId =
                     VatId.IsEmptyOrWhiteSpace()
                     ? txt
