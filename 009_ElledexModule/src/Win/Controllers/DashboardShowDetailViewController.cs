@@ -46,6 +46,10 @@ public class DashboardShowDetailViewController : ObjectViewController<DetailView
         if (dashboardViewer is not null)
         {
             dashboardViewer.ControlCreated -= DashboardViewerViewItem_ControlCreated;
+            if (dashboardViewer.Viewer is not null)
+            {
+                dashboardViewer.Viewer.DashboardItemDoubleClick -= Viewer_DashboardItemDoubleClick;
+            }
         }
         base.OnDeactivated();
     }
