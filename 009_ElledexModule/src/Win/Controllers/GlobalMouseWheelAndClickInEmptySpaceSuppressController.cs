@@ -53,7 +53,7 @@ public class GlobalMouseWheelAndClickInEmptySpaceSuppressController : ViewContro
             {
                 // A click on a read-only edit is marked handled, so the press does nothing there.
                 if (edit.Properties.ReadOnly == true)
-                    ((HandledMouseEventArgs)e).Handled = true;
+                    DevExpress.Utils.DXMouseEventArgs.GetMouseArgs(e).Handled = true;
             };
         }
 
@@ -68,6 +68,9 @@ public class GlobalMouseWheelAndClickInEmptySpaceSuppressController : ViewContro
         // Reset on deactivation, because a MouseLeave may never arrive if the view closes with the
         // pointer still over an edit.
         wheelFilter.Active = false;
+        // The filter and the handler are added again when the next view's controls are created.
+        System.Windows.Forms.Application.RemoveMessageFilter(wheelFilter);
+        View.ControlsCreated -= View_ControlsCreated;
 
         base.OnDeactivated();
     }
