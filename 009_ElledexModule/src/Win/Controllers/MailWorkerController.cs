@@ -44,9 +44,11 @@ namespace Elledex.Module.Win.Controllers {
 		protected  override async void OnActivated() {
 			base.OnActivated();
 			if(!isInit) {
-				await Init();
-				// Add reaches this instance only after Init has finished.
+				var init = Init();
+				// Add reaches this instance once the items path is set; items it saves before the
+				// queues subscribe are picked up by LoadMailWorkerItems at the end of Init.
 				worker = this;
+				await init;
 			}
 		}
 
