@@ -10,6 +10,7 @@ using DevExpress.ExpressApp.Security;
 using DevExpress.ExpressApp.Win.Editors;
 using DevExpress.Utils;
 using DevExpress.XtraEditors;
+using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
 using Elledex.Extensions;
@@ -93,6 +94,7 @@ public class NestedTaskEntryGridBehaviorController: BusinessObjectListViewContro
     private bool isLocked;
     private bool readOnly;
     private int lastShownEditorRowHandle;
+    private GridColumn lastCheckedColumn;
     private const int minRowHeight = 150;
 
     /// <summary>
@@ -136,9 +138,10 @@ public class NestedTaskEntryGridBehaviorController: BusinessObjectListViewContro
 
     private bool CheckPermission()
     {
-        // The permission result is cached per row: it is only recomputed when the expanded row
-        // differs from the one last given an editor.
-        if (lastShownEditorRowHandle == ExpandedRow) return readOnly;
+        // The permission result is cached per row and column: it is only recomputed when the
+        // expanded row differs from the one last given an editor or the focused column changed.
+        if (lastShownEditorRowHandle == ExpandedRow && lastCheckedColumn == _gridView?.FocusedColumn) return readOnly;
+        lastCheckedColumn = _gridView?.FocusedColumn;
         if (_gridView?.FocusedRowObject is TaskEntry taskEntry)
         {
             // Checked for the focused column only, so read-only state can differ between columns
@@ -182,9 +185,8 @@ public class NestedTaskEntryGridBehaviorController: BusinessObjectListViewContro
     private void GridView_ShowingEditor(object sender, CancelEventArgs e)
     {
         var gv = sender as GridView;
-        // Read-only rows get their editor cancelled only on first entry; repeat requests on the
-        // same row are let through.
-        if (CheckPermission() && lastShownEditorRowHandle != gv.FocusedRowHandle)
+        // Read-only rows get their editor cancelled on every request.
+        if (CheckPermission())
         {
             e.Cancel = true;
         }
