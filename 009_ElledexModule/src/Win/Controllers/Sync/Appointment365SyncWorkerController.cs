@@ -80,15 +80,15 @@ namespace Elledex.Module.Win.Controllers.Sync
                     {
                         ex.ShowAndThrowUserFriendlyException("Fehler bei der Synchronisation");
                     }
-                    finally
-                    {
-                        Start365ToAppointmentSyncWorker.Enabled.RemoveItem(STR_SyncRunning_Enabled);
-                    }
                 });
             }
             catch (Exception ex)
             {
                 ex.Save();
+            }
+            finally
+            {
+                Start365ToAppointmentSyncWorker.Enabled.RemoveItem(STR_SyncRunning_Enabled);
             }
         }
 
@@ -169,20 +169,27 @@ namespace Elledex.Module.Win.Controllers.Sync
 
             // Felder aktualisieren
             graphEvent.Subject = appt.Subject;
-            // Times are sent as ISO 8601 "o" strings in UTC with TimeZone "UTC". For example,
-            // 09:00 local in UTC+1 becomes 08:00Z.
+            // Timed appointments are sent as ISO 8601 "o" strings in UTC with TimeZone "UTC". For example,
+            // 09:00 local in UTC+1 becomes 08:00Z. All-day dates are sent unshifted at midnight.
             graphEvent.Start = new DateTimeTimeZone
             {
-                DateTime = appt.Start.ToUniversalTime().ToString("o"),
+                DateTime = appt.AllDay ? appt.Start.Date.ToString("yyyy-MM-ddTHH:mm:ss") : appt.Start.ToUniversalTime().ToString("o"),
                 TimeZone = "UTC"
             };
             graphEvent.End = new DateTimeTimeZone
             {
-                DateTime = appt.End.ToUniversalTime().ToString("o"),
+                DateTime = appt.AllDay ? appt.End.Date.ToString("yyyy-MM-ddTHH:mm:ss") : appt.End.ToUniversalTime().ToString("o"),
                 TimeZone = "UTC"
             };
             graphEvent.IsAllDay = appt.AllDay;
-            graphEvent.ShowAs = (FreeBusyStatus?)appt.StatusKey;
+            graphEvent.ShowAs = appt.StatusKey switch
+            {
+                0 => FreeBusyStatus.Free,
+                1 => FreeBusyStatus.Tentative,
+                3 => FreeBusyStatus.Oof,
+                4 => FreeBusyStatus.WorkingElsewhere,
+                _ => FreeBusyStatus.Busy
+            };
 
             // Speichern abhängig vom Kalender
             if (calendarIdToUse == foreignID) // eigener Kalender
