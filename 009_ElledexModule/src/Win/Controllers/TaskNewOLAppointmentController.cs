@@ -280,7 +280,34 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
 
         // Outlook is brought to the front before the inspector is read and its Word editor edited.
         WinFormExtensions.TrySetOutlookApplicationFocus(false);
-        olInsp = olAppointmentItemController.GetInspector;
+        var appointmentItem = olAppointmentItemController;
+        var application = Application;
+        var taskKey = View.ObjectSpace.GetKeyValue(CurrentObject);
+        _olInsp = appointmentItem.GetInspector;
+        var inspector = _olInsp;
+
+        // Each appointment window keeps its own close handler, so several can be open at once and
+        // each is recorded on its task even after the task view has been closed.
+        void OnInspectorClose()
+        {
+            inspector.CloseEvent -= OnInspectorClose;
+            if (appointmentItem.Saved)
+            {
+                AddAppointmentToTask(application, taskKey, new AppointmentInfo(appointmentItem));
+            }
+
+            try
+            {
+                OutlookExtensions.ReleaseCom(appointmentItem);
+                OutlookExtensions.ReleaseCom(inspector);
+            }
+            catch
+            {
+                // ignored
+            }
+        }
+
+        inspector.CloseEvent += OnInspectorClose;
 
         NetOffice.WordApi.Document olDoc = null;
 
@@ -332,7 +359,7 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
     {
         if (olAppointmentItemController.Saved)
         {
-            AddAppointmentToTask(new AppointmentInfo(olAppointmentItemController));
+            AddAppointmentToTask(Application, View.ObjectSpace.GetKeyValue(CurrentObject), new AppointmentInfo(olAppointmentItemController));
         }
 
         try
@@ -347,14 +374,14 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
         }
     }
 
-    public void AddAppointmentToTask(AppointmentInfo olAppointmentItem)
+    public void AddAppointmentToTask(XafApplication application, object taskKey, AppointmentInfo olAppointmentItem)
     {
         // A separate object space keeps the new entry independent of unsaved changes in the
         // current view, and the detail view is refreshed afterwards.
-        using var objectSpace = Application.CreateObjectSpace(typeof(Task));
-        var obj = objectSpace.GetObject(CurrentObject);
+        using var objectSpace = application.CreateObjectSpace(typeof(Task));
+        var obj = objectSpace.GetObjectByKey<Task>(taskKey);
         var tEntry = objectSpace.CreateObject<TaskEntry>();
-        tEntry.Contact = objectSpace.GetObject(CurrentObject.Contact);
+        tEntry.Contact = obj.Contact;
         tEntry.Direction = EntryDirection.Intern;
         tEntry.Type = EntryType.Appointment;
         tEntry.Subject = olAppointmentItem.Subject;
@@ -365,7 +392,8 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
         obj.Entries.Add(tEntry);
         objectSpace.CommitChanges();
 
-        var trc = Frame.GetController<TaskDetailViewRefreshController>();
+        // The task view may have been closed before the appointment window.
+        var trc = Frame?.GetController<TaskDetailViewRefreshController>();
         trc?.RequestRefresh();
     }
 }
