@@ -51,6 +51,19 @@ namespace Elledex.Module.Win.Controllers
 
         protected override void OnDeactivated()
         {
+            var actions = (Frame.GetController<TaskFilterController>()?.Actions ??
+                           Enumerable.Empty<ActionBase>()).Concat(
+                              Frame.GetController<BatchEditTaskInPopupListViewController>()?.Actions ??
+                              Enumerable.Empty<ActionBase>()).Concat(
+                              Frame.GetController<PhoneNumberNewCallController>()?.Actions ??
+                              Enumerable.Empty<ActionBase>()).Concat(
+                              Frame.GetController<ViewVariantsTaskController>()?.Actions ??
+                              Enumerable.Empty<ActionBase>());
+            foreach (var action in actions)
+            {
+                action.Active.RemoveItem("TaskSchedulerViewController");
+            }
+
             base.OnDeactivated();
         }
     }
