@@ -42,7 +42,7 @@ public static class DropModifiersWin
             (((e.KeyState & KeyStateShift) == KeyStateShift)
                 && ((e.AllowedEffect & DragDropEffects.Move) == DragDropEffects.Move)),
             (((e.KeyState & KeyStateCtrl) == KeyStateCtrl)
-                && ((e.AllowedEffect & DragDropEffects.Move) == DragDropEffects.Move)),
+                && ((e.AllowedEffect & DragDropEffects.Copy) == DragDropEffects.Copy)),
             (((e.KeyState & KeyStateAlt) == KeyStateAlt)
                 && ((e.AllowedEffect & DragDropEffects.Link) == DragDropEffects.Link)),
             (((e.KeyState & KeyStateRightButton) == KeyStateRightButton) || rightButtonSeenInDragOver));
