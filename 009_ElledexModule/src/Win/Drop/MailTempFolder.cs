@@ -27,7 +27,7 @@ public static class MailTempFolder
 
 	/// <summary>
 	/// Copies or moves <paramref name="sources"/> into a fresh folder and returns the new paths. If one file fails, the files already placed
-	/// and the folder are deleted and the exception is rethrown.
+	/// are deleted (copies) or moved back (moves), the folder is deleted and the exception is rethrown.
 	/// </summary>
 	public static IReadOnlyList<string> PlaceInNewFolder(IReadOnlyCollection<string> sources, bool move, string? tempRoot = null)
 	{
@@ -37,6 +37,7 @@ public static class MailTempFolder
 		var folder = Path.Combine(tempRoot ?? Path.GetTempPath(), FolderPrefix + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(folder);
 		var copies = new List<string>(sources.Count);
+		var placedSources = new List<string>(sources.Count);
 		try
 		{
 			foreach (var source in sources)
@@ -47,17 +48,19 @@ public static class MailTempFolder
 				if (move) File.Move(source, target);
 				else File.Copy(source, target);
 				copies.Add(target);
+				placedSources.Add(source);
 			}
 			return copies;
 		}
 		catch
 		{
-			// Only files already placed are removed; the file that failed was never added to
+			// Only files already placed are removed (or moved back); the file that failed was never added to
 			// copies.
-			foreach (var partial in copies)
+			for (var i = 0; i < copies.Count; i++)
 				try
 				{
-					File.Delete(partial);
+					if (move) File.Move(copies[i], placedSources[i]);
+					else File.Delete(copies[i]);
 				}
 				catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 			try
