@@ -53,7 +53,7 @@ public class RepositoryItemTimeSpanEditWithDropDown : RepositoryItemComboBox
         if (editValue != null && Mask.MaskType == MaskType.RegEx &&
             Mask.EditMask == FormattingProvider.GetEditMask(typeof(TimeSpan)) && editValue is TimeSpan ts)
         {
-            if (ts.Milliseconds != 0)
+            if (ts.Milliseconds != 0 && s.LastIndexOf('.') > s.LastIndexOf(':'))
             {
                 // Drops trailing zeros of the fraction only, e.g. "00:00:01.5000000" shows as
                 // "00:00:01.5"; whole seconds keep their zeros.
