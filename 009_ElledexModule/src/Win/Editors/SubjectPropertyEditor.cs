@@ -45,6 +45,11 @@ namespace Elledex.Module.Win.Editors {
             control.MouseWheel += OnComboMouseWheel;
             control.MouseEnter += (s, e) => wheelFilter.Active = true;
             control.MouseLeave += (s, e) => wheelFilter.Active = false;
+            control.Disposed += (s, e) => {
+                wheelFilter.Active = false;
+                Application.RemoveMessageFilter(wheelFilter);
+            };
+            Application.RemoveMessageFilter(wheelFilter);
             Application.AddMessageFilter(wheelFilter);
             return control;
         }
