@@ -432,6 +432,15 @@ namespace Elledex.Module.Win.Services
             {
                 // Öffnen der E-Mail-Sitzung oder Aufbau der Verarbeitung ist fehlgeschlagen.
                 ReportToUser(ex);
+
+                // Die Einträge des Batches werden mit dem Backoff der Fehlerbehandlung erneut versucht.
+                foreach (var mwi in mails)
+                {
+                    var retry = MailWorkerProcessor.DecideRetryAfterFailure(mwi);
+                    await SaveItemAsync(mwi);
+                    if (retry.Delay is {} delay)
+                        ScheduleRetry(mwi, delay, current);
+                }
             }
             finally
             {
