@@ -35,7 +35,7 @@ public sealed class WinTaskViewUpdaterFactory : ITaskViewUpdaterFactory
 
         // Post re-resolves the live Task inside its callback; the window-bound view
         // can be disposed between Create and the callback.
-        ITaskViewUpdater factory() => window.View?.CurrentObject is not Task t
+        ITaskViewUpdater factory() => window.View?.CurrentObject is not Task t || t.Oid != taskOid
             ? null
             : new WinTaskViewUpdater(window, window.View.ObjectSpace, t);
 
