@@ -1017,10 +1017,15 @@ public class GlobalConfig(Session session) : BaseObject(session)
         }
         catch
         {
-            // If updating or querying throws, the schema update is tried once more and the code
-            // falls through to create a fresh record instead of returning nothing. A second
+            // If updating or querying throws, the schema update and the query are tried once more,
+            // and a fresh record is created only if no record exists. A second
             // failure here is not caught and reaches the caller of Instance.
             uow.UpdateSchema(typeof(GlobalConfig));
+            config = uow.Query<GlobalConfig>().FirstOrDefault();
+            if (config != null)
+            {
+                return config;
+            }
         }
 
 
