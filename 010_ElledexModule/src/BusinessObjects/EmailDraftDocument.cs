@@ -32,7 +32,12 @@ namespace Elledex.Module.BusinessObjects
         }
 
 
-        public Task Task { get; set; }
+        private Task _task;
+        public Task Task
+        {
+            get => _task;
+            set => SetPropertyValue(nameof(Task), ref _task, value);
+        }
 
         [Browsable(false)]
         [Size(SizeAttribute.Unlimited)]
@@ -85,19 +90,39 @@ namespace Elledex.Module.BusinessObjects
         [VisibleInListView(false)]
         [XafDisplayName("Von")]
         [Size(255)]
-        public string SenderAddress { get; set; }
+        public string SenderAddress
+        {
+            get => _senderAddress;
+            set => SetPropertyValue(nameof(SenderAddress), ref _senderAddress, value);
+        }
+        private string _senderAddress;
 
         [XafDisplayName("An")]
         [Size(255)]
-        public string ToAddress { get; set; }
+        public string ToAddress
+        {
+            get => _toAddress;
+            set => SetPropertyValue(nameof(ToAddress), ref _toAddress, value);
+        }
+        private string _toAddress;
 
         [XafDisplayName("CC")]
         [Size(255)]
-        public string CCAddress { get; set; }
+        public string CCAddress
+        {
+            get => _ccAddress;
+            set => SetPropertyValue(nameof(CCAddress), ref _ccAddress, value);
+        }
+        private string _ccAddress;
 
         [XafDisplayName("BCC")]
         [Size(255)]
-        public string BCCAddress { get; set; }
+        public string BCCAddress
+        {
+            get => _bccAddress;
+            set => SetPropertyValue(nameof(BCCAddress), ref _bccAddress, value);
+        }
+        private string _bccAddress;
 
         /// <summary>
         /// This follows EmailDialogOptions.GetAttachmentList but reads from the stored JSON. An
