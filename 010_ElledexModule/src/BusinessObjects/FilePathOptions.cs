@@ -805,19 +805,22 @@ public class FilePathOptions : IXafEntityObject, IObjectSpaceLink, INotifyProper
             
             if (_taskEntry.IsNotNull())
             {
-                TaskSubject = _task.Subject;
+                if (_task.IsNotNull()) TaskSubject = _task.Subject;
                 // The entry's own subject and contact take precedence over the task's. The
                 // category fields and Branch come from the task.
                 DocumentSubject = _taskEntry.Subject;
-                Index1 = _task.Index1;
-                Index2 = _task.Index2;
-                Index3 = _task.Index3;
-                Index4 = _task.Index4;
-                Index5 = _task.Index5;
-                Index6 = _task.Index6;
-                Branch = _task.Branch;
+                if (_task.IsNotNull())
+                {
+                    Index1 = _task.Index1;
+                    Index2 = _task.Index2;
+                    Index3 = _task.Index3;
+                    Index4 = _task.Index4;
+                    Index5 = _task.Index5;
+                    Index6 = _task.Index6;
+                    Branch = _task.Branch;
+                }
                 Contact = _taskEntry.Contact;
-                TaskOid = _task.Oid;
+                if (_task.IsNotNull()) TaskOid = _task.Oid;
             }
         }
     }
