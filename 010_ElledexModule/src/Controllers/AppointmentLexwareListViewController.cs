@@ -106,10 +106,14 @@ namespace Elledex.Module.Controllers
                 e.ShowViewParameters.Controllers.Add(dialog);
 
                 // The handler is async, and the finally below runs as soon as the dialog is set
-                // up, so the "Running" lock is already lifted while customers are still being
-                // processed.
+                // up, so the handler sets the "Running" lock again itself while customers are
+                // being processed.
                 dialog.Accepting += async (s, args) =>
                 {
+                    LexwareCreateInvoice.Enabled["Running"] = false;
+                    LexwareTestInvoice.Enabled["Running"] = false;
+                    try
+                    {
                     bool showRetryShown = false;
                     // The retry callback shows the waiting toast only once per run, however many
                     // retries the service reports.
@@ -228,7 +232,7 @@ namespace Elledex.Module.Controllers
                             "Testlauf abgeschlossen.\nDie Vorschau wurde als Datei gespeichert:\n" + file,
                             WinMessageType.Toast, 0, InformationType.Info);
 
-                        return; // danach ist Schluss
+                        if (!errorList.Any()) return; // ohne Fehler ist danach Schluss
                     }
 
 
@@ -247,6 +251,12 @@ namespace Elledex.Module.Controllers
                         // The final hint refers to customers in successList, which were committed
                         // before the failures were listed.
                         this.Application.ShowToastMsg(errorMsg, WinMessageType.Toast, 0, InformationType.Error);
+                    }
+                    }
+                    finally
+                    {
+                        LexwareCreateInvoice.Enabled.RemoveItem("Running");
+                        LexwareTestInvoice.Enabled.RemoveItem("Running");
                     }
                 };
 
