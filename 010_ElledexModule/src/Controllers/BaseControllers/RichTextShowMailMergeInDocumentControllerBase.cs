@@ -108,6 +108,7 @@ public abstract class RichTextShowMailMergeInDocumentControllerBase : RichTextSh
         // Disabled while a merge runs so a second click cannot start another merge; the finally
         // block enables it again even if the merge throws.
         showInDocumentAction.Enabled.SetItemValue("Enabled", false);
+        var merging = false;
         using var os = Application.CreateObjectSpace(mailMergeDataType) as XPObjectSpace;
         IList dataSource = null;
         var mailMergeData = (IRichTextMailMergeData)os.GetObjectByKey(mailMergeDataType, info.ObjectId);
@@ -134,7 +135,7 @@ public abstract class RichTextShowMailMergeInDocumentControllerBase : RichTextSh
                 var tag = rds.Document.Fields
                             .Select(x => rds.Document.GetText(x.CodeRange))
                             .Where(x => x.Contains("mergefield", StringComparison.CurrentCultureIgnoreCase))
-                            .Select(x => $"[{x.Replace("mergefield", "", StringComparison.CurrentCultureIgnoreCase)?.Trim()}]")
+                            .Select(x => $"[{x.Replace("mergefield", "", StringComparison.CurrentCultureIgnoreCase)?.Split(new[] { ' ', '\t', '\\' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()}]")
                             .ToArray()
                             .ConcatWith(";", "");
                 // A data view holds only the named properties, not full objects, which keeps large
@@ -146,8 +147,19 @@ public abstract class RichTextShowMailMergeInDocumentControllerBase : RichTextSh
                 var realObjects = GetRealObjects(objects, os);
                 dataSource = CreateDataSource(realObjects, os);
             }
+            merging = true;
             await MailMergeAsync(dataSource, mailMergeData);
             GC.Collect();
+        }
+        catch (Exception ex)
+        {
+            // MailMergeAsync closes the splash screen itself once it has been reached.
+            if (!merging)
+            {
+                CloseSplashScreen();
+            }
+            Tracing.Tracer.LogError(ex);
+            Application.ShowViewStrategy.ShowMessage(ex.Message, InformationType.Error);
         }
         finally
         {
