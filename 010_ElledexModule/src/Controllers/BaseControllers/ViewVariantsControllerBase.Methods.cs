@@ -338,11 +338,11 @@ public abstract partial class ViewVariantsControllerBase<TObjectType>
         {
             var excludeKeys = new HashSet<string>(exclusion.Operands.Select(o => o.ToString()));
             var remaining = inOp.Operands.Where(o => !excludeKeys.Contains(o.ToString())).ToList();
-            // Excluding every listed key returns null, which removes the filter altogether so all
-            // rows show. Example: (1, 2) minus (1, 2) gives no criteria, not an empty list.
+            // Excluding every listed key keeps the list and adds the exclusion, so no rows show.
+            // Example: (1, 2) minus (1, 2) matches nothing, rather than giving an empty list.
             return remaining.Count > 0 
                 ? new InOperator(new OperandProperty(keyMemberName), remaining) 
-                : null;
+                : new GroupOperator(GroupOperatorType.And, existing, new UnaryOperator(UnaryOperatorType.Not, exclusion));
         }
 
         return existing is not null
