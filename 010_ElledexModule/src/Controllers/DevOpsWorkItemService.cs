@@ -287,9 +287,10 @@ public static class DevOpsWorkItemService {
 		foreach(JsonElement comment in doc.RootElement.GetProperty("comments").EnumerateArray()) {
 			string? html = comment.TryGetProperty("text", out JsonElement text) ? text.GetString() : null;
 			html ??= string.Empty;
-			// Tags are replaced with spaces before decoding, so text from adjacent elements does
-			// not merge into one word; the capture then runs to the end of the line.
-			string plain = WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]+>", " "));
+			// Line-break, paragraph, div and list-item tags become newlines, all other tags spaces,
+			// before decoding, so text from adjacent elements does not merge into one word; the
+			// capture then runs to the end of the line.
+			string plain = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(html, "<(br|/?p|/?div|/?li)\\b[^>]*>", "\n", RegexOptions.IgnoreCase), "<[^>]+>", " "));
 			Match match = Regex.Match(plain, "Tester:\\s*([^\\r\\n]+)", RegexOptions.IgnoreCase);
 			if(match.Success) return match.Groups[1].Value.Trim();
 		}
