@@ -29,6 +29,7 @@ public class TaskEntryNewHideController : BusinessObjectViewController<TaskEntry
     }
     protected override void OnDeactivated()
     {
+        Frame.GetController<NewObjectViewController>()?.NewObjectAction?.Active?.RemoveItem("TaskEntryNewHideController.Active");
         base.OnDeactivated();
     }
 }
