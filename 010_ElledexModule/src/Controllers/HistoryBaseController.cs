@@ -65,6 +65,11 @@ namespace Elledex.Module.Controllers
             // the current object is re-fetched into it.
             var os = this.Application.CreateObjectSpace();
             var currentObj = os.GetObject<TObjectType>(CurrentObject);
+            if (currentObj == null)
+            {
+                os.Dispose();
+                return;
+            }
             var session = ((XPObjectSpace)os).Session;
             // Called only for its effect on the session; the return value is discarded.
             AuditedObjectWeakReference.GetAuditTrail(session, currentObj);
