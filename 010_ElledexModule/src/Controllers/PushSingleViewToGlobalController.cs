@@ -121,15 +121,17 @@ public class PushSingleViewToGlobalController : ViewController
     }
 
     /// <summary>
-    /// Sorting by UserId is textual, so "Backup-b-..." comes before "Backup-a-..." regardless of
-    /// creation time.
+    /// Sorted by the timestamp at the end of UserId, newest first, regardless of the chosen name.
     /// </summary>
     private static IOrderedQueryable<ModelDifference> GetBackups(DevExpress.ExpressApp.IObjectSpace os)
     {
         var query = os.GetObjectsQuery<ModelDifference>();
         return query
             .Where(m => !string.IsNullOrEmpty(m.UserId) && m.UserId.StartsWith("Backup-"))
-            .OrderByDescending(m => m.UserId);
+            .ToList()
+            .AsQueryable()
+            .OrderByDescending(m => m.UserId.Substring(Math.Max(0, m.UserId.Length - 15)))
+            .ThenByDescending(m => m.UserId);
     }
 
     /// <summary>
@@ -404,7 +406,7 @@ public class PushSingleViewToGlobalController : ViewController
     }
     /// <summary>
     /// Removes the node for the current view from every model difference of the current user and
-    /// commits through the view's object space.
+    /// commits through a separate object space.
     /// </summary>
     void ResetCurrentView()
     {
@@ -426,7 +428,8 @@ public class PushSingleViewToGlobalController : ViewController
         try
         {
             // Alle benutzerspezifischen ModelDifferences laden
-            var userModelDifferences = View.ObjectSpace.GetObjects<ModelDifference>()
+            using var os = Application.CreateObjectSpace(typeof(ModelDifference));
+            var userModelDifferences = os.GetObjects<ModelDifference>()
                 .Where(d => d.UserId == currentUserId && d.Aspects != null);
             bool changed = false;
             foreach (var diff in userModelDifferences)
@@ -463,14 +466,14 @@ public class PushSingleViewToGlobalController : ViewController
                     {
                         userViewNode.Remove();
                         aspect.Xml = xml.ToString();
-                        View.ObjectSpace.SetModified(diff);
+                        os.SetModified(diff);
                         changed = true;
                     }
                 }
             }
             if (changed)
             {
-                View.ObjectSpace.CommitChanges();
+                os.CommitChanges();
                 global::Elledex.Extensions.MessageAndExceptionsExtensions.ShowToastMsg(Application, "Ansicht wurde zurückgesetzt", DevExpress.ExpressApp.InformationType.Success);
             }
             else
