@@ -23,7 +23,7 @@ public class TaskDeleteAllController : BusinessObjectDetailViewController<Task>
         {
             var deleteControlller = Frame.GetController<DeleteObjectsViewController>();
             // The handler is attached only while the delete action is active; detaching below
-            // checks the same conditions.
+            // does not depend on these conditions.
             if (deleteControlller != null && deleteControlller.Active && deleteControlller.DeleteAction.Active)
             {
                 deleteControlller.DeleteAction.Executing += DeleteAction_Executing;
@@ -39,7 +39,7 @@ public class TaskDeleteAllController : BusinessObjectDetailViewController<Task>
         try
         {
             var deleteControlller = Frame.GetController<DeleteObjectsViewController>();
-            if (deleteControlller != null && deleteControlller.Active && deleteControlller.DeleteAction.Active)
+            if (deleteControlller != null)
             {
                 deleteControlller.DeleteAction.Executing -= DeleteAction_Executing;
             }
