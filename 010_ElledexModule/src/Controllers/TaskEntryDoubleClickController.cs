@@ -30,7 +30,6 @@ public class TaskEntryDoubleClickController : DoubleClickController<TaskEntry>
 		{
 			return;//bypass
 		}
-		e.Handled = true;
 		switch (CurrentObject.Type)
 		{
 			case EntryType.Task:
@@ -38,7 +37,7 @@ public class TaskEntryDoubleClickController : DoubleClickController<TaskEntry>
 					if (item.TaskLink.IsNotNull())
 					{
 						// Task entries open the linked task. Without a link the default processing
-						// is suppressed, so nothing opens.
+						// is left alone.
 						Application.CreateDetailView(item.TaskLink, e.InnerArgs);
 						e.Handled = true;
 					}
