@@ -54,12 +54,13 @@ public class TaskEntryTextTemplateController : TextTemplateControllerBase<ListVi
 			}
 			else
 			{
-				currentPanzelEntry = os.CreateObject<TaskEntry>();
+				var viewPanzel = View.ObjectSpace.GetObject(currentPanzel);
+				currentPanzelEntry = View.ObjectSpace.CreateObject<TaskEntry>();
 				// A new entry takes its contact from its task.
-				currentPanzelEntry.Contact = currentPanzel.Contact;
+				currentPanzelEntry.Contact = viewPanzel.Contact;
 				currentPanzelEntry.Text = txtToAdd.Text.ToHtml();
 				currentPanzelEntry.TemplateIdTextTemplate = txtToAdd.TemplateId;
-				currentPanzel.Entries.Add(currentPanzelEntry);
+				viewPanzel.Entries.Add(currentPanzelEntry);
 			}
 		}
 	}
