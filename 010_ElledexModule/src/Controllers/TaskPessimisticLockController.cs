@@ -17,6 +17,7 @@ namespace Elledex.Module.Controllers;
 public class TaskPessimisticLockController : BusinessObjectDetailViewController<Task>
 {
     private string _lockerNames;
+    private Task _lockedTask;
     public TaskPessimisticLockController() : base()
     {
     }
@@ -26,16 +27,18 @@ public class TaskPessimisticLockController : BusinessObjectDetailViewController<
         this.ObjectSpace.Committed += ObjectSpace_Committed;
     }
     /// <summary>
-    /// The method is async void, so errors are only saved; if Unlock throws, base.OnDeactivated is
-    /// not called.
+    /// The method is async void, so errors are only saved; base.OnDeactivated runs before the unlock
+    /// is awaited.
     /// </summary>
     protected override async void OnDeactivated()
     {
         try
         {
             this.ObjectSpace.Committed -= ObjectSpace_Committed;
-            await this.CurrentObject.Unlock(((XPObjectSpace)this.ObjectSpace).Session.DataLayer);
+            var currentTask = this.CurrentObject;
+            var dataLayer = ((XPObjectSpace)this.ObjectSpace).Session.DataLayer;
             base.OnDeactivated();
+            await currentTask.Unlock(dataLayer);
         }
         catch (Exception exc)
         {
@@ -57,7 +60,12 @@ public class TaskPessimisticLockController : BusinessObjectDetailViewController<
                     DevExpress.ExpressApp.InformationType.Warning,
                     "Vorgang aktuell geöffnet von:" + Environment.NewLine + _lockerNames);
             }
+            if (_lockedTask != null && _lockedTask != this.CurrentObject)
+            {
+                await _lockedTask.Unlock(((XPObjectSpace)this.ObjectSpace).Session.DataLayer);
+            }
             await this.CurrentObject.Lock(((XPObjectSpace)this.ObjectSpace).Session.DataLayer);
+            _lockedTask = this.CurrentObject;
         }
         catch (Exception exc)
         {
