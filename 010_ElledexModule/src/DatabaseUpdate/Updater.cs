@@ -129,7 +129,7 @@ namespace Elledex.Module.DatabaseUpdate
                 defaultRole.AddTypePermission<AdrField8>(SecurityOperations.Write + ";" + SecurityOperations.Create + ";" + SecurityOperations.Delete, SecurityPermissionState.Allow);
 
                 defaultRole.AddTypePermission<TaskEntry>(SecurityOperations.Write + ";" + SecurityOperations.Delete, SecurityPermissionState.Allow);
-                defaultRole.AddObjectPermission<TaskEntry>(SecurityOperations.Write + ";" + SecurityOperations.Delete, "IsCurrentUserId([CreatedBy.Oid])", SecurityPermissionState.Deny);
+                defaultRole.AddObjectPermission<TaskEntry>(SecurityOperations.Write + ";" + SecurityOperations.Delete, "Not IsCurrentUserId([CreatedBy.Oid])", SecurityPermissionState.Deny);
 
                 defaultRole.AddTypePermission<DevExpress.Persistent.BaseImpl.DashboardData>(SecurityOperations.Write + ";" + SecurityOperations.Create + ";" + SecurityOperations.Delete, SecurityPermissionState.Allow);
                 defaultRole.AddTypePermission<DevExpress.Persistent.BaseImpl.AuditDataItemPersistent>(SecurityOperations.Read + ";" + SecurityOperations.Write + ";" + SecurityOperations.Create + ";" + SecurityOperations.Delete, SecurityPermissionState.Allow);
