@@ -972,17 +972,17 @@ namespace Elledex.Extensions
         /// <returns></returns>
         public static Country? GetOrCreateCountry(this IObjectSpace os, string name)
         {
-            // An empty name yields null. Lookup uses the untrimmed name, but a new country stores
-            // the trimmed name, so " X" is created again on each call.
+            // An empty name yields null. Lookup and a new country both use the trimmed name.
             if (string.IsNullOrEmpty(name))
             {
                 return null;
             }
-            Country? res = os.FirstOrDefault<Country>(x => x.Name == name);
+            var trimmed = name.TrimToMaxLength(100)?.Trim();
+            Country? res = os.FirstOrDefault<Country>(x => x.Name == trimmed);
             if (res == null)
             {
                 res = os.CreateObject<Country>();
-                res.Name = name.TrimToMaxLength(100)?.Trim();
+                res.Name = trimmed;
             }
             return res;
         }
