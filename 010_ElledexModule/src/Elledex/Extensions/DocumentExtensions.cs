@@ -41,10 +41,11 @@ public static class DocumentExtensions
                     {
                         try
                         {
-                            doc.InsertDocumentContent(doc.Selection.End, file);
+                            var inserted = doc.InsertDocumentContent(doc.Selection.End, file);
                             // A new paragraph after each inserted file keeps the next one from
                             // joining its last paragraph.
-                            doc.Paragraphs.Append();
+                            var separator = doc.Paragraphs.Insert(inserted.End);
+                            doc.Selection = doc.CreateRange(separator.Range.End, 0);
                         }
                         catch (Exception ex)
                         {
