@@ -290,7 +290,7 @@ public static class DueDateEditorHelper
         // Any exception makes the day count as not blocked.
         try
         {
-            // This compares the raw stored value (a task count or minutes), not a percentage. It
+            // This compares the task count, or in minute mode the percentage, as GetDayInfo does. It
             // uses a strict greater-than, while GetDayInfo rates a day red from ">=" on the count
             // or percentage.
             int value = GlobalConfig.Instance.DueDateBlockerThresholdFullCapacity;
@@ -308,7 +308,7 @@ public static class DueDateEditorHelper
                 return true;
 
             // gesperrt: wenn Maximaler Belegung reschritten wird
-            if (listCounts != null && listCounts.TryGetValue(date.Date, out int count) && count > value)
+            if (listCounts != null && GetCountOrPercentage(listCounts, date) > value)
                 return true;
             
         }
