@@ -144,7 +144,8 @@ public static partial class PhoneContactSearchExtensions
                 {
                     // Each fallback is parsed again so that targetNumber holds its national number
                     // in the same form as the first pass.
-                    targetNumber = phoneUtil.Parse(fallback, region).NationalNumber.ToString();
+                    target = phoneUtil.Parse(fallback, region);
+                    targetNumber = target.NationalNumber.ToString();
                     filterResults();
                     if (results.Any())
                         break;
