@@ -51,10 +51,10 @@ namespace Elledex.Module.Helpers {
             CustomerReference = customerReference;
             Address = address;
             LineItems = lineItems;
-            // With a service period the type is delivery, otherwise serviceperiod; either way
+            // With a service period the type is serviceperiod, otherwise delivery; either way
             // ShippingDate is always filled.
             ShippingConditions = new ShippingConditionsDto {
-                ShippingType = hasServicePeriod ? ShippingType.delivery : ShippingType.serviceperiod, //  ShippingType.none not allowed, because shippingDate is always required by Lexware api
+                ShippingType = hasServicePeriod ? ShippingType.serviceperiod : ShippingType.delivery, //  ShippingType.none not allowed, because shippingDate is always required by Lexware api
                 ShippingDate = hasServicePeriod ? ToIso(servicePeriodFrom!.Value) : ToIso(invoiceDate),
                 ShippingEndDate = hasServicePeriod ? ToIso(servicePeriodTo!.Value) : null
             };
