@@ -120,7 +120,13 @@ namespace Elledex.Module.Helpers
                     // Blank segments are skipped before the continuation check, so a
                     // whitespace-only fold adds nothing.
                     if (segment.IsEmptyOrWhiteSpace()) continue;
-                    if (segment.StartsWith(" ") || segment.StartsWith("\t"))
+                    if (unfolded.Count > 0 && unfolded[unfolded.Count - 1].EndsWith("=") && unfolded[unfolded.Count - 1].Contains("QUOTED-PRINTABLE", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // Quoted-printable soft line break: drop the trailing "=" and join the next line
+                        var prev = unfolded[unfolded.Count - 1];
+                        unfolded[unfolded.Count - 1] = prev.Substring(0, prev.Length - 1) + segment;
+                    }
+                    else if (segment.StartsWith(" ") || segment.StartsWith("\t"))
                     {
                         // A continuation line before any regular line has nothing to join and is
                         // dropped.
@@ -158,10 +164,10 @@ namespace Elledex.Module.Helpers
                 {
                     var idx = line.IndexOf(':');
                     if (idx < 0) continue;
-                    var rest = line.Substring(idx + 1);
+                    var rest = DecodeQuotedPrintableIfNeeded(line.Substring(idx + 1));
                     var parts = rest.Split(';');
-                    // Fields are taken by position and missing ones stay null; the N value is not
-                    // passed through the quoted-printable decoder, unlike FN, ORG and ADR.
+                    // Fields are taken by position and missing ones stay null; the N value is
+                    // passed through the quoted-printable decoder, like FN, ORG and ADR.
                     state.Last = parts.ElementAtOrDefault(0)?.Trim();
                     state.First = parts.ElementAtOrDefault(1)?.Trim();
                     state.Suffix = parts.ElementAtOrDefault(4)?.Trim();
@@ -177,7 +183,7 @@ namespace Elledex.Module.Helpers
                 else if (line.StartsWith("ORG:", StringComparison.OrdinalIgnoreCase) || line.StartsWith("ORG;", StringComparison.OrdinalIgnoreCase))
                 {
                     var idx = line.IndexOf(':');
-                    if (idx >= 0) state.Company = DecodeQuotedPrintableIfNeeded(line.Substring(idx + 1).Trim());
+                    if (idx >= 0) state.Company = DecodeQuotedPrintableIfNeeded(line.Substring(idx + 1).Trim()).Split(';')[0].Trim();
                 }
                 // EMAIL;TYPE=INTERNET:...
                 else if (line.StartsWith("EMAIL", StringComparison.OrdinalIgnoreCase))
