@@ -47,9 +47,8 @@ namespace Elledex.Module {
             var first = contact.FirstName?.Trim();
             var last = contact.LastName?.Trim();
 
-            // Only a null company falls back to the person name. An empty company string stays as
-            // the full name, yet it makes isCompany false.
-            string fullName = company ?? $"{first} {last}".Trim();
+            // An empty or missing company falls back to the person name.
+            string fullName = company.IsNotEmptyOrWhiteSpace() ? company : $"{first} {last}".Trim();
 
             bool isCompany = company.IsNotEmptyOrWhiteSpace();
             // A company takes precedence. A person needs both a first and a last name.
@@ -147,7 +146,7 @@ namespace Elledex.Module {
             var first = outlook.FirstName?.Trim();
             var last = outlook.LastName?.Trim();
 
-            var fullName = company ?? $"{first} {last}".Trim();
+            var fullName = company.IsNotEmptyOrWhiteSpace() ? company : $"{first} {last}".Trim();
 
             bool isCompany = company.IsNotEmptyOrWhiteSpace();
             bool isPerson = !isCompany && first.IsNotEmptyOrWhiteSpace() && last.IsNotEmptyOrWhiteSpace();
@@ -224,14 +223,14 @@ namespace Elledex.Module {
                 Zip = zip,
                 City = city,
                 CountryCode = MapCountry(outlook.MailingAddress.Country?.Name),
-                Name = outlook.CompanyName ?? $"{outlook.FirstName} {outlook.LastName}"
+                Name = outlook.CompanyName.IsNotEmptyOrWhiteSpace() ? outlook.CompanyName : $"{outlook.FirstName} {outlook.LastName}"
             };
         }
 
         private async Task<AddressDto> ResolveInvoiceAddressAsync(ContactDto customer, Contact outlookContact) {
             // Name für die Rechnung
             string fallbackName = outlookContact != null
-                ? (outlookContact.CompanyName ?? $"{outlookContact.FirstName} {outlookContact.LastName}".Trim())
+                ? (outlookContact.CompanyName.IsNotEmptyOrWhiteSpace() ? outlookContact.CompanyName : $"{outlookContact.FirstName} {outlookContact.LastName}".Trim())
                 : "Unbekannter Kunde";
             
             
@@ -317,10 +316,12 @@ namespace Elledex.Module {
                 throw new UserFriendlyException(
                     $"Artikel '{title}' konnte nicht in Lexware gefunden werden.");
 
-            return await CreateArticleAsync(title,
+            var created = await CreateArticleAsync(title,
                 unitName,
                 netPrice,
                 taxRate);
+            _articleCache?.Add(created);
+            return created;
         }
 
 
