@@ -343,7 +343,7 @@ public class TaskBranchMoveService : ITaskBranchMoveService {
         return user.Roles
             .SelectMany(role => role.TypePermissions.Where(x => x.TargetType == typeof(Task)))
             .SelectMany(x => x.ObjectPermissions)
-            .Where(x => x.WriteState == SecurityPermissionState.Allow && x.Criteria.IsNotEmptyOrWhiteSpace())
+            .Where(x => x.WriteState == SecurityPermissionState.Deny && x.Criteria.IsNotEmptyOrWhiteSpace())
             .Select(x => CriteriaOperator.Parse(x.Criteria))
             .ToList();
     }
