@@ -253,13 +253,12 @@ public partial class ContactImporter
             return null;
         }
 
-        var country = os.Query<Country>().FirstOrDefault(x => x.Name == name);
+        // Matching and a new Country both use the trimmed and truncated name.
+        var trimmed = name.TrimToMaxLength(100)?.Trim();
+        var country = os.Query<Country>().FirstOrDefault(x => x.Name == trimmed);
         if (country == null)
         {
-            // Matching uses the raw name, but the stored name is trimmed and truncated. A name
-            // longer than 100 characters or with surrounding spaces therefore never matches and
-            // creates a new Country on every import.
-            country = new Country(os) { Name = name.TrimToMaxLength(100)?.Trim() };
+            country = new Country(os) { Name = trimmed };
         }
 
         return country;
