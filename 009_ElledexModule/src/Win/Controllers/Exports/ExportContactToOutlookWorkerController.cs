@@ -138,7 +138,7 @@ namespace Elledex.Module.Win.Controllers.Exports
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            StartWorker();
+            RunInUIThread(() => StartWorker());
         }
 
         private IEnumerable<ContactDto> GetItemsToExport(ContactExportToOutlookSettings settings)
