@@ -84,6 +84,9 @@ public class TaskFilterController : FilterExtendedControllerBase<Task>
     protected override void OnActivated()
     {
         base.OnActivated();
+        // Detached on deactivation, so attached again here.
+        SetContactFilterInTaskView.Execute -= this.SetContactFilterInTaskView_Execute;
+        SetContactFilterInTaskView.Execute += this.SetContactFilterInTaskView_Execute;
         // A preview tab is recognized only by a TemplateContext named "NestedFrameContext"; any
         // other context takes the non-preview settings and path.
         this.isPreviewTab = base.Frame.Context.IsOfType<TemplateContext>() && base.Frame.Context.Name == "NestedFrameContext";
