@@ -40,6 +40,9 @@ public class IOpenProtocolController : MainWinWindowController
     {
         _droppedFileWatcher?.Stop();
         _droppedFileWatcher?.Dispose();
+        // The next activation watches the folder again.
+        _droppedFileWatcher = null;
+        isInit = false;
         base.OnDeactivated();
     }
 
