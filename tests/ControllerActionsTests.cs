@@ -141,6 +141,12 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         Action<SimpleAction>(detail, "Historie").DoExecute();
         Assert.Equal(typeof(AuditDataItemPersistent), ((ListView)LastShown).ObjectTypeInfo.Type);
         Assert.Equal(TemplateContext.PopupWindow, fixture.Shown.Last().Context);
+        // A contact that was never saved has no history yet: nothing opens.
+        var fresh = app.CreateObjectSpace(typeof(Contact));
+        var freshDetail = Open(app.CreateDetailView(fresh, fresh.CreateObject<Contact>()));
+        var shownBefore = fixture.Shown.Count;
+        Action<SimpleAction>(freshDetail, "Historie").DoExecute();
+        Assert.Equal(shownBefore, fixture.Shown.Count);
 
         // "Kontakt per Nummer finden": the number from the input popup filters the list that is shown.
         var list = Open(app.CreateListView(app.CreateObjectSpace(typeof(Contact)), typeof(Contact), true));
@@ -436,6 +442,10 @@ public class ControllerActionsTests : IClassFixture<ControllerActionsFixture>
         open.DoExecute();
         Assert.Equal("Termin", ((Appointment)LastShown.CurrentObject).Subject);
         Assert.Equal(TargetWindow.NewModalWindow, fixture.Shown.Last().TargetWindow);
+        // A text entry has no link to follow: the double click opens the entry itself.
+        Select(list, note);
+        open.DoExecute();
+        Assert.Equal(note.Oid, ((TaskEntry)LastShown.CurrentObject).Oid);
 
         // In the task's entries: mark, reset the text format, delete the follow-up link and the appointment.
         var tos = app.CreateObjectSpace(typeof(Task));

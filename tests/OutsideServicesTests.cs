@@ -216,6 +216,8 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesApp>
             Assert.Contains("\"contactId\":\"c1\"", posts[0]);
             Assert.Contains("\"quantity\":2.25", posts[0]);
             Assert.Contains("\"paymentTermDuration\":14", posts[0]);
+            // No service period in the filter: the invoice is a delivery on its invoice date.
+            Assert.Contains("\"shippingType\":\"delivery\"", posts[0]);
             Assert.Contains("\"contactId\":\"c2\"", posts[1]);
             Assert.All(Status(ids), s => Assert.Equal(AppointmentBillingStatus.Billed, s));
         }
