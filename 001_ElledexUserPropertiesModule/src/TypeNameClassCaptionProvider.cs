@@ -46,7 +46,7 @@ namespace Elledex.UserProperties.Module
                 return caption;
             }
 
-            var (assemblyName, typeName) = SplitName(className);
+            var (fullTypeName, typeName) = SplitName(className);
             var isAmbiguous = this.ambiguousTypeNames.Value.Contains(typeName);
 
             // No suffix when the caption already equals the short type name and that name is
@@ -58,10 +58,10 @@ namespace Elledex.UserProperties.Module
 
             // For a shared short name the full name is appended, e.g. "Task (Example.Tasks.Task)";
             // otherwise only the short name, e.g. "Aufgabe (Task)".
-            return caption + " (" + (isAmbiguous ? assemblyName : typeName) + ")";
+            return caption + " (" + (isAmbiguous ? fullTypeName : typeName) + ")";
         }
 
-        private static (string AssemblyName, string LocalName) SplitName(string className)
+        private static (string FullName, string LocalName) SplitName(string className)
         {
             //e.g. "Example.Tasks.Task_Template[IsActive = True]"
             var classNameWithoutCriteria = className;

@@ -71,7 +71,7 @@ public class ApplicationBuilder : IDesignTimeApplicationFactory
         bool useWindowsAuthentication = config.UseWindowsAuthentication;
         // Entra ID sign-in is offered only when the flag is on and client id, instance and tenant
         // id are all non-empty; a partial configuration silently disables it.
-        bool usePhoneIdAuthentication = config.UseEntraIDAuthentication
+        bool useEntraIdAuthentication = config.UseEntraIDAuthentication
             && StringExtensions.IsNotEmpty(config.EntraIDClientId)
             && StringExtensions.IsNotEmpty(config.EntraIDInstance)
             && StringExtensions.IsNotEmpty(config.EntraIDTenantId);
@@ -228,7 +228,7 @@ public class ApplicationBuilder : IDesignTimeApplicationFactory
         {
             xafAuthentication.AddPasswordAuthentication();
         };
-        if (usePhoneIdAuthentication)
+        if (useEntraIdAuthentication)
         {
             // The MSAL client must exist before the token hook below can call its instance at
             // logon.

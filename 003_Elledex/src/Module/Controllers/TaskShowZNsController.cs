@@ -55,7 +55,7 @@ namespace Elledex.Module.Controllers {
             if (e.SelectedChoiceActionItem == ShowZNSCompany && this.CurrentObject.Contact == null) {
                 return;
             }
-            var o2objsp = Application.CreateObjectSpace(typeof(Elledex.Module.BusinessObjects.Task));
+            var objectSpace = Application.CreateObjectSpace(typeof(Elledex.Module.BusinessObjects.Task));
             var lvid = Application.GetListViewId(typeof(Appointment));
             var detailLvModel = Application.FindModelView(lvid) as DevExpress.ExpressApp.Model.IModelListView;
             if (detailLvModel.IsNull()) {
@@ -69,8 +69,7 @@ namespace Elledex.Module.Controllers {
             // reset the filters
             detailLvModel.Criteria = null;
             detailLvModel.Filter = null;
-            Type? currentType = typeof(Appointment);
-            var collectionSo = Application.CreateCollectionSource(o2objsp, currentType, detailLvModel.Id);
+            var collectionSo = Application.CreateCollectionSource(objectSpace, typeof(Appointment), detailLvModel.Id);
 
             // The company choice matches every appointment whose contact has the same company
             // name; with a blank company name it falls back to this contact only. A task without a
@@ -78,14 +77,14 @@ namespace Elledex.Module.Controllers {
             if (e.SelectedChoiceActionItem == ShowZNSCompany) {
                 DevExpress.Data.Filtering.CriteriaOperator filterExpr = null;
                 if(this.CurrentObject.Contact.CompanyName.IsNotEmptyOrWhiteSpace()) {
-                    filterExpr = DevExpress.Data.Filtering.CriteriaOperator.FromLambda<Appointment>(x => x.Contact.CompanyName == this.CurrentObject.Contact.CompanyName) as DevExpress.Data.Filtering.CriteriaOperator;
+                    filterExpr = DevExpress.Data.Filtering.CriteriaOperator.FromLambda<Appointment>(x => x.Contact.CompanyName == this.CurrentObject.Contact.CompanyName);
                     collectionSo.Criteria.Add("Contact.CompanyName", filterExpr);
                 } else {
-                    filterExpr = DevExpress.Data.Filtering.CriteriaOperator.FromLambda<Appointment>(x => x.Contact.Oid == this.CurrentObject.Contact.Oid) as DevExpress.Data.Filtering.CriteriaOperator;
+                    filterExpr = DevExpress.Data.Filtering.CriteriaOperator.FromLambda<Appointment>(x => x.Contact.Oid == this.CurrentObject.Contact.Oid);
                     collectionSo.Criteria.Add("Contact.Oid", filterExpr);
                 }
             } else {
-                var filterExpr = DevExpress.Data.Filtering.CriteriaOperator.FromLambda<Appointment>(x => x.Task.Oid == this.CurrentObject.Oid) as DevExpress.Data.Filtering.CriteriaOperator;
+                var filterExpr = DevExpress.Data.Filtering.CriteriaOperator.FromLambda<Appointment>(x => x.Task.Oid == this.CurrentObject.Oid);
                 // The task choice matches appointments that belong to this task by key.
                 collectionSo.Criteria.Add("Oid", filterExpr);
             }

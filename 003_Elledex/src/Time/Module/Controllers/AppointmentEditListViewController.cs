@@ -53,12 +53,12 @@ public class AppointmentEditListViewController : BusinessObjectListViewControlle
 			ChoiceActionItem lastused = new ChoiceActionItem(enums.GetCaption(firstvalue), firstvalue);
 			lastused.ImageName = ImageLoader.Instance.GetEnumValueImageName(firstvalue);
 			parentItem.Items.Add(lastused);
-			foreach (object enumale in enums.Values)
+			foreach (object enumValue in enums.Values)
 			{
-				if (enumale.ToString() != firstvalue.ToString())
+				if (enumValue.ToString() != firstvalue.ToString())
 				{
-					ChoiceActionItem actionItem = new ChoiceActionItem(enums.GetCaption(enumale), enumale);
-					actionItem.ImageName = ImageLoader.Instance.GetEnumValueImageName(enumale);
+					ChoiceActionItem actionItem = new ChoiceActionItem(enums.GetCaption(enumValue), enumValue);
+					actionItem.ImageName = ImageLoader.Instance.GetEnumValueImageName(enumValue);
 					parentItem.Items.Add(actionItem);
 				}
 			}
