@@ -38,7 +38,7 @@ namespace Elledex.Win {
             try {
                 // Every registered client is wrapped for logging, column reduction and the time
                 // limit. Any error while creating it is caught below.
-                AIExtensionsContainerDesktop.RegisterChatClient(AIExtensionsContainerDesktop.Default, (IChatClient)new LoggingChatClient(CreateClient(config, model.Trim())));
+                AIExtensionsContainerDesktop.RegisterChatClient(AIExtensionsContainerDesktop.Default, new LoggingChatClient(CreateClient(config, model.Trim())));
                 Log("Client registriert.");
                 return true;
             }

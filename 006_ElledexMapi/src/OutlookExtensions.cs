@@ -1793,7 +1793,7 @@ public static partial class OutlookExtensions
         MAPIFolder? previousFolder = null;
         try
         {
-            explorer = (Explorer)app.ActiveExplorer();
+            explorer = app.ActiveExplorer();
             if (explorer == null)
                 return;
 

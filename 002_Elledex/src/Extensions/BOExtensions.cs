@@ -248,7 +248,6 @@ namespace Elledex.Extensions
         public static List<TaskEntry> ExtractAttachments(this Task task,IObjectSpace os,TaskEntry taskEntryEmail, MailItem mail, FilePathOptions fpo)
         {
             var taskEntiesAttachments=new List<TaskEntry>();
-            string présAttachData = PräfixColorConditions;
             var subjects = new List<string>();
 
             mail.Attachments.ForEach(att =>
@@ -263,7 +262,7 @@ namespace Elledex.Extensions
                 var x = task.CreateDocumentTaskEntryIncomming(os, fpo, destFileName, default,
                     taskEntryEmail.EntryDate.Value.AddSeconds(-1)
                     );
-                x.Text = (présAttachData + " E-Mail \""+mail.Subject+"\"").ToHtml();
+                x.Text = (PräfixColorConditions + " E-Mail \""+mail.Subject+"\"").ToHtml();
                 taskEntiesAttachments.Add(x);
                 subjects.Add(fpo.DocumentSubject);
             });
@@ -271,7 +270,7 @@ namespace Elledex.Extensions
             // only when there are attachments.
             if (!mail.Attachments?.Count.IsZero() ?? false)
             {
-                taskEntryEmail.Text = (présAttachData+" " + subjects.ConcatWith("; ")).ToHtml();
+                taskEntryEmail.Text = (PräfixColorConditions+" " + subjects.ConcatWith("; ")).ToHtml();
             }
             return taskEntiesAttachments;
         }

@@ -397,7 +397,7 @@ namespace Elledex.Module.Win.Controllers {
                             userCfg.Extension = userCfg.User.PhoneExtension;
                     }
 
-                    var detailView = (DetailView)Application.CreateDetailView(os, userCfg);
+                    var detailView = Application.CreateDetailView(os, userCfg);
                     var dialogController = Application.CreateController<DialogController>();
                     bool accepted = false;
                     // Ohne Bestätigung geschlossen: Sperre aufheben und Verbindungsaufbau erneut versuchen

@@ -31,8 +31,8 @@ public class TapiManager : IDisposable, ITTAPIEventNotification
     /// Log gates. Level 2 and above logs setup and failures; level 3 and above also logs every
     /// event.
     /// </summary>
-    internal static bool LogBasic => (int)ElledexTracing.TraceLevel >= 2;
-    internal static bool LogVerbose => (int)ElledexTracing.TraceLevel >= 3;
+    internal static bool LogBasic => ElledexTracing.TraceLevel >= System.Diagnostics.TraceLevel.Warning;
+    internal static bool LogVerbose => ElledexTracing.TraceLevel >= System.Diagnostics.TraceLevel.Info;
 
     private readonly List<(ITAddress Address, string Name)> _lines = new();
 

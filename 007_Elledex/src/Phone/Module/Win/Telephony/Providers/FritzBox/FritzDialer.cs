@@ -19,7 +19,7 @@ internal sealed class FritzDialer : ICallControlProvider, IAsyncDisposable, ICal
         if (string.IsNullOrWhiteSpace(userName) || string.IsNullOrEmpty(password) || _phoneName.Length == 0) throw new InvalidDataException(@"TR-064-Benutzer, Passwort und Telefonname sind für das Wählen erforderlich.");
         var credentials = new CredentialCache { { baseUri, "Digest", new NetworkCredential(userName, password) } };
         // Redirects are off so digest credentials are never sent to another address.
-        var handler = new HttpClientHandler { Credentials = credentials, AllowAutoRedirect = false } as HttpMessageHandler;
+        var handler = new HttpClientHandler { Credentials = credentials, AllowAutoRedirect = false };
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
     }
     public string ConnectionId { get; }
