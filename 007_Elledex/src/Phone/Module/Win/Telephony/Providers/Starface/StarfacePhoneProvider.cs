@@ -188,7 +188,7 @@ internal sealed class StarfaceUciClient : PhoneLiveSourceBase, ICallControlProvi
         return ids;
     }
 
-    /// <summary>SD-STARFACE-2: guarded dial with persistent login, serialized RPC and honest outcome.</summary>
+    /// <summary>Guarded dial with persistent login, serialized RPC and honest outcome.</summary>
     public async Task StartCallAsync(CallStartRequest request, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
@@ -256,7 +256,7 @@ internal sealed class StarfaceUciClient : PhoneLiveSourceBase, ICallControlProvi
     }
     private static string Value(Dictionary<string,object?> data,string key)=>data.TryGetValue(key,out var value)&&value is string text?text:string.Empty;
 
-    // SD-387: UCI login uses SHA-512 of the password, then SHA-512 of login*pwHash, lowercase hex.
+    // UCI login uses SHA-512 of the password, then SHA-512 of login*pwHash, lowercase hex.
     internal static string CreateEndpoint(string serverUrl,string login,string password,PhoneAuthMode authMode)
     {
         // Only an HTTPS base address with path "/" and no user info, query or fragment is
@@ -264,7 +264,7 @@ internal sealed class StarfaceUciClient : PhoneLiveSourceBase, ICallControlProvi
         // host.
         if(!Uri.TryCreate((serverUrl??string.Empty).Trim(),UriKind.Absolute,out var baseUri)||baseUri.Scheme!=Uri.UriSchemeHttps||baseUri.UserInfo!=""||baseUri.Query!=""||baseUri.Fragment!=""||baseUri.AbsolutePath!="/")throw new InvalidDataException("Starface-URL benötigt eine HTTPS-Basisadresse ohne Pfad oder Zugangsdaten.");
         if(string.IsNullOrWhiteSpace(login)||string.IsNullOrEmpty(password))throw new InvalidDataException("Starface-Benutzername oder -Passwort fehlt.");
-        // SD-397: STARFACE UCI auth modes are mutually exclusive: either its own hashed
+        // STARFACE UCI auth modes are mutually exclusive: either its own hashed
         // user:hash credential or the user's Active-Directory credential (base64).
         var auth=authMode==PhoneAuthMode.ActiveDirectory?Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(login+"*"+password)):login+":"+Hash(login+"*"+Hash(password));
         // Both user and auth go into the query string escaped, since base64 may contain '+', '/'
