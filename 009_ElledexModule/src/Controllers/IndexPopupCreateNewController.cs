@@ -76,13 +76,13 @@ namespace Elledex.Module.Controllers
 
             // The trailing number is read in memory after AsEnumerable because the regex helper
             // cannot be translated into a database query.
-            var perg = os.GetObjectsQuery<Index3>().Where(x => x.Name != null)
+            var highestNumbered = os.GetObjectsQuery<Index3>().Where(x => x.Name != null)
                         .AsEnumerable()
                         .Select(i => new { Name = i.Name, Ending = GetLastNumbetTxt(i.Name) }).Where(x => string.IsNullOrWhiteSpace(x.Ending) is false && int.TryParse(x.Ending, out int n))
                         .Select(x => new { Name = x.Name, Num = int.Parse(x.Ending), x.Ending })
                         .OrderByDescending(x => x.Num)
                         .FirstOrDefault();
-            if (perg == null)
+            if (highestNumbered == null)
             {
                 if (string.IsNullOrWhiteSpace(templateTxt) && ignoreEmptyTemplateTxt is false)
                 {
@@ -104,9 +104,9 @@ namespace Elledex.Module.Controllers
             }
             // The prefix of the highest-numbered name is reused, so names with other prefixes are
             // not considered separately.
-            var start = perg.Name.Substring(0, perg.Name.Length - perg.Ending.Length);
-            var next = perg.Num + 1;
-            return $"{start}{next.ToString().PadLeft(perg.Ending.Length, '0')}";
+            var start = highestNumbered.Name.Substring(0, highestNumbered.Name.Length - highestNumbered.Ending.Length);
+            var next = highestNumbered.Num + 1;
+            return $"{start}{next.ToString().PadLeft(highestNumbered.Ending.Length, '0')}";
         }
 
         /// <summary>

@@ -54,12 +54,12 @@ public static class MiscellaneousExtensionsWin
     /// index, so TaskWindowAddAfter can restore the position once entries are added.
     /// </summary>
     public static void TaskWindowAddBefore(this WinWindow window, out IObjectSpace osWindow, out Task taskWindow,
-        out int topRowIndex, out int dsi)
+        out int topRowIndex, out int dataSourceRowIndex)
     {
         taskWindow = (Task)window.View.CurrentObject;
         osWindow = window.View.ObjectSpace;
 
-        ((Form)window.Form).ValidateChildren();
+        window.Form.ValidateChildren();
 
         // Without an active value-manager context the commit goes through a non-secured object
         // space holding its own copy of the task, and both out values point to that copy.
@@ -75,7 +75,7 @@ public static class MiscellaneousExtensionsWin
 
         var gv = window.GetTaskEntriesGridViewFromWindow();
         topRowIndex = gv.TopRowIndex;
-        dsi = gv.GetDataSourceRowIndex(gv.FocusedRowHandle);
+        dataSourceRowIndex = gv.GetDataSourceRowIndex(gv.FocusedRowHandle);
 
         // Turned off so the grid does not keep the old focus across the refresh;
         // TaskWindowAddAfter sets focus itself.
@@ -83,7 +83,7 @@ public static class MiscellaneousExtensionsWin
         gv.PostEditor();
     }
 
-    public static void TaskWindowAddAfter(this WinWindow window, int topRowIndex, int dsi)
+    public static void TaskWindowAddAfter(this WinWindow window, int topRowIndex, int dataSourceRowIndex)
     {
         // Restores nothing when the context is inactive, matching the separate-space path of
         // TaskWindowAddBefore.
@@ -94,7 +94,7 @@ public static class MiscellaneousExtensionsWin
         gv.ClearSelection();
 
         // The row is found by its data-source index, since row handles may change after a refresh.
-        var newRowHandle = gv.GetRowHandle(dsi);
+        var newRowHandle = gv.GetRowHandle(dataSourceRowIndex);
         gv.TopRowIndex = topRowIndex;
         gv.FocusedRowHandle = newRowHandle;
         gv.SelectRow(newRowHandle);

@@ -22,7 +22,7 @@ namespace Elledex.Mapi
 {
     public partial class MailSender
     {
-        private IMailWorkerQueue qa;
+        private IMailWorkerQueue mailWorkerQueue;
         private const string PR_SECURITY_FLAGS = "http://schemas.microsoft.com/mapi/proptag/0x6E010003";
         public const string LetterTitleSGDH = "Sehr geehrte Damen und Herren";
         private string mailID;
@@ -68,7 +68,7 @@ namespace Elledex.Mapi
 
         public MailSender(IMailWorkerQueue mailWorkerQueue)
         {
-            qa = mailWorkerQueue;
+            this.mailWorkerQueue = mailWorkerQueue;
             mwi = new();
             mailID = Guid.NewGuid().ToString();
         }
@@ -233,7 +233,7 @@ namespace Elledex.Mapi
             {
                 if (olMail.SendUsingAccount.IsNull())
                 {
-                    olMail.SendUsingAccount = (Account)null;
+                    olMail.SendUsingAccount = null;
                     if (olApp.Session.Accounts.FirstOrDefault() is Account account)
                     {
                         olMail.SendUsingAccount = account;
@@ -262,15 +262,15 @@ namespace Elledex.Mapi
                     // When a matching account exists it is used directly. Otherwise the mail is
                     // sent on behalf of the address through the first account, which needs
                     // delegate rights on the server.
-                    if (olApp.Session.Accounts.FirstOrDefault(x => x.SmtpAddress.EquivalentTo(sendAs)) is Account a2)
-                        olMail.SendUsingAccount = a2;
+                    if (olApp.Session.Accounts.FirstOrDefault(x => x.SmtpAddress.EquivalentTo(sendAs)) is Account matchingAccount)
+                        olMail.SendUsingAccount = matchingAccount;
                     else
                     {
                         olMail.SentOnBehalfOfName = sendAs;
-                        olMail.SendUsingAccount = (Account)null;
-                        if (olApp.Session.Accounts.FirstOrDefault() is Account account3)
+                        olMail.SendUsingAccount = null;
+                        if (olApp.Session.Accounts.FirstOrDefault() is Account firstAccount)
                         {
-                            olMail.SendUsingAccount = account3;
+                            olMail.SendUsingAccount = firstAccount;
                         }
                     }
                 }
@@ -538,7 +538,7 @@ namespace Elledex.Mapi
 
                     mwi.Subject = olMail.Subject;
 
-                    qa.Add(mwi);
+                    mailWorkerQueue.Add(mwi);
                 }
             }
             finally

@@ -19,7 +19,7 @@ namespace Elledex.Module.Win.Controllers {
     /// </summary>
     public class AdditionalLogonActionsCustomizationController : WindowController {
         static string viewIDLogon;
-        private bool flag = false;
+        private bool userNameDoubleClicked = false;
 
         protected override void OnActivated() {
             base.OnActivated();
@@ -41,33 +41,33 @@ namespace Elledex.Module.Win.Controllers {
             if(viewIDLogon.IsEmptyOrWhiteSpace())
                 viewIDLogon = Application.FindDetailViewId(typeof( AuthenticationStandardLogonParameters));
 
-            if(((Frame)Frame).View.Id == viewIDLogon) {
-                var action = (AdditionalLogonActionsController)Frame.GetController<AdditionalLogonActionsController>();
+            if(Frame.View.Id == viewIDLogon) {
+                var logonActionsController = Frame.GetController<AdditionalLogonActionsController>();
 
-                if(action != null) {
+                if(logonActionsController != null) {
                     // Actions are matched by id; an id that is not present is simply skipped.
-                    var act = action.Actions.FirstOrDefault(a => a.Id == "EntraID");
+                    var act = logonActionsController.Actions.FirstOrDefault(a => a.Id == "EntraID");
                     if(act != null) {
                         act.Caption = "Azure";
                         act.ImageName = "Azure";
                         act.ToolTip = "Anmelden mit Azure";
                     }
 
-                    act = action.Actions.FirstOrDefault(a => a.Id == "Windows");
+                    act = logonActionsController.Actions.FirstOrDefault(a => a.Id == "Windows");
                     if(act != null) {
                         act.Caption = "Windows";
                     }
                 }
                 var u = ((Frame.View as DetailView)?.FindItem("UserName") as StringPropertyEditor)?.Control as TextEdit;
                 if(u != null) {
-                    // The first double-click only sets flag; each later one writes the empty
+                    // The first double-click only sets userNameDoubleClicked; each later one writes the empty
                     // update-flag file and shows a confirmation toast.
                     u.MouseDoubleClick += (s, e) => {
-                        if(flag) {
+                        if(userNameDoubleClicked) {
                             File.WriteAllText(UserPropertiesWinModule.GetUpdateDBFilePath(), string.Empty);
                             Application.ShowToastMsg("Updateflag gesetzt!", InformationType.Success);
                         }
-                        flag = true;
+                        userNameDoubleClicked = true;
                     };
                 }
             }

@@ -31,7 +31,7 @@ namespace Elledex.Module.Win.Controllers
             FileLinkObject.OpenFileWithDefaultProgram(destinationFilePath);
         }
 
-        private void vh(FilePathOptions fpo)
+        private void CreateDocumentForCurrentContact(FilePathOptions fpo)
         {
             // Creates the document from fpo for the contact in the current view.
             CreateDocumentWithTaskEntry(fpo, this.CurrentObject);

@@ -116,11 +116,11 @@ public partial class FileImportController
                 // that task's window instead of showing the selection dialog.
                 foreach (var oi in OutlookExtensions.GetOITaskIDsFromMailBody(mail.Body))
                 {
-                    var t1 = objectSpaceForEmails.FindObject<Elledex.Module.BusinessObjects.Task>(
+                    var foundTask = objectSpaceForEmails.FindObject<Elledex.Module.BusinessObjects.Task>(
                         CriteriaOperator.FromLambda<Elledex.Module.BusinessObjects.Task>(x => x.Oid.ToString() == oi || x.OITaskID == oi));
-                    if (t1 is not null)
+                    if (foundTask is not null)
                     {
-                        taskWithMailLinkInBody = t1;
+                        taskWithMailLinkInBody = foundTask;
                         break;
                     }
                 }

@@ -52,14 +52,14 @@ public partial class FileImportController
                 RunInUIThread(() =>
                 {
                     // The window's own object space and task are used so its open edits and tabs
-                    // stay consistent; the tab state is restored afterwards.
-                    window.TaskWindowAddBefore(out var windowObjectSpace, out var windowTask, out var visibleTab, out var selectedTab);
+                    // stay consistent; the grid's top row and focused row are restored afterwards.
+                    window.TaskWindowAddBefore(out var windowObjectSpace, out var windowTask, out var topRowIndex, out var dataSourceRowIndex);
                     fpo.TemplatePath = parameter.FilePath;
 
                     windowTask.CreateDocumentTaskEntryCopyFileToDestination(windowObjectSpace, fpo, true);
                     windowObjectSpace.CommitChanges();
                     MoveOriginalToRecycleBin(parameter.OriginalFilePath, parameter.FilePath);
-                    window.TaskWindowAddAfter(visibleTab, selectedTab);
+                    window.TaskWindowAddAfter(topRowIndex, dataSourceRowIndex);
                 });
             }
             else

@@ -141,13 +141,13 @@ namespace Elledex.Module.Win.Controllers {
 									var win = Windows.FirstOrDefaultWindowDetailViewFromTaskID(task.Oid);
 									if(win.IsNotNull()) {
 										RunInUIThread(() => {
-											win.TaskWindowAddBefore(out var taskObjSpace, out var newTask, out var index, out var ic);
+											win.TaskWindowAddBefore(out var taskObjSpace, out var newTask, out var topRowIndex, out var dataSourceRowIndex);
 											newTask.CreateEmailTaskEntryAndMoveMailFile(taskObjSpace, mailItem, mwi.FilePathOptions.ContactOid, mwi.FilePathOptions.Oid);
 											taskObjSpace.CommitChanges();
 											// The mail is marked in Outlook only after the commit,
 											// so it is never flagged unless its entry was saved.
 											mailItem.MarkOrDeleteMailInOutlook(false, GlobalConfig.Instance.DisableOlFlagComplete);
-											win.TaskWindowAddAfter(index, ic);
+											win.TaskWindowAddAfter(topRowIndex, dataSourceRowIndex);
 										});
 									}
 									else {

@@ -181,27 +181,27 @@ public class TaskDropFileController : BusinessObjectListViewController<Task>
 
             // Brings the chosen task into the local object space; the overlay is then stopped
             // before any window or dialog opens.
-            var os2 = os.GetObject(sourceTask);
+            var localSourceTask = os.GetObject(sourceTask);
             (this.Application as WinApplication).StopOverlayForm(ovHandle);
 
             DevExpress.ExpressApp.Win.WinWindow firstWindow = this.FrameMain.GetController<MainWinWindowController>()?.Windows
-                    .FirstOrDefaultWindowDetailViewFromTaskID(os2.Oid);
+                    .FirstOrDefaultWindowDetailViewFromTaskID(localSourceTask.Oid);
 
             // If a detail view of this task is already open, the drop goes to that window so the
             // task is not edited in two places.
             if (firstWindow.IsNotNull())
             {
-                await e.DoDragDrop(firstWindow, null, mails, os2).ConfigureAwait(true);
+                await e.DoDragDrop(firstWindow, null, mails, localSourceTask).ConfigureAwait(true);
             }
             else
             {
-                var result = await e.DoDragDrop(base.Frame, null, mails, os2).ConfigureAwait(true);
+                var result = await e.DoDragDrop(base.Frame, null, mails, localSourceTask).ConfigureAwait(true);
                 // A positive result means at least one entry was filed, so the list refreshes and
                 // the status mail is sent; zero leaves both untouched.
                 if (result > 0)
                 {
                     this.View.Refresh();
-                    os2.SendStatusMailIfNotCurrentUser(base.Application); 
+                    localSourceTask.SendStatusMailIfNotCurrentUser(base.Application); 
                 }
             }
         }

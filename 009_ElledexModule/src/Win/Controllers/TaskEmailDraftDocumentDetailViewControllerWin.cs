@@ -67,8 +67,8 @@ public class TaskEmailDraftDocumentDetailViewControllerWin : BusinessObjectDetai
                             firstWindow,
                             out var osNew,
                             out var taskNew,
-                            out var maxPos,
-                            out var newPos);
+                            out var topRowIndex,
+                            out var dataSourceRowIndex);
 
                         var te = osNew.CreateObject<TaskEntry>();
                         te.EmailDraftDocument = osNew.GetObjectByKey<EmailDraftDocument>(oidedd);
@@ -78,8 +78,8 @@ public class TaskEmailDraftDocumentDetailViewControllerWin : BusinessObjectDetai
 
                         Elledex.Extensions.MiscellaneousExtensionsWin.TaskWindowAddAfter(
                             firstWindow,
-                            maxPos,
-                            newPos);
+                            topRowIndex,
+                            dataSourceRowIndex);
                     });
                 }
                 else

@@ -145,13 +145,13 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
 
         // A folder subitem resolves to its parent item, so the comparisons below always see one of
         // the three top items.
-        var campMainItem = e.SelectedChoiceActionItem;
+        var topLevelItem = e.SelectedChoiceActionItem;
 
         try
         {
             if (e.SelectedChoiceActionItem?.ParentItem is not null)
             {
-                campMainItem = e.SelectedChoiceActionItem.ParentItem;
+                topLevelItem = e.SelectedChoiceActionItem.ParentItem;
             }
         }
         catch
@@ -186,7 +186,7 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
 
         // Meetings use just the task subject; plain appointments prefix the contact name and then
         // the user's short name, e.g. "[AB]: Contact - Subject".
-        if (campMainItem.EqualsAny(NewOLMeetingOnline, NewOLMeeting))
+        if (topLevelItem.EqualsAny(NewOLMeetingOnline, NewOLMeeting))
         {
             olAppointmentItemController.Subject = CurrentObject.Subject;
         }
@@ -220,7 +220,7 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
 
         // For plain appointments with a contact the letter greeting is replaced by the contact's
         // phone numbers.
-        if (campMainItem != NewOLMeeting && campMainItem != NewOLMeetingOnline && CurrentObject.Contact is not null)
+        if (topLevelItem != NewOLMeeting && topLevelItem != NewOLMeetingOnline && CurrentObject.Contact is not null)
         {
             if (CurrentObject.Contact.BusinessPhoneNumber.IsNotEmptyOrWhiteSpace())
             {
@@ -237,7 +237,7 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
 
         olAppointmentItemController.Body = body;
 
-        if (campMainItem == NewOLMeeting || campMainItem == NewOLMeetingOnline)
+        if (topLevelItem == NewOLMeeting || topLevelItem == NewOLMeetingOnline)
         {
             if (CurrentObject.Contact.IsNotNull() && CurrentObject.Contact.Email1Address.IsNotEmpty())
             {
@@ -260,7 +260,7 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
             olAppointmentItemController.MeetingStatus = OlMeetingStatus.olMeeting;
         }
 
-        if (campMainItem == NewOLMeetingOnline)
+        if (topLevelItem == NewOLMeetingOnline)
         {
             olAppointmentItemController.Location = "Online";
         }
@@ -336,7 +336,7 @@ public class TaskNewOLAppointmentController : BusinessObjectDetailViewController
 
         try
         {
-            if (campMainItem != NewOLMeeting && campMainItem != NewOLMeetingOnline)
+            if (topLevelItem != NewOLMeeting && topLevelItem != NewOLMeetingOnline)
             {
                 WinFormExtensions.TrySetOutlookApplicationFocus(false);
                 if (olAppointmentItemController.Location.IsNotEmptyOrWhiteSpace())

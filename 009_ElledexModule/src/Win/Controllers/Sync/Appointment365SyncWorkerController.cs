@@ -314,12 +314,12 @@ namespace Elledex.Module.Win.Controllers.Sync
                         x.ForeignUniquePublicID == outlookEvent.ICalUId);
                     if (appt != null)
                     {
-                        var storedL = appt.ForeignLastChangedDateTime;
-                        var secondL = outlookEvent.LastModifiedDateTime?.LocalDateTime;
+                        var storedLastChanged = appt.ForeignLastChangedDateTime;
+                        var onlineLastChanged = outlookEvent.LastModifiedDateTime?.LocalDateTime;
                         // If the stored and online change times match, or both are null, the
                         // Appointment365 row is left untouched. The scheduler appointment fields
                         // above have still been rewritten.
-                        if (storedL.HasValue == secondL.HasValue && (!storedL.HasValue || storedL.Value == secondL.Value))
+                        if (storedLastChanged.HasValue == onlineLastChanged.HasValue && (!storedLastChanged.HasValue || storedLastChanged.Value == onlineLastChanged.Value))
                             return schedulerAppt;
                     }
                     if (appt == null)
