@@ -271,8 +271,7 @@ namespace Elledex.Mivovia
 		public Event GetEvent(string calenderID, string eventid)
 		{
 			var cal = _graphClient.Me.Calendars[calenderID].GetAsync().GetAwaiter().GetResult();
-			var result = _graphClient.Me.Calendars[calenderID].Events[eventid].GetAsync().GetAwaiter().GetResult();
-			return result;
+			return _graphClient.Me.Calendars[calenderID].Events[eventid].GetAsync().GetAwaiter().GetResult();
 		}
 
 		

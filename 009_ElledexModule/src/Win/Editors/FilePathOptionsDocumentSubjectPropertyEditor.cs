@@ -30,15 +30,13 @@ namespace Elledex.Module.Win.Editors {
         }
 
         protected override object CreateControlCore() {
-            ButtonEdit edit = new ButtonEdit();
-            return edit;
+            return new ButtonEdit();
         }
 
         protected override DevExpress.XtraEditors.Repository.RepositoryItem CreateRepositoryItem() {
             // Base RepositoryItem, but SetupRepositoryItem casts it to RepositoryItemButtonEdit,
             // so the item passed in there must be one.
-            DevExpress.XtraEditors.Repository.RepositoryItem item = new DevExpress.XtraEditors.Repository.RepositoryItem();
-            return item;
+            return new DevExpress.XtraEditors.Repository.RepositoryItem();
         }
 
         protected override void SetupRepositoryItem(DevExpress.XtraEditors.Repository.RepositoryItem item) {

@@ -30,8 +30,7 @@ namespace Elledex.Module.Win.Editors {
         }
 
         protected override object CreateControlCore() {
-            ButtonEdit edit = new ButtonEdit();
-            return edit;
+            return new ButtonEdit();
         }
 
         /// <summary>
@@ -39,8 +38,7 @@ namespace Elledex.Module.Win.Editors {
         /// the item passed in there must be one.
         /// </summary>
         protected override RepositoryItem CreateRepositoryItem() {
-            RepositoryItem item = new RepositoryItem();
-            return item;
+            return new RepositoryItem();
         }
 
         protected override void SetupRepositoryItem(RepositoryItem item) {

@@ -213,8 +213,7 @@ public abstract partial class WordMailMergeControllerBase<TView, TObjectType> :
 
     protected virtual string CreateDocumentFileName(string templatePath)
     {
-        var documentFileName = DocumentExtensions.GetDocumentFileNameFromTemplate(templatePath);
-        return documentFileName;
+        return DocumentExtensions.GetDocumentFileNameFromTemplate(templatePath);
     }
 
     protected virtual string? CreateSourcePath(MailMergeOptions options)
