@@ -199,8 +199,7 @@ namespace Elledex.Module {
         }
 
         public async Task<ContactAddressDto> GetContactAddressAsync(string contactId) {
-            var address = await _client.GetAsync<ContactAddressDto>($"contacts/{contactId}/address");
-            return address;
+            return await _client.GetAsync<ContactAddressDto>($"contacts/{contactId}/address");
         }
 
         private AddressDto BuildAddressFromOutlook(Contact outlook) {
@@ -916,11 +915,11 @@ namespace Elledex.Module {
                 timeCost = totalCost;
             }
 
-            string descriptionKm;
+            string description;
             // Fahrtkosten KM
             if (totalKm > 0) {
                 var aggKm = relevant.Where(a => a.BillingInfoTravelDistance > 0).ToList();
-                 descriptionKm = BuildTravelCostKmDescription(aggKm);
+                 description = BuildTravelCostKmDescription(aggKm);
 
                 // Unsere Fahrt besteht immer aus Hin- UND Rückfahrt
                 totalKm = totalKm *2;
@@ -931,7 +930,7 @@ namespace Elledex.Module {
                     Type = MapArticleType(kmArticle),
                     Quantity = totalKm,
                     UnitPrice = new InvoiceUnitPrice(kmArticle),
-                    Description = descriptionKm
+                    Description = description
                 });
             }
 
@@ -939,8 +938,7 @@ namespace Elledex.Module {
             if (totalMinutes > 0) {
 
                 var aggTime = relevant.Where(a => a.BillingInfoTravelTime > TimeSpan.Zero).ToList();
-                // Holds the time description even though the variable is named for km.
-                descriptionKm = BuildTravelCostTimeDescription(aggTime);
+                description = BuildTravelCostTimeDescription(aggTime);
 
                 var timeArticle = await FindOrCreateArticleAsync("Fahrtkostenh", "h");
 
@@ -952,7 +950,7 @@ namespace Elledex.Module {
                     Type = MapArticleType(timeArticle),
                     Quantity = _hours,
                     UnitPrice = new InvoiceUnitPrice(timeArticle),
-                    Description = descriptionKm
+                    Description = description
                 });
             }
 

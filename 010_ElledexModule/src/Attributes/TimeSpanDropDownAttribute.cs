@@ -32,26 +32,26 @@ public class TimeSpanDropDownAttribute : System.Attribute
 			}
 			else
 			{
-				TimeSpan timeSpan = TimeSpan.Parse(Start);
-				TimeSpan timeSpan2 = TimeSpan.Parse(End);
-				TimeSpan timeSpan3 = TimeSpan.Parse(Interval);
-				TimeSpan item = timeSpan;
-				while (item <= timeSpan2)
+				TimeSpan start = TimeSpan.Parse(Start);
+				TimeSpan end = TimeSpan.Parse(End);
+				TimeSpan interval = TimeSpan.Parse(Interval);
+				TimeSpan current = start;
+				while (current <= end)
 				{
-					list.Add(item);
-					item += timeSpan3;
+					list.Add(current);
+					current += interval;
 				}
 			}
 			var result = new List<string>();
-			foreach (TimeSpan item2 in list)
+			foreach (TimeSpan entry in list)
 			{
-				if (item2 == TimeSpan.Zero && DisplayZeroEmpty)
+				if (entry == TimeSpan.Zero && DisplayZeroEmpty)
 				{
 					result.Add(string.Empty);
 				}
 				else
 				{
-					result.Add(item2.ToString(DisplayFormat));
+					result.Add(entry.ToString(DisplayFormat));
 				}
 			}
 			return result;

@@ -220,13 +220,13 @@ public class FilePathOptions : IXafEntityObject, IObjectSpaceLink, INotifyProper
             .Replace("/", "-")
             .Replace("\\", "-").StripSigns().Trim();
 
-        string tem = Path.GetFileNameWithoutExtension(templatePath);
+        string templateName = Path.GetFileNameWithoutExtension(templatePath);
         string date = DateTime.Now.ToString("yyyy-MM-dd");
 
-        string temp = $"{tem}_{doc}_{date}";
+        string baseName = $"{templateName}_{doc}_{date}";
         string ext = ConvertTemplateExtension(templatePath);
 
-        return (temp + ext).ReplaceInvalidFileNameChars();
+        return (baseName + ext).ReplaceInvalidFileNameChars();
     }
 
     /// <summary>

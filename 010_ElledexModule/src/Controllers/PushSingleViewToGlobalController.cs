@@ -253,10 +253,10 @@ public class PushSingleViewToGlobalController : ViewController
         var globalAspect = globalDiff.Aspects.FirstOrDefault(a => a.Name.IsEmptyOrWhiteSpace()); // null-Name bedeutet globale Einstellungen
         if (globalAspect == null)
         {
-            var model2Info = os.TypesInfo.FindTypeInfo(typeof(ModelDifferenceAspect));
+            var aspectTypeInfo = os.TypesInfo.FindTypeInfo(typeof(ModelDifferenceAspect));
             // The shared model has no unnamed aspect yet, so one is created for it, with a null
             // name to match the lookup above.
-            globalAspect = (ModelDifferenceAspect)os.CreateObject(model2Info.Type);
+            globalAspect = (ModelDifferenceAspect)os.CreateObject(aspectTypeInfo.Type);
             globalAspect.Name = null;
             globalAspect.Owner = globalDiff;
         }

@@ -28,29 +28,29 @@ namespace Elledex.Module.DatabaseUpdate
             {
                 CreateElledexRoles();
 
-                ApplicationUser user1 = ObjectSpace.FirstOrDefault<ApplicationUser>(u => u.UserName == "Admin");
-                if (user1 == null)
+                ApplicationUser adminUser = ObjectSpace.FirstOrDefault<ApplicationUser>(u => u.UserName == "Admin");
+                if (adminUser == null)
                 {
-                    user1 = ObjectSpace.CreateObject<ApplicationUser>();
-                    user1.UserName = "Admin";
+                    adminUser = ObjectSpace.CreateObject<ApplicationUser>();
+                    adminUser.UserName = "Admin";
                     // Set a password if the standard authentication type is used
-                    user1.SetPassword("");
+                    adminUser.SetPassword("");
 
                     // The UserLoginInfo object requires a user object.
                     // We can create the UserLoginInfo object only after the user object is committed.
                     ObjectSpace.CommitChanges();
-                    ((ISecurityUserWithLoginInfo)user1).CreateUserLoginInfo(SecurityDefaults.PasswordAuthentication, ObjectSpace.GetKeyValueAsString(user1));
+                    ((ISecurityUserWithLoginInfo)adminUser).CreateUserLoginInfo(SecurityDefaults.PasswordAuthentication, ObjectSpace.GetKeyValueAsString(adminUser));
                 }
 
-                PermissionPolicyRole role1 = GetOrCreateAdministratorsRole();
+                PermissionPolicyRole adminRole = GetOrCreateAdministratorsRole();
 
-                user1.Roles.Add(role1);
+                adminUser.Roles.Add(adminRole);
 
-                var user2 = ObjectSpace.FirstOrDefault<ApplicationUser>(u => u.UserName == MiscellaneousExtensions.UserAll);
-                if (user2 == null)
+                var userAll = ObjectSpace.FirstOrDefault<ApplicationUser>(u => u.UserName == MiscellaneousExtensions.UserAll);
+                if (userAll == null)
                 {
-                    user2 = ObjectSpace.CreateObject<ApplicationUser>();
-                    user2.UserName = MiscellaneousExtensions.UserAll;
+                    userAll = ObjectSpace.CreateObject<ApplicationUser>();
+                    userAll.UserName = MiscellaneousExtensions.UserAll;
                 }
 
                 ObjectSpace.CommitChanges(); //This line persists created object(s).

@@ -135,8 +135,7 @@ namespace Elledex.Extensions
                 var cor = view.CurrentObject as ObjectRecord;
                 if (cor != null && cor.ObjectKeyValue != null)
                 {
-                    var oid = (Guid)cor.ObjectKeyValue;
-                    return oid;
+                    return (Guid)cor.ObjectKeyValue;
                 }
                 else
                 {
@@ -418,11 +417,8 @@ namespace Elledex.Extensions
         {
             // Presets are loaded into memory first, so the filtering below runs in LINQ to Objects
             // rather than in the database.
-            var tmp = os.GetObjectsQuery<SubjectPresets>().ToArray();
-            var tmp2 = tmp
-                .Where(x => x.Subject != null)
-                .OrderBy(x => x.Subject.Name);
-            var subjectPresets = tmp2
+            var allPresets = os.GetObjectsQuery<SubjectPresets>().ToArray();
+            var subjectPresets = allPresets
                 .Where(x => x.Subject != null)
                 .OrderBy(x => x.Subject.Name);
 
@@ -1041,13 +1037,13 @@ namespace Elledex.Extensions
             }
             // The first contact with the same first name is used, which may be this contact
             // itself.
-            var erwachsener = contact.Session.Query<Contact>().FirstOrDefault(x => x.FirstName == contact.FirstName);
-            if (erwachsener != null)
+            var sameFirstNameContact = contact.Session.Query<Contact>().FirstOrDefault(x => x.FirstName == contact.FirstName);
+            if (sameFirstNameContact != null)
             {
-                var Dr = erwachsener.Title;
-                if (Dr.IsNotEmptyOrWhiteSpace())
+                var title = sameFirstNameContact.Title;
+                if (title.IsNotEmptyOrWhiteSpace())
                 {
-                    return Dr;
+                    return title;
                 }
             }
             return contact.Title;

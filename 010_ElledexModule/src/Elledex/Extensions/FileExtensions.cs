@@ -64,9 +64,9 @@ public static class FileExtensions
         return "";
       // File name and directory are cleaned separately because a colon and backslashes are allowed
       // in the directory part but not in the name.
-      string text = FileExtensions.ReplaceInvalidFileNameChars(Path.GetFileName(filePath));
-      string text2 = FileExtensions.ReplaceInvalidDirectoryNameChars(Path.GetDirectoryName(filePath));
-      filePath = text.IsEmpty() ? text2 : (text2.IsEmpty() ? text : Path.Combine(text2, text.Replace(":", "-")));
+      string fileName = FileExtensions.ReplaceInvalidFileNameChars(Path.GetFileName(filePath));
+      string directoryName = FileExtensions.ReplaceInvalidDirectoryNameChars(Path.GetDirectoryName(filePath));
+      filePath = fileName.IsEmpty() ? directoryName : (directoryName.IsEmpty() ? fileName : Path.Combine(directoryName, fileName.Replace(":", "-")));
       // No "/" is replaced: after the split above it can only be the separator Path joined the
       // parts with (on Mono with MONO_IOMAP); on Windows none is left.
       filePath = filePath.ReplaceAll(new string[8] { "#", ";", "\"", "|", "*", "<", ">", "?" }, "-");
@@ -143,26 +143,26 @@ public static class FileExtensions
   /// </summary>
   public static string CheckLenDocName(this string filePath)
   {
-    int num = 256;
+    int maxLength = 256;
     string extension = Path.GetExtension(filePath);
     // ContainsAny also matches longer extensions such as ".xlsx" or ".xltm", so those get the
     // smaller limit too.
     if (extension.ContainsAny(StringComparison.CurrentCultureIgnoreCase, ".xls", ".xlt"))
-      num = 209;
+      maxLength = 209;
     filePath = filePath.StripSigns();
     // Paths within five characters of the limit are shortened as well; the same five is reserved
     // again below for a later "(n)" suffix.
-    if (filePath.Length >= num - 5)
+    if (filePath.Length >= maxLength - IndexReserve)
     {
       string directoryName = Path.GetDirectoryName(filePath);
-      string text = Path.GetFileNameWithoutExtension(filePath);
+      string fileName = Path.GetFileNameWithoutExtension(filePath);
       // Example: limit 256, a 200-character folder and ".pdf" leave 256 - 2 - 200 - 4 - 5 = 45
       // characters for the name.
-      int num2 = num - 2 - directoryName.Length - extension.Length - 5;
-      if (num2 < 1)
+      int maxNameLength = maxLength - 2 - directoryName.Length - extension.Length - IndexReserve;
+      if (maxNameLength < 1)
         throw new UserFriendlyException("Der Ordnerpfad ist zu lang! Diese Aktion wird nun abgebrochen. Bitte kürzen Sie Ihre Index-Felder oder wenden sich an Ihren Administrator.");
-      text = text.Substring(0, num2);
-      return Path.Combine(directoryName, text + extension);
+      fileName = fileName.Substring(0, maxNameLength);
+      return Path.Combine(directoryName, fileName + extension);
     }
     return filePath;
   }
@@ -338,8 +338,8 @@ public static class FileExtensions
       if ((filterFolders.Length == 1 && filterFolders[0].IsEmptyOrWhiteSpace()) | !x.ContainsAny(filterFolders))
         try
         {
-          DirectoryInfo rootFolder2 = new DirectoryInfo(x);
-          dirs = ((dirs != null) ? dirs.Concat(EnumerateDirectoriesSave(rootFolder2, filterFolders)) : EnumerateDirectoriesSave(rootFolder2, filterFolders));
+          DirectoryInfo subFolder = new DirectoryInfo(x);
+          dirs = ((dirs != null) ? dirs.Concat(EnumerateDirectoriesSave(subFolder, filterFolders)) : EnumerateDirectoriesSave(subFolder, filterFolders));
         }
         catch (UnauthorizedAccessException)
         {
