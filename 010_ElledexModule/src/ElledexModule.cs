@@ -272,8 +272,8 @@ namespace Elledex.Module
                                 var draftExists = false;
 
                                 foreach (var o in textTemplates) {
-                                    var txt = HtmlEntity.Entitize(o.Description.IfEmptyOrWhiteSpace(((SimpleBaseObjectOid)o).Name));
-                                    ti.AddAttribute(new DevExpress.ExpressApp.ConditionalAppearance.AppearanceAttribute($"Textbaustein-{((ElledexBaseObjectOid)o).Oid}") {
+                                    var txt = HtmlEntity.Entitize(o.Description.IfEmptyOrWhiteSpace(o.Name));
+                                    ti.AddAttribute(new DevExpress.ExpressApp.ConditionalAppearance.AppearanceAttribute($"Textbaustein-{o.Oid}") {
                                         Criteria = CriteriaOperator.FromLambda<TaskEntry>(
                                     x => x.Text.Contains(txt)).LegacyToString(), BackColor = o.Color.ToArgb().ToString(), TargetItems = "*" });
 

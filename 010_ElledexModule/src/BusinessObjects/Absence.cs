@@ -31,7 +31,7 @@ public class Absence : Event
 
     public Absence(Session session) : base(session) 
     {
-        Status = 2;
+        Status = AbsenceStatus.Pending;
         helper.Attach(this);
     }
 

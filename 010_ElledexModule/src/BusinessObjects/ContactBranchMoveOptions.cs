@@ -37,7 +37,7 @@ public class ContactBranchMoveOptions : BranchMoveOptionsBase
 
     [XafDisplayName("Vorgänge der Kontakte")]
     [ModelDefault("NullText", "Bitte auswählen …")]
-    [DetailViewLayout(ContactsAndTasksGroup, 1)]
+    [DetailViewLayout(ContactsAndTasksGroup, DerivedGroupIndex)]
     [Index(1)]
     [ImmediatePostData]
     public ContactTaskScope? TaskScope
@@ -56,7 +56,7 @@ public class ContactBranchMoveOptions : BranchMoveOptionsBase
     }
 
     [XafDisplayName("Anzahl Kontakte")]
-    [DetailViewLayout(ContactsAndTasksGroup, 1)]
+    [DetailViewLayout(ContactsAndTasksGroup, DerivedGroupIndex)]
     [Index(0)]
     [ModelDefault("AllowEdit", "False")]
     public int ContactCount { get; set; }

@@ -18,7 +18,7 @@ public class TaskBranchMoveOptions : BranchMoveOptionsBase
     /// Read-only count so the user sees how many tasks the move will affect.
     /// </summary>
     [XafDisplayName("Anzahl Vorgänge")]
-    [DetailViewLayout("Tasks", 1)]
+    [DetailViewLayout("Tasks", DerivedGroupIndex)]
     [Index(0)]
     [ModelDefault("AllowEdit", "False")]
     public int TaskCount { get; set; }

@@ -68,7 +68,7 @@ public static class TicketIDExtension
                 return null;
             }
             Regex yearregex = new Regex(@"\d+");
-            int.TryParse(yearregex.Match(((SimpleBaseObjectOid)task.Index2).Name.IfEmpty())?.Value, out int iyear);
+            int.TryParse(yearregex.Match(task.Index2.Name.IfEmpty())?.Value, out int iyear);
             if (((SimpleBaseObjectOid)task.Index3).Name.Contains("Dauerakte"))
             {
                 // Permanent files are not tied to a year and share the fixed year part 9999.

@@ -89,10 +89,10 @@ public class ContactCollmexUploadController : BusinessObjectViewController<Conta
             }
         };
 
-        ((ActionBaseEventArgs)e).ShowViewParameters.CreatedView=credentialsView;
-        ((ActionBaseEventArgs)e).ShowViewParameters.TargetWindow=TargetWindow.NewModalWindow;
-        ((ActionBaseEventArgs)e).ShowViewParameters.Context=TemplateContext.PopupWindow;
-        ((ActionBaseEventArgs)e).ShowViewParameters.Controllers.Add(dc);
+        e.ShowViewParameters.CreatedView=credentialsView;
+        e.ShowViewParameters.TargetWindow=TargetWindow.NewModalWindow;
+        e.ShowViewParameters.Context=TemplateContext.PopupWindow;
+        e.ShowViewParameters.Controllers.Add(dc);
     }
 
     private async System.Threading.Tasks.Task UploadToCollmexAsync(Contact contact,CollmexCredentials credentials)

@@ -159,7 +159,7 @@ namespace Elledex.Module.Controllers
                         {
                             // Drops And operands whose text mentions the active property, so the
                             // standard filter does not reapply the active-only restriction.
-                            gop.Operands.RemoveWhere(x => ((string)x.ToString()).ContainsEquivalenceTo(NameOfPropertyFromAllActiveItems));
+                            gop.Operands.RemoveWhere(x => x.ToString().ContainsEquivalenceTo(NameOfPropertyFromAllActiveItems));
                             View.CollectionSource.Criteria["ListViewFilter"] = gop;
                         }
                     }

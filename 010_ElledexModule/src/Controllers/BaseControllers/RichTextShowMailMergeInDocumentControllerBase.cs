@@ -59,7 +59,7 @@ public abstract class RichTextShowMailMergeInDocumentControllerBase : RichTextSh
         var dicoData = InplaceDocumentCache.GetData(View.ObjectTypeInfo.Type)
             .Select(x => new
             {
-                ObjectId = (object)x.ObjectId,
+                x.ObjectId,
                 x.DisplayName
             }).ToArray();
 

@@ -268,8 +268,7 @@ public static class DueDateEditorHelper
 
                 // The percentage is the planned minutes relative to the working day. For example,
                 // 240 minutes / 480 gives 50. Values above 100 are possible.
-                var percentage = Convert.ToInt32(((double)count / (double)workingTimeMinutes) * 100d);
-                return percentage;
+                return Convert.ToInt32(((double)count / (double)workingTimeMinutes) * 100d);
             }
             return count;
         }
@@ -481,8 +480,7 @@ public static class DueDateEditorHelper
                 // For an outbox account, the rest of the user name is taken as a last name, and
                 // the first user with that last name is used. No match returns null.
                 var lastName = user.UserName.Replace("Postausgang", "").Trim();
-                var postUser = objectSpace?.FirstOrDefault<ApplicationUser>(x => x.LastName == lastName);
-                return postUser;
+                return objectSpace?.FirstOrDefault<ApplicationUser>(x => x.LastName == lastName);
             }
         }
         catch (Exception)

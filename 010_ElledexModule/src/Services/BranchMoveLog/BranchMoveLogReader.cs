@@ -102,7 +102,7 @@ public static class BranchMoveLogReader
                     var parsed = BranchMoveLogJson.Deserialize(line);
                     // Lines without an Oid or with a Version above 1 are rejected rather than
                     // merged.
-                    if (parsed == null || parsed.Oid == Guid.Empty || parsed.Version > 1)
+                    if (parsed == null || parsed.Oid == Guid.Empty || parsed.Version > BranchMoveLogLine.CurrentVersion)
                         skipped++;
                     else
                         lines.Add((parsed, lines.Count));
