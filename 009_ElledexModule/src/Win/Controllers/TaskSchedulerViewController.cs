@@ -18,6 +18,9 @@ namespace Elledex.Module.Win.Controllers
         {
         }
 
+        // The actions hidden on activation, shown again on deactivation.
+        private ActionBase[] hiddenActions;
+
         protected override void OnActivated()
         {
             base.OnActivated();
@@ -42,6 +45,7 @@ namespace Elledex.Module.Win.Controllers
                 // The key names this controller, so the deactivation can be told apart from other
                 // reasons in the actions' Active list.
                 actions.ForEach(x => x.Active.SetItemValue("TaskSchedulerViewController", false));
+                hiddenActions = actions.ToArray();
             }
             catch
             {
@@ -51,18 +55,11 @@ namespace Elledex.Module.Win.Controllers
 
         protected override void OnDeactivated()
         {
-            var actions = (Frame.GetController<TaskFilterController>()?.Actions ??
-                           Enumerable.Empty<ActionBase>()).Concat(
-                              Frame.GetController<BatchEditTaskInPopupListViewController>()?.Actions ??
-                              Enumerable.Empty<ActionBase>()).Concat(
-                              Frame.GetController<PhoneNumberNewCallController>()?.Actions ??
-                              Enumerable.Empty<ActionBase>()).Concat(
-                              Frame.GetController<ViewVariantsTaskController>()?.Actions ??
-                              Enumerable.Empty<ActionBase>());
-            foreach (var action in actions)
+            foreach (var action in hiddenActions ?? Enumerable.Empty<ActionBase>())
             {
                 action.Active.RemoveItem("TaskSchedulerViewController");
             }
+            hiddenActions = null;
 
             base.OnDeactivated();
         }
