@@ -93,6 +93,31 @@ public class ContactImportTests : IClassFixture<ContactImportFixture>
         // The action's handler continues on the UI thread after the import: the test pumps its messages.
         for (var i = 0; i < 400 && !action.Enabled.ResultValue; i++) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(25); }
         Assert.True(action.Enabled.ResultValue);
+
+        // An import that fails (here: the view's connection string names no provider) enables the action again,
+        // and its error goes to the UI thread's loop.
+        var (viewConnection, context, ui) = (ContactImporter.GetConnectionString(), SynchronizationContext.Current, new TestThreadContext());
+        ContactImporter.SetConnectionString("XpoProvider=Unbekannt");
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(ui);
+        Exception reported = null;
+        try
+        {
+            action.DoExecute();
+            for (var i = 0; i < 400 && reported == null; i++)
+            {
+                try { ui.Run(); } catch (Exception ex) { reported = ex; }
+                Thread.Sleep(25);
+            }
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+            System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = true;
+            ContactImporter.SetConnectionString(viewConnection);
+        }
+        Assert.IsType<DevExpress.Xpo.DB.Exceptions.CannotFindAppropriateConnectionProviderException>(reported);
+        Assert.True(action.Enabled.ResultValue);
         window.Close();
 
         using var check = app.CreateObjectSpace(typeof(Contact));
@@ -109,15 +134,19 @@ public class ContactImportTests : IClassFixture<ContactImportFixture>
     [Fact]
     public void ImportUpdatesTheContactWithTheSameForeignId()
     {
-        SetViewRows(cv => { cv.Oid = "U1"; cv.CompanyName = "Alt"; cv.BusinessTelephoneNumber = "111"; });
+        SetViewRows(cv => { cv.Oid = "U1"; cv.CompanyName = "Alt"; cv.BusinessTelephoneNumber = "111"; cv.BusinessAddressStreet = "Alte Str. 1"; cv.BusinessAddressCity = "Bonn"; });
         Import();
-        EditView(uow => { var cv = uow.Query<ContactView>().Single(); cv.CompanyName = "Neu"; cv.BusinessTelephoneNumber = "222"; });
+        int Addresses() { using var os = app.CreateObjectSpace(typeof(Address)); return os.GetObjects<Address>().Count; }
+        var addresses = Addresses();
+        EditView(uow => { var cv = uow.Query<ContactView>().Single(); cv.CompanyName = "Neu"; cv.BusinessTelephoneNumber = "222"; cv.BusinessAddressStreet = "Neue Str. 2"; });
         Import();
 
         using var os = app.CreateObjectSpace(typeof(Contact));
         var contact = Contacts(os, "U1").Single();
         Assert.Equal("Neu", contact.CompanyName);
         Assert.Equal(new[] { "222" }, contact.PhoneNumbers.Where(p => p.PhoneType == PhoneType.Business).Select(p => p.Number));
+        // The contact's business address is updated in place: no second address row.
+        Assert.Equal(("Neue Str. 2", addresses), (contact.BusinessAddress.Street, Addresses()));
     }
 
     [Fact]

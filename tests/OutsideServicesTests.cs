@@ -144,9 +144,10 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesApp>
         lexware.Add("GET contacts?limit=500&page=1", "{\"content\":[]}");
         lexware.Add("GET contacts/c1", acme);
         lexware.Add("GET contacts/c2", berg);
-        lexware.Add("GET articles?limit=500&page=0", "{\"content\":[{\"id\":\"a1\"}]}");
+        lexware.Add("GET articles?limit=500&page=0", "{\"content\":[{\"id\":\"a1\"},{\"id\":\"a2\"}]}");
         lexware.Add("GET articles?limit=500&page=1", "{\"content\":[]}");
         lexware.Add("GET articles/a1", "{\"id\":\"a1\",\"title\":\"Beratung\",\"description\":\"Beratung\",\"type\":\"SERVICE\",\"unitName\":\"h\",\"price\":{\"netPrice\":100,\"grossPrice\":119,\"leadingPrice\":\"NET\",\"taxRate\":19}}");
+        lexware.Add("GET articles/a2", "{\"id\":\"a2\",\"title\":\"FahrtkostenKM\",\"description\":\"FahrtkostenKM\",\"type\":\"SERVICE\",\"unitName\":\"km\",\"price\":{\"netPrice\":0.3,\"grossPrice\":0.36,\"leadingPrice\":\"NET\",\"taxRate\":19}}");
         lexware.Add("GET organizations/o1", "{\"id\":\"o1\",\"defaultPaymentConditionId\":\"p1\"}");
         lexware.Add("GET payment-conditions/p1", "[{\"id\":\"p1\",\"organizationDefault\":true,\"paymentTermLabelTemplate\":\"Zahlbar in 14 Tagen\",\"paymentTermDuration\":14}]");
 
@@ -197,6 +198,10 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesApp>
         var lexware = new LexwareAnswers();
         lexware.Add("POST invoices", "{\"id\":\"i1\",\"resourceUri\":\"https://api.lexware.io/v1/invoices/i1\"}");
         var (window, controller, ids) = LexwareSetup(lexware);
+        // The call at Bea Berg's took 20 km one way at 0.50 per km: travel costs of 10.00.
+        var call = window.View.ObjectSpace.GetObjectByKey<Appointment>(ids[2]);
+        (call.BillingInfoTravelDistance, call.BillingInfoTravelCostPerDistance) = (20, 0.5m);
+        window.View.ObjectSpace.CommitChanges();
         try
         {
             Run(controller.LexwareTestInvoice).GetController<DialogController>().AcceptAction.DoExecute();
@@ -219,6 +224,8 @@ public class OutsideServicesTests : IClassFixture<OutsideServicesApp>
             // No service period in the filter: the invoice is a delivery on its invoice date.
             Assert.Contains("\"shippingType\":\"delivery\"", posts[0]);
             Assert.Contains("\"contactId\":\"c2\"", posts[1]);
+            // Both ways are invoiced at the recorded rate: 40 km at 0.50.
+            Assert.Matches("\"quantity\":40[,}].*\"grossAmount\":0\\.50?[,}]", posts[1]);
             Assert.All(Status(ids), s => Assert.Equal(AppointmentBillingStatus.Billed, s));
         }
         finally

@@ -408,6 +408,22 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
             u.Extension = "100";
         }, "0402400", () => participant = server.Ring("0402400"), () => server.Answer(participant), () => server.HangUp(participant),
             () => server.MakeCalls.TryTake(out var m, 10000) ? m.Destination.Replace(" ", "") : null);  // 3CX gets the number as typed
+
+        // A PBX that takes the connection but does not answer within the request timeout is reported as a timeout.
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            var integration = ThreeCxIntegrationFactory.Create(new ThreeCxConnectionOptions
+            {
+                ConnectionId = "3cx", BaseUrl = "https://localhost:" + ((System.Net.IPEndPoint)silent.LocalEndpoint).Port, ClientId = "elledex", ClientSecret = "secret",
+                Extension = "100", EnableLiveEvents = true, EnableCallControl = false, EnableArchive = false, RequestTimeout = TimeSpan.FromSeconds(1),
+            });
+            var timedOut = Assert.ThrowsAsync<TelephonyApiException>(() => integration.PollOnceAsync()).GetAwaiter().GetResult();
+            Assert.Equal(TelephonyApiError.Timeout, timedOut.Kind);
+            integration.DisposeAsync().AsTask().Wait();
+        }
+        finally { silent.Stop(); }
     }
 
     [Fact]

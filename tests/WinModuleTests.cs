@@ -556,13 +556,22 @@ public class WinModuleTests : IClassFixture<WinModuleApp>
         Assert.Contains(scheduler.Storage.Resources.Items, r => r.SourceObject is Elledex.Module.BusinessObjects.MasterData.ApplicationUser u && u.Oid == user.Oid);
         Assert.Equal(DateTime.Today.AddHours(7), scheduler.Start);
         scheduler.RefreshView(); // painted
-        var shown = scheduler.Controls.OfType<System.Windows.Forms.ListBox>().Single(l => l.GetType() == typeof(System.Windows.Forms.ListBox)).Items.Cast<string>().ToList();
+        var listBox = scheduler.Controls.OfType<System.Windows.Forms.ListBox>().Single(l => l.GetType() == typeof(System.Windows.Forms.ListBox));
+        var shown = listBox.Items.Cast<string>().ToList();
         Assert.Contains(shown, t => t.EndsWith("[V]: Planung"));
         Assert.Contains(shown, t => t.EndsWith("[ZN]: Besprechung"));
 
         var switchView = Action<SingleChoiceAction>(window, "Ansicht wechseln");
         switchView.DoExecute(switchView.Items.Single(i => i.Caption == "Monat"));
         Assert.Equal(DevExpress.XtraScheduler.SchedulerViewType.Month, scheduler.ActiveViewType);
+        // A right click keeps only the "Ansicht" submenu of the menu; its "Woche" switches the view.
+        DevExpress.XtraScheduler.SchedulerPopupMenu menu = null;
+        scheduler.PopupMenuShowing += (_, e) => { menu = e.Menu; e.Menu = null; };
+        typeof(System.Windows.Forms.Control).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Invoke(listBox, new object[] { new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Right, 1, 5, 5, 0) });
+        var views = Assert.IsType<DevExpress.XtraScheduler.SchedulerPopupMenu>(Assert.Single(menu.Items.Cast<DevExpress.Utils.Menu.DXMenuItem>()));
+        views.Items.Cast<DevExpress.Utils.Menu.DXMenuItem>().Single(i => i.Caption == "Woche").GenerateClickEvent();
+        Assert.Equal(DevExpress.XtraScheduler.SchedulerViewType.Week, scheduler.ActiveViewType);
 
         // A moved appointment is refused; a moved task is saved.
         var moved = (Appointment)os.GetObject(meeting);

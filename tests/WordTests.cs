@@ -183,6 +183,8 @@ public class WordTests : IClassFixture<WordApp>
         }
 
         // Word on the task: a new document entry of the task, with the subject as title and the contact's greeting as a property.
+        // (A template of the old binary kind is read and written as binary Word, not as OpenXml.)
+        Assert.Equal(DevExpress.XtraRichEdit.DocumentFormat.Doc, Elledex.Extensions.DocumentExtensions.GetDocumentFormat("Brief.doc"));
         CreateDocument<DocumentTemplateTaskController>(task, "Brief.docx");
         using var check = app.CreateObjectSpace(typeof(TaskObject));
         var entry = check.GetObjectByKey<TaskObject>(task.Oid).Entries.Single();

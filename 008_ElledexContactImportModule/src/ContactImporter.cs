@@ -207,7 +207,7 @@ public partial class ContactImporter
         {
             // An existing BusinessAddress is reused and updated. A new Address is created only
             // when the contact has none.
-            var businiessAddress = contact.BusinessAddress.NotNull(new Address(os));
+            var businiessAddress = contact.BusinessAddress ?? new Address(os);
             businiessAddress.City = cv.BusinessAddressCity.TrimToMaxLength(100)?.Trim();
             businiessAddress.Country = GetOrCreateCountry(cv.BusinessAddressCountry, os);
             businiessAddress.Street = cv.BusinessAddressStreet.TrimToMaxLength(100)?.Trim();

@@ -926,10 +926,11 @@ namespace Elledex.Module {
 
                 var kmArticle = await FindOrCreateArticleAsync("FahrtkostenKM", "km");
 
+                // The recorded cost share is for one way, so its rate per km is kmCost / (totalKm / 2).
                 result.Add(new InvoiceLineItemCreateRequest(kmArticle) {
                     Type = MapArticleType(kmArticle),
                     Quantity = totalKm,
-                    UnitPrice = new InvoiceUnitPrice(kmArticle),
+                    UnitPrice = new InvoiceUnitPrice { GrossAmount = kmCost * 2 / totalKm, TaxRatePercentage = kmArticle.Price.TaxRate },
                     Description = description
                 });
             }
@@ -946,10 +947,11 @@ namespace Elledex.Module {
                 // Unsere Fahrt besteht immer aus Hin- UND Rückfahrt
                 _hours = _hours * 2;
 
+                // As for km: the rate per hour of the one-way cost share.
                 result.Add(new InvoiceLineItemCreateRequest(timeArticle) {
                     Type = MapArticleType(timeArticle),
                     Quantity = _hours,
-                    UnitPrice = new InvoiceUnitPrice(timeArticle),
+                    UnitPrice = new InvoiceUnitPrice { GrossAmount = timeCost * 2 / _hours, TaxRatePercentage = timeArticle.Price.TaxRate },
                     Description = description
                 });
             }

@@ -29,12 +29,19 @@ public class ImportContactsController : BusinessObjectListViewController<Contact
     private async void ImportContactsAction_Execute(object sender, SimpleActionExecuteEventArgs e)
     {
         // The action is disabled while the import runs, which also makes the timer skip its run.
+        // It is enabled again when the import ends, also when it fails.
         ImportContactsAction.Enabled.SetItemValue("Enabled", false);
         var importer = new ContactImporter();
         // The import runs on a worker thread with its own sessions, sharing only the data layer of
         // the view's object space.
-        await Task.Run(() => { importer.StartImport(((XPObjectSpace)ObjectSpace).Session.DataLayer); });
-        ImportContactsAction.Enabled.SetItemValue("Enabled", true);
+        try
+        {
+            await Task.Run(() => { importer.StartImport(((XPObjectSpace)ObjectSpace).Session.DataLayer); });
+        }
+        finally
+        {
+            ImportContactsAction.Enabled.SetItemValue("Enabled", true);
+        }
     }
 
     protected override void OnActivated()
@@ -64,21 +71,24 @@ public class ImportContactsController : BusinessObjectListViewController<Contact
 
     private void Timer_Elapsed(object sender, ElapsedEventArgs e)
     {
-        // Exceptions are swallowed because this handler runs on a timer thread, where an unhandled
-        // exception would end the process.
-        try
+        // The timer elapses on a thread-pool thread; the action and the view's object space are
+        // used on the UI thread. Exceptions in starting the import are swallowed.
+        RunInUIThread(() =>
         {
-            var controller = Frame.GetController<ImportContactsController>();
-            // The timer triggers the import only while the action is both enabled and active, so
-            // it never starts a second run alongside one already in progress.
-            if (controller?.ImportContactsAction is { Enabled.ResultValue: true, Active.ResultValue: true })
-
+            try
             {
-                controller.ImportContactsAction.DoExecute();
+                var controller = Frame.GetController<ImportContactsController>();
+                // The timer triggers the import only while the action is both enabled and active, so
+                // it never starts a second run alongside one already in progress.
+                if (controller?.ImportContactsAction is { Enabled.ResultValue: true, Active.ResultValue: true })
+
+                {
+                    controller.ImportContactsAction.DoExecute();
+                }
             }
-        }
-        catch
-        {
-        }
+            catch
+            {
+            }
+        });
     }
 }

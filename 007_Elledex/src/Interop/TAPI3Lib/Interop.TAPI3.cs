@@ -222,11 +222,8 @@ namespace Interop.TAPI3Lib
         [DispId(65551)]
         int EventFilter
         {
-            // The getter is declared before the setter, so it takes the earlier vtable entry.
-            // Swapping get and set would swap which native accessor each one calls.
-            [MethodImpl(MethodImplOptions.InternalCall)]
-            [DispId(65551)]
-            get;
+            // The setter is declared before the getter, as put_EventFilter comes before
+            // get_EventFilter in the native interface, so each takes its own vtable entry.
             // The value is a bitmask of TAPI_EVENT flags, and every flag is a distinct power of
             // two. For example, TE_CALLNOTIFICATION | TE_CALLSTATE gives 4 | 8 = 12. Only event
             // kinds whose bits are set here are reported through ITTAPIEventNotification.Event.
@@ -234,6 +231,9 @@ namespace Interop.TAPI3Lib
             [DispId(65551)]
             [param: In]
             set;
+            [MethodImpl(MethodImplOptions.InternalCall)]
+            [DispId(65551)]
+            get;
         }
     }
 }

@@ -126,6 +126,8 @@ namespace Elledex.Module.Win.Controllers {
 							mailItem = entry.GetMailItemFromOlItem(default(MailSaveType), false, true, false);
 							var task = objS.GetObjectByKey<Elledex.Module.BusinessObjects.Task>(mwi.TaskOid);
 							if(task.IsNotNull()) { //Die Task könnte entfernt worden sein.
+								// Without file options the mail is filed by the task and its contact.
+								mwi.FilePathOptions ??= new() { Task = task, Contact = task.Contact };
 								if(mwi.FilePathOptions.IsNotNull()) {
 									mwi.FilePathOptions.DocumentSubject = mailItem.Subject;
 									mwi.FilePathOptions.Template = mailItem.Subject;

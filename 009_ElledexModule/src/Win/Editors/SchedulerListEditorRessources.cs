@@ -43,7 +43,7 @@ public class SchedulerListEditorRessources : SchedulerListEditor
     private string lastRightClickedDepartment;
     private bool initialSelectionApplied;
 
-    private static readonly SchedulerMenuItemId[] ViewSwitchMenuIds = [SchedulerMenuItemId.SwitchToDayView, SchedulerMenuItemId.SwitchToWorkWeekView, SchedulerMenuItemId.SwitchToWeekView, SchedulerMenuItemId.SwitchToMonthView, SchedulerMenuItemId.SwitchToTimelineView];
+    private static readonly SchedulerMenuItemId[] ViewSwitchMenuIds = [SchedulerMenuItemId.SwitchViewMenu, SchedulerMenuItemId.SwitchToDayView, SchedulerMenuItemId.SwitchToWorkWeekView, SchedulerMenuItemId.SwitchToWeekView, SchedulerMenuItemId.SwitchToMonthView, SchedulerMenuItemId.SwitchToTimelineView];
 
     public SchedulerListEditorRessources(IModelListView? model)
         : base(model)

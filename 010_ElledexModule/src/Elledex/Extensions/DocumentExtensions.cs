@@ -103,9 +103,8 @@ public static class DocumentExtensions
                 return DocumentFormat.Dotm;
             case ".dotx":
                 return DocumentFormat.Dotx;
-            // ".doc" maps to OpenXml here, not to a binary Word format.
             case ".doc":
-                return DocumentFormat.OpenXml;
+                return DocumentFormat.Doc;
             case ".docm":
                 return DocumentFormat.Docm;
             case ".docx":

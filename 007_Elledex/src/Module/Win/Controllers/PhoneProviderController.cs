@@ -424,6 +424,8 @@ namespace Elledex.Module.Win.Controllers {
                             if (currentUserId != null)
                                 this.Initialize(currentUserId);
                         } catch (Exception ex) {
+                            // The dialog stays open; closed now, it counts as not accepted.
+                            accepted = false;
                             ex.ShowWithoutThrowException(Application);
                             e.Cancel = true;
                         }

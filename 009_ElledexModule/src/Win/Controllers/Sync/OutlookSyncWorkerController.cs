@@ -80,13 +80,9 @@ public class OutlookSyncWorkerController : Controller
                 {
                     ex.ShowAndThrowUserFriendlyException("Fehler bei der Outlook-Synchronisation");
                 }
-                finally
-                {
-                    // Shown on every run, including after a failure, because it sits in the
-                    // finally block.
-                    Application?.ShowViewStrategy?.ShowMessage("Outlook Sync abgeschlossen.", InformationType.Success, 3000);
-                }
             });
+            // Shown only after a sync without failure, back on the thread that started it.
+            Application?.ShowViewStrategy?.ShowMessage("Outlook Sync abgeschlossen.", InformationType.Success, 3000);
         }
         finally
         {

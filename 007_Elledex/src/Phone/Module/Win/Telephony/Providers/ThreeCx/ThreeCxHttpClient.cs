@@ -135,10 +135,10 @@ internal sealed class ThreeCxHttpClient : IDisposable
         var uri = ResolvePath(path);
         for (var attempt = 0; attempt < 2; attempt++)
         {
-            var token = await GetTokenAsync(forceRefresh: attempt > 0, operation.Token).ConfigureAwait(false);
+            var token = await GetTokenAsync(forceRefresh: attempt > 0, operation.Token, ct).ConfigureAwait(false);
             using var request = new HttpRequestMessage(HttpMethod.Get, uri);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-            var response = await SendAsync(request, operation.Token).ConfigureAwait(false);
+            var response = await SendAsync(request, operation.Token, ct).ConfigureAwait(false);
             // The first 401 is retried once with a forced token refresh. A second 401 falls
             // through and throws as an Authentication error.
             if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0) { response.Dispose(); continue; }
@@ -164,11 +164,11 @@ internal sealed class ThreeCxHttpClient : IDisposable
         var uri = ResolvePath(path);
         for (var attempt = 0; attempt < 2; attempt++)
         {
-            var token = await GetTokenAsync(forceRefresh: attempt > 0, operation.Token).ConfigureAwait(false);
+            var token = await GetTokenAsync(forceRefresh: attempt > 0, operation.Token, ct).ConfigureAwait(false);
             using var request = new HttpRequestMessage(HttpMethod.Post, uri);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             request.Content = new StringContent(json ?? string.Empty, System.Text.Encoding.UTF8, "application/json");
-            using var response = await SendAsync(request, operation.Token).ConfigureAwait(false);
+            using var response = await SendAsync(request, operation.Token, ct).ConfigureAwait(false);
             // The using disposes the 401 response before the retry.
             if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0) continue;
             if (!response.IsSuccessStatusCode) throw HttpError(response, uri.AbsolutePath);
@@ -188,7 +188,7 @@ internal sealed class ThreeCxHttpClient : IDisposable
         throw new InvalidOperationException("Unreachable retry state.");
     }
 
-    private async Task<string> GetTokenAsync(bool forceRefresh, CancellationToken ct)
+    private async Task<string> GetTokenAsync(bool forceRefresh, CancellationToken ct, CancellationToken callerToken)
     {
         // External tokens skip the cache and the gate. The host owns caching and receives
         // forceRefresh directly, so a retry after a 401 asks it for a new token.
@@ -213,8 +213,8 @@ internal sealed class ThreeCxHttpClient : IDisposable
 
             var (token, expiresSeconds) = _authenticationMode switch
             {
-                ThreeCxArchiveAuthenticationMode.ServicePrincipal => await RequestServicePrincipalTokenAsync(ct).ConfigureAwait(false),
-                ThreeCxArchiveAuthenticationMode.UserCredentials => await RequestUserTokenAsync(ct).ConfigureAwait(false),
+                ThreeCxArchiveAuthenticationMode.ServicePrincipal => await RequestServicePrincipalTokenAsync(ct, callerToken).ConfigureAwait(false),
+                ThreeCxArchiveAuthenticationMode.UserCredentials => await RequestUserTokenAsync(ct, callerToken).ConfigureAwait(false),
                 _ => throw new InvalidOperationException("Unexpected authentication mode.")
             };
             // Accepted lifetimes run from 1 second to one year. When expires_in is missing, the
@@ -231,7 +231,7 @@ internal sealed class ThreeCxHttpClient : IDisposable
         finally { _tokenGate.Release(); }
     }
 
-    private async Task<(string Token, long ExpiresSeconds)> RequestServicePrincipalTokenAsync(CancellationToken ct)
+    private async Task<(string Token, long ExpiresSeconds)> RequestServicePrincipalTokenAsync(CancellationToken ct, CancellationToken callerToken)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, ResolvePath("/connect/token"))
         {
@@ -242,7 +242,7 @@ internal sealed class ThreeCxHttpClient : IDisposable
                 ["grant_type"] = "client_credentials"
             })
         };
-        using var response = await SendAsync(request, ct).ConfigureAwait(false);
+        using var response = await SendAsync(request, ct, callerToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) throw HttpError(response, "/connect/token");
         try
         {
@@ -255,7 +255,7 @@ internal sealed class ThreeCxHttpClient : IDisposable
         catch (JsonException ex) { throw new TelephonyApiException(TelephonyApiError.InvalidResponse, "/connect/token", "Invalid token response JSON.", innerException: ex); }
     }
 
-    private async Task<(string Token, long ExpiresSeconds)> RequestUserTokenAsync(CancellationToken ct)
+    private async Task<(string Token, long ExpiresSeconds)> RequestUserTokenAsync(CancellationToken ct, CancellationToken callerToken)
     {
         var payload = JsonSerializer.Serialize(new
         {
@@ -272,7 +272,7 @@ internal sealed class ThreeCxHttpClient : IDisposable
         request.Headers.TryAddWithoutValidation("Origin", _baseUri.GetLeftPart(UriPartial.Authority));
         request.Headers.Referrer = ResolvePath("/webclient/");
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-        using var response = await SendAsync(request, ct).ConfigureAwait(false);
+        using var response = await SendAsync(request, ct, callerToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) throw await CreateUserLoginErrorAsync(response, "/webclient/api/Login/GetAccessToken", ct).ConfigureAwait(false);
         try
         {
@@ -328,12 +328,13 @@ internal sealed class ThreeCxHttpClient : IDisposable
         return value;
     }
 
-    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    private async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct, CancellationToken callerToken)
     {
         // ResponseHeadersRead keeps the body unbuffered, so the size caps apply only where the
-        // body is read through CopyLimitedAsync.
+        // body is read through CopyLimitedAsync. A cancel that neither the caller nor Dispose
+        // made is the operation's deadline or the client's timeout, and is reported as a timeout.
         try { return await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false); }
-        catch (OperationCanceledException ex) when (!ct.IsCancellationRequested) { throw new TelephonyApiException(TelephonyApiError.Timeout, request.RequestUri!.AbsolutePath, "PBX request timed out.", innerException: ex); }
+        catch (OperationCanceledException ex) when (!callerToken.IsCancellationRequested && !_lifetime.IsCancellationRequested) { throw new TelephonyApiException(TelephonyApiError.Timeout, request.RequestUri!.AbsolutePath, "PBX request timed out.", innerException: ex); }
         catch (HttpRequestException ex) { throw new TelephonyApiException(TelephonyApiError.Transport, request.RequestUri!.AbsolutePath, "PBX network/TLS request failed.", innerException: ex); }
     }
 
