@@ -362,6 +362,43 @@ public class PhoneTests : IClassFixture<PhoneAppFixture>
     }
 
     [Fact]
+    public void MissingCredentialsOpenTheirDialogWhichAFailedTestKeepsOpenAndClosingReleases()
+    {
+        using var trust = MiniHttpServer.TrustCertificate();
+        using var server = new StarfaceServer("anna", "geheim");
+        var strategy = (WinModuleStrategy)app.ShowViewStrategy;
+        Window Dialog() => strategy.Shown.LastOrDefault(w => w.View is DetailView { CurrentObject: PhoneProviderUserConfig } && w.GetController<DialogController>() != null);
+        var messages = new ConcurrentQueue<string>();
+        EventHandler<ShowMessageEventArgs> onMessage = (_, e) => { messages.Enqueue(e.MessageOptions.Message); e.Handled = true; };
+        app.ShowViewStrategy.CustomShowMessage += onMessage;
+        DevExpress.XtraEditors.XtraMessageBox.Answer = (_, _) => System.Windows.Forms.DialogResult.OK;
+        try
+        {
+            // The user's STARFACE entry has no login yet: the program asks for it in a dialog.
+            Configure(PhoneProviderType.Starface, (c, u) => { c.Url = "https://localhost:" + server.Port + "/"; u.Extension = "100"; });
+            Controller.Reinitialize();
+            ElledexStart.WaitFor(() => Dialog() != null, 30);
+            var dialog = Dialog();
+            var entry = (PhoneProviderUserConfig)dialog.View.CurrentObject;
+            (entry.UserName, entry.Password) = ("anna", "falsch");
+            // OK saves the entry; its connection test is refused, so the dialog stays open for a correction.
+            ElledexStart.WithoutContext(() => dialog.GetController<DialogController>().AcceptAction.DoExecute());
+            Assert.Contains(messages, m => m.Contains("STARFACE-UCI-Anmeldung abgelehnt."));
+            Assert.NotNull(dialog.View);
+            // Closed without a correction: a later provider that lacks the user's login gets its dialog too.
+            ElledexStart.WithoutContext(() => dialog.View.Close());
+            Configure(PhoneProviderType.SiemensHiPath, (c, u) => { c.Url = "https://localhost:1"; u.Extension = "100"; });
+            Controller.Reinitialize();
+            ElledexStart.WaitFor(() => Dialog() is { } next && next != dialog, 30);
+        }
+        finally
+        {
+            DevExpress.XtraEditors.XtraMessageBox.Answer = null;
+            app.ShowViewStrategy.CustomShowMessage -= onMessage;
+        }
+    }
+
+    [Fact]
     public void StarfaceCallIsPolledAndDialPlacesACall()
     {
         using var trust = MiniHttpServer.TrustCertificate();
